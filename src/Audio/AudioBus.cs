@@ -1,0 +1,16 @@
+namespace Audio
+{
+    /// <summary>
+    /// Combat is 0, the bus a default value names.
+    /// </summary>
+    public enum AudioBus
+    {
+        Combat = 0,
+        Footsteps = 1,
+        World = 2,
+        Ambience = 3,
+        Music = 4,
+        Voice = 5,
+        Interface = 6,
+    }
+}
