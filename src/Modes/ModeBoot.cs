@@ -30,9 +30,9 @@ namespace Modes
             if (error != null) UnityEngine.Debug.LogWarning("[ModeBoot] " + error);
             BuildProfile profile = ProfileBoot.Load(args.Profile, out string notice);
             BootPlan plan = BootRoute.Decide(args, Headless.Active, GameModes.Find, GameModes.All[0], error, profile);
-            // A profile notice is shown only on a Play route with no problem of its own, and never
+            // A profile notice is shown only on the menu route with no problem of its own, and never
             // replaces one.
-            if (notice != null && plan.Action == BootAction.Play && plan.Problem == null) plan.Problem = notice;
+            if (notice != null && plan.Action == BootAction.Campaign && plan.Problem == null) plan.Problem = notice;
             // The name a host plays under, when the command line gave none: the name saved last, or "Host".
             if (plan.Action == BootAction.Host && plan.Start != null && string.IsNullOrEmpty(args.Name))
             {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Modes.Net.Session;
+using Net.Session;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -184,7 +184,7 @@ namespace Modes.Profiles
             // spent after one call.
             _startTaken = true;
             BootPlan plan = ModeBoot.Plan;
-            return plan.Action == BootAction.Start && plan.Problem is null ? plan.Start : null;
+            return plan.Action == BootAction.Campaign && plan.Problem is null ? plan.Start : null;
         }
 
         public static bool SkipsMenu(ProfileStart start)

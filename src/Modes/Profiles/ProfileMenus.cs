@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Modes.Net.Session;
+using Net.Session;
 using static Modes.Profiles.MenuBuilder;
 using static Modes.Profiles.MenuResources;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using Net.Modes;
+using Modes;
 using Net.Wire;
 
 namespace Net.Session
