@@ -1,4 +1,4 @@
-using Core.Enums;
+using static Core.Enums;
 using Net.Combat;
 using Newtonsoft.Json.Linq;
 using Player;

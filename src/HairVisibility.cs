@@ -1,5 +1,5 @@
 using System;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 // so it runs in edit mode and we can preview it on background models

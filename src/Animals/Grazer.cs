@@ -3,7 +3,7 @@ namespace Animals
     using System.Collections.Generic;
     using Audio;
     using Core;
-    using Core.Enums;
+    using static Core.Enums;
     using Environment;
     using Net.Npcs;
     using Player;

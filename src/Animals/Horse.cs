@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UI.Pixel;
 using Unity.Profiling;

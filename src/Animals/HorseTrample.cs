@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using Audio;
 using Camera;

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using MyBox;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Core;
-using Modding.ModBodies;
+using static Modding.ModBodies;
 using Player;
 using UnityEngine;
 

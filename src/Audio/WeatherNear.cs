@@ -7,6 +7,7 @@ using World;
 
 namespace Audio
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The weather as the things around the player make of it.
     /// Every source here is one the world already has — a shelter, a thicket, water, a building, a forest —

@@ -14,6 +14,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace Core
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Runs the game from the menu for a number of seconds, times every frame, and logs the average and
 	/// 1% low frame rates, the driver's GPU and main thread times and the GPU profiler markers.

@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace Core
 {
+    using Camera = UnityEngine.Camera;
 /// <summary>
 /// <para>
 /// A picture of `NavGrid`: what it believes about the world and - while playing - every NPC's current

@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace Core
 {
+    using Camera = UnityEngine.Camera;
 /// <summary>
 /// Whether a point is within the main camera's view, widened by a margin - for anything whose only
 /// use is being seen or heard by a player looking at it. The view rectangle is worked out once a frame;

@@ -8,6 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace Core
 {
+    using Environment = System.Environment;
     // The game's only contact with Steam: overlay, invite join, achievements, deck flag,
     // on-screen keyboard. Every call landed before SteamAPI.Init gives nothing, so the
     // game runs the same without a client: off a store, on a debug build.

@@ -6,6 +6,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Tilemaps;
 
 namespace Environment {
+  using Camera = UnityEngine.Camera;
   // Draws a painted tilemap as the game's pixel art by sampling its chunks from a file, rather
   // than as mesh quads the vertex shader samples straight off a tile atlas.
   [ExecuteAlways]

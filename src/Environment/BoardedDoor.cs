@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Dialogue;

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 
 namespace Environment

@@ -13,6 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     // One queue for the building work a chunk asks for. Work asks here and is done over frames
     // within a budget: a few milliseconds a frame in play, more while rushing and in the editor.
     // Jobs are taken by rank, then nearest the player first, and what is near the player may go

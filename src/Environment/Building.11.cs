@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Core;
 using MyBox;
-using Parallax;
 using UnityEngine;
 using World;
 using WorldLight;

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core.Enums;
-using Gameplay;
+using static Core.Enums;
 using UI;
-using UI.Overlay;
 using Input = UnityEngine.Input;
-using Terrain;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using WorldLight;

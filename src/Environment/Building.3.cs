@@ -4,12 +4,8 @@ using System.Linq;
 using UnityEngine;
 using MyBox;
 using Core;
-using Game;
 using Player;
-using Player.Pets;
 using Environment;
-using Npcs;
-using Quests;
 using WorldLight;
 
 namespace Environment

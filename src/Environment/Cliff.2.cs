@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using WorldLight;
-using Core.Enums;
+using static Core.Enums;
 
 namespace Environment
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using UnityEngine;
 using UnityEngine.Splines;
 using WorldObj = WorldLight.HeightVolume;

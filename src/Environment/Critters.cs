@@ -12,6 +12,7 @@ using WorldLight;
 
 namespace Environment
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// The animals that show up unbidden: butterflies in daytime, fireflies after dark, flies over
 	/// bodies, swarms and middens, bees around hives, crows and small birds that land, call and take

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using MyBox;
 using UnityEngine;
 using UnityEngine.Splines;

@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// A fire drawn in pixel particles. It burns in spots: on the ground, on a wall
     /// or roof, or on the parts of a body. Each spot runs on fuel, heats up and dies

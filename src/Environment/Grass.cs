@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using Unity.Collections;
 using Unity.Profiling;
@@ -13,6 +13,7 @@ using Random = UnityEngine.Random;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     public class Grass : MonoBehaviour
     {
         /// <summary>

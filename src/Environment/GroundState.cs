@@ -2,12 +2,13 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Audio;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using World;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     /// Keeps what has happened to the ground in chunks around the camera: worn and laid paths,
     /// charring, blood and standing water in hollows. Each chunk's state becomes a small texture
     /// drawn over the floor with the `GroundState` shader.

@@ -5,6 +5,7 @@ using WorldLight;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Smoke from the roofs of lived-in houses, so a village has life in it
     /// from a distance.

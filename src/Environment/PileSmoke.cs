@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     // Pile smoke: puffs out of a pile's chimney and the small vents round
     // its side. A puff is born a little above its vent, rises and spreads
     // while the wind carries it, and thins to nothing before it goes.

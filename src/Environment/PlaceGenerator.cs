@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,5 +1,5 @@
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Saving;
 using System;
 using System.Collections.Generic;

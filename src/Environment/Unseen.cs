@@ -5,6 +5,7 @@ using UnityEngine.Rendering;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     /// Keeps characters from being drawn for the frame in which they were asked to be hidden.
     /// Their renderers are switched off when a render pass begins and switched back on when it ends.
     public static class Unseen

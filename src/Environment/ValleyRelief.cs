@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using Modding;
 using Core;
-using Game;
 using UnityEngine;
 using UnityEngine.U2D.Animation;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The valley's steep places, made as rock down its hillsides. The faces come as
     /// polylines from Resources/Relief/Ledges.json: open ones become hillside ledges and

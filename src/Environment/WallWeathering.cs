@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 using WorldLight;
@@ -8,6 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace Environment
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Weathering for the castle's walls and rock: damp, earth and growth painted up their faces, on one canvas per
     /// wall-like volume near the camera, shown stronger the wetter the ground is.

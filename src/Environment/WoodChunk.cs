@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Audio;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UI.Pixel;
 using UnityEngine;

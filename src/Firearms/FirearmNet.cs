@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using Net;
 using Net.Replication;
 using Net.Wire;

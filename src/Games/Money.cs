@@ -1,5 +1,5 @@
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RP.Sharpening;
-using WeaponEdges;
+using static Games.WeaponEdges;
 
 namespace Games
 {

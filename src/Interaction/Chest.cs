@@ -5,7 +5,7 @@ using Net;
 using Net.Wire;
 using Newtonsoft.Json.Linq;
 using Player;
-using Player.Saving;
+using Saving;
 using RP.Items;
 using Saving;
 using Storage;

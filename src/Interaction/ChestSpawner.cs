@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using Environment;
 using Player;
-using Player.Saving;
+using Saving;
 using RP.Glue;
 using RP.Items;
 using Saving;
 using Storage;
-using Storage.Systems;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

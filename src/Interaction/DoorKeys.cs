@@ -1,10 +1,8 @@
 using System.Collections.Generic;
-using Core.Systems;
 using Environment;
 using Player;
-using Player.Saving;
+using Saving;
 using Storage;
-using Storage.Systems;
 using UnityEngine;
 
 namespace Interaction

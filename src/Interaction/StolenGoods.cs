@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Core.Enums;
+using static Core.Enums;
 using Games;
 using Newtonsoft.Json.Linq;
 using Player;

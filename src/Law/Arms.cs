@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 

@@ -10,6 +10,7 @@ using UnityEngine.SceneManagement;
 
 namespace Modding
 {
+    using Environment = System.Environment;
     /// A tool for modders: `-modkit` makes Application.persistentDataPath/ModKit from this game - a Weapons/
     /// and an Armour/ folder, each thing as a ready mod entry: its picture, its data as <Name>.json to copy
     /// into the list of a mod's mod.json, and every number it has as <Name>.fields.json. A weapon is drawn

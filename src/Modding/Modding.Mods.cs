@@ -20,6 +20,7 @@ using Object = UnityEngine.Object;
 
 namespace Modding
 {
+	using Environment = System.Environment;
 	// Mods: a folder called Mods, each with a mod.json.
 	//
 	// A mod's weapons and armour come out as runtime objects, named into the game's own catalogue

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using Core;
-using Mods;
+using static Modding.Mods;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Line = Core.StudioText.Line;

@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using Interaction;
 using Modes;
 using Net;
 using Net.Bodies;
 using Net.Npcs;
-using Net.Simulation;
-using Npc;
 using Testing;
 using UnityEngine;
 using UnityEngine.Splines;

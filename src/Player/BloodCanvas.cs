@@ -14,6 +14,7 @@ using U2D = UnityEngine.U2D;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     public class BloodCanvas : MonoBehaviour
     {
         private const float GroundChunk = 8f;

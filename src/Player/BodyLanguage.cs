@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using UnityEngine;
 using World;
@@ -11,6 +11,7 @@ using Random = UnityEngine.Random;
 using Time = UnityEngine.Time;
 
 namespace Player {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Posture layered over a character's rig every frame: leaning, sagging, head tilts and where the
 	/// hands reach. Slips, stumbles, crowds, near misses, dizziness, limping, cowering, weather,

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using MyBox;
 using Net;
 using Net.Combat;

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Core.Enums;
+using static Core.Enums;
 using Camera;
 using Environment;
 using Net.Combat;

@@ -1,5 +1,4 @@
 using Environment;
-using Items;
 using Net;
 using Net.Combat;
 using UnityEngine;

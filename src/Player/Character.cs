@@ -5,7 +5,7 @@ using UnityEngine;
 #region ============ USING ============
 using Random = UnityEngine.Random;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Audio;
 using Object = UnityEngine.Object;
 using Saving;

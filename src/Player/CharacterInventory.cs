@@ -4,17 +4,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Interaction;
 using JetBrains.Annotations;
 using MyBox;
 using Newtonsoft.Json.Linq;
 using RP.Items;
-using RP.Bodies.BodyParts;
-using RP.Ragdoll;
 using RP.Camp;
-using RP.CraftingSystem;
-using RP.Graphics.Weapons;
 using RP.Sharpening;
 using Saving;
 using Net.Items;
@@ -23,10 +19,10 @@ using Net.Replication;
 using Net.Wire;
 using UI;
 using UnityEngine;
-using Weapons.Combat;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The player's backpack for items and other stuff, together with the weapon slots, the
     /// hands and the carried weights.

@@ -5,6 +5,7 @@ using WorldLight;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     // The collision view: every body that can connect is outlined in its own colour, read off
     // the collider the damage is done through, so what shows is what connects.
     public static class CollisionView

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Combat;
 using Interaction;
 using Net.Replication;
 using Net.Wire;

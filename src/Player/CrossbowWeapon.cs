@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 using Net.Combat;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Audio;
 using MyBox;
 

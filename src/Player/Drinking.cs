@@ -1,6 +1,6 @@
 using UnityEngine;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Audio;
 
 namespace Player

@@ -1,8 +1,5 @@
 using System;
 using Core;
-using Core.Bodies;
-using Core.Drops;
-using Economy;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,8 +1,5 @@
-using Characters.Npcs;
-using Combat;
-using Core.Enums;
+using static Core.Enums;
 using Net.Combat;
-using Npcs;
 using UnityEngine;
 
 namespace Player

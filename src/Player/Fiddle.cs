@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Audio;
 using Core;
-using Core.Combat;
 using Net.Bodies;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using WorldLight;
 using Environment;
-using Core.Combat;
 
 namespace Player
 {

@@ -1,4 +1,3 @@
-using Modes.Brawl.Props;
 using UnityEngine;
 
 namespace Player

@@ -1,5 +1,5 @@
 using Audio;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using UnityEngine;
 using World;

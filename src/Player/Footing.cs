@@ -1,4 +1,4 @@
-using Core.Enums;
+using static Core.Enums;
 using UnityEngine;
 
 namespace Player

@@ -1,6 +1,3 @@
-using ImprovedTimers;
-using Model;
-using Network;
 using UnityEngine;
 
 namespace Player

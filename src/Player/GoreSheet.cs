@@ -1,10 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
-using Core.Lib;
 using UnityEngine;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
 /// <summary>
 /// Sprites of ripped-out organs, meat and bone, picked from when a body is torn open.
 /// </summary>

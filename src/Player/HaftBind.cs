@@ -1,5 +1,4 @@
-using Characters;
-using Core.Enums;
+using static Core.Enums;
 using UnityEngine;
 
 namespace Player

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using MyBox;
 using UnityEngine;
 

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using Audio;
 using Core;
-using Core.Enums;
-using Core.Miscellaneous;
+using static Core.Enums;
 using Modding;
 using MyBox;
 using UnityEngine;

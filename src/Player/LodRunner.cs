@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Decides who is simulated and how deeply, for the whole scene.
     ///

@@ -1,6 +1,4 @@
 using Audio;
-using Characters;
-using Gameplay.Materials;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

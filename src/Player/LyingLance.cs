@@ -1,5 +1,4 @@
 using Interaction;
-using Logic.Spawn;
 using UnityEngine;
 
 namespace Player

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Net;
 using Net.Bodies;
 using Net.Npcs;

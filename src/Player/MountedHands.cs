@@ -1,6 +1,6 @@
 using Animals;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using UnityEngine;
 
 namespace Player

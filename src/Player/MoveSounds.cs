@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Audio;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Core.Attributes;
-using Core.Events;
 using UnityEngine;
 
 namespace Player

@@ -2,18 +2,11 @@ namespace Player {
 
     using Animation;
     using Core;
-    using Miscellaneous;
-    using Combat;
-    using DeliveryGame;
     using Environment;
-    using Health;
-    using Health.Components;
     using System.Collections;
     using System.Collections.Generic;
     using Law;
     using Newtonsoft.Json.Linq;
-    using Networking;
-    using Social;
     using System;
     using UnityEngine;
     using UnityEngine.AI;

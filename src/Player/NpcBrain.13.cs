@@ -1,6 +1,5 @@
 using Core;
-using Core.Enums;
-using Enemy;
+using static Core.Enums;
 using Life;
 using Story;
 using Newtonsoft.Json.Linq;

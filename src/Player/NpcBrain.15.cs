@@ -1,6 +1,5 @@
 using UnityEngine;
-using Core.Enums;
-using Core.Utilities;
+using static Core.Enums;
 using Core;
 
 namespace Player

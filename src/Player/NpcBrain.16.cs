@@ -1,11 +1,12 @@
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     public partial class NpcBrain : Character, ISimLodBody, INpcMind
     {
         /// <summary>

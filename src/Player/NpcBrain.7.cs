@@ -1,10 +1,6 @@
 using UnityEngine;
 using Core;
-using Core.Enums;
-using Core.Audio;
-using Core.Equipment;
-using Core.Robit;
-using Core.Status.Impairments;
+using static Core.Enums;
 using Firearms;
 
 namespace Player

@@ -1,13 +1,6 @@
 using MyBox;
 using UnityEngine;
-using Logging;
-using Maps;
-using Items;
 using Firearms;
-using Inventories;
-using Twins;
-using Gardatix;
-using Things;
 
 namespace Player
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Core;
-using Combat;
 using World;
 
 namespace Player

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
-using Core.Events;
-using Core.Items;
+using static Core.Enums;
 using UnityEngine;
 
 namespace Player

@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using MyBox;
 using UnityEngine;
-using Core.Enums;
-using Data;
+using static Core.Enums;
 using Modding;
 using FieldInfo = System.Reflection.FieldInfo;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Interaction;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Audio;
 using Camera;
 using Net.Combat;

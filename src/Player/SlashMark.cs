@@ -6,6 +6,7 @@ using Object = UnityEngine.Object;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     // The visible mark a sword stroke leaves on a wall: a line of dark pixels
     // with a lighter line under it, extended point by point as the swing
     // moves, faded over its lifetime, shown only while the wall's reveal

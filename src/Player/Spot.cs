@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using MyBox;
 using UnityEngine;

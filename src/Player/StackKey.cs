@@ -1,5 +1,5 @@
-using Player.Net.Items;
-using Player.Net.Wire;
+using Net.Items;
+using Net.Wire;
 
 namespace Player
 {

@@ -1,6 +1,6 @@
 using System;
-using Player.Net.Combat;
-using Player.Net.Replication;
+using Net.Combat;
+using Net.Replication;
 using UnityEngine;
 
 namespace Player

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace Player
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>Where the characters are looking, drawn up every half second as a grid of cells, each holding how many
     /// eyes see it. Nothing here is saved or sent: each client works its own out. Anything asking before the first
     /// pass is answered 'not looking'.</summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core.Enums;
+using static Core.Enums;
 using MyBox;
 using RP.Sharpening;
 using RP.Skills;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Audio;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
-using Core.Enums;
-using Player.Gameplay.Inventory;
+using static Core.Enums;
 using UnityEngine;
 
 namespace Player

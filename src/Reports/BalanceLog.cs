@@ -22,6 +22,7 @@ using Character = Player.Character;
 
 namespace Reports
 {
+    using Environment = System.Environment;
     /// Every blow's outcome, counted where the outcome is decided: which weapon put
     /// the most damage onto which armour, what a weapon is taking off itself when
     /// it's caught, and how long its owners last. Everything before this is what

@@ -11,6 +11,7 @@ using UnityEngine;
 
 namespace Reports
 {
+    using Environment = System.Environment;
     /// <summary>
     /// Records stretches of play ("pieces") as JSON rows, keeps each as a gzip file and uploads the
     /// files oldest first.

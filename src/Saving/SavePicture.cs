@@ -5,6 +5,7 @@ using UnityEngine.Rendering;
 
 namespace Saving
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The image a save is remembered by in its list: the main camera's view, drawn again at a
     /// small fixed width.

@@ -4,6 +4,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace Showcase
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The look a picture is taken in - colour, close vignette and film grain - put on the cameras already drawing the
     /// game through a global volume, so it reaches everything they draw and nothing they do not. Post-processing is

@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace Showcase
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// A place and a look for the camera, dotted around the world for the pictures whose brief calls for it: a pond
     /// still in the evening, the inn at night, a market in the sun. Carries how it is taken too - a still or a clip,

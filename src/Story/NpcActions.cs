@@ -1,6 +1,6 @@
 using System;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 

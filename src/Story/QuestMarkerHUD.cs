@@ -4,6 +4,7 @@ using UnityEngine;
 
 namespace Story
 {
+	using Camera = UnityEngine.Camera;
 	/// <summary>Arrows, one per QuestMarker, that appear at the edge of the screen when the marker is off screen and point toward it. Needs a RectTransform parent under a canvas.</summary>
 	[RequireComponent(typeof(RectTransform))]
 	public class QuestMarkerHUD : MonoBehaviour

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Characters;
-using Combat;
 using Player;
-using Settings;
 using UnityEngine;
 using UnityEngine.Events;
 using World;

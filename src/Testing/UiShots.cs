@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Core.Enums;
+using static Core.Enums;
 using Interaction;
 using Modes.Brawl;
 using Net;
@@ -16,6 +16,7 @@ using Audio;
 
 namespace Testing
 {
+    using Environment = System.Environment;
     /// <summary>
     /// Renders the menus and the loadouts pages without a player at the controls. A Unity player
     /// started with -uishots <dir> writes each screen to that folder as a PNG, three screen-pixels

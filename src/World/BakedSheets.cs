@@ -8,6 +8,7 @@ using Debug = UnityEngine.Debug;
 
 
 namespace World {
+	using Camera = UnityEngine.Camera;
 	/// <summary>
 	/// Gets baked clips onto the GPU when somebody wants to draw them and back off it when
 	/// nobody is looking. The unit is one layer, one look, one clip, one group of headings.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Audio;
 using Player;
 using UnityEngine;
-using Core.Enums;
+using static Core.Enums;
 
 namespace World
 {

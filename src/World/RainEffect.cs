@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace World
 {
+    using Camera = UnityEngine.Camera;
     /// Falling rain around the camera, with rings and droplets splashing out
     /// where the drops end. A splash that turns out to be behind a wall is
     /// removed the first time it is looked at, and a ring that lands on a roof

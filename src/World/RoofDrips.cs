@@ -4,6 +4,7 @@ using UnityEngine.Rendering;
 
 namespace World
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The rain that runs off the edges of roofs near the view: drops leave
     /// the edges that do not face up, fall with the wind and splash on the

@@ -2,7 +2,7 @@ using Modding;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
-using World.Environment;
+using Environment;
 
 namespace World
 {

@@ -2,6 +2,7 @@ using UnityEngine;
 
 
 namespace World {
+  using Camera = UnityEngine.Camera;
   /// <summary>
   /// The snow on and around the camera, and nothing else.
   /// </summary>

@@ -1,10 +1,11 @@
 using System;
-using Core.Enums;
+using static Core.Enums;
 using Player;
 using UnityEngine;
 
 namespace World
 {
+    using Camera = UnityEngine.Camera;
     /// Where the driver of a tank is looking: a dark overlay over the camera's view that leaves open only the arc
     /// the seat looks out of, drawn from the seat's aperture on the tank.
     public sealed class TankVision

@@ -2,6 +2,7 @@ using UnityEngine;
 
 namespace WorldLight
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Blurs the world by height: from FROM upward, growing to its full strength at TO, drawn by a cover sprite over the camera's
     /// view. The shader is also given the local player's standing height as the floor.

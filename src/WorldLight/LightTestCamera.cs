@@ -6,6 +6,7 @@ using World;
 
 namespace WorldLight
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// Tools for looking at lighting from further out than the player
     /// allows - a zoom wheel and an h:m clock, in the world.

@@ -5,7 +5,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Tilemaps;
 using Animals;
 using Player;
-using Sim;
 
 namespace WorldLight
 {

@@ -6,6 +6,7 @@ using UnityEngine.Rendering.Universal;
 using World;
 
 namespace WorldLight {
+    using Camera = UnityEngine.Camera;
     public partial class WorldLighting : MonoBehaviour {
     
         void DrawCover(Vector2 lightMin, Vector2 lightExtent, Vector2Int lightSize) {

@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace WorldLight
 {
+    using Camera = UnityEngine.Camera;
     public partial class WorldLighting
     {
         private void DirtyLamps()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Core.Enums;
-using Landmarks;
+using static Core.Enums;
 using MyBox;
 using Player;
 using Unity.Collections;

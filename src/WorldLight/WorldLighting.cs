@@ -12,6 +12,7 @@ using Shader = UnityEngine.Shader;
 
 namespace WorldLight
 {
+    using Camera = UnityEngine.Camera;
     [ExecuteAlways]
     [DefaultExecutionOrder(30000)]
     public partial class WorldLighting : MonoBehaviour

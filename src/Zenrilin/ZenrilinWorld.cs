@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Animals;
-using Core.Enums;
+using static Core.Enums;
 using Newtonsoft.Json.Linq;
 using Net;
 using Net.Bodies;

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using LANMEDOR.Camp;
-using LANMEDOR.Items;
+using RP.Camp;
+using RP.Items;
 
-namespace LANMEDOR.Build
+namespace RP.Build
 {
 	// One thing a person put up. Where it stands, whose it is, and how much of it is really there.
 	public sealed class BuildState
@@ -252,7 +252,7 @@ namespace LANMEDOR.Build
 			List<(Footprint, float)> taken = new List<(Footprint, float)>();
 			Taken(taken, kind);
 			if (others != null) taken.AddRange(others);
-			return LANMEDOR.Camp.Place.Why(g, new Footprint(x, y, s.Width, s.Depth, turned), taken);
+			return RP.Camp.Place.Why(g, new Footprint(x, y, s.Width, s.Depth, turned), taken);
 		}
 
 		// Put something down, so long as nobody already has. `others` is what else may not be stood on.

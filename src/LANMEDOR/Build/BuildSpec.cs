@@ -1,6 +1,6 @@
-using LANMEDOR.Items;
+using RP.Items;
 
-namespace LANMEDOR.Build
+namespace RP.Build
 {
 	// What can be put up. Given as a prototype so a whole family of things is one
 	// `new BuildSpec { Kind = .., .. }`.

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using Player;
 using Net.Camp;
-using LANMEDOR.Glue;
+using RP.Glue;
 
-namespace LANMEDOR.Camp
+namespace RP.Camp
 {
   /// <summary>
   /// Front for every fire at either end. The host works on Book, a client only mirrors Told, and
@@ -104,7 +104,7 @@ namespace LANMEDOR.Camp
       var at = (UnityEngine.Vector2)body.transform.position + Facing(body) * 0.45f;
       // This tells the book whether any fire is burning within 2.5 of the spot.
       var lit = NearestLit(at, 2.5f) != null;
-      var fire = Book.StandCandle(new CampBag(inv), LANMEDOR.Work.Glue.Dressing.ActorOf(body), at.x, at.y,
+      var fire = Book.StandCandle(new CampBag(inv), Work.Glue.Dressing.ActorOf(body), at.x, at.y,
         Now, new WorldGround(body), lit, out why);
       if (fire == null) return false;
       Tell(fire);
@@ -171,8 +171,8 @@ namespace LANMEDOR.Camp
       var at = (UnityEngine.Vector2)body.transform.position + Facing(body) * 0.7f;
       var ground = new WorldGround(body);
       // The companions come from the build system and are handed to the book with the wood.
-      var companions = LANMEDOR.Build.Builds.ForFires();
-      var fire = Book.Lay(new CampBag(inv), LANMEDOR.Work.Glue.Dressing.ActorOf(body), wood,
+      var companions = RP.Build.Builds.ForFires();
+      var fire = Book.Lay(new CampBag(inv), Work.Glue.Dressing.ActorOf(body), wood,
         at.x, at.y, Now, ground, out why, companions);
       if (fire == null) return false;
       Tell(fire);
@@ -360,7 +360,7 @@ namespace LANMEDOR.Camp
 
   /// <summary>The wood, cooking, roasting, drying and plucking a carried
   /// item need, off a body's bag.</summary>
-  public sealed class CampBag : IFoodBag, LANMEDOR.Items.IItemStore
+  public sealed class CampBag : IFoodBag, RP.Items.IItemStore
   {
     readonly global::Player.CharacterInventory _inv;
     readonly RpBagStore _store;
@@ -370,16 +370,16 @@ namespace LANMEDOR.Camp
       _store = new RpBagStore(inv);
     }
     public int Count(string id) => _store.Count(id);
-    public int Count(string id, LANMEDOR.Items.ItemTag tag) => _store.Count(id, tag);
+    public int Count(string id, RP.Items.ItemTag tag) => _store.Count(id, tag);
     public bool HasTool(string id) => _store.HasTool(id);
-    public System.Collections.Generic.List<LANMEDOR.Items.ItemStack> Take(string id, int count, System.Nullable<LANMEDOR.Items.ItemTag> only = null) =>
+    public System.Collections.Generic.List<RP.Items.ItemStack> Take(string id, int count, System.Nullable<RP.Items.ItemTag> only = null) =>
       _store.Take(id, count, only);
-    public int Give(string id, int count, LANMEDOR.Items.ItemTag tag = default) =>
+    public int Give(string id, int count, RP.Items.ItemTag tag = default) =>
       _store.Give(id, count, tag);
 
     /// <summary>Each stack of one kind in the bag, in bag order: how many and
     /// how it is tagged.</summary>
-    public void Stacks(string id, System.Collections.Generic.List<LANMEDOR.Items.ItemStack> into)
+    public void Stacks(string id, System.Collections.Generic.List<RP.Items.ItemStack> into)
     {
       into.Clear();
       var item = RpItemRegistry.Item(id);
@@ -388,7 +388,7 @@ namespace LANMEDOR.Camp
       foreach (var key in _inv.Rows)
       {
         if (key.Item != item) continue;
-        into.Add(new LANMEDOR.Items.ItemStack(id, (int)_inv.AmountOf(key), key.IsPlain ? LANMEDOR.Items.ItemTag.None : Net.Items.Instances.TagOf(key.Inst)));
+        into.Add(new RP.Items.ItemStack(id, (int)_inv.AmountOf(key), key.IsPlain ? RP.Items.ItemTag.None : Net.Items.Instances.TagOf(key.Inst)));
       }
     }
   }

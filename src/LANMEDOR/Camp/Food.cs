@@ -1,12 +1,12 @@
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using Net.Camp;
 using Player;
 using Net.Items;
-using LANMEDOR.Items;
-using LANMEDOR.Glue;
+using RP.Items;
+using RP.Glue;
 
-namespace LANMEDOR.Camp
+namespace RP.Camp
 {
   /// <summary>What a carried stack of food was made of, and how stale it is.</summary>
   public static class Food

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace LANMEDOR.Forging
+namespace RP.Forging
 {
     /// <summary>A bot that plays the forge to the end of the minigame, to measure it.
     /// It heats, strikes, anneals a worked dish, quenches and tempers, and nothing else.</summary>

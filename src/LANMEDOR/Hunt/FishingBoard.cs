@@ -3,9 +3,9 @@ using System.Globalization;
 using UI.Pixel;
 using UnityEngine;
 using Games;
-using LANMEDOR.Boards;
+using RP.Boards;
 
-namespace LANMEDOR.Hunt
+namespace RP.Hunt
 {
     /// <summary>Waterside fishing, drawn. A float sits on the water among weed, stones and reeds,
     /// and a bite dips it. Strike to hook the fish. Keep the line taut without parting it while the

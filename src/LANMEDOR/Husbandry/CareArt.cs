@@ -1,7 +1,7 @@
 using UI.Pixel;
 using UnityEngine;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// The board the care sheet is written on (design §3.8): benchwood, a
     /// paper leaf, and PopupArt.Rubric for every heading.

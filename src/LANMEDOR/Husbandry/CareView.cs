@@ -1,6 +1,6 @@
-using System; using System.Collections.Generic; using System.Linq; using LANMEDOR.Items; using LANMEDOR.Work;
+using System; using System.Collections.Generic; using System.Linq; using RP.Items; using Work;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// One action and whether the bag meets it (design §3.4).
     public struct CareOption

@@ -1,6 +1,6 @@
-using System; using LANMEDOR.Work;
+using System; using Work;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// The care sheet's words - what an action says when done, and why a
     /// refused row is refused (design §3.4, §7.1).

@@ -1,6 +1,6 @@
-using System; using System.Collections.Generic; using System.Globalization; using LANMEDOR.Husbandry; using LANMEDOR.Util;
+using System; using System.Collections.Generic; using System.Globalization; using RP.Husbandry; using RP.Util;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// The drop tables: for each authored creature kind, the drops it leaves
     /// at each stage, with count, chance, sex, age and laying conditions.

@@ -1,6 +1,6 @@
 using System;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// <summary>
     /// The night and the weather as PREDICATES of the game clock: a day runs 0-1440 minutes and

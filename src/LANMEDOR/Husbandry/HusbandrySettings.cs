@@ -1,7 +1,7 @@
 using System;
-using LANMEDOR.Skills;
+using RP.Skills;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// <summary>
     /// The tunables of the husbandry simulation, handed in by the host. The food/drink test is a

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using LANMEDOR.Economy;
+using RP.Economy;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// <summary>
     /// Buying beasts from the trader and selling them back: a daily sale limit, the trader's

@@ -1,6 +1,6 @@
-using System; using System.Collections.Generic; using LANMEDOR.Items;
+using System; using System.Collections.Generic; using RP.Items;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// The care sheet over the local simulation (design §3.2): a press names an
     /// action, Refresh rebuilds the view, and Cancel stops the actor's work.

@@ -1,7 +1,7 @@
-using LANMEDOR.UI.Pixel;
+using UI.Pixel;
 using UnityEngine;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// <summary>
     /// The piles you can see a pen's stock in: the greens RACK, the GRAIN trough, the WATER

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace LANMEDOR.Husbandry
+namespace RP.Husbandry
 {
     /// <summary>
     /// The test yard the host lays: two keepered pens side by side -- a byre for the herd and a

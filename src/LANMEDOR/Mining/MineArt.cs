@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UI.Pixel;
 
-namespace LANMEDOR.Mining
+namespace RP.Mining
 {
   /// <summary>
   /// The mine drawn in chunky 8x8 pixel cells. Ground and ore tiles are baked

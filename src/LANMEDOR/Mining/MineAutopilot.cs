@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace LANMEDOR.Mining
+namespace RP.Mining
 {
   /// <summary>
   /// A miner that plays by itself: walk down the shaft, head out along the

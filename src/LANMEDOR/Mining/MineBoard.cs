@@ -5,7 +5,7 @@ using Games;
 using UI.Pixel;
 using UnityEngine;
 
-namespace LANMEDOR.Mining
+namespace RP.Mining
 {
     /// <summary>
     /// A mine run as a pixel game: one miner per player on a shared sim. A board

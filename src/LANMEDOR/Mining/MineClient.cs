@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace LANMEDOR.Mining
+namespace RP.Mining
 {
     /// A player's client. It keeps a copy of the mine that is updated by the
     /// server's messages, queues the commands the player has done this frame,

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace LANMEDOR.Sharpening
+namespace RP.Sharpening
 {
   /// <summary>
   /// Plays the whetting minigame by producing a WhetHands each step; Flubs keys a deliberate

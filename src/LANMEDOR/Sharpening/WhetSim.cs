@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-namespace LANMEDOR.Sharpening
+namespace RP.Sharpening
 {
     public sealed class WhetSim
     {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using LANMEDOR.Util;
+using RP.Util;
 
-namespace LANMEDOR.Woodcutting
+namespace RP.Woodcutting
 {
 
 /// <summary>
@@ -677,7 +677,7 @@ public struct FellEvent
     public FellDeny Deny => Kind == FellEventKind.Denied || Kind == FellEventKind.Shook ? (FellDeny)(byte)A : FellDeny.None;
 
     public override string ToString()
-        => $"{Kind} {Key} actor {Actor} side {LANMEDOR.Woodcutting.Side.Name(Side)} A {A} B {B}"
+        => $"{Kind} {Key} actor {Actor} side {RP.Woodcutting.Side.Name(Side)} A {A} B {B}"
          + (Item != null ? $" {Item} x{Count}" : "")
          + (Kind == FellEventKind.Landed ? $" zone {Zone}" : "")
          + (Kind == FellEventKind.Denied || Kind == FellEventKind.Shook ? $" {Deny}" : "");

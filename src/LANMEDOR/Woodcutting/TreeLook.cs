@@ -1,7 +1,6 @@
 using UnityEngine;
-using Environment = LANMEDOR.Environment;
 
-namespace LANMEDOR.Woodcutting
+namespace RP.Woodcutting
 {
     /// <summary>
     /// The felling work as it appears in the world: the notches on the trunk, the fall

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Environment;
 using UnityEngine;
 
-namespace LANMEDOR.Woodcutting
+namespace RP.Woodcutting
 {
     /// <summary>
     /// One tree's pixels, kept at the size it was read at, for drawing a falling trunk as a sprite.

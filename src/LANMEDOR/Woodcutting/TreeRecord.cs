@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 
-namespace LANMEDOR.Woodcutting
+namespace RP.Woodcutting
 {
     /// <summary>
     /// What this machine knows about one tree: its cuts on either side, how tall it is, and its fall.

@@ -1,6 +1,6 @@
 using System;
 
-namespace LANMEDOR.Woodcutting
+namespace RP.Woodcutting
 {
     /// <summary>
     /// What a tree looks like from outside: stage, growth, fall, notch and cut depths in 1/16ths,

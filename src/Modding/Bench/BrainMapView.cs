@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Modding.Bench.Flow;
-using Modding.Brains.BrainMap;
+using static Modding.Brains.BrainMap;
 using Modding.Graphs;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Combat.Health;
 using Firearms;
-using Firearms.Audio;
-using Logic.Player.Inventory;
 using Modding.Bench.Pick;
 using Net.Bodies;
 using Newtonsoft.Json.Linq;
 using Player;
-using Player.Items.Holding;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;

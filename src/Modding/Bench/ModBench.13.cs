@@ -7,7 +7,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
-using ModKit;
+using static Modding.ModKit;
 using Modding.Bench.Pick;
 
 namespace Modding.Bench

@@ -8,7 +8,7 @@ using Modding.Graphs;
 using Modding.Bench.Changes;
 using Modding.Bench.Flow;
 using Modding.Bench.Overlay;
-using Mods;
+using static Modding.Mods;
 using Newtonsoft.Json.Linq;
 using Player;
 using UnityEngine;

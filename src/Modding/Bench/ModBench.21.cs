@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System;
-using Core.Enums;
+using static Core.Enums;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine.UIElements;

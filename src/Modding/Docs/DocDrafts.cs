@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Modding.Docs
 {
+    using Environment = System.Environment;
     /// <summary>
     /// Which ids in a Help page's words the studio has not approved yet (the "drafts"
     /// list of its English pack), and what stands in for them in the pictures and the

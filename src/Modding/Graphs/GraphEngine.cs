@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Modding.Graphs.Nodes;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityClock = UnityEngine.Time;
@@ -57,8 +56,8 @@ public static class GraphEngine
 		{
 			text = Core.Loc.T(text);
 			line = string.IsNullOrEmpty(line) ? null : Core.Loc.T(line);
-			if (style == 1) Modding.UI.Pixel.Popups.Area(text, line);
-			else Modding.UI.Pixel.Popups.Passing(text, line);
+			if (style == 1) UI.Pixel.Popups.Area(text, line);
+			else UI.Pixel.Popups.Passing(text, line);
 		};
 		GraphNet.Forget();
 		NodeCatalog.Sees = (mod, other) => mod == other || Mods.Visible(mod, other);

@@ -1,7 +1,7 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
-using Modding.Saving;
+using Saving;
 using Newtonsoft.Json.Linq;
 
 namespace Modding.Graphs;

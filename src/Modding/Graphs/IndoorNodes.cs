@@ -1,4 +1,4 @@
-using Modding.Mods;
+using static Modding.Mods;
 using UnityEngine;
 using static Modding.Graphs.GraphNodes;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Modding.Mods;
+using static Modding.Mods;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

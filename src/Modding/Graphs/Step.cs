@@ -1,7 +1,7 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
-using Mods;
+using static Modding.Mods;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

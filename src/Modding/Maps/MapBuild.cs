@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Modding.Maps {
+    using Camera = UnityEngine.Camera;
 /// Builds a map file into a scene, and brings an already built map up to
 /// date with a later version of the file by remaking only what changed.
 public static class MapBuild {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Mods;
+using static Modding.Mods;
 using UnityEngine;
 
 namespace Modding.Maps

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Environment;
-using Mods;
+using static Modding.Mods;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static ModMaps;
+using static Modding.ModMaps;
 using Debug = UnityEngine.Debug;
 
 namespace Modding.Maps {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using Net.Bodies;
 using Player;
 using Saving;

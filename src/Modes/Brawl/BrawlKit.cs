@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Alpha;
-using Core.Enums;
+using static Core.Enums;
 using Modding;
 using MyBox;
 using Net;
 using Player;
 using Saving;
-using Structs;
 using UnityEngine;
 
 namespace Modes.Brawl

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using MyBox;
 using Newtonsoft.Json;
 using UnityEngine;
-using Core.Unsafe;
 
 namespace Modes.Brawl
 {

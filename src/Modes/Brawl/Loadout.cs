@@ -12,10 +12,8 @@ using System.Collections.Generic;
 using Games;
 using MyBox;
 using UnityEngine;
-using Core.Enums;
-using Core.State.Spells;
+using static Core.Enums;
 using UI.Pixel;
-using Core.Unsafe;
 
 namespace Modes.Brawl
 {

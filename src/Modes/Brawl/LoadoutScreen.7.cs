@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Core.Enums;
+using static Core.Enums;
 using Games;
 using UI.Pixel;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using Core.Enums;
+using static Core.Enums;
 using Games;
 using MyBox;
 using UI.Pixel;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Games;
 using Player;
 using UI.Pixel;

@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using Player;
 using UnityEngine;
 using Modes.Brawl;
-using Items;
 
 namespace Modes.Brawl
 {

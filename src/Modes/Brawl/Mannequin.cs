@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core.Enums;
+using static Core.Enums;
 using Net.Bodies;
 using Player;
 using Saving;

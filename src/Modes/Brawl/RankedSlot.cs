@@ -13,6 +13,7 @@ using UnityEngine.Networking;
 
 namespace Modes.Brawl
 {
+    using Environment = System.Environment;
     /// <summary>
     /// All state is static, so there is one ranked slot per process; Tick drives it, and the
     /// component instance only hosts the coroutines.

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Modes.Rp
 {
-    using Core.Enums;
+    using static Core.Enums;
     using Environment;
     using Interaction;
     using Law;

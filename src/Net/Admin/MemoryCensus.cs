@@ -12,6 +12,7 @@ using Core;
 
 namespace Net.Admin
 {
+    using Environment = System.Environment;
     /// <summary>
     /// What is taking the memory on a headless server.
     ///

@@ -10,6 +10,7 @@ using UnityEngine.Networking;
 
 namespace Net.Browse
 {
+    using Environment = System.Environment;
     /// <summary>
     /// Keeps this host's row in the online server list current. While the
     /// session runs it posts the session's details every few seconds (15 until

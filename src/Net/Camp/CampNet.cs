@@ -3,7 +3,6 @@ using Net.Replication;
 using Net.Wire;
 using Newtonsoft.Json.Linq;
 using RP.Camp;
-using RP.Conversation;
 using Saving;
 using UnityEngine;
 using Work;

@@ -1,5 +1,4 @@
 using System;
-using Net.Link;
 using Net.Wire;
 
 namespace Net.Chat

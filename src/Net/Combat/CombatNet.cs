@@ -5,7 +5,7 @@ using UnityEngine;
 using Player;
 using Firearms;
 using Modes;
-using Core.Enums;
+using static Core.Enums;
 
 namespace Net.Combat
 {

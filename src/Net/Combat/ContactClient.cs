@@ -1,4 +1,4 @@
-using Core.Enums;
+using static Core.Enums;
 using Net.Bodies;
 using Net.Npcs;
 using Net.Replication;

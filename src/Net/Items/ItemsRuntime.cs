@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Net.Bodies;
 using Net.Chat;
 using Net.Replication;
-using Net.Rooms;
 using Net.Session;
 using Net.Wire;
 using UnityEngine;
@@ -33,8 +32,8 @@ namespace Net.Items
             NetEvents.On(MessageType.BagRow, BagNet.OnRow);
             NetEvents.On(MessageType.WorldRow, BagNet.OnQuietRow);
             NetEvents.On(MessageType.Correction, LoadoutNet.OnCorrection);
-            Net.Saving.Stores.Register(new InstancesSection());
-            Net.Saving.Stores.Register(new ThingsSection());
+            Saving.Stores.Register(new InstancesSection());
+            Saving.Stores.Register(new ThingsSection());
             ReplicationRuntime.Started -= OnStarted;
             ReplicationRuntime.Started += OnStarted;
             ReplicationRuntime.Stopped -= OnStopped;
@@ -128,7 +127,7 @@ namespace Net.Items
     }
 
     // The instances this world has met, kept across an exit.
-    public sealed class InstancesSection : Net.Saving.IStoreSection
+    public sealed class InstancesSection : Saving.IStoreSection
     {
         public const string SectionKey = "instances";
 
@@ -184,7 +183,7 @@ namespace Net.Items
     }
 
     // The world's loose things themselves.
-    public sealed class ThingsSection : Net.Saving.IStoreSection
+    public sealed class ThingsSection : Saving.IStoreSection
     {
         public const string SectionKey = "things";
 
@@ -237,21 +236,21 @@ namespace Net.Items
             {
                 return;
             }
-            string born = Net.Saving.SaveWorld.BornIdOf(thing);
-            if (born != null && !Net.Saving.SaveWorld.Taken.Contains(born))
+            string born = Saving.SaveWorld.BornIdOf(thing);
+            if (born != null && !Saving.SaveWorld.Taken.Contains(born))
             {
                 return;
             }
-            Newtonsoft.Json.Linq.JObject row = Net.Saving.Things.State(thing, true) ?? new Newtonsoft.Json.Linq.JObject();
+            Newtonsoft.Json.Linq.JObject row = Saving.Things.State(thing, true) ?? new Newtonsoft.Json.Linq.JObject();
             string item = thing.TryGetComponent(out Player.ItemPickup empty)
-                && empty.GetComponentInChildren<Player.ArmorPiece>(true) == null ? "thing/EmptyItem" : Net.Saving.Content.ThingId(thing);
+                && empty.GetComponentInChildren<Player.ArmorPiece>(true) == null ? "thing/EmptyItem" : Saving.Content.ThingId(thing);
             if (item == null)
             {
                 return;
             }
             row["t"] = item;
-            row["p"] = Net.Saving.Saves.Vec(thing.transform.position);
-            row["r"] = Net.Saving.Saves.Round(thing.transform.eulerAngles.z);
+            row["p"] = Saving.Saves.Vec(thing.transform.position);
+            row["r"] = Saving.Saves.Round(thing.transform.eulerAngles.z);
             all.Add(row);
         }
 
@@ -269,15 +268,15 @@ namespace Net.Items
                 {
                     continue;
                 }
-                UnityEngine.Vector2 at = Net.Saving.Saves.Vec(row["p"]);
-                GameObject made1 = Net.Saving.Content.Spawn((string)row["t"], at, Quaternion.identity);
+                UnityEngine.Vector2 at = Saving.Saves.Vec(row["p"]);
+                GameObject made1 = Saving.Content.Spawn((string)row["t"], at, Quaternion.identity);
                 if (made1 == null)
                 {
                     gone++;
                     continue;
                 }
-                Net.Saving.Things.Apply(made1, row);
-                Net.Saving.Things.Lay(made1, at, ((float?)row["r"]).GetValueOrDefault(), ((bool?)row["dropped"]).GetValueOrDefault(true));
+                Saving.Things.Apply(made1, row);
+                Saving.Things.Lay(made1, at, ((float?)row["r"]).GetValueOrDefault(), ((bool?)row["dropped"]).GetValueOrDefault(true));
                 WorldThings.Loose(made1);
                 made++;
             }

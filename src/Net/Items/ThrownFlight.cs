@@ -1,5 +1,4 @@
 using Net.Combat;
-using Net.Identity;
 using Net.Replication;
 using Player;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using Interaction;
 using MyBox;
 using Net.Bodies;

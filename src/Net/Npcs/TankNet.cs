@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Net.Avatars;
+using Net.Bodies;
 using Net.Replication;
 using Net.Wire;
 using Player;

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using Net.Modes;
+using Modes;
 
 namespace Net.Replication
 {

@@ -1,4 +1,3 @@
-using RP.Conversation;
 using UI.Pixel;
 using UnityEngine;
 using Core;

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Net.Chat;
-using Net.Core;
-using Net.Lobby;
+using Core;
 using Net.Replication;
 using Net.Session;
 using Net.Wire;

@@ -1,6 +1,6 @@
 namespace RP.Boards
 {
-    using global::RP.UI.Pixel;
+    using global::UI.Pixel;
     using System.Collections.Generic;
     using UnityEngine;
 

@@ -1,7 +1,7 @@
 namespace RP.Boards
 {
-    using global::RP.Core;
-    using global::RP.UI.Pixel;
+    using global::Core;
+    using global::UI.Pixel;
     using UnityEngine;
 
     // The minigames read the same truth the rest of the game reads: the E and

@@ -1,4 +1,4 @@
-using RP.UI.Pixel;
+using UI.Pixel;
 using UnityEngine;
 
 namespace RP.Boards

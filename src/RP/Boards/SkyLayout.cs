@@ -1,6 +1,6 @@
 namespace RP.Boards
 {
-    using global::RP.UI.Pixel;
+    using global::UI.Pixel;
     using UnityEngine;
 
     // Where the sky's furnishing goes: sun, moon, stars and clouds.

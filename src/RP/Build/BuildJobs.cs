@@ -1,7 +1,5 @@
-using Core.Net;
 using Player;
 using RP.Camp;
-using Session;
 using UnityEngine;
 using Work;
 using Work.Glue;

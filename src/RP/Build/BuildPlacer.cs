@@ -10,6 +10,7 @@ using Work.Glue;
 
 namespace RP.Build
 {
+    using Camera = UnityEngine.Camera;
     /// Aiming and putting down a structure: the build key opens it, Q/E or the wheel pick the
     /// kind, R turns one that joins, and a click puts it down where it is aimed.
     public sealed class BuildPlacer : MonoBehaviour

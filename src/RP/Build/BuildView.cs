@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Core;
-using Core.Net;
 using Environment;
 using Interaction;
 using Net.Items;

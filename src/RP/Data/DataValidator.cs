@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Core.Enums;
+using static Core.Enums;
 using RP.Crafting;
 using RP.Economy;
 using RP.Items;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RP.Items;
-using RP.Miner;
 using RP.Util;
 
 namespace RP.Economy

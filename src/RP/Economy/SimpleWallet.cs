@@ -1,4 +1,3 @@
-using RP.Miner;
 
 namespace RP.Economy
 {

@@ -1,10 +1,8 @@
 using System;
 using Net;
-using Pets;
 using Player;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
-using Wildlife;
 using World;
 
 namespace RP.Events

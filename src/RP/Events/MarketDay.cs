@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using Games;
 using Interaction;

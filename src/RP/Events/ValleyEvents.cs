@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using NpcBrain = Player.NpcBrain;
 using Newtonsoft.Json.Linq;
 using Interaction;
@@ -148,7 +148,7 @@ namespace RP.Events
         /// online, and somebody in the valley.</summary>
         private static bool Wanted => On && Player.Threats.On
                                      && Authority.Decides && !Authority.IsClient
-                                     && RP.Modes.GameModes.Allows(RP.Modes.Feature.Threats)
+                                     && Modes.GameModes.Allows(Modes.Feature.Threats)
                                      && (!Authority.Online || NpcNet.Serving)
                                      && PlayerBodies.All.Count > 0;
 

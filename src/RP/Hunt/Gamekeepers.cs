@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Environment;
 using Games;
 using Interaction;

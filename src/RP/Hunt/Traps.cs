@@ -8,7 +8,7 @@ using Net;
 using Net.Wire;
 using Newtonsoft.Json.Linq;
 using Player;
-using RP.UI.Pixel;
+using UI.Pixel;
 using UnityEngine;
 using Random = System.Random;
 

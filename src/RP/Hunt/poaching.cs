@@ -1,5 +1,5 @@
 using Animals;
-using Animals.Drops;
+using static Animals.Drops;
 using Player;
 using UnityEngine;
 

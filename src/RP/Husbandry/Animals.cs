@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RP.Content;
 using RP.Items;
 
 namespace RP.Husbandry

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using RP.Core;
+using Core;
 using RP.Items;
-using RP.Work;
+using Work;
 
 namespace RP.Husbandry
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using RP.Util;
-using CoreEnums = RP.Core.Enums;
+using CoreEnums = Core.Enums;
 
 namespace RP.Items
 {

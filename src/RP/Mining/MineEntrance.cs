@@ -1,7 +1,7 @@
 using UnityEngine;
 using RP.Boards;
-using RP.Saving;
-using RP.UI.Pixel;
+using Saving;
+using UI.Pixel;
 using Interaction;
 using Net;
 using Player;
@@ -133,7 +133,7 @@ namespace RP.Mining
 			}
 		}
 
-		static ItemData Item(string id) => RP.Saving.Content.Item("item/" + id);
+		static ItemData Item(string id) => Saving.Content.Item("item/" + id);
 
 		static int Count(CharacterInventory bag, params string[] ids)
 		{

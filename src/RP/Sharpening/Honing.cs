@@ -9,6 +9,7 @@ using RP.Boards;
 
 namespace RP.Sharpening
 {
+    using Environment = System.Environment;
     public static class Honing
     {
         public const float StoneUseChance = 0.10f;

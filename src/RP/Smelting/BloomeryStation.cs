@@ -3,7 +3,7 @@ using Player;
 using Saving;
 using UnityEngine;
 using RP.Boards;
-using RP.UI.Pixel;
+using UI.Pixel;
 using Audio;
 using Net;
 

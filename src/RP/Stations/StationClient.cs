@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using RP.Crafting;
 using RP.Items;
-using RP.Net.Wire;
+using Net.Wire;
 
 namespace RP.Stations
 {

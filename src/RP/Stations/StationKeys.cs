@@ -1,4 +1,4 @@
-using RP.Net.Wire;
+using Net.Wire;
 
 namespace RP.Stations
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RP.Crafting;
-using RP.Net.Wire;
+using Net.Wire;
 
 namespace RP.Stations
 {

@@ -5,7 +5,7 @@ using RP.Crafting;
 using RP.Data;
 using RP.Economy;
 using RP.Items;
-using RP.Net.Wire;
+using Net.Wire;
 using RP.Skills;
 using RP.Util;
 

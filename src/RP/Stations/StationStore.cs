@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Linq;
-using RP.Saving;
+using Saving;
 
 namespace RP.Stations
 {

@@ -4,6 +4,7 @@ using UnityEngine.UI;
 
 namespace UI.Pixel
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>A short-lived ammo note drawn on its own canvas and projected from the gun's
     /// magazine, so it stands over the gun in the viewer's hand.</summary>
     public class AmmoTag : MonoBehaviour

@@ -6,6 +6,7 @@ using Random = System.Random;
 
 namespace UI.Pixel
 {
+	using Environment = System.Environment;
 	public sealed class CharacterScreen : MonoBehaviour
 	{
 		const int Order = 39;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Games;
-using UI.Core;
-using UI.Games;
 using UnityEngine;
 using static UI.Pixel.PixelUI;
 

@@ -6,6 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UI.Pixel
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>The pixel HUD: the vigour bar, the weapon row, the quest tab, the clock, the minimap, the
     /// name over whoever is under the mouse, the bow sight and the alert tab.</summary>
     public class Hud : MonoBehaviour

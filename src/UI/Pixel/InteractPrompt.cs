@@ -4,6 +4,7 @@ using System.Collections.Generic;
 
 namespace UI.Pixel
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>The key prompt over whatever you're standing at, and the choices dealt as
     /// cards near a target. It keeps its own canvas; each part is repainted only while its
     /// picture keeps changing.</summary>

@@ -12,6 +12,7 @@ using Audio;
 
 namespace UI.Pixel
 {
+	using Camera = UnityEngine.Camera;
 	public class MainMenu : MonoBehaviour
 	{
 		public const string SceneName = "MainMenu";

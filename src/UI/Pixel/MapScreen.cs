@@ -12,6 +12,7 @@ using World;
 
 namespace UI.Pixel
 {
+    using Camera = UnityEngine.Camera;
     /// <summary>
     /// The full-screen map. It paints the known world, the pins, the zone names and the active quests
     /// into one texture and lets the player pan, zoom, pick quests and set a waypoint.

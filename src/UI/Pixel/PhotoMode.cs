@@ -9,6 +9,7 @@ using UnityEngine.Rendering;
 
 namespace UI.Pixel
 {
+    using Environment = System.Environment;
     /// Photo mode: the world holds still, the camera roams near the player,
     /// the overlays step aside, and a key saves a picture of what the camera
     /// is showing.

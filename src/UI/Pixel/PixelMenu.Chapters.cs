@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Core;
-using ARPG.Loot;
-using ARPG.QuestSystem;
 
 namespace UI.Pixel
 {

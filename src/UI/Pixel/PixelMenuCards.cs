@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using ARPG.Combat;
-using ARPG.Gear.Modifiers;
-using ARPG.Loot;
 using Core;
 
 namespace UI.Pixel

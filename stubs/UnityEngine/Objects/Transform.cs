@@ -17,6 +17,9 @@ namespace UnityEngine
         private Quaternion _localRotation = Quaternion.identity;
         private Vector3 _localScale = Vector3.one;
 
+        /// <summary>Counts changes to this transform's world placing (its own or a parent's), so engine parts can tell it moved.</summary>
+        internal int _version;
+
         protected Transform()
         {
         }
@@ -143,6 +146,21 @@ namespace UnityEngine
         {
             get { return rotation * Vector3.forward; }
             set { rotation = Look(value, Vector3.up); }
+        }
+
+        /// <summary>Local space to world space: the parent's matrix times this one's own translation, rotation and scale.</summary>
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 local = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
+                return _parent is null ? local : _parent.localToWorldMatrix * local;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get { return localToWorldMatrix.inverse; }
         }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -529,6 +547,7 @@ namespace UnityEngine
         private void MarkChanged()
         {
             hasChanged = true;
+            _version++;
             foreach (Transform child in _children)
             {
                 child.MarkChanged();

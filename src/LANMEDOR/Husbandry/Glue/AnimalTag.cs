@@ -1,10 +1,10 @@
 using Newtonsoft.Json.Linq;
-using LANMEDOR.Saving;
-using LANMEDOR.Work;
-using LANMEDOR.Work.Glue;
+using Saving;
+using Work;
+using Work.Glue;
 using UnityEngine;
 
-namespace LANMEDOR.Husbandry.Glue
+namespace RP.Husbandry.Glue
 {
     /// <summary>
     /// One living beast on the HOST. Tendable: milkable, shearable, pluckable, leadable --

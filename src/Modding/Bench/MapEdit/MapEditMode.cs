@@ -1,5 +1,5 @@
-using Modding.Modes;
-using Modding.Modes.Brawl;
+using Modes;
+using Modes.Brawl;
 using Net;
 using Player;
 using UnityEngine;

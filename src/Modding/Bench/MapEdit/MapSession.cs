@@ -4,7 +4,7 @@ using Modding.Graphs;
 using Modding.Maps;
 using Modes;
 using Modes.Brawl;
-using Mods;
+using static Modding.Mods;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Player;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Animals;
-using Core.Enums;
+using static Core.Enums;
 using Modes;
 using Net;
 using Net.Crafting;

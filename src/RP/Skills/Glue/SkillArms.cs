@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Alpha;
 using Core;
-using Core.Enums;
+using static Core.Enums;
 using Firearms;
 using Net;
 using Net.Combat;

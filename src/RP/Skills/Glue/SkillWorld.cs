@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Core.Enums;
+using static Core.Enums;
 using MyBox;
 using Net;
 using Net.Persist;
@@ -9,10 +9,9 @@ using Newtonsoft.Json.Linq;
 using Player;
 using RP.Boards;
 using RP.Glue;
-using RP.Modes;
-using RP.Saving;
+using Modes;
+using Saving;
 using RP.Stations;
-using RP.Teaching;
 using UI.Pixel;
 using UnityEngine;
 

@@ -1,0 +1,334 @@
+// Stand-in for Unity's CommandBuffer: a recorded list of rendering commands; run, it sets globals and clears, copies and blits held pixels, and draws nothing.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public class CommandBuffer : IDisposable
+    {
+        private readonly List<Action<State>> _commands = new List<Action<State>>();
+
+        /// <summary>What a run of the buffer carries from one command to the next.</summary>
+        internal sealed class State
+        {
+            internal RenderTexture Target;
+        }
+
+        public CommandBuffer()
+        {
+        }
+
+        public string name { get; set; } = string.Empty;
+
+        public int sizeInBytes
+        {
+            get { return _commands.Count * 16; }
+        }
+
+        public void Clear()
+        {
+            _commands.Clear();
+        }
+
+        public void Release()
+        {
+            _commands.Clear();
+        }
+
+        public void Dispose()
+        {
+            Release();
+        }
+
+        /// <summary>Runs the recorded commands in order (what Graphics.ExecuteCommandBuffer does).</summary>
+        internal void Run()
+        {
+            var state = new State { Target = RenderTexture.active };
+            foreach (Action<State> command in _commands.ToArray())
+            {
+                command(state);
+            }
+        }
+
+        private void Add(Action<State> command)
+        {
+            _commands.Add(command);
+        }
+
+        public void BeginSample(string name)
+        {
+        }
+
+        public void EndSample(string name)
+        {
+        }
+
+        public void SetRenderTarget(RenderTargetIdentifier rt)
+        {
+            Add(s => s.Target = rt.Texture as RenderTexture);
+        }
+
+        public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel)
+        {
+            SetRenderTarget(rt);
+        }
+
+        public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel, CubemapFace cubemapFace, int depthSlice)
+        {
+            SetRenderTarget(rt);
+        }
+
+        public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth)
+        {
+            SetRenderTarget(color);
+        }
+
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor)
+        {
+            ClearRenderTarget(clearDepth, clearColor, backgroundColor, 1f);
+        }
+
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
+        {
+            if (!clearColor)
+            {
+                return;
+            }
+            Add(s =>
+            {
+                if (s.Target != null)
+                {
+                    s.Target.Clear(backgroundColor);
+                }
+            });
+        }
+
+        public void ClearRenderTarget(RTClearFlags clearFlags, Color backgroundColor, float depth = 1f, uint stencil = 0)
+        {
+            ClearRenderTarget((clearFlags & RTClearFlags.Depth) != 0, (clearFlags & RTClearFlags.Color) != 0, backgroundColor, depth);
+        }
+
+        public void SetViewport(Rect pixelRect)
+        {
+        }
+
+        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj)
+        {
+        }
+
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1)
+        {
+        }
+
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null)
+        {
+        }
+
+        public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null)
+        {
+        }
+
+        public void Blit(Texture source, RenderTargetIdentifier dest)
+        {
+            Add(s => Graphics.Blit(source, dest.Texture as RenderTexture));
+        }
+
+        public void Blit(Texture source, RenderTargetIdentifier dest, Material mat, int pass = -1)
+        {
+            Add(s => Graphics.Blit(source, dest.Texture as RenderTexture, mat, pass));
+        }
+
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest)
+        {
+            Add(s => Graphics.Blit(source.Texture, dest.Texture as RenderTexture));
+        }
+
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass = -1)
+        {
+            Add(s => Graphics.Blit(source.Texture, dest.Texture as RenderTexture, mat, pass));
+        }
+
+        public void CopyTexture(RenderTargetIdentifier src, RenderTargetIdentifier dst)
+        {
+            Add(s =>
+            {
+                if (src.Texture != null && dst.Texture != null)
+                {
+                    Graphics.CopyTexture(src.Texture, dst.Texture);
+                }
+            });
+        }
+
+        public void SetGlobalFloat(string name, float value) => SetGlobalFloat(Shader.PropertyToID(name), value);
+        public void SetGlobalFloat(int nameID, float value) => Add(s => Shader.SetGlobalFloat(nameID, value));
+        public void SetGlobalInt(string name, int value) => SetGlobalInt(Shader.PropertyToID(name), value);
+        public void SetGlobalInt(int nameID, int value) => Add(s => Shader.SetGlobalInt(nameID, value));
+        public void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(Shader.PropertyToID(name), value);
+        public void SetGlobalVector(int nameID, Vector4 value) => Add(s => Shader.SetGlobalVector(nameID, value));
+        public void SetGlobalColor(string name, Color value) => SetGlobalColor(Shader.PropertyToID(name), value);
+        public void SetGlobalColor(int nameID, Color value) => Add(s => Shader.SetGlobalColor(nameID, value));
+        public void SetGlobalMatrix(string name, Matrix4x4 value) => SetGlobalMatrix(Shader.PropertyToID(name), value);
+        public void SetGlobalMatrix(int nameID, Matrix4x4 value) => Add(s => Shader.SetGlobalMatrix(nameID, value));
+        public void SetGlobalTexture(string name, RenderTargetIdentifier value) => SetGlobalTexture(Shader.PropertyToID(name), value);
+        public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Add(s => Shader.SetGlobalTexture(nameID, value.Texture));
+        public void SetGlobalBuffer(string name, ComputeBuffer value) => SetGlobalBuffer(Shader.PropertyToID(name), value);
+        public void SetGlobalBuffer(int nameID, ComputeBuffer value) => Add(s => Shader.SetGlobalBuffer(nameID, value));
+
+        public void EnableShaderKeyword(string keyword) => Add(s => Shader.EnableKeyword(keyword));
+        public void DisableShaderKeyword(string keyword) => Add(s => Shader.DisableKeyword(keyword));
+
+        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
+        {
+            Add(s => computeShader.Dispatch(kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ));
+        }
+
+        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) => Add(s => computeShader.SetFloat(nameID, val));
+        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) => Add(s => computeShader.SetInt(nameID, val));
+        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) => Add(s => computeShader.SetVector(nameID, val));
+        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, int nameID, RenderTargetIdentifier rt) => Add(s => computeShader.SetTexture(kernelIndex, nameID, rt.Texture));
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) => Add(s => computeShader.SetBuffer(kernelIndex, nameID, buffer));
+    }
+
+    /// <summary>Names a texture a command draws to or reads from.</summary>
+    public struct RenderTargetIdentifier : IEquatable<RenderTargetIdentifier>
+    {
+        internal readonly Texture Texture;
+        private readonly BuiltinRenderTextureType _type;
+        private readonly int _nameId;
+
+        public RenderTargetIdentifier(Texture tex)
+        {
+            Texture = tex;
+            _type = BuiltinRenderTextureType.PropertyName;
+            _nameId = -1;
+        }
+
+        public RenderTargetIdentifier(BuiltinRenderTextureType type)
+        {
+            Texture = type == BuiltinRenderTextureType.CurrentActive ? RenderTexture.active : null;
+            _type = type;
+            _nameId = -1;
+        }
+
+        public RenderTargetIdentifier(int nameID)
+        {
+            Texture = Shader.GetGlobalTexture(nameID);
+            _type = BuiltinRenderTextureType.PropertyName;
+            _nameId = nameID;
+        }
+
+        public RenderTargetIdentifier(string name)
+            : this(Shader.PropertyToID(name))
+        {
+        }
+
+        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
+        public static implicit operator RenderTargetIdentifier(RenderTexture tex) => new RenderTargetIdentifier(tex);
+        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
+        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
+        public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
+
+        public bool Equals(RenderTargetIdentifier other)
+        {
+            return ReferenceEquals(Texture, other.Texture) && _type == other._type && _nameId == other._nameId;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is RenderTargetIdentifier other && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(Texture?.GetInstanceID() ?? 0, _type, _nameId);
+        }
+
+        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
+
+        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
+    }
+
+    public enum BuiltinRenderTextureType
+    {
+        PropertyName = -4,
+        BufferPtr = -3,
+        RenderTexture = -2,
+        BindableTexture = -1,
+        None = 0,
+        CurrentActive = 1,
+        CameraTarget = 2,
+        Depth = 3
+    }
+
+    [Flags]
+    public enum RTClearFlags
+    {
+        None = 0,
+        Color = 1,
+        Depth = 2,
+        Stencil = 4,
+        All = 7,
+        DepthStencil = 6,
+        ColorDepth = 3,
+        ColorStencil = 5
+    }
+
+    public enum BlendMode
+    {
+        Zero = 0,
+        One = 1,
+        DstColor = 2,
+        SrcColor = 3,
+        OneMinusDstColor = 4,
+        SrcAlpha = 5,
+        OneMinusSrcColor = 6,
+        DstAlpha = 7,
+        OneMinusDstAlpha = 8,
+        SrcAlphaSaturate = 9,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum CompareFunction
+    {
+        Disabled = 0,
+        Never = 1,
+        Less = 2,
+        Equal = 3,
+        LessEqual = 4,
+        Greater = 5,
+        NotEqual = 6,
+        GreaterEqual = 7,
+        Always = 8
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
+    }
+
+    public enum LightProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        UseProxyVolume = 2,
+        CustomProvided = 4
+    }
+
+    public enum ReflectionProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        BlendProbesAndSkybox = 2,
+        Simple = 3
+    }
+}

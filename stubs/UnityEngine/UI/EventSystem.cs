@@ -1,0 +1,148 @@
+// Stand-in for Unity's EventSystems: the event data passed to pointer handlers, the handler interfaces and the selection.
+using System.Collections.Generic;
+
+namespace UnityEngine.EventSystems
+{
+    /// <summary>Holds the current selection; which input module feeds it pointer events is up to the game.</summary>
+    public class EventSystem : UIBehaviour
+    {
+        private static readonly List<EventSystem> _systems = new List<EventSystem>();
+        private GameObject _selected;
+
+        public static EventSystem current
+        {
+            get { return _systems.Count > 0 ? _systems[0] : null; }
+            set
+            {
+                if (value is null)
+                {
+                    return;
+                }
+                _systems.Remove(value);
+                _systems.Insert(0, value);
+            }
+        }
+
+        public GameObject currentSelectedGameObject
+        {
+            get { return _selected; }
+        }
+
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            _selected = selected;
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            _systems.Add(this);
+        }
+
+        protected override void OnDisable()
+        {
+            _systems.Remove(this);
+            base.OnDisable();
+        }
+    }
+
+    public class BaseEventData
+    {
+        private readonly EventSystem _eventSystem;
+
+        public BaseEventData(EventSystem eventSystem)
+        {
+            _eventSystem = eventSystem;
+        }
+
+        public bool used { get; private set; }
+
+        public GameObject selectedObject
+        {
+            get { return _eventSystem is not null ? _eventSystem.currentSelectedGameObject : null; }
+            set { _eventSystem?.SetSelectedGameObject(value); }
+        }
+
+        public void Use()
+        {
+            used = true;
+        }
+
+        public void Reset()
+        {
+            used = false;
+        }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton
+        {
+            Left = 0,
+            Right = 1,
+            Middle = 2
+        }
+
+        public PointerEventData(EventSystem eventSystem)
+            : base(eventSystem)
+        {
+        }
+
+        public GameObject pointerEnter { get; set; }
+
+        public GameObject pointerPress { get; set; }
+
+        public int pointerId { get; set; }
+
+        /// <summary>Screen position in pixels.</summary>
+        public Vector2 position { get; set; }
+
+        public Vector2 delta { get; set; }
+
+        public Vector2 pressPosition { get; set; }
+
+        public Vector2 scrollDelta { get; set; }
+
+        public float clickTime { get; set; }
+
+        public int clickCount { get; set; }
+
+        public bool dragging { get; set; }
+
+        public InputButton button { get; set; }
+
+        public bool IsPointerMoving()
+        {
+            return delta.sqrMagnitude > 0f;
+        }
+
+        public bool IsScrolling()
+        {
+            return scrollDelta.sqrMagnitude > 0f;
+        }
+    }
+
+    public interface IEventSystemHandler
+    {
+    }
+
+    public interface IPointerEnterHandler : IEventSystemHandler
+    {
+        void OnPointerEnter(PointerEventData eventData);
+    }
+
+    public interface IPointerExitHandler : IEventSystemHandler
+    {
+        void OnPointerExit(PointerEventData eventData);
+    }
+
+    public interface IPointerClickHandler : IEventSystemHandler
+    {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
+    public interface IPointerMoveHandler : IEventSystemHandler
+    {
+        void OnPointerMove(PointerEventData eventData);
+    }
+}
