@@ -854,7 +854,7 @@ public class Damagable : MonoBehaviour, Saving.ISaved
         Die(Vector2.zero, true);
     }
 
-    public void KillFrom(Vector2 direction, bool chop)
+    public void KillFrom(Vector2 direction, bool chop = false)
     {
         Die(direction, chop);
     }

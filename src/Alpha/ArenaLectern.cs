@@ -20,9 +20,9 @@ namespace Alpha {
         private Quest _quest;
 
         public bool Interactable {
-            // Only while Holding and no pixel game is open, so the roll cannot be read again
+            // Only while Idle and no pixel game is open, so the roll cannot be read again
             // mid-fight or over the menu.
-            get => _enabled && isActiveAndEnabled && trial != null && trial.arena != null && trial.Stage == TrialStage.Holding && !PixelGameHost.IsOpen;
+            get => _enabled && isActiveAndEnabled && trial != null && trial.arena != null && trial.Stage == TrialStage.Idle && !PixelGameHost.IsOpen;
             set => _enabled = value;
         }
         public string InteractionText => TestText.T("Read the roll");

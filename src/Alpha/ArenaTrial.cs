@@ -119,7 +119,7 @@ namespace Alpha {
         private void Update() {
             TrialStage stage = _machine.Stage;
             // These stages have no clock to run.
-            if (stage == TrialStage.Holding || stage == TrialStage.Entering || stage == TrialStage.Resetting) { return; }
+            if (stage == TrialStage.Idle || stage == TrialStage.Entering || stage == TrialStage.Resetting) { return; }
             // A pause holds the clock except after a fall, so the reset still comes; unscaled time
             // keeps slow motion from slowing it.
             if (Time.timeScale <= 0f && stage != TrialStage.Lost) { return; }     // a pause under way: the clock waits

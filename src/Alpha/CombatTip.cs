@@ -70,7 +70,7 @@ namespace Alpha
             // Offered only while not switched off through the setter, while the component is
             // active, while no trial stage is under way and while no pixel game is open.
             get => _enabled && isActiveAndEnabled
-                && (trial == null || trial.Stage == ArenaTrial.Phase.None)
+                && (trial == null || trial.Stage == TrialStage.Idle)
                 && !PixelGameHost.IsOpen;
             // Setting true does not override the other conditions; it only lifts this one flag.
             set => _enabled = value;

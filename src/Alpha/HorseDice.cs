@@ -26,11 +26,11 @@ namespace Alpha
             look.mane = Range(rnd, 0.7f, 1.2f);
             look.maneLeft = rnd.Next(2) == 0;
             // A face is plain half the time; otherwise it is one of the marks numbered 1 to 6.
-            look.face = rnd.NextDouble() < 0.5 ? FaceMark.Plain : (FaceMark)rnd.Next(1, 7);
+            look.face = rnd.NextDouble() < 0.5 ? FaceMark.None : (FaceMark)rnd.Next(1, 7);
             // An array of exactly four legs is reused; anything else, null included, is replaced.
             if (look.legs == null || look.legs.Length != 4) look.legs = new LegMark[4];
             for (int i = 0; i < look.legs.Length; i++)
-                look.legs[i] = rnd.NextDouble() < 0.65 ? LegMark.Plain : (LegMark)rnd.Next(1, 5);
+                look.legs[i] = rnd.NextDouble() < 0.65 ? LegMark.None : (LegMark)rnd.Next(1, 5);
 
             look.halter = true;
             look.tack = true;

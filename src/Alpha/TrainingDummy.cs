@@ -102,8 +102,8 @@ namespace Alpha
             {
                 // One seed for both, so the clothes and their colours match.
                 var look = Random.Range(0, int.MaxValue);
-                Arena.Dress(fellow, Outfitter.Pick(kit, new System.Random(look)).Clothes);
-                Outfitter.Colour(fellow, kit, new System.Random(look));
+                Arena.Dress(fellow, Outfitter.Pick(kit, new System.Random(look), null).Clothes);
+                Outfitter.Colour(fellow, kit, new System.Random(look), null);
             }
 
             // Woken only after it is set up and dressed.

@@ -490,7 +490,7 @@ namespace Animals
             var c = transform.position;
             for (var i = 0; i < 48; i++)
             {
-                var a = i * Mathf.PI * 2f / 48f, b = (i + 1) * Mathf.PI * 2f / 48f;
+                float a = i * Mathf.PI * 2f / 48f, b = (i + 1) * Mathf.PI * 2f / 48f;
                 // The ring is roam wide and 0.4 of roam tall.
                 Gizmos.DrawLine(c + new Vector3(Mathf.Cos(a), Mathf.Sin(a) * 0.4f) * roam, c + new Vector3(Mathf.Cos(b), Mathf.Sin(b) * 0.4f) * roam);
             }

@@ -449,12 +449,12 @@ namespace Animals
                 Sound(Sounds()?.cluck, 0.5f);
             }
 
-            if (breed.kind == FowlKind.Chicken && clip == "peck")
+            if (breed.kind == FowlKind.Hen && clip == "peck")
             {
                 // A finished peck shoos at most one nearby (under 0.32) chicken of lower rank, the
                 // first found in member order.
                 foreach (Fowl other in flock.members)
-                    if (other && other != this && other.breed.kind == FowlKind.Chicken
+                    if (other && other != this && other.breed.kind == FowlKind.Hen
                         && other.rank < rank && Vector2.Distance(other.At, At) < 0.32f)
                     { other.Shoo(At); break; }
             }
@@ -484,11 +484,11 @@ namespace Animals
             {
                 // Irregular, not the same every run.
                 _fleeTurn = ((float)_roll.NextDouble() * 2f - 1f) * 50f;
-                if ((breed.kind == FowlKind.Chicken || breed.kind == FowlKind.Cock)
+                if ((breed.kind == FowlKind.Hen || breed.kind == FowlKind.Cock)
                     && _roll.NextDouble() < 0.45)
                     Play("flap", once: true);
-                Sound(breed.kind == FowlKind.Chicken || breed.kind == FowlKind.Cock
-                    ? Sounds()?.cluck : breed.kind == FowlKind.Duck || breed.kind == FowlKind.Mallard
+                Sound(breed.kind == FowlKind.Hen || breed.kind == FowlKind.Cock
+                    ? Sounds()?.cluck : breed.kind == FowlKind.Duck || breed.kind == FowlKind.Drake
                     ? Sounds()?.quack : Sounds()?.honk, 0.8f);
                 // Only a fresh run with raise alarms the flock, so a bird that keeps fleeing does
                 // not raise it again.
@@ -615,7 +615,7 @@ namespace Animals
             _sitUntil = -1f;
             _doing = Doing.Stand;
             SpawnEgg();
-            if (breed.kind == FowlKind.Chicken) Sound(Sounds()?.cluck, 0.9f);
+            if (breed.kind == FowlKind.Hen) Sound(Sounds()?.cluck, 0.9f);
         }
 
         void SpawnEgg()
@@ -942,8 +942,8 @@ namespace Animals
             if (_doing == Doing.Roost && _roll.NextDouble() < 0.8) return;
             CritterSounds sounds = Sounds();
             if (sounds == null) return;
-            Sound(breed.kind == FowlKind.Chicken || breed.kind == FowlKind.Cock ? sounds.cluck
-                : breed.kind == FowlKind.Duck || breed.kind == FowlKind.Mallard ? sounds.quack : sounds.honk, 0.45f);
+            Sound(breed.kind == FowlKind.Hen || breed.kind == FowlKind.Cock ? sounds.cluck
+                : breed.kind == FowlKind.Duck || breed.kind == FowlKind.Drake ? sounds.quack : sounds.honk, 0.45f);
         }
 
         void Sound(AudioResource sound, float volume)

@@ -227,7 +227,7 @@ namespace Animals
         }
 
         /// Make one of this beast, and keep it with the flock.
-        public static Grazer Make(GrazerFlock flock, GrazerKind kind, string look, Vector3 at, int seed, Grazer mother)
+        public static Grazer Make(GrazerFlock flock, GrazerKind kind, string look, Vector3 at, int seed, Grazer mother = null)
         {
             GrazerBreed breed = GrazerBreed.Of(kind);
             GameObject go = new GameObject($"{kind} ({look})");

@@ -88,10 +88,10 @@ namespace Animals {
                         var facing = new Vector3(BossFaces.x, BossFaces.y, side * BossFaces.z).normalized;
                         shape.Ellipsoid(new Vector3(Boss.x, Boss.y, side * Boss.z * scale),
                             new Vector3(0.048f, 0.05f, 0.05f), 
-                            Vector3.Cross(facing, Vector3.up), Vector3.up, Stuff.BevelLow, size: 0.0040f, 9);
+                            Vector3.Cross(facing, Vector3.up), Vector3.up, Stuff.BevelLow, blend: 0.0040f, 9);
                     }
                     shape.Ellipsoid(new Vector3(-0.28f, 1.006f, 0f),
-                        new Vector3(0.04f, 0.045f, 0.04f), Stuff.BevelLow, size: 0.0040f, 10);
+                        new Vector3(0.04f, 0.045f, 0.04f), Stuff.BevelLow, blend: 0.0040f, 10);
                     break;
 
                 case ArmourSkin.Tourney:
@@ -106,7 +106,7 @@ namespace Animals {
 
                         shape.Ellipsoid(at + facing * 0.015f,
                             new Vector3(0.075f, 0.170f, Mathf.Lerp(0.070f, 0.050f, steps / (HourtAt.Length - 1f))),
-                            Vector3.Cross(Vector3.up, facing), Vector3.up, Stuff.Padded, size: 0.03f, 9);
+                            Vector3.Cross(Vector3.up, facing), Vector3.up, Stuff.Padding, blend: 0.03f, 9);
                     }
                     break;
             }
@@ -120,8 +120,8 @@ namespace Animals {
             Vector3 root = poll + along * (0.02f * length) + front * 0.098f,
                     mid = poll + along * (0.36f * length) + front * 0.112f,
                     brow = poll + along * (0.72f * length) + front * 0.088f;
-            shape.Limb(root, mid, 0.014f, 0.016f, Stuff.Arms, size: 0.006f, steel: 1f, 8);
-            shape.Limb(mid, brow, 0.016f, 0.012f, Stuff.Arms, size: 0.006f, steel: 1f, 8);
+            shape.Limb(root, mid, 0.014f, 0.016f, Stuff.Arms, blend: 0.006f, flat: 1f, 8);
+            shape.Limb(mid, brow, 0.016f, 0.012f, Stuff.Arms, blend: 0.006f, flat: 1f, 8);
         }
         public static void Over(ref TackMarks t, in ArmourMarks a) {
             if (a.peytral > 0f || a.hourt)

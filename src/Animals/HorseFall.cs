@@ -1037,6 +1037,17 @@ namespace Animals
             return HipFromElbow.x * Mathf.Sin(sit) + HipFromElbow.y * Mathf.Cos(sit);
         }
 
+        /// <summary>The sit angle at which the hip stands at <paramref name="hip"/> over an elbow at
+        /// <paramref name="elbow"/>: Hipped turned round.</summary>
+        static float Tilted(float elbow, float hip)
+        {
+            // Hipped is R cos(sit - turn), with R and turn from HipFromElbow; of the two angles
+            // that give the height, the one through 0 is taken.
+            float reach = HipFromElbow.magnitude;
+            float turn = Mathf.Atan2(HipFromElbow.x, HipFromElbow.y);
+            return turn + MathF.Acos(Mathf.Clamp((hip - elbow) / reach, -1f, 1f));
+        }
+
         /// <summary>The sit angle at which the body's lowest point comes down to <paramref name="rest"/>.</summary>
         float Seated(float rest)
         {

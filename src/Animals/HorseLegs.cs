@@ -552,7 +552,7 @@ namespace Animals
             // gives the pale hoof.
             if (height < 0.045f)
             {
-                return mark == LegMark.Plain ? Stuff.Hoof : Stuff.PaleHoof;
+                return mark == LegMark.None ? Stuff.Hoof : Stuff.PaleHoof;
             }
 
             float marked = mark switch

@@ -343,7 +343,7 @@ namespace Animals
             t[18] = saddle == Saddle.Pack ? t[17] : Tones(Legs, 6248266, 8089691, 9931890);
             t[19] = Tones(new[] { 0.7f }, 2169366, 2563865);
             t[22] = grand ? Tones(Gilt, 6767380, 8280601, 10780467, 13149786)
-                  : saddle == Saddle.None || saddle == Saddle.Pack ? Tones(Brass, 5387539, 7490831, 8280601)
+                  : !tack || saddle == Saddle.Pack ? Tones(Brass, 5387539, 7490831, 8280601)
                   : Tones(Brass, 7490831, 8280601, 10780467);
             t[10] = grand ? t[22] : Tones(Iron, 6050368, 9076061, 12826516);
             t[21] = grand ? t[22]

@@ -163,8 +163,8 @@ namespace Animals
         /// These ids must be the same on every peer, or requests and events reach the wrong
         /// handler.
         /// </summary>
-        const int Receive = 138;
-        const int Petted = 150;
+        const int Receive = ReqNpcsPet.Pet;
+        const int Petted = EvNpcsPet.Petted;
 
         static void Tell(Horse horse, Character by)
         {

@@ -33,7 +33,7 @@ namespace Animals
             (0.85f - Start, "Swing", 0.9f),   (1.10f - Start, "Sit", 1f),
             (1.48f - Start, "Stirrup", 0.6f), (1.60f - Start, "Stirrup", 0.5f),
         };
-        public override (float time, string cue, float gain)[] Cues => Heard;
+        public override (float t, string key, float vol)[] Cues => Heard;
         /// <summary>
         /// This is the local span, so the pose runs from 0.50 to 1.85 in absolute time, which is
         /// exactly where the last blend into the seat finishes.
@@ -96,8 +96,8 @@ namespace Animals
             // only runs forward to it as it finishes coming across, so the two move as
             // one shape and nothing appears to travel.
             float lock_ = Out(Seg(t, 0.50f, 0.66f));
-            Hands(pre, offR, off: Vector3.Lerp(offR ? pre.handR : pre.handL, f.Hook, lock_),
-                             near: Vector3.Lerp(offR ? pre.handL : pre.handR, pommel, lock_));
+            Hands(pre, offR, head: Vector3.Lerp(offR ? pre.handR : pre.handL, f.Hook, lock_),
+                             rear: Vector3.Lerp(offR ? pre.handL : pre.handR, pommel, lock_));
             Reins(pre, offR, t > 0.66f);
 
             // Grounded, and nearly square while the bound is happening.
@@ -211,11 +211,11 @@ namespace Animals
             // their own places at 1.34 to 1.44.
             var held = Vector3.Lerp(takenRear, takenNear, 0.5f);
             Hands(pre, offR,
-                off: Vector3.Lerp(Vector3.Lerp(wither, held, S(Seg(t, 1.18f, 1.30f))),
+                head: Vector3.Lerp(Vector3.Lerp(wither, held, S(Seg(t, 1.18f, 1.30f))),
                                   takenRear, S(Seg(t, 1.34f, 1.44f))),
                 // Run on off the pommel, to where it opens, so it does not fly over her
                 // withers from the side it started on.
-                near: Vector3.Lerp(Vector3.Lerp(pommel, held + (takenNear - takenRear).normalized * f.Own(0.015f), S(Seg(t, 1.20f, 1.32f))),
+                rear: Vector3.Lerp(Vector3.Lerp(pommel, held + (takenNear - takenRear).normalized * f.Own(0.015f), S(Seg(t, 1.20f, 1.32f))),
                                    takenNear, S(Seg(t, 1.34f, 1.44f))));
             // From 1.32 on, both reins are forced on, whatever Reins set above.
             if (t > 1.32f) { pre.reinR = pre.reinL = true; }
@@ -279,7 +279,7 @@ namespace Animals
             (1.00f - Start, "Strain", 0.8f),  (1.30f - Start, "Swing", 0.8f),
             (1.60f - Start, "Slide", 0.9f),   (1.92f - Start, "Land", 0.7f),
         };
-        public override (float time, string cue, float gain)[] Cues => Heard;
+        public override (float t, string key, float vol)[] Cues => Heard;
         public override float Length => 1.55f;
         /// <summary>
         /// Unlike VaultMount, this is given as a local value. It equals 1.14 absolute, the end of
@@ -335,8 +335,8 @@ namespace Animals
             // not one reach across a body that is still leaning.
             var held = take + (hold - take).normalized * f.Own(0.015f);
             Hands(pre, offR,
-                  off: Vector3.Lerp(take, wither, S(Seg(t, 0.80f, 0.94f))),
-                  near: Vector3.Lerp(Vector3.Lerp(hold, held, S(Seg(t, Start, 0.78f))), pommel, S(Seg(t, 0.80f, 0.98f))));
+                  head: Vector3.Lerp(take, wither, S(Seg(t, 0.80f, 0.94f))),
+                  rear: Vector3.Lerp(Vector3.Lerp(hold, held, S(Seg(t, Start, 0.78f))), pommel, S(Seg(t, 0.80f, 0.98f))));
             if (t > 0.78f) Reins(pre, offR, true); else { pre.reinR = pre.reinL = true; }
 
             // ---- the feet come out together ----------------------------------------
@@ -438,7 +438,7 @@ namespace Animals
             (0.62f - Start, "Stirrup", 0.7f), (0.66f - Start, "Grab", 0.5f),
             (0.85f - Start, "Swing", 0.9f),   (1.02f - Start, "Strain", 0.7f),
         };
-        public override (float time, string cue, float gain)[] Cues => Heard;
+        public override (float t, string key, float vol)[] Cues => Heard;
         /// <summary>
         /// This is 0.46 local, ending at 1.06 absolute, which is where the final hand drop
         /// finishes.

@@ -1,8 +1,8 @@
 namespace Animals
 {
     /// <summary>
-    /// Kept in a byte, so there is room for 256 members. These run 0 to 40 without gaps, so a new
-    /// one takes 41.
+    /// Kept in a byte, so there is room for 256 members. These run 0 to 44 without gaps, so a new
+    /// one takes 45.
     /// </summary>
     public enum Stuff : byte
     {
@@ -47,5 +47,9 @@ namespace Animals
         Plume = 38,
         Arms = 39,
         Hose = 40,
+        Hide = 41,
+        Wicker = 42,
+        Felt = 43,
+        BevelLow = 44,
     }
 }

@@ -219,7 +219,7 @@ namespace Animals
             }
         }
 
-        public static Swine Make(SwineHerd herd, SwineKind kind, string look, Vector3 at, int seed, Swine mother)
+        public static Swine Make(SwineHerd herd, SwineKind kind, string look, Vector3 at, int seed, Swine mother = null)
         {
             SwineBreed breed = SwineBreed.Of(kind);
             GameObject go = new GameObject(string.Format("{0} ({1})", kind, look));

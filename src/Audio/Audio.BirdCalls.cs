@@ -186,7 +186,7 @@ namespace Audio
 		{
 			// Round the village once, and again when the map does.
 			if (++_looks % 10 == 0 || _villages.Length != VillageArea.All.Count)
-				_villages = VillageArea.Round();
+				_villages = VillageArea.Round(null);
 
 			// Sets _firs as well, which gates the spruce birds until the next look.
 			_wood = ForestArea.Depth(ear, out _firs);

@@ -100,7 +100,7 @@ namespace Audio
 		void Where(Vector2 ear)
 		{
 			if (++_looks % 10 == 0 || _villages.Length != VillageArea.All.Count)
-				_villages = VillageArea.Round();
+				_villages = VillageArea.Round(null);
 
 			var wood = ForestArea.Depth(ear, out _);
 			var town = VillageArea.Covers(ear, _villages, 12f) ? 1f : 0f;

@@ -12,5 +12,7 @@ namespace Audio
         Music = 4,
         Voice = 5,
         Interface = 6,
+        /// <summary>Ambience heard out of doors, on a group of its own so going inside can muffle it.</summary>
+        AmbienceOutdoor = 7,
     }
 }

@@ -286,7 +286,6 @@ namespace Core
             PadOnly(control) ? KeyCode.None : Keys[(int)control];
 
         public static bool PadOnly(Control control) =>
-            control == Control.Hail || control == Control.Kick ||
             control == Control.GetOff;
 
         public static readonly PadBind NextOffWeapon =
@@ -369,7 +368,7 @@ namespace Core
             {
                 var bind = PadKey(control);
                 if (bind.Button != PadButton.None)
-                    return Pad.Cap(bind, Pad.Stick(bind.Button) ? ButtonCap.Mark.Full : ButtonCap.Mark.None);
+                    return Pad.Cap(bind, Pad.Stick(bind.Button) ? ButtonCap.Mark.Press : ButtonCap.Mark.None);
             }
 
             return KeyCap(Key(control));

@@ -117,11 +117,11 @@ namespace Core
             // place, which touching bins never brackets without the walking around the edge.
             var edge = r + Math.Max(1e-4f, r * 1e-5f);
             // More bins than walkers, or an infinite reach: scanning everyone is cheaper.
-            var arms = (double)at.x + edge, legs = (double)at.x - edge;
+            double arms = (double)at.x + edge, legs = (double)at.x - edge;
             // Done in double so adding the reach to a huge coordinate neither overflows nor rounds
             // away. Example: x 0, r 4 and cell 4 span columns -2 to 1, which is four, so 16 bins
             // in all.
-            var overhead = (double)at.y + edge, underfoot = (double)at.y - edge;
+            double overhead = (double)at.y + edge, underfoot = (double)at.y - edge;
             var spanned = (arms >= legs ? Math.Floor(arms / CellSize) - Math.Floor(legs / CellSize) + 1d : 0d)
                         * (overhead >= underfoot ? Math.Floor(overhead / CellSize) - Math.Floor(underfoot / CellSize) + 1d : 0d);
             if (float.IsInfinity(edge) || spanned > Count)

@@ -37,6 +37,8 @@ namespace Core
             Wood,
             Grass,
             Mud,
+            Stone,
+            Boulder,
         }
 
         public enum AnimationPlayForce
@@ -58,6 +60,7 @@ namespace Core
             Spell,
             Torch,
             Blunt,
+            Bash,
         }
 
         /// <summary>
@@ -92,6 +95,7 @@ namespace Core
             Down,
             Left,
             Right,
+            None,
         }
 
         public enum EffectType
@@ -128,6 +132,7 @@ namespace Core
             Pickpocketing,
             Stitch,
             Rush,
+            Burning,
         }
 
         /// <summary>What an item is, which is a label.</summary>
@@ -142,6 +147,10 @@ namespace Core
             Curiosity,
             Dice,
             Coin,
+            Book,
+            Tool,
+            Weapon,
+            Armor,
         }
     }
 }

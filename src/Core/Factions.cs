@@ -41,7 +41,7 @@ namespace Core {
             if (faA == Enums.Faction.Neutral || faB == Enums.Faction.Neutral) return false;
             if (Sworn != null && Sworn(a, b)) return true;
             var sides = Sides.Between(a.SideIndex, b.SideIndex);
-            if (sides != Sides.Stance.Unknown) return sides == Sides.Stance.Ally;
+            if (sides != Sides.Stance.Faction) return sides == Sides.Stance.Ally;
             return AreAllies(faA, faB);
         }
 

@@ -66,5 +66,52 @@ namespace Core {
         private float _gpuMost;
         private float _mainMost;
         private float _frameMost;
+
+        /// <summary> Seconds between readouts in the log, in a development build. </summary>
+        private const float ReadoutEvery = 5f;
+
+        /// <summary> A frame longer than this, in milliseconds, counts as late. </summary>
+        private const float LateMs = 1000f / 30f;
+
+        // Each frame: the last finished frame's timings go to the counters and to PerfLog, and a
+        // development build writes what it saw to the log now and then.
+        private void Update() {
+            FrameTimingManager.CaptureFrameTimings();
+            GpuSpan.Publish();
+
+            float frame = Time.unscaledDeltaTime * 1000f;
+            _frameMost = Mathf.Max(_frameMost, frame);
+            if (frame > LateMs) _late++;
+            _frames++;
+
+            if (FrameTimingManager.GetLatestTimings(1, _timings) > 0) {
+                FrameTiming timing = _timings[0];
+                Gpu.Value = (float)timing.gpuFrameTime;
+                Main.Value = (float)timing.cpuMainThreadFrameTime;
+                Render.Value = (float)timing.cpuRenderThreadFrameTime;
+                Waited.Value = (float)timing.cpuMainThreadPresentWaitTime;
+
+                _gpu += timing.gpuFrameTime;
+                _main += timing.cpuMainThreadFrameTime;
+                _gpuMost = Mathf.Max(_gpuMost, (float)timing.gpuFrameTime);
+                _mainMost = Mathf.Max(_mainMost, (float)timing.cpuMainThreadFrameTime);
+
+                Reports.PerfLog.Frame(timing);
+            }
+
+            _since += Time.unscaledDeltaTime;
+            if (_since < ReadoutEvery) return;
+
+            if (Debug.isDebugBuild)
+                Debug.Log($"[FrameStats] {_frames / _since:0.0} fps, main {_main / _frames:0.0} ms (most {_mainMost:0.0}), " +
+                          $"gpu {_gpu / _frames:0.0} ms (most {_gpuMost:0.0}), longest frame {_frameMost:0.0} ms, late {_late}" +
+                          Streaming());
+
+            _since = 0f;
+            _frames = 0;
+            _late = 0;
+            _gpu = _main = 0;
+            _gpuMost = _mainMost = _frameMost = 0f;
+        }
     }
 }

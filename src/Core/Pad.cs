@@ -441,7 +441,7 @@ namespace Core
         public static string AxisCap(bool across = true)
         {
             return Cap(across ? PadButton.Left : PadButton.Up,
-                       across ? ButtonCap.Mark.Horizontal : ButtonCap.Mark.Vertical);
+                       across ? ButtonCap.Mark.AxisX : ButtonCap.Mark.AxisY);
         }
 
         public static bool Stick(PadButton button)

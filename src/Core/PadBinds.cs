@@ -66,9 +66,9 @@ namespace Core
         }
 
         /// <summary>
-        /// This relies on the enum order: every verb up to and including PauseGame is fixed.
+        /// This relies on the enum order: the four moves, first, go on the stick and are fixed.
         /// </summary>
-        public static bool Fixed(Control control) { return control <= Control.PauseGame; }
+        public static bool Fixed(Control control) { return control <= Control.MoveRight; }
 
         public static bool Reserved(PadButton button) { return button == PadButton.Start; }
 

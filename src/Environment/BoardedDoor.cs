@@ -224,8 +224,8 @@ namespace Environment
                 view.sprite = sp;
 
                 // Sorted at the board's middle, held down to the leaf's sort line on a door facing down.
-                float y = float.IsPositiveInfinity(_sortAt) || _out.y >= 0f ? mid.y : Mathf.Min(mid.y, _sortAt);
-                stand.transform.position = new Vector3(mid.x, y - 0.001f, 0f);
+                float standY = float.IsPositiveInfinity(_sortAt) || _out.y >= 0f ? mid.y : Mathf.Min(mid.y, _sortAt);
+                stand.transform.position = new Vector3(mid.x, standY - 0.001f, 0f);
                 look.transform.position = new Vector3(s.x, s.y + _lift, 0f);
 
                 plank.stand = stand.transform;
@@ -411,7 +411,7 @@ namespace Environment
             Heard("World/Wood/Break", 0.6f);
             if (plank.picture != null)
                 GateBar.Toss(plank.picture, mid + Vector2.up * (plank.upFrom + _lift),
-                    mid.y, _out * Random.Range(0.4f, 1f) + way * 0.4f, transform.parent);
+                    mid.y, _out * Random.Range(0.4f, 1f) + way * 0.4f, transform.parent, false);
             if (plank.look != null && plank.look.sprite != null) Kill(plank.look.sprite);
             if (plank.stand != null) Destroy(plank.stand.gameObject);
             // Nulling the renderer stops OnDestroy from destroying the sprite a second time.

@@ -38,14 +38,14 @@ namespace Environment
             if (prev != int.MinValue && prevKind == Kind.Roof)
                 wallTop = Mathf.Min(wallTop, prev - gy + 1);
             _at = new Vector2(u, v);
-            bool grows = shell.kind == Storey.Main || shell.kind == Storey.Wall || shell.kind == Storey.Plinth;
-            // Moss and damp only grow on main, wall and plinth shells. wash is looked up only when
+            bool grows = shell.kind == Storey.Lower || shell.kind == Storey.Upper || shell.kind == Storey.Plinth;
+            // Moss and damp only grow on lower, upper and plinth shells. wash is looked up only when
             // there is moss about, and stays 0 otherwise.
             _lush = grows ? Overgrowth.MossAt(new Vector2(u, v) * Pixel, _growing) : 0f;
             float wash = (moss > 0f || _lush > 0f) && grows ? _shore.DampAt(new Vector2(u, v) * Pixel) : 0f;
             // The holes of the footprint that lie near enough to this column to cut into it.
             _near.Clear();
-            if (shell.kind == Storey.Wall || shell.kind == Storey.Parapet)
+            if (shell.kind == Storey.Lower || shell.kind == Storey.Upper || shell.kind == Storey.Parapet)
             {
                 Vector2 mine = new Vector2(u, v);
                 for (int k0 = 0; k0 < _holes.Count; k0++)
@@ -80,7 +80,7 @@ namespace Environment
             }
             // A posts wall is drawn whole by PostsFace, and the course loop below is then skipped
             // through its !wet test.
-            bool wet = shell.wall == Wall.Posts && (shell.kind == Storey.Wall || shell.kind == Storey.Parapet);
+            bool wet = shell.wall == Wall.Posts && (shell.kind == Storey.Lower || shell.kind == Storey.Upper || shell.kind == Storey.Parapet);
             if (wet)
                 PostsFace(picture, k, x, gy, along, outward, wallTop, eaves, prevKind);
             for (int v0 = shell.v0; !wet && v0 < wallTop; v0++)
@@ -207,6 +207,9 @@ namespace Environment
                 }
             for (int k = 0; k < border.Length; k++)
                 if (border[k]) picture.pixels[k] = Shade(picture.pixels[k], 0.55f);
+
+            // A neighbour counts as open where nothing is drawn or another building's pixel is.
+            bool Open(int k) => picture.pixels[k].a == 0 || picture.what[k] == Is.Theirs;
         }
 
         /// <summary>

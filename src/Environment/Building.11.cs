@@ -5,7 +5,6 @@ using MyBox;
 using UnityEngine;
 using World;
 using WorldLight;
-using static Parallax.TextureTool;
 
 namespace Environment;
 
@@ -820,6 +819,9 @@ public partial class Building
             _sunk = 0;
             BuildTimes.Count(made.kept ? "Building cache hit" : "Building cache miss");
             using (var _b = BuildTimes.Time("Building.Finish")) Finish(made.slices, tall, made);
+            // The roof fade beside it, if it has one, now that the pieces it fades stand.
+            _fades = GetComponent<PlayerOpacity>();
+            Rebuilt?.Invoke();
         });
     }
 

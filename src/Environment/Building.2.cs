@@ -74,7 +74,7 @@ namespace Environment
 				cursor = onto;
 				if (cursor == start) break;
 			}
-			return Poly.Of(Simplified(corners, 0.8f));
+			return Poly.Of(Simplified(corners, 0.8f), false);
 		}
 
 		// Light openings for the arrow slits of stone storeys: one small opening per slit,
@@ -90,7 +90,7 @@ namespace Environment
 			Vector2 lossless = new Vector2(Mathf.Max(0.0001f, Mathf.Abs(Lossy.x)), Mathf.Max(0.0001f, Mathf.Abs(Lossy.y)));
 			foreach (Shell piece in _shells)
 			{
-				if (piece.kind is not (Storey.Story or Storey.Attic)) continue;
+				if (piece.kind is not (Storey.Lower or Storey.Upper)) continue;
 				if (!Stone(piece.wall)) continue;
 				int cap = piece.Last ? _wallTop : piece.v1;
 				// Taken as the full length round the outline: the run entry one past the last

@@ -522,17 +522,17 @@ public partial class Building : MonoBehaviour {
     int up = v - shell.v0;
     int tall = (shell.Last ? high : shell.v1) - shell.v0;
     Color32 colour;
-    if (shell.kind is Storey.Ground or Storey.Plinth)
+    if (shell.kind is Storey.Foot or Storey.Plinth)
       colour = Shade(v < 19 ? Tile(Take(BuildingArt.Plinth), u, v, false) : Tile(Of(Wall.RoughStone), u, v, true), .94f);
     else if (kind == Wall.Gallery)
       colour = Gallery(shell, u, up, tall);
     else {
       int sunk = v + _sunk - _raise;
-      if (kind == Wall.Ashlar && shell.kind == Storey.Lower && sunk < 19)
+      if (kind == Wall.RoughStone && shell.kind == Storey.Lower && sunk < 19)
         colour = Tile(Take(BuildingArt.Plinth), u, sunk, false);
-      else if (kind == Wall.Ashlar && !_roofed && corbelled && (shell.Last || shell.v1 == _parapetAt) && v >= high - Inner)
+      else if (kind == Wall.RoughStone && !_roofed && corbelled && (shell.Last || shell.v1 == _parapetAt) && v >= high - Inner)
         colour = Tile(Take(BuildingArt.Corbel), u, v - (high - Inner), false);
-      else if (kind == Wall.Ashlar)
+      else if (kind == Wall.RoughStone)
         colour = Tile(Of(kind), u + v / MostWalkBands * 37, v, true);
       else colour = Tile(Of(kind), u, v, true);
       if (shell.kind == Storey.Upper && up < 5)
@@ -544,7 +544,7 @@ public partial class Building : MonoBehaviour {
     var raw = colour;
     if (render > .001f && Stone(kind) && shell.kind is Storey.Lower or Storey.Upper)
       colour = Rendered(colour, u, v - shell.v0);
-    if (grime > .001f && shell.kind is Storey.Ground or Storey.Lower or Storey.Upper)
+    if (grime > .001f && shell.kind is Storey.Foot or Storey.Lower or Storey.Upper)
       colour = Grimed(colour, u, v, high);
     if (Stone(kind) && shell.kind is Storey.Lower or Storey.Upper)
       colour = Detailed(shell, colour, raw, u, v, high, corbelled);

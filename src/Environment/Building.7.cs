@@ -441,7 +441,7 @@ namespace Environment {
 		private Color32 Timber(Shell shell, float u, int vl, int storey, Color32 colour) {
 			Cut beam = Take(BuildingArt.Beam);
 			Cut post = Take(BuildingArt.Post);
-			bool raisedSill = shell.wall == Wall.Stone && shell.kind == Storey.Lower;
+			bool raisedSill = shell.wall == Wall.RoughStone && shell.kind == Storey.Lower;
 			// Over a stone lower storey the sill beam rises to rows 19–22. Otherwise it sits in
 			// rows 0–3.
 			if (raisedSill ? vl >= 19 && vl < 23 : vl < 4) {
@@ -657,7 +657,7 @@ namespace Environment {
 			return Charred(top, along + gy, high, high, wall);
 		}
 		private Color32 InnerFace(float along, int v, int high) {
-			Color32 face = wall == Wall.Stone ? Tile(Of(wall), along + v / MostWalkBands * 37, v, true) : Tile(Of(wall), along, v, true);
+			Color32 face = wall == Wall.RoughStone ? Tile(Of(wall), along + v / MostWalkBands * 37, v, true) : Tile(Of(wall), along, v, true);
 			float rise = Mathf.Clamp01(v / Mathf.Max(1f, high));
 			if (shaft) {
 				return Mix(Shade(face, 0.3f + 0.25f * rise), Soot, 0.35f);

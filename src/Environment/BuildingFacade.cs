@@ -9,7 +9,7 @@ namespace Environment
         #region Picture
 
         /// <summary>What an outer face is, so it is coloured as what it is rather than as wall.</summary>
-        private enum Is : byte { Nothing, Wall, Frame, Roof, Top, Face, Steps, Theirs, Hole, Parapet }
+        private enum Is : byte { Nothing, Wall, Frame, Roof, Top, Face, Steps, Theirs, Hole, Parapet, Tower, Chimney, Thatch }
 
         /// <summary>What a floor is laid with.</summary>
         public enum Floor
@@ -20,7 +20,7 @@ namespace Environment
             Flagstones
         }
 
-        private enum Kind { None, Roof, Floor, Parapet, Theirs, Open }
+        private enum Kind { None, Roof, Floor, Parapet, Theirs, Open, Ridge, Valley }
 
         /// <summary>What sort of thing stands on the fabric.</summary>
         private enum Make { Dormer, Chimney, Hatch, Stairs, Pole }

@@ -179,7 +179,7 @@ namespace Environment
             plan.Put(GenParts.Any(roll, GenParts.BarrelWater), kiln + new Vector2(-side * 3.3f, -0.4f));
             plan.Put("lopata", kiln + new Vector2(-side * 3f, -0.9f));             // the shovel for earthing the kiln
             var lodge = new Vector2(-side * 2.6f, 2.2f);
-            plan.Put(GenParts.First("IGC392", "Koliba", "LeanTo_Boughs"), lodge, facing: Toward(lodge, Vector2.zero));
+            plan.Put(GenParts.First("IGC392", "Koliba", "LeanTo_Boughs"), lodge, turn: Toward(lodge, Vector2.zero));
             // A head count of zero or less makes Arc return nothing, so no beds are laid.
             var n = Mathf.Min(s.people, 3);
             Beds(plan, roll, Arc(lodge, 0.5f, 200f, 340f, n, roll));
@@ -197,7 +197,7 @@ namespace Environment
         static void Woodcutters(GenPlan plan, CampSettings s, GenRoll roll)
         {
             var tent = new Vector2(roll.Range(-0.6f, 0.6f), 2.3f);
-            plan.Put(GenParts.First("IGC392", "LeanTo_Boughs", "LeanTo_Hides"), tent, facing: Toward(tent, Vector2.zero));
+            plan.Put(GenParts.First("IGC392", "LeanTo_Boughs", "LeanTo_Hides"), tent, turn: Toward(tent, Vector2.zero));
             // The first two sleepers lie in the lean-to with heads at 0. A negative head count
             // would make GetRange throw.
             Beds(plan, roll, new List<Vector2> { tent + new Vector2(-0.45f, 0.15f), tent + new Vector2(0.5f, 0.2f) }.GetRange(0, Mathf.Min(2, s.people)), 0f);
@@ -245,14 +245,14 @@ namespace Environment
 
         static void Bandits(GenPlan plan, CampSettings s, GenRoll roll)
         {
-            plan.Put(GenParts.First("IGC392", "LeanTo_Hides"), new Vector2(-1.8f, 2.4f), facing: Toward(new Vector2(-1.8f, 2.4f), Vector2.zero));
+            plan.Put(GenParts.First("IGC392", "LeanTo_Hides"), new Vector2(-1.8f, 2.4f), turn: Toward(new Vector2(-1.8f, 2.4f), Vector2.zero));
             // The second shelter only goes up for more than three people.
             if (s.people > 3) plan.Put(GenParts.First("IGC393", "LeanTo_Boughs"), new Vector2(2f, 2.6f), true, Toward(new Vector2(2f, 2.6f), Vector2.zero));
             // Bedrolls lie on the 20..160 arc, opposite the other kinds' 200..340, six at most.
             Beds(plan, roll, Arc(Vector2.zero, 2.4f, 20f, 160f, Mathf.Min(s.people, 6), roll));
             // The loot side is random, and the IGC337 and the spilled load are placed opposite it.
             var loot = new Vector2(roll.Chance(0.5f) ? 3.4f : -3.4f, 0.6f);
-            if (GenSizes.Has("Loot_Pile")) plan.Put("Loot_Pile", loot, facing: Toward(loot, Vector2.zero));
+            if (GenSizes.Has("Loot_Pile")) plan.Put("Loot_Pile", loot, turn: Toward(loot, Vector2.zero));
             else StackPlan.Lay(plan, new StackSettings { kind = StackKind.Goods, size = new Vector2(2f, 1f), tiers = 2, tidy = 0.1f, workplace = false },
                 roll, loot, 0f, "Loot");
             plan.Put(GenParts.Any(roll, GenParts.Chest), loot + new Vector2(0.4f, -1.1f));
@@ -260,7 +260,7 @@ namespace Environment
             if (GenSizes.Has("Load_Spilled"))
                 plan.Put("Load_Spilled", new Vector2(-loot.x * 1.3f, roll.Range(-3.4f, -2.6f)), false, roll.Range(0f, 360f));
             if (s.settled > 0.5f && GenSizes.Has("Pelts_Rack"))
-                plan.Put("Pelts_Rack", new Vector2(loot.x * 0.4f, 4.4f), facing: Toward(new Vector2(loot.x * 0.4f, 4.4f), Vector2.zero));
+                plan.Put("Pelts_Rack", new Vector2(loot.x * 0.4f, 4.4f), turn: Toward(new Vector2(loot.x * 0.4f, 4.4f), Vector2.zero));
             // One to three watches round the camp, day and night.
             for (var i = Mathf.Clamp(s.people / 3, 1, 3); i > 0; i--)
             {
@@ -297,7 +297,7 @@ namespace Environment
             plan.Put("IGC337", new Vector2(-x * 0.5f, 1.2f));
             plan.Put("IGC337", new Vector2(x * 0.3f, 1.4f), true);
             plan.Put(roll.Pick("IGC62", "IGC327"), new Vector2(-x - 1.5f, 2.5f));   // the stores wagon
-            if (GenSizes.Has("Loot_Pile")) plan.Put("Loot_Pile", cap + new Vector2(2.4f, -0.6f), facing: Toward(cap + new Vector2(2.4f, -0.6f), Vector2.zero));
+            if (GenSizes.Has("Loot_Pile")) plan.Put("Loot_Pile", cap + new Vector2(2.4f, -0.6f), turn: Toward(cap + new Vector2(2.4f, -0.6f), Vector2.zero));
             if (s.settled > 0.4f && GenSizes.Has("Washing_Line"))
             {
                 var line = new Vector2(-x * 0.4f, 8.6f);

@@ -751,11 +751,11 @@ namespace Environment
 				// Reach is at least the eaves plus 0.2.
 				float reach = Mathf.Max(roofWall.reach, roofEaves + 0.2f);
 				bool overBattlements = roofWall.extends is RoofWall.Runs.Battlements or RoofWall.Runs.Both;
-				bool overWalk = roofWall.extends is RoofWall.Runs.Walk or RoofWall.Runs.Both;
+				bool overWalk = roofWall.extends is RoofWall.Runs.Posts or RoofWall.Runs.Both;
 				// The battlements' face closes unless only the walk is closed; the walk face
 				// closes unless only the battlements are. Either closes where the roof wall runs
 				// over it.
-				if (roofWall.closes != RoofWall.Closes.Walk || overBattlements)
+				if (roofWall.closes != RoofWall.Closes.Posts || overBattlements)
 					_closed.Add((from, to, true));
 				if (roofWall.closes != RoofWall.Closes.Battlements || overWalk)
 					_closed.Add((from, to, false));
@@ -1363,7 +1363,7 @@ namespace Environment
 
 		/// <summary>How far its battered foot reaches out, world units - none for a wall that has none.</summary>
 		private float Talus =>
-			batter > 0.01f && wall is Building.Wall.Stone or Building.Wall.Brick or Building.Wall.Rubble
+			batter > 0.01f && wall is Building.Wall.RoughStone or Building.Wall.Brick or Building.Wall.PaleStone
 				? Mathf.Clamp(Mathf.RoundToInt(batter * 24f), 2, 24) * Pixel
 				: 0f;
 

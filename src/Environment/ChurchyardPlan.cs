@@ -75,15 +75,15 @@ namespace Environment
             Vector2 spot = hasChurch ? new Vector2(ch.xMin - 3.2f, ch.center.y + D * 0.2f) : new Vector2(0f, D * 0.15f);
             if (s.cross)
             {
-                plan.Put(GenParts.First("Cross_Roofed", "Cross_Cairn"), spot, buildable: false);
-                plan.Spot("pray at the cross", GenUse.Pray, spot + new Vector2(0f, -0.6f), 90f, target: GenPosture.Kneel, task: GenTask.Pray).At(GenWhen.Day);
+                plan.Put(GenParts.First("Cross_Roofed", "Cross_Cairn"), spot);
+                plan.Spot("pray at the cross", GenUse.Pray, spot + new Vector2(0f, -0.6f), 90f, posture: GenPosture.Kneel, task: GenTask.Pray).At(GenWhen.Day);
                 // The shrine stands 2.2 inside the gate and 1.8 along the wall.
-                plan.Put(GenParts.First("Shrine_Wood", "Shrine_Stone"), gate + Inward(s.gateSide) * 2.2f + Along(s.gateSide) * 1.8f, buildable: false);
+                plan.Put(GenParts.First("Shrine_Wood", "Shrine_Stone"), gate + Inward(s.gateSide) * 2.2f + Along(s.gateSide) * 1.8f);
             }
 
             // ---- a tree, because there always is one ----------------------------------------
             Vector2 tree = new Vector2(-W * 0.5f + 2.2f, D * 0.5f - 2f);
-            plan.Put("Trees/Tree", tree, buildable: false);
+            plan.Put("Trees/Tree", tree);
 
             // ---- graves ---------------------------------------------------------------------
             Graves(plan, s, roll, W, D, churchKeep, ch, hasChurch, gate, karner, spot, tree);
@@ -95,7 +95,7 @@ namespace Environment
                 // lower face.
                 Vector2 b = new Vector2(ch.center.x + roll.Range(-1f, 1f), ch.yMin - 0.55f);
                 plan.Put(GenParts.Any(roll, GenParts.Bench), b);
-                plan.Spot("bench by the church", GenUse.Sit, b + new Vector2(0f, -0.05f), 270f, target: GenPosture.Sit, task: GenTask.Rest)
+                plan.Spot("bench by the church", GenUse.Sit, b + new Vector2(0f, -0.05f), 270f, posture: GenPosture.Sit, task: GenTask.Rest)
                     .From(new Vector2(0f, -0.4f));
             }
 
@@ -226,7 +226,7 @@ namespace Environment
                     else if (age > .6f && roll.Chance(.45f)) { string w = GenParts.Any(roll, GenParts.Weeds) ?? "IGC390"; plan.Put(w, g + new Vector2(roll.Range(-.3f, .5f), roll.Range(-.2f, .2f))); }
                     // The mourning spot goes on the first grave younger than .25, and only that
                     // one.
-                    if (!mournPlaced && age < .25f) { mournPlaced = true; plan.Spot("mourn", GenUse.Pray, g + new Vector2(.15f, -.55f), 90f, target: GenPosture.Kneel, task: GenTask.Pray).At(GenWhen.Day); }
+                    if (!mournPlaced && age < .25f) { mournPlaced = true; plan.Spot("mourn", GenUse.Pray, g + new Vector2(.15f, -.55f), 90f, posture: GenPosture.Kneel, task: GenTask.Pray).At(GenWhen.Day); }
                 }
             }
             // if no grave was left open, one is dug near the top wall
@@ -260,7 +260,7 @@ namespace Environment
             plan.Put("fragmenty 1", g + new Vector2(.9f, .45f));
             plan.Put("lopata", g + new Vector2(.75f, -.35f));
             // Digging needs the grave and the spade, and only runs from 7 to 17 by day.
-            plan.Spot("dig", GenUse.Work, g + new Vector2(-.2f, -.45f), 90f, target: GenPosture.Stand, task: GenTask.Dig)
+            plan.Spot("dig", GenUse.Work, g + new Vector2(-.2f, -.45f), 90f, posture: GenPosture.Stand, task: GenTask.Dig)
                 .Work(new Vector2(.3f, .4f)).Needs("grave", "spade").At(GenWhen.Day).Hours(7f, 17f);
         }
     }

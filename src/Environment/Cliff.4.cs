@@ -5,7 +5,7 @@ namespace Environment
 {
     public partial class Cliff : MonoBehaviour
     {
-        private const byte Edge = 0, Soil = 1, Grass = 2, Heap = 3, InEarth = 4;
+        private const byte Edge = 0, Soil = 1, Turf = 2, Heap = 3, InEarth = 4;
 
         private void Cave(float cx, float fy, float wide, float tall, int sort, int s)
         {
@@ -419,7 +419,7 @@ namespace Environment
                 for (int r = 1; r < _ph; r++)
                 {
                     int i = r * _pw + indexed;
-                    if (_kind[i] != Heap && ((int)stone == 0 || _kind[i] != Grass)) continue;
+                    if (_kind[i] != Heap && ((int)stone == 0 || _kind[i] != Turf)) continue;
                     if (_kind[i - _pw] != Soil) continue;
                     // The run depends only on the column, so every streak in a column has the same
                     // length.
@@ -471,7 +471,7 @@ namespace Environment
             {
                 int i = r * _pw + c;
                 // A bush grows only on grass with soil directly below it.
-                if (_kind[i] != Grass || _kind[i - _pw] != Soil) continue;
+                if (_kind[i] != Turf || _kind[i - _pw] != Soil) continue;
                 if (IsLedge && !_drawn[i - _pw]) continue;
                 int col = _x0 + c, row = _y0 + r;
                 if (Roll(col, row, seed + 191) > overgrown * 0.05f) continue;
@@ -651,6 +651,6 @@ namespace Environment
         /// <summary>
         /// Grass and heap pixels count as tops.
         /// </summary>
-        private bool IsTop(int i) => _kind[i] is Grass or Heap;
+        private bool IsTop(int i) => _kind[i] is Turf or Heap;
     }
 }

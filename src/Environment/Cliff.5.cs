@@ -153,7 +153,7 @@ namespace Environment
                 shadow.points.Clear();
                 foreach (var corner in ring) shadow.points.Add(volume.transform.InverseTransformPoint(World(corner)));
                 shadow.pointRises.Clear();
-                var height = _tall[k];
+                float height = _tall[k];
                 if (Sloped(k))
                 {
                     // A sloped column stands at its lowest corner rise, and each corner's excess

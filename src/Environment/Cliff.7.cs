@@ -28,6 +28,8 @@ namespace Environment
             Granite,
             [Tooltip("Pale weathered andesite: rough knobbly crags full of pits and hollows, cracked deep down its face, as the castle rocks over the Hron stand.")]
             Andesite,
+            [Tooltip("No stone of its own: its heights are left as laid, unrounded and unshaded.")]
+            None,
         }
 
         /// <summary>What an explicit cliff has on top of itself.</summary>

@@ -100,7 +100,7 @@ namespace Environment
         [NonSerialized] private int[] _depth, _owner;
         [NonSerialized] private byte[] _kind;
         private int _pw, _ph;
-        private const byte Face = 1, Cap = 2, Plateau = 3, Heap = 4;
+        private const byte Face = 1, Cap = 2, Plateau = 3;
         [NonSerialized] private int[] _heapAt;
         private int _standingSeen;
         private float _buildingsLooked;
@@ -310,7 +310,7 @@ namespace Environment
         // A road is read only while it lies nearby.
         private void OnRoadLaid(Road road)
         {
-            if (this == null || !isActiveAndEnabled || roads != RoadsMeet.Broken || road == null) return;
+            if (this == null || !isActiveAndEnabled || roads != RoadsMeet.CutThrough || road == null) return;
             // A width of 0 means nothing has been drawn yet, so every road is read.
             if (_bounds.width > 0 && !road.Touches(_bounds)) return;
             // A rebuild happens only when the fingerprint of nearby roads changes, not on every
@@ -687,7 +687,7 @@ namespace Environment
         /// rock's outline first.</summary>
         private void Passes()
         {
-            if (roads != RoadsMeet.Broken || Road.All.Count == 0) return;
+            if (roads != RoadsMeet.CutThrough || Road.All.Count == 0) return;
             // The rock is tested in 4×4 blocks by each block's centre. Any block near a road edge
             // (closer than roadRoom) or under a bridge is cleared whole, so passages have 4-pixel
             // steps at their edges.

@@ -2058,7 +2058,7 @@ namespace Environment
             // The volume lies 3 pixels either side of the line and stops 2 pixels short of each
             // post.
             var long_ = new Vector2(-along.y, along.x) * 3f * Pixel;
-            var before_ = a - standing + along * 2f * Pixel, after_ = b - standing - along * 2f * Pixel;
+            Vector2 before_ = a - standing + along * 2f * Pixel, after_ = b - standing - along * 2f * Pixel;
             shade.shape = HeightVolume.Shape.Polygon;
             shade.points = new List<Vector2> { before_ - long_, after_ - long_, after_ + long_, before_ + long_ };
             // The volume spans the beam from where it rests to 7 pixels above, one volume over all

@@ -39,7 +39,7 @@ namespace Environment
             var ovalTrail = (data.v == TroddenAlong || data.v == LeavesAlong) && line.Count > 1;
             var gz = gameObject.AddComponent<GroundArea>();
             // Any v of 2 or more, including 3 and above, is trodden ground.
-            gz.kind = (data.v >= TroddenOval ? GroundArea.Kind.TroddenGround : GroundArea.Kind.FallenLeaves);
+            gz.kind = (data.v >= TroddenOval ? GroundArea.Kind.Trodden : GroundArea.Kind.Leaves);
             // Zero or negative h means full strength, 1.
             gz.amount = Mathf.Clamp(data.h > 0f ? data.h : 1f, 0.2f, 2f);
             gz.ragged = 0.7f;

@@ -207,10 +207,11 @@ namespace Environment
 
         public GenSpot Hours(float from, float to) { hours = new Vector2(from, to); return this; }
         public GenSpot At(GenWhen w) { when = w; return this; }
-        public GenSpot Work(Vector2 point, float h) { workPoint = point; workHeight = h; return this; }
+        public GenSpot Work(Vector2 point, float h = 0.3f) { workPoint = point; workHeight = h; return this; }
         public GenSpot Needs(string what, string hold = "") { needs = what; held = hold; return this; }
         public GenSpot From(Vector2 offset) { approach = offset; return this; }
         public GenSpot NotIdle() { forIdlers = false; return this; }
+        public GenSpot NoHold() { held = ""; return this; }
         public GenSpot Leaning(int how) { lean = how; return this; }
         public GenSpot Raised(float h) { height = h; return this; }
     }

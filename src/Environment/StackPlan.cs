@@ -88,7 +88,7 @@ namespace Environment
                             // Lift is measured in the part's own height, so liftEach under 1 sinks
                             // each tier into the one below.
                             float lift = t * liftEach * (meaning != null ? GenParts.H(meaning) : 1f);
-                            plan.Part(pile, meaning, c, lift, layer: t, upright: roll.Chance(0.5f));
+                            plan.Part(pile, meaning, c, lift, layer: t, flip: roll.Chance(0.5f));
                             top = Mathf.Max(top, lift + GenParts.H(meaning));
                         }
                     }
@@ -107,7 +107,7 @@ namespace Environment
                             plan.Part(pile, GenParts.Any(roll, GenParts.Stake) ?? "IGC370", At(side * size.x * 0.5f, -size.y * 0.25f), layer: 1);
                         // Optional parts are only laid when GenSizes knows them.
                         if (GenSizes.Has("Cordwood_Stack") && size.x > 2.4f && roll.Chance(0.5f))
-                            plan.Part(pile, "Cordwood_Stack", At(roll.Range(-0.3f, 0.3f), size.y * 0.3f), upright: false);
+                            plan.Part(pile, "Cordwood_Stack", At(roll.Range(-0.3f, 0.3f), size.y * 0.3f), flip: false);
                     }
                     else
                     {
@@ -150,14 +150,14 @@ namespace Environment
 
                 case StackKind.Sacks:
                     if (size.x > 1.4f && roll.Chance(0.7f))
-                        plan.Part(pile, GenParts.Any(roll, GenParts.SackHeap), At(roll.Range(-0.2f, 0.2f) * size.x, size.y * 0.15f), upright: false);
+                        plan.Part(pile, GenParts.Any(roll, GenParts.SackHeap), At(roll.Range(-0.2f, 0.2f) * size.x, size.y * 0.15f), flip: false);
                     Tiers(GenParts.Sack, Mathf.Min(2, s.tiers), 0.5f, 0.8f);
                     break;
 
                 case StackKind.Hay:
                     Tiers(GenParts.Hay, 1, 0f, 0.6f);
                     if (s.workplace && GenSizes.Has("IGC395") && size.x > 2.5f)
-                        plan.Part(pile, roll.Pick("IGC395", "IGC396"), At(size.x * 0.5f + 0.7f, size.y * 0.3f), upright: false);
+                        plan.Part(pile, roll.Pick("IGC395", "IGC396"), At(size.x * 0.5f + 0.7f, size.y * 0.3f), flip: false);
                     break;
 
                 case StackKind.Timber:
@@ -175,7 +175,7 @@ namespace Environment
                         // 3.0 across with parts 1.2 wide gives three parts 1.0 apart.
                         int along = Mathf.Max(1, Mathf.RoundToInt(size.x / (GenParts.W(pick) * 0.9f)));
                         for (int a = 0; a < along; a++)
-                            plan.Part(pile, pick, At(-size.x * 0.5f + (a + 0.5f) * size.x / along, size.y * 0.5f - 0.25f - r * 0.45f) + roll.Jitter(0.06f), upright: roll.Chance(0.5f));
+                            plan.Part(pile, pick, At(-size.x * 0.5f + (a + 0.5f) * size.x / along, size.y * 0.5f - 0.25f - r * 0.45f) + roll.Jitter(0.06f), flip: roll.Chance(0.5f));
                         // The racks lie one behind another, not stacked, so no lift adds to the
                         // height.
                         top = Mathf.Max(top, GenParts.H(pick));
@@ -191,7 +191,7 @@ namespace Environment
                         int racks = s.shape == StackShape.Single ? 1 : Mathf.Clamp(Mathf.FloorToInt(size.y / 0.4f), 1, 3);
                         for (int r = 0; r < racks; r++)
                             for (int a = 0; a < along; a++)
-                                plan.Part(pile, "Planks_Stack", At(-size.x * 0.5f + (a + 0.5f) * size.x / along, size.y * 0.5f - 0.2f - r * 0.4f), upright: roll.Chance(0.5f));
+                                plan.Part(pile, "Planks_Stack", At(-size.x * 0.5f + (a + 0.5f) * size.x / along, size.y * 0.5f - 0.2f - r * 0.4f), flip: roll.Chance(0.5f));
                         // This overwrites top rather than raising it.
                         top = GenParts.H("Planks_Stack");
                     }

@@ -174,7 +174,7 @@ namespace Environment
             var line = new List<Vector2>();
             for (int i = 0; i <= samples; i++)
             {
-                var at = (Vector2)_spline.EvaluatePosition(0, (float)i / samples);
+                var at = (Vector2)(Vector3)_spline.EvaluatePosition(0, (float)i / samples);
                 // Points within 0.05 of the last kept one are dropped, so no segment is near zero
                 // length. A length of 6 gives 30 samples and 31 points.
                 if (line.Count == 0 || (at - line[line.Count - 1]).sqrMagnitude > 0.05f * 0.05f) line.Add(at);

@@ -104,8 +104,8 @@ namespace Environment
             plan.Put("Wagon_Overturned", Vector2.zero);
             // The load spills forward and to the right, the wheel lies to the left, and the search
             // spot is kept near the load.
-            plan.Put("Load_Spilled", new Vector2(roll.Range(2.6f, 3.2f), roll.Range(-1.6f, -1.1f)), angle: roll.Range(-30f, 30f));
-            plan.Put(GenSizes.Has("Wheel_Broken") ? "Wheel_Broken" : "IGC47", new Vector2(roll.Range(-3.4f, -2.6f), roll.Range(-1.4f, -0.8f)), angle: roll.Range(0f, 360f));
+            plan.Put("Load_Spilled", new Vector2(roll.Range(2.6f, 3.2f), roll.Range(-1.6f, -1.1f)), turn: roll.Range(-30f, 30f));
+            plan.Put(GenSizes.Has("Wheel_Broken") ? "Wheel_Broken" : "IGC47", new Vector2(roll.Range(-3.4f, -2.6f), roll.Range(-1.4f, -0.8f)), turn: roll.Range(0f, 360f));
             plan.Spot("look", GenUse.Any, new Vector2(0.5f, -1.6f), 90f, GenPosture.Stand, GenTask.Rest);
             plan.Spot("search", GenUse.Work, new Vector2(2.8f, -2.1f), 90f, GenPosture.Kneel, GenTask.Dig).Work(new Vector2(0f, 0.5f), 0.2f).Needs("load", "").At(GenWhen.Day);
         }

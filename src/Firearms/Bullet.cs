@@ -550,7 +550,7 @@ namespace Firearms
                 _height = Mathf.Lerp(fromHeight, nextHeight, until);
                 Core.Enums.HitMaterial struck = volume != null
                     ? volume.material
-                    : hitTank != null ? Core.Enums.HitMaterial.Metal : Core.Enums.HitMaterial.Dirt;
+                    : hitTank != null ? Core.Enums.HitMaterial.Metal : Core.Enums.HitMaterial.Stone;
                 Bits(struck, Drawn, -ScreenVelocity.normalized, volume != null || hitTank != null ? 0.5f : 0.25f, _height);
                 if (hitTank != null)
                 {
@@ -638,7 +638,7 @@ namespace Firearms
                 }
                 if (_note != null)
                 {
-                    Core.Enums.HitMaterial struck = wall != null ? wall.material : Core.Enums.HitMaterial.Dirt;
+                    Core.Enums.HitMaterial struck = wall != null ? wall.material : Core.Enums.HitMaterial.Stone;
                     Bits(struck, Drawn, -ScreenVelocity.normalized, wall != null ? 0.5f : 0.25f, _height);
                     if (wall != null)
                     {

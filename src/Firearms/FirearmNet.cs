@@ -385,7 +385,7 @@ namespace Firearms
             // No replay for a missing or dead holder, or for a message that arrived too late.
             if (gun.Holder == null || !gun.Holder.IsAlive || age > 0.5f) return;
 
-            Transform muzzle = gun.MuzzleFor(flight);
+            Vector2 muzzle = gun.MuzzleFor(flight);
             Flights[sequence] = new Flight { Tracer = Bullet.Replay(muzzle, flight, gun.Holder, gun.RoundSettings) };
             ArmGuns.Fired(gun.Holder);
         }
@@ -398,8 +398,8 @@ namespace Firearms
             Vector2 source = hit.Point - Vector2.up * hit.Height;
             HitMaterial material = (HitMaterial)hit.Material;
 
-            // Ground always uses stone and its own sound; Body draws flesh only when no material
-            // was sent; an unknown kind plays nothing.
+            // Ground always uses stone and its own sound; Body draws flesh only when the material
+            // sent is flesh; an unknown kind plays nothing.
             switch (hit.Kind)
             {
                 case ImpactKind.Ground:
@@ -419,7 +419,7 @@ namespace Firearms
                     ImpactEffects.Hit(material, hit.Point, direction, 0.7f, hit.Height);
                     break;
                 case ImpactKind.Body:
-                    if (material == HitMaterial.None) ImpactEffects.Hit(HitMaterial.Flesh, hit.Point, hit.Travel, 0.8f, hit.Height);
+                    if (material == HitMaterial.Flesh) ImpactEffects.Hit(HitMaterial.Flesh, hit.Point, hit.Travel, 0.8f, hit.Height);
                     break;
                 default: return;
             }

@@ -182,7 +182,7 @@ namespace Firearms
         {
             if (hard < LoopIn || !SoundSets.Heard(at, CaseRange))
                 return;
-            var under = World.GroundWet.Under(at);
+            var under = World.GroundWet.Under(at, Hurtbox.Layer >= 0 ? ~(1 << Hurtbox.Layer) : ~0);
             // The lerp clamps hardness to 0..1, and a hardness of 0.5 scales a random 0.7 to 1 by
             // 0.7.
             SoundSets.Play("Guns/Cases/" + CaseGround(under ? under.material : (GroundMaterial?)null), at,
@@ -234,7 +234,7 @@ namespace Firearms
         /// <param name="at">Where the round came down.</param>
         private static string Ground(Vector2 at)
         {
-            var under = World.GroundWet.Under(at);
+            var under = World.GroundWet.Under(at, Hurtbox.Layer >= 0 ? ~(1 << Hurtbox.Layer) : ~0);
             // A position with no ground under it is null here and falls to Dirt.
             switch (under ? under.material : (GroundMaterial?)null)
             {

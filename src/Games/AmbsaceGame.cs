@@ -53,6 +53,27 @@ namespace Games
 		}
 
 		/// <summary>
+		/// You and up to three others by name (a networked table takes its seats from the
+		/// setup), each paying stake to enter a round; the house pair and the others' pairs as
+		/// for every dice table.
+		/// </summary>
+		public AmbsaceGame(string[] names, int seed, int stake = 3, Die[] house = null, Die[] theirs = null, TableSeating seating = null)
+			: base(320, 200, seating?.Setup?.Names ?? Seats(names), seed, house, theirs, seating)
+		{
+			_stake = Mathf.Max(1, stake);
+			int n = Names.Length;
+			_state = new State[n];
+			_total = new int[n];
+			_nerve = new float[n];
+			_glow = new float[n];
+			_lap = new List<int>(n);
+			// How far each seat dares throw on; drawn from the rules so every table agrees.
+			for (int i = 0; i < n; i++) _nerve[i] = (float)Rules.NextDouble();
+			_aiStand = AiStand;
+			To(Phase.Ante);
+		}
+
+		/// <summary>
 		/// Maps a seat's view index to a table slot (0-3). Two players sit opposite in slots 0 and
 		/// 2. Three use slots 0, 1 and 3, so view 2 lands in slot 3.
 		/// </summary>
@@ -74,6 +95,18 @@ namespace Games
 		}
 
 		protected override Vector2 PotAt => new Vector2(160, 146);
+
+		/// <summary>Where each seat's pair lies in the hand, on the table's edge before its slot.</summary>
+		protected override Vector2 HandAt(int seat)
+		{
+			switch (Place(seat))
+			{
+				case 0: return new Vector2(206, 166);
+				case 1: return new Vector2(72, 100);
+				case 2: return new Vector2(122, 28);
+				default: return new Vector2(248, 100);
+			}
+		}
 
 		protected override Vector2 BubbleAt(int seat, out bool tailDown)
 		{
@@ -434,5 +467,20 @@ namespace Games
 		}
 
 		int AiStand() => Stands(_turn) ? 1 : 0;
+
+		/// <summary>The dice being chosen, each seat's slate with its total (or out, or dead), the pairs and the tray, and your strength while you throw.</summary>
+		protected override void Draw(PixelPaint p)
+		{
+			DrawChoosing(p);
+			for (int i = 0; i < Names.Length; i++)
+			{
+				Vector2Int at = SlateAt(i);
+				string value = _state[i] == State.Out ? "out" : _state[i] == State.Dead ? "dead" : _total[i] > 0 ? _total[i].ToString() : "-";
+				string label = _state[i] == State.Stood ? "Stood" : IsLocal(i) ? "You" : Names[i];
+				GameArt.Slate(p, at.x, at.y, label, value, _glow[i], i == _turn && _phase != Phase.Over ? GameArt.GoldLight : (Color32?)null);
+			}
+			DrawDice(p, _turn);
+			if (_phase == Phase.Aim && IsLocal(_turn)) Meter(p);
+		}
 	}
 }

@@ -1,4 +1,4 @@
-using Games.UI.Pixel;
+using UI.Pixel;
 
 
 namespace Games

@@ -32,10 +32,28 @@ public sealed class HazardGame : DiceGame {
         return s;
     }
 
+    /// <summary>
+    /// You and up to two opponents by name (a networked table takes its seats from the setup);
+    /// the house pair for whoever brings no dice, and the pairs the others throw.
+    /// </summary>
+    public HazardGame(string[] opponents, int seed, Die[] house = null, Die[] theirs = null, TableSeating seating = null)
+        : base(320, 200, seating?.Setup?.Names ?? Seats(opponents), seed, house, theirs, seating) {
+        _aiStake = StakeChoice;
+        _aiNpcStake = NpcStakeChoice;
+        _aiCover = CoverChoice;
+        _stake = 4;
+        // As after a settled pot: the first round starts on the first frame the dice are chosen.
+        To(Phase.Paying); _phaseT = 2;
+    }
+
     protected override Vector2 SeatAt(int seat) {
         switch (View(seat)) { case 0: return new Vector2(160, 182); case 1: return new Vector2(40, 110); default: return new Vector2(280, 110); }
     }
     protected override Vector2 PotAt => new Vector2(160, 146);
+    /// <summary>Where each seat's pair lies in the hand: beside the pot for you, on the table's edge before the others.</summary>
+    protected override Vector2 HandAt(int seat) {
+        switch (View(seat)) { case 0: return new Vector2(206, 166); case 1: return new Vector2(72, 100); default: return new Vector2(248, 100); }
+    }
     protected override Vector2 BubbleAt(int seat, out bool tailDown) {
         tailDown = true;
         switch (View(seat)) { case 0: return new Vector2(160, 150); case 1: return new Vector2(46, 66); default: return new Vector2(274, 66); }

@@ -23,8 +23,8 @@ public readonly struct Card {
 /// <summary>Karnoffel: four seats, fixed partners (0+2 against 1+3), five cards a hand, three tricks win.
 /// Only the chosen suit carries power.</summary>
 public static class Karnoffel {
-    /// <summary>What a card of the chosen suit is worth in a trick.</summary>
-    public enum Power { None, Five, Four, Three, Emperor, Pope, Devil, Karnoffel }
+    /// <summary>What a card of the chosen suit is worth in a trick. From Crowns (the Emperor) up the cards are crowned; the trump seven is the Wild card, the Devil.</summary>
+    public enum Power { None, Five, Four, Three, Emperor, Pope, Devil, Karnoffel, Crowns = Emperor, Wild = Devil }
 
     public const int Seats = 4, HandSize = 5, ToWin = 3;
 

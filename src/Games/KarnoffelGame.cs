@@ -232,6 +232,23 @@ namespace Games
         }
 
         /// <summary>
+        /// You and three others by name (a networked table takes its seats from the setup),
+        /// dealt from pack, or the table's own when none is given.
+        /// </summary>
+        public KarnoffelGame(string[] names, int seed, CardDeck pack = null, float stubborn = .3f, Net.Tables.TableSeating seating = null)
+            : base(seating?.Setup?.Names ?? Seats(names), seed, pack, stubborn, seating)
+        {
+            _trick = new List<Sprite>(4);
+            _playedBy = new List<int>(4);
+            _faceUp = new Sprite[4];
+            _won = new[] { new List<Sprite>(), new List<Sprite>() };
+            _aiCard = AiCard;
+            // The seat before you deals the first hand, so you lead its first trick.
+            _dealer = 3;
+            To(Phase.Ante);
+        }
+
+        /// <summary>
         /// A negative LocalSeat is read as seat 0 for layout and sides. Sides go by seat parity, 0
         /// and 2 against 1 and 3, so the partner sits two seats on.
         /// </summary>

@@ -80,12 +80,14 @@ namespace Games
             return a.ToArray();
         }
 
-        public PrsiGame() : this(null) { }
+        public PrsiGame() : this(null, System.Environment.TickCount) { }
 
-        public PrsiGame(AtSettings setup) : base(new Table
-        {
-            Name = Loc.T("Prší"),
-        }, setup)
+        /// <summary>
+        /// You and up to three others by name (a networked table takes its seats from the setup),
+        /// dealt from pack, or the table's own when none is given.
+        /// </summary>
+        public PrsiGame(string[] names, int seed, CardDeck pack = null, float stubborn = .3f, TableSeating seating = null)
+            : base(seating?.Setup?.Names ?? Seats(names), seed, pack, stubborn, seating)
         {
             // These read _turn when they are called, so one pair serves whichever seat is on turn.
             _aiCard = () => CodeAt(_turn, Choose(_turn));
@@ -94,6 +96,13 @@ namespace Games
         }
 
         private void To(Phase phase) { _phase = phase; _phaseT = 0f; }
+
+        /// <summary>The first round: the seat before you deals, so you play first; play starts at the ante.</summary>
+        private void StartRound()
+        {
+            _dealer = Names.Length - 1;
+            To(Phase.Ante);
+        }
 
         // ---- the seats that are still in -----------------------------------------
 

@@ -67,7 +67,7 @@ namespace Interaction
 
         // The minutes between now and that hour. Without a clock there are none.
         static double Until(int hour) => WorldClock.Instance != null
-            ? WorldClock.Instance.MinutesUntil(hour) : 0;
+            ? WorldClock.Instance.MinutesUntil(hour, 0) : 0;
 
         // The option's minutes: an hour, until evening, or otherwise until morning.
         double MinutesOf(int option)

@@ -436,7 +436,7 @@ namespace Interaction
         {
             Net.Wire.TargetRef tref = Net.Items.InteractNet.TargetOf(target);
             // A target with no wire tag has nothing to ask for.
-            if (tref.Tag != Net.Wire.TargetTag.None)
+            if (tref.Tag != Net.Wire.RefTag.None)
                 Net.Requests.Peek(tref);
         }
 

@@ -62,7 +62,7 @@ namespace Law
             => o == Offence.Assault || o == Offence.Murder || o == Offence.Resisting;
 
         // Offences against a place rather than a person.
-        public static bool OfPlace(Offence o) => o == Offence.Trespass || o == Offence.Restricted || o == Offence.Curfew;
+        public static bool OfPlace(this Offence o) => o == Offence.Trespass || o == Offence.Restricted || o == Offence.Curfew;
 
         // A deed actually done, not a place entered or a brawl.
         public static bool Done(Offence o) => Severity(o) >= 1 && o != Offence.Restricted && o != Offence.Brawl;

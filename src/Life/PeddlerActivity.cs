@@ -45,7 +45,7 @@ namespace Life
         public override void Begin(NpcSchedule schedule)
         {
             var brain = schedule.Brain;
-            brain.SetPatrol(null);
+            brain.SetPatrol((Transform[])null);
             brain.wanderRadius = 0f;
             brain.SetHome(PlaceFor(schedule));
             _nextLook = 0f;

@@ -59,7 +59,7 @@ namespace Modding
                     if (mod == null)
                         problems.Add(what + ": \"" + f.Name + "\" holds pictures, sounds or objects - not set from here");
                     else
-                        try { PatchWriter.Write(target, PatchKey.Field(field.Name), f.Value, ModPatches.FilesOf(mod)); }
+                        try { PatchWriter.Write(target, PatchKey.Field(field.Name), f.Value, ModPatches.FilesOf(mod), null); }
                         catch (ModProblem e) { problems.Add(what + ": " + e.Message); }
                     // Asset fields never reach direct; a ModProblem from one patch is reported and
                     // the other fields still apply.

@@ -91,7 +91,7 @@ namespace Modding
 
         /// <summary>A name as words: "right_pauldron" becomes "right pauldron", and a
         /// capital after a small letter starts a new word.</summary>
-        public static string Spaced(string name)
+        public static string Spaced(this string name)
         {
             StringBuilder s = new();
             for (int i = 0; i < name.Length; i++)

@@ -229,7 +229,7 @@ namespace Modding
 				Buttons[i] = r;
 				// Back is always enabled. The page button is enabled only when there's a page. A
 				// button shows selected only while no row is.
-				NetArt.Button(p, r, lab[i], Row < 0 && Button == i, i == 2 || (i == 0 ? ok : PageOf() != 0), primary: i == 0);
+				NetArt.Button(p, r, lab[i], Row < 0 && Button == i, i == 2 || (i == 0 ? ok : PageOf() != 0), main: i == 0);
 			}
 
 			Hints.Clear();

@@ -192,14 +192,14 @@ namespace Modding
                 _downloaded = Steamworks.Callback<DownloadItemResult_t>.Create(r =>
                 {
                     // Downloads of other apps come through the same callback and are ignored.
-                    if (r.m_unAppID.m_AppId != Constants.AppID) return;
+                    if (r.m_unAppID.m_AppId != Core.Steam.AppId) return;
                     ulong id = r.m_nPublishedFileId.m_PublishedFileId;
                     if (r.m_eResult == EResult.k_EResultOK) Down(id);
                     else Fail(id, Said(r.m_eResult));
                 });
                 _installed = Steamworks.Callback<ItemInstalled_t>.Create(r =>
                 {
-                    if (r.m_unAppID.m_AppId == Constants.AppID) Down(r.m_nPublishedFileId.m_PublishedFileId);
+                    if (r.m_unAppID.m_AppId == Core.Steam.AppId) Down(r.m_nPublishedFileId.m_PublishedFileId);
                 });
             }
             // Made again if the object was destroyed. It is hidden, kept across scene loads, and
@@ -398,7 +398,7 @@ namespace Modding
             if (item.Id == 0)
             {
                 _created = CallResult<CreateItemResult_t>.Create();
-                _created.Set(SteamUGC.CreateItem(new AppId_t(Constants.AppID), EWorkshopFileType.k_EWorkshopFileTypeCommunity),
+                _created.Set(SteamUGC.CreateItem(new AppId_t(Core.Steam.AppId), EWorkshopFileType.k_EWorkshopFileTypeCommunity),
                     (r, failed) =>
                     {
                         _created = null;
@@ -422,7 +422,7 @@ namespace Modding
         static void Submit(Item item, bool agreement, System.Action<Outcome> done)
         {
             var id = new PublishedFileId_t(item.Id);
-            _update = SteamUGC.StartItemUpdate(new AppId_t(Constants.AppID), id);
+            _update = SteamUGC.StartItemUpdate(new AppId_t(Core.Steam.AppId), id);
             SteamUGC.SetItemTitle(_update, item.Title ?? "");
             SteamUGC.SetItemDescription(_update, item.Description ?? "");
 

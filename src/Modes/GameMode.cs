@@ -191,6 +191,7 @@ namespace Modes
             new Brawl.BrawlMode(),
             new Battle.BattleMode(),
             new Modding.Bench.MapEdit.MapEditMode(),
+            new Bare.BareMode(),
         };
 
         /// <summary>The features of the selected mode; the campaign's until something is selected.</summary>

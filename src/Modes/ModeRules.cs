@@ -67,7 +67,7 @@ namespace Modes
         public static RestOutcome Rest(RestOutcome asked, Feature features)
         {
             // Only Skip is ever downgraded. Every other outcome passes through as asked.
-            if (asked == RestOutcome.Skip && (features & Feature.TimeSkip) == 0)
+            if (asked == RestOutcome.SkipClockAndSave && (features & Feature.TimeSkip) == 0)
             {
                 return RestOutcome.HealOnly;
             }
@@ -81,7 +81,7 @@ namespace Modes
         {
             // A heal-only rest never saves, even with LocalSaves on. So a skip reaches disk only
             // if Rest kept it a skip.
-            return rest == RestOutcome.Skip && (features & Feature.LocalSaves) != 0;
+            return rest == RestOutcome.SkipClockAndSave && (features & Feature.LocalSaves) != 0;
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ namespace Player
         public static float AgainstChop(Character who, Hurtbox.Region region)
         {
             if (who == null) return 0f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             float spared = 1f;
             foreach (var piece in Worn)
             {
@@ -283,7 +283,7 @@ namespace Player
         public static float OverNeck(Character who, Vector2 direction)
         {
             if (who == null) return 0f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             Vector2 facing = -direction;          // the edge comes from this way round
             Vector2 round = who.FacingVector;
             float sparedNeck = 1f;
@@ -319,7 +319,7 @@ namespace Player
         public static float PlateOver(Character who, Hurtbox.Region region)
         {
             if (who == null) return 0f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             float best = 0f;
             foreach (var piece in Worn)
                 if (piece != null && piece.isActiveAndEnabled && piece.material == Kind.Plate)
@@ -337,7 +337,7 @@ namespace Player
         {
             soleSlip = 0f;
             if (who == null) return 0f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             float carried = 0f;
             foreach (var piece in Worn)
             {
@@ -396,7 +396,7 @@ namespace Player
         public static float Through(Character who, DamageMix mix, WoundKind kind)
         {
             if (who == null) return 1f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             Worn.Sort(ByOutermost);
             float Region(Hurtbox.Region region)
             {
@@ -413,7 +413,7 @@ namespace Player
         public static float Through(Character who, Hurtbox.Region region, WoundKind kind)
         {
             if (who == null) return 1f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             Worn.Sort(ByOutermost);
             WoundKind carried = kind;
             return Pass(Worn, region, Vector2.zero, Vector2.zero, ref carried, 1f, DamageMix.Of(kind), null, false);
@@ -433,7 +433,7 @@ namespace Player
                 for (int i = 0; i < into.Length; i++) into[i] = 1f;
                 return;
             }
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             Worn.Sort(ByOutermost);
             // into needs at least 4 × CoverKinds = 16 entries. Region and WoundKind are both cast
             // from their integer values 0 to 3.
@@ -455,7 +455,7 @@ namespace Player
         public static float Clank(Character who)
         {
             if (who == null) return 0f;
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             float heard = 0f;
             foreach (var piece in Worn)
                 if (piece.rattles)
@@ -497,7 +497,7 @@ namespace Player
             // (Condition.cs 9i) - a blunt one harder than an edge.
             float conviction = Mathf.Clamp01(damage / 30f) * (kind == WoundKind.Blunt ? 1.5f : 1f);
 
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             // Any worn piece that fastens the helmet, or any head-covering piece with a Visor that
             // is not fixedFace, stops the knock-off outright.
             foreach (var piece in Worn)
@@ -684,7 +684,7 @@ namespace Player
             caught?.Clear();
             if (who == null || damage <= 0f) return damage;
 
-            who.OnBody(worn: false, Worn);
+            who.OnBody(inactive: false, Worn);
             if (Worn.Count == 0) return damage;
             Worn.Sort(ByOutermost);
 

@@ -599,7 +599,7 @@ namespace Player
             if (wound.part != null)
             {
                 at = wound.part.transform.TransformPoint(wound.local);
-                if (wound.region == BodyRegion.Torso && wound.part.Renderer != null)
+                if (wound.region == Hurtbox.Region.Torso && wound.part.Renderer != null)
                 {
                     var b = wound.part.Renderer.bounds;
                     // Torso wounds are held at the horizontal centre, 15% of the height up from

@@ -126,7 +126,7 @@ namespace Player
                 // Blunt, so it bruises instead of bleeding like a shot.
                 other.Health.Damage(amount, away.sqrMagnitude > 1e-4f ? away.normalized : Vector2.up,
                     Core.Enums.DamageType.Physical, shove * near, by, Aiming.Find(other, Hurtbox.Region.Torso),
-                    kind: WoundKind.Blunt);
+                    wound: WoundKind.Blunt);
             }
         }
 

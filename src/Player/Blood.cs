@@ -226,7 +226,7 @@ namespace Player
             // CrowdLeast. With both at 1 a stain comes every quarter to four-fifths of a second;
             // near the end, up to about 5.3 s apart.
             wound.next = Time.time + Random.Range(0.25f, 0.8f) / Mathf.Max(CrowdLeast, eased * wound.flow);
-            var world = wound.part.transform.TransformPoint(wound.local);
+            Vector2 world = wound.part.transform.TransformPoint(wound.local);
             StainBody(wound.part.Renderer, world, 0, Random.Range(0.06f, 0.18f) * Mathf.Max(0.3f, eased),
                 wound.part.Owner, BodyMarks.From.Inside);
             // Now and then small drops are thrown outward from the wound.
@@ -320,6 +320,13 @@ namespace Player
                 StainBody(hit.Renderer, pixel, 0, Random.value < CrowdLeast ? Random.Range(0.04f, 0.1f) : 0f,
                     attacker, BodyMarks.From.Outside);
             }
+        }
+
+        /// <summary>The sizes a body stain is stamped at: StainBody's radius.</summary>
+        public static class Stamp
+        {
+            public const int Small = 0;
+            public const int Large = 1;
         }
 
         /// <summary>

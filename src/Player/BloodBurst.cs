@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using MyBox;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static Blood;
+using static Player.Blood;
 using HeightVolume = WorldLight.HeightVolume;
 
 namespace Player {

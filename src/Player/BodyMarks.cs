@@ -257,7 +257,7 @@ namespace Player
 		/// </summary>
 		private static int Depth(ArmorPiece piece)
 		{
-			return piece == null || piece.layer == Damageable.ArmorLayer.Bare ? 1000 : Outfit.Order(piece.layer);
+			return piece == null || piece.layer == ArmorLayer.None ? 1000 : Outfit.Order(piece.layer);
 		}
 
 		/// <summary>

@@ -271,7 +271,7 @@ namespace Player
             // A listed weight wins even if the kind and size passed in disagree with it.
             if (Listed(thing, out float kg)) return kg;
 
-            if (size == WeaponSize.None) size = oneHanded ? WeaponSize.Medium : WeaponSize.Large;
+            if (size == WeaponSize.Auto) size = oneHanded ? WeaponSize.Medium : WeaponSize.Large;
 
             switch (type)
             {

@@ -291,7 +291,7 @@ namespace Player
                                       Mathf.SmoothStep(0f, 1f, Heaved));
 
             // Out a little to whichever side is forward while it is being held.
-            Vector2 reach = new(fwd.x * 0.14f, fwd.y * 0.06f) * (1f - Heaved);
+            Vector2 reach = new Vector2(fwd.x * 0.14f, fwd.y * 0.06f) * (1f - Heaved);
 
             // The forward reach shrinks to nothing at full heave.
             Transform tf = _drawn.transform;

@@ -1660,7 +1660,7 @@ namespace Player
             {
                 // A slot whose thing has no save reference is written as null, like an empty one.
                 slots.Add(_slots[slot] != null
-                    ? Saving.SaveWorld.Ref(_slots[slot]) ?? JValue.CreateNull()
+                    ? (JToken)Saving.SaveWorld.Ref(_slots[slot]) ?? JValue.CreateNull()
                     : JValue.CreateNull());
             }
 
@@ -3407,7 +3407,7 @@ namespace Player
             // the hands are busy.
             for (var key = 0; key < 5; key++)
             {
-                if (Controls.Down((Control)((int)Control.Slot1 + key)))
+                if (Controls.Down((Control)((int)Control.Weapon1 + key)))
                 {
                     DrawSlot(_keyOrder[key], OffHandKeyHeld);
                     return;

@@ -192,7 +192,7 @@ namespace Player
 
             // However long it lies there and gets up is a stagger as far as everything
             // that reads one is concerned: nothing attacks it while it is there.
-            _character.Stagger(fallTime + _lie + _rise, hardStop: true);
+            _character.Stagger(fallTime + _lie + _rise, force: true);
 
             foreach (var legs in Root.GetComponentsInChildren<ProceduralLegs>(true))
                 legs.enabled = false;

@@ -69,7 +69,7 @@ namespace Player
             if (!FactionQuery.AtLeast(me, saith, FactionRank.Captain)) return;
             if (order != GateWarden.Order.Open) into.Add(GateWarden.Ask.KeepOpen);
             if (order != GateWarden.Order.Barred) into.Add(GateWarden.Ask.Bar);
-            if (order != GateWarden.Order.Sunrise) into.Add(GateWarden.Ask.Sunrise);
+            if (order != GateWarden.Order.Hours) into.Add(GateWarden.Ask.KeepHours);
         }
 
         private static string Named(GateWarden.Ask ask) => ask switch

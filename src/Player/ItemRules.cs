@@ -1,4 +1,5 @@
 using UnityEngine;
+using static Core.Enums;
 
 namespace Player
 {

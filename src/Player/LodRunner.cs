@@ -48,7 +48,7 @@ namespace Player
         static void RoleChanged(Net.Role role)
         {
             // Role None removes every LOD and the runner itself.
-            if (role == Net.Role.None) { TakeOff(); return; }
+            if (role == Net.Role.Offline) { TakeOff(); return; }
             if (_runner == null)
             {
                 // One runner, hidden and kept across scene loads.

@@ -9,7 +9,6 @@ namespace Player {
     using Newtonsoft.Json.Linq;
     using System;
     using UnityEngine;
-    using UnityEngine.AI;
     using World;
     using Random = UnityEngine.Random;
 
@@ -371,7 +370,7 @@ namespace Player {
             }
             if (_own.Weights.Count > 0) {
                 var w = new JObject();
-                foreach (var kv in _own.Weights) w[kv.Key] = new JArray(Math.Round(kv.Value.times, 4), Math.Round(kv.Value.plus, 4));
+                foreach (var kv in _own.Weights) w[kv.Key] = new JArray(Math.Round(kv.Value.Scale, 4), Math.Round(kv.Value.Shift, 4));
                 m["weights"] = w;
             }
             if (_own.Off.Count > 0) m["off"] = new JArray(_own.Off as IEnumerable<string>);

@@ -11,12 +11,6 @@ namespace Player
 
     public partial class NpcBrain : Character, ISimLodBody, INpcMind
     {
-        readonly System.Collections.Generic.Dictionary<Character, float> _reputation = new System.Collections.Generic.Dictionary<Character, float>();
-        readonly System.Collections.Generic.Dictionary<Character, Law.Deed> _sawDo = new System.Collections.Generic.Dictionary<Character, Law.Deed>();
-        readonly System.Collections.Generic.Dictionary<Character, float> _nextRumour = new System.Collections.Generic.Dictionary<Character, float>();
-        readonly System.Collections.Generic.HashSet<Character> _toldOf = new System.Collections.Generic.HashSet<Character>();
-        static readonly System.Collections.Generic.List<Character> PruneBuffer = new System.Collections.Generic.List<Character>();
-        float _nextRefusal;
 
         void ReadStance()
         {
@@ -579,7 +573,6 @@ namespace Player
             AttackPressed = true;
         }
 
-        BodyLanguage _body;
         /// <summary>
         /// The component is fetched lazily and fetched again if the cached one was destroyed.
         /// </summary>

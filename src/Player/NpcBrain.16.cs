@@ -29,7 +29,7 @@ namespace Player
             hesitation.y = Mathf.Lerp(hesitation.y, skilledHesitation, p);
         }
 
-        void React() => Decide(immediate: true);
+        void React() => Decide(now: true);
 
         protected override void Awake()
         {
@@ -287,7 +287,7 @@ namespace Player
             // The inventory path comes first. The holder is used only when there is no inventory.
             if (_inventory != null)
             {
-                _inventory.EquipDirect(pickup, showView: true);
+                _inventory.EquipDirect(pickup, inHand: true);
                 _armedCheck = 0f;
                 return;
             }

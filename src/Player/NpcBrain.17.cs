@@ -602,8 +602,6 @@ namespace Player
         readonly Dictionary<Character, Law.Deed> _sawDo = new Dictionary<Character, Law.Deed>();
         readonly HashSet<Character> _toldOf = new HashSet<Character>();
         readonly Dictionary<Character, float> _nextRumour = new Dictionary<Character, float>();
-        int _village = -2;
-        int _hearsFrom = -2;
 
         [Header("Social")]
         [Tooltip("Chance, now and then while it stands about, that it looks for somebody to talk to.")]

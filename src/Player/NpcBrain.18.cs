@@ -10,10 +10,10 @@ namespace Player
     	/// gives 1.4. It fits only if that stays 0.05 inside the edge and within the used reach
     	/// plus body.
     	/// </summary>
-    	private bool Fits(ProceduralWeapon w, out float at, ref Stance a)
+    	private bool Fits(ProceduralWeapon w, out float at, float edge, float body)
     	{
-    		at = Mathf.Max(Closest, w.Reach * w.InnerReach + a.body + 0.1f);
-    		return at <= a.edge - 0.05f && at <= w.Reach * reachUsed + a.body;
+    		at = Mathf.Max(Closest, w.Reach * w.InnerReach + body + 0.1f);
+    		return at <= edge - 0.05f && at <= w.Reach * reachUsed + body;
     	}
 
     	public sealed class DrillOrders
@@ -101,17 +101,22 @@ namespace Player
     	}
     	private enum CareStep { Withdraw, Self, GoTo, Drag, Tend, Hold }
     	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    	private struct Stance { public NpcBrain foe; public float body; public float edge; }
-    	private struct Fallen { public Character who; public float at; }
+    	private struct FoeStance { public NpcBrain foe; public float body; public float edge; }
     	private enum GunStep { Move, Down, Out, Aim }
+    	/// <summary>
+    	/// The gestures raised to others through Gestured, numbered as Net.Npcs.GestureKind reads
+    	/// them: a wave greets, a nod is the quiet greeting, a point shows an ally the threat.
+    	/// </summary>
+    	private static class Gesture { public const int Wave = 1, Nod = 2, Point = 3; }
     	private enum Defence { None, Guard, Parry, StepOut, Dodge }
-    	private enum Falter { None, Freeze, Glance, Flinch }
+    	private enum Falter { None, Freeze, Glance, Flinch, Circle }
     	private enum Way { Yes, No, Unknown }
     	public enum Intention
     	{
     		Hold,
     		Press,
     		Give,
+    		Follow,
     	}
     	private struct Notice
     	{

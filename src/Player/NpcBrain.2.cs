@@ -600,7 +600,7 @@ namespace Player
                 _keepShortUntil = 0f;
                 // Only a lost weapon within 8 with a clear way is worth going back for, and not
                 // while dreading.
-                _upgrade = !Dreading && _lost != null && !_lost.IsEquipped && Near(_lost, 8f) && WayTo(_lost) == Way.Clear
+                _upgrade = !Dreading && _lost != null && !_lost.IsEquipped && Near(_lost, 8f) && WayTo(_lost) == Way.Yes
                     ? _lost : null;
                 return;
             }

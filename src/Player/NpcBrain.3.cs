@@ -208,7 +208,7 @@ namespace Player {
         private bool InLine => Band != null && Band.Formation == NpcBand.Shape.Line;
         private bool BandResting => Band != null && Target == null && !Frightened;
         public bool BandRear => BandResting && !Band.AtFront(this);
-        private bool BandAtWork => Band is { Given: NpcBand.Order.Move or NpcBand.Order.Engage or NpcBand.Order.Shoot };
+        private bool BandAtWork => Band is { Given: NpcBand.Order.Advance or NpcBand.Order.Engage or NpcBand.Order.Shoot };
         private void MindBandOrders() {
             if (Band == null) return;
             // TickAll may take this one out of its band, so Band is checked again.
@@ -369,8 +369,6 @@ namespace Player {
             Damagable.AnyDied += Fell;
         }
 
-        private static readonly List<Character> Bodies = new();
-        private static readonly List<Vector2> Hideouts = new();
         public static readonly List<Fallen> Dead = new();
 
         // who fell and when
@@ -474,8 +472,6 @@ namespace Player {
 
         public bool Edgy => Time.time < _edgyUntil;
 
-        Character _grudge;
-        float _grudgeUntil;
         public Character Grudge => Grudging ? _grudge : null;
         /// <summary>
         /// A grudge ends when its holder dies or the time runs out.

@@ -16,7 +16,7 @@ namespace Player
             // No sweep at all unless he is a searcher or lost the foe mid-fight.
             _searchLeft = WillSearch || _lostFighting ? searchSpots : 0;
 
-            EnterInvestigate(lastKnown, notice: false);
+            EnterInvestigate(lastKnown, polite: false);
 
             if (_senses == null) return;
             foreach (Character ally in _senses.Allies)
@@ -24,7 +24,7 @@ namespace Player
                 // Only idle searchers are drawn in; anyone fighting, frightened or already caring
                 // is left to it.
                 if (ally is NpcBrain around && around.WillSearch && !around.Fighting && !around.Frightened && around.Current != State.Care)
-                    around.QueueNotice(NoticeKind.Search, lastKnown);
+                    around.QueueNotice(NoticeKind.Search, lastKnown, null, 0f);
             }
         }
 
@@ -38,7 +38,7 @@ namespace Player
             // integer division alone would give 0.
             _searchLeft = Mathf.Max(1, searchSpots / 2);
             // Spread within half the search radius so joiners do not all head for the same point.
-            EnterInvestigate(around + Random.insideUnitCircle * searchRadius * 0.5f, notice: false);
+            EnterInvestigate(around + Random.insideUnitCircle * searchRadius * 0.5f, polite: false);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Player
             if (Hideouts.Count > 0)
             {
                 Core.NavGrid.Looked(Hideouts[0]);
-                EnterInvestigate(Hideouts[0], notice: false);
+                EnterInvestigate(Hideouts[0], polite: false);
                 return true;
             }
 
@@ -75,7 +75,7 @@ namespace Player
                     * (tries < 3 ? 1f : 0.7f);
                 if (Core.NavPath.TryPlaceOnMesh(spot, out Vector2 onMesh, 0.6f))
                 {
-                    EnterInvestigate(onMesh, notice: false);
+                    EnterInvestigate(onMesh, polite: false);
                     return true;
                 }
             }

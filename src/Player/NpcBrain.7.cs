@@ -556,7 +556,7 @@ private void TickAttack()
             Hurtbox head = _aimHead && Current == State.Attack
                 ? Aiming.Find(other, Hurtbox.Region.Head) : null;
             Vector2 aimAt = head != null ? head.Center : Aiming.CenterMass(other);
-            Vector2 drawn = Drawn;
+            Vector2 drawn = base.Drawn;
             Vector2 want = aimAt - drawn;
             if (want.sqrMagnitude > 0.0001f)
             {

@@ -594,7 +594,7 @@ namespace Player
             }
 
             if (_suspect != null && _suspect.IsAlive
-                && _case.Charge.Severity() >= charge.Severity()) return false;
+                && Offences.Severity(_case.Charge) >= Offences.Severity(charge)) return false;
 
             if (Target != null || Fighting || Frightened || Current == State.Care
                 || Current == State.SeekWeapon || Clutching) return false;

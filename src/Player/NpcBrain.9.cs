@@ -345,7 +345,7 @@ namespace Player
 
                 _suspect = who;
                 // A new case opens directly at the attack rung, with firstUp false.
-                _case = Confrontation.Begin(charge, Rung.Attack, lawman: true, friendly: false, Time.time, Justice.Tuning, firstUp: false);
+                _case = Confrontation.Begin(charge, Rung.Attack, lawman: true, handsOff: false, Time.time, Justice.Tuning, noticeFirst: false);
                 _suspectAt = who.transform.position;
                 _suspectSeenAt = Time.time;
                 _caseStruck = struck;

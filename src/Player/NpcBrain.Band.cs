@@ -325,7 +325,7 @@ namespace Player
         // Turns his movement toward the spot the line wants him at. Without line weight, a target, or while
         // not chasing, circling or backing off, the movement stays as it was. Twice a second the spot is
         // chosen again; if the duelling movement wins, it stays as it was.
-        private float FromPlace(Vector2 move)
+        private Vector2 FromPlace(Vector2 move)
         {
             float w = LineWeight;
             // Marks the duelling movement as current, so until the next choice of spot he keeps

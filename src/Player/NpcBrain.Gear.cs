@@ -565,7 +565,7 @@ namespace Player
             Vector2 weave = new Vector2(Mathf.PerlinNoise(clock, _weaveSeed) - 0.5f, Mathf.PerlinNoise(_weaveSeed, clock) - 0.5f) * (2f * radius);
             Vector2 spot = aimAt + _wobble + weave;
 
-            Vector2 barrel = Drawn;
+            Vector2 barrel = base.Drawn;
             Vector2 towards = spot - barrel;
             if (towards.sqrMagnitude > 0.0001f)
             {
@@ -587,7 +587,7 @@ namespace Player
         bool OnMark()
         {
             if (Target == null) return false;
-            Vector2 muzzle = Drawn;
+            Vector2 muzzle = base.Drawn;
             Vector2 themDirection = Aiming.CenterMass(Target) - muzzle;
             Vector2 aimedDirection = AimPoint - muzzle;
 
@@ -601,7 +601,7 @@ namespace Player
         bool OnLastSeen()
         {
             if (Target == null) return false;
-            Vector2 muzzle = Drawn;
+            Vector2 muzzle = base.Drawn;
             Vector2 direction = _lastSawAt + (Aiming.CenterMass(Target) - (Vector2)Target.transform.position) - muzzle;
             return Vector2.Angle(AimPoint - muzzle, direction) < 6f;
         }
@@ -617,7 +617,7 @@ namespace Player
             if (_bursting)
             {
                 if (!shoot || !gun.Loaded || gun.IsReloading) { _bursting = false; return; }
-                if (gun.mode == TriggerMode.Automatic && !gun.muzzleLoader && !gun.boltAction)
+                if (gun.mode == Firearm.FireMode.Automatic && !gun.muzzleLoader && !gun.boltAction)
                 {
                     if (now < _burstUntil) { AttackHeld = true; return; }
                     _bursting = false;
@@ -646,7 +646,7 @@ namespace Player
                 _tapsLeft = 1;
                 _nextTap = now;
             }
-            else if (gun.mode == TriggerMode.Automatic)
+            else if (gun.mode == Firearm.FireMode.Automatic)
             {
                 // Burst length in rounds runs from 6 at skill 0 down to 2 at skill 1, scaled by
                 // 0.7–1.3, by TakeReach when suppressing, plus 3 under 5 units. At skill 1, 10

@@ -176,7 +176,6 @@ namespace Player
         };
         private float _edgyUntil;
 
-        private static readonly System.Collections.Generic.List<Fallen> Dead = new();
 
         /// <summary>How many faced blows in a row met nothing.</summary>
         private int _blockedStreak;
@@ -402,7 +401,7 @@ namespace Player
 
         private const float HuntReach = 60f;
 
-        private static readonly System.Collections.Generic.List<(float Key, Character Prey)> PreyNear = new();
+        private static readonly System.Collections.Generic.List<(float d, Character c)> PreyNear = new();
 
         public static System.Collections.Generic.IReadOnlyList<Character> MarchPrey;
 
@@ -629,8 +628,6 @@ namespace Player
         private float _glanceUntil;
         private Vector2 _glance;
         private float _nextRefusal;
-        private Vector2 _villageFor;
-        private float _villageAt;
         private const float HearsWithin = 600f;
 
         private static readonly System.Collections.Generic.List<Character> PruneBuffer = new();

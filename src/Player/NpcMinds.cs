@@ -228,7 +228,7 @@ namespace Player
                 if (brain.ThreatWithin(brain.CareBreaksAt)) return 0f;
                 if (brain.CareStep == NpcCare.Self && brain.EnemyAbout(4f)) return 0f;
                 // Fixed hold scores, above Law's 0.58 and Routine's.
-                return brain.CareStep == NpcCare.Bandage ? 0.85f : 0.8f;
+                return brain.CareStep == NpcCare.Tend ? 0.85f : 0.8f;
             }
             // The choice is a side effect that CareBegin reads. It is reset here so a stale one
             // never carries over.
@@ -262,7 +262,7 @@ namespace Player
         public static void CareEnd(INpcMind brain)
         {
             // Interrupting a bandage or self-care sets a wait of 4 before patching up again.
-            if (brain.CareStep == NpcCare.Bandage || brain.CareStep == NpcCare.Self) brain.PatchUpIn(4f);
+            if (brain.CareStep == NpcCare.Tend || brain.CareStep == NpcCare.Self) brain.PatchUpIn(4f);
             brain.CleanupCare();
         }
 

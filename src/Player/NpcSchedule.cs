@@ -620,7 +620,7 @@ namespace Player
             // The timer is reset before the idle check, so a busy brain is tried again two seconds
             // later rather than every frame.
             _nextTry = Time.time + 2f;
-            if (brain.Current != Core.Enums.NpcState.Idle || brain.Target != null) return;
+            if (brain.Current != NpcBrain.State.Idle || brain.Target != null) return;
 
             // Same reach as NpcSchedule's Near. Outside it, the NPC walks back to the approach
             // before trying the spot.

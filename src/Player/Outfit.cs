@@ -159,7 +159,7 @@ namespace Player
             }
 
             if (piece.bareHead
-                || (piece.material <= ArmorMaterial.Cloth
+                || (piece.material <= ArmorPiece.Kind.Cloth
                     && (piece.layer == ArmorLayer.Coif || piece.layer == ArmorLayer.Helmet)))
             {
                 return Nothing;

@@ -97,7 +97,7 @@ using UnityEngine;
         string name = Saving.Content.Bare(piece.gameObject.name);
         if (name.StartsWith("Dev")) continue; // a tester's loadout
         // This relies on the enum order: Chainmail and every material after it count as metal.
-        bool plated = piece.material >= ArmorMaterial.Chainmail;
+        bool plated = piece.material >= ArmorPiece.Kind.Mail;
         byte cloth = piece.layer == ArmorLayer.Hose ? legColour : coatColour;
 
         if (piece.TryGetComponent(out ClothingColors dyes)) {

@@ -196,5 +196,6 @@ namespace Player
         Blunt = 2,
         Arrow = 3,
         Burn = 4,
+        Pain = 5,
     }
 }

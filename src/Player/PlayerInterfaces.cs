@@ -48,7 +48,7 @@ namespace Player
         /// <summary>
         /// Each entry pairs a position with a colour.
         /// </summary>
-        List<(Vector2, Color32)> Chips { get; }
+        List<(Vector2 at, Color32 colour)> Chips { get; }
         List<ShieldTorn> Pieces { get; }
         float Left { get; }
         int Planks { get; }

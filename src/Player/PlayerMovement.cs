@@ -529,12 +529,12 @@ namespace Player
 
             if (Riding.HandsFree)
                 Riding.Rein(move, step, false);
-            else if (Player.Riding.Steer == Player.Riding.Steering.Free && !held)
+            else if (Player.Riding.Steer == Player.Riding.Steering.Reins && !held)
                 Riding.Rein(Reined(move, out bool turnOnly), step, turnOnly);
             else
                 Riding.Rein(Player.Riding.Steer == Player.Riding.Steering.Mouse && !held ? Steered(move) : move, step, false);
 
-            if (Riding.Now is Riding.Phase.Galloping or Riding.Phase.Charging)
+            if (Riding.Now is Riding.Phase.Seated or Riding.Phase.Reining)
                 ReadSaddleAttacks();
             // A roll the horse cannot take becomes a dismount.
             if (Controls.Down(Control.Roll) && !Riding.TimedRoll())

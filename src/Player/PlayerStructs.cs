@@ -54,12 +54,6 @@ namespace Player
     /// Serializable with lowercase public fields, so Unity can serialize the struct's fields.
     /// </summary>
     [Serializable]
-    public struct HitSound
-    {
-        public Core.Enums.HitMaterial material;
-        public AudioResource audio;
-    }
-
     public struct NpcSpec
     {
         public string Prefab;

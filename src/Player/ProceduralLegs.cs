@@ -5,6 +5,7 @@ using Core;
 using static Core.Enums;
 using Environment;
 using UnityEngine;
+using UnityEngine.Audio;
 using World;
 
 namespace Player
@@ -793,9 +794,10 @@ namespace Player
             // and the ground is dry.
             GroundMaterial? ground = wade ? GroundMaterial.Water : under != null ? under.material : (GroundMaterial?)null;
 
+            float mud = 0f;
             if (show)
             {
-                float mud = GroundWet.Mud(worldPos, ground);
+                mud = GroundWet.Mud(worldPos, ground);
                 if (!wade)
                 {
                     // Marshy ground off the shore counts as half mud.

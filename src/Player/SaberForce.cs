@@ -274,7 +274,7 @@ namespace Player
             c.AddKnockback(push);
             if (stun > 0f) c.Stagger(stun);
             if (guardBreak > 0f) c.BreakGuard(guardBreak);
-            DuelFidelity.Knock(c, push, guardBreak, stun);
+            DuelFidelity.Knock(c, push, guardBreak, stun, false);
         }
 
         /// <summary>How hard a shove must be for <paramref name="c"/> to travel <paramref name="distance"/> before his knockback recovery brings it back down, capped.</summary>

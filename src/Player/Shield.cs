@@ -671,7 +671,7 @@ namespace Player
             Character target = Owner.AimTarget != null ? Owner.AimTarget : Owner.FaceLock;
             Vector2 dir = Owner.GuardDirection.sqrMagnitude > 0.0001f
                 ? Owner.GuardDirection.normalized : Owner.FacingVector;
-            using (CombatRuntime.Shoving(null, Strike.Bash))
+            using (CombatRuntime.Shoving(null, Strike.Bash, null))
                 MeleeWeapon.Shove(Owner, target, dir, bashReach,
                     bashDamage, bashPoise, bashPush, bashGuardCost, WoundKind.Blunt,
                     new DamageMix(0f, 0f, 1f, 0f));

@@ -76,10 +76,10 @@ namespace Player
             int sw = 1, sh = 1;
             // Without a side, a 1×1 buffer keeps the face and texture sizes valid. Side stays null
             // and Apply skips it.
-            Color32[] side = SideWas != null ? Environment.WoodChunk.ReadRaw(SideWas, out sw, out sh) : new Color32[1];
+            Color32[] sidePixels = SideWas != null ? Environment.WoodChunk.ReadRaw(SideWas, out sw, out sh) : new Color32[1];
             Face = steel
-                ? (IShieldFace)new ShieldMetal(frontPixels, w, h, backPixels, bw, bh, side, sw, sh, () => UnityEngine.Random.value)
-                : new ShieldWood(frontPixels, w, h, backPixels, bw, bh, side, sw, sh, () => UnityEngine.Random.value,
+                ? (IShieldFace)new ShieldMetal(frontPixels, w, h, backPixels, bw, bh, sidePixels, sw, sh, () => UnityEngine.Random.value)
+                : new ShieldWood(frontPixels, w, h, backPixels, bw, bh, sidePixels, sw, sh, () => UnityEngine.Random.value,
                     edge, fromBefore);
             // Each shown buffer is sized like the drawing it fills.
             _frontShown = new Color32[w * h];
@@ -87,7 +87,7 @@ namespace Player
             _sideShown = new Color32[sw * sh];
             _frontTexture = Make(w, h, frontPixels);
             _backTexture = Make(bw, bh, backPixels);
-            _sideTexture = Make(sw, sh, side);
+            _sideTexture = Make(sw, sh, sidePixels);
             Front = Copy(_frontTexture, FrontWas);
             Back = Copy(_backTexture, BackWas);
             Side = SideWas != null ? Copy(_sideTexture, SideWas) : null;

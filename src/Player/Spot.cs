@@ -280,7 +280,7 @@ namespace Player
             _nextReturn = Time.time + 2f;
             // It waits while he is dead, already on some spot, busy or headed somewhere, on a
             // schedule, or while someone else holds the place.
-            if (!who.IsAlive || who.OnSpot || who.Current != CharacterState.Idle
+            if (!who.IsAlive || who.OnSpot || who.Current != NpcBrain.State.Idle
                 || who.Target != null || who.GetComponent<NpcSchedule>() != null || !IsFreeFor(who)) return;
             var to = Approach;
             // Beyond 0.35 he walks to the approach point. Within it, he is put on the spot from
@@ -288,7 +288,7 @@ namespace Player
             if (Vector2.Distance(who.transform.position, to) > 0.35f)
                 who.Travel(to, 0.5f);
             else
-                who.UseSpot(this, snap: false);
+                who.UseSpot(this, instant: false);
         }
 
         void OnDisable()
@@ -458,7 +458,7 @@ namespace Player
         /// Unity saves enum fields as their numbers, so inserting or reordering members here
         /// changes what saved spots hold.
         /// </summary>
-        public enum Task { Rest, Eat, Drink, WarmHands, Pray, Hammer, Chop, Sweep, Dig, Stir, Scrub, Cheer, Milk, Pour, Gather }
+        public enum Task { Rest, Eat, Drink, WarmHands, Pray, Hammer, Chop, Sweep, Dig, Stir, Scrub, Cheer, Milk, Pour, Gather, Hoe, Glean }
         /// <summary>
         /// Inserting or reordering members here likewise remaps saved values.
         /// </summary>

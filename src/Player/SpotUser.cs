@@ -688,7 +688,7 @@ namespace Player
 
             // Asleep by default. A man on a bed who has something to do is not a sleeper, and
             // doesn't get his arms folded for him.
-            if (spot.task == Spot.Task.None)
+            if (spot.task == Spot.Task.Rest)
             {
                 pose.HandL = Vector2.Lerp(pose.HandL, habited, lie);
                 pose.HandR = Vector2.Lerp(pose.HandR, handedR, lie);
@@ -779,7 +779,7 @@ namespace Player
             pose.HandR = armR;
             pose.HandWeightL = pose.HandWeightR = p;
 
-            if (spot.task != Spot.Task.None)
+            if (spot.task != Spot.Task.Rest)
                 Tasks(ref pose, facing, p);
             else
                 Settled(ref pose, facing);
@@ -910,7 +910,7 @@ namespace Player
 
             var shifting = ShiftEase() * settle;
             // A task owns the hands and head, so restlessness gives way to it.
-            if (shifting <= 0 || Spot.task != Spot.Task.None) return;
+            if (shifting <= 0 || Spot.task != Spot.Task.Rest) return;
 
             switch (_shift)
             {
@@ -983,7 +983,7 @@ namespace Player
 
             var spot = Spot;
 
-            if (spot.task == Spot.Task.None)
+            if (spot.task == Spot.Task.Rest)
             {
                 ToolAlong(Vector2.zero, Vector2.up, false);
                 return;

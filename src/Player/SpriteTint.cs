@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Player.UI.Pixel;
+using UI.Pixel;
 using UnityEngine;
 
 namespace Player

@@ -144,7 +144,7 @@ namespace Player
 
             if (weapon == null || part == null || part.Renderer == null || part.Box == null
                 || damagable == null || weapon.player == null || weapon.IsStuck || weapon.KeenBite <= 0f
-                || damagable.material != Damagable.Material.Flesh)
+                || damagable.material != Core.Enums.HitMaterial.Flesh)
                 return false;
 
             var strike = weapon.Current;
@@ -601,7 +601,7 @@ namespace Player
         // wielder's hands.
         void Rod(float dt, ref Vector2 position, ref float angle)
         {
-            var at = _anchor.TransformPoint(_stuckLocal);
+            Vector2 at = _anchor.TransformPoint(_stuckLocal);
 
             // The stuck point leans toward the hands by up to 0.075 with stretch, and is then kept
             // within 0.08 of the wound.

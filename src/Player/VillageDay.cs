@@ -209,7 +209,7 @@ namespace Player
                 default:
                     // Field moves and activates his field spot and asks the nav grid for the
                     // ground even when the weighted draw then picks something else.
-                    if (!wet && Field(v, roll, out Choice field)) options.Add((field, home.Trade == VillageBook.Trade.Yeoman ? 3.0f : 2.5f));
+                    if (!wet && Field(v, roll, out Choice field)) options.Add((field, home.Trade == VillageBook.Trade.Farmer ? 3.0f : 2.5f));
                     // A cottar without threshing of his own is sent to another farm's barn.
                     VillageBook.Place barn = Of(home.Thresh, v.Rank) ?? Hired(v);
                     Add(options, barn, "threshing", wet ? 4.0f : 1.5f);

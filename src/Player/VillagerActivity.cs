@@ -41,7 +41,7 @@ namespace Player
             if (_stale || _choice == null)
             {
                 _stint = 0; _last = null;
-                _choice = VillageDay.Pick(_who, _part, _stint);
+                _choice = VillageDay.Pick(_who, _part, _stint, _last);
                 _stale = false;
             }
             return _choice.At;
@@ -52,7 +52,7 @@ namespace Player
             var brain = schedule.Brain;
             var c = _choice;
             if (c == null) return;
-            brain.SetPatrol(null);
+            brain.SetPatrol((Vector2[])null);
             brain.SetHome(c.At);
             brain.wanderRadius = c.Kind == VillageDay.Choice.How.Wander ? c.Radius : 0f;
             _waiting = -1f;

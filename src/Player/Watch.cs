@@ -179,7 +179,7 @@ namespace Player
                 for (float d = 0.5f; d <= reach; d += 0.5f)
                 {
                     var at2 = at + way * d;
-                    if (Core.NavGrid.At(at2) == Nav.Cover.Solid) break;    // a wall's between her and what's behind it
+                    if (Core.NavGrid.At(at2) == Core.NavGrid.Solid) break;    // a wall's between her and what's behind it
                     Seen.Add(CellOf(at2));
                 }
             }

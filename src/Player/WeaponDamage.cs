@@ -986,7 +986,7 @@ namespace Player
             MeleeWeapon.FinishLanded(combo, victim, HitDirection(other));
             OpenUp(part, damagable, scale);
             if (Flight == null && !IsThrown && _weapon is MeleeWeapon lodged)
-                StuckBlade.TryLodge(lodged, part, damagable, DamageToDeal() * scale);
+                StuckBlade.TryLodge(lodged, part, damagable, DamageToDeal() * scale, false);
             if (Master) MasterLanded(victim, attacker);
             if (_weapon is MeleeWeapon setter && !IsThrown)
             {
@@ -2179,7 +2179,7 @@ namespace Player
 
         private void PlayHitSound(HitMaterial material, Damagable struck = null, bool shield = false)
         {
-            Noise.Make(transform.position, 9f, struck != null || shield ? NoiseKind.Clash : NoiseKind.Hit,
+            Noise.Make(transform.position, 9f, struck != null || shield ? NoiseKind.Clash : NoiseKind.Impact,
                 _weapon != null ? _weapon.player : null);
             // A saber's own sound replaces the rest.
             if (_weapon != null && Lightsaber.Struck(_weapon, transform.position, material,

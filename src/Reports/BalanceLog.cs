@@ -138,7 +138,7 @@ namespace Reports
         {
             var inventory = CharacterInventory.Of(c);
             var held = inventory != null && inventory.CurrentWeaponHeld != null
-                ? inventory.CurrentWeaponHeld : ProceduralWeapon.Wielded(c);
+                ? inventory.CurrentWeaponHeld.Weapon : ProceduralWeapon.Wielded(c);
             // Falls back to the procedural weapon, and to "Unarmed" when there is neither.
             return held != null ? KeyOf(held) : "Unarmed";
         }

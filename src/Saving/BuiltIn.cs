@@ -292,7 +292,7 @@ namespace Saving
             for (int i = 0; i < rack.slots.Length; i++)
             {
                 // Empty slots keep their null, so each list index still matches its slot index.
-                list.Add(SaveWorld.Ref(rack.WeaponAt(i)) ?? JValue.CreateNull());
+                list.Add((JToken)SaveWorld.Ref(rack.WeaponAt(i)) ?? JValue.CreateNull());
             }
             return list;
         }

@@ -542,9 +542,9 @@ namespace Saving
             if (BornId.TryGetValue(thing, out var at))
             {
                 bool keepByContent = Refs == RefMode.Content;
-                // When the ledger answers default(Ask), the thing is kept by its born identity.
+                // When the ledger answers default(RefKind), the thing is kept by its born identity.
                 // Any other answer falls through to the catalogue id.
-                if (Taken.Name(at, content, keepByContent) == default(TakenLedger.Ask))
+                if (Taken.Name(at, content, keepByContent) == default(TakenLedger.RefKind))
                 {
                     // The warning fires only when the catalogue lacks the thing and either content
                     // mode is on or the ledger holds it.

@@ -390,7 +390,7 @@ namespace Saving
             var item = Content.Item(InkId);
             var inv = Player.CharacterInventory.Instance;
             // Only ink that was actually removed is refunded below.
-            bool took = item != null && inv != null && inv.RemoveItem(item).success;
+            bool took = item != null && inv != null && inv.RemoveItem(item).Item1;
             var saved = Save(over, ManualKind, out error);
             if (saved == null && took) inv.AddItem(item, 1);
             return saved;

@@ -152,7 +152,7 @@ namespace Showcase
             while (Time.realtimeSinceStartup < until || (Environment.BuildQueue.Busy && Time.realtimeSinceStartup < most))
             {
                 if (cam != null) cam.Hold(at, size);
-                Photo.HideOverlays(_hidden);
+                Photo.HideOverlays(_hidden, null);
                 yield return null;
             }
         }
@@ -162,7 +162,7 @@ namespace Showcase
             var cam = Camera.CameraMovement.Active;
             if (shot.freeze) Core.TimeScale.Set(0f, "AutoCapture");
             cam.Hold(at, size);
-            Photo.HideOverlays(_hidden);
+            Photo.HideOverlays(_hidden, null);
             // One clean frame with the overlays hidden first, then the grab.
             yield return null;
             yield return new WaitForEndOfFrame();
@@ -187,7 +187,7 @@ namespace Showcase
                 Pose(shot, t, out var at, out var size);
                 LoopClock.At(i / (float)shot.fps);
                 cam.Hold(at, size);
-                if (i % 15 == 0) Photo.HideOverlays(_hidden);
+                if (i % 15 == 0) Photo.HideOverlays(_hidden, null);
                 yield return new WaitForEndOfFrame();
                 Grab(shot, out w, out h);
                 // Once, halfway: a still from the clip.

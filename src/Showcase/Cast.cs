@@ -90,7 +90,7 @@ namespace Showcase
             var hands = Body.GetComponentInChildren<CharacterInventory>(true);
             if (hands != null)
             {
-                if (held != null) { hands.EquipDirect(held, instant: true); }
+                if (held != null) { hands.EquipDirect(held, inHand: true); }
                 if (offHand != null) { hands.EquipOffHand(offHand); }
             }
 

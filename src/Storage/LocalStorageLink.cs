@@ -85,7 +85,7 @@ namespace Storage
 
             var results = new List<StoreResult>();
             int moved = from == StoreSide.Box
-                ? StoreTransfer.All(_box, Bag, Catalog, _actor, side: StoreSide.Box, results: results)
+                ? StoreTransfer.All(_box, Bag, Catalog, _actor, which: null, into: results, fromSide: StoreSide.Box)
                 : StoreTransfer.All(Bag, _box, Catalog, _actor, StoreTransfer.StoredByAll, results, StoreSide.Bag);
 
             List<StoreResult> theirs = null;

@@ -145,11 +145,11 @@ namespace Storage
             var s = b.Screen;
             var r = b.ChipRect(side, which);
             // Only the take-all chip can go dead; the rest are always live.
-            var live = which != StorageScreen.TakeAll || s.ChipLive(side);
+            var live = which != StorageScreen.ChipAll || s.ChipLive(side);
             // A dead chip never shows focus or hover.
             var here = live && s.Side == side && s.Index == which;
             var over = live && b.Hover.Side == side && b.Hover.Index == which;
-            var steal = side == StoreSide.Box && which == StorageScreen.TakeAll && s.StealingAll;
+            var steal = side == StoreSide.Box && which == StorageScreen.ChipAll && s.StealingAll;
             var ink = here ? Rubric : over ? InkSoft : InkFaint;
 
             p.Slab(r.x, r.y, r.width, r.height, here ? Shade : (live ? PixelUI.PaperLight : PixelUI.Paper));
@@ -161,7 +161,7 @@ namespace Storage
             Level(p, text, PixelArt.Body, r.x + (r.width - PixelText.Width(text, PixelArt.Body)) / 2, at,
                 !live ? InkFaint : steal ? Bad : here ? Rubric : Ink);
             // Only the box's take-all chip shows the steal-all hold.
-            if (b.StealFill > 0f && b.StealingAll && side == StoreSide.Box && which == StorageScreen.TakeAll)
+            if (b.StealFill > 0f && b.StealingAll && side == StoreSide.Box && which == StorageScreen.ChipAll)
                 Ring(p, r, b.StealFill, Bad);
         }
 
@@ -592,8 +592,8 @@ namespace Storage
         {
             switch (s.Index)
             {
-                case StorageScreen.Relock: return "Lock it again with your key.";
-                case StorageScreen.TakeAll: return side == StoreSide.Box ? "Take everything out of it."
+                case StorageScreen.ChipLock: return "Lock it again with your key.";
+                case StorageScreen.ChipAll: return side == StoreSide.Box ? "Take everything out of it."
                                                                         : "Put away everything but your keys.";
                 default: return SideWordsOf(s, side);
             }
@@ -665,8 +665,8 @@ namespace Storage
                     line = KeyName(label);
             }
             // Highlighted only while the box cursor is on UnlockIt.
-            LockButton(p, b, 0, line, s.CanUnlock, s.Side == StoreSide.Box && s.Index == StorageScreen.UnlockIt);
-            LockButton(p, b, 1, s.CanPick ? "Pick the lock" : "There is no lock to pick", s.CanPick, s.Side == StoreSide.Box && s.Index == StorageScreen.PickIt);
+            LockButton(p, b, 0, line, s.CanUnlock, s.Side == StoreSide.Box && s.Index == StorageScreen.Unlock);
+            LockButton(p, b, 1, s.CanPick ? "Pick the lock" : "There is no lock to pick", s.CanPick, s.Side == StoreSide.Box && s.Index == StorageScreen.Pick);
 
             // The warning about the watch shows only on someone else's box.
             if (s.Link.Whose == Ownership.Theirs)
@@ -679,7 +679,7 @@ namespace Storage
         static void LockButton(PixelPaint p, StorageBoard b, int which, string label, bool enabled, bool lit)
         {
             var r = StorageLayout.LockButton(which);
-            var over = b.Hover.Side == StoreSide.Box && b.Hover.Index == (which == 0 ? StorageScreen.UnlockIt : StorageScreen.PickIt);
+            var over = b.Hover.Side == StoreSide.Box && b.Hover.Index == (which == 0 ? StorageScreen.Unlock : StorageScreen.Pick);
             if (lit)
             {
                 p.Fill(r.x, r.y, r.width, r.height, Shade);
@@ -991,7 +991,7 @@ namespace Storage
             // On a chip, only the box's take-all counts as stealing, and only while a steal-all is
             // in force.
             var steal = s.Index >= 0 ? s.Stealing(s.Side, s.Index)
-                                     : s.Side == StoreSide.Box && s.Index == StorageScreen.TakeAll && s.StealingAll;
+                                     : s.Side == StoreSide.Box && s.Index == StorageScreen.ChipAll && s.StealingAll;
             var main = MainWords(s, steal);
             // A steal-all hold fills only the take-all lines; every other hold fills the move
             // lines.
@@ -1081,7 +1081,7 @@ namespace Storage
                     else if (s.Index < 0)
                     {
                         hints.Add(new HintLine(click, main, StorageBoard.Hint.Move, 1, fill, warn: steal,
-                                               dim: s.Index == StorageScreen.TakeAll && !s.ChipLive(s.Side)));
+                                               dim: s.Index == StorageScreen.ChipAll && !s.ChipLive(s.Side)));
                     }
                 }
                 else
@@ -1203,11 +1203,11 @@ namespace Storage
         static string MainWords(StorageScreen s, bool steal)
         {
             // On a locked box, picking or unlocking is the only main action.
-            if (s.Locked && s.Side == StoreSide.Box) return s.Index == StorageScreen.PickIt ? "Pick the lock" : "Unlock";
+            if (s.Locked && s.Side == StoreSide.Box) return s.Index == StorageScreen.Pick ? "Pick the lock" : "Unlock";
             switch (s.Index)
             {
-                case StorageScreen.Relock: return "Lock";
-                case StorageScreen.TakeAll: return s.Side == StoreSide.Box ? (steal ? "Hold: steal all" : "Take all") : "Store all";
+                case StorageScreen.ChipLock: return "Lock";
+                case StorageScreen.ChipAll: return s.Side == StoreSide.Box ? (steal ? "Hold: steal all" : "Take all") : "Store all";
             }
             return steal ? "Hold: steal" : Across(s, s.Side);
         }

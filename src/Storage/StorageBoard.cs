@@ -66,7 +66,7 @@ namespace Storage
         public float AboutFor => Clock - _aboutSince;
 
         /// <summary>What is under the mouse, and where; nothing while the pad drives.</summary>
-        public (StoreSide side, int index) Hover { get; private set; } = (default, int.MinValue);
+        public (StoreSide Side, int Index) Hover { get; private set; } = (default, int.MinValue);
         private Vector2Int _mouse = new Vector2Int(-1, -1);
 
         private MenuInput.Device _lastDevice;

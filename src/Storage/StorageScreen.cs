@@ -22,6 +22,12 @@ namespace Storage
         public const int Unlock = -3;
         public const int Pick = -4;
 
+        /// <summary>The picker's buttons, by their place on the card (see StorageLayout.PickerButton).</summary>
+        public static class Mode
+        {
+            public const int Down = 0, Up = 1, One = 2, Half = 3, All = 4, Move = 5, Close = 6;
+        }
+
         public readonly IStorageLink Link;
         public readonly KeyNames Keys;
         public readonly ITradeLink Trade;

@@ -204,7 +204,7 @@ namespace Story
                 float waited = 0f;
                 // Capped at 5 seconds, so an unreachable target cannot hold control forever.
                 while (!player.ScriptArrived && waited < 5f) { yield return null; waited += Time.deltaTime; }
-                player.ReleaseScriptControl(face: false);
+                player.ReleaseScriptControl();
             }
             else
             {
@@ -216,7 +216,7 @@ namespace Story
                 // Ends early if the player dies or is destroyed.
                 while (waited < holdAfterShove && player != null && player.IsAlive)
                 { yield return null; waited += Time.deltaTime; }
-                if (player != null) player.ReleaseScriptControl(face: false);
+                if (player != null) player.ReleaseScriptControl();
             }
 
             _busy = false;
@@ -317,7 +317,7 @@ namespace Story
         {
             // Control taken by this zone is handed back. Counters and trail are reset, since
             // enter/exit events are not heard while disabled.
-            if (_holding != null) _holding.ReleaseScriptControl(face: false);
+            if (_holding != null) _holding.ReleaseScriptControl();
             _holding = null;
             _busy = false;
             _inside = 0;

@@ -52,7 +52,7 @@ namespace Story
             rig.SetFocus(point, followSpeed);
             // The skip entry is registered before the snap, so a skip from here on still hands the
             // camera back.
-            ctx.OnCancel("camera focus", delegate { StoryCamera.Release(); });
+            ctx.OnCancel("camera focus", delegate { StoryCamera.Release(false); });
             // Only a cut snaps. Otherwise the camera eases from its current spot onto the point.
             if (!fromCurrentView) rig.Snap();
 
@@ -90,7 +90,7 @@ namespace Story
             // releases the camera.
             if (returnToPlayer)
             {
-                StoryCamera.Release();
+                StoryCamera.Release(false);
                 ctx.ClearOnCancel("camera focus");
             }
         }

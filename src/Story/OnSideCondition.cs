@@ -25,7 +25,7 @@ namespace Story
         public override bool Check()
         {
             // The player is looked at directly, not through Character.All and the filter.
-            if (who.who == CharacterWho.Player)
+            if (who.who == CharacterFilter.Who.Player)
                 return StoryTargets.Player != null
                     && string.Equals(StoryTargets.Player.sideId ?? "", side,
                                      StringComparison.OrdinalIgnoreCase);

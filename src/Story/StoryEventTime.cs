@@ -439,8 +439,8 @@ namespace Story
                 channel,
                 set,
                 song != null ? song : (UnityEngine.Object)track,
-                silence: false,
-                moodGiven: mooded,
+                silent: false,
+                fixMood: mooded,
                 mood: mooded ? (MusicMood)(mood - 1) : MusicMood.Explore,
                 priority: priority,
                 fade: fade);
@@ -495,7 +495,7 @@ namespace Story
             {
                 return;
             }
-            director.Play(channel, null, null, silence: true, moodGiven: false, mood: MusicMood.Explore,
+            director.Play(channel, null, null, silent: true, fixMood: false, mood: MusicMood.Explore,
                 priority, fade);
             if (forSeconds > 0f)
             {

@@ -69,7 +69,7 @@ namespace Testing
 
             // Dress the loadout the screen opens with, so the figure carries colours and gear rather than the
             // untouched defaults.
-            Progression.Heard(Progression.XpFor(25) + 400);
+            Progression.Heard(Progression.XpFor(25) + 400, false);
             Loadout kit = Loadouts.Saved[0];
             kit.Name = "Woad and gold";
             // These names must match BrawlKit entries exactly, since IndexOf gives -1 for anything
@@ -559,7 +559,7 @@ namespace Testing
                 reading.Health = health;
                 reading.HealthMax = 100;
                 reading.Cuts = cuts;
-                bar.Step(dt, in reading);
+                bar.Step(dt, reading);
                 PixelPaint part = bar.Paint();
                 // This leaves 4 pixels of margin left and right, and 2 above and below.
                 PixelPaint fit = new PixelPaint(part.W + 8, part.H + 4);

@@ -483,7 +483,7 @@ namespace Testing {
                 p.Frame(_start.x, _start.y, _start.width, _start.height, MapInk.InkLight);
                 PixelText.Draw(p, go, PixelArt.Caps, _start.x + 8, _start.y + 3, MapInk.InkLight);
             }
-            var startKeyW = pad ? PauseArt.GlyphWidth(Glyph.North) : PauseArt.KeyCapWidth("Tab");
+            var startKeyW = pad ? PauseArt.GlyphWidth(Glyph.North, false) : PauseArt.KeyCapWidth("Tab");
             if (pad) {
                 PauseArt.PadGlyph(p, _start.x - startKeyW - 4, _start.y + 1, Glyph.North, false, ps, false, false);
             } else {

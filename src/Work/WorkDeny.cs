@@ -788,6 +788,8 @@ namespace Work
         /// <see cref="WorkDeny"/> word; the second value is the line to say.</summary>
         void Finish(uint ticket, float elapsed, System.Action<string, string> done);
         void Cancel();
+        /// <summary>Read what can be done there again.</summary>
+        void Refresh();
     }
 
     /// <summary>What one step of a job decided.</summary>

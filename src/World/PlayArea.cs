@@ -133,7 +133,7 @@ namespace World
             // keep the edges straight.
             foreach (Vector2 c in new[] { new Vector2(-h.x, -h.y), new Vector2(h.x, -h.y), new Vector2(h.x, h.y), new Vector2(-h.x, h.y) })
                 s.Add(k(c), TangentMode.Linear);
-            sc.Closed = true;
+            s.Closed = true;
             PlayArea a = go.AddComponent<PlayArea>();
             // Activating runs OnEnable, which reads the finished rectangle.
             go.SetActive(true);

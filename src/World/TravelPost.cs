@@ -166,7 +166,7 @@ namespace World
             {
                 // Beside where he stands.
                 NavGrid.Place(Stand + horseAt, Clear, out var at);
-                _horse = RandomHorse.Make(horsePrefab, at);
+                _horse = RandomHorse.Make(horsePrefab, at, 0.6f, null);
             }
         }
 

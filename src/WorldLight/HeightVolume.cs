@@ -39,7 +39,14 @@ namespace WorldLight
             Dome,
 
             [Tooltip("One slope, low at the front and high at the back.")]
-            Shed
+            Shed,
+
+            [Tooltip("No roof: the walls stand open at the top.")]
+            None,
+
+            Gabled,
+
+            Crossed
         }
 
         /// <summary>How a SeenAt caller came through: past the ground, down onto the top, or into the side wall.</summary>
@@ -2260,7 +2267,15 @@ namespace WorldLight
                 Glass,
 
                 [Tooltip("Iron bars.")]
-                Bars
+                Bars,
+
+                Gate,
+
+                Grilled,
+
+                Loop,
+
+                WolfLoop
             }
 
             public enum Frame

@@ -475,7 +475,7 @@ namespace WorldLight
             bool kept = volume.baseHeight > 0.01f || volume.ignoredByHits;
             // A self-shadowing plain volume with no extra traits gets KeepsNothing instead of an
             // index.
-            if (volume.selfShadow && volume.seenAs == HeightVolume.SeenAs.Volume && !kept
+            if (volume.selfShadow && volume.seenAs == HeightVolume.SeenAs.Shape && !kept
                 && !volume.shadesFrontOnly && !volume.HasPlan && !volume.OnBody) return KeepsNothing;
             // The low bits hold index + 1 masked by IndexMask, so 0 means no volume. Trait bits
             // occupy 25 to 31.

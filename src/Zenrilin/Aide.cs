@@ -123,7 +123,7 @@ namespace Zenrilin
             {
                 // Keys arrive as 1 to 5 and the bag counts them 0 to 4.
                 var at = bag.SlotForKey(p.WeaponKey - 1);
-                if (at >= 0 && bag.InSlot(at) != null) bag.DrawSlot(at, half: false);
+                if (at >= 0 && bag.InSlot(at) != null) bag.DrawSlot(at, offHand: false);
                 return;
             }
             if (p.Cycle == 3)
@@ -141,7 +141,7 @@ namespace Zenrilin
             if (mounted) return;
 
             if (p.DropWeapon && bag.CurrentWeaponHeld != null) { bag.DropMain(); return; }
-            if (p.DropItem) { bag.DropItem(1, afterMe: true); return; }
+            if (p.DropItem) { bag.DropItem(1, physically: true); return; }
             if (p.UseItem) { bag.UseSelected(); return; }
             if (p.ItemStep > 0) bag.SelectNext();
             else if (p.ItemStep < 0) bag.SelectPrev();
@@ -165,7 +165,7 @@ namespace Zenrilin
                 // 4.
                 var key = ((from + k * way) % n + n) % n;
                 var at = bag.SlotForKey(key);
-                if (at >= 0 && bag.InSlot(at) != null) { bag.DrawSlot(at, half: false); return; }
+                if (at >= 0 && bag.InSlot(at) != null) { bag.DrawSlot(at, offHand: false); return; }
             }
         }
 

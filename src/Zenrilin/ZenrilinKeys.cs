@@ -50,7 +50,7 @@ namespace Zenrilin
             // Weapons by key, like everyone else's: a body carries its own slot keys, not a meaning
             // for the same digit.
             for (var k = 0; k < 5; k++)
-                if (Down(Control.WeaponOne + k)) none.WeaponKey = (byte)(k + 1);
+                if (Down(Control.Weapon1 + k)) none.WeaponKey = (byte)(k + 1);
             // One cycle word a read: Next beats Previous, which beats Holster. The codes 1, 2 and
             // 3 are the ones ZenrilinActs.Inventory reads.
             none.Cycle = Down(Control.NextWeapon) ? (byte)1

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Zenrilin.Core;
-using Zenrilin.Environment;
-using Zenrilin.World;
+using Core;
+using Environment;
+using World;
 
 namespace Zenrilin
 {

@@ -805,7 +805,7 @@ namespace Zenrilin
         {
             TargetRef target2 = Net.Items.InteractNet.TargetOf(target);
             // Nothing that can be targeted: said here, not sent to fail on the server.
-            if (target2.Tag == TargetTag.None)
+            if (target2.Tag == RefTag.None)
             {
                 Tell("Only your own body can do that.");
                 return;

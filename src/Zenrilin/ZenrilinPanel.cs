@@ -1314,7 +1314,7 @@ public sealed class ZenrilinPanel
 
 		foreach (var (key, verb) in hints)
 		{
-			x += PauseArt.KeyCap(p, x, y, key) + 3;
+			x += PauseArt.KeyCap(p, x, y, key, false) + 3;
 
 			PixelText.Draw(p, verb, PixelArt.Body, x, y + 2, Pale, shadow: Shadow);
 

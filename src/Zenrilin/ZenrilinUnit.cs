@@ -66,7 +66,7 @@ namespace Zenrilin
 				post.At = px;
 				post.Range = plan.Leash;
 			}
-			_brain.SetPatrol(null);
+			_brain.SetPatrol((Transform[])null);
 			if (plan.Facing.sqrMagnitude > 0.01f) _brain.SetIdleFacing(plan.Facing);
 			if (order == ZenrilinOrder.Move) _brain.Calm();
 			if (plan.Walk) _brain.Travel(plan.To, plan.Speed);

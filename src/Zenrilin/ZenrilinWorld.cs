@@ -769,8 +769,8 @@ namespace Zenrilin
                     var go = Herd("Zenrilin " + beast, at);
                     var herd = go.AddComponent<GrazerFlock>();
                     herd.goats = beast == "goats";
-                    herd.cattle = beast == "cattle" ? GrazerFlock.Herd.Brindle
-                        : beast == "greycattle" ? GrazerFlock.Herd.Grey : GrazerFlock.Herd.No;
+                    herd.cattle = beast == "cattle" ? GrazerFlock.Herd.Village
+                        : beast == "greycattle" ? GrazerFlock.Herd.Grey : GrazerFlock.Herd.None;
                     // Cattle come with 4 cows, sheep and goats with 8 ewes or does.
                     herd.females = beast == "cattle" || beast == "greycattle" ? 4 : 8;
                     herd.males = 1;
@@ -787,8 +787,8 @@ namespace Zenrilin
                 {
                     var go = Herd("Zenrilin " + beast, at);
                     var herd = go.AddComponent<FowlFlock>();
-                    herd.birds = beast == "ducks" ? FowlFlock.Birds.Duck
-                        : beast == "geese" ? FowlFlock.Birds.Goose : FowlFlock.Birds.Chicken;
+                    herd.birds = beast == "ducks" ? FowlFlock.Birds.Ducks
+                        : beast == "geese" ? FowlFlock.Birds.Geese : FowlFlock.Birds.Chickens;
                     herd.females = 6;
                     herd.males = 1;
                     herd.roam = 5f;

@@ -6,16 +6,12 @@ namespace Unity.Collections
         Invalid = 0,
         None = 1,
         Temp = 2,
-        TempJob = 3,
         Persistent = 4,
-        AudioKernel = 5,
-        Domain = 6,
-        FirstUserIndex = 64
+        Domain = 6
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory = 0,
         ClearMemory = 1
     }
 }

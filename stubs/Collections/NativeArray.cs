@@ -90,14 +90,6 @@ namespace Unity.Collections
 
         public void CopyTo(NativeArray<T> array) => Copy(this, array);
 
-        public NativeArray<T> GetSubArray(int start, int length) => new NativeArray<T>(_memory.Slice(start, length));
-
-        /// <summary>The same memory read as another type of value; the byte length has to divide evenly.</summary>
-        public NativeArray<U> Reinterpret<U>() where U : struct
-        {
-            return NativeArrayViews.Of<T, U>(_memory);
-        }
-
         public static void Copy(NativeArray<T> src, NativeArray<T> dst) => Copy(src.AsReadOnlySpan(), dst.AsSpan());
 
         public static void Copy(T[] src, NativeArray<T> dst) => Copy(src, dst.AsSpan());

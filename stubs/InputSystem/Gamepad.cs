@@ -71,14 +71,6 @@ namespace UnityEngine.InputSystem
 
         public DpadControl dpad { get; }
 
-        public void SetMotorSpeeds(float lowFrequency, float highFrequency)
-        {
-        }
-
-        public void ResetHaptics()
-        {
-        }
-
         internal override void MakeCurrent()
         {
             current = this;

@@ -78,11 +78,7 @@ namespace UnityEngine.InputSystem
         Disconnected,
         Reconnected,
         Enabled,
-        Disabled,
-        UsageChanged,
-        ConfigurationChanged,
-        SoftReset,
-        HardReset
+        Disabled
     }
 
     /// <summary>A joystick that is not a gamepad; there is none unless a test adds one.</summary>

@@ -56,18 +56,6 @@ namespace UnityEngine.InputSystem
             onDeviceChange?.Invoke(device, InputDeviceChange.Added);
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !_devices.Remove(device))
-            {
-                return;
-            }
-            device.added = false;
-            device.Clear();
-            device.Removed();
-            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
-        }
-
         public static void DisableDevice(InputDevice device, bool keepSendingEvents = false)
         {
             if (device == null || !device.enabled)
@@ -125,8 +113,7 @@ namespace UnityEngine.InputSystem
         public enum BackgroundBehavior
         {
             ResetAndDisableNonBackgroundDevices,
-            ResetAndDisableAllDevices,
-            IgnoreFocus
+            ResetAndDisableAllDevices
         }
 
         /// <summary>Held as set: the stand-in window never loses focus.</summary>

@@ -6,7 +6,6 @@ namespace Unity.Mathematics
     public static class math
     {
         public const float PI = MathF.PI;
-        public const float EPSILON = 1.1920929e-7f;
 
         public static float sqrt(float x) => MathF.Sqrt(x);
         public static float4 sqrt(float4 x) => new float4(MathF.Sqrt(x.x), MathF.Sqrt(x.y), MathF.Sqrt(x.z), MathF.Sqrt(x.w));
@@ -70,11 +69,6 @@ namespace Unity.Mathematics
         {
             float4 v = q.value;
             return new quaternion(v * (1f / MathF.Sqrt(dot(v, v))));
-        }
-
-        public static quaternion conjugate(quaternion q)
-        {
-            return new quaternion(-q.value.x, -q.value.y, -q.value.z, q.value.w);
         }
 
         public static quaternion inverse(quaternion q)

@@ -13,11 +13,6 @@ namespace Unity.Netcode
             _cursor = new Cursor { Bytes = bytes, Start = offset, Length = length };
         }
 
-        public bool IsInitialized
-        {
-            get { return _cursor != null && !_cursor.Disposed; }
-        }
-
         public int Length
         {
             get { return _cursor == null ? 0 : _cursor.Length; }

@@ -25,11 +25,6 @@ namespace Unity.Netcode
             };
         }
 
-        public bool IsInitialized
-        {
-            get { return _buffer != null && !_buffer.Disposed; }
-        }
-
         /// <summary>The furthest byte written so far.</summary>
         public int Length
         {

@@ -100,12 +100,6 @@ namespace Unity.Netcode
 
         public ulong LocalClientId { get; private set; }
 
-        /// <summary>The admitted clients, on a server (a host's own client 0 among them); empty elsewhere.</summary>
-        public IReadOnlyList<ulong> ConnectedClientsIds
-        {
-            get { return IsServer ? _clients.ToArray() : Array.Empty<ulong>(); }
-        }
-
         /// <summary>The server's word when this client was refused or disconnected, else empty.</summary>
         public string DisconnectReason { get; private set; } = string.Empty;
 

@@ -36,12 +36,6 @@ namespace Unity.Services.Authentication
 
         public bool IsSignedIn { get; private set; }
 
-        /// <summary>The signed-in player's id (the same one for the whole process), else null.</summary>
-        public string PlayerId
-        {
-            get { return IsSignedIn ? _playerId : null; }
-        }
-
         /// <summary>Needs the services initialised, as the real one does; signing in again changes nothing.</summary>
         public async Task SignInAnonymouslyAsync()
         {

@@ -26,16 +26,6 @@ namespace UnityEngine.Splines
         {
         }
 
-        public float3 Tangent0
-        {
-            get { return P1 - P0; }
-        }
-
-        public float3 Tangent1
-        {
-            get { return P2 - P3; }
-        }
-
         /// <summary>The same curve with each control point moved by the transform's matrix (an affine map keeps a Bézier a Bézier).</summary>
         internal BezierCurve Transformed(Transform transform)
         {
@@ -71,12 +61,6 @@ namespace UnityEngine.Splines
             t = math.clamp(t, 0f, 1f);
             float u = 1f - t;
             return 3f * u * u * (curve.P1 - curve.P0) + 6f * u * t * (curve.P2 - curve.P1) + 3f * t * t * (curve.P3 - curve.P2);
-        }
-
-        public static float3 EvaluateAcceleration(BezierCurve curve, float t)
-        {
-            t = math.clamp(t, 0f, 1f);
-            return 6f * (1f - t) * (curve.P2 - 2f * curve.P1 + curve.P0) + 6f * t * (curve.P3 - 2f * curve.P2 + curve.P1);
         }
 
         /// <summary>The length of the polyline through resolution + 1 evenly spaced points of t.</summary>

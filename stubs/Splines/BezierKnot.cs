@@ -87,8 +87,7 @@ namespace UnityEngine.Splines
         ClosedModified,
         KnotModified,
         KnotInserted,
-        KnotRemoved,
-        KnotReordered
+        KnotRemoved
     }
 
     /// <summary>What a spline position counts: distance along it, a 0..1 share of its length, or knots (1.5 is halfway from knot 1 to knot 2).</summary>

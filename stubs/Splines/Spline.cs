@@ -242,17 +242,6 @@ namespace UnityEngine.Splines
             Raise(index, SplineModification.KnotModified);
         }
 
-        public float GetAutoSmoothTension(int index) => Meta(index).Tension;
-
-        public void SetAutoSmoothTension(int index, float tension)
-        {
-            MetaData meta = Meta(index);
-            meta.Tension = tension;
-            m_MetaData[index] = meta;
-            Recompute();
-            Raise(index, SplineModification.KnotModified);
-        }
-
         private void InsertNoNotify(int index, BezierKnot knot, TangentMode mode, float tension)
         {
             EnsureMeta();
@@ -572,12 +561,6 @@ namespace UnityEngine.Splines
                 m_FloatData[key] = data;
             }
             return data;
-        }
-
-        public bool TryGetFloatData(string key, out SplineData<float> data)
-        {
-            data = null;
-            return m_FloatData != null && m_FloatData.TryGetValue(key, out data);
         }
 
         public bool RemoveFloatData(string key) => m_FloatData != null && m_FloatData.Remove(key);

@@ -91,11 +91,6 @@ namespace UnityEngine.Splines
             return true;
         }
 
-        public bool RemoveSpline(Spline spline)
-        {
-            return RemoveSplineAt(Array.IndexOf(Splines as Spline[] ?? m_Splines, spline));
-        }
-
         // ---------------------------------------------------------------- in world space
 
         public float3 EvaluatePosition(float t) => EvaluatePosition(0, t);

@@ -59,12 +59,6 @@ namespace UnityEngine.Splines
             set { m_IndexUnit = value; }
         }
 
-        public T DefaultValue
-        {
-            get { return m_DefaultValue; }
-            set { m_DefaultValue = value; }
-        }
-
         public int Count
         {
             get { return m_DataPoints.Count; }

@@ -169,29 +169,6 @@ namespace UnityEngine.Splines
             return spline == null ? 0f : spline.GetLength();
         }
 
-        /// <summary>Turns t from one unit of place along the spline into another.</summary>
-        public static float ConvertIndexUnit<T>(this T spline, float t, PathIndexUnit fromPathUnit, PathIndexUnit targetPathUnit) where T : ISpline
-        {
-            if (fromPathUnit == targetPathUnit || spline == null)
-            {
-                return t;
-            }
-            float normalized = ToNormalized(spline, t, fromPathUnit);
-            switch (targetPathUnit)
-            {
-                case PathIndexUnit.Distance:
-                    return normalized * spline.GetLength();
-                case PathIndexUnit.Knot:
-                    if (!Locate(spline, normalized, out int curve, out float curveT))
-                    {
-                        return 0f;
-                    }
-                    return curve + curveT;
-                default:
-                    return normalized;
-            }
-        }
-
         public static Spline AddSpline(this ISplineContainer container)
         {
             var spline = new Spline();
@@ -262,27 +239,6 @@ namespace UnityEngine.Splines
         {
             CurveUtility.Split(curve, t, out BezierCurve left, out _);
             return left;
-        }
-
-        private static float ToNormalized<T>(T spline, float t, PathIndexUnit unit) where T : ISpline
-        {
-            switch (unit)
-            {
-                case PathIndexUnit.Distance:
-                    float length = spline.GetLength();
-                    return length > 0f ? t / length : 0f;
-                case PathIndexUnit.Knot:
-                    int curves = GetCurveCount(spline);
-                    if (curves == 0)
-                    {
-                        return 0f;
-                    }
-                    int curve = Math.Clamp((int)MathF.Floor(t), 0, curves - 1);
-                    float curveT = math.clamp(t - curve, 0f, 1f);
-                    return spline is Spline own ? own.SplineT(curve, curveT) : SplineT(spline, curve, curveT);
-                default:
-                    return t;
-            }
         }
 
         private static quaternion Rotation(BezierKnot knot)

@@ -17,8 +17,6 @@ namespace Steamworks
 
         public static void Shutdown() => LocalSteam.Stop();
 
-        public static bool IsSteamRunning() => true;
-
         /// <summary>False: the game is never started again through a client, it is already "in" one.</summary>
         public static bool RestartAppIfNecessary(AppId_t unOwnAppID) => false;
 

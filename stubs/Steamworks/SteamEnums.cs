@@ -5,7 +5,6 @@ namespace Steamworks
 {
     public enum EResult
     {
-        k_EResultNone = 0,
         k_EResultOK = 1,
         k_EResultFail = 2,
         k_EResultNotLoggedOn = 21,

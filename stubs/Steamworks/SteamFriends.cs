@@ -46,19 +46,6 @@ namespace Steamworks
             }
         }
 
-        /// <summary>The local user's own presence by key; "" for a key not set and for other users (the friends list is empty).</summary>
-        public static string GetFriendRichPresence(CSteamID steamIDFriend, string pchKey)
-        {
-            if (steamIDFriend.m_SteamID != LocalSteam.UserId || pchKey == null)
-            {
-                return "";
-            }
-            lock (LocalSteam.Gate)
-            {
-                return LocalFriends.Presence.TryGetValue(pchKey, out string value) ? value : "";
-            }
-        }
-
         public static void ActivateGameOverlayToWebPage(string pchURL, EActivateGameOverlayToWebPageMode eMode = EActivateGameOverlayToWebPageMode.k_EActivateGameOverlayToWebPageMode_Default)
         {
         }

@@ -31,30 +31,6 @@ namespace Steamworks
             return handle;
         }
 
-        /// <summary>A ticket for a game server, written into <paramref name="pTicket"/> at once.</summary>
-        public static HAuthTicket GetAuthSessionTicket(byte[] pTicket, int cbMaxTicket, out uint pcbTicket)
-        {
-            pcbTicket = 0;
-            if (!LocalSteam.Running || pTicket == null)
-            {
-                return HAuthTicket.Invalid;
-            }
-            byte[] ticket = LocalTickets.Make("");
-            if (ticket.Length > Math.Min(cbMaxTicket, pTicket.Length))
-            {
-                return HAuthTicket.Invalid;
-            }
-            Array.Copy(ticket, pTicket, ticket.Length);
-            pcbTicket = (uint)ticket.Length;
-            return LocalTickets.Keep(ticket);
-        }
-
-        /// <summary>OK for a ticket this client issued to <paramref name="steamID"/> and has not cancelled.</summary>
-        public static EBeginAuthSessionResult BeginAuthSession(byte[] pAuthTicket, int cbAuthTicket, CSteamID steamID)
-            => LocalTickets.Begin(pAuthTicket, cbAuthTicket, steamID.m_SteamID);
-
-        public static void EndAuthSession(CSteamID steamID) => LocalTickets.End(steamID.m_SteamID);
-
         public static void CancelAuthTicket(HAuthTicket hAuthTicket) => LocalTickets.Cancel(hAuthTicket);
 
         public static void StartVoiceRecording() => _recording = true;

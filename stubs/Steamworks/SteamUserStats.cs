@@ -39,19 +39,6 @@ namespace Steamworks
             return true;
         }
 
-        public static bool ClearAchievement(string pchName)
-        {
-            if (!LocalSteam.Running || string.IsNullOrEmpty(pchName))
-            {
-                return false;
-            }
-            lock (LocalSteam.Gate)
-            {
-                LocalStats.Achievements.Remove(pchName);
-            }
-            return true;
-        }
-
         /// <summary>False for a stat never set, leaving 0.</summary>
         public static bool GetStat(string pchName, out int pData)
         {

@@ -6,24 +6,16 @@ namespace TMPro
     {
         TopLeft = 257,
         Top = 258,
-        TopRight = 260,
-        TopJustified = 264,
         Left = 513,
         Center = 514,
         Right = 516,
-        Justified = 520,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
-        BottomJustified = 1032
+        Bottom = 1026
     }
 
     public enum TextWrappingModes
     {
         NoWrap = 0,
-        Normal = 1,
-        PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3
+        Normal = 1
     }
 
     public enum TextOverflowModes
@@ -31,8 +23,6 @@ namespace TMPro
         Overflow = 0,
         Ellipsis = 1,
         Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
         Page = 5,
         Linked = 6
     }

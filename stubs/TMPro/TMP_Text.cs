@@ -78,32 +78,6 @@ namespace TMPro
             }
         }
 
-        public TextWrappingModes textWrappingMode
-        {
-            get { return m_TextWrappingMode; }
-            set
-            {
-                m_TextWrappingMode = value;
-                SetVerticesDirty();
-            }
-        }
-
-        public bool enableWordWrapping
-        {
-            get { return m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace; }
-            set { textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
-        }
-
-        public TextOverflowModes overflowMode
-        {
-            get { return m_overflowMode; }
-            set
-            {
-                m_overflowMode = value;
-                SetVerticesDirty();
-            }
-        }
-
         /// <summary>Left, top, right, bottom, taken in from the rect's edges.</summary>
         public Vector4 margin
         {
@@ -113,42 +87,6 @@ namespace TMPro
                 m_margin = value;
                 SetVerticesDirty();
             }
-        }
-
-        /// <summary>The width the text wants on one line per line break, margins included.</summary>
-        public float preferredWidth
-        {
-            get
-            {
-                int longest = 0;
-                foreach (string line in Lines())
-                {
-                    longest = Math.Max(longest, line.Length);
-                }
-                return longest * m_fontSize * CharWidth + m_margin.x + m_margin.z;
-            }
-        }
-
-        /// <summary>The height the text wants, wrapped at the rect's width when wrapping is on.</summary>
-        public float preferredHeight
-        {
-            get
-            {
-                float width = rectTransform is null ? 0f : rectTransform.rect.width - m_margin.x - m_margin.z;
-                int perLine = enableWordWrapping && width > 0f ? Math.Max(1, (int)(width / (m_fontSize * CharWidth))) : int.MaxValue;
-                int lines = 0;
-                foreach (string line in Lines())
-                {
-                    lines += line.Length == 0 ? 1 : (line.Length + perLine - 1) / perLine;
-                }
-                return lines * m_fontSize * LineHeight + m_margin.y + m_margin.w;
-            }
-        }
-
-        /// <summary>Rebuilds at once what the text's change needs (nothing is drawn).</summary>
-        public void ForceMeshUpdate()
-        {
-            Rebuild();
         }
 
         /// <summary>No glyphs are made: the mesh stays empty.</summary>

@@ -676,8 +676,8 @@ namespace RP.Hunt
 
             // The float: a pale body with a red tip; dipped, only the tip shows.
             bool down = _fight.Dipping;
-            var lit = BoardArt.C(0xB07840), shade = BoardArt.C(0x7A4A24);
-            var hatch = BoardArt.C(0xD0402C), spar = BoardArt.C(0xF0ECE0);
+            Color32 lit = BoardArt.C(0xB07840), shade = BoardArt.C(0x7A4A24);
+            Color32 hatch = BoardArt.C(0xD0402C), spar = BoardArt.C(0xF0ECE0);
             img.Blend(cx + 1, cy + 2, BoardArt.A(BoardArt.C(0x10201E), 120));
             img.Blend(cx + 2, cy + 1, BoardArt.A(BoardArt.C(0x10201E), 120));
             // The shadow is drawn first, so a dipped float shows its shadow and the red tip.

@@ -85,7 +85,7 @@ namespace Modding.Bench
 				// spotlight does.
 				if (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter)
 				{
-					var best = DocSearch.Find(Index(), _search.value, limit: 1);
+					var best = DocSearch.Find(Index(), _search.value, most: 1);
 					if (best.Count > 0) Go(Target(best[0].Entry), true);
 				}
 			}, TrickleDown.TrickleDown);
@@ -245,7 +245,7 @@ namespace Modding.Bench
 			if (q.Length > 0)
 			{
 				_nav.scrollOffset = Vector2.zero;
-				var hits = DocSearch.Find(Index(), q, limit: 60);
+				var hits = DocSearch.Find(Index(), q, most: 60);
 				if (hits.Count == 0)
 				{
 					_nav.Add(BenchLook.Text("Nothing found", "b-empty"));
@@ -860,7 +860,7 @@ namespace Modding.Bench
 		private void Bigger(Flow.GraphDoc doc, string caption)
 		{
 			var modal = new BenchModal(_root, string.IsNullOrEmpty(caption) ? "Graph" : caption,
-				maxWidth: 1500);
+				width: 1500);
 			modal.Veil.Q(null, "b-modal")?.AddToClassList("d-bigger");
 			// The modal's canvas opens the same document as the page's.
 			var canvas = new Flow.GraphCanvas { Root = _root };

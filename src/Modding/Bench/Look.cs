@@ -170,7 +170,7 @@ public static class BenchLook
 
 	// ── tooltips and labelled rows ─────────
 
-	public static T Tip<T>(T e, string tip) where T : VisualElement { e.tooltip = tip; return e; }
+	public static T Tip<T>(this T e, string tip) where T : VisualElement { e.tooltip = tip; return e; }
 
 	public static VisualElement Prop(string label, VisualElement value, string tip = null)
 	{

@@ -573,6 +573,20 @@ namespace Modding.Bench
             GraphSideNow();
         }
 
+        /// <summary>Asks, then takes the function out of its graph as one step to undo, and off the tabs.</summary>
+        void Delete(GraphDoc doc, GraphFunction f, Action remove)
+        {
+            Ask("Delete " + (string.IsNullOrEmpty(f.Title) ? f.Name : f.Title) + "?",
+                "The nodes that call it can't run without it.", "Delete", () =>
+                {
+                    CloseTab(doc, f.Name);
+                    doc.Mark();
+                    remove();
+                    FunctionsChanged(doc);
+                    GraphSideNow();
+                });
+        }
+
         /// <summary>Take off an open function
         /// </summary>
         void CloseTab(GraphDoc doc, string fn)

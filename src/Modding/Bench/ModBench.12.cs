@@ -20,6 +20,36 @@ namespace Modding.Bench
             string P(Vector2Int? p) => p is { } v
                 ? v.x + ", " + v.y
                 : (string)null;
+            // One mark's row: set it on the picture, or take a stored one back to the base's.
+            void PointRow(string label, string text, PixelCanvas.Tool tool, string key)
+            {
+                VisualElement line = BenchLook.Box("b-pointrow");
+                line.Add(BenchLook.Text(label));
+                // A text starting with a digit is a real value and is shown in mono. Anything else
+                // is shown faint.
+                line.Add(text.Length > 0 && char.IsDigit(text[0]) ?
+                    BenchLook.Text(text, "b-val", "mono") : BenchLook.Text(text, "b-val", "faint"));
+                Button pick = BenchLook.Btn(null, () => SetTool(tool), tool == PixelCanvas.Tool.Edge ? "edge" : tool == PixelCanvas.Tool.Grip ? "grip" : "offgrip", "sm ghost");
+                pick.tooltip = "Set it on the picture";
+                line.Add(pick);
+                // The back button appears only when the entry holds its own value for this key. A
+                // null key never gets one.
+                if (key != null && _entry[key] != null)
+                {
+                    Button back = BenchLook.Btn(null, () =>
+                    {
+                        _entry.Remove(key);
+                        _project.Changed();
+                        Marks();
+                        Later();
+                        Inspector();
+                        State();
+                    }, "x", "sm ghost");
+                    back.tooltip = "Back to the base's";
+                    line.Add(back);
+                }
+                section.Add(line);
+            }
             PointRow("Hand", P(ModRead.Pixel(_entry, "grip")) ?? "where the base's is", PixelCanvas.Tool.Grip, null);
             PointRow("Other hand", P(ModRead.Pixel(_entry, "offGrip")) ?? "as far as on the base", PixelCanvas.Tool.OffGrip, "offGrip");
             PointRow("Blow", ModRead.Line(_entry, "edge") is { } line
@@ -43,6 +73,28 @@ namespace Modding.Bench
             row.Add(width);
             section.Add(row);
             _inspector.Add(section);
+        }
+
+        /// <summary>The blow width as typed: empty takes it back to the base's, a number above zero sets it.</summary>
+        private void Edge(string text)
+        {
+            if (string.IsNullOrWhiteSpace(text)) _entry.Remove("edgeWidth");
+            else if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float px) && px > 0) _entry["edgeWidth"] = px;
+            else return;
+            _project.Changed();
+            Marks();
+            Later();
+            State();
+        }
+
+        /// <summary>The blow width as slid: stored whole, with to-even rounding.</summary>
+        private void Edge(float px)
+        {
+            _entry["edgeWidth"] = (int)Math.Round(px);
+            _project.Changed();
+            Marks();
+            Later();
+            State();
         }
 
         private void Sheets(GameObject prefab)
@@ -110,6 +162,33 @@ namespace Modding.Bench
                 if (own.Count == 0) e.Remove(group);
             }
         }
+
+        /// <summary>
+        /// One field kept inside a group object of the entry. Setting it to the base's value, or
+        /// clearing it, takes it out again, and the group with it once it is empty.
+        /// </summary>
+        private void Alter(string group, string field, JToken value)
+        {
+            if (value == null || ModFields.Same(value, Dump(group)[field]))
+            {
+                if (_entry[group] is JObject had)
+                {
+                    had.Remove(field);
+                    if (had.Count == 0) _entry.Remove(group);
+                }
+            }
+            else
+            {
+                if (_entry[group] is not JObject into) _entry[group] = into = new JObject();
+                into[field] = value;
+            }
+            _project.Changed();
+            Later();
+            State();
+        }
+
+        /// <summary>A fraction as stored: four places, so float noise does not show in the file.</summary>
+        private static double Round(float v) => Math.Round(v, 4);
 
         private JObject Dump(string group)
         {

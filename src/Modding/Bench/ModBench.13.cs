@@ -245,7 +245,7 @@ namespace Modding.Bench
             var box = BenchLook.Box("b-layer-amountrow");
             // The fader works in whole percent of a fraction: 0.6 starts it at 60 and shows "60%";
             // moving it to 45 hands back 0.45.
-            var fader = new BenchSlider(0, 100, Mathf.Round(value * 100));
+            var fader = new BenchSlider(0, 100, Mathf.Round(value * 100), null, null, 1, true);
             var shown = BenchLook.Text(Mathf.RoundToInt(value * 100) + "%", "mono", "b-layer-pct");
             fader.Moving += v => { shown.text = Mathf.RoundToInt((float)v) + "%"; moving((float)v / 100); };
             fader.Set += _ => done();
@@ -278,6 +278,43 @@ namespace Modding.Bench
             buttons.Add(BenchLook.Tip(BenchLook.Btn(null, () => _canvas.DuplicateLayer(at), "copy", "sm ghost"), "A copy of it over it"));
             buttons.Add(BenchLook.Tip(BenchLook.Btn(null, () => _canvas.MergeDown(at), "merge", "sm ghost"), "Drawn into the layer under it"));
             buttons.Add(BenchLook.Tip(BenchLook.Btn(null, () => _canvas.DeleteLayer(at), "trash", "sm ghost"), "Remove the layer"));
+            box.Add(buttons);
+            return box;
+        }
+
+        /// <summary>The picked image's own controls: how clear it is, its size, turn and place, and what can be done with it.</summary>
+        VisualElement RefControls(PixelRef r)
+        {
+            var box = BenchLook.Box("b-layer-ctl");
+            box.Add(BenchLook.Prop("Opacity", Amount(r.Opacity, v => { r.Opacity = v; RefSet(); }, Layers), null));
+            // Typed numbers: text that does not parse is ignored; each setter is followed by
+            // RefSet and Layers.
+            TextField Typed(float value, Action<float> set) => BenchLook.Field(Number(value), text =>
+            {
+                if (!Number(text, out float v)) return;
+                set(v);
+                RefSet();
+                Layers();
+            }, false, true);
+            // The size is given in pixels and turned into a scale by the picture's width; sizes of
+            // 0.01 or less are ignored.
+            box.Add(BenchLook.Prop("Size, px", Typed(r.Picture != null ? r.Scale * r.Picture.width : 0f, v => { if (v > 0.01f && r.Picture != null) r.Scale = v / r.Picture.width; }), null));
+            // Wrapped into -180 up to but not including 180.
+            box.Add(BenchLook.Prop("Turn, °", Typed(r.Turn, v => r.Turn = Mathf.Repeat(v + 180f, 360f) - 180f), null));
+            box.Add(BenchLook.Prop("X", Typed(r.At.x, v => r.At.x = v), null));
+            box.Add(BenchLook.Prop("Y", Typed(r.At.y, v => r.At.y = v), null));
+            var buttons = BenchLook.Box("b-layer-btns");
+            buttons.Add(BenchLook.Tip(BenchLook.Btn("Flip", () => { r.Flip = !r.Flip; RefSet(); }, null, "sm ghost"), "Mirrored left to right"));
+            buttons.Add(BenchLook.Tip(BenchLook.Btn(r.Under ? "In front" : "Behind", () =>
+            {
+                r.Under = !r.Under;
+                _canvas.RefsShown();
+                RefSet();
+                Layers();
+            }, null, "sm ghost"), "Over the picture, or under it"));
+            buttons.Add(BenchLook.Tip(BenchLook.Btn("Fit", () => { _canvas.FitRef(r); State(); Layers(); }, null, "sm ghost"), "As big as the picture"));
+            buttons.Add(BenchLook.Tip(BenchLook.Btn("Stamp", () => _canvas.StampRef(r), null, "sm ghost"), "Drawn into the layer picked"));
+            buttons.Add(BenchLook.Tip(BenchLook.Btn(null, () => { _canvas.RemoveRef(r); State(); Layers(); }, "trash", "sm ghost"), "Remove the image"));
             box.Add(buttons);
             return box;
         }
@@ -371,7 +408,7 @@ namespace Modding.Bench
             add = BenchLook.Btn(offered.Count > 0 ? "Add a mod it needs" : "No other mods here", () =>
             {
                 if (offered.Count == 0) return;
-                var want = new PickWant("a mod it needs", new[] { PickKind.Mod })
+                var want = new PickWant("a mod it needs", new[] { Modding.Bench.Pick.PickKind.Mod })
                 {
                     Optional = false,
                     Keep = p => offered.Exists(f => f.Id == p.Value),

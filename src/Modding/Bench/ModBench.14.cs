@@ -465,6 +465,20 @@ namespace Modding.Bench
             return new StyleBackground(Background.FromSprite(crop));
         }
 
+        /// <summary>A line of the modal for one of the manifest's words, written back when it is done; empty takes the word out.</summary>
+        void Field(BenchModal m, string label, JObject man, string key, string tip)
+        {
+            var f = BenchLook.Field(man.Value<string>(key) ?? "", text =>
+            {
+                text = text.Trim();
+                if (text.Length == 0) man.Remove(key);
+                else man[key] = text;
+                _project.Changed();
+                State();
+            });
+            m.Body.Add(BenchLook.Prop(label, f, tip));
+        }
+
         void ModDetails()
         {
             var m = new BenchModal(_root, "The mod", 460);

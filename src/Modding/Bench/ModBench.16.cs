@@ -428,19 +428,19 @@ namespace Modding.Bench
                 ShowShot();
                 return s;
             }
-            s.Add(ColourRow("Colour", "colour", "#ff3b2f", c => { Edit(Slots, ShotSlot); _strip.Restyle(); }, true));
-            s.Add(ColourRow("Core", "core", "#fff0ea", c => { Edit(Slots, ShotSlot); _strip.Restyle(); }, false));
+            s.Add(ColourRow("Colour", "colour", "#ff3b2f", c => { Edit(Slots, ShotSlot); ShowShot(); }, true));
+            s.Add(ColourRow("Core", "core", "#fff0ea", c => { Edit(Slots, ShotSlot); ShowShot(); }, false));
             // The slider runs from 1 to 64, with 128 passed as the typed limit. At 40 pixels to a
             // unit, the default of 18 px is 0.45 units.
-            s.Add(ShotSlider(shot, "length", "Length, px", 1f, 64f, 18, true, 1, "Pixels long, at 40 to a unit as the guns are drawn (up to 128 typed)", v => _strip.Restyle(), 128f));
-            s.Add(ShotSlider(shot, "width", "Width, px", 1f, 16f, 3, true, 1, "Pixels wide", v => _strip.Restyle()));
+            s.Add(ShotSlider(shot, "length", "Length, px", 1f, 64f, 18, true, 1, "Pixels long, at 40 to a unit as the guns are drawn (up to 128 typed)", v => ShowShot(), 128f));
+            s.Add(ShotSlider(shot, "width", "Width, px", 1f, 16f, 3, true, 1, "Pixels wide", v => ShowShot()));
             // A missing key reads as Yes. NewShot writes smoke and cases as false, so this
             // fallback only applies to an entry that lacks the key.
             var glow = ((JToken)shot).Value<bool?>("glow") ?? true;
             s.Add(BenchLook.Prop("Glow", BenchLook.Seg(new[] { "No", "Yes" }, glow ? 1 : 0, i => Edit("glow", i == 1)),
                 "Over the night's dark with a soft halo; without it, painted like everything else"));
-            s.Add(ShotSlider(shot, "light", "Light, units", 0f, 12f, 2.5f, false, 0.1, "How far its colour falls on what it passes; 0 for none", v => _strip.Restyle()));
-            s.Add(ShotSlider(shot, "lightStrength", "Light strength", 0f, 8f, 1.3f, false, 0.1, "How bright its light is as it flies; where it stops it flares brighter still", v => _strip.Restyle()));
+            s.Add(ShotSlider(shot, "light", "Light, units", 0f, 12f, 2.5f, false, 0.1, "How far its colour falls on what it passes; 0 for none", v => ShowShot()));
+            s.Add(ShotSlider(shot, "lightStrength", "Light strength", 0f, 8f, 1.3f, false, 0.1, "How bright its light is as it flies; where it stops it flares brighter still", v => ShowShot()));
             var picture = ((JToken)shot).Value<string>("picture");
             var make = BenchLook.Box("row", "grow");
             make.Add(picture != null
@@ -471,7 +471,7 @@ namespace Modding.Bench
             s.Add(BenchLook.Prop("Burst", BenchLook.Seg(new[] { "None", "Small", "Normal", "Big" }, at,
                     i => Edit("burst", stops[i])),
                 "A burst of its colours where it strikes"));
-            s.Add(ShotSlider(shot, "sparks", "Sparks", 0f, 32f, 8, true, 1, "Sparks of its colour thrown back the way it came", v => _strip.Restyle()));
+            s.Add(ShotSlider(shot, "sparks", "Sparks", 0f, 32f, 8, true, 1, "Sparks of its colour thrown back the way it came", v => ShowShot()));
             var scorch = ((JToken)shot).Value<bool?>("scorch") ?? true;
             s.Add(BenchLook.Prop("Scorch", BenchLook.Seg(new[] { "No", "Yes" }, scorch ? 1 : 0, i => Edit("scorch", i == 1)),
                 "A burnt mark left on the ground a while"));

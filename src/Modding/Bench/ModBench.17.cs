@@ -246,6 +246,30 @@ namespace Modding.Bench
             return many.Where(token => token.Type == JTokenType.String).Select(token => (string)token).ToList();
         }
 
+        /// <summary>
+        /// The slot's plus: a menu of the folder's sounds not in the slot yet, the one picked added
+        /// and played; the last item opens the folder to put more sound files in.
+        /// </summary>
+        private void Pick(string slot, VisualElement under)
+        {
+            var taken = SoundFiles(slot);
+            var there = FolderSounds().Where(f => !taken.Contains(f)).ToList();
+            var choices = new List<string>(there) { "Open the folder to add sound files" };
+            BenchMenu.Show(_root, under, choices, -1, i =>
+            {
+                // Indices at or past the offered sounds mean the folder item.
+                if (i >= there.Count)
+                {
+                    OpenFolder();
+                    return;
+                }
+                taken.Add(there[i]);
+                SetSounds(slot, taken);
+                Hear(there[i]);
+                Inspector();
+            });
+        }
+
         private void SetSounds(string slot, List<string> files)
         {
             // A sounds value that is not an object is replaced by a new one. This needs an open

@@ -75,14 +75,14 @@ namespace Modding.Bench
                     {
                         Rect rect = new Rect(cx + r.x * scale, r.y * scale, r.width * scale, r.height * scale);
                         p.fillColor = new Color(0.2f, 0.22f, 0.25f);
-                        Box(p, rect);
+                        BoxPath(p, rect);
                         p.Fill();
                         if (now[g] > 0.001f)
                         {
                             // Any coverage above zero is drawn at least a quarter opaque. For
                             // example, 0.5 gives alpha 0.625.
                             p.fillColor = new Color(tone.r, tone.g, tone.b, 0.25f + 0.75f * Mathf.Clamp01(now[g]));
-                            Box(p, rect);
+                            BoxPath(p, rect);
                             p.Fill();
                         }
                         // The outline marks a part whose coverage differs from a nonzero base. The
@@ -91,7 +91,7 @@ namespace Modding.Bench
                         {
                             p.strokeColor = new Color(0.84f, 0.85f, 0.87f, 0.7f);
                             p.lineWidth = 1f;
-                            Box(p, rect);
+                            BoxPath(p, rect);
                             p.Stroke();
                         }
                     }
@@ -121,7 +121,7 @@ namespace Modding.Bench
         /// <summary>
         /// This only builds the closed path; the caller fills or strokes it.
         /// </summary>
-        private static void Box(Painter2D p, Rect r)
+        private static void BoxPath(Painter2D p, Rect r)
         {
             p.BeginPath();
             p.MoveTo(new Vector2(r.xMin, r.yMin));
@@ -248,7 +248,7 @@ namespace Modding.Bench
                 draft = ComposeThumb(figure, ground, named ? things[thing].Def.Get("name")?.ToString() : null);
                 figure?.Bin();
                 Shown();
-                if (use != null) use.SetEnabledSafe(things.Count > 0);
+                if (use != null) use.SetEnabled(things.Count > 0);
             }
 
             side.Add(BenchLook.Strong("Make one from the figure"));
@@ -303,7 +303,7 @@ namespace Modding.Bench
                 "Open the mod's folder"));
             edit = BenchLook.Btn("Edit outside", () =>
             {
-                if (File.Exists(ThumbPath)) Launch.File(ThumbPath);
+                if (File.Exists(ThumbPath)) BenchLaunch.File(ThumbPath);
             }, "open", "sm ghost");
             edit.tooltip = "Open it in your painting program; saving there brings it back here";
             own.Add(edit);
@@ -526,7 +526,7 @@ namespace Modding.Bench
         private VisualElement ScopeSection(GraphDoc doc, string title, VarScope scope, string owner, IEnumerable<GraphVar> vars)
         {
             Button add = null;
-            add = BenchLook.Btn(null, () => BenchMenu.Show(_root, add, Array.ConvertAll(VarKinds, k => k.Noun), -1,
+            add = BenchLook.Btn(null, () => BenchMenu.Show(_root, add, Array.ConvertAll(VarKinds, k => k.Label), -1,
                 i =>
                 {
                     SideEdit(doc, () =>

@@ -262,6 +262,34 @@ namespace Modding.Bench {
 					BrainRow(scroll, f.Title.Length > 0 ? f.Title : Path.GetFileName(name), f.For.Describe() + " · " + name, name);
 		}
 
+		/// <summary>The brains group's plus: any kind's brain to look at, and to change for that kind from there.</summary>
+		void NewBrain() => OpenBrains(null);
+
+		/// <summary>
+		/// One row of the brains group: a click opens it, a right click offers to take a file out
+		/// of the mod. A null file is the row for looking at any kind's brain.
+		/// </summary>
+		void BrainRow(VisualElement scroll, string title, string sub, string file) {
+			var item = BenchLook.Box("b-item");
+			item.EnableInClassList("on", _brainPage != null && _pageShown == _brainPage && string.Equals(_brainFile, file, StringComparison.OrdinalIgnoreCase));
+			var rows = BenchLook.Box("grow");
+			rows.Add(BenchLook.Text(title, "b-item-name"));
+			rows.Add(BenchLook.Text(sub, "b-item-sub"));
+			item.Add(rows);
+			item.RegisterCallback<ClickEvent>(_ => OpenBrains(file));
+			if (file != null)
+				item.RegisterCallback<PointerUpEvent>(e => {
+					// Button 1 is the right button and opens the context menu.
+					if (e.button != 1) return;
+					FlowMenu.Show(_root, e.position, new[] {
+						new FlowMenu.Item { Label = "Open", Run = () => OpenBrains(file) },
+						FlowMenu.Item.Gap,
+						new FlowMenu.Item { Label = "Take out of the mod", Danger = true, Run = () => RemoveBrain(file) },
+					});
+				});
+			scroll.Add(item);
+		}
+
 		void RemoveBrain(string file) {
 			Ask("Take " + file + " out of the mod?",
 				"The game won't load it, and those NPCs think as the game's own again. Its file stays in the mod's folder.",
@@ -414,6 +442,17 @@ namespace Modding.Bench {
 			_brainBar.Add(BenchLook.Text(file != null ? "  " + file.Path : "  as " + (_brainShown?.Source ?? "the game's own"), "dim", "mono"));
 			_brainBar.Add(BenchLook.Box("sp"));
 			_brainBar.Add(BenchLook.Tip(BenchLook.Btn("Fit", () => _brainMap.Fit(), null, "sm ghost"), "The whole brain in view (F)"));
+		}
+
+		/// <summary>One fact of the kind on the bar: its label, and a drop-down of the names there are.</summary>
+		void Fact(string label, string now, Func<IEnumerable<string>> names, Action<string> set) {
+			_brainBar.Add(BenchLook.Text(label, "dim"));
+			Button drop = null;
+			drop = BenchLook.Btn(now ?? "any", () => {
+				var all = names().ToList();
+				BenchMenu.Show(_root, drop, all, Math.Max(0, all.IndexOf(now)), i => set(all[i]));
+			}, "chev", "sm drop");
+			_brainBar.Add(drop);
 		}
 
 		static string RoleText(BrainKind.Role roles) {

@@ -450,6 +450,28 @@ namespace Modding.Bench
             ApplySettings();
         }
 
+        /// <summary>A tool's button on the rail; kept in _tools under its tool, so the one in use can be lit.</summary>
+        void RailTool(VisualElement rail, PixelCanvas.Tool tool, string icon, string tip)
+        {
+            VisualElement b = BenchLook.Box("b-tool");
+            b.Add(new Icon(icon, 16f));
+            b.tooltip = tip;
+            b.RegisterCallback<ClickEvent>(_ => SetTool(tool));
+            _tools[tool] = b;
+            rail.Add(b);
+        }
+
+        /// <summary>A switch or a step on the rail; it is handed back so it can be lit.</summary>
+        VisualElement RailButton(VisualElement rail, string icon, string tip, Action click)
+        {
+            VisualElement b = BenchLook.Box("b-tool");
+            b.Add(new Icon(icon, 16f));
+            b.tooltip = tip;
+            b.RegisterCallback<ClickEvent>(_ => click());
+            rail.Add(b);
+            return b;
+        }
+
         // The rail: the tools, what a mouse button does on the canvas, and the switches for what is shown with it.
         VisualElement Rail()
         {
@@ -814,6 +836,26 @@ namespace Modding.Bench
             _canvas.Size = Mathf.Clamp(size, 1, 3);
             _canvas.Marks();
             Palette(); // the readout beside the colours shows the size
+        }
+
+        /// <summary>The grid over the picture, shown or not; its rail button lit to match.</summary>
+        bool _grid => _canvas.Grid;
+
+        void SetGrid(bool on)
+        {
+            _canvas.Grid = on;
+            _gridTool.EnableInClassList("on", on);
+        }
+
+        /// <summary>The bare body under the sheet: the canvas's guide, its rail button lit while shown.</summary>
+        bool _bare
+        {
+            get => _canvas.ShowGuide;
+            set
+            {
+                _canvas.ShowGuide = value;
+                _guideTool?.EnableInClassList("on", value);
+            }
         }
 
         void SetMirror(bool on)

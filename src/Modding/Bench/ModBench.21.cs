@@ -38,7 +38,7 @@ public sealed partial class ModBench : MonoBehaviour
 		public Sprite Look;
 	}
 
-	private static readonly (PinKind kind, string label)[] VarKinds = new (PinKind, string)[9]
+	private static readonly (PinKind Kind, string Label)[] VarKinds = new (PinKind, string)[9]
 	{
 		(PinKind.Bool, "Yes or no"),
 		(PinKind.Int, "Whole number"),
@@ -215,7 +215,7 @@ public sealed partial class ModBench : MonoBehaviour
 		BenchToast.Say(_root, text);
 	}
 
-	private void Ask(string title, string text, string first, Action onFirst, string second, Action onSecond)
+	private void Ask(string title, string text, string first, Action onFirst, string second = null, Action onSecond = null)
 	{
 		// The buttons appear in the order Cancel, first, then second if there is one. The first is
 		// styled as dangerous, the second as primary.
@@ -295,7 +295,7 @@ public sealed partial class ModBench : MonoBehaviour
 
 	private readonly Dictionary<string, GraphDoc> _readOnly = new Dictionary<string, GraphDoc>(StringComparer.Ordinal);
 
-	private readonly List<(GraphDoc doc, string path)> _tabs = new List<(GraphDoc, string)>();
+	private readonly List<(GraphDoc Doc, string Function)> _tabs = new List<(GraphDoc, string)>();
 
 	private readonly List<RectInt> _bodyRects = new List<RectInt>();
 
@@ -514,6 +514,12 @@ public sealed partial class ModBench : MonoBehaviour
 	{
 		// Looks the name up under "item/"; this returns false when no item is found.
 		return Saving.Content.Item("item/" + v) != null;
+	}
+
+	/// <summary>The heat entry a number is read from.</summary>
+	private struct HeatEdit
+	{
+		public JObject heat;
 	}
 
 	private float HeatNumber(string key, float otherwise, ref HeatEdit edit)

@@ -30,9 +30,9 @@ namespace Modding.Bench
             _changesBar.Add(Strong(PatchBook.Title(PatchBook.AddressOf(_change.Body)), "f-bar-title"));
             _changesBar.Add(Text(PatchBook.AddressOf(_change.Body) ?? "", "dim", "mono"));
             _changesBar.Add(Box("sp"));
-            _changesBar.Add(Tip(Btn(on: () => ChangeStep(true), icon: "undo", className: "sm ghost"), "Undo (Ctrl+Z)"));
-            _changesBar.Add(Tip(Btn(on: () => ChangeStep(false), icon: "redo", className: "sm ghost"), "Redo (Ctrl+Y)"));
-            _changesBar.Add(Tip(Btn("As written", ShowEntryJson, className: "sm ghost"),
+            _changesBar.Add(BenchLook.Tip(Btn(null, () => ChangeStep(true), icon: "undo", kinds: "sm ghost"), "Undo (Ctrl+Z)"));
+            _changesBar.Add(BenchLook.Tip(Btn(null, () => ChangeStep(false), icon: "redo", kinds: "sm ghost"), "Redo (Ctrl+Y)"));
+            _changesBar.Add(BenchLook.Tip(Btn("As written", ShowEntryJson, kinds: "sm ghost"),
                 "The entry as the mod's file holds it"));
         }
 
@@ -141,8 +141,8 @@ namespace Modding.Bench
                 {
                     var list = PatchBook.Seen(_change, n.Key, n.Ours as JArray);
                     row.Add(Text(list.Count == 1 ? "1" : list.Count.ToString(), "faint", "mono"));
-                    var add = Btn(on: () => ListAdd(n, () => FillField(holder, n, depth, problems, searching)),
-                        icon: "plus", className: "sm ghost");
+                    var add = Btn(null, () => ListAdd(n, () => FillField(holder, n, depth, problems, searching)),
+                        icon: "plus", kinds: "sm ghost");
                     add.tooltip = "Add one at the end";
                     row.Add(add);
                 }
@@ -181,13 +181,13 @@ namespace Modding.Bench
 
         private Button BackToOurs(FieldNode n, System.Action redo)
         {
-            var back = Btn(on: () =>
+            var back = Btn(null, () =>
             {
                 Book().Mark();
                 PatchBook.Reset(_change, n.Key);
                 ChangesTouched();
                 redo();
-            }, icon: "x", className: "sm ghost");
+            }, icon: "x", kinds: "sm ghost");
             back.tooltip = "Back to the game's";
             back.AddToClassList("b-reset");
             return back;
@@ -334,16 +334,16 @@ namespace Modding.Bench
                 }
                 row.Add(Box("sp"));
                 // The first item has no move-up button, and there is no move-down.
-                if (i > 0) row.Add(Tip(Btn(on: () => Reorder(n, ours, at, at - 1, redo),
-                    icon: "grow", className: "sm ghost"), "Move it up"));
-                var remove = Btn(on: () =>
+                if (i > 0) row.Add(BenchLook.Tip(Btn(null, () => Reorder(n, ours, at, at - 1, redo),
+                    icon: "grow", kinds: "sm ghost"), "Move it up"));
+                var remove = Btn(null, () =>
                 {
                     Book().Mark();
                     // Removal goes by the value and whether it was added, not by its index.
                     PatchBook.ListRemove(_change, n.Key, value, added);
                     ChangesTouched();
                     redo();
-                }, icon: "x", className: "sm ghost");
+                }, icon: "x", kinds: "sm ghost");
                 remove.tooltip = added ? "Take back what was added" : "Take it out of the list";
                 row.Add(remove);
                 holder.Add(row);

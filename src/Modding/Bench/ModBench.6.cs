@@ -26,7 +26,7 @@ namespace Modding.Bench
 				Toast("The game's list of its files isn't here yet (ModResourceIndex): put a file at resources/<path> by hand");
 				return;
 			}
-			var want = new PickWant("one of ours to copy in", PickKind.Picture, PickKind.Sound, PickKind.Text) {
+			var want = new PickWant("one of ours to copy in", Modding.Bench.Pick.PickKind.Picture, Modding.Bench.Pick.PickKind.Sound, Modding.Bench.Pick.PickKind.Text) {
 				Optional = false, OursOnly = true
 			};
 			PickerView.Open(_root, under, want, null, (p, _) => {
@@ -540,7 +540,7 @@ namespace Modding.Bench
 			// Declared first so the click handler can anchor the picker to this same button.
 			Button line = null;
 			line = BenchLook.Btn("A line", () => {
-				var want = new PickWant("a line of the game's English", PickKind.Line) {
+				var want = new PickWant("a line of the game's English", Modding.Bench.Pick.PickKind.Line) {
 					Optional = false, Free = true
 				};
 				PickerView.Open(_root, line, want, null, (p, typed) => {

@@ -754,10 +754,10 @@ namespace Modding.Bench
 			_graphs.Clear();
 			_graphViews.Clear();
 			_graph = null;
-			Pick.PickSources.Hear = Hear;
+			Modding.Bench.Pick.PickSources.Hear = Hear;
 			// Set only if nothing set it before.
-			Pick.PinPicks.AssetTypes ??= AssetType;
-			Pick.PickSources.Open(_project?.Id, _project?.Title, _project?.Folder, _project?.Manifest);
+			Modding.Bench.Pick.PinPicks.AssetTypes ??= AssetType;
+			Modding.Bench.Pick.PickSources.Open(_project?.Id, _project?.Title, _project?.Folder, _project?.Manifest);
 			DeclareFunctions(true);
 			ForgetBrains();
 		}

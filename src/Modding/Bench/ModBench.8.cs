@@ -37,11 +37,11 @@ namespace Modding.Bench
             _graphBar.Add(_graphProblems);
             _graphBar.Add(BenchLook.Btn("Add node", () => GraphPalette(_graphCanvas.contentRect.center), "plus", "sm")
                 .Tip("The palette in the middle of the view (or right-click, or Space, where the pointer is)"));
-            var comment = BenchLook.Btn("Comment", () => NoteGraph(false), size: "sm ghost");
+            var comment = BenchLook.Btn("Comment", () => NoteGraph(false), kinds: "sm ghost");
             comment.Insert(0, new FlowIcon("note", 14));
             comment.tooltip = "A comment box round what is picked (C), else in the middle";
             _graphBar.Add(comment);
-            var tidy = BenchLook.Btn("Tidy", TidyGraph, size: "sm ghost");
+            var tidy = BenchLook.Btn("Tidy", TidyGraph, kinds: "sm ghost");
             tidy.Insert(0, new FlowIcon("layout", 14));
             tidy.tooltip = "Lay the nodes out left to right, as the studio's Tidy up does";
             _graphBar.Add(tidy);
@@ -52,7 +52,7 @@ namespace Modding.Bench
             _graphBar.Add(BenchLook.Btn(null, () => _graphCanvas.ZoomBy(1f / 1.2f), "minus", "sm ghost").Tip("Zoom out (-)"));
             _graphBar.Add(BenchLook.Btn(null, () => _graphCanvas.ZoomBy(1.2f), "plus", "sm ghost").Tip("Zoom in (+)"));
             // Fit narrows to the picked items only when something is picked.
-            _graphBar.Add(BenchLook.Btn("Fit", () => _graphCanvas.Fit(!_graph.Selected.Empty), size: "sm ghost")
+            _graphBar.Add(BenchLook.Btn("Fit", () => _graphCanvas.Fit(!_graph.Selected.Empty), kinds: "sm ghost")
                 .Tip("Everything in view - or what is picked (F)"));
         }
 

@@ -337,7 +337,7 @@ namespace Modding.Bench
         void SaveGraphs()
         {
             if (_project == null) return;
-            Pick.PickSources.Touched();
+            Modding.Bench.Pick.PickSources.Touched();
             SaveChanges();
             SaveFiles();
             var arr = _project.Manifest[GraphsKey] as JArray;

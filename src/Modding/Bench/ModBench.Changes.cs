@@ -91,7 +91,7 @@ namespace Modding.Bench
             Button add = null;
             // Add is declared first so the lambda can pass the button itself as the picker's
             // anchor.
-            add = BenchLook.Btn(null, () => NewChange(add), "plus", size: "sm ghost");
+            add = BenchLook.Btn(null, () => NewChange(add), "plus", kinds: "sm ghost");
             add.tooltip = "Change anything of the game's: a thing, an item, a quest, a setting, an RP row";
             header.Add(add);
             scroll.Add(header);

@@ -94,7 +94,7 @@ namespace Modding.Bench
 			{
 				_graph.Selected.Notes.Add(h.Note);
 				_graphCanvas.ShowPicked();
-				_graphCanvas.Fit();
+				_graphCanvas.Fit(true);
 			}
 			GraphSideNow();
 		}
@@ -113,7 +113,7 @@ namespace Modding.Bench
 				else away++;
 			}
 			_graphCanvas.ShowPicked();
-			if (here > 0) _graphCanvas.Fit();
+			if (here > 0) _graphCanvas.Fit(true);
 			GraphSideNow();
 			Toast((here == 1 ? "1 use here" : here + " uses here")
 				+ (away > 0 ? ", " + away + " in the file's other graphs" : ""));
@@ -419,7 +419,7 @@ namespace Modding.Bench
 				// The disk cache is cleared only on a needed pass. A call with needed false reuses
 				// what was read before for files that are not open.
 				_fnsOnDisk.Clear();
-				Palette.Early.Clear();
+				Flow.Palette.Early.Clear();
 			}
 			PaletteView.Catalog = Offered;
 			// This mod's functions have ids starting "fn/<ModId>."; with ModId "m", "fn/m.Run" is
@@ -431,7 +431,7 @@ namespace Modding.Bench
 				_libraryDefs = null;
 			}
 			if (_project == null) return;
-			Palette.Early.Add(_project.Title);
+			Flow.Palette.Early.Add(_project.Title);
 			foreach (var file in GraphFiles())
 			{
 				Graph top;
@@ -447,7 +447,7 @@ namespace Modding.Bench
 				// A needed mod without a graphs array or a folder is skipped, and so is any entry
 				// that is not a string.
 				if (json?[GraphsKey] is not JArray list || folder == null) continue;
-				Palette.Early.Add(title);
+				Flow.Palette.Early.Add(title);
 				foreach (var name in list)
 				{
 					if (name.Type != JTokenType.String) continue;

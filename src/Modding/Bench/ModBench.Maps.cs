@@ -181,14 +181,14 @@ namespace Modding.Bench
             bar.style.marginTop = 4; bar.style.marginBottom = 8;
             // Each button stores the new page and rebuilds the whole list. Page is the value
             // captured when the bar was built.
-            var earlier = BenchLook.Btn("Earlier", () => { _listPages[weapons] = Math.Max(0, page - 1); List(); }, size: "sm ghost");
+            var earlier = BenchLook.Btn("Earlier", () => { _listPages[weapons] = Math.Max(0, page - 1); List(); }, kinds: "sm ghost");
             earlier.SetEnabled(page > 0);
             bar.Add(earlier);
             bar.Add(BenchLook.Box("sp"));
             // Shown one-based: page 2 of 120 entries at 50 a page reads "101-120 of 120".
             bar.Add(BenchLook.Text($"{page * ListPage + 1}-{Mathf.Min(list.Count, (page + 1) * ListPage)} of {list.Count}", "dim"));
             bar.Add(BenchLook.Box("sp"));
-            var later = BenchLook.Btn("Later", () => { _listPages[weapons] = Math.Min(pages - 1, page + 1); List(); }, size: "sm ghost");
+            var later = BenchLook.Btn("Later", () => { _listPages[weapons] = Math.Min(pages - 1, page + 1); List(); }, kinds: "sm ghost");
             later.SetEnabled(page < pages - 1);
             bar.Add(later);
             scroll.Add(bar);

@@ -180,6 +180,17 @@ namespace Modding.Bench
             ink.lineWidth = 1; ink.strokeColor = new Color(0.08f, 0.09f, 0.1f);
             ink.BeginPath(); ink.Arc(new Vector2(x, y), dot, Angle.Degrees(0), Angle.Degrees(360)); ink.Stroke();
         }
+
+        /// <summary>
+        /// A value as words, with as many places as the step has: step 1 gives "3", 0.1 gives
+        /// "0.3", 0.05 gives "0.05".
+        /// </summary>
+        public static string Shown(double value, double step)
+        {
+            int places = 0;
+            for (double s = Math.Abs(step); places < 4 && s > 0 && Math.Abs(s - Math.Round(s)) > 1e-6; s *= 10) places++;
+            return Math.Round(value, places).ToString("F" + places, System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 
     /// <summary>Our tooltip: the element's tooltip text in a label of our

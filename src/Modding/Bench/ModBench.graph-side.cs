@@ -108,7 +108,7 @@ namespace Modding.Bench
         private VisualElement NodeSection(GraphDoc doc, GraphNode n)
         {
             var d = doc.DefOf(n);
-            var s = BenchLook.Section(d != null ? Palette.Shown(d.Category ?? "Node") : "Unknown node");
+            var s = BenchLook.Section(d != null ? Flow.Palette.Shown(d.Category ?? "Node") : "Unknown node");
             s.Add(BenchLook.Strong(NodeLayout.TitleOf(d, n.Node), "f-side-title"));
             if (d == null) s.Add(BenchLook.Text("Not in this game: " + n.Node, "b-hint"));
             else
@@ -122,7 +122,7 @@ namespace Modding.Bench
                     // A wired pin shows its source instead of a field. With several wires, the
                     // last one whose node is found wins, and if none is found it reads just "from
                     // ".
-                    if (doc.Wired(n.Id, pin.Name))
+                    if (doc.Wired(n.Id, pin.Name, false))
                     {
                         var from = "";
                         foreach (var w in doc.Graph.Into(n.Id, pin.Name))
@@ -154,7 +154,7 @@ namespace Modding.Bench
             s.Add(BenchLook.Text(n.Id + "  ·  " + n.Node, "b-hint", "mono"));
             var actions = BenchLook.Box("row", "f-side-buttons");
             actions.Add(BenchLook.Btn("Duplicate", DuplicateGraph, "copy", "sm"));
-            actions.Add(BenchLook.Btn("Delete", DeleteGraph, size: "sm danger"));
+            actions.Add(BenchLook.Btn("Delete", DeleteGraph, kinds: "sm danger"));
             s.Add(actions);
             return s;
         }
@@ -170,7 +170,7 @@ namespace Modding.Bench
                 + " › " + (tp?.Shown ?? w.In))));
             if (fp != null) s.Add(BenchLook.Prop("Carries", BenchLook.Text(GraphFile.Kind(fp), "dim")));
             var actions = BenchLook.Box("row", "f-side-buttons");
-            actions.Add(BenchLook.Btn("Take it off", () => SideEdit(doc, () => doc.Disconnect(w)), size: "sm danger"));
+            actions.Add(BenchLook.Btn("Take it off", () => SideEdit(doc, () => doc.Disconnect(w)), kinds: "sm danger"));
             s.Add(actions);
             return s;
         }
@@ -209,13 +209,13 @@ namespace Modding.Bench
                 {
                     var row = BenchLook.Box("row", "grow");
                     row.Add(BenchLook.Text(NodeLayout.TitleOf(doc.DefOf(n), n.Node), "grow"));
-                    row.Add(BenchLook.Btn("Stop", () => { SideEdit(doc, () => note.Node = null); GraphSideNow(); }, size: "sm ghost")
+                    row.Add(BenchLook.Btn("Stop", () => { SideEdit(doc, () => note.Node = null); GraphSideNow(); }, kinds: "sm ghost")
                         .Tip("It points at nothing"));
                     s.Add(BenchLook.Prop("Points at", row));
                 }
             }
             var actions = BenchLook.Box("row", "f-side-buttons");
-            actions.Add(BenchLook.Btn("Delete", DeleteGraph, size: "sm danger"));
+            actions.Add(BenchLook.Btn("Delete", DeleteGraph, kinds: "sm danger"));
             s.Add(actions);
             return s;
         }
@@ -233,12 +233,12 @@ namespace Modding.Bench
             // These need nodes; Delete is offered for any pick.
             if (sel.Nodes.Count > 0)
             {
-                actions.Add(BenchLook.Btn("Comment box round", () => NoteGraph(true), size: "sm"));
+                actions.Add(BenchLook.Btn("Comment box round", () => NoteGraph(true), kinds: "sm"));
                 actions.Add(BenchLook.Btn("Duplicate", DuplicateGraph, "copy", "sm"));
-                actions.Add(BenchLook.Btn("Make a function", MakeFunction, size: "sm")
+                actions.Add(BenchLook.Btn("Make a function", MakeFunction, kinds: "sm")
                     .Tip("These nodes made into one node of the mod's own: what goes in and out of them its inputs and outputs"));
             }
-            actions.Add(BenchLook.Btn("Delete", DeleteGraph, size: "sm danger"));
+            actions.Add(BenchLook.Btn("Delete", DeleteGraph, kinds: "sm danger"));
             s.Add(actions);
             return s;
         }

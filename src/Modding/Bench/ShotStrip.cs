@@ -43,6 +43,9 @@ namespace Modding.Bench
 
         public event Action Fired;
 
+        /// <summary>The sound the shot fires with, played when the strip is clicked.</summary>
+        public AudioClip Clip;
+
         public ShotStrip()
         {
             AddToClassList("b-shotstrip");

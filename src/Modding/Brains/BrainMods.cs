@@ -218,6 +218,49 @@ namespace Modding.Brains
 		public static string Text(File f) => Write(f).ToString(Formatting.Indented);
 
 		/// <summary>
+		/// The file as JSON, the way <see cref="Read"/> takes it: functions and added activities
+		/// under the names the mod gives them, what is left at its default left out.
+		/// </summary>
+		public static JObject Write(File f)
+		{
+			var mod  = f.Mod?.Id ?? "";
+			var root = new JObject { ["brain"] = 1 };
+			if (f.Title.Length > 0) root["title"] = f.Title;
+			if (f.Note.Length > 0) root["note"] = f.Note;
+			if (f.Given) root["for"] = "given";
+			else if (!f.For.Everybody) root["for"] = f.For.Write();
+			if (f.Use.Count > 0)
+			{
+				var use = new JObject();
+				foreach (var put in f.Use) use[put.Key] = Short(mod, put.Value);
+				root["use"] = use;
+			}
+			if (f.Off.Count > 0) root["off"] = new JArray(f.Off);
+			if (f.Add.Count > 0)
+			{
+				var add = new JArray();
+				foreach (var on in f.Add)
+				{
+					var o = new JObject
+					{
+						["name"] = on.Name.StartsWith(mod + ".", StringComparison.Ordinal) && f.Mod != null ? on.Name.Substring(mod.Length + 1) : on.Name,
+						["title"] = on.Title,
+						["score"] = Short(mod, on.Score),
+					};
+					if (on.Running != null) o["running"] = Short(mod, on.Running);
+					if (on.Begin != null) o["begin"] = Short(mod, on.Begin);
+					if (on.End != null) o["end"] = Short(mod, on.End);
+					if (on.Before != "Routine") o["before"] = on.Before;
+					add.Add(o);
+				}
+				root["add"] = add;
+			}
+			if (f.Every.HasValue) root["every"] = f.Every.Value;
+			if (f.Stickiness.HasValue) root["stickiness"] = f.Stickiness.Value;
+			return root;
+		}
+
+		/// <summary>
 		/// Strips this mod's own prefix: mod "m" and "fn/m.Flee" give "Flee". Null, or another
 		/// mod's id, comes back unchanged.
 		/// </summary>

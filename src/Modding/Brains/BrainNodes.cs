@@ -732,8 +732,8 @@ namespace Modding.Brains
                 // running gets no second pin, so pin 1 is only ever one of the two.
                 if (part.TakesRunning) pins.Add(GraphNodes.In("running", PinKind.Bool, false, null, "Weighed as the one under way: how much it wants to go on with it", "Under way"));
                 else if (part.TakesSecond) pins.Add(GraphNodes.In(part.Second, part.SecondKind, part.SecondKind == PinKind.Float ? (object)8f : "", null, null, part.SecondTitle));
-                // Stock means the part gives nothing back, so no output pin is made for it.
-                if (part.Gives != PinKind.Stock) pins.Add(GraphNodes.Out(part.Output, part.Gives));
+                // The default kind means the part gives nothing back, so no output pin is made for it.
+                if (part.Gives != default(PinKind)) pins.Add(GraphNodes.Out(part.Output, part.Gives));
                 kit.Add(
                     GraphNodes.Act(part.NodeId, part.Title, Parts, Auth, false,
                         part.Tip + " Whichever its kind has: a mod's graph, or the game's own.", pins.ToArray()),
@@ -761,7 +761,7 @@ namespace Modding.Brains
                     s.Problem("\"" + s.Def.Title + "\" is a person of the world's mind");
                     // A part that has an output still writes one: an empty value of its own kind.
                     // The output is then set even when there is no NPC to think for.
-                    if (p.Gives != PinKind.Stock) s.Out(0, Value.Empty(p.Gives));
+                    if (p.Gives != default(PinKind)) s.Out(0, Value.Empty(p.Gives));
                     return Next.Continue;
                 }
                 // Only parts built with a running pin have it at index 1. For other parts, pin 1
@@ -858,7 +858,7 @@ namespace Modding.Brains
         {
             // The exec pins come first, then four value pins on each side: a0 to a3 going out of
             // Go, r0 to r3 coming into Done.
-            var outs = new List<PinDef> { GraphNodes.ExecOut("then") }, ins = new List<PinDef> { GraphNodes.ExecIn("in") };
+            List<PinDef> outs = new List<PinDef> { GraphNodes.ExecOut("then") }, ins = new List<PinDef> { GraphNodes.ExecIn("in") };
             // Four values each way: that is all the host nodes carry.
             for (var i = 0; i < 4; i++)
             {

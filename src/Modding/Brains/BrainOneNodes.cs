@@ -90,7 +90,7 @@ namespace Modding.Brains
                 "Changes one of its settings for this NPC alone (who it is stays between 0 and 1). Its kind's tuning is not touched; Reset to its kind puts it back.",
                 new PinDef[] {
                     BrainIn(), SettingIn(false), GraphNodes.Choice("how", Hows, "=", "Brain.How", "= sets it; += -= *= change it by the value"),
-                    GraphNodes.In("value", PinKind.Float, defaultValue: 0f),
+                    GraphNodes.In("value", PinKind.Float, given: 0f),
                     GraphNodes.Out("now", PinKind.Float, null, "The setting after the change", null) })),
                 s => {
                     // With no brain nothing is reported and "now" is not set.

@@ -137,7 +137,7 @@ namespace Modding.Docs {
 				if (routes.TryGetValue(wire, out route) && route.Count >= 2) {
 					PinDef pin = doc.PinOf(wire.From, wire.Out, true);
 					PinKind kind = pin != null ? pin.Kind : PinKind.Any;
-					drawn.Add((route, Hex(FlowLook.Wire(kind, pin != null ? pin.Type : null)), kind == PinKind.Execs ? 3f : 2f));
+					drawn.Add((route, Hex(FlowLook.Wire(kind, pin != null ? pin.Type : null)), kind == PinKind.Exec ? 3f : 2f));
 				}
 			}
 

@@ -180,6 +180,25 @@ namespace Modding.Docs
                 if (b.Items != null) Unpicture(b.Items, gone);
         }
 
+        /// <summary>
+        /// What the studio has not approved stays out of the book: a picture that shows a draft
+        /// goes, with the blocks showing it, and a draft named in the words gives way to its
+        /// stand-in.
+        /// </summary>
+        void Hide()
+        {
+            if (!Drafts.Known || Drafts.Ids.Count == 0) return;
+            var gone = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var p in _book.Pictures)
+                if (p.Shows.Any(id => Drafts.Ids.Contains(id))) gone.Add(p.Id);
+            _book.Pictures.RemoveAll(p => gone.Contains(p.Id));
+            foreach (var page in _book.Pages)
+            {
+                Unpicture(page.Blocks, gone);
+                foreach (var b in page.Blocks) Hide(b);
+            }
+        }
+
         bool Hide(DocBlock b)
         {
             bool changed = false;

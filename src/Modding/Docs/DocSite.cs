@@ -367,7 +367,7 @@ namespace Modding.Docs
                     {
                         // An unrecognised kind, or none, falls back to Any.
                         PinKind kind = Enum.TryParse(pin.Kind, out PinKind k) ? k : PinKind.Any;
-                        string colour = DocGraphSvg.Hex(kind == PinKind.Run ? FlowLook.Run : FlowLook.Kind(kind, pin.Type));
+                        string colour = DocGraphSvg.Hex(kind == PinKind.Exec ? FlowLook.Run : FlowLook.Kind(kind, pin.Type));
                         // Kind decides first. Only a pin that is none of Any, List or Exec is
                         // drawn as a diamond for having a Group, and as a circle otherwise.
                         string shape = kind == PinKind.Any ? "diamond" : kind == PinKind.List ? "grid" : kind == PinKind.Exec ? "arrow" : pin.Group != null ? "diamond" : "circle";

@@ -154,6 +154,97 @@ namespace Modding.Graphs
             return has;
         }
 
+        /// Walks the list as it was when it began, one item a turn.
+        private static int ForEach(Step s)
+        {
+            // The items are copied into Scratch on first entry, so a body that changes the list
+            // does not change the walk.
+            if (s.Again < 0)
+            {
+                var start = s.In(0).List;
+                s.Scratch = Value.Of(start == null ? new List<Value>() : new List<Value>(start));
+            }
+            var at = s.Again < 0 ? 0 : s.Again + 1;
+            var items = s.Scratch.List;
+            if (items == null || at >= items.Count)
+            {
+                return 1;
+            }
+
+            s.Out(0, items[at]);
+            s.Out(1, Value.Of(at));
+            s.Loop(at);
+            return 0;
+        }
+
+        /// Counts from first to last, both read once when it begins.
+        private static int For(Step s)
+        {
+            // Loop takes no negative count, so the turn is counted from first rather than passed
+            // as the number itself.
+            if (s.Again < 0)
+            {
+                s.Scratch = Value.Of(new List<Value> { Value.Of(s.Int(0)), Value.Of(s.Int(1)) });
+            }
+            var ends = s.Scratch.List;
+            var turn = s.Again < 0 ? 0 : s.Again + 1;
+            long index = (long)ends[0].Int + turn;
+            if (index > ends[1].Int)
+            {
+                return 1;
+            }
+
+            s.Out(0, Value.Of(index));
+            s.Loop(turn);
+            return 0;
+        }
+
+        /// Goes on the first time only; the reset way lets it through again.
+        private static int DoOnce(Step s)
+        {
+            if (s.Entry == 1)
+            {
+                s.Memory = Value.False;
+                return -1;
+            }
+
+            if (s.Memory.Bool)
+            {
+                return -1;
+            }
+
+            s.Memory = Value.True;
+            return 0;
+        }
+
+        /// Enter goes through while open; open, close and toggle only set it.
+        private static int Gate(Step s)
+        {
+            // Until first set, the gate is as the start pin says.
+            var open = s.Memory.IsNothing ? !s.Bool(0) : s.Memory.Bool;
+            switch (s.Entry)
+            {
+                case 1: open = true; break;
+                case 2: open = false; break;
+                case 3: open = !open; break;
+                default:
+                    s.Memory = Value.Of(open);
+                    return open ? 0 : -1;
+            }
+
+            s.Memory = Value.Of(open);
+            return -1;
+        }
+
+        /// A the first time, then B, then A again.
+        private static int FlipFlop(Step s)
+        {
+            var a = !s.Memory.Bool;
+            s.Memory = Value.Of(a);
+            s.Out(0, Value.Of(a));
+            return a ? 0 : 1;
+        }
+
         private static int While(Step s)
         {
             if (!s.Bool(0))

@@ -10,7 +10,7 @@ using Net.Wire;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
-using Value = global::Value;
+using Value = Modding.Graphs.Value;
 
 namespace Modding.Graphs
 {
@@ -492,7 +492,7 @@ namespace Modding.Graphs
             brain.sideId = "";
             // Random.Range with ints excludes the upper bound, so the seed is 1 through
             // int.MaxValue - 1 and never 0.
-            Outfitter.Dress(brain, kit, null, Random.Range(1, int.MaxValue), laden: false);
+            Outfitter.Dress(brain, kit, null, Random.Range(1, int.MaxValue), false);
             BodyKit.Wake(made);
             brain.SetFacingOverride(Vector2.down);
             brain.name = name;

@@ -124,6 +124,9 @@ namespace Modding.Graphs
         /// Each function starts with an empty body graph of its own.
         /// </summary>
         public Graph Body = new Graph();
+
+        /// <summary>Whether one of its inputs or outputs is a run pin rather than a value.</summary>
+        public static bool IsExec(GraphVar v) => v != null && v.Kind == PinKind.Exec;
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ namespace Modding.Graphs
                 // does not pick member 2.
                 return default;
             }
-            if (v.Held is Held.Int or Held.Double or Held.Bool)
+            if (v.Held is Held.Int or Held.Float or Held.Bool)
             {
                 // Int, Double and Bool are all read through Double and truncated toward zero: 2.9
                 // picks the member numbered 2.

@@ -12,7 +12,7 @@ namespace Modding.Graphs
     {
         public const string Extension = ".graph.json";
 
-        public static Graph Read(string text, List<string> problems)
+        public static Graph Read(string text, List<string> problems = null)
         {
             // Only malformed JSON is caught. It is reported with its line and column, and the read
             // gives null.
@@ -20,7 +20,7 @@ namespace Modding.Graphs
             catch (JsonReaderException e) { problems?.Add($"the graph has a mistake on line {e.LineNumber}, near column {e.LinePosition}"); return null; }
         }
 
-        public static Graph Read(JObject o, List<string> problems)
+        public static Graph Read(JObject o, List<string> problems = null)
         {
             if (o == null) return null;
             // A missing or non-integer "graph" reads as format 1. Anything above 1 is refused

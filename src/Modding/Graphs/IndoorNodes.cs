@@ -66,13 +66,13 @@ namespace Modding.Graphs
             kit.Add(Event("event/Game.WentIndoors", "Went indoors", PlacesCat, NodeSide.Local, true,
                 "The player stepped in under a roof. This machine's own player only: the game tracks no one else "
                     + "going in, so for a person of the world wait on \"Is indoors\" instead.",
-                new[] { Out("who", PinKind.Object, "Player.PlayerMovement"), Out("building", PinKind.Object, "UnityEngine.GameObject") },
-                WentIn));
+                new[] { Out("who", PinKind.Object, "Player.PlayerMovement"), Out("building", PinKind.Object, "UnityEngine.GameObject") }),
+                WentIn);
             kit.Add(Event("event/Game.WentOutdoors", "Went outdoors", PlacesCat, NodeSide.Local, true,
                 "The player stepped out from under a roof. This machine's own player only: the game tracks no one "
                     + "else going in, so for a person of the world wait on \"Is indoors\" instead.",
-                new[] { Out("who", PinKind.Object, "Player.PlayerMovement"), Out("building", PinKind.Object, "UnityEngine.GameObject") },
-                WentOut));
+                new[] { Out("who", PinKind.Object, "Player.PlayerMovement"), Out("building", PinKind.Object, "UnityEngine.GameObject") }),
+                WentOut);
         }
 
         private static Vector2 Where(in Value v, out Player.Character who)

@@ -144,7 +144,7 @@ namespace Modding.Graphs
             // problems may already hold entries from the function step, so only those added from
             // here on count.
             int was = problems.Count;
-            GraphProgram program = GraphProgram.Make(graph, problems, mod?.Id);
+            GraphProgram program = GraphProgram.Make(graph, problems, mod?.Id, null);
             if (program == null) return null;
             // The mod's files its nodes' values point at (in the graph and its functions) are loaded before
             // the machine is made; a file that won't load is the machine's problem.

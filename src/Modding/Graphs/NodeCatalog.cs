@@ -591,14 +591,14 @@ namespace Modding.Graphs
         }
         static PinDef Typed(JToken t)
         {
-            // a string beginning with # is a place, an address is a thing; any OTHER string is text
+            // a string beginning with # is a colour, an address is a thing; any OTHER string is text
             var p = new PinDef { Name = "typed", Out = true };
             switch (t.Type)
             {
                 case JTokenType.Boolean: p.Kind = PinKind.Bool; break;
                 case JTokenType.Integer: p.Kind = PinKind.Int; break;
                 case JTokenType.Float: p.Kind = PinKind.Float; break;
-                case JTokenType.String: var s = (string)t; p.Kind = s.Length > 0 && s[0] == '#' ? PinKind.Place : Address.Looks(s) ? PinKind.Object : PinKind.Text; break;
+                case JTokenType.String: var s = (string)t; p.Kind = s.Length > 0 && s[0] == '#' ? PinKind.Colour : Address.Looks(s) ? PinKind.Object : PinKind.Text; break;
                 // An array of 2 or 3 whose first element is a number is a vector, such as [1,
                 // 2.5]. [1, 2, 3, 4] or ["a", "b"] is a list.
                 case JTokenType.Array: p.Kind = t is JArray pair && (pair.Count == 2 || pair.Count == 3) && pair[0].Type is JTokenType.Integer or JTokenType.Float ? PinKind.Vector : PinKind.List; break;

@@ -211,7 +211,7 @@ namespace Modding.Graphs
         /// <summary>
         /// Returns the first pin with exactly this name and direction, or null when there is none.
         /// </summary>
-        public PinDef Pin(string name, bool output)
+        public PinDef Pin(string name, bool output = false)
         {
             foreach (PinDef p in Pins)
                 if (p.Out == output && p.Name == name) return p;

@@ -64,15 +64,15 @@ namespace Modding.Graphs
                 // Or gives a variable that holds nothing its kind's empty value to start from. Fit
                 // then turns the answer back into the variable's kind, so an Int variable plus a
                 // Float input still holds an Int.
-                case "add": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Plus, Or( in was, kind ), s.In( at ) ) );
-                case "sub": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Minus, Or( in was, kind ), s.In( at ) ) );
-                case "mul": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Times, Or( in was, kind ), s.In( at ) ) );
+                case "add": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Add, Or( in was, kind ), s.In( at ) ) );
+                case "sub": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Subtract, Or( in was, kind ), s.In( at ) ) );
+                case "mul": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Multiply, Or( in was, kind ), s.In( at ) ) );
                 case "div":
                     // An Int variable divides whole, so it keeps holding an Int.
                     var q = kind == PinKind.Int ? BuiltInNodes.ArithOp.WholeDivide : BuiltInNodes.ArithOp.Divide;
                     return Fit( kind, BuiltInNodes.Arith2( q, Or( in was, kind ), s.In( at ) ) );
-                case "inc": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Plus, Or( in was, kind ), Value.Of( 1 ) ) );
-                case "dec": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Minus, Or( in was, kind ), Value.Of( 1 ) ) );
+                case "inc": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Add, Or( in was, kind ), Value.Of( 1 ) ) );
+                case "dec": return Fit( kind, BuiltInNodes.Arith2( BuiltInNodes.ArithOp.Subtract, Or( in was, kind ), Value.Of( 1 ) ) );
                 case "toggle": return Value.Of( !was.Bool );
                 case "append":
                     var xs = was.List ?? new List<Value>();

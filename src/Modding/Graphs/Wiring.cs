@@ -212,7 +212,7 @@ namespace Modding.Graphs
 
         public static void Nodes(NodeKit kit)
         {
-            PinDef Name() => GraphNodes.In("name", PinKind.Text, "news", help: "Heard only by this mod's own graphs");
+            PinDef Name() => GraphNodes.In("name", PinKind.Text, "news", tip: "Heard only by this mod's own graphs");
             PinDef Val() => GraphNodes.In("value", PinKind.Any);
             // Each Send passes the pin index of its name. Everyone has no inputs before it, one
             // player has one, near has two: at and metres.
@@ -235,10 +235,10 @@ namespace Modding.Graphs
             kit.Add(GraphNodes.Act("call/Game.ShowNoteTo", "Show note to players", "Sounds and looks", NodeSide.Authority, true,
                 "A note across the top of players' screens, sent from where the game is decided: every player's, or one player's",
                 GraphNodes.In("text", PinKind.Text, "A note"),
-                GraphNodes.In("line", PinKind.Text, "", help: "A second, smaller line (may be empty)"),
+                GraphNodes.In("line", PinKind.Text, "", tip: "A second, smaller line (may be empty)"),
                 GraphNodes.Choice("style", new[] { "Slip", "Place" }, "Slip"),
                 GraphNodes.In("player", PinKind.Object, type: "Player.Character",
-                    help: "Whose screen; nothing for every player's")),
+                    tip: "Whose screen; nothing for every player's")),
                 ShowNoteTo);
             kit.Add(GraphNodes.Event("event/Graph.ServerSent", "When the server sends", "Graph", NodeSide.Local, true,
                 "A Send node of this mod's graphs, run where the game is decided, reached this player",

@@ -223,9 +223,9 @@ namespace Modding.Maps
         public readonly string[] Adds;
 
         public MapKind(string id, string title, string group, string prefab, string component,
-            MapLines lines, bool closed, MapKnotMode mode, string[] data = null, string[] adds = null)
+            MapLines lines, bool closed = false, MapKnotMode mode = MapKnotMode.Auto, string[] data = null, params string[] adds)
         { Id = id; Title = title; Group = group; Prefab = prefab; Component = component; Lines = lines;
-            // Data is never null, but Adds stays null when not given.
+            // Data is never null, and Adds is empty when not given.
             Closed = closed; Mode = mode; Data = data ?? System.Array.Empty<string>(); Adds = adds; }
         // The per-knot data keys of a water line.
         public static readonly string[] WaterData = { "Width", "Depth", "Island" };

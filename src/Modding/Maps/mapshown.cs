@@ -60,7 +60,7 @@ namespace Modding.Maps
             if (!IsLiving(thing)) return null;
             // The id is everything after the first '/', matched ignoring case.
             string id = thing.Substring(thing.IndexOf('/') + 1);
-            List<ZenrilinPalette.Entry> pool = thing.StartsWith("person/", StringComparison.Ordinal)
+            ZenrilinPalette.Entry[] pool = thing.StartsWith("person/", StringComparison.Ordinal)
                                          ? ZenrilinPalette.People : ZenrilinPalette.Beasts;
             foreach (ZenrilinPalette.Entry e in pool)
                 if (string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase)) return e;

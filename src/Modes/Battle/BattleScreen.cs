@@ -602,7 +602,7 @@ namespace Modes.Battle
                 var units = BattleField.Units;
                 string text = (units[unit] != null ? units[unit].name : "?") + (side == 0 ? ", left host" : ", right host") + (_follow.IsAlive ? "" : ", fallen");
                 int w = PixelText.Width(text, PixelArt.Body);
-                PixelText.Draw(p, text, PixelArt.Body, (size.x - w) / 2, y - 14, side == 0 ? new Color32(200, 216, 240, 255) : new Color32(240, 200, 184, 255), 0, background: new Color32(0, 0, 0, 200));
+                PixelText.Draw(p, text, PixelArt.Body, (size.x - w) / 2, y - 14, side == 0 ? new Color32(200, 216, 240, 255) : new Color32(240, 200, 184, 255), 0, shadow: new Color32(0, 0, 0, 200));
             }
 
             var keys = new[] { ("Space", field.Now == BattleField.Phase.Setup ? "Start" : "Pause"), ("R", "Restart"), ("WASD", "Move"), ("H", "Hide"), ("F", "Let go"), ("Esc", "Menu") };
@@ -613,8 +613,8 @@ namespace Modes.Battle
             int x = (size.x - total) / 2;
             foreach (var k in keys)
             {
-                x += PauseArt.KeyCap(p, x, y, k.Item1) + 3;
-                PixelText.Draw(p, k.Item2, PixelArt.Body, x, y + 2, new Color32(238, 226, 204, 255), 0, background: new Color32(0, 0, 0, 200));
+                x += PauseArt.KeyCap(p, x, y, k.Item1, false) + 3;
+                PixelText.Draw(p, k.Item2, PixelArt.Body, x, y + 2, new Color32(238, 226, 204, 255), 0, shadow: new Color32(0, 0, 0, 200));
                 x += PixelText.Width(k.Item2, PixelArt.Body) + 9;
             }
         }

@@ -183,6 +183,18 @@ namespace Modes.Brawl {
             Centre = centre;
         }
 
+        /// <summary>
+        /// A mod's map, played on the scene of the built-in map it builds on; what it leaves out of
+        /// its size and middle is that map's.
+        /// </summary>
+        private ArenaMap(ArenaMap listed, Modding.ModMaps.Map mod)
+            : this(mod.Id, string.IsNullOrEmpty(mod.Title) ? mod.Id : mod.Title, listed.Scene,
+                mod.HalfW ?? listed.HalfW, mod.HalfH ?? listed.HalfH, mod.Centre ?? listed.Centre,
+                listed.Siege, listed.Chests) {
+            Base = listed.Id;
+            Note = mod.Note ?? "";
+        }
+
         /// <seealso cref="Code"/>
         public static ArenaMap Of(int code) => code >= 0 && code < All.Length ? All[code] : Ring;
 

@@ -190,7 +190,7 @@ namespace Modes.Brawl
                 if (piece != null) piece.Set(0, null);
                 return;
             }
-            Transform bodyParent = BodyKit.Find(body.transform, BodyKit.Body);
+            Transform bodyParent = BodyKit.Find(body.transform, "Body");
             // A body without that part gets no flag.
             if (bodyParent == null) return;
             if (piece == null)

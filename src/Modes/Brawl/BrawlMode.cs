@@ -354,7 +354,7 @@ namespace Modes.Brawl
             for (int i = _dead.Count - 1; i >= 0; i--)
                 // Outside a siege, a dead player waits until he asks to come back.
                 if (Siege.Active
-                    ? Siege.Now == Siege.Phase.Versus || Siege.Now == Siege.Phase.Holding
+                    ? Siege.Now == Siege.Phase.Waiting || Siege.Now == Siege.Phase.Holding
                       && now >= _dead[i].at - RespawnAfter + Siege.RespawnAfter
                     : now >= _dead[i].at && _dead[i].again)
                 {

@@ -290,7 +290,7 @@ namespace Modes.Brawl
                 if (Skins.Count(taken, Grants.Mine) > 1) list.Add(new Setting { Kind = SetKind.Skin });
                 if (Hilts.Has(taken)) for (int i = 0; i < Hilts.SlotCount(taken); i++) list.Add(new Setting { Kind = SetKind.Hilt, Index = i });
                 // Each metal kind the weapon's look holds dyes on its own.
-                foreach (int m in Finish.WeaponKindsIn(Hilts.Look(taken, LitHilt) ?? BrawlKit.IconOf(taken, out _)))
+                foreach (int m in Modes.Brawl.Finish.WeaponKindsIn(Hilts.Look(taken, LitHilt) ?? BrawlKit.IconOf(taken, out _)))
                     list.Add(new Setting { Kind = SetKind.WeaponTint, Index = m });
                 return list;
             }
@@ -397,7 +397,7 @@ namespace Modes.Brawl
                     if (Skins.Level(LitWeapon, Grants.Mine) > Level) Say(Locked(Skins.Level(LitWeapon, Grants.Mine)));
                     break;
                 case SetKind.WeaponTint:
-                    LitTints[row.Index] = (byte) Cycle(OpenDyes(Finish.WeaponMetal(row.Index)), LitTints[row.Index], way);
+                    LitTints[row.Index] = (byte) Cycle(OpenDyes(Modes.Brawl.Finish.WeaponMetal(row.Index)), LitTints[row.Index], way);
                     break;
                 case SetKind.Worked:
                     Shown.ShieldMake = ((Shown.ShieldMake + way) % BucklerLook.Count + BucklerLook.Count) % BucklerLook.Count;

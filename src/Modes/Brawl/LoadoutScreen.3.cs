@@ -54,7 +54,7 @@ namespace Modes.Brawl
 
         /// <summary>The offers hang as squares, with the swatches.</summary>
         private bool Grid
-            => Lit.Kind == Kind.Metal || Lit.Kind == Kind.Carried
+            => Lit.Kind == Kind.Weapon || Lit.Kind == Kind.Carried
                 || Lit.Kind == Kind.Shield;
 
         /// <summary>The row of the current page that holds the lit slot, or -1.</summary>
@@ -565,7 +565,7 @@ namespace Modes.Brawl
 
         /// <summary>A setting that opens the colour picker.</summary>
         private static bool IsColour(Setting row)
-            => row.Kind == SetKind.Slot || row.Kind == SetKind.Tincture
+            => row.Kind == SetKind.Dye || row.Kind == SetKind.Tincture
             || row.Kind == SetKind.EmblemDye || row.Kind == SetKind.WeaponTint
             || row.Kind == SetKind.ShieldTint;
 
@@ -577,7 +577,7 @@ namespace Modes.Brawl
             // The offered dyes follow the setting: a slot follows its part's metal flag, a weapon
             // tint follows whether that tint index is metal, and shield tints always pass true.
             // Arms colours pass null.
-            _pickIds = OpenDyes(row.Kind == SetKind.Slot
+            _pickIds = OpenDyes(row.Kind == SetKind.Dye
                 ? row.Part.Metal
                 : row.Kind == SetKind.WeaponTint ? Modes.Brawl.Finish.WeaponMetal(row.Index)
                 : row.Kind == SetKind.ShieldTint ? true : (bool?)null);
@@ -677,7 +677,7 @@ namespace Modes.Brawl
             p.Slab(x + 2, y + 3, w, h, new Color32(0, 0, 0, 70), 1);
             p.Slab(x, y, w, h, MapInk.Ink, 1);
             p.Slab(x + 1, y + 1, w - 2, h - 2, PixelUI.PaperLight, 1);
-            Color32 own = row.Kind == SetKind.Slot ? row.Part.Own : new Color32(200, 190, 170, 255);
+            Color32 own = row.Kind == SetKind.Dye ? row.Part.Own : new Color32(200, 190, 170, 255);
             int current = ColourOf(row);
             var grants = Grants.Mine;
             for (int i = 0; i < _pickIds.Count; i++)

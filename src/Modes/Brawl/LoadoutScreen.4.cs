@@ -457,7 +457,7 @@ namespace Modes.Brawl
                         place,
                         values[i],
                         litRow && i == _litChoice && _panel == 2,
-                        _hoverTile.Slot == at && _hoverTile.At == i
+                        _hoverTile.place == at && _hoverTile.i == i
                     );
                 }
                 if (first > 0)

@@ -436,7 +436,7 @@ namespace Modes.Brawl
                     // Only the lit weapon is painted with its hilt and tints; any other weapon is
                     // shown bare.
                     sprite = weapon < 0 ? null
-                           : weapon == LitWeapon ? Finish.PaintWeapon(WeaponSprite(weapon, LitHilt), LitTints)
+                           : weapon == LitWeapon ? Modes.Brawl.Finish.PaintWeapon(WeaponSprite(weapon, LitHilt), LitTints)
                            : WeaponSprite(weapon, null);
                 }
             }

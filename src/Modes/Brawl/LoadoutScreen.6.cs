@@ -547,7 +547,7 @@ namespace Modes.Brawl
             // The sprite is read again rather than taken from the cache, because painting works on
             // the sprite and not on the cached pixels.
             var dress = tints != null ? BrawlKit.IconOf(i, out _) : null;
-            var cut = dress != null ? Finish.PaintWeapon(dress, tints) : null;
+            var cut = dress != null ? Modes.Brawl.Finish.PaintWeapon(dress, tints) : null;
             // If painting gave back the same sprite, or its pixels could not be read, the cached
             // plain icon is used.
             return cut != null && cut != dress ? PixelUI.Pixels(cut) ?? naked : naked;

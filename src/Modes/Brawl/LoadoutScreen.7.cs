@@ -548,7 +548,7 @@ namespace Modes.Brawl
             }
             else
             {
-                x += PauseArt.KeyCap(p, x, Baseline, "Enter") + 3;
+                x += PauseArt.KeyCap(p, x, Baseline, "Enter", false) + 3;
             }
 
             // On the armour tabs the second panel puts a piece on rather than choosing it.
@@ -558,13 +558,13 @@ namespace Modes.Brawl
 
             if (!Pad)
             {
-                x += PauseArt.KeyCap(p, x, Baseline, "Tab") + 3;
+                x += PauseArt.KeyCap(p, x, Baseline, "Tab", false) + 3;
                 PixelText.Draw(p, "Next tab", PixelArt.Body, x, Baseline + 2, MapInk.InkLight);
                 x += PixelText.Width("Next tab", PixelArt.Body) + 10;
                 // Turning is hinted only away from the weapons tab.
                 if (_tab != 0)
                 {
-                    x += PauseArt.KeyCap(p, x, Baseline, "Q E") + 3;
+                    x += PauseArt.KeyCap(p, x, Baseline, "Q E", false) + 3;
                     PixelText.Draw(p, "Turn", PixelArt.Body, x, Baseline + 2, MapInk.InkLight);
                     x += PixelText.Width("Turn", PixelArt.Body) + 10;
                 }
@@ -577,7 +577,7 @@ namespace Modes.Brawl
             }
             else
             {
-                x += PauseArt.KeyCap(p, x, Baseline, "Esc") + 3;
+                x += PauseArt.KeyCap(p, x, Baseline, "Esc", false) + 3;
             }
 
             PixelText.Draw(p, _savedOpen ? "Back" : "Close", PixelArt.Body, x, Baseline + 2, MapInk.InkLight);

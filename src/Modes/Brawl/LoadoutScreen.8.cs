@@ -173,6 +173,21 @@ namespace Modes.Brawl
 			);
 		}
 
+		/// <summary>
+		/// A figure held against another's: filled to now / scale, marked at was / scale, with the
+		/// difference beside the value. farIsGood where the figure is better the lower it is.
+		/// </summary>
+		private static int Bar (
+			PixelPaint p, int x, int y, int w,
+			string name, float now, float was, string value, float scale,
+			string format, Color32 colour,
+			bool farIsGood = false
+		)
+		{
+			CompareRow a = new CompareRow { p = p, x = x, y = y, w = w, cmp = true };
+			return CompareBar(name, now, was, value, scale, format, colour, farIsGood, ref a);
+		}
+
 		private static int PercentBar (
 			string name, float now, float old, Color32 colour, ref PercentRow a
 		)

@@ -53,8 +53,8 @@ namespace Modes.Brawl
         private readonly RectInt[] _slotCards = new RectInt[5];
         private int _tab = 1;
         private int _hoverTab = -1, _hoverSlotCard = -1;
-        private (int slot, int choice) _hoverTile = (-1, -1);
-        private readonly List<(int, int, RectInt)> _tiles = new();
+        private (int place, int i) _hoverTile = (-1, -1);
+        private readonly List<(int place, int i, RectInt at)> _tiles = new();
         private readonly List<(int, RectInt)> _rowRects = new();
         private int _visibleSettings = 8;
         private int _armTab = -1;

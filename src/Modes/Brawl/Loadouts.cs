@@ -483,7 +483,7 @@ namespace Modes.Brawl
 				Player.ArmorPiece plate = asset.GetComponentInChildren<Player.ArmorPiece>(true);
 				// This relies on the material enum order: Mail and everything after it counts as
 				// forged.
-				bool forged = plate != null && plate.material >= Player.ArmorPiece.Material.Mail;
+				bool forged = plate != null && plate.material >= Player.ArmorPiece.Kind.Mail;
 				for (int p = 0; p < colours.parts.Count; p++)
 				{
 					Player.ClothingColors.Part v = colours.parts[p];

@@ -136,7 +136,7 @@ namespace Modes.Brawl
             {
                 ["ticket"] = ticket,
                 ["steamid"] = SteamUser.GetSteamID().m_SteamID.ToString(),
-                ["name"] = Session.LocalIdentity.SteamName() ?? "",
+                ["name"] = Net.Session.LocalIdentity.SteamName() ?? "",
             }.ToString(Formatting.None);
 
             using UnityWebRequest req = new UnityWebRequest(Url + "/signin", "POST");

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Modding.ModSieges;
+using static Modding.ModSieges;
 using UnityEngine;
 using WorldLight;
 

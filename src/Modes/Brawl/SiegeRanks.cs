@@ -1,4 +1,4 @@
-using Modding.ModSieges;
+using static Modding.ModSieges;
 using Net;
 using UnityEngine;
 

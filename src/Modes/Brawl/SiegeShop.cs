@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Modding;
-using Modding.ModSieges;
+using static Modding.ModSieges;
 using Player;
 using UnityEngine;
 

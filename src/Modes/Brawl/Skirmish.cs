@@ -756,7 +756,7 @@ namespace Modes.Brawl
         {
             // The banner hides while any full-screen menu is open.
             if (!Skirmish.Active
-                || UI.Pixel.PauseMenu.IsOpen || UI.Pixel.Journal.IsOpen || Modes.Brawl.SettingsMenu.IsOpen
+                || UI.Pixel.PauseMenu.IsOpen || UI.Pixel.Journal.IsOpen || SettingsMenu.IsOpen
                 || UI.Pixel.MapScreen.IsOpen || Modes.Brawl.LoadoutScreen.IsOpen || UI.Pixel.PhotoMode.IsOpen)
             { _image.enabled = false; return; }
 

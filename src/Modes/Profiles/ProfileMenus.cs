@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Net.Session;
-using static Modes.Profiles.MenuBuilder;
-using static Modes.Profiles.MenuResources;
+using static Modes.Profiles.MenuPlan;
 
 namespace Modes.Profiles
 {
@@ -35,6 +34,18 @@ namespace Modes.Profiles
         Loadouts,
         /// <summary>A group of lines - nothing on the click but opening the lines listed.</summary>
         Group,
+        /// <summary>An entry the build offers, as it stands.</summary>
+        Entry,
+        /// <summary>Starts a new game at the line's own scene and spawn.</summary>
+        NewGame,
+        /// <summary>Plays the mode on this machine alone.</summary>
+        Offline,
+        /// <summary>The ranked duels screen.</summary>
+        Ranked,
+        /// <summary>The leaderboards.</summary>
+        Leaderboards,
+        /// <summary>The mods screen.</summary>
+        Mods,
     }
 
     /// <summary>The buttons a menu holds, a mode's menu's just as the profile's are.</summary>

@@ -97,10 +97,10 @@ namespace Modes.Rp
         private static string AccountOf(Character who) => who is PlayerMovement pm ? Roster.ByBody(pm)?.Account : null;
 
         /// <summary>Coin the game made for <paramref name="to"/> by <paramref name="source"/>.</summary>
-        public static void Made(string source, int denars, Character to) { if (denars > 0 && Authority.Decides) CoinLedger.Shared.Made(source, denars, AccountOf(to)); }
+        public static void Made(string source, int denars, Character to = null) { if (denars > 0 && Authority.Decides) CoinLedger.Shared.Made(source, denars, AccountOf(to)); }
 
         /// <summary>Coin the game took off <paramref name="from"/> for <paramref name="source"/>.</summary>
-        public static void Gone(string source, int denars, Character from) { if (denars > 0 && Authority.Decides) CoinLedger.Shared.Gone(source, denars, AccountOf(from)); }
+        public static void Gone(string source, int denars, Character from = null) { if (denars > 0 && Authority.Decides) CoinLedger.Shared.Gone(source, denars, AccountOf(from)); }
 
         /// <summary>Coin that changed hands, neither made nor gone.</summary>
         public static void Moved(string source, int denars) { if (denars > 0 && Authority.Decides) CoinLedger.Shared.Moved(source, denars); }

@@ -56,7 +56,7 @@ namespace Modes.Rp
 
         // A captain gives orders to his own soldiers.
         public static bool Commands(Character me, Character npc) =>
-            me != null && npc is NpcBrain && npc.faction == Faction.Soldier
+            me != null && npc is NpcBrain && npc.faction == Core.Enums.Faction.Soldier
             && FactionQuery.FactionOf(npc) is { } faction
             && FactionQuery.AtLeast(me, faction, FactionRank.Captain);
 
@@ -128,7 +128,7 @@ namespace Modes.Rp
         static void Woke(Character who)
         {
             // A Follow child means the pair already exists, so waking again adds no duplicates.
-            if (who is not NpcBrain || who.faction != Faction.Soldier
+            if (who is not NpcBrain || who.faction != Core.Enums.Faction.Soldier
                 || !GameModes.Allows(Feature.Villagers)
                 || who.transform.Find(FollowChild) != null) return;
             Add(who, FollowChild, false);

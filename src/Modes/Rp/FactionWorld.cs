@@ -425,14 +425,14 @@ namespace Modes.Rp
             _dirty = true; _tellAt = 0f; // tell at once
             // Only a true arrival, not a respawn, gets the map of unpulled men sent to this slot
             // alone and the offer of a side.
-            if (cause == SpawnCause.Arrived && NpcIds.Count > 0)
+            if (cause == SpawnCause.Join && NpcIds.Count > 0)
             {
                 var men = new List<(uint, string)>();
                 foreach (var kv in NpcIds)
                     if (kv.Key != null && Npcs.TryGetValue(kv.Key, out var f)) men.Add((kv.Value, f));
                 TellMen(slot, men);
             }
-            if (cause == SpawnCause.Arrived) OfferChoice(slot);
+            if (cause == SpawnCause.Join) OfferChoice(slot);
         }
 
         /// <summary>A character just made is offered the choice of a side.</summary>

@@ -313,7 +313,7 @@ namespace Modes.Rp
         public static JobPerson PersonOf(Character npc)
         {
             // Only living, non-bandit NPCs can be asked.
-            if (npc is not NpcBrain brain || !npc.IsAlive || npc.faction == Faction.Bandit) return null;
+            if (npc is not NpcBrain brain || !npc.IsAlive || npc.faction == Core.Enums.Faction.Bandit) return null;
             BuildWorld();
             var at = (Vector2)npc.transform.position;
 
@@ -894,7 +894,7 @@ namespace Modes.Rp
 
         static void Woke(Character who)
         {
-            if (!(who is NpcBrain) || who.faction == Faction.Bandit || !On) return;
+            if (!(who is NpcBrain) || who.faction == Core.Enums.Faction.Bandit || !On) return;
             // The trigger is added only once, even if Woke fires again for the same NPC.
             if (who.transform.Find("Work") != null) return;
 
@@ -1106,10 +1106,10 @@ namespace Modes.Rp
             {
                 var d = Data(item);
                 if (d == null || _inv == null || n <= 0) return false;
-                if (seal != 0) return _inv.RemoveItem(Net.Items.Instances.Key(d, Sealed(seal)), (uint)n).Success;
+                if (seal != 0) return _inv.RemoveItem(Net.Items.Instances.Key(d, Sealed(seal)), (uint)n).Item1;
                 // When no errand copy of the item is held, a single plain removal is enough and
                 // the row walk is skipped.
-                if (Errands(d) == 0) return _inv.RemoveItem(d, (uint)n).Success;
+                if (Errands(d) == 0) return _inv.RemoveItem(d, (uint)n).Item1;
 
                 // Plain takes that must skip errand copies go row by row over a snapshot, because
                 // RemoveItem changes the rows being walked. The first pass takes untagged stacks
@@ -1123,7 +1123,7 @@ namespace Modes.Rp
                     if (left > 0 && ReferenceEquals(row.Item, d) && row.IsPlain == (pass == 0) && !Errand(row))
                     {
                         uint take = Math.Min((uint)left, _inv.AmountOf(row));
-                        if (take > 0 && _inv.RemoveItem(row, take).Success) left -= (int)take;
+                        if (take > 0 && _inv.RemoveItem(row, take).Item1) left -= (int)take;
                     }
                 // The walk only starts after the count check, so a false here can only follow a
                 // failed RemoveItem, and any rows already removed stay removed.
@@ -1136,8 +1136,8 @@ namespace Modes.Rp
                 if (d == null || _inv == null || n <= 0) return false;
                 // Seal 0 adds plain items. Any other seal adds sealed copies.
                 return seal == 0
-                    ? _inv.AddItem(d, (uint)n).Success
-                    : _inv.AddItem(d, Sealed(seal), (uint)n).Success;
+                    ? _inv.AddItem(d, (uint)n).Item1
+                    : _inv.AddItem(d, Sealed(seal), (uint)n).Item1;
             }
         }
 

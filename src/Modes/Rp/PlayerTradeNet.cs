@@ -156,7 +156,7 @@ namespace Modes.Rp
             string account = args.Str8(255);
             // Denied before anything is written, so the reply carries no reason byte.
             if (who?.Body == null || !who.Body.IsAlive) return Deny.Gone;
-            TradeDeal made; TradeWhy why = On ? Table.Ask(who.Account, account, out made) : TradeWhy.Closed;
+            TradeDeal made = null; TradeWhy why = On ? Table.Ask(who.Account, account, out made) : TradeWhy.Closed;
             reply.U8((byte)why);
             // Asked means only one side has asked, so the target gets the asker's account and
             // name. None means the deal opened and both sides see it.

@@ -144,11 +144,11 @@ namespace Modes.Rp
             if (p == null) return default;
             var kept = CharacterStore.Of(p) ?? CharacterStore.Peek(p.Account);
             // A join with no record, or a record with no position, is a first arrival.
-            bool fresh = why == SpawnCause.Joined && (kept == null || !kept.Pos.HasValue);
+            bool fresh = why == SpawnCause.Join && (kept == null || !kept.Pos.HasValue);
             // A respawn, or a rejoin after the body died while the player was away, starts over
             // with a kit instead of at the old position.
             bool looted = why == SpawnCause.Respawn
-                       || (why == SpawnCause.Joined && !fresh && CharacterStore.DiedAway(p.Account));
+                       || (why == SpawnCause.Join && !fresh && CharacterStore.DiedAway(p.Account));
             if (!fresh && !looted)
             {
                 var at = kept?.Pos;
@@ -212,7 +212,7 @@ namespace Modes.Rp
                 var thing = Content.Item(id);
                 // Coins are recorded only when they were actually added. For example, 8 Denar are
                 // logged as 8 × WorthOf("Denar").
-                if (thing != null && bag.AddItem(thing, (uint)n).Added && Money.IsCoin(thing))
+                if (thing != null && bag.AddItem(thing, (uint)n).Item1 && Money.IsCoin(thing))
                     CoinBook.Made("newcomer", n * CoinBook.WorthOf(id), body);
             }
             var kept = CharacterStore.Of(p);

@@ -44,7 +44,7 @@ namespace Net.Admin
             var words = Tokenize(line);
             // A line of only blanks answers with nothing.
             if (words.Count == 0) return "";
-            if (!TryFind(words[0], out var entry, out var problem)) return problem;
+            if (!TryFind(words[0], out Entry entry, out var problem)) return problem;
             // The role is checked before the arguments are read; this text and the two in TryFind
             // are what AdminConsole.RanNothing looks for.
             if (!Allowed(entry.Min, ctx)) return "Not allowed: '" + entry.Name + "' needs " + RoleName(entry.Min) + ".";

@@ -151,7 +151,7 @@ namespace Net.Admin
         public static string AddTo(List<string> argv, string persistentDataPath)
         {
             if (argv == null) throw new ArgumentNullException(nameof(argv));
-            Prepare(SessionSetup.DataFolder(persistentDataPath, Modes.ModeArgs.Parse(argv, out _), create: true));
+            Prepare(SessionSetup.DataFolder(persistentDataPath, Modes.ModeArgs.Parse(argv, out _), dedicated: true));
             // A refused file leaves argv exactly as it was, and the reason goes back to the
             // caller.
             if (_preparedError != null) return _preparedError;
@@ -182,7 +182,7 @@ namespace Net.Admin
         public static void EnsurePrepared(IReadOnlyList<string> argv, string persistentDataPath)
         {
             if (argv == null) throw new ArgumentNullException(nameof(argv));
-            Prepare(SessionSetup.DataFolder(persistentDataPath, Modes.ModeArgs.Parse(argv, out _), create: true));
+            Prepare(SessionSetup.DataFolder(persistentDataPath, Modes.ModeArgs.Parse(argv, out _), dedicated: true));
         }
 
         /// <summary>
@@ -341,7 +341,7 @@ namespace Net.Admin
             // countdown must not record "Server shutting down." as the state to go back to on
             // Cancel.
             if (!Countdown.Running) _doorWas = _world.Closed;
-            Countdown.Begin(_world.Now, seconds, restart ? Net.Session.SessionExit.Restart : Net.Session.SessionExit.Stop, message, by);
+            Countdown.Begin(_world.Now, seconds, restart ? StopCountdown.ExitRestart : StopCountdown.ExitStop, message, by);
             _world.CloseDoor("Server shutting down.");
             int left = Countdown.Left(_world.Now);
             string doing = restart ? "restarts" : "stops";

@@ -261,7 +261,7 @@ namespace Net.Admin
 
             // A local body is moved directly. Velocity is zeroed so physics does not carry it on
             // from the new spot, and the transform keeps its z.
-            if (body.NetMode == BodyNetMode.Local)
+            if (body.NetMode == BodyMode.Local)
             {
                 if (body.rb != null)
                 {
@@ -354,7 +354,7 @@ namespace Net.Admin
 
             // Remote body: a hook wins. Otherwise only a followed body can be held, by taking
             // script control.
-            if (body.NetMode != BodyNetMode.Local)
+            if (body.NetMode != BodyMode.Local)
             {
                 if (AdminHooks.Freeze != null)
                 {

@@ -61,6 +61,6 @@ namespace Net.Bodies
     /// <summary>
     /// No target, or a destroyed one, is sent as 0.
     /// </summary>
-    static uint Id(Player.Character c) => c ? NetEntities.IdOf(c.gameObject).Value : 0u;
+    static uint Id(Player.Character c) => c ? Net.Replication.NetEntities.IdOf(c.gameObject).Value : 0u;
   }
 }

@@ -63,7 +63,7 @@ namespace Net.Bodies
             // The entity is registered only after the body is built, so a failed build leaves no
             // entity behind.
             ushort idx  = PrefabTable.IndexOf("body/Player");
-            NetId  bid  = NetEntities.Add(body.gameObject, Net.Wire.EntityKind.Body, Net.Wire.Binding.Body(idx, 0u), spec.Owner);
+            NetId  bid  = NetEntities.Add(body.gameObject, Net.Wire.EntityKind.Player, Net.Wire.Binding.Body(idx, 0u), spec.Owner);
             // Must follow Add: the id only exists once the entity layer has handed it out.
             Name(body, bid);
             slot.BodyId = bid;

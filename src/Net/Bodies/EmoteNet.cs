@@ -24,8 +24,8 @@ namespace Net.Bodies
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Boot()
         {
-            Requests.Handle(Ask.Emote, OnAsked);
-            NetEvents.On(Out4.Emote, OnHeard, keepIfBusy: true);
+            Requests.Handle(ReqCore.Emote, OnAsked);
+            NetEvents.On(EvCore.Emote, OnHeard, atRenderTime: true);
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace Net.Bodies
             Out.U8((byte)e);
             Out.F32(toward.x);
             Out.F32(toward.y);
-            Requests.Send(Ask.Emote, Out);
+            Requests.Send(ReqCore.Emote, Out);
         }
 
         static Deny OnAsked(PlayerSlot who, ref BitReader r, BitWriter reply)
@@ -83,7 +83,7 @@ namespace Net.Bodies
             w.U8((byte)e);
             w.F32(toward.x);
             w.F32(toward.y);
-            NetEvents.ToInterest(who.BodyId, Out4.Emote, w);
+            NetEvents.ToInterest(who.BodyId, EvCore.Emote, w);
             w.Return();
             return Deny.None;
         }

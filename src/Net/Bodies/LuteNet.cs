@@ -18,7 +18,7 @@ namespace Net.Bodies
         static void Boot()
         {
             Requests.Handle(MessageKind.PlayNote, OnAsked);
-            NetEvents.On(MessageKind.PlayNote, OnHeard, reliable: true);
+            NetEvents.On(MessageKind.PlayNote, OnHeard, atRenderTime: true);
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]

@@ -12,7 +12,7 @@ namespace Net.Bodies
     public static class MendNet
     {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-        static void Boot() => NetEvents.On(MessageKind.Mend, OnMended, reliable: true);
+        static void Boot() => NetEvents.On(MessageKind.Mend, OnMended, atRenderTime: true);
 
         /// <summary>
         /// Mends the player's body here and, for a remote player while online, tells

@@ -106,7 +106,7 @@ namespace Net.Bodies
                 net.Id = id;
                 net.StartingKit = false;   // the world process did not give this thing one either, so the copies agree
                 // A driver passed in wins; otherwise the body gets a puppet driver for this id.
-                net.SetMode(BodyMode.Remote, driver ?? new PuppetDriver(id));
+                net.SetMode(BodyMode.Puppet, driver ?? new PuppetDriver(id));
             }
             // Activation comes last, so enable callbacks already see the id and the remote mode.
             go.SetActive(true);

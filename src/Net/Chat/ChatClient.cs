@@ -34,7 +34,7 @@ namespace Net.Chat
                 return;
             }
             _attached = true;
-            _hub.OnRecord(WireType.Chat, OnRecord);
+            _hub.OnRecord(Rec.Chat, OnRecord);
         }
 
         public void Detach()
@@ -44,7 +44,7 @@ namespace Net.Chat
                 return;
             }
             _attached = false;
-            _hub.OnRecord(WireType.Chat, null);
+            _hub.OnRecord(Rec.Chat, null);
         }
 
         /// <summary>Send a line: cleaned and checked before it goes out.</summary>

@@ -633,17 +633,17 @@ namespace Net.Chat
         /// What the Brawl learned about <paramref name="p"/>, or <c>0</c> where
         /// the current mode keeps none.
         /// </summary>
-        private static int LevelOf(Net.Session.PlayerSlot p) =>
+        private static int LevelOf(PlayerSlot p) =>
             GameModes.Current is Modes.Brawl.BrawlMode ? Modes.Brawl.Progression.LevelOf(p) : 0;
 
-        private static int BannerOf(Net.Session.PlayerSlot p) =>
+        private static int BannerOf(PlayerSlot p) =>
             GameModes.Current is Modes.Brawl.BrawlMode ? Modes.Brawl.Banners.Shown(p) : 0;
 
         /// <summary>
         /// The rank <paramref name="p"/> has won, or <c>-1</c> where the
         /// current mode keeps none.
         /// </summary>
-        private static int RankOf(Net.Session.PlayerSlot p) =>
+        private static int RankOf(PlayerSlot p) =>
             GameModes.Current is Modes.Brawl.BrawlMode ? Modes.Brawl.Progression.RankOf(p) : -1;
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Net.Combat
             Route Pick(Character attacker, Character victim)
             {
                 Role role = Authority.Role;
-                if (role == Role.None) return Route.Here;
+                if (role == Role.Offline) return Route.Here;
 
                 return Decide(
                     attacker is PlayerMovement, ModeOf(attacker),
@@ -58,7 +58,7 @@ namespace Net.Combat
 
         public static Route DecideServer(Role role, bool ownAttack, bool playerVictim)
         {
-            if (role == Role.None) return Route.Here;
+            if (role == Role.Offline) return Route.Here;
 
             // A client claims only its own attacks. The host claims hits on players and settles
             // all others itself.
@@ -70,7 +70,7 @@ namespace Net.Combat
         public static Route Decide(bool attackerIsPlayer, BodyMode attackerMode, bool victimIsPlayer, BodyMode victimMode,
                                    Role role, bool pvpByVictim)
         {
-            if (role == Role.None) return Route.Here;
+            if (role == Role.Offline) return Route.Here;
 
             bool playerHost = role != Role.Client;
 

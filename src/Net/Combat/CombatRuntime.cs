@@ -26,6 +26,33 @@ namespace Net.Combat
         const float VitalsRefresh      = 1f;
         const float VitalsStaminaStep  = 1f;
 
+        // Event codes of the combat outcomes. A client tells the world process of an outcome with
+        // the request of the same code, and the world tells it on with the event. Codes 84-99 are
+        // combat's in both spaces (tables hold 80-83); 100-110 are the contact and shot codes.
+        const byte KindStruck         = 84;
+        const byte KindBlocked        = 85;
+        const byte KindShield         = 86;
+        const byte KindFell           = 87;
+        const byte KindDied           = 88;
+        const byte KindMaster         = 89;
+        const byte KindOpened         = 90;
+        const byte KindRecoil         = 91;
+        const byte KindArrow          = 92;
+        const byte KindClinch         = 93;
+        const byte KindBind           = 94;
+        const byte KindClaim          = 95;
+        const byte KindVitals         = 96;
+        const byte KindSound          = 97;
+        const byte KindBlowResult     = 98;
+        const byte KindArrowHit       = 99;
+        const byte KindContactRefused = 101;
+        const byte KindContactVerdict = 104;
+        // Request codes: the contact a client sends (ContactClient), the tells that have no event.
+        const byte KindContact        = RequestKind.Combat_Contact;
+        const byte KindArrowTold      = KindArrow;
+        const byte KindClinchTold     = KindClinch;
+        const byte KindHealthToll     = 99;
+
         static readonly BitWriter                          Out        = new BitWriter(256);
         static readonly BitWriter                          SoundOut   = new BitWriter(160);
         static readonly List<Waiting>                      Arrows     = new List<Waiting>();
@@ -514,7 +541,7 @@ namespace Net.Combat
             if (from != null)
             {
                 if (!Gates.TryGetValue(from.Peer, out ClaimGate gate))
-                    Gates.Add(from.Peer, gate = new ClaimGate(RatePerSecond: 8f, Burst: 8f, MaxFuture: 64));
+                    Gates.Add(from.Peer, gate = new ClaimGate(perSecond: 8f, burst: 8f, remember: 64));
 
                 double now = ReplicationRuntime.ServerTickNow;
                 Lag.TryGetValue(attacker, out double blown);
@@ -586,7 +613,8 @@ namespace Net.Combat
             float reach  = weapon != null ? weapon.Reach : 1.5f;
             float moving = Mathf.Max(Speed(attacker), Speed(victim));
             return ClaimChecks.Reaches(attacker.transform.position, victim.transform.position,
-                                       reach + attacker.Radius, victim.Radius, moving, Mathf.Clamp(age, 0f, 1f));
+                                       reach + attacker.Radius, victim.Radius, moving, Mathf.Clamp(age, 0f, 1f),
+                                       OneWayOf(Roster.ByBody(attacker)));
         }
 
         static float Speed(Character c)
@@ -1519,7 +1547,7 @@ namespace Net.Combat
             try
             {
                 var binding = new Binding { Kind = BindingKind.Body };
-                returned = registry.Spawn(corpse.Id, EntityKind.Body, in binding, ref r, in s);
+                returned = registry.Spawn(corpse.Id, EntityKind.Player, in binding, ref r, in s);
             }
             catch (Exception e) { UnityEngine.Debug.LogException(e); returned = false; }
             if (returned) LivesMade++;

@@ -578,10 +578,10 @@ namespace Net.Combat
                 switch (w.Refusal)
                 {
                     case ContactRefusal.Parried:
-                        weapon.Settle(attackId, interrupt: true, reversed: true, stagger: true);
+                        weapon.Settle(attackId, stopped: true, caught: true, parried: true);
                         break;
                     case ContactRefusal.Stuffed:
-                        weapon.Settle(attackId, interrupt: true, reversed: true, stagger: false);
+                        weapon.Settle(attackId, stopped: true, caught: true, parried: false);
                         break;
                     case ContactRefusal.NoSuchBlow:
                         if (weapon.Voided(w.Seq))
@@ -603,11 +603,11 @@ namespace Net.Combat
                     break;
                 case ContactMet.Parried:
                     weapon.Unlanded(attackId);
-                    weapon.Settle(attackId, interrupt: true, reversed: true, stagger: true);
+                    weapon.Settle(attackId, stopped: true, caught: true, parried: true);
                     break;
                 case ContactMet.Guarded:
                     weapon.Unlanded(attackId);
-                    weapon.Settle(attackId, interrupt: false, reversed: true, stagger: false);
+                    weapon.Settle(attackId, stopped: false, caught: true, parried: false);
                     break;
                 // Evaded and shielded blows are only taken back, never settled.
                 case ContactMet.Evaded:

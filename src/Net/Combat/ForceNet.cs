@@ -31,11 +31,11 @@ namespace Net.Combat
         {
             // Only the deciding machine, and only while online, sends anything.
             if (!Authority.Online || !Authority.Decides) return;
-            uint bid = body != null ? NpcNet.IdOfAny(body).Value : 0u;
+            uint bid = body != null ? NpcNet.IdOfAny(body) : 0u;
             if (bid == 0) return;
             // Out is one shared writer, so it is reset before every word.
             Out.Reset();
-            new ForceWord { Body = bid, Pull = pull, Aim = aim, Target = target != null ? NpcNet.IdOfAny(target).Value : 0u }.Write(Out);
+            new ForceWord { Body = bid, Pull = pull, Aim = aim, Target = target != null ? NpcNet.IdOfAny(target) : 0u }.Write(Out);
             NetEvents.ToInterest(new NetId(bid), 110, Out);
             Told++;
         }

@@ -42,7 +42,7 @@ namespace Net.Combat
             if (shield == null || !Authority.IsClient) return false;
             // Named by its owner's id, or failing that by the registry id of the shield or of a
             // parent.
-            uint body = shield.Owner != null ? NpcNet.IdOfAny(shield.Owner).Value : ReplicationRuntime.Registry != null ? ReplicationRuntime.Registry.IdOfOrParent(shield.gameObject).Value : 0;
+            uint body = shield.Owner != null ? NpcNet.IdOfAny(shield.Owner) : ReplicationRuntime.Registry != null ? ReplicationRuntime.Registry.IdOfOrParent(shield.gameObject).Value : 0;
             ushort content = ContentOf(shield);
             if (body == 0 || content == 0) return false;
             Out.Reset();

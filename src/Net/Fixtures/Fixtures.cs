@@ -86,9 +86,9 @@ namespace Net.Fixtures
 
         private static void RoleChanged(Role role)
         {
-            // Role.None drops the table. Every other role builds one, and every role except Client
+            // Role.Offline drops the table. Every other role builds one, and every role except Client
             // gets a world table.
-            _table = role == Role.None ? null : new FixtureTable(role != Role.Client);
+            _table = role == Role.Offline ? null : new FixtureTable(role != Role.Client);
             if (_table is { _world: true })
             {
                 // Restored fixtures adopt once the world's fixtures register; addressed by key, not by

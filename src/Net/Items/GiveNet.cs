@@ -268,8 +268,8 @@ namespace Net.Items
             // The giver's amount may have changed since the offer, so the full count is checked
             // again.
             if (from == null || to == null || from.AmountOf(off.key) < off.count) return Deny.Gone;
-            if (!from.RemoveItem(off.key, off.count).ok) return Deny.Gone;
-            if (!to.AddItem(off.key, off.count).ok)
+            if (!from.RemoveItem(off.key, off.count).Item1) return Deny.Gone;
+            if (!to.AddItem(off.key, off.count).Item1)
             {
                 from.AddItem(off.key, off.count); // theirs full: put it back where it was
                 return Deny.NoRoom;

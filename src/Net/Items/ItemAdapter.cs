@@ -135,7 +135,7 @@ namespace Net.Items
             GameObject go;
             if (binding.Kind == BindingKind.Scene)
             {
-                go = SceneEntities.Adopt(new WorldKey(binding.Key));
+                go = SceneEntities.Adopt(new WorldKey(binding.Key), NetId.None);
             }
             else
             {

@@ -34,7 +34,7 @@ namespace Net.Items {
         public static byte Dir(Vector2 d) =>
             d.sqrMagnitude < 1e-8f
                 ? Facing
-                : (byte)Math.Min(254, Quant.Angle8(d.normalized));
+                : (byte)Math.Min(254, (int)Quant.Angle8(d.normalized));
 
         public static Vector2 Dir(byte b)
             => b == Facing ? Vector2.zero : Quant.Angle8(b);
@@ -530,7 +530,7 @@ namespace Net.Items {
                         bool arranged = Held.TryGetValue(peer, out Loadout heard)
                             && inv.ArrangeLoadout(heard);
                         Held.Remove(peer);
-                        if (Agreement.Retried(peer, arranged) == RetryOutcome.Settled)
+                        if (Agreement.Retried(peer, arranged) == NoticeOutcome.Accept)
                         {
                             Remember(who, heard);
                             NetEntities.Touch(who.BodyId);

@@ -27,11 +27,11 @@ namespace Net.Items
             Requests.Handle(Act.LayDownArmour, ItemsServer.OnTakeOff);
             Requests.Handle(Act.Plant, ItemsServer.OnPlant);
             Requests.Handle(Act.Board, ItemsServer.OnBoard);
-            NetEvents.On(MessageType.Instance, BagNet.OnInstance);
-            NetEvents.On(MessageType.BagSnapshot, BagNet.OnFull);
-            NetEvents.On(MessageType.BagRow, BagNet.OnRow);
-            NetEvents.On(MessageType.WorldRow, BagNet.OnQuietRow);
-            NetEvents.On(MessageType.Correction, LoadoutNet.OnCorrection);
+            NetEvents.On(NetEvents.ItemInstance, BagNet.OnInstance);
+            NetEvents.On(NetEvents.BagFull, BagNet.OnFull);
+            NetEvents.On(NetEvents.BagRow, BagNet.OnRow);
+            NetEvents.On(NetEvents.BagRowQuiet, BagNet.OnQuietRow);
+            NetEvents.On(19, LoadoutNet.OnCorrection);
             Saving.Stores.Register(new InstancesSection());
             Saving.Stores.Register(new ThingsSection());
             ReplicationRuntime.Started -= OnStarted;
@@ -341,7 +341,7 @@ namespace Net.Items
             NetId id = NetEntities.IdOf(thing);
             if (!id.IsNone)
             {
-                NetEntities.Remove(id, baked ? RemoveReason.Consumed : RemoveReason.Despawned);
+                NetEntities.Remove(id, baked ? DespawnReason.Baked : DespawnReason.Destroyed);
             }
             ItemRest.Untrack(thing);
             ThingAdapter.Forget(thing);

@@ -22,7 +22,7 @@ namespace Net.Items
         public static InteractArgs Read(ref BitReader r)
         {
             var got = new InteractArgs { Target = TargetRef.Read(ref r), Option = r.U8() - 1 };
-            if (got.Target.Tag == TargetTag.None || got.Option >= MostOptions)
+            if (got.Target.Tag == RefTag.None || got.Option >= MostOptions)
             {
                 throw new WireException("Bad interaction");
             }

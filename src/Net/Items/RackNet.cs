@@ -56,7 +56,7 @@ namespace Net.Items
             // With nothing remembered, the host's next pass finds every rack changed and
             // broadcasts all of them under the new role.
             _told.Clear();
-            if (role == Role.Solo)
+            if (role == Role.Offline)
             {
                 if (_runner != null) UnityEngine.Object.Destroy(_runner.gameObject);
                 _runner = null;

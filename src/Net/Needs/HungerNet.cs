@@ -17,7 +17,7 @@ namespace Net.Needs {
 		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
 		static void Boot() {
 			// Sent unreliably, so a lost level is not resent.
-			NetEvents.On((byte) CoreEvent.BellyKnown, OnTold, reliable: false);
+			NetEvents.On((byte) CoreEvent.BellyKnown, OnTold, atRenderTime: false);
 			Stores.Register(new Section());
 			// Remove, then add, so booting twice still leaves one handler.
 			Authority.Changed -= RoleChanged;

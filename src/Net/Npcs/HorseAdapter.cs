@@ -60,7 +60,7 @@ namespace Net.Npcs
             {
                 // A horse dealt in as the game starts is already in the scene,
                 // the same way a crate is
-                go = SceneEntities.Adopt(new WorldKey(binding.Key));
+                go = SceneEntities.Adopt(new WorldKey(binding.Key), NetId.None);
                 // Only an object found in the scene counts as adopted. An adopted object is never
                 // destroyed by this method.
                 adopted = go != null;

@@ -9,6 +9,13 @@ namespace Net.Npcs
     // Who rides and who is led. The grants live in the Book, on the host.
     public static class MountNet
     {
+        /// <summary>The horse flags a holder reads (HorseNet.Pose): 4 ridden, 8 led.</summary>
+        static class Bits
+        {
+            public const ushort Ridden = 4;
+            public const ushort Led = 8;
+        }
+
         public const float Reach = 4f;
 
         /// <summary>

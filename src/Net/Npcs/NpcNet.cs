@@ -182,7 +182,7 @@ namespace Net.Npcs
             }
             foreach (NpcTrack t in Dropped)
             {
-                if (!t.Id.IsNone) NetEntities.Remove(t.Id, NetRemoveReason.Despawned);
+                if (!t.Id.IsNone) NetEntities.Remove(t.Id, DespawnReason.Destroyed);
                 Object.Destroy(t.Brain.gameObject);
                 // With Brain null, the next slow pass forgets this track.
                 t.Brain = null;
@@ -206,7 +206,7 @@ namespace Net.Npcs
         {
             if (brain == null) return;
             if (ByObject.TryGetValue(brain.gameObject, out NpcTrack t) && !t.Id.IsNone)
-                NetEntities.Remove(t.Id, NetRemoveReason.Despawned);
+                NetEntities.Remove(t.Id, DespawnReason.Destroyed);
             // Found before the brain is destroyed, since the corpse is looked up through the
             // brain.
             GameObject corpse = CorpseOf(brain);
@@ -471,7 +471,7 @@ namespace Net.Npcs
             if (bodyD <= CorpseNear && !t.CorpseAnyway) t.SeenDeadAt = now;
             if (now - t.SeenDeadAt < (t.CorpseFor >= 0 ? t.CorpseFor : CorpseSeconds)) return;
             // The row ends, and the ragdoll's corpse goes with the brain.
-            if (!t.Id.IsNone) NetEntities.Remove(t.Id, NetRemoveReason.Expired);
+            if (!t.Id.IsNone) NetEntities.Remove(t.Id, DespawnReason.Destroyed);
             GameObject corpse = CorpseOf(brain);
             Object.Destroy(brain.gameObject);
             if (corpse != null) Object.Destroy(corpse);
@@ -559,7 +559,7 @@ namespace Net.Npcs
 
         void LateUpdate()
         {
-            ReplicationRuntime runtime = ReplicationRuntime.Server;
+            ServerReplication runtime = ReplicationRuntime.Server;
             if (runtime != null)
             {
                 using (Admin.PerfClock.Time(Admin.PerfClock.Slot.Repl))

@@ -47,10 +47,10 @@ namespace Net.Npcs {
 			Requests.Handle((byte) CoreRequest.TankLeave, OnLeave);
 			Requests.Handle((byte) CoreRequest.TankSeat,  OnSeat);
 			Requests.Handle((byte) CoreRequest.TankInput, OnInput);
-			NetEvents.On((byte) CoreEvent.TankSeats,  OnSeats,  reliable: true);
-			NetEvents.On((byte) CoreEvent.TankShot,   OnShot,   reliable: true);
-			NetEvents.On((byte) CoreEvent.TankBurst,  OnBurst,  reliable: true);
-			NetEvents.On((byte) CoreEvent.TankWorked, OnWorked, reliable: true);
+			NetEvents.On((byte) CoreEvent.TankSeats,  OnSeats,  atRenderTime: true);
+			NetEvents.On((byte) CoreEvent.TankShot,   OnShot,   atRenderTime: true);
+			NetEvents.On((byte) CoreEvent.TankBurst,  OnBurst,  atRenderTime: true);
+			NetEvents.On((byte) CoreEvent.TankWorked, OnWorked, atRenderTime: true);
 			// Remove, then add, so booting twice still leaves one subscription.
 			ReplicationRuntime.Stopped -= OnStopped;
 			ReplicationRuntime.Stopped += OnStopped;
@@ -93,7 +93,7 @@ namespace Net.Npcs {
 				WorldKey key = tank.Made ? WorldKey.None : SceneEntities.KeyOf(tank.gameObject);
 				// A scene tank without a key yet is skipped and tried again at the next look.
 				if (key.IsNone && !tank.Made) continue;
-				NetId id = NetEntities.Add(tank.gameObject, EntityKind.Tank, tank.Made ? Binding.Body(MadeIndex) : Binding.Scene(key));
+				NetId id = NetEntities.Add(tank.gameObject, EntityKind.Tank, tank.Made ? Binding.Body(MadeIndex, 0u) : Binding.Scene(key));
 				if (id.IsNone) continue; // no room — tried again at the next look
 				Ids[tank] = id;
 				ById[id.Value] = tank;

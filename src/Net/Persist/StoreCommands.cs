@@ -20,7 +20,7 @@ namespace Net.Persist
             if (!CommandTable.Has("backup"))
                 CommandTable.Register("backup", PlayerRoles.Admin, "backup", Backup);
             if (!CommandTable.Has("store"))
-                CommandTable.Register("store", PlayerRoles.Moderator, "store", (in CommandContext ctx, IReadOnlyList<string> args) => WorldStore.Status());
+                CommandTable.Register("store", PlayerRoles.Gm, "store", (in CommandContext ctx, IReadOnlyList<string> args) => WorldStore.Status());
         }
 
         static string Save(in CommandContext ctx, IReadOnlyList<string> args)

@@ -669,7 +669,7 @@ namespace Net.Persist
                 var w = System.Diagnostics.Stopwatch.StartNew();
                 long bytes = AtomicFile.Write(path,
                     s => StoreJson.WriteDocument(s, header, "sections", parts, pretty: false),
-                    verify: IsWhole);
+                    check: IsWhole);
                 // Jobs may finish out of order; if save 6 lands before save 5, Written stays 6.
                 InterlockedMax(ref _written, seq);
                 Debug.Log($"[save] world saved ({logged.Reason}): save {seq}, {logged.Sections} sections"

@@ -118,15 +118,15 @@ namespace Net.Replication
             _onYourBody = OnYourBody;
             _onOwns = OnOwns;
             _onChunk = OnChunk;
-            _session.Route(Net.Wire.MsgType.Snapshot, _onSnapshot);
-            _session.OnRecord((byte)ReplicationRecords.Type.Spawn, _onSpawn);
-            _session.OnRecord((byte)ReplicationRecords.Type.Despawn, _onDespawn);
-            _session.OnRecord((byte)ReplicationRecords.Type.Appearance, _onAppearance);
-            _session.OnRecord((byte)ReplicationRecords.Type.Event, _onEvent);
-            _session.OnRecord((byte)ReplicationRecords.Type.Reply, _onReply);
-            _session.OnRecord((byte)ReplicationRecords.Type.YourBody, _onYourBody);
-            _session.OnRecord((byte)ReplicationRecords.Type.Owns, _onOwns);
-            _session.OnRecord((byte)ReplicationRecords.Type.Chunk, _onChunk);
+            _session.Route(Net.Wire.Msg.Snapshot, _onSnapshot);
+            _session.OnRecord((byte)Net.Wire.Rec.Spawn, _onSpawn);
+            _session.OnRecord((byte)Net.Wire.Rec.Despawn, _onDespawn);
+            _session.OnRecord((byte)Net.Wire.Rec.Appearance, _onAppearance);
+            _session.OnRecord((byte)Net.Wire.Rec.Event, _onEvent);
+            _session.OnRecord((byte)Net.Wire.Rec.Reply, _onReply);
+            _session.OnRecord((byte)Net.Wire.Rec.YourBody, _onYourBody);
+            _session.OnRecord((byte)Net.Wire.Rec.Owns, _onOwns);
+            _session.OnRecord((byte)Net.Wire.Rec.JoinChunk, _onChunk);
 
             _ledger.Reverted += OnReverted;
         }
@@ -195,15 +195,15 @@ namespace Net.Replication
             _disposed = true;
 
             // Null handlers unhook this instance from the session.
-            _session.Route(Net.Wire.MsgType.Snapshot, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Spawn, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Despawn, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Appearance, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Event, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Reply, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.YourBody, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Owns, null);
-            _session.OnRecord((byte)ReplicationRecords.Type.Chunk, null);
+            _session.Route(Net.Wire.Msg.Snapshot, null);
+            _session.OnRecord((byte)Net.Wire.Rec.Spawn, null);
+            _session.OnRecord((byte)Net.Wire.Rec.Despawn, null);
+            _session.OnRecord((byte)Net.Wire.Rec.Appearance, null);
+            _session.OnRecord((byte)Net.Wire.Rec.Event, null);
+            _session.OnRecord((byte)Net.Wire.Rec.Reply, null);
+            _session.OnRecord((byte)Net.Wire.Rec.YourBody, null);
+            _session.OnRecord((byte)Net.Wire.Rec.Owns, null);
+            _session.OnRecord((byte)Net.Wire.Rec.JoinChunk, null);
 
             _ledger.Abandon();
             _ledger.Reverted -= OnReverted;
@@ -761,7 +761,7 @@ namespace Net.Replication
         /// </summary>
         public void Peek(Net.Wire.TargetRef target)
         {
-            if (target.Tag == Net.Wire.TargetTag.None)
+            if (target.Tag == Net.Wire.RefTag.None)
                 return;
             double now = _session.Now;
             if (_peeks.TryGetValue(target, out double last) && now - last < _settings.PeekEverySeconds)
@@ -771,7 +771,7 @@ namespace Net.Replication
             _peeks[target] = now;
             _args.Reset();
             target.Write(_args);
-            Send((byte)ReplicationRecords.Request.Peek, _args, null, null);
+            Send((byte)Net.Wire.ReqCore.Peek, _args, null, null);
         }
 
         void PrunePeeks(double now)
@@ -803,7 +803,7 @@ namespace Net.Replication
             }
 
             // peek requests are internal; their reverts are not reported
-            if (req != (byte)ReplicationRecords.Request.Peek)
+            if (req != (byte)Net.Wire.ReqCore.Peek)
                 Reverted?.Invoke(req, seq, why);
         }
 

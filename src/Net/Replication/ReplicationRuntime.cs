@@ -25,6 +25,9 @@ namespace Net.Replication
         /// Set only between a successful start and Stop; null otherwise.
         /// </summary>
         public static ServerReplication Server { get; private set; }
+
+        /// <summary>The despawn reason under which a dead body's adapter leaves its corpse lying (PlayerAdapter keeps it) rather than taking it away.</summary>
+        public const byte LingerCorpses = DespawnReason.Died;
         public static ClientReplication Client { get; private set; }
         public static EntityRegistry Registry { get; private set; }
 

@@ -140,12 +140,12 @@ namespace Net.Session
 				// Only the attempt that is still current may report a failure. An overtaken
 				// attempt returns false and leaves LastError and the phase alone.
 				return attempt == _generation
-					&& FailBegin("Could not host: " + RelayCode.Explain(ex.ErrorCode, ex.Message, altIp: false));
+					&& FailBegin("Could not host: " + RelayCode.Explain(ex.ErrorCode, ex.Message, joining: false));
 			}
 			catch (Exception ex)
 			{
 				return attempt == _generation
-					&& FailBegin("Could not host: " + RelayCode.Explain(0, ex.Message, altIp: false));
+					&& FailBegin("Could not host: " + RelayCode.Explain(0, ex.Message, joining: false));
 			}
 			// The Relay call may have outlived a Leave or a newer attempt, and starting now would
 			// bring back a session that was already given up.
@@ -190,12 +190,12 @@ namespace Net.Session
 			catch (RequestFailedException ex)
 			{
 				return attempt == _generation
-					&& FailBegin(RelayCode.Explain(ex.ErrorCode, ex.Message, altIp: true));
+					&& FailBegin(RelayCode.Explain(ex.ErrorCode, ex.Message, joining: true));
 			}
 			catch (Exception ex)
 			{
 				return attempt == _generation
-					&& FailBegin(RelayCode.Explain(0, ex.Message, altIp: true));
+					&& FailBegin(RelayCode.Explain(0, ex.Message, joining: true));
 			}
 			if (attempt != _generation) return false;
 
@@ -330,7 +330,7 @@ namespace Net.Session
 			string why;
 			var server = ServerFactsUnity.Mine(mode);
 			if (!SessionSetup.TryServer(in server, mode.Info, args, variant,
-			                            home: !dedicated, maxPlayers, (JoinInfo j) => GameModes.Current.Admit(in j),
+			                            listenHost: !dedicated, maxPlayers, (JoinInfo j) => GameModes.Current.Admit(in j),
 			                            out plan, out why))
 				return FailBegin(why);
 			foreach (var note in plan.Notes) Debug.LogWarning("[net] " + note);
@@ -348,7 +348,7 @@ namespace Net.Session
 				// later even if none were given at start.
 				session._pipe = NetSim.Wrap(session._ngo, args.NetSim, Debug.isDebugBuild, Clock, SimSeed);
 				session._runner = SessionRunner.ForServer(session._pipe, plan.Admission, in plan.Welcome,
-				                                          home: !dedicated, tickHz: plan.TickHz);
+				                                          host: !dedicated, tickHz: plan.TickHz);
 				session._runner.WhitelistFile = plan.Whitelist;
 				session.Wire();
 

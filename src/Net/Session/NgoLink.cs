@@ -199,11 +199,11 @@ namespace Net.Session
 		/// </summary>
 		public static Channel ChannelOf(byte msg)
 		{
-			// Input, Entered, Request and Order go unreliable; every other message goes reliable.
-			return msg == (byte)Msg.Input
-				|| msg == (byte)Msg.Entered
-				|| msg == (byte)Msg.Request
-				|| msg == (byte)Msg.Order
+			// Snapshot, OwnerState, Ping and Voice go unreliable; every other message goes reliable.
+			return msg == Msg.Snapshot
+				|| msg == Msg.OwnerState
+				|| msg == Msg.Ping
+				|| msg == Msg.Voice
 				? Channel.Unreliable : Channel.Reliable;
 		}
 

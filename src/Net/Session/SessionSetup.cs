@@ -156,7 +156,7 @@ namespace Net.Session
                 World = string.IsNullOrEmpty(world) ? "village" : world,
                 Scene = mode?.Scene ?? string.Empty,
                 ModeProtocol = mode?.Protocol ?? 0,
-                Features = (uint)(mode?.Features ?? ModeFeatures.None),
+                Features = (uint)(mode?.Features ?? Modes.Feature.None),
             };
         }
 

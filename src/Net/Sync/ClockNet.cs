@@ -34,7 +34,7 @@ namespace Net.Sync
         /// <summary>The way to tell the clock to stop, start, speed up or slow down - see <see cref="IClockHand"/>.</summary>
         public static IClockHand Hand { get; } = new ClockHand();
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Boot()
         {
             // The handler stays registered for the whole run. OnClock drops messages while no
@@ -43,7 +43,7 @@ namespace Net.Sync
             Saving.Stores.Register(new Section());
         }
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
         {
             // This runs before Boot and clears state left from an earlier play session when the

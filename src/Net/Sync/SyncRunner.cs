@@ -44,7 +44,7 @@ namespace Net.Sync
                 _commands = false;
             }
 
-            if (role == Role.None)
+            if (role == Role.Offline)
             {
                 if (_runner != null) Destroy(_runner.gameObject);
                 _runner = null;

@@ -91,7 +91,7 @@ namespace Net.Tables
             int least_coins = LeastCoins(Game);
             for (int i = 0; i < n; i++)
             {
-                if (Kinds[i] == SeatKind.None) return $"seat {i} is empty";
+                if (Kinds[i] == SeatKind.Empty) return $"seat {i} is empty";
                 if (Coins[i] < least_coins || Coins[i] > MaxCoins)
                     return $"seat {i} sits down with {Coins[i]} (the stake is {least_coins}, the most {MaxCoins})";
             }

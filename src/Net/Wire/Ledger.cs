@@ -103,7 +103,7 @@ namespace Net.Wire
 			if (i < 0) return false;
 			var e = _entries[i];
 			if (e.State != State.Waiting) return false;
-			if (d != Deny.Granted) { Revert(i, d); return true; }
+			if (d != Deny.None) { Revert(i, d); return true; }
 			e.State = State.Granted;
 			// This is NaN while no clock has arrived. Update fills it with the first clock it
 			// gets.

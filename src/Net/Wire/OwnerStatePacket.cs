@@ -84,6 +84,14 @@ namespace Net.Wire
         public int Count;
         public void Clear() { Count = 0; RiderCount = 0; }
 
+        /// <summary>Adds one owned body with its state and guard, nothing timed yet; the entry is returned to time its presses.</summary>
+        public ref OwnerBody Add(NetId id, in EntityState state, in GuardSample guard) {
+            if (Count >= MaxBodies) throw new InvalidOperationException("At most " + MaxBodies + " bodies in one owner state");
+            ref OwnerBody b = ref Bodies[Count++];
+            b = new OwnerBody { Id = id, State = state, GuardBits = (byte)guard.Bits, GuardDirection = guard.Direction };
+            return ref b;
+        }
+
         /// Queues bytes to ride along with the next packet. False if there is no room for them.
         public bool Ride(byte[] bytes, int length) {
             // A rider must fit its 96-byte slot. Bytes past length are not copied.
@@ -126,7 +134,7 @@ namespace Net.Wire
             // Checked before anything is written.
             if (p.Count < 0 || p.Count > OwnerStatePacket.MaxBodies)
                 throw new ArgumentOutOfRangeException("p", "0 to " + OwnerStatePacket.MaxBodies + " bodies");
-            w.U8((byte)NetMessage.OwnerState);
+            w.U8(Msg.OwnerState);
             w.U16(p.Seq);
             w.U16(p.SnapAck);
             w.U32(p.AckBits);

@@ -424,11 +424,11 @@ namespace Net.Wire
     }
 
     /// <summary>
-    /// Phases are numbered in order from Connecting to Ended.
+    /// Phases are numbered in order from None (not yet connected) to Ended.
     /// </summary>
     public enum SessionPhase : byte
     {
-        Connecting = 0,
+        None = 0,
         Connected = 1,
         Welcomed = 2,
         Ready = 3,

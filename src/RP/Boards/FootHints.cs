@@ -1,6 +1,7 @@
 namespace RP.Boards
 {
     using global::UI.Pixel;
+    using Loc = global::Core.Loc;
     using System.Collections.Generic;
     using UnityEngine;
 

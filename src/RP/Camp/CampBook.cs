@@ -691,7 +691,7 @@ namespace RP.Camp
         /// <summary>
         /// A null bag is replaced by an empty one, so every call below has a bag to go to.
         /// </summary>
-        public FoodItemBag(ItemBag bag) { Bag = bag ?? new ItemBag(null, 0); }
+        public FoodItemBag(ItemBag bag) { Bag = bag ?? new ItemBag((System.Func<string, int>)null, 0); }
 
         public int Count(string id) => Bag.Count(id);
         public int Count(string id, ItemTag tag) => Bag.Count(id, tag);

@@ -80,6 +80,8 @@ namespace RP.Camp
         Underdone = 1,
         Done = 2,
         Burnt = 3,
+        /// <summary>Gone off: a look only, never packed into a fare.</summary>
+        Spoiled = 4,
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ namespace RP.Camp
                 wob.radiusMin = 2.3f;
                 wob.radiusMax = 2.5f;
             }
-            if (kind != CampKind.Campfire)
+            if (kind != CampKind.Fire)
             {
                 // A hearth is the kitchen: the same cooking, no fire in it.
                 _pot = Part("Pot", "Default", new Vector2(0.38f, -0.32f), 0);
@@ -194,7 +194,7 @@ namespace RP.Camp
         private void Draw(float dt)
         {
             CampfireState s = _state;
-            if (_kind != CampKind.Campfire)
+            if (_kind != CampKind.Fire)
             {
                 if (_candle != null)
                 {

@@ -281,7 +281,7 @@ namespace RP.Camp
             // Kept states other than the three above fall through to here. The cooked floor
             // applies only to raw foods: cooked Pike keeps max(20, 36) = 36 h, while a StewBowl
             // keeps its 24 h.
-            bool cookedLife = e.Raw && Fare.CookOf(fare) >= Doneness.Cooked;
+            bool cookedLife = e.Raw && Fare.CookOf(fare) >= Cook.Done;
             return cookedLife ? Math.Max(e.Hours, fish ? CookedFishHours : CookedMeatHours) : e.Hours;
         }
     }

@@ -47,7 +47,7 @@ namespace RP.Crafting
         /// Returns the same outcome so a caller can deny in one return. Events added earlier are
         /// kept.
         /// </summary>
-        internal CraftOutcome Deny(string reason, ulong actor, ulong station, string recipe)
+        internal CraftOutcome Deny(string reason, ulong actor, ulong station = 0, string recipe = null)
         {
             Ok = false; Reason = reason;
             Events.Add(new CraftEvent { Kind = CraftEventKind.Denied, Actor = actor, Station = station, Recipe = recipe, Reason = reason });

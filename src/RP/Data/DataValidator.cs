@@ -82,7 +82,7 @@ namespace RP.Data
                 // their id.
                 if (it.Register && it.Origin != "asset" && it.Icon != ItemIcons.IconField(it.Id))
                     rep.Errors.Add("item " + it.Id + ": icon must be " + ItemIcons.IconField(it.Id) +
-                        " (the registry loads " + ItemIcons.Resource(it.Id, outdoors: false) + ")");
+                        " (the registry loads " + ItemIcons.Resource(it.Id, ground: false) + ")");
                 if (!it.Stackable && it.StackSize != 1)
                     rep.Errors.Add("item " + it.Id + ": not stackable but stackSize " + it.StackSize);
                 // Only new items get this warning.
@@ -101,7 +101,7 @@ namespace RP.Data
                 }
                 foreach (var f in g.FitsOn)
                     if (!d.Items.IsGear(f)) rep.Errors.Add("gear " + g.Id + ": fitsOn unknown " + f);
-                if (g.IsNew && g.Kind == GearKind.Armour && string.IsNullOrEmpty(g.Base))
+                if (g.IsNew && g.Kind == GearKind.Body && string.IsNullOrEmpty(g.Base))
                     rep.Errors.Add("gear " + g.Id + ": a new armour piece needs its base prefab");
             }
         }
@@ -220,8 +220,8 @@ namespace RP.Data
         private static void CheckMineAndSources(RpDataSet d, DataReport rep)
         {
             foreach (var kvp in d.Mine.Yield)
-                foreach (var r in kvp.Value) Ref(d, rep, r.Id, "mine yield " + kvp.Key);
-            foreach (var e in d.Mine.Extra) Ref(d, rep, e.Item, "mine extra");
+                foreach (var r in kvp.Value) Ref(d, rep, r.item, "mine yield " + kvp.Key);
+            foreach (var e in d.Mine.Extra) Ref(d, rep, e.item, "mine extra");
             foreach (var id in d.Sources.All()) Ref(d, rep, id, "sources");
         }
 
@@ -273,7 +273,7 @@ namespace RP.Data
             foreach (var r in d.Recipes.All)
             {
                 // Only core recipes not marked exempt are tested.
-                if (r.Tier != RecipeTier.Core || r.IsExemptFromValueTest) continue;
+                if (r.Tier != Tier.Must || r.IsExemptFromValueTest) continue;
                 double input = InputValue(d, r), output = OutputValue(d, r);
                 // An unpriced input is reported and gets no row in the value table.
                 if (input < 0) { rep.Errors.Add("value test " + r.Id + ": an input has no price"); continue; }
@@ -301,7 +301,7 @@ namespace RP.Data
             var must = new HashSet<string>(StringComparer.Ordinal);
             foreach (var r in d.Recipes.All)
             {
-                if (r.Tier != RecipeTier.Core) continue;
+                if (r.Tier != Tier.Must) continue;
                 foreach (var o in r.Out) must.Add(o.Id);
                 foreach (var b in r.By) must.Add(b.Id);
                 foreach (var f in r.Fail) must.Add(f.Id);
@@ -316,8 +316,8 @@ namespace RP.Data
                 foreach (var t in k.Things) must.Add(t);
                 foreach (var it in k.Items) must.Add(it.Id);
             }
-            foreach (var list in d.Mine.Yield.Values) foreach (var r in list) must.Add(r.Id);
-            foreach (var e in d.Mine.Extra) must.Add(e.Item);
+            foreach (var list in d.Mine.Yield.Values) foreach (var r in list) must.Add(r.item);
+            foreach (var e in d.Mine.Extra) must.Add(e.item);
             foreach (var id in d.Sources.All()) must.Add(id);
             return must;
         }
@@ -327,7 +327,7 @@ namespace RP.Data
             var must = MustSources(d);
             foreach (var r in d.Recipes.All)
             {
-                if (r.Tier != RecipeTier.Core) continue;
+                if (r.Tier != Tier.Must) continue;
                 foreach (var i in r.In)
                     if (!i.Options.Exists(must.Contains)) rep.Errors.Add("source test " + r.Id + ": no MUST source for " + i);
                 foreach (var t in r.Tools)
@@ -350,7 +350,7 @@ namespace RP.Data
             foreach (var l in d.Recipes.ToolTags.Values) used.UnionWith(l);
             foreach (var r in d.Recipes.All)
             {
-                if (r.Tier != RecipeTier.Core) continue;
+                if (r.Tier != Tier.Must) continue;
                 foreach (var o in r.Out)
                 {
                     var it = d.Items.Item(o.Id);

@@ -139,7 +139,7 @@ namespace RP.Economy
             // throws here instead of wrapping.
             int cost = checked(price * n);
             if (hands.Purse.Denars < cost) return ConsignWhy.NoCoin;
-            if (hands.Bag.Fits(lot.Item, lot.Tag, n) < n) return ConsignWhy.NoRoom;
+            if (hands.Bag.Fits(lot.Item, lot.Tag, n, -1) < n) return ConsignWhy.NoRoom;
             // Coin first, then the thing: a purse that will not do still walks away with both untouched.
             if (!hands.Purse.Spend(cost)) return ConsignWhy.NoCoin;
             int got = hands.Bag.Put(lot.Item, lot.Tag, n, -1, buyer);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Core;
 using static Core.Enums;
+using Faction = Core.Enums.Faction;
 using Environment;
 using Games;
 using Interaction;

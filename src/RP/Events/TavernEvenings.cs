@@ -236,7 +236,7 @@ namespace RP.Events
                 // Ids stay within 0x7eb00000..0x7ebFFFFF. After 1,048,576 men the low 20 bits wrap
                 // and earlier ids come round again.
                 GameObject body = Lives.Body(at, name, null, Ids | (_nextId++ & 0xFFFFFu),
-                    out bool fresh, dressing: "peasant", faction: Core.Enums.Faction.Civilian, indoor: true);
+                    out bool fresh, kit: "peasant", side: Core.Enums.Faction.Civilian);
                 if (body == null) continue;
                 if (fresh) BodyKit.Wake(body);
 

@@ -243,7 +243,7 @@ namespace RP.Events
             foreach (var f in Campfires.Book.Fires.Values)
             {
                 // Only standing fires that are burning and have an owner can draw a raid.
-                if (f.Kind != CampfireKind.Standing || f.Owner == 0 || !f.Burning(now)) continue;
+                if (f.Kind != CampKind.Fire || f.Owner == 0 || !f.Burning(now)) continue;
                 var at = new Vector2(f.X, f.Y);
                 var owner = CampOffers.BodyOf(f.Owner);
                 string who = Law.Reputation.AccountOf(owner);

@@ -3,7 +3,6 @@ using RP.Boards;
 using Games;
 using UI.Pixel;
 using UnityEngine;
-using Band = RP.Boards.BoardArt.Band;
 
 namespace RP.Forging
 {
@@ -96,16 +95,16 @@ namespace RP.Forging
             return HeatColour[HeatColour.Length - 1];
         }
 
-        public static readonly Band[] HeatBands =
+        public static readonly BoardArt.Band[] HeatBands =
         {
-            new Band { From = 0, Colour = C(0x55505A), Name = "Black" },
-            new Band { From = 550, Colour = C(0x7A2416), Name = "Dull red" },
-            new Band { From = 700, Colour = C(0xBE3018), Name = "Cherry" },
-            new Band { From = 850, Colour = C(0xEC7420), Name = "Orange" },
-            new Band { From = 1000, Colour = C(0xFCC444), Name = "Yellow" },
-            new Band { From = 1150, Colour = C(0xFFF4C8), Name = "White!" },
+            new BoardArt.Band { From = 0, Colour = C(0x55505A), Name = "Black" },
+            new BoardArt.Band { From = 550, Colour = C(0x7A2416), Name = "Dull red" },
+            new BoardArt.Band { From = 700, Colour = C(0xBE3018), Name = "Cherry" },
+            new BoardArt.Band { From = 850, Colour = C(0xEC7420), Name = "Orange" },
+            new BoardArt.Band { From = 1000, Colour = C(0xFCC444), Name = "Yellow" },
+            new BoardArt.Band { From = 1150, Colour = C(0xFFF4C8), Name = "White!" },
         };
-        private static Band[] _temperBands;
+        private static BoardArt.Band[] _temperBands;
         public static readonly Color32[] TemperColour =
         {
             C(0xE8D890), C(0xD0A040), C(0xA86A30), C(0x7A4278), C(0x4A5A9E), C(0x8A8A94),
@@ -116,14 +115,14 @@ namespace RP.Forging
         /// The temper gauge therefore runs on the same 0 to 6 scale as prog. TemperColour and
         /// TemperName must both have six entries.
         /// </summary>
-        private static Band[] TemperBands
+        private static BoardArt.Band[] TemperBands
         {
             get
             {
                 if (_temperBands != null) return _temperBands;
-                _temperBands = new Band[6];
+                _temperBands = new BoardArt.Band[6];
                 for (int i = 0; i < 6; i++)
-                    _temperBands[i] = new Band { From = i, Colour = TemperColour[i], Name = TemperName[i] };
+                    _temperBands[i] = new BoardArt.Band { From = i, Colour = TemperColour[i], Name = TemperName[i] };
                 return _temperBands;
             }
         }
@@ -631,7 +630,7 @@ namespace RP.Forging
             }
         }
 
-        public static void Steam(PixelPaint p, int x, int y, float age, float strength)
+        public static void Steam(PixelPaint p, int x, int y, float age, float strength = 1f)
         {
             for (int i = 0; i < 14; i++)
             {
@@ -812,6 +811,14 @@ namespace RP.Forging
             r.OpenBy((x, y) => Openness(r, x, y));
             r.LightAt(FireX, FireY, 1.05f, (x, y, v) => FireLight(r, dish, x, y, v));
             return r;
+        }
+
+        // The fire's light at a pixel: none reaches what is seen beyond the window.
+        private static float FireLight(LitRoom r, bool dish, int x, int y, float v)
+        {
+            int m = r.MatAt(x, y);
+            if (m == Sky || m == Far || m == Pine) return 0f;
+            return v;
         }
 
         // How much outside light reaches a pixel: all of it through the window, none in the fireback.

@@ -91,7 +91,7 @@ namespace RP.Glue
                 if (!string.IsNullOrEmpty(station.Reuse))
                 {
                     scene ??= SceneTransforms();
-                    go = Find(scene, station.Reuse, new Vector2(station.X, station.Y), plan.ReuseRadius);
+                    go = Find(scene, station.Reuse, new Vector2((float)station.X, (float)station.Y), (float)plan.ReuseRadius);
                     if (go == null)
                         Debug.Log($"[RP stations] {station.Id}: no '{station.Reuse}' within {plan.ReuseRadius} u " +
                                   "- building its look instead");
@@ -103,7 +103,7 @@ namespace RP.Glue
                     // Already checks for this "RP " + Id name.
                     go = new GameObject("RP " + station.Id);
                     go.transform.SetParent(root.transform, false);
-                    go.transform.position = new Vector3(station.X, station.Y, 0f);
+                    go.transform.position = new Vector3((float)station.X, (float)station.Y, 0f);
                 }
                 else
                 {
@@ -120,7 +120,7 @@ namespace RP.Glue
                 var area = go.AddComponent<BoxCollider2D>();
                 area.isTrigger = true;
                 // The trigger is at least 0.8 x 0.6 units: a type 0.5 wide gets 0.8.
-                area.size = new Vector2(Mathf.Max(0.8f, def.Width), Mathf.Max(0.6f, def.Height));
+                area.size = new Vector2(Mathf.Max(0.8f, (float)def.Width), Mathf.Max(0.6f, (float)def.Height));
                 // The size is in its own local units, so the plan's flip leaves it alone.
                 Vector3 lossy = go.transform.lossyScale;
                 // Dividing by the lossy scale keeps the world size: at scale 2 the local 0.4
@@ -259,11 +259,11 @@ namespace RP.Glue
                     continue;
                 }
                 // Offsets mirror with the station: Dx 0.3 becomes -0.3 when flipped.
-                float dx = part.Dx * (flip ? -1f : 1f);
+                float dx = (float)part.Dx * (flip ? -1f : 1f);
                 GameObject made = UnityEngine.Object.Instantiate(source, prop);
                 // The position is set in world space, so Dx and Dy are world units whatever the
                 // owner's scale.
-                made.transform.position = under.position + new Vector3(dx, part.Dy, 0f);
+                made.transform.position = under.position + new Vector3(dx, (float)part.Dy, 0f);
                 // A part mirrors only when its own flip differs from the station's. A flipped part
                 // in a flipped station keeps the prefab's facing.
                 if (part.Flip != flip)

@@ -78,7 +78,7 @@ namespace RP.Glue
                 // fraction of its rect when the sizes match, the book's otherwise.
                 hit.Edge = WeaponComposer.EdgeOf(frame.Prefab,
                     WeaponComposer.SpriteName(b, false, false), hand, frame.Edge);
-                Vector2 pivot = new Vector2(book.PivotX, book.PivotY);
+                Vector2 pivot = new Vector2((float)book.PivotX, (float)book.PivotY);
                 float ppu = book.Ppu;
                 if (prefabSprite != null)
                 {

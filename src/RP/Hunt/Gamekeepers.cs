@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using Core;
 using static Core.Enums;
+using Faction = Core.Enums.Faction;
 using Environment;
 using Games;
 using Interaction;

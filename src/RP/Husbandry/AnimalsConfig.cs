@@ -5,37 +5,6 @@ using RP.Util;
 
 namespace RP.Husbandry
 {
-    /// One husbandry species as the table names it.
-    public sealed class SpeciesDef
-    {
-        public string Id, NameSk, NameEn, ShelterSk, ShelterEn;
-        public bool Grazes;                  // eats the pasture when one is given
-        public bool Nests;             // lays somewhere to roost
-        public double HungerPerHour;
-        public int GestationDays, LitterMin, LitterMax;
-    }
-
-    /// One animal kind as the table names it. <see cref="Body"/> names the
-    /// body the kind is drawn with.
-    public sealed class KindDef
-    {
-        public string Id, Species, YoungKind, GrowsFemale, GrowsMale, Body = "grazer";
-        public bool Female, Male, Young, Breeds = true, Sold;
-        public int Price;
-        public List<string> Products = new List<string>();
-    }
-
-    /// A thing an animal yields to hand work.
-    public sealed class ProductDef
-    {
-        public string Group, Id, Needs, Gives, Tool, Tier;
-        public int TwoAboveCondition = 101;
-        public double Every, ExtraPer, PerDayChance;
-        public int Max;
-        public bool IsFatten => Gives == "Fatten";
-        public bool IsEgg => Id == "egg";
-    }
-
     /// The animals table as the pens read it; the field values are the defaults.
     public sealed class AnimalsConfig
     {
@@ -411,7 +380,7 @@ namespace RP.Husbandry
                 // before species.
                 d.HungerPerHour = sp.Key == "pig" ? c.PigHunger : c.Hunger;
                 // Gestation and litter come from the breeding section keyed by species id. A
-                // species missing there gets 0 gestation days and a litter of 0 to 0.
+                // species missing there gets 0 gestation days and a litter of 1 to 1.
                 d.GestationDays = Js.Int(breed?["gestationDays"], sp.Key, 0);
                 // Litter size is at least 1, and the maximum is never below the minimum. [0, 3]
                 // gives 1 to 3, and [4, 2] gives 4 to 4.

@@ -397,10 +397,10 @@ namespace RP.Jobs {
             foreach (var row in rows)
             {
                 // Items with no worth are never asked for.
-                if ((WorthOf?.Invoke(row.Item) ?? 0) <= 0) continue;
+                if ((WorthOf?.Invoke(row.item) ?? 0) <= 0) continue;
                 // With no Sold check everything counts. Items in JobRules.Found are wanted even
                 // when nobody sells them.
-                if (Sold == null || JobRules.Found.Contains(row.Item) || Sold(row.Item)) r.Add(row);
+                if (Sold == null || JobRules.Found.Contains(row.item) || Sold(row.item)) r.Add(row);
             }
             return r;
         }

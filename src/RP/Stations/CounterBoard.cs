@@ -99,7 +99,7 @@ namespace RP.Stations
             // A long frame counts as at most 0.1 s, for the client and the toast timer alike.
             dt = Mathf.Min(dt, 0.1f);
             _t += dt;
-            Client.Step(dt);
+            Client.Step(dt, false);
             Toasts(dt);
             // This returns before the Flush at the end, so the cues are flushed here.
             if (input.Back) { Close(); Cues.Flush(); return; }

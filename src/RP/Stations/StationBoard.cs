@@ -147,7 +147,7 @@ namespace RP.Stations
 			{
 				if (l.Recipe == null) continue;
 				// Disabled recipes are hidden unless they are Advanced tier, which stay listed.
-				if (l.State == RecipeState.Disabled && l.Recipe.Tier != RecipeTier.Advanced) continue;
+				if (l.State == RecipeState.Disabled && l.Recipe.Tier != Tier.Advanced) continue;
 				_order.Add(l);
 			}
 			// The Index tie-break keeps the view's own order within a rank, since List.Sort is not

@@ -159,7 +159,7 @@ namespace RP.Stations
             }
             // every MUST recipe needs a station, and its nearby station within range
             if(book != null) foreach(Recipe r in book.All)
-                if(r.Enabled && r.Tier == RecipeTier.Must)
+                if(r.Enabled && r.Tier == Tier.Must)
                 {
                     bool reachable = false;
                     foreach(PlannedStation s in Stations) reachable |= r.Stations.Contains(s.Type);

@@ -282,7 +282,7 @@ namespace RP.Stations
             // Disabled and NotHere are decided before the preview, so those recipes never reach
             // WouldBegin.
             if (!r.Enabled) { row.State = RecipeState.Disabled; return row; }
-            if (r.Kind != StationKind.Start) { row.State = RecipeState.NotHere; return row; }
+            if (r.Kind != RecipeKind.Craft) { row.State = RecipeState.NotHere; return row; }
 
             // The same preview the host runs again when the craft begins.
             var why = Craft.WouldBegin(actor, key, r.Id, bag);

@@ -223,7 +223,7 @@ namespace RP.Woodcutting
             if (!Authority.Online) return LocalActor;
             // The actor comes from the account, so it does not depend on the slot. A hash of 0 is
             // mapped to LocalActor, because 0 is reserved for none.
-            ulong actor = Fnv.Hash64("actor/" + slot.Account);
+            ulong actor = RP.Util.Fnv.Hash64("actor/" + slot.Account);
             return actor == 0 ? LocalActor : actor;
         }
 

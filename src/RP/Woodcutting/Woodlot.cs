@@ -81,7 +81,7 @@ namespace RP.Woodcutting
                 if (!view.IsDefault) views.Add(new KeyValuePair<TreeKey, TreeView>(r.Key, view));
             }
             // Sorted by key, so the order does not depend on the order of Sim.Records.
-            views.Sort((a, b) => TreeKey.LongWayRound(a.Key).CompareTo(TreeKey.LongWayRound(b.Key)));
+            views.Sort((a, b) => a.Key.Packed.CompareTo(b.Key.Packed));
             return views;
         }
 

@@ -165,8 +165,8 @@ namespace UI.Pixel
             // the maximum. With a treasury of 60, a minimum of 10 and a maximum above 60, it
             // starts at 60. A treasury below the minimum still yields the minimum, which CanPin
             // then refuses.
-            _denars = Mathf.Clamp(100, Interaction.Bounties.MinimumDenars,
-                Mathf.Max(Interaction.Bounties.MinimumDenars, Mathf.Min(_coin, Interaction.Bounties.MaximumDenars)));
+            _denars = Mathf.Clamp(100, Interaction.Bounties.Least,
+                Mathf.Max(Interaction.Bounties.Least, Mathf.Min(_coin, Interaction.Bounties.Most)));
         }
 
         /// <summary>Shows the form already filled in, with a person and a sum picked.</summary>
@@ -216,8 +216,8 @@ namespace UI.Pixel
             int step = input.Held(GameKey.Shift) ? 100 : 4;
             // Upper bound for the sum. It collapses to the minimum when the treasury holds less
             // than the minimum.
-            int most = Mathf.Max(Interaction.Bounties.MinimumDenars, Mathf.Min(_coin, Interaction.Bounties.MaximumDenars));
-            if (input.Left || (input.Click && _less.Contains(input.Mouse))) _denars = Mathf.Max(Interaction.Bounties.MinimumDenars, _denars - step);
+            int most = Mathf.Max(Interaction.Bounties.Least, Mathf.Min(_coin, Interaction.Bounties.Most));
+            if (input.Left || (input.Click && _less.Contains(input.Mouse))) _denars = Mathf.Max(Interaction.Bounties.Least, _denars - step);
             if (input.Right || (input.Click && _more.Contains(input.Mouse))) _denars = Mathf.Min(most, _denars + step);
 
             if ((input.Click && _pin.Contains(input.Mouse) || (input.Confirm && !input.Click)) && CanPin)
@@ -240,7 +240,7 @@ namespace UI.Pixel
         /// Because the sum must not exceed the treasury, a treasury below the minimum can never
         /// post.
         /// </summary>
-        private bool CanPin => !_sending && !_asking && _picked >= 0 && _picked < _people.Count && _denars >= Interaction.Bounties.MinimumDenars && _denars <= _coin;
+        private bool CanPin => !_sending && !_asking && _picked >= 0 && _picked < _people.Count && _denars >= Interaction.Bounties.Least && _denars <= _coin;
 
         private static string Why(Deny d) => d switch
         {
@@ -353,7 +353,7 @@ namespace UI.Pixel
 
         private void Note(PixelPaint p, Interaction.Bounty b, int x, int y, double now, string me)
         {
-            PixelDraw.Note(p, x, y, NoteW, NoteH, shadow: false, pin: false);
+            PixelDraw.Note(p, x, y, NoteW, NoteH, behind: false, rings: false);
             const int wrap = NoteW - 14;
             int left = x + 7;
             PixelText.Draw(p, "Wanted", PixelArt.Caps, left, y + 9, PopupArt.Rubric, wrap, PixelText.Align.Middle);
@@ -409,7 +409,7 @@ namespace UI.Pixel
             _postNote = new RectInt(x, y, NoteW, NoteH);
             // No hover highlight while the form covers the board.
             bool over = _postNote.Contains(_mouse) && !_form;
-            PixelDraw.Note(p, x, y, NoteW, NoteH, shadow: false, pin: false);
+            PixelDraw.Note(p, x, y, NoteW, NoteH, behind: false, rings: false);
             if (over) PixelDraw.Recolour(p, new RectInt(x + 2, y + 2, NoteW - 4, NoteH - 4), PixelUI.Paper, PixelUI.PaperLight);
             const int wrap = NoteW - 16;
             PixelText.Draw(p, "Post a bounty", PixelArt.Caps, x + 8, y + 60 - 14, over ? PopupArt.Rubric : MapInk.InkLight, wrap, PixelText.Align.Middle);
@@ -429,7 +429,7 @@ namespace UI.Pixel
             // painted last.
             for (int i = 0; i < p.Px.Length; i++) p.Px[i] = Color32.Lerp(p.Px[i], Outline, 0.45f);
             int x = 60, y = 20, w = 300, h = 236;
-            PixelDraw.Note(p, x, y, w, h, shadow: true, pin: false);
+            PixelDraw.Note(p, x, y, w, h, behind: true, rings: false);
             PixelText.Draw(p, "Post a bounty", PixelArt.Caps, x, y + 10, PopupArt.Rubric, w, PixelText.Align.Middle);
 
             string who = T(BountyNet.TitleOf(_faction));
@@ -469,8 +469,8 @@ namespace UI.Pixel
             PixelText.Draw(p, sum, PixelArt.Caps, right, top + 32, MapInk.Ink, right_, PixelText.Align.Middle);
             _less = new RectInt(right, top + 14, 18, 15);
             _more = new RectInt(right + right_ - 18, top + 14, 18, 15);
-            Nudge(p, _less, "-", _denars > Interaction.Bounties.MinimumDenars);
-            Nudge(p, _more, "+", _denars < Mathf.Min(_coin, Interaction.Bounties.MaximumDenars));
+            Nudge(p, _less, "-", _denars > Interaction.Bounties.Least);
+            Nudge(p, _more, "+", _denars < Mathf.Min(_coin, Interaction.Bounties.Most));
             PixelText.Draw(p, "In the treasury", PixelArt.Body, right, top + 58, MapInk.InkLight, right_, PixelText.Align.Middle);
             // Drawn in red when the treasury holds less than the sum.
             PixelText.Draw(p, Money.Short(_coin), PixelArt.Body, right, top + 70, _coin >= _denars ? MapInk.Ink : PopupArt.Rubric, right_, PixelText.Align.Middle);

@@ -194,7 +194,7 @@ namespace UI.Pixel
             return i < 0 ? MouseButton.Left : (MouseButton)i;
         }
 
-        public static int Width(string key, int min, int pad)
+        public static int Width(string key, int min = 19, int pad = 10)
         {
             if (string.IsNullOrEmpty(key))
             {
@@ -237,7 +237,7 @@ namespace UI.Pixel
             _ => 11
         };
 
-        public static void Draw(PixelPaint p, int x, int y, int w, string key, int dy, bool down = false)
+        public static void Draw(PixelPaint p, int x, int y, int w, string key, int dy = 1, bool down = false)
         {
             // DrawHold clamps fill to 0..1, so -1 can never be taken for hold progress.
             Draw(p, x, y, w, key, dy, down, -1f);

@@ -328,7 +328,7 @@ namespace UI.Pixel
 				|| part == CharacterPaint.Part.Forms || part == CharacterPaint.Part.Kinds)
 			{ Change(part, 1); return; }
 			if (part == CharacterPaint.Part.Done) { Submit(); return; }
-			if (part == CharacterPaint.Part.Name) StepRow(1);
+			if (part == CharacterPaint.Part.Box) StepRow(1);
 		}
 
 		void Pick(CharacterPaint.Part part, string word)
@@ -492,7 +492,7 @@ namespace UI.Pixel
 			Loc.T(Loc.In("hair colour", Player.HairLook.Colours[_look.HairColour].Name)),
 			Loc.T(Player.BodyLook.EyeName(_look.Skin, _look.Eyes)),
 			Loc.T(Player.BodyLook.SkinName(_look.Skin)),
-			Loc.T(Loc.In("clothes", Modes.Rp.CharacterLook.Dyes[_look.Clothes].Name)),
+			Loc.T(Loc.In("clothes", Modes.Rp.CharacterLook.Dyes[_look.Clothes].word)),
 		};
 
 		/// <summary>
@@ -501,10 +501,10 @@ namespace UI.Pixel
 		Color32?[] Swatches() => new Color32?[]
 		{
 			null, null,
-			Player.HairLook.Colours[_look.HairColour].Colour,
+			Player.HairLook.Colours[_look.HairColour].Mid,
 			Player.BodyLook.EyeSwatch(_look.Skin, _look.Eyes),
 			Player.BodyLook.SkinSwatch(_look.Skin),
-			Modes.Rp.CharacterLook.Dyes[_look.Clothes].Colour,
+			Modes.Rp.CharacterLook.Dyes[_look.Clothes].colour,
 		};
 
 		void Paint()

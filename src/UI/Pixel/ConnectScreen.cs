@@ -130,7 +130,7 @@ namespace UI.Pixel
             var form = new ConnectForm(
                 new Prefs(), mode.Info.Title, (mode.Info.Hosting & Hosting.Listen) != 0, mode.Info.MaxPlayers, options)
             {
-                SteamNames = Session.LocalIdentity.SteamId() != 0,
+                SteamNames = Net.Session.LocalIdentity.SteamId() != 0,
             };
             // Said runs before Offer. On a mods refusal it can open the mods window even while
             // this form is only built to join directly.
@@ -145,7 +145,7 @@ namespace UI.Pixel
         {
             // A blank name falls back to the platform account.
             if (string.IsNullOrEmpty(request.Name))
-                request.Name = Wire.Accounts.NormalizeName(Session.LocalIdentity.SteamName());
+                request.Name = Net.Wire.Accounts.NormalizeName(Net.Session.LocalIdentity.SteamName());
             form.Remember(request);
             PlayerPrefs.Save();
             // The gm flag is carried by the key's presence alone, with an empty value.
@@ -656,7 +656,7 @@ namespace UI.Pixel
                 drawn.Arrows.Add((arrowL, arrowR));
                 return hit;
             }
-            NetArt.RowGround(p, r, lit, row.Enabled, sheet: true);
+            NetArt.RowGround(p, r, lit, row.Enabled, pointer: true);
             var ink = NetArt.RowInk(lit, row.Enabled);
             int x = r.x + 10;
             int value = r.x + LabelW;
@@ -727,7 +727,7 @@ namespace UI.Pixel
                 if (writing) hints.Add(new Hint(Core.Pad.Cap(Core.PadButton.West), "Clear", HintClear));
                 // The bumper shown is the one beside the tab it leads to: right on Join, left on
                 // Host.
-                if (form.TwoPages) hints.Add(new Hint(Core.Pad.Cap(onJoin ? Core.PadButton.RightShoulder : Core.PadButton.LeftShoulder), to, HintPage));
+                if (form.TwoPages) hints.Add(new Hint(Core.Pad.Cap(onJoin ? Core.PadButton.RightBumper : Core.PadButton.LeftBumper), to, HintPage));
                 hints.Add(new Hint(Core.Pad.Cap(Core.PadButton.East), "Back", HintBack));
                 return;
             }

@@ -847,7 +847,7 @@ namespace UI.Pixel
                 // If no head hurtbox is found, the height falls back to standing height plus 1.35.
                 height = who.standingHeight + 1.35f;
                 foreach (var box in who.GetComponentsInChildren<Player.Hurtbox>(true))
-                    if (box.region == Player.Damage.BodyRegion.Head && box.Box != null)
+                    if (box.region == Player.Hurtbox.Region.Head && box.Box != null)
                     {
                         // The offset is kept relative to the character's position, so the cache
                         // stays valid as they move.

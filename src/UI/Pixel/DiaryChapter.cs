@@ -101,7 +101,7 @@ namespace UI.Pixel
             PixelText.Draw(pen.Paint, save.Title, PixelArt.Body, pen.X + 22, pen.Y, PixelUI.InkDark);
             if (!string.IsNullOrEmpty(save.Tag))
                 PixelText.Draw(pen.Paint, save.Tag, PixelArt.Body, pen.X, pen.Y, PixelUI.InkFaint,
-                               width: pen.Width - 4, align: PixelText.Align.Right);
+                               wrap: pen.Width - 4, align: PixelText.Align.Right);
             pen.Click(cell, () => Choose?.Invoke(pick));
             pen.Y += EntryH;
         }

@@ -229,7 +229,7 @@ namespace UI.Pixel {
 					var slot = new RectInt(r.x + 10 + Mathf.Max(lw + 8, 46), r.y + 1, 0, 16);
 					slot.width = r.xMax - 4 - slot.x;
 					NetArt.Box(p, slot, lit);
-					NetArt.BoxText(p, slot, v.Name, lit && v.Caret);
+					NetArt.BoxText(p, slot, v.Name, lit && v.Caret, NetArt.CaretOn);
 					// Paint resets Box each frame, so it stays empty when no Box row is visible.
 					drawn.Box = slot;
 					return;

@@ -743,7 +743,7 @@ namespace UI.Pixel
             // The pointer counts as moved once it travels more than 1 unit since the last frame.
             bool moved = (Core.Pointer.At - _mouseWas).sqrMagnitude > 1f;
             _mouseWas = Core.Pointer.At;
-            bool click = Core.Pointer.Down();
+            bool click = Core.Pointer.Down(0);
             // Start closes the screen from anywhere, including an open menu or question.
             if (MenuInput.PadDown(g => g.startButton)) { Finish(); return; }
             // When the on-screen keyboard takes the input, nothing else reads it this frame.

@@ -174,7 +174,7 @@ namespace UI.Pixel
                         for (int oi = -1; oi <= 1; oi++)
                             if (oi != 0 || oj != 0)
                                 PixelText.Draw(p, letter, face, lx + oi, y + bob + oj + 1, PixelUI.Black);
-                    PixelText.Draw(p, letter, face, lx, y + bob, colour, outline: PixelUI.Black);
+                    PixelText.Draw(p, letter, face, lx, y + bob, colour, shadow: PixelUI.Black);
                 }
             }
         }

@@ -105,8 +105,8 @@ namespace UI.Pixel
                 // Carrying is only reached with a thing found in inv, so inv is never null inside
                 // it.
                 Weapons[i] = thing != null ? Carrying(thing, slot, inv, stats) : null;
-                // W1 + i assumes the five weapon controls are consecutive enum values.
-                SlotKeys[i] = JournalGame.KeyName(Core.Controls.Key(Core.Control.W1 + i));
+                // Weapon1 + i assumes the five weapon controls are consecutive enum values.
+                SlotKeys[i] = JournalGame.KeyName(Core.Controls.Key(Core.Control.Weapon1 + i));
                 SlotPlaces[i] = Player.CharacterInventory.SlotName(slot);
             }
             Besides(body, stats);
@@ -456,7 +456,7 @@ namespace UI.Pixel
                     Player.WeaponGrip g = melee.GripAt(step.grip >= 0 ? step.grip : particular);
                     string word = step.strike == Player.Strike.None ? Core.Loc.T("any blow") :
                         Core.Loc.T(step.strike == Player.Strike.Bash ? "Shove" : BlowName(melee, g, step.strike)).ToLowerInvariant();
-                    if (step.side != Player.ComboSide.Either)
+                    if (step.side != Player.ComboSide.Any)
                         word += " " + Core.Loc.T(step.side == Player.ComboSide.Left ? "from the left" :
                             step.side == Player.ComboSide.Right ? "from the right" : "from above");
                     // The grip is only named when the chain changes to it. It is also left out

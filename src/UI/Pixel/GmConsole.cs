@@ -400,7 +400,7 @@ namespace UI.Pixel
             if (log.Waiting > 0)
             {
                 PixelText.Draw(p, Loc.F("waiting for {0}", log.Waiting), PixelArt.Body,
-                               8, 4, NoteInk, align: PixelText.Align.Right, max: size.x - 16);
+                               8, 4, NoteInk, align: PixelText.Align.Right, wrap: size.x - 16);
             }
 
             // The input box sits 62 above the panel's bottom edge. The choices row sits 14 above
@@ -524,7 +524,7 @@ namespace UI.Pixel
                 hints.Add(new Hint("Esc", "Close", HintClose));
             }
             NetArt.Hints(p, cxs + 12, boxY + 20, size.x - cxs - 20, hints, drawn.Hits,
-                         mouse, readOnly: true);
+                         mouse, dark: true);
 
             if (entry.PadKeyboardOpen)
             {

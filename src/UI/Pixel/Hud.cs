@@ -257,7 +257,7 @@ namespace UI.Pixel
         private void Awake()
         {
             _instance = this;
-            _canvas = PixelCanvas.Make("Hud Canvas", sortingOrder: 20);
+            _canvas = PixelCanvas.Make("Hud Canvas", order: 20);
             _canvas.transform.SetParent(transform, false);
             _barPart = new Part { Image = PixelUI.Picture("Vigour", _canvas.Content) };
             _rowPart = new Part { Image = PixelUI.Picture("Weapons", _canvas.Content) };
@@ -342,7 +342,7 @@ namespace UI.Pixel
         private const float RestoodEvery = 1f;
         private float _nextRestood;
 
-        private void OnApplicationQuit() => _land.Store(force: true);
+        private void OnApplicationQuit() => _land.Store(now: true);
 
         private void OnBuilt(Environment.Building building)
         {
@@ -407,7 +407,7 @@ namespace UI.Pixel
             Environment.Building.Gone -= OnBuildingGone;
             Environment.Fence.Dropped -= OnFenceGone;
             SceneManager.activeSceneChanged -= OnScene;
-            _land.Store(force: true);
+            _land.Store(now: true);
             // Only this HUD clears the static, so another one made since is not lost.
             if (_instance == this) _instance = null;
         }
@@ -620,7 +620,7 @@ namespace UI.Pixel
         {
             Player.Hunger hunger;
             _body.TryGetComponent(out hunger);
-            _hunger.Step(dt, hunger == null ? HungerTag.State.Full : hunger.IsStarving ? HungerTag.State.Starving : hunger.IsHungry ? HungerTag.State.Hungry : HungerTag.State.Full);
+            _hunger.Step(dt, hunger == null ? HungerTag.State.Fed : hunger.IsStarving ? HungerTag.State.Starving : hunger.IsHungry ? HungerTag.State.Hungry : HungerTag.State.Fed);
             float high = 9 + (_chips.Taken > 0 ? _chips.Taken + 3 : 0);
             // While hidden, the spring is reset onto its place, so the tag appears there rather
             // than sliding in.
@@ -722,7 +722,7 @@ namespace UI.Pixel
         private static float HeadOf(Player.Character who)
         {
             foreach (Player.Hurtbox hurtbox in who.GetComponentsInChildren<Player.Hurtbox>(true))
-                if (hurtbox.region == Player.BodyRegion.Head && hurtbox.Box != null)
+                if (hurtbox.region == Player.Hurtbox.Region.Head && hurtbox.Box != null)
                     return hurtbox.Box.bounds.max.y - who.transform.position.y + 0.1f;
             return who.standingHeight + 1.45f;
         }
@@ -963,7 +963,7 @@ namespace UI.Pixel
                     foreach (World.MapMarker marker in World.MapMarker.All)
                         if (marker != null && !marker.Known && _land.Known(marker.transform.position) >= 0.5f) marker.Reveal();
                 }
-                if (Time.time >= _nextStore) { _nextStore = Time.time + 10f; _land.Store(force: false); }
+                if (Time.time >= _nextStore) { _nextStore = Time.time + 10f; _land.Store(now: false); }
                 // In the open world the walk is measured against the valley's edge, and the share walked
                 // is sent to the account once a minute when it has grown.
                 if (_openWorld)

@@ -162,7 +162,7 @@ namespace UI.Pixel
                 if (px.x >= r.x - 2 && px.x < r.xMax + 2 && px.y >= r.y - 1 && px.y < r.yMax + 1) hit = i;
             }
             _fan.Hover(hit);
-            if (hit >= 0 && Core.Pointer.Down()) _clicked = hit;
+            if (hit >= 0 && Core.Pointer.Down(0)) _clicked = hit;
         }
 
         static Vector2 ToUI(Camera cam, Vector3 world)

@@ -12,7 +12,7 @@ namespace UI.Pixel
         /// wrapping and skipping options that fail <paramref name="enabled"/>. Zero settles in place.
         /// If no option is enabled, the clamped <paramref name="from"/> is returned.
         /// </summary>
-        public static int Next(int from, int way, int count, Func<int, bool> enabled)
+        public static int Next(int from, int way, int count, Func<int, bool> enabled = null)
         {
             // A zero or negative count has no valid index, so 0 stands in for any focus.
             if (count <= 0) return 0;

@@ -75,7 +75,7 @@ namespace UI.Pixel
         /// <summary>
         /// Disabled wins over lit.
         /// </summary>
-        public static Color32 RowInk(bool lit, bool enabled)
+        public static Color32 RowInk(bool lit, bool enabled = true)
             => !enabled ? MapInk.InkFaint : lit ? NetArt.Edge : MapInk.Ink;
 
         // A field's box.

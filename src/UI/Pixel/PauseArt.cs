@@ -775,7 +775,7 @@ namespace UI.Pixel
 
         public static int KeyCapWidth(string text) => PixelText.Width(text ?? "", PixelArt.Body) + 8;
 
-        public static int KeyCap(PixelPaint p, int x, int y, string text, bool shared)
+        public static int KeyCap(PixelPaint p, int x, int y, string text, bool shared = false)
         {
             text ??= "";
             int w = KeyCapWidth(text);
@@ -832,7 +832,7 @@ namespace UI.Pixel
 
         // Draws one controller button and returns its width. Face buttons are coloured discs with a letter, or with
         // PlayStation's shapes; a chord draws its held bumper first with a plus after it.
-        public static int PadGlyph(PixelPaint p, int x, int y, Glyph g, bool shift, bool ps, bool shared = false, bool alt = false)
+        public static int PadGlyph(PixelPaint p, int x, int y, Glyph g, bool shift = false, bool ps = false, bool shared = false, bool alt = false)
         {
             int w0 = x;
             if (shift || alt)

@@ -1117,7 +1117,7 @@ namespace UI.Pixel
 
             Heading("The processor");
             Choice("Life in the world", "How many leaves, insects and puffs of dust are blown about, and how far ahead of you the ground is made.",
-                   LifeNames, Life, SetLife);
+                   LifeNames, Core.Detail.Life, SetLife);
 
             Heading("Both");
             Choice("Grass", "How thick the grass and the flowers grow. Shows on ground as it comes into view.", PlantNames, Plants, SetPlants);

@@ -57,7 +57,7 @@ namespace UI.Pixel
         /// <summary>The id of the grip being carried this frame, or <c>None</c>.</summary>
         public int Dragging = None;
 
-        public Pen(PixelPaint paint, RectInt area, Vector2Int? mouse)
+        public Pen(PixelPaint paint, RectInt area, Vector2Int? mouse = null)
         {
             Paint = paint; Area = area; Mouse = mouse;
             // The cursor starts at the top of the area.

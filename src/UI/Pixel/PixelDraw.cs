@@ -17,7 +17,7 @@ namespace UI.Pixel
         public const int SmallHeight = 15;
         public const int TabHeight = 16;
 
-        public enum State { Normal, Hover, Pressed, Chosen, Off }
+        public enum State { Normal, Hover, Pressed, Chosen, Off, Disabled = Off }
 
         // ----- the letter-coded pictures -----
 

@@ -51,7 +51,7 @@ namespace UI.Pixel
         Color32[] _flipped;
 
         IPixelGame _game;
-        Spring _rise;
+        Games.Spring _rise;
         /// <summary>
         /// _leaving below zero means the game is still running; from zero up it counts seconds
         /// since Done.
@@ -125,7 +125,7 @@ namespace UI.Pixel
         void Open(IPixelGame game)
         {
             _game = game;
-            _rise = new Spring(1f);
+            _rise = new Games.Spring(1f);
             _shown = 0f; _leaving = -1f;
             // Controls stay blocked and the cursor changed until Release puts back the state saved
             // here.

@@ -244,7 +244,7 @@ namespace UI.Pixel
                     int slot = v.Slot, at = c;
                     pen.Slot(kr, v.Kinds[c].Count > 0 ? v.Kinds[c].Icon : null, v.Kinds[c].Count.ToString(),
                              c == 0 && v.Count > 0, c > 0 ? () => First?.Invoke(slot, at) : (System.Action)null,
-                             v.Kinds[c].Count > 0 ? null : v.Kinds[c].Icon, name: v.Kinds[c].Name);
+                             v.Kinds[c].Count > 0 ? null : v.Kinds[c].Icon, tip: v.Kinds[c].Name);
                     pen.Paint.Fill(kr.x + 2, kr.yMax - 2, kr.width - 4, 1, KindInk[c % KindInk.Length]);
                 }
 

@@ -203,7 +203,7 @@ namespace UI.Pixel
 		private static readonly Dictionary<(string, PixelFace, int), string[]> Wrapped =
 			new Dictionary<(string, PixelFace, int), string[]>();
 
-		public static Vector2Int Measure(string text, PixelFace face, int wrap)
+		public static Vector2Int Measure(string text, PixelFace face, int wrap = 0)
 		{
 			List<string> lines = Wrap(text, face, wrap);
 			int width = 0;

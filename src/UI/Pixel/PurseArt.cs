@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using Games;
-using static GameArt;
+using static UI.Pixel.GameArt;
 
 namespace UI.Pixel
 {
@@ -1088,7 +1088,7 @@ namespace UI.Pixel
     /// </summary>
     static void DieThing(PixelPaint p, PurseThing thing, int x, int y, float light)
     {
-      var d = thing.Die ?? Die.Bone;
+      var d = thing.Die ?? Games.Die.Bone;
       var t = d.Tones;
       int last = t.Length - 1;
       for (int py = 0; py < 9; py++)
@@ -1342,7 +1342,7 @@ namespace UI.Pixel
     {
       // Hurried, the frame flashes BloodLight for 0.25 s of every 0.5 s.
       var frame = hurried && Mathf.Repeat(t, 0.5f) < 0.25f ? PixelUI.BloodLight : C(0x8AA4AC);
-      var lit = C(0xE0C080), done = C(0xB08848), out_ = C(0x2A2420);
+      Color32 lit = C(0xE0C080), done = C(0xB08848), out_ = C(0x2A2420);
 
       for (int k = 0; k <= 8; k++)
       {

@@ -208,10 +208,10 @@ namespace UI.Pixel
             // keyboard or pad selection.
             bool moved = (Pointer.At - _mouseWas).sqrMagnitude > 1;
             _mouseWas = Pointer.At;
-            bool clicked = Pointer.Down(PointerButton.Left);
+            bool clicked = Pointer.Down(0);
             int picked = clicked ? NetArt.Clicked(_drawn.Hits, m) : -1;
             Peek(m);
-            if (MenuInput.Back || Pointer.Down(PointerButton.Right) || picked == HintBack) { Back(); return; }
+            if (MenuInput.Back || Pointer.Down(1) || picked == HintBack) { Back(); return; }
             if (UnityEngine.Input.GetKeyDown(KeyCode.R) || MenuInput.PadDown(g => g.buttonNorth) || picked == HintRefresh) { Refresh(); return; }
 
             var step = MenuInput.Step;

@@ -24,11 +24,6 @@ namespace Unity.Networking.Transport.Relay
         /// <summary>"udp", "dtls", "ws" or "wss"; only recorded.</summary>
         public string ConnectionType { get; }
 
-        public bool IsSecure
-        {
-            get { return ConnectionType == "dtls" || ConnectionType == "wss"; }
-        }
-
         /// <summary>True for the host's own allocation (the transport listens), false for a joined one.</summary>
         public bool IsHost { get; }
     }

@@ -143,7 +143,6 @@ namespace UnityEngine
     public enum AudioClipLoadType
     {
         DecompressOnLoad = 0,
-        CompressedInMemory = 1,
         Streaming = 2
     }
 }

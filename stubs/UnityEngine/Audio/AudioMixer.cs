@@ -109,16 +109,6 @@ namespace UnityEngine.Audio
             return true;
         }
 
-        public bool ClearFloat(string name)
-        {
-            if (!Knows(name))
-            {
-                return false;
-            }
-            _set.Remove(name);
-            return true;
-        }
-
         public void TransitionToSnapshots(AudioMixerSnapshot[] snapshots, float[] weights, float timeToReach)
         {
             if (snapshots == null || weights == null || snapshots.Length != weights.Length)

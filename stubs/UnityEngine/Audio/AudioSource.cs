@@ -148,11 +148,6 @@ namespace UnityEngine
             _curves[type] = curve;
         }
 
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type)
-        {
-            return _curves.TryGetValue(type, out AnimationCurve curve) ? curve : null;
-        }
-
         // ---------------------------------------------------------------- playing
 
         /// <summary>A voice is going (a delayed one too), and the source is not paused.</summary>
@@ -433,8 +428,6 @@ namespace UnityEngine
     public enum AudioSourceCurveType
     {
         CustomRolloff = 0,
-        SpatialBlend = 1,
-        ReverbZoneMix = 2,
         Spread = 3
     }
 }

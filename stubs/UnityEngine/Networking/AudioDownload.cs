@@ -39,8 +39,6 @@ namespace UnityEngine.Networking
         {
         }
 
-        public bool streamAudio { get; set; }
-
         public bool compressed { get; set; }
 
         public AudioClip audioClip

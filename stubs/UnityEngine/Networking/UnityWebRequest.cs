@@ -24,10 +24,8 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
@@ -113,8 +111,6 @@ namespace UnityEngine.Networking
         /// <summary>Seconds before the request gives up; 0 waits as long as it takes.</summary>
         public int timeout { get; set; }
 
-        public int redirectLimit { get; set; } = 32;
-
         public UploadHandler uploadHandler { get; set; }
 
         public DownloadHandler downloadHandler { get; set; }
@@ -135,24 +131,9 @@ namespace UnityEngine.Networking
             get { return _operation != null && _operation.isDone; }
         }
 
-        public bool isModifiable
-        {
-            get { return _operation == null; }
-        }
-
         public ulong downloadedBytes { get; private set; }
 
         public ulong uploadedBytes { get; private set; }
-
-        public float downloadProgress
-        {
-            get { return isDone ? 1f : (_operation == null ? -1f : 0f); }
-        }
-
-        public float uploadProgress
-        {
-            get { return isDone ? 1f : (_operation == null ? -1f : 0f); }
-        }
 
         public static UnityWebRequest Get(string uri)
         {
@@ -211,11 +192,6 @@ namespace UnityEngine.Networking
         public string GetResponseHeader(string name)
         {
             return name != null && _responseHeaders != null && _responseHeaders.TryGetValue(name, out string value) ? value : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            return _responseHeaders == null ? null : new Dictionary<string, string>(_responseHeaders, StringComparer.OrdinalIgnoreCase);
         }
 
         public UnityWebRequestAsyncOperation SendWebRequest()

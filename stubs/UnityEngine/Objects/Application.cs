@@ -69,16 +69,6 @@ namespace UnityEngine
             get { return true; }
         }
 
-        public static bool isMobilePlatform
-        {
-            get { return false; }
-        }
-
-        public static bool isConsolePlatform
-        {
-            get { return false; }
-        }
-
         public static bool runInBackground
         {
             get { return _runInBackground; }
@@ -246,11 +236,6 @@ namespace UnityEngine
             get { return persistentDataPath + "/Player.log"; }
         }
 
-        public static string absoluteURL
-        {
-            get { return string.Empty; }
-        }
-
         /// <summary>True when the scene (a name or a path) is in the build's scene list.</summary>
         public static bool CanStreamedLevelBeLoaded(string levelName)
         {
@@ -397,65 +382,33 @@ namespace UnityEngine
     /// <summary>The platform the player runs on.</summary>
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
         WindowsEditor = 7,
-        IPhonePlayer = 8,
-        Android = 11,
-        LinuxPlayer = 13,
-        LinuxEditor = 16,
-        WebGLPlayer = 17,
-        LinuxServer = 43,
-        WindowsServer = 44,
-        OSXServer = 45
+        LinuxPlayer = 13
     }
 
     /// <summary>The language of the user's system.</summary>
     public enum SystemLanguage
     {
-        Afrikaans = 0,
-        Arabic = 1,
-        Basque = 2,
-        Belarusian = 3,
-        Bulgarian = 4,
-        Catalan = 5,
         Chinese = 6,
         Czech = 7,
-        Danish = 8,
         Dutch = 9,
         English = 10,
-        Estonian = 11,
-        Faroese = 12,
-        Finnish = 13,
         French = 14,
         German = 15,
-        Greek = 16,
-        Hebrew = 17,
-        Icelandic = 19,
-        Indonesian = 20,
         Italian = 21,
         Japanese = 22,
         Korean = 23,
-        Latvian = 24,
-        Lithuanian = 25,
-        Norwegian = 26,
         Polish = 27,
         Portuguese = 28,
         Romanian = 29,
         Russian = 30,
-        SerboCroatian = 31,
         Slovak = 32,
-        Slovenian = 33,
         Spanish = 34,
         Swedish = 35,
-        Thai = 36,
         Turkish = 37,
         Ukrainian = 38,
-        Vietnamese = 39,
-        ChineseSimplified = 40,
-        ChineseTraditional = 41,
-        Hindi = 42,
         Unknown = 43,
         Hungarian = 18
     }

@@ -183,25 +183,6 @@ namespace UnityEngine
             Scheduler.Invoke(this, methodName, time, -1f);
         }
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            if (repeatRate <= 0.00001f && repeatRate != 0f)
-            {
-                throw new UnityException("Invoke repeat rate has to be larger than 0.00001F");
-            }
-            Scheduler.Invoke(this, methodName, time, repeatRate);
-        }
-
-        public void CancelInvoke()
-        {
-            Scheduler.CancelInvokes(this, null);
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            Scheduler.CancelInvokes(this, methodName ?? string.Empty);
-        }
-
         public bool IsInvoking()
         {
             return Scheduler.IsInvoking(this, null);

@@ -323,36 +323,6 @@ namespace UnityEngine
         {
             return Engine.FindFirst<T>(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return Engine.FindFirst<T>(typeof(T), false);
-        }
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            return Engine.FindFirst<T>(typeof(T), includeInactive);
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            return Engine.FindFirst<Object>(type, false);
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            return Engine.Find<T>(typeof(T), false, false);
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            return Engine.Find<T>(typeof(T), includeInactive, false);
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return Engine.Find<Object>(type, false, false);
-        }
     }
 
     /// <summary>Whether a find also returns objects under inactive game objects.</summary>

@@ -9,8 +9,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
 
         public delegate void UpdateFunction();
 
@@ -28,11 +26,6 @@ namespace UnityEngine.LowLevel
         public static PlayerLoopSystem GetCurrentPlayerLoop()
         {
             return Copy(_current);
-        }
-
-        public static PlayerLoopSystem GetDefaultPlayerLoop()
-        {
-            return Default();
         }
 
         public static void SetPlayerLoop(PlayerLoopSystem loop)

@@ -13,8 +13,7 @@ namespace UnityEngine.SceneManagement
     public enum LocalPhysicsMode
     {
         None = 0,
-        Physics2D = 1,
-        Physics3D = 2
+        Physics2D = 1
     }
 
     public struct LoadSceneParameters
@@ -77,13 +76,6 @@ namespace UnityEngine.SceneManagement
         public bool isDirty
         {
             get { return false; }
-        }
-
-        public bool isSubScene { get; set; }
-
-        public int rootCount
-        {
-            get { return GetRootGameObjects().Length; }
         }
 
         public bool IsValid()
@@ -194,11 +186,6 @@ namespace UnityEngine.SceneManagement
             get { return _loaded.Count; }
         }
 
-        public static int loadedSceneCount
-        {
-            get { return _loaded.FindAll(s => s.IsLoaded).Count; }
-        }
-
         public static int sceneCountInBuildSettings
         {
             get { return _build.Length; }
@@ -244,11 +231,6 @@ namespace UnityEngine.SceneManagement
                 }
             }
             return default;
-        }
-
-        public static Scene GetSceneByPath(string scenePath)
-        {
-            return GetSceneByName(scenePath);
         }
 
         public static Scene GetSceneByBuildIndex(int buildIndex)
@@ -347,15 +329,6 @@ namespace UnityEngine.SceneManagement
         {
             Scene scene = GetSceneByBuildIndex(sceneBuildIndex);
             return scene.IsValid() ? UnloadSceneAsync(scene) : null;
-        }
-
-        /// <summary>A new empty scene, loaded at once beside the others.</summary>
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneData data = Make(sceneName, string.Empty, -1);
-            data.IsLoaded = true;
-            _loaded.Add(data);
-            return new Scene(data.Handle);
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)

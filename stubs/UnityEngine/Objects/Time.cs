@@ -56,11 +56,6 @@ namespace UnityEngine
             get { return _inFixedStep ? _fixedDeltaTime : _unscaledDeltaTime; }
         }
 
-        public static float smoothDeltaTime
-        {
-            get { return _smoothDeltaTime; }
-        }
-
         public static int frameCount { get; private set; }
 
         public static float realtimeSinceStartup
@@ -78,11 +73,6 @@ namespace UnityEngine
             get { return (float)(timeAsDouble - _levelLoadTime); }
         }
 
-        public static double timeSinceLevelLoadAsDouble
-        {
-            get { return timeAsDouble - _levelLoadTime; }
-        }
-
         public static float fixedTime
         {
             get { return (float)_fixedTime; }
@@ -93,24 +83,9 @@ namespace UnityEngine
             get { return _fixedTime; }
         }
 
-        public static float fixedUnscaledTime
-        {
-            get { return (float)_fixedUnscaledTime; }
-        }
-
         public static double fixedUnscaledTimeAsDouble
         {
             get { return _fixedUnscaledTime; }
-        }
-
-        public static float fixedUnscaledDeltaTime
-        {
-            get { return _fixedDeltaTime; }
-        }
-
-        public static bool inFixedTimeStep
-        {
-            get { return _inFixedStep; }
         }
 
         public static float timeScale
@@ -144,12 +119,6 @@ namespace UnityEngine
         {
             get { return _captureDeltaTime; }
             set { _captureDeltaTime = Math.Max(0f, value); }
-        }
-
-        public static int captureFramerate
-        {
-            get { return _captureDeltaTime > 0f ? (int)Math.Round(1f / _captureDeltaTime) : 0; }
-            set { _captureDeltaTime = value > 0 ? 1f / value : 0f; }
         }
 
         // ---------------------------------------------------------------- driven by the loop

@@ -182,12 +182,6 @@ namespace UnityEngine
             rotation = this.rotation;
         }
 
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
-        {
-            localPosition = _localPosition;
-            localRotation = _localRotation;
-        }
-
         // ---------------------------------------------------------------- conversions
 
         public Vector3 TransformPoint(Vector3 position)
@@ -318,13 +312,6 @@ namespace UnityEngine
             {
                 rotation = turn * rotation;
             }
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion turn = Quaternion.AngleAxis(angle, axis);
-            position = point + turn * (position - point);
-            rotation = turn * rotation;
         }
 
         public void LookAt(Transform target)
@@ -521,19 +508,6 @@ namespace UnityEngine
         public void SetAsFirstSibling()
         {
             SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in _children.ToArray())
-            {
-                child.SetParent(null, true);
-            }
         }
 
         /// <summary>Walks the children as they stand when the walk begins, so changes during it do not upset it.</summary>

@@ -47,11 +47,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        }
-
         /// <summary>The bits of the named layers; names no layer has add nothing.</summary>
         public static int GetMask(params string[] layerNames)
         {

@@ -61,21 +61,6 @@ namespace UnityEngine
             }
         }
 
-        public static bool IsFeatureEnabled()
-        {
-            return true;
-        }
-
-        public static ulong GetCpuTimerFrequency()
-        {
-            return (ulong)Stopwatch.Frequency;
-        }
-
-        public static ulong GetGpuTimerFrequency()
-        {
-            return 0;
-        }
-
         private static void Hook()
         {
             if (_hooked)

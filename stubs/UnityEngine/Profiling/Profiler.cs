@@ -59,11 +59,6 @@ namespace UnityEngine.Profiling
             return ProcessMemory.Reserved();
         }
 
-        public static long GetTotalUnusedReservedMemoryLong()
-        {
-            return Math.Max(0, ProcessMemory.Reserved() - ProcessMemory.Used());
-        }
-
         /// <summary>Nothing: there is no graphics driver.</summary>
         public static long GetAllocatedMemoryForGraphicsDriver()
         {
@@ -120,32 +115,9 @@ namespace UnityEngine.Profiling
             }
         }
 
-        public long elapsedNanoseconds
-        {
-            get { return _recording == null ? 0 : _recording.Last.Value; }
-        }
-
-        public int sampleBlockCount
-        {
-            get { return _recording == null ? 0 : (int)_recording.Last.Count; }
-        }
-
         public long gpuElapsedNanoseconds
         {
             get { return 0; }
-        }
-
-        public int gpuSampleBlockCount
-        {
-            get { return 0; }
-        }
-
-        public void FilterToCurrentThread()
-        {
-        }
-
-        public void CollectFromAllThreads()
-        {
         }
     }
 }

@@ -20,10 +20,8 @@ namespace Unity.Profiling
 
         public static ProfilerCategory Render => new ProfilerCategory("Render");
         public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
-        public static ProfilerCategory Gui => new ProfilerCategory("GUI");
         public static ProfilerCategory Physics => new ProfilerCategory("Physics");
         public static ProfilerCategory Animation => new ProfilerCategory("Animation");
-        public static ProfilerCategory Ai => new ProfilerCategory("AI");
         public static ProfilerCategory Audio => new ProfilerCategory("Audio");
         public static ProfilerCategory Video => new ProfilerCategory("Video");
         public static ProfilerCategory Particles => new ProfilerCategory("Particles");
@@ -49,8 +47,7 @@ namespace Unity.Profiling
         TimeNanoseconds = 1,
         Bytes = 2,
         Count = 3,
-        Percent = 4,
-        FrequencyHz = 5
+        Percent = 4
     }
 
     [Flags]
@@ -66,11 +63,8 @@ namespace Unity.Profiling
     {
         None = 0,
         StartImmediately = 1 << 0,
-        KeepAliveDuringDomainReload = 1 << 1,
-        CollectOnlyOnCurrentThread = 1 << 2,
         WrapAroundWhenCapacityReached = 1 << 3,
         SumAllSamplesInFrame = 1 << 4,
-        GpuRecorder = 1 << 6,
         Default = StartImmediately | WrapAroundWhenCapacityReached | SumAllSamplesInFrame
     }
 }
@@ -85,8 +79,6 @@ namespace Unity.Profiling.LowLevel
         Int64 = 4,
         UInt64 = 5,
         Float = 6,
-        Double = 7,
-        String16 = 9,
-        Blob8 = 11
+        Double = 7
     }
 }

@@ -72,11 +72,6 @@ namespace Unity.Profiling
             get { return Live().Metric.DataType; }
         }
 
-        public ProfilerMarkerDataUnit UnitType
-        {
-            get { return Live().Metric.Unit; }
-        }
-
         public int Count
         {
             get { return Live().Count; }
@@ -91,22 +86,6 @@ namespace Unity.Profiling
         public long LastValue
         {
             get { return Live().Last.Value; }
-        }
-
-        public double LastValueAsDouble
-        {
-            get { return AsDouble(LastValue); }
-        }
-
-        /// <summary>The figure so far: a counter's value now, or the time a marker has taken in this frame.</summary>
-        public long CurrentValue
-        {
-            get { return Live().Metric.Current; }
-        }
-
-        public double CurrentValueAsDouble
-        {
-            get { return AsDouble(CurrentValue); }
         }
 
         public ProfilerRecorderSample GetSample(int index)
@@ -137,19 +116,6 @@ namespace Unity.Profiling
             }
             _recording.Stop();
             _recording.Disposed = true;
-        }
-
-        private double AsDouble(long bits)
-        {
-            switch (DataType)
-            {
-                case ProfilerMarkerDataType.Float:
-                    return BitConverter.Int32BitsToSingle((int)bits);
-                case ProfilerMarkerDataType.Double:
-                    return BitConverter.Int64BitsToDouble(bits);
-                default:
-                    return bits;
-            }
         }
 
         private ProfilerRecording Live()
@@ -228,11 +194,6 @@ namespace Unity.Profiling.LowLevel.Unsafe
         public ProfilerMarkerDataType DataType
         {
             get { return _metric?.DataType ?? default; }
-        }
-
-        public ProfilerMarkerDataUnit UnitType
-        {
-            get { return _metric?.Unit ?? default; }
         }
     }
 }

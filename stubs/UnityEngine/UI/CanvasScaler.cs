@@ -50,36 +50,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public Vector2 referenceResolution
-        {
-            get { return m_ReferenceResolution; }
-            set
-            {
-                m_ReferenceResolution = value;
-                Handle();
-            }
-        }
-
-        public ScreenMatchMode screenMatchMode
-        {
-            get { return m_ScreenMatchMode; }
-            set
-            {
-                m_ScreenMatchMode = value;
-                Handle();
-            }
-        }
-
-        public float matchWidthOrHeight
-        {
-            get { return m_MatchWidthOrHeight; }
-            set
-            {
-                m_MatchWidthOrHeight = Mathf.Clamp01(value);
-                Handle();
-            }
-        }
-
         protected override void OnEnable()
         {
             base.OnEnable();

@@ -23,16 +23,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public GameObject currentSelectedGameObject
-        {
-            get { return _selected; }
-        }
-
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            _selected = selected;
-        }
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -56,12 +46,6 @@ namespace UnityEngine.EventSystems
         }
 
         public bool used { get; private set; }
-
-        public GameObject selectedObject
-        {
-            get { return _eventSystem is not null ? _eventSystem.currentSelectedGameObject : null; }
-            set { _eventSystem?.SetSelectedGameObject(value); }
-        }
 
         public void Use()
         {
@@ -88,10 +72,6 @@ namespace UnityEngine.EventSystems
         {
         }
 
-        public GameObject pointerEnter { get; set; }
-
-        public GameObject pointerPress { get; set; }
-
         public int pointerId { get; set; }
 
         /// <summary>Screen position in pixels.</summary>
@@ -99,27 +79,11 @@ namespace UnityEngine.EventSystems
 
         public Vector2 delta { get; set; }
 
-        public Vector2 pressPosition { get; set; }
-
-        public Vector2 scrollDelta { get; set; }
-
-        public float clickTime { get; set; }
-
         public int clickCount { get; set; }
 
         public bool dragging { get; set; }
 
         public InputButton button { get; set; }
-
-        public bool IsPointerMoving()
-        {
-            return delta.sqrMagnitude > 0f;
-        }
-
-        public bool IsScrolling()
-        {
-            return scrollDelta.sqrMagnitude > 0f;
-        }
     }
 
     public interface IEventSystemHandler

@@ -15,8 +15,6 @@ namespace UnityEngine.UI
         {
             Horizontal = 0,
             Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
             Radial360 = 4
         }
 
@@ -50,36 +48,6 @@ namespace UnityEngine.UI
             set
             {
                 m_Type = value;
-                SetVerticesDirty();
-            }
-        }
-
-        public bool preserveAspect
-        {
-            get { return m_PreserveAspect; }
-            set
-            {
-                m_PreserveAspect = value;
-                SetVerticesDirty();
-            }
-        }
-
-        public FillMethod fillMethod
-        {
-            get { return m_FillMethod; }
-            set
-            {
-                m_FillMethod = value;
-                SetVerticesDirty();
-            }
-        }
-
-        public float fillAmount
-        {
-            get { return m_FillAmount; }
-            set
-            {
-                m_FillAmount = Mathf.Clamp01(value);
                 SetVerticesDirty();
             }
         }

@@ -25,21 +25,6 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>The part of the texture shown, in 0..1 texture coordinates.</summary>
-        public Rect uvRect
-        {
-            get { return m_UVRect; }
-            set
-            {
-                if (m_UVRect == value)
-                {
-                    return;
-                }
-                m_UVRect = value;
-                SetVerticesDirty();
-            }
-        }
-
         /// <summary>The texture, or white when there is none.</summary>
         public override Texture mainTexture
         {

@@ -76,22 +76,6 @@ namespace UnityEngine
             set { Change(() => _anchored = value); }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get
-            {
-                Refresh();
-                return new Vector3(_anchored.x, _anchored.y, localPosition.z);
-            }
-            set
-            {
-                Change(() => _anchored = new Vector2(value.x, value.y));
-                Vector3 local = localPosition;
-                localPosition = new Vector3(local.x, local.y, value.z);
-                _placed = localPosition;
-            }
-        }
-
         /// <summary>The lower left corner relative to the lower left anchor.</summary>
         public Vector2 offsetMin
         {
@@ -140,8 +124,6 @@ namespace UnityEngine
             }
         }
 
-        public Object drivenByObject { get; set; }
-
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             int i = (int)axis;
@@ -151,29 +133,6 @@ namespace UnityEngine
                 Vector2 delta = _sizeDelta;
                 delta[i] = size - parent[i] * (_anchorMax[i] - _anchorMin[i]);
                 _sizeDelta = delta;
-            });
-        }
-
-        /// <summary>Pins the rect to one edge of the parent, <paramref name="inset"/> in from it, <paramref name="size"/> across.</summary>
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int i = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool far = edge == Edge.Top || edge == Edge.Right;
-            float anchor = far ? 1f : 0f;
-            Change(() =>
-            {
-                Vector2 min = _anchorMin;
-                Vector2 max = _anchorMax;
-                Vector2 delta = _sizeDelta;
-                Vector2 at = _anchored;
-                min[i] = anchor;
-                max[i] = anchor;
-                delta[i] = size;
-                at[i] = far ? -inset - size * (1f - _pivot[i]) : inset + size * _pivot[i];
-                _anchorMin = min;
-                _anchorMax = max;
-                _sizeDelta = delta;
-                _anchored = at;
             });
         }
 
@@ -205,11 +164,6 @@ namespace UnityEngine
             {
                 fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
             }
-        }
-
-        public void ForceUpdateRectTransforms()
-        {
-            Refresh();
         }
 
         // ---------------------------------------------------------------- the working

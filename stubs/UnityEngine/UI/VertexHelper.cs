@@ -9,16 +9,6 @@ namespace UnityEngine.UI
         private readonly List<UIVertex> _vertices = new List<UIVertex>();
         private readonly List<int> _indices = new List<int>();
 
-        public int currentVertCount
-        {
-            get { return _vertices.Count; }
-        }
-
-        public int currentIndexCount
-        {
-            get { return _indices.Count; }
-        }
-
         public void Clear()
         {
             _vertices.Clear();
@@ -44,18 +34,6 @@ namespace UnityEngine.UI
             _indices.Add(idx0);
             _indices.Add(idx1);
             _indices.Add(idx2);
-        }
-
-        /// <summary>Four corners in order round the quad, joined as two triangles.</summary>
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = _vertices.Count;
-            for (int i = 0; i < 4; i++)
-            {
-                _vertices.Add(verts[i]);
-            }
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
         }
 
         public void Dispose()

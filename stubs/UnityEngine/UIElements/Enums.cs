@@ -54,8 +54,7 @@ namespace UnityEngine.UIElements
     public enum Wrap
     {
         NoWrap,
-        Wrap,
-        WrapReverse
+        Wrap
     }
 
     public enum WhiteSpace
@@ -95,8 +94,7 @@ namespace UnityEngine.UIElements
     public enum BackgroundSizeType
     {
         Length,
-        Cover,
-        Contain
+        Cover
     }
 
     /// <summary>Whether the pointer can land on an element (its children are asked either way).</summary>
@@ -118,15 +116,13 @@ namespace UnityEngine.UIElements
         TrickleDown,
         AtTarget,
         DefaultActionAtTarget,
-        BubbleUp,
-        DefaultAction
+        BubbleUp
     }
 
     public enum ScrollViewMode
     {
         Vertical,
-        Horizontal,
-        VerticalAndHorizontal
+        Horizontal
     }
 
     public enum ScrollerVisibility
@@ -151,8 +147,7 @@ namespace UnityEngine.UIElements
 
     public enum ArcDirection
     {
-        Clockwise,
-        CounterClockwise
+        Clockwise
     }
 
     public enum FillRule

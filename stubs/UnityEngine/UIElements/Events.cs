@@ -256,17 +256,6 @@ namespace UnityEngine.UIElements
             isPropagationStopped = true;
         }
 
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
-
-        public void PreventDefault()
-        {
-            isDefaultPrevented = true;
-        }
-
         internal virtual void AfterDispatch()
         {
         }

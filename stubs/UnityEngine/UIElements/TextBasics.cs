@@ -10,8 +10,7 @@ namespace UnityEngine
     {
         Normal,
         Bold,
-        Italic,
-        BoldAndItalic
+        Italic
     }
 
     public enum TextAnchor
@@ -21,10 +20,7 @@ namespace UnityEngine
         UpperRight,
         MiddleLeft,
         MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleRight
     }
 
     public enum ScaleMode

@@ -412,11 +412,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public void ToggleInClassList(string className)
-        {
-            EnableInClassList(className, !ClassListContains(className));
-        }
-
         // ---------------------------------------------------------------- queries
 
         /// <summary>The first element (this one included) of the type with the name and class, depth first.</summary>
@@ -441,11 +436,6 @@ namespace UnityEngine.UIElements
         }
 
         // ---------------------------------------------------------------- state
-
-        public bool enabledSelf
-        {
-            get { return _enabledSelf; }
-        }
 
         public bool enabledInHierarchy
         {

@@ -30,7 +30,5 @@ namespace UnityEngine.Video
         {
             get { return frameRate > 0.0 ? frameCount / frameRate : 0.0; }
         }
-
-        public string originalPath { get; internal set; } = string.Empty;
     }
 }

@@ -94,17 +94,6 @@ namespace UnityEngine.Video
 
         public bool isLooping { get; set; }
 
-        public float playbackSpeed
-        {
-            get { return _playbackSpeed; }
-            set { _playbackSpeed = Math.Max(0f, value); }
-        }
-
-        public bool isPrepared
-        {
-            get { return _prepared; }
-        }
-
         public bool isPlaying
         {
             get { return _playing && !_paused; }
@@ -353,18 +342,14 @@ namespace UnityEngine.Video
     public enum VideoRenderMode
     {
         CameraFarPlane = 0,
-        CameraNearPlane = 1,
-        RenderTexture = 2,
-        MaterialOverride = 3,
-        APIOnly = 4
+        RenderTexture = 2
     }
 
     public enum VideoAudioOutputMode
     {
         None = 0,
         AudioSource = 1,
-        Direct = 2,
-        APIOnly = 3
+        Direct = 2
     }
 
     public enum VideoSource

@@ -35,7 +35,7 @@ namespace Modding.Bench.Flow
                 var def = doc.DefOf(n);
                 if (def == null) { why = "a node this game doesn't have can't go into a function"; return null; }
                 if (n.Node == "fn/in" || n.Node == "fn/out") { why = "a function's start and return stay where they are"; return null; }
-                if (def.Role == Native.Role.Entry) { why = "an event starts the graph: leave it outside, the function after it"; return null; }
+                if (def.Role == NodeRole.Event) { why = "an event starts the graph: leave it outside, the function after it"; return null; }
                 if (n.Node.StartsWith("var/set/", StringComparison.Ordinal)) { why = "setting the graph's variables stays outside: a function has variables of its own"; return null; }
                 // Any run pin among the picked nodes means the function cannot be pure.
                 foreach (var p in def.Pins) withExec |= p.IsExec;
@@ -110,7 +110,7 @@ namespace Modding.Bench.Flow
                 // type is used, and Integer when neither pin is known.
                 var pin = outPin != null && outPin.Kind != PinKind.Any ? outPin : inPin;
                 var shapeName = FreeShape(fn.Inputs, inPin?.Name ?? w.In);
-                fn.Inputs.Add(new GraphVar { Name = shapeName, Kind = pin?.Kind ?? PinKind.Integer, Type = pin?.Type });
+                fn.Inputs.Add(new GraphVar { Name = shapeName, Kind = pin?.Kind ?? PinKind.Int, Type = pin?.Type });
                 ins[(w.From, w.Out)] = shapeName;
             }
             var outs = new Dictionary<(string node, string pin), string>();
@@ -120,7 +120,7 @@ namespace Modding.Bench.Flow
                 if (outs.ContainsKey((w.From, w.Out))) continue;
                 var pin = doc.PinOf(w.From, w.Out, true);
                 var shapeName = FreeShape(fn.Outputs, pin?.Name ?? w.Out);
-                fn.Outputs.Add(new GraphVar { Name = shapeName, Kind = pin?.Kind ?? PinKind.Integer, Type = pin?.Type });
+                fn.Outputs.Add(new GraphVar { Name = shapeName, Kind = pin?.Kind ?? PinKind.Int, Type = pin?.Type });
                 outs[(w.From, w.Out)] = shapeName;
             }
 

@@ -222,7 +222,7 @@ public sealed class GraphCanvas : VisualElement
 
     // ---- data --------------------------------------------------------
 
-    public void Open(GraphDoc doc, Viewport? view)
+    public void Open(GraphDoc doc, Viewport? view = null)
     {
         // The old document's events are detached so they no longer reach this canvas.
         if (Doc != null) { Doc.Changed -= Sync; Doc.Reset -= Rebuild; }
@@ -1293,7 +1293,7 @@ public sealed class GraphCanvas : VisualElement
     {
         if (!Doc.Ends(w, out var from, out var to)) return;
         var def = Doc.PinOf(w.From, w.Out, true);
-        var kind = def?.Kind ?? PinKind.Data;
+        var kind = def?.Kind ?? PinKind.Any;
         bool hot = ReferenceEquals(w, _hovered) || Doc.Selected.Wires.Contains(w);
         bool problem = false;
         // Any problem reported on the wire's input pin colours it.
@@ -1604,7 +1604,7 @@ public sealed class GraphCanvas : VisualElement
         Rect? r = null;
         foreach (var id in held)
             if (Doc.Graph.Node(id) is { } n)
-                r = r == null ? Doc.BoxOf(n) : r.Value.Union(Doc.BoxOf(n));
+                r = r == null ? Doc.BoxOf(n) : Union(r.Value, Doc.BoxOf(n));
         // A note with no nodes inside it is left as it is, and no step is taken.
         if (r == null) return;
         Doc.Mark();

@@ -594,7 +594,7 @@ namespace Modding.Bench.Flow
                     {
                         Name = name,
                         Out  = output,
-                        Kind = name == "in" || name == "then" ? PinKind.Exec : PinKind.Unknown
+                        Kind = name == "in" || name == "then" ? PinKind.Exec : PinKind.Any
                     });
                 }
             }

@@ -38,8 +38,27 @@ namespace Modding.Bench.MapEdit
             ArenaMap.Current = a.Base ?? ArenaMap.Ring;
         }
 
-        /// <summary>After the scene is ready, the session gets its turn.</summary>
-        public override void OnSceneLoaded() => MapSession.Current?.SceneReady();
+        /// <summary>
+        /// After the scene is ready, the session gets its turn. Started from the command line
+        /// (-mode mapedit -mod ID -map NAME) there is none yet: one is picked up here, from the
+        /// installed mod of that id.
+        /// </summary>
+        public override void OnSceneLoaded()
+        {
+            if (MapSession.Current != null) { MapSession.Current.SceneReady(); return; }
+            string modId = ModeArgs.Current.ExtraValue("mod"), name = ModeArgs.Current.ExtraValue("map");
+            Mods.Found mod = null;
+            foreach (Mods.Found f in Mods.Installed)
+                if (string.Equals(f.Id, modId, System.StringComparison.OrdinalIgnoreCase)) mod = f;
+            if (mod == null || string.IsNullOrEmpty(name))
+            {
+                Debug.LogWarning("[Maps] the editor needs -mod <id of an installed mod> and -map <name of its map>");
+                return;
+            }
+            var problems = new System.Collections.Generic.List<string>();
+            if (MapSession.Here(mod.Path, mod.Id, mod.Title, name, problems) == null)
+                Debug.LogWarning("[Maps] " + (problems.Count > 0 ? problems[0] : "the map could not be read"));
+        }
         /// <summary>Leaving: put the arena back to the ring and tell the session it has ended.</summary>
         public override void OnShutdown()
         {

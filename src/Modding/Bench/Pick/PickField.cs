@@ -21,7 +21,7 @@ namespace Modding.Bench.Pick
         /// <summary>
         /// The picker is placed on root. The value is the written form.
         /// </summary>
-        public PickField(VisualElement root, PickWant want, string value, Action<string> set, bool small)
+        public PickField(VisualElement root, PickWant want, string value, Action<string> set, bool small = false)
         {
             _root = root;
             _want = want;

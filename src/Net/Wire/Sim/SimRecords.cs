@@ -193,7 +193,7 @@ namespace Net.Wire.Sim
             // Reset comes first so the Message kind is the first byte and nothing from an earlier
             // message survives.
             w.Reset();
-            w.U8((byte)Net.Wire.Message.Request);
+            w.U8(Net.Wire.Msg.Request);
             // The ack window reads the seq from these head bytes, so it must stay right after the
             // kind byte and stay 16 bits.
             w.U16(seq);

@@ -57,41 +57,6 @@ namespace Net.Wire.Sim
         public const byte Close = 245;
     }
 
-    /// <summary>
-    /// All counters are long, so they grow over a long run without overflowing.
-    /// </summary>
-    public struct SimBotStats
-    {
-        public long Frames;
-        public long Snapshots;
-        public long NotAcked;
-        public long Spawns;
-        public long Despawns;
-        public long DespawnsTaken;
-        public long DespawnsDestroyed;
-        public long Events;
-        public long Replies;
-        public long RequestsSent;
-        public long Granted;
-        public long Denied;
-        public long TimedOut;
-        public long Settled;
-        public long LateReplies;
-        public long DenyGone;
-        public long DenyTooFar;
-        public long DenyNoRoom;
-        public long DenyNotAllowed;
-        public long DenyOther;
-        public long OwnerStatesSent;
-        public long Corrections;
-        public long FixtureOrderErrors;
-        public long UnknownEvents;
-        public long StaleChestEvents;
-        public long HandlerErrors;
-        public long DuplicateSpawns;
-        public long UnknownDespawns;
-    }
-
     public struct SimEntity
     {
         public uint Id;
@@ -138,16 +103,6 @@ namespace Net.Wire.Sim
         Animal = 2,
         Item = 3,
         Prop = 4,
-    }
-
-    public struct SimSpawnInfo
-    {
-        public EntityKind Kind;
-        public ushort Content;
-        public uint Amount;
-        public uint SpawnTick;
-        public double SpawnedAt;
-        public int Index;
     }
 
     /// <summary>

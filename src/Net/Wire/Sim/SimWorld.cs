@@ -438,7 +438,7 @@ namespace Net.Wire.Sim
             Replication.Peers(id, _peers);
             for (var i = 0; i < _peers.Count; i++)
             {
-                SimRecords.WriteDespawn(Session.Record(_peers[i], (int)SimRecordKind.Despawn), id, why);
+                SimRecords.WriteDespawn(Session.Record(_peers[i], (int)Rec.Despawn), id, why);
                 Session.EndRecord(_peers[i]);
                 Stats.Despawns++;
             }
@@ -834,8 +834,8 @@ namespace Net.Wire.Sim
                 {
                     continue;
                 }
-                var w = Session.Record(p.Peer, (int)SimRecordKind.Event);
-                SimRecords.WriteEventHead(w, V2.Fixture, Tick, Session.BatchTick(p.Peer));
+                var w = Session.Record(p.Peer, (int)Rec.Event);
+                SimRecords.WriteEventHead(w, EvTestSim.Fixture, Tick, Session.BatchTick(p.Peer));
                 w.U16((ushort)index);
                 w.Bool(_fixtures[index]);
                 // EventOrder is raised before it is written, so each flip a player receives is one
@@ -952,14 +952,14 @@ namespace Net.Wire.Sim
                 }
                 ref var e = ref _e[slot];
                 SimRecords.FillBlob(_blob, e.BlobBytes, e.BlobSeed);
-                SimRecords.WriteSpawn(Session.Record(p.Peer, (int)SimRecordKind.Spawn), id, e.Kind, tick,
+                SimRecords.WriteSpawn(Session.Record(p.Peer, (int)Rec.Spawn), id, e.Kind, tick,
                                       e.Binding, Replication.State(id), _blob, e.BlobBytes);
                 Session.EndRecord(p.Peer);
                 Stats.Spawns++;
             }
             for (var i = 0; i < _left.Count; i++)
             {
-                SimRecords.WriteDespawn(Session.Record(p.Peer, (int)SimRecordKind.Despawn), _left[i],
+                SimRecords.WriteDespawn(Session.Record(p.Peer, (int)Rec.Despawn), _left[i],
                                         DespawnReason.OutOfInterest);
                 Session.EndRecord(p.Peer);
                 Stats.Despawns++;
@@ -1010,8 +1010,8 @@ namespace Net.Wire.Sim
                     {
                         continue;
                     }
-                    var w = Session.Record(viewer, (int)SimRecordKind.Event);
-                    SimRecords.WriteEventHead(w, V2.ChestClosed, Tick, Session.BatchTick(viewer));
+                    var w = Session.Record(viewer, (int)Rec.Event);
+                    SimRecords.WriteEventHead(w, EvTestSim.ContainerClosed, Tick, Session.BatchTick(viewer));
                     w.U8((byte)c);
                     Session.EndRecord(viewer);
                 }
@@ -1086,8 +1086,8 @@ namespace Net.Wire.Sim
             Replication.SetFocus(p.Peer, p.Position, new NetId(e.Id));
 
             // Records go out in this order: world state, full inventory, then the body.
-            var w = Session.Record(p.Peer, (int)SimRecordKind.Event);
-            SimRecords.WriteEventHead(w, V2.WorldState, Tick, Session.BatchTick(p.Peer));
+            var w = Session.Record(p.Peer, (int)Rec.Event);
+            SimRecords.WriteEventHead(w, EvTestSim.FixtureTable, Tick, Session.BatchTick(p.Peer));
             // The current EventOrder is sent unraised; the next fixture flip carries one more.
             w.U32(p.EventOrder);
             w.VarU((uint)_fixtures.Length);
@@ -1097,13 +1097,13 @@ namespace Net.Wire.Sim
             }
             Session.EndRecord(p.Peer);
 
-            w = Session.Record(p.Peer, (int)SimRecordKind.Event);
-            SimRecords.WriteEventHead(w, V2.InventoryFull, Tick, Session.BatchTick(p.Peer));
+            w = Session.Record(p.Peer, (int)Rec.Event);
+            SimRecords.WriteEventHead(w, EvTestSim.BagFull, Tick, Session.BatchTick(p.Peer));
             bag.WriteFull(w);
             Session.EndRecord(p.Peer);
 
             SimRecords.FillBlob(_blob, e.BlobBytes, e.BlobSeed);
-            SimRecords.WriteYourBody(Session.Record(p.Peer, (int)SimRecordKind.YourBody),
+            SimRecords.WriteYourBody(Session.Record(p.Peer, (int)Rec.YourBody),
                                      new NetId(e.Id), p.Follow.X, p.Follow.Y, _blob, e.BlobBytes);
             Session.EndRecord(p.Peer);
 
@@ -1162,7 +1162,7 @@ namespace Net.Wire.Sim
         private double TimelineShift(SimPlayer p, ulong peer)
         {
             // For a vestibule timeline the shift is negative: one way back.
-            if (_cfg.PlayerTimeline != EntityTimeline.Vestibule)
+            if (_cfg.PlayerTimeline != PlayerTimeline.OwnerTime)
             {
                 return _cfg.PlaybackMarginTicks;
             }
@@ -1174,7 +1174,7 @@ namespace Net.Wire.Sim
         /// offset plus the playback margin. Zero for a vestibule timeline or no player.
         /// </summary>
         public double PlaybackLagTicks(SimPlayer p) =>
-            _cfg.PlayerTimeline == EntityTimeline.Vestibule || p == null
+            _cfg.PlayerTimeline == PlayerTimeline.OwnerTime || p == null
                 ? 0
                 : p.Clock.MeanOffsetTicks + _cfg.PlaybackMarginTicks;
 
@@ -1347,22 +1347,22 @@ namespace Net.Wire.Sim
             Deny deny;
             switch (type)
             {
-                case V2.PickUp:
+                case ReqTestSim.PickUp:
                     deny = PickUp(p, ref r);
                     break;
-                case V2.Drop:
+                case ReqTestSim.Drop:
                     deny = Drop(p, ref r);
                     break;
-                case V2.OpenChest:
+                case ReqTestSim.Open:
                     deny = Open(p, ref r);
                     break;
-                case V2.CloseChest:
+                case ReqTestSim.Close:
                     deny = CloseChest(p, ref r);
                     break;
-                case V2.ChestPut:
+                case ReqTestSim.Put:
                     deny = Put(p, ref r);
                     break;
-                case V2.ChestTake:
+                case ReqTestSim.Take:
                     deny = Take(p, ref r);
                     break;
                 default:
@@ -1373,7 +1373,7 @@ namespace Net.Wire.Sim
             FlushBag(p);
             FlushChests();
 
-            var w = Session.Record(peer, (int)SimRecordKind.Reply);
+            var w = Session.Record(peer, (int)Rec.Reply);
             SimRecords.WriteReply(w, seq, deny);
             Session.EndRecord(peer);
 
@@ -1480,8 +1480,8 @@ namespace Net.Wire.Sim
             chest.Model.Open(p.Peer);
             // The holding is the whole content on a fresh view: a player who walked away and came
             // back would otherwise watch a chest that looks empty and is not.
-            var w = Session.Record(p.Peer, (int)SimRecordKind.Event);
-            SimRecords.WriteEventHead(w, V2.ChestOpened, Tick, Session.BatchTick(p.Peer));
+            var w = Session.Record(p.Peer, (int)Rec.Event);
+            SimRecords.WriteEventHead(w, EvTestSim.ContainerFull, Tick, Session.BatchTick(p.Peer));
             w.U8((byte)index);
             chest.Model.WriteFull(w);
             Session.EndRecord(p.Peer);
@@ -1541,8 +1541,8 @@ namespace Net.Wire.Sim
             for (var i = 0; i < _bagDeltas.Count; i++)
             {
                 var delta = _bagDeltas[i];
-                var w = Session.Record(p.Peer, (int)SimRecordKind.Event);
-                SimRecords.WriteEventHead(w, V2.InventoryDelta, Tick, Session.BatchTick(p.Peer));
+                var w = Session.Record(p.Peer, (int)Rec.Event);
+                SimRecords.WriteEventHead(w, EvTestSim.Bag, Tick, Session.BatchTick(p.Peer));
                 BagModel.WriteDelta(w, in delta);
                 Session.EndRecord(p.Peer);
             }
@@ -1563,8 +1563,8 @@ namespace Net.Wire.Sim
                 var viewers = _chests[c].Model.Viewers;
                 for (var v = 0; v < viewers.Count; v++)
                 {
-                    var w = Session.Record(viewers[v], (int)SimRecordKind.Event);
-                    SimRecords.WriteEventHead(w, V2.ChestDelta, Tick, Session.BatchTick(viewers[v]));
+                    var w = Session.Record(viewers[v], (int)Rec.Event);
+                    SimRecords.WriteEventHead(w, EvTestSim.Container, Tick, Session.BatchTick(viewers[v]));
                     w.U8((byte)c);
                     w.VarU((uint)_chestDeltas.Count);
                     for (var i = 0; i < _chestDeltas.Count; i++)

@@ -401,7 +401,7 @@ namespace RP.Husbandry.Glue
                     continue;
                 // This is the player-side BodyOf, keyed by the leader's actor id, unlike the
                 // animal BodyOf in this class.
-                var leader = RP.Husbandry.Husbandry.BodyOf(a.LedBy);
+                var leader = RP.Husbandry.Glue.Husbandry.BodyOf(a.LedBy);
                 var body = BodyOf(a.Id);
                 if (leader == null || !leader.IsAlive || body == null ||
                     ((Vector2)leader.transform.position - (Vector2)body.transform.position).sqrMagnitude > 14f * 14f)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Net.Crafting;
 using Player;
 using Story;
+using Work;
 using Work.Glue;
 using UnityEngine;
 using W = World.WorldClock;
@@ -72,7 +73,7 @@ namespace RP.Husbandry.Glue
             var brain = schedule.Brain;
             brain.SetHome(yard);
             brain.wanderRadius = 1.5f;
-            brain.SetPatrol(null);
+            brain.SetPatrol((Transform[])null);
             // With no keeper name, the brain object's name is used and goes through the same trim
             // and lower-casing.
             _actor = KeeperId(string.IsNullOrEmpty(keeper) ? ((UnityEngine.Object)brain).name : keeper);

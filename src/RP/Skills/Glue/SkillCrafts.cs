@@ -52,7 +52,7 @@ namespace RP.Skills.Glue
         // to double; burnt pays its own rate; the first stage pays nothing.
         public static void Cooked(ulong cook, Doneness stage, int count)
         {
-            if (!SkillWorld.On || cook == 0 || !Authority.Decides || stage == Doneness.Rare) return;
+            if (!SkillWorld.On || cook == 0 || !Authority.Decides || stage == Doneness.Underdone) return;
             var s = SlotOf(cook);
             if (s == null) return;
             // The done multiplier is 1 + 0.25 per extra piece, capped at 2: 1 piece gives 1, 3

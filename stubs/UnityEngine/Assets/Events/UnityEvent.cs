@@ -30,11 +30,6 @@ namespace UnityEngine.Events
             return _calls == null ? 0 : _calls.Count;
         }
 
-        public void RemoveAllListeners()
-        {
-            Listeners.Clear();
-        }
-
         private List<Delegate> Listeners
         {
             get { return _listeners ??= new List<Delegate>(); }

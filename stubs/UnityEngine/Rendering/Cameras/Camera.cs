@@ -45,8 +45,6 @@ namespace UnityEngine
 
         public int cullingMask { get; set; } = -1;
 
-        public int eventMask { get; set; } = -1;
-
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
 
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
@@ -54,20 +52,6 @@ namespace UnityEngine
         public CameraType cameraType { get; set; } = CameraType.Game;
 
         public bool allowHDR { get; set; } = true;
-
-        public bool allowMSAA { get; set; } = true;
-
-        public bool allowDynamicResolution { get; set; }
-
-        public bool useOcclusionCulling { get; set; } = true;
-
-        public bool forceIntoRenderTexture { get; set; }
-
-        public TransparencySortMode transparencySortMode { get; set; } = TransparencySortMode.Default;
-
-        public Vector3 transparencySortAxis { get; set; } = new Vector3(0f, 0f, 1f);
-
-        public int targetDisplay { get; set; }
 
         public RenderTexture targetTexture
         {
@@ -119,16 +103,6 @@ namespace UnityEngine
             get { return (int)pixelRect.height; }
         }
 
-        public int scaledPixelWidth
-        {
-            get { return pixelWidth; }
-        }
-
-        public int scaledPixelHeight
-        {
-            get { return pixelHeight; }
-        }
-
         /// <summary>Width over height: the viewport's unless set by hand (ResetAspect goes back to it).</summary>
         public float aspect
         {
@@ -142,11 +116,6 @@ namespace UnityEngine
                 return pixels.height > 0f ? pixels.width / pixels.height : 1f;
             }
             set { _aspect = value; }
-        }
-
-        public void ResetAspect()
-        {
-            _aspect = -1f;
         }
 
         // ---------------------------------------------------------------- the cameras
@@ -171,11 +140,6 @@ namespace UnityEngine
         public static Camera current
         {
             get { return _current; }
-        }
-
-        public static Camera[] allCameras
-        {
-            get { return _live.FindAll(c => !c._destroyed).ToArray(); }
         }
 
         public static int allCamerasCount
@@ -325,11 +289,6 @@ namespace UnityEngine
             return new Ray(transform.position, near - transform.position);
         }
 
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            return ViewportPointToRay(ScreenToViewportPoint(pos));
-        }
-
         /// <summary>World to camera space; camera space looks down -z, as Unity's does.</summary>
         public Matrix4x4 worldToCameraMatrix
         {
@@ -343,16 +302,6 @@ namespace UnityEngine
                 return Matrix4x4.TRS(t.position, t.rotation, new Vector3(1f, 1f, -1f)).inverse;
             }
             set { _worldToCamera = value; }
-        }
-
-        public Matrix4x4 cameraToWorldMatrix
-        {
-            get { return worldToCameraMatrix.inverse; }
-        }
-
-        public void ResetWorldToCameraMatrix()
-        {
-            _worldToCamera = null;
         }
 
         /// <summary>The camera's projection (OpenGL convention): orthographic or perspective from its settings, unless set by hand.</summary>
@@ -381,17 +330,6 @@ namespace UnityEngine
                 return m;
             }
             set { _projection = value; }
-        }
-
-        public Matrix4x4 nonJitteredProjectionMatrix
-        {
-            get { return projectionMatrix; }
-            set { projectionMatrix = value; }
-        }
-
-        public void ResetProjectionMatrix()
-        {
-            _projection = null;
         }
 
         // ---------------------------------------------------------------- drawing
@@ -433,15 +371,6 @@ namespace UnityEngine
         Game = 1,
         SceneView = 2,
         Preview = 4,
-        VR = 8,
         Reflection = 16
-    }
-
-    public enum TransparencySortMode
-    {
-        Default = 0,
-        Perspective = 1,
-        Orthographic = 2,
-        CustomAxis = 3
     }
 }

@@ -50,12 +50,6 @@ namespace UnityEngine
             get { return _shader is null ? 0 : _shader.passCount; }
         }
 
-        public bool enableInstancing { get; set; }
-
-        public bool doubleSidedGI { get; set; }
-
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-
         public Color color
         {
             get { return GetColor(ColorId); }
@@ -66,37 +60,6 @@ namespace UnityEngine
         {
             get { return GetTexture(MainTexId); }
             set { SetTexture(MainTexId, value); }
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale(MainTexId); }
-            set { SetTextureScale(MainTexId, value); }
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get { return GetTextureOffset(MainTexId); }
-            set { SetTextureOffset(MainTexId, value); }
-        }
-
-        public string[] shaderKeywords
-        {
-            get
-            {
-                return _keywords.ToArray();
-            }
-            set
-            {
-                _keywords.Clear();
-                if (value != null)
-                {
-                    foreach (string keyword in value)
-                    {
-                        EnableKeyword(keyword);
-                    }
-                }
-            }
         }
 
         public void CopyPropertiesFromMaterial(Material mat)
@@ -120,8 +83,6 @@ namespace UnityEngine
         public bool HasFloat(int nameID) => _sheet.Has<float>(nameID) || (_shader is not null && _shader.Declares(nameID));
         public bool HasInt(string name) => HasInt(Shader.PropertyToID(name));
         public bool HasInt(int nameID) => _sheet.Has<int>(nameID) || HasFloat(nameID);
-        public bool HasInteger(string name) => HasInt(Shader.PropertyToID(name));
-        public bool HasInteger(int nameID) => HasInt(nameID);
         public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
         public bool HasColor(int nameID) => _sheet.Has<Color>(nameID) || HasVector(nameID);
         public bool HasVector(string name) => HasVector(Shader.PropertyToID(name));
@@ -159,27 +120,17 @@ namespace UnityEngine
         public void SetVectorArray(int nameID, Vector4[] values) => _sheet.Set(nameID, (Vector4[])values.Clone());
         public void SetVectorArray(string name, List<Vector4> values) => _sheet.Set(Shader.PropertyToID(name), PropertySheet.ArrayOf(values));
         public void SetVectorArray(int nameID, List<Vector4> values) => _sheet.Set(nameID, PropertySheet.ArrayOf(values));
-        public void SetColorArray(string name, Color[] values) => _sheet.Set(Shader.PropertyToID(name), (Color[])values.Clone());
-        public void SetColorArray(int nameID, Color[] values) => _sheet.Set(nameID, (Color[])values.Clone());
 
         public float GetFloat(string name) => _sheet.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => _sheet.GetFloat(nameID);
         public int GetInt(string name) => (int)_sheet.GetFloat(Shader.PropertyToID(name));
         public int GetInt(int nameID) => (int)_sheet.GetFloat(nameID);
-        public int GetInteger(string name) => _sheet.GetInt(Shader.PropertyToID(name));
-        public int GetInteger(int nameID) => _sheet.GetInt(nameID);
         public Color GetColor(string name) => _sheet.GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _sheet.GetColor(nameID);
         public Vector4 GetVector(string name) => _sheet.GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => _sheet.GetVector(nameID);
-        public Matrix4x4 GetMatrix(string name) => _sheet.GetValue<Matrix4x4>(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => _sheet.GetValue<Matrix4x4>(nameID);
         public Texture GetTexture(string name) => _sheet.Get<Texture>(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _sheet.Get<Texture>(nameID);
-        public float[] GetFloatArray(string name) => _sheet.Get<float[]>(Shader.PropertyToID(name));
-        public float[] GetFloatArray(int nameID) => _sheet.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(string name) => _sheet.Get<Vector4[]>(Shader.PropertyToID(name));
-        public Vector4[] GetVectorArray(int nameID) => _sheet.Get<Vector4[]>(nameID);
 
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
 
@@ -226,45 +177,6 @@ namespace UnityEngine
             }
         }
 
-        public void DisableKeyword(string keyword)
-        {
-            _keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return _keywords.Contains(keyword);
-        }
-
-        public void SetKeyword(string keyword, bool value)
-        {
-            if (value)
-            {
-                EnableKeyword(keyword);
-            }
-            else
-            {
-                _keywords.Remove(keyword);
-            }
-        }
-
-        public void SetOverrideTag(string tag, string val)
-        {
-            if (string.IsNullOrEmpty(val))
-            {
-                _tags.Remove(tag);
-            }
-            else
-            {
-                _tags[tag] = val;
-            }
-        }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            return _tags.TryGetValue(tag, out string value) ? value : defaultValue;
-        }
-
         /// <summary>Would make the pass current for immediate drawing; there is no drawing, so it only says the pass exists.</summary>
         public bool SetPass(int pass)
         {
@@ -293,15 +205,5 @@ namespace UnityEngine
                 }
             }
         }
-    }
-
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags
-    {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
     }
 }

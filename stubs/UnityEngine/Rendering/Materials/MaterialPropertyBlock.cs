@@ -23,8 +23,6 @@ namespace UnityEngine
         public bool HasFloat(int nameID) => _sheet.Has<float>(nameID);
         public bool HasInt(string name) => HasFloat(name);
         public bool HasInt(int nameID) => HasFloat(nameID);
-        public bool HasInteger(string name) => _sheet.Has<int>(Shader.PropertyToID(name));
-        public bool HasInteger(int nameID) => _sheet.Has<int>(nameID);
         public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
         public bool HasColor(int nameID) => _sheet.Has<Color>(nameID) || _sheet.Has<Vector4>(nameID);
         public bool HasVector(string name) => HasVector(Shader.PropertyToID(name));
@@ -73,26 +71,16 @@ namespace UnityEngine
         public void SetVectorArray(int nameID, Vector4[] values) => _sheet.Set(nameID, (Vector4[])values.Clone());
         public void SetVectorArray(string name, List<Vector4> values) => _sheet.Set(Shader.PropertyToID(name), PropertySheet.ArrayOf(values));
         public void SetVectorArray(int nameID, List<Vector4> values) => _sheet.Set(nameID, PropertySheet.ArrayOf(values));
-        public void SetMatrixArray(string name, Matrix4x4[] values) => _sheet.Set(Shader.PropertyToID(name), (Matrix4x4[])values.Clone());
-        public void SetMatrixArray(int nameID, Matrix4x4[] values) => _sheet.Set(nameID, (Matrix4x4[])values.Clone());
 
         public float GetFloat(string name) => _sheet.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => _sheet.GetFloat(nameID);
         public int GetInt(string name) => (int)_sheet.GetFloat(Shader.PropertyToID(name));
         public int GetInt(int nameID) => (int)_sheet.GetFloat(nameID);
-        public int GetInteger(string name) => _sheet.GetInt(Shader.PropertyToID(name));
-        public int GetInteger(int nameID) => _sheet.GetInt(nameID);
         public Color GetColor(string name) => _sheet.GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _sheet.GetColor(nameID);
         public Vector4 GetVector(string name) => _sheet.GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => _sheet.GetVector(nameID);
-        public Matrix4x4 GetMatrix(string name) => _sheet.GetValue<Matrix4x4>(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => _sheet.GetValue<Matrix4x4>(nameID);
         public Texture GetTexture(string name) => _sheet.Get<Texture>(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _sheet.Get<Texture>(nameID);
-        public float[] GetFloatArray(string name) => _sheet.Get<float[]>(Shader.PropertyToID(name));
-        public float[] GetFloatArray(int nameID) => _sheet.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(string name) => _sheet.Get<Vector4[]>(Shader.PropertyToID(name));
-        public Vector4[] GetVectorArray(int nameID) => _sheet.Get<Vector4[]>(nameID);
     }
 }

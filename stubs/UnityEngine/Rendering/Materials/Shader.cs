@@ -73,15 +73,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isSupported
-        {
-            get { return true; }
-        }
-
-        public int maximumLOD { get; set; } = -1;
-
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
-
         public int renderQueue
         {
             get { return 2000; }
@@ -90,11 +81,6 @@ namespace UnityEngine
         public int passCount
         {
             get { return _passCount; }
-        }
-
-        public int subshaderCount
-        {
-            get { return 1; }
         }
 
         public ShaderTagId FindPassTagValue(int passIndex, ShaderTagId tagName)
@@ -110,37 +96,10 @@ namespace UnityEngine
             return ShaderTagId.none;
         }
 
-        public int FindPropertyIndex(string propertyName)
-        {
-            if (_declared == null || !_declared.Contains(propertyName))
-            {
-                return -1;
-            }
-            int index = 0;
-            foreach (string declared in _declared)
-            {
-                if (declared == propertyName)
-                {
-                    return index;
-                }
-                index++;
-            }
-            return -1;
-        }
-
-        public int GetPropertyCount()
-        {
-            return _declared?.Count ?? 0;
-        }
-
         internal bool Declares(int id)
         {
             string name = NameOf(id);
             return name != null && _declared != null && _declared.Contains(name);
-        }
-
-        public static void WarmupAllShaders()
-        {
         }
 
         // ---------------------------------------------------------------- globals
@@ -149,8 +108,6 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) => Globals.Set(nameID, value);
         public static void SetGlobalInt(string name, int value) => Globals.Set(PropertyToID(name), value);
         public static void SetGlobalInt(int nameID, int value) => Globals.Set(nameID, value);
-        public static void SetGlobalInteger(string name, int value) => Globals.Set(PropertyToID(name), value);
-        public static void SetGlobalInteger(int nameID, int value) => Globals.Set(nameID, value);
         public static void SetGlobalVector(string name, Vector4 value) => Globals.Set(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals.Set(nameID, value);
         public static void SetGlobalColor(string name, Color value) => Globals.Set(PropertyToID(name), value);
@@ -172,38 +129,12 @@ namespace UnityEngine
         public static void SetGlobalBuffer(string name, GraphicsBuffer value) => Globals.Set(PropertyToID(name), value);
         public static void SetGlobalBuffer(int nameID, GraphicsBuffer value) => Globals.Set(nameID, value);
 
-        public static float GetGlobalFloat(string name) => Globals.GetFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => Globals.GetFloat(nameID);
-        public static int GetGlobalInt(string name) => Globals.GetInt(PropertyToID(name));
-        public static int GetGlobalInt(int nameID) => Globals.GetInt(nameID);
-        public static int GetGlobalInteger(string name) => Globals.GetInt(PropertyToID(name));
-        public static int GetGlobalInteger(int nameID) => Globals.GetInt(nameID);
-        public static Vector4 GetGlobalVector(string name) => Globals.GetVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => Globals.GetVector(nameID);
-        public static Color GetGlobalColor(string name) => Globals.GetColor(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => Globals.GetColor(nameID);
         public static Texture GetGlobalTexture(string name) => Globals.Get<Texture>(PropertyToID(name));
         public static Texture GetGlobalTexture(int nameID) => Globals.Get<Texture>(nameID);
-        public static Matrix4x4 GetGlobalMatrix(string name) => Globals.GetValue<Matrix4x4>(PropertyToID(name));
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => Globals.GetValue<Matrix4x4>(nameID);
-        public static float[] GetGlobalFloatArray(string name) => Globals.Get<float[]>(PropertyToID(name));
-        public static float[] GetGlobalFloatArray(int nameID) => Globals.Get<float[]>(nameID);
-        public static Vector4[] GetGlobalVectorArray(string name) => Globals.Get<Vector4[]>(PropertyToID(name));
-        public static Vector4[] GetGlobalVectorArray(int nameID) => Globals.Get<Vector4[]>(nameID);
 
         public static void EnableKeyword(string keyword)
         {
             _globalKeywords.Add(keyword);
-        }
-
-        public static void DisableKeyword(string keyword)
-        {
-            _globalKeywords.Remove(keyword);
-        }
-
-        public static bool IsKeywordEnabled(string keyword)
-        {
-            return _globalKeywords.Contains(keyword);
         }
 
         /// <summary>Clears the globals at a boot, as a fresh player starts without them.</summary>

@@ -121,30 +121,20 @@ namespace UnityEngine
 
             public float duration { get => S.Duration; set => S.Duration = Math.Max(0.05f, value); }
             public bool loop { get => S.Loop; set => S.Loop = value; }
-            public bool prewarm { get => S.Prewarm; set => S.Prewarm = value; }
             public MinMaxCurve startDelay { get => S.StartDelay; set => S.StartDelay = value; }
             public MinMaxCurve startLifetime { get => S.StartLifetime; set => S.StartLifetime = value; }
-            public float startLifetimeMultiplier { get => S.StartLifetime.curveMultiplier; set => S.StartLifetime.curveMultiplier = value; }
             public MinMaxCurve startSpeed { get => S.StartSpeed; set => S.StartSpeed = value; }
-            public float startSpeedMultiplier { get => S.StartSpeed.curveMultiplier; set => S.StartSpeed.curveMultiplier = value; }
             public MinMaxCurve startSize { get => S.StartSize; set => S.StartSize = value; }
-            public float startSizeMultiplier { get => S.StartSize.curveMultiplier; set => S.StartSize.curveMultiplier = value; }
             public bool startSize3D { get => S.StartSize3D; set => S.StartSize3D = value; }
             public MinMaxCurve startSizeX { get => S.StartSizeX; set => S.StartSizeX = value; }
             public MinMaxCurve startSizeY { get => S.StartSizeY; set => S.StartSizeY = value; }
             public MinMaxCurve startSizeZ { get => S.StartSizeZ; set => S.StartSizeZ = value; }
-            public MinMaxCurve startRotation { get => S.StartRotation; set => S.StartRotation = value; }
             public MinMaxGradient startColor { get => S.StartColor; set => S.StartColor = value; }
             public MinMaxCurve gravityModifier { get => S.GravityModifier; set => S.GravityModifier = value; }
-            public float gravityModifierMultiplier { get => S.GravityModifier.curveMultiplier; set => S.GravityModifier.curveMultiplier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => S.SimulationSpace; set => S.SimulationSpace = value; }
-            public float simulationSpeed { get => S.SimulationSpeed; set => S.SimulationSpeed = value; }
-            public ParticleSystemScalingMode scalingMode { get => S.ScalingMode; set => S.ScalingMode = value; }
             public bool playOnAwake { get => S.PlayOnAwake; set => S.PlayOnAwake = value; }
             public int maxParticles { get => S.MaxParticles; set => S.MaxParticles = Math.Max(0, value); }
             public bool useUnscaledTime { get => S.UseUnscaledTime; set => S.UseUnscaledTime = value; }
-            public ParticleSystemStopAction stopAction { get => S.StopAction; set => S.StopAction = value; }
-            public float flipRotation { get => S.FlipRotation; set => S.FlipRotation = value; }
         }
 
         public struct EmissionModule
@@ -160,9 +150,6 @@ namespace UnityEngine
 
             public bool enabled { get => S.Enabled; set => S.Enabled = value; }
             public MinMaxCurve rateOverTime { get => S.RateOverTime; set => S.RateOverTime = value; }
-            public float rateOverTimeMultiplier { get => S.RateOverTime.curveMultiplier; set => S.RateOverTime.curveMultiplier = value; }
-            public MinMaxCurve rateOverDistance { get => S.RateOverDistance; set => S.RateOverDistance = value; }
-            public int burstCount { get => S.Bursts.Count; set => Resize(value); }
 
             private void Resize(int count)
             {
@@ -190,21 +177,9 @@ namespace UnityEngine
                 }
             }
 
-            public int GetBursts(Burst[] bursts)
-            {
-                int count = Math.Min(bursts.Length, S.Bursts.Count);
-                S.Bursts.CopyTo(0, bursts, 0, count);
-                return count;
-            }
-
             public void SetBurst(int index, Burst burst)
             {
                 S.Bursts[index] = burst;
-            }
-
-            public Burst GetBurst(int index)
-            {
-                return S.Bursts[index];
             }
         }
 
@@ -222,15 +197,11 @@ namespace UnityEngine
             public bool enabled { get => S.Enabled; set => S.Enabled = value; }
             public ParticleSystemShapeType shapeType { get => S.ShapeType; set => S.ShapeType = value; }
             public float radius { get => S.Radius; set => S.Radius = Math.Max(0f, value); }
-            public float radiusThickness { get => S.RadiusThickness; set => S.RadiusThickness = Mathf.Clamp01(value); }
             public float angle { get => S.Angle; set => S.Angle = value; }
             public float arc { get => S.Arc; set => S.Arc = value; }
             public Vector3 position { get => S.Position; set => S.Position = value; }
             public Vector3 rotation { get => S.Rotation; set => S.Rotation = value; }
             public Vector3 scale { get => S.Scale; set => S.Scale = value; }
-            public float randomDirectionAmount { get => S.RandomDirectionAmount; set => S.RandomDirectionAmount = value; }
-            public float sphericalDirectionAmount { get => S.SphericalDirectionAmount; set => S.SphericalDirectionAmount = value; }
-            public bool alignToDirection { get => S.AlignToDirection; set => S.AlignToDirection = value; }
             public Sprite sprite { get => S.Sprite; set => S.Sprite = value; }
             public SpriteRenderer spriteRenderer { get => S.SpriteRenderer; set => S.SpriteRenderer = value; }
         }
@@ -261,8 +232,6 @@ namespace UnityEngine
 
             public bool enabled { get => S.Enabled; set => S.Enabled = value; }
             public MinMaxCurve size { get => S.Size; set => S.Size = value; }
-            public float sizeMultiplier { get => S.Size.curveMultiplier; set => S.Size.curveMultiplier = value; }
-            public bool separateAxes { get => S.SeparateAxes; set => S.SeparateAxes = value; }
             public MinMaxCurve x { get => S.X; set => S.X = value; }
             public MinMaxCurve y { get => S.Y; set => S.Y = value; }
             public MinMaxCurve z { get => S.Z; set => S.Z = value; }
@@ -285,8 +254,6 @@ namespace UnityEngine
             public MinMaxCurve z { get => S.Z; set => S.Z = value; }
             public float xMultiplier { get => S.X.curveMultiplier; set => S.X.curveMultiplier = value; }
             public float yMultiplier { get => S.Y.curveMultiplier; set => S.Y.curveMultiplier = value; }
-            public float zMultiplier { get => S.Z.curveMultiplier; set => S.Z.curveMultiplier = value; }
-            public MinMaxCurve speedModifier { get => S.SpeedModifier; set => S.SpeedModifier = value; }
             public ParticleSystemSimulationSpace space { get => S.Space; set => S.Space = value; }
         }
 
@@ -303,12 +270,8 @@ namespace UnityEngine
 
             public bool enabled { get => S.Enabled; set => S.Enabled = value; }
             public MinMaxCurve limit { get => S.Limit; set => S.Limit = value; }
-            public float limitMultiplier { get => S.Limit.curveMultiplier; set => S.Limit.curveMultiplier = value; }
             public MinMaxCurve drag { get => S.Drag; set => S.Drag = value; }
-            public float dragMultiplier { get => S.Drag.curveMultiplier; set => S.Drag.curveMultiplier = value; }
             public float dampen { get => S.Dampen; set => S.Dampen = value; }
-            public bool multiplyDragByParticleSize { get => S.MultiplyDragByParticleSize; set => S.MultiplyDragByParticleSize = value; }
-            public bool multiplyDragByParticleVelocity { get => S.MultiplyDragByParticleVelocity; set => S.MultiplyDragByParticleVelocity = value; }
         }
 
         public struct NoiseModule
@@ -324,11 +287,9 @@ namespace UnityEngine
 
             public bool enabled { get => S.Enabled; set => S.Enabled = value; }
             public MinMaxCurve strength { get => S.Strength; set => S.Strength = value; }
-            public float strengthMultiplier { get => S.Strength.curveMultiplier; set => S.Strength.curveMultiplier = value; }
             public float frequency { get => S.Frequency; set => S.Frequency = value; }
             public MinMaxCurve scrollSpeed { get => S.ScrollSpeed; set => S.ScrollSpeed = value; }
             public bool damping { get => S.Damping; set => S.Damping = value; }
-            public int octaveCount { get => S.OctaveCount; set => S.OctaveCount = Math.Clamp(value, 1, 4); }
             public ParticleSystemNoiseQuality quality { get => S.Quality; set => S.Quality = value; }
         }
 
@@ -344,7 +305,6 @@ namespace UnityEngine
             private SubEmitterState S => _system._subEmitters;
 
             public bool enabled { get => S.Enabled; set => S.Enabled = value; }
-            public int subEmittersCount => S.Entries.Count;
 
             public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties)
             {
@@ -354,26 +314,6 @@ namespace UnityEngine
             public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties, float emitProbability)
             {
                 S.Entries.Add((subEmitter, type, properties, emitProbability));
-            }
-
-            public void RemoveSubEmitter(int index)
-            {
-                S.Entries.RemoveAt(index);
-            }
-
-            public ParticleSystem GetSubEmitterSystem(int index)
-            {
-                return S.Entries[index].System;
-            }
-
-            public ParticleSystemSubEmitterType GetSubEmitterType(int index)
-            {
-                return S.Entries[index].Type;
-            }
-
-            public float GetSubEmitterEmitProbability(int index)
-            {
-                return S.Entries[index].Probability;
             }
         }
 
@@ -433,8 +373,6 @@ namespace UnityEngine
             public float constantMin { get => _constantMin; set => _constantMin = value; }
             public float constantMax { get => _constantMax; set => _constantMax = value; }
             public AnimationCurve curve { get => _curveMax; set => _curveMax = value; }
-            public AnimationCurve curveMin { get => _curveMin; set => _curveMin = value; }
-            public AnimationCurve curveMax { get => _curveMax; set => _curveMax = value; }
 
             /// <summary>Scales the curves; for constants it is the constant itself, as in Unity.</summary>
             public float curveMultiplier
@@ -532,11 +470,7 @@ namespace UnityEngine
 
             public ParticleSystemGradientMode mode { get => _mode; set => _mode = value; }
             public Color color { get => _colorMax; set => _colorMax = value; }
-            public Color colorMin { get => _colorMin; set => _colorMin = value; }
-            public Color colorMax { get => _colorMax; set => _colorMax = value; }
             public Gradient gradient { get => _gradientMax; set => _gradientMax = value; }
-            public Gradient gradientMin { get => _gradientMin; set => _gradientMin = value; }
-            public Gradient gradientMax { get => _gradientMax; set => _gradientMax = value; }
 
             public Color Evaluate(float time)
             {
@@ -576,17 +510,12 @@ namespace UnityEngine
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public Vector3 animatedVelocity => Vector3.zero;
-            public Vector3 totalVelocity => velocity;
             public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public uint randomSeed { get; set; }
-            public Vector3 axisOfRotation { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public float angularVelocity { get; set; }
-            public Vector3 angularVelocity3D { get; set; }
 
             private float _startSize;
             private Vector3 _startSize3D;
@@ -610,29 +539,6 @@ namespace UnityEngine
                     _startSize = value.x;
                 }
             }
-
-            private float Age01
-            {
-                get { return startLifetime > 0f ? Mathf.Clamp01(1f - remainingLifetime / startLifetime) : 0f; }
-            }
-
-            public float GetCurrentSize(ParticleSystem system)
-            {
-                OverLifetimeState size = system._sizeOverLifetime;
-                return size.Enabled ? _startSize * size.Size.Evaluate(Age01, (randomSeed % 1000) / 999f) : _startSize;
-            }
-
-            public Vector3 GetCurrentSize3D(ParticleSystem system)
-            {
-                return _startSize3D * (GetCurrentSize(system) / (_startSize != 0f ? _startSize : 1f));
-            }
-
-            public Color32 GetCurrentColor(ParticleSystem system)
-            {
-                OverLifetimeState color = system._colorOverLifetime;
-                Color start = startColor;
-                return color.Enabled ? (Color32)(start * color.Color.Evaluate(Age01, (randomSeed % 1000) / 999f)) : startColor;
-            }
         }
 
         /// <summary>Settings for Emit: each one set replaces the start setting of the same name.</summary>
@@ -652,20 +558,12 @@ namespace UnityEngine
             public Vector3 startSize3D { get => _startSize3D; set { _startSize3D = value; _startSize3DSet = true; } }
             public Color32 startColor { get => _startColor; set { _startColor = value; _startColorSet = true; } }
             public float rotation { get => _rotation; set { _rotation = value; _rotationSet = true; } }
-            public Vector3 rotation3D { get => _rotation3D; set => _rotation3D = value; }
-            public Vector3 axisOfRotation { get => _axisOfRotation; set => _axisOfRotation = value; }
             public float angularVelocity { get => _angularVelocity; set { _angularVelocity = value; _angularVelocitySet = true; } }
             public uint randomSeed { get => _randomSeed; set { _randomSeed = value; _randomSeedSet = true; } }
 
             /// <summary>Whether a set position is offset by the shape module's placement (true by default).</summary>
             public bool applyShapeToPosition { get => !_shapeOff; set => _shapeOff = !value; }
 
-            public void ResetPosition() => _positionSet = false;
-            public void ResetVelocity() => _velocitySet = false;
-            public void ResetStartLifetime() => _startLifetimeSet = false;
-            public void ResetStartSize() => _startSizeSet = _startSize3DSet = false;
-            public void ResetStartColor() => _startColorSet = false;
-            public void ResetRotation() => _rotationSet = false;
         }
 
         /// <summary>A number of particles emitted at a time in the system's cycle.</summary>

@@ -48,16 +48,6 @@ namespace UnityEngine
             get { return _playing && !_paused; }
         }
 
-        public bool isEmitting
-        {
-            get { return _playing && _emitting && !_paused; }
-        }
-
-        public bool isStopped
-        {
-            get { return !_playing && !_paused; }
-        }
-
         public bool isPaused
         {
             get { return _paused; }
@@ -550,14 +540,9 @@ namespace UnityEngine
         Cone = 4,
         Box = 5,
         Mesh = 6,
-        ConeVolume = 8,
         Circle = 10,
         SingleSidedEdge = 12,
         MeshRenderer = 13,
-        SkinnedMeshRenderer = 14,
-        BoxShell = 15,
-        BoxEdge = 16,
-        Donut = 17,
         Rectangle = 18,
         Sprite = 19,
         SpriteRenderer = 20
@@ -592,21 +577,13 @@ namespace UnityEngine
     [Flags]
     public enum ParticleSystemSubEmitterProperties
     {
-        InheritNothing = 0,
-        InheritEverything = 31,
-        InheritColor = 1,
-        InheritSize = 2,
-        InheritRotation = 4,
-        InheritLifetime = 8,
-        InheritDuration = 16
+        InheritNothing = 0
     }
 
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
         Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
         Mesh = 4,
         None = 5
     }
@@ -614,9 +591,7 @@ namespace UnityEngine
     public enum ParticleSystemSortMode
     {
         None = 0,
-        Distance = 1,
-        OldestInFront = 2,
-        YoungestInFront = 3
+        Distance = 1
     }
 
     /// <summary>Stand-in for the particle renderer: how the particles would be drawn (held only).</summary>
@@ -631,14 +606,6 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
 
         public float velocityScale { get; set; }
-
-        public float cameraVelocityScale { get; set; }
-
-        public float minParticleSize { get; set; }
-
-        public float maxParticleSize { get; set; } = 0.5f;
-
-        public float sortingFudge { get; set; }
 
         public Vector3 pivot { get; set; }
 

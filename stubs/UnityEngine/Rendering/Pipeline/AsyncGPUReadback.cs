@@ -87,11 +87,6 @@ namespace UnityEngine.Rendering
             return new AsyncGPUReadbackRequest(job);
         }
 
-        public static void WaitAllRequests()
-        {
-            CompleteDue(true);
-        }
-
         /// <summary>Finishes the requests made before this frame (all of them when <paramref name="all"/>), calling their callbacks.</summary>
         internal static void CompleteDue(bool all)
         {
@@ -182,28 +177,8 @@ namespace UnityEngine.Rendering
             get { return _job?.Depth ?? 0; }
         }
 
-        public int layerCount
-        {
-            get { return 1; }
-        }
-
-        public int layerDataSize
-        {
-            get { return _job?.Data?.Length ?? 0; }
-        }
-
-        public bool forcePlayerLoopUpdate { get; set; }
-
         public void Update()
         {
-        }
-
-        public void WaitForCompletion()
-        {
-            if (_job != null)
-            {
-                AsyncGPUReadback.Complete(_job);
-            }
         }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct

@@ -20,11 +20,6 @@ namespace UnityEngine.Rendering
 
         public string name { get; set; } = string.Empty;
 
-        public int sizeInBytes
-        {
-            get { return _commands.Count * 16; }
-        }
-
         public void Clear()
         {
             _commands.Clear();
@@ -120,14 +115,6 @@ namespace UnityEngine.Rendering
         {
         }
 
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null)
-        {
-        }
-
-        public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null)
-        {
-        }
-
         public void Blit(Texture source, RenderTargetIdentifier dest)
         {
             Add(s => Graphics.Blit(source, dest.Texture as RenderTexture));
@@ -174,19 +161,7 @@ namespace UnityEngine.Rendering
         public void SetGlobalBuffer(string name, ComputeBuffer value) => SetGlobalBuffer(Shader.PropertyToID(name), value);
         public void SetGlobalBuffer(int nameID, ComputeBuffer value) => Add(s => Shader.SetGlobalBuffer(nameID, value));
 
-        public void EnableShaderKeyword(string keyword) => Add(s => Shader.EnableKeyword(keyword));
-        public void DisableShaderKeyword(string keyword) => Add(s => Shader.DisableKeyword(keyword));
 
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
-        {
-            Add(s => computeShader.Dispatch(kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ));
-        }
-
-        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) => Add(s => computeShader.SetFloat(nameID, val));
-        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) => Add(s => computeShader.SetInt(nameID, val));
-        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) => Add(s => computeShader.SetVector(nameID, val));
-        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, int nameID, RenderTargetIdentifier rt) => Add(s => computeShader.SetTexture(kernelIndex, nameID, rt.Texture));
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) => Add(s => computeShader.SetBuffer(kernelIndex, nameID, buffer));
     }
 
     /// <summary>Names a texture a command draws to or reads from.</summary>
@@ -251,12 +226,9 @@ namespace UnityEngine.Rendering
     public enum BuiltinRenderTextureType
     {
         PropertyName = -4,
-        BufferPtr = -3,
         RenderTexture = -2,
-        BindableTexture = -1,
         None = 0,
         CurrentActive = 1,
-        CameraTarget = 2,
         Depth = 3
     }
 
@@ -266,11 +238,7 @@ namespace UnityEngine.Rendering
         None = 0,
         Color = 1,
         Depth = 2,
-        Stencil = 4,
-        All = 7,
-        DepthStencil = 6,
-        ColorDepth = 3,
-        ColorStencil = 5
+        All = 7
     }
 
     public enum BlendMode
@@ -279,12 +247,7 @@ namespace UnityEngine.Rendering
         One = 1,
         DstColor = 2,
         SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10
     }
 
@@ -294,10 +257,8 @@ namespace UnityEngine.Rendering
         Never = 1,
         Less = 2,
         Equal = 3,
-        LessEqual = 4,
         Greater = 5,
         NotEqual = 6,
-        GreaterEqual = 7,
         Always = 8
     }
 
@@ -312,23 +273,19 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
         ShadowsOnly = 3
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum ReflectionProbeUsage
     {
         Off = 0,
         BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
         Simple = 3
     }
 }

@@ -41,30 +41,14 @@ namespace UnityEngine
             return index;
         }
 
-        public bool HasKernel(string name)
-        {
-            return _kernels.Contains(name);
-        }
-
-        public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z)
-        {
-            x = 8;
-            y = 8;
-            z = 1;
-        }
-
         public void SetFloat(string name, float val) => _sheet.Set(Shader.PropertyToID(name), val);
         public void SetFloat(int nameID, float val) => _sheet.Set(nameID, val);
         public void SetInt(string name, int val) => _sheet.Set(Shader.PropertyToID(name), val);
         public void SetInt(int nameID, int val) => _sheet.Set(nameID, val);
-        public void SetBool(string name, bool val) => _sheet.Set(Shader.PropertyToID(name), val ? 1 : 0);
-        public void SetBool(int nameID, bool val) => _sheet.Set(nameID, val ? 1 : 0);
         public void SetVector(string name, Vector4 val) => _sheet.Set(Shader.PropertyToID(name), val);
         public void SetVector(int nameID, Vector4 val) => _sheet.Set(nameID, val);
         public void SetMatrix(string name, Matrix4x4 val) => _sheet.Set(Shader.PropertyToID(name), val);
         public void SetMatrix(int nameID, Matrix4x4 val) => _sheet.Set(nameID, val);
-        public void SetFloats(string name, params float[] values) => _sheet.Set(Shader.PropertyToID(name), (float[])values.Clone());
-        public void SetFloats(int nameID, params float[] values) => _sheet.Set(nameID, (float[])values.Clone());
         public void SetInts(string name, params int[] values) => _sheet.Set(Shader.PropertyToID(name), (int[])values.Clone());
         public void SetInts(int nameID, params int[] values) => _sheet.Set(nameID, (int[])values.Clone());
         public void SetVectorArray(string name, Vector4[] values) => _sheet.Set(Shader.PropertyToID(name), (Vector4[])values.Clone());
@@ -74,7 +58,6 @@ namespace UnityEngine
         public void SetTexture(int kernelIndex, int nameID, Texture texture) => Bind(kernelIndex, nameID, texture);
         public void SetTexture(int kernelIndex, string name, Texture texture, int mipLevel) => Bind(kernelIndex, Shader.PropertyToID(name), texture);
         public void SetTexture(int kernelIndex, int nameID, Texture texture, int mipLevel) => Bind(kernelIndex, nameID, texture);
-        public void SetTextureFromGlobal(int kernelIndex, string name, string globalTextureName) => Bind(kernelIndex, Shader.PropertyToID(name), Shader.GetGlobalTexture(globalTextureName));
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
         public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => Bind(kernelIndex, nameID, buffer);
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
@@ -106,8 +89,6 @@ namespace UnityEngine
             }
         }
 
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     /// <summary>The bytes of a GPU buffer, held on the CPU: what SetData puts in, GetData reads back.</summary>
@@ -209,14 +190,6 @@ namespace UnityEngine
         {
             BufferBytes.Get(_data, data, managedBufferStartIndex, computeBufferStartIndex * _stride, count);
         }
-
-        public void SetCounterValue(uint counterValue)
-        {
-        }
-
-        public static void CopyCount(ComputeBuffer src, ComputeBuffer dst, int dstOffsetBytes)
-        {
-        }
     }
 
     /// <summary>A GPU buffer of a kind (structured, vertex, index ...); its bytes are held on the CPU.</summary>
@@ -239,7 +212,6 @@ namespace UnityEngine
             Raw = 32,
             Append = 64,
             Counter = 128,
-            IndirectArguments = 256,
             Constant = 512
         }
 
@@ -383,14 +355,12 @@ namespace UnityEngine
         Append = 2,
         Counter = 4,
         Constant = 8,
-        Structured = 16,
-        IndirectArguments = 256
+        Structured = 16
     }
 
     public enum ComputeBufferMode
     {
         Immutable = 0,
-        Dynamic = 1,
-        SubUpdates = 3
+        Dynamic = 1
     }
 }

@@ -5,23 +5,13 @@ namespace UnityEngine
 {
     public static class GL
     {
-        public const int TRIANGLES = 4;
-        public const int TRIANGLE_STRIP = 5;
-        public const int QUADS = 7;
         public const int LINES = 1;
-        public const int LINE_STRIP = 2;
 
         private static readonly Stack<(Matrix4x4 Model, Matrix4x4 Projection)> _stack = new Stack<(Matrix4x4, Matrix4x4)>();
         private static Matrix4x4 _projection = Matrix4x4.identity;
         private static int _mode = -1;
 
         public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
-
-        public static bool wireframe { get; set; }
-
-        public static bool sRGBWrite { get; set; }
-
-        public static bool invertCulling { get; set; }
 
         /// <summary>The projection as the device wants it; the stand-in device uses OpenGL's conventions, so it is unchanged.</summary>
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
@@ -44,10 +34,6 @@ namespace UnityEngine
             }
         }
 
-        public static void ClearWithSkybox(bool clearDepth, Camera camera)
-        {
-        }
-
         public static void PushMatrix()
         {
             _stack.Push((modelview, _projection));
@@ -65,31 +51,9 @@ namespace UnityEngine
             _projection = projection;
         }
 
-        public static void LoadIdentity()
-        {
-            modelview = Matrix4x4.identity;
-        }
-
-        public static void LoadOrtho()
-        {
-            modelview = Matrix4x4.identity;
-            _projection = Matrix4x4.Ortho(0f, 1f, 0f, 1f, -1f, 100f);
-        }
-
-        public static void LoadPixelMatrix()
-        {
-            modelview = Matrix4x4.identity;
-            _projection = Matrix4x4.Ortho(0f, Screen.width, 0f, Screen.height, -1f, 100f);
-        }
-
         public static void LoadProjectionMatrix(Matrix4x4 mat)
         {
             _projection = mat;
-        }
-
-        public static void MultMatrix(Matrix4x4 m)
-        {
-            modelview = modelview * m;
         }
 
         /// <summary>Starts a run of vertices; Begin inside Begin is an error, as in Unity.</summary>
@@ -123,19 +87,11 @@ namespace UnityEngine
         {
         }
 
-        public static void TexCoord(Vector3 v)
-        {
-        }
-
         public static void Viewport(Rect pixelRect)
         {
         }
 
         public static void Flush()
-        {
-        }
-
-        public static void IssuePluginEvent(System.IntPtr callback, int eventID)
         {
         }
     }

@@ -6,12 +6,6 @@ namespace UnityEngine
 {
     public static class Graphics
     {
-        public static RenderBuffer activeColorBuffer
-        {
-            get { return default; }
-        }
-
-        public static GraphicsTier activeTier { get; set; } = GraphicsTier.Tier3;
 
         public static void Blit(Texture source, RenderTexture dest)
         {
@@ -126,26 +120,6 @@ namespace UnityEngine
             RenderTexture.active = rt;
         }
 
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer)
-        {
-        }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer)
-        {
-        }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex = 0, MaterialPropertyBlock properties = null)
-        {
-        }
-
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix)
-        {
-        }
-
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation)
-        {
-        }
-
         public static void DrawTexture(Rect screenRect, Texture texture)
         {
         }
@@ -153,16 +127,5 @@ namespace UnityEngine
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat)
         {
         }
-    }
-
-    public struct RenderBuffer
-    {
-    }
-
-    public enum GraphicsTier
-    {
-        Tier1 = 0,
-        Tier2 = 1,
-        Tier3 = 2
     }
 }

@@ -12,11 +12,6 @@ namespace UnityEngine.Rendering
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
 
-        public static RenderPipeline currentPipeline
-        {
-            get { return GraphicsSettings.currentRenderPipeline?.Instance; }
-        }
-
         internal static void RaiseBeginContext(ScriptableRenderContext context, List<Camera> cameras)
         {
             Drawing.Each(beginContextRendering, h => ((Action<ScriptableRenderContext, List<Camera>>)h)(context, cameras));
@@ -93,13 +88,7 @@ namespace UnityEngine.Rendering
 
     public enum CubemapFace
     {
-        Unknown = -1,
-        PositiveX = 0,
-        NegativeX = 1,
-        PositiveY = 2,
-        NegativeY = 3,
-        PositiveZ = 4,
-        NegativeZ = 5
+        Unknown = -1
     }
 
     /// <summary>The settings object a pipeline is made from.</summary>
@@ -141,10 +130,6 @@ namespace UnityEngine.Rendering
         {
             get { return QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline; }
         }
-
-        public static bool lightsUseLinearIntensity { get; set; }
-
-        public static bool useScriptableRenderPipelineBatching { get; set; } = true;
     }
 
     /// <summary>The context a pipeline draws through; commands given to it run at once on the held pixels.</summary>
@@ -156,10 +141,6 @@ namespace UnityEngine.Rendering
         }
 
         public void Submit()
-        {
-        }
-
-        public void SetupCameraProperties(Camera camera, bool stereoSetup = false)
         {
         }
     }
@@ -229,24 +210,7 @@ namespace UnityEngine
 
         public static int antiAliasing { get; set; }
 
-        public static int pixelLightCount { get; set; } = 4;
-
-        public static int globalTextureMipmapLimit { get; set; }
-
-        public static float lodBias { get; set; } = 1f;
-
-        public static int maxQueuedFrames { get; set; } = 2;
-
         public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
-
-        public static int GetQualityLevel()
-        {
-            return 0;
-        }
-
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true)
-        {
-        }
 
         public static string[] names
         {

@@ -25,11 +25,5 @@ namespace UnityEngine.Rendering
             get { return SortingLayer.IDToName(_sortingLayerId); }
             set { _sortingLayerId = SortingLayer.NameToID(value); }
         }
-
-        public bool sortAtRoot { get; set; }
-
-        public static void UpdateAllSortingGroups()
-        {
-        }
     }
 }

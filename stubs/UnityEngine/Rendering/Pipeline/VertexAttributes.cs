@@ -109,13 +109,7 @@ namespace UnityEngine.Rendering
         TexCoord0 = 4,
         TexCoord1 = 5,
         TexCoord2 = 6,
-        TexCoord3 = 7,
-        TexCoord4 = 8,
-        TexCoord5 = 9,
-        TexCoord6 = 10,
-        TexCoord7 = 11,
-        BlendWeight = 12,
-        BlendIndices = 13
+        TexCoord3 = 7
     }
 
     public enum VertexAttributeFormat
@@ -139,8 +133,6 @@ namespace UnityEngine.Rendering
     {
         Default = 0,
         DontValidateIndices = 1,
-        DontResetBoneBounds = 2,
-        DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8
     }
 

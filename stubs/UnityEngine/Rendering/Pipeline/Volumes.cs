@@ -14,7 +14,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
 
         public VolumeProfile sharedProfile
         {
@@ -39,11 +38,6 @@ namespace UnityEngine.Rendering
                 return _instance;
             }
             set { _instance = value; }
-        }
-
-        public bool HasInstantiatedProfile()
-        {
-            return _instance is not null && !_instance._destroyed;
         }
     }
 

@@ -30,14 +30,6 @@ namespace UnityEngine
 
         public LineAlignment alignment { get; set; } = LineAlignment.View;
 
-        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
-
-        public Vector2 textureScale { get; set; } = Vector2.one;
-
-        public float shadowBias { get; set; } = 0.5f;
-
-        public bool generateLightingData { get; set; }
-
         public AnimationCurve widthCurve
         {
             get { return _widthCurve; }
@@ -106,11 +98,6 @@ namespace UnityEngine
             _positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index)
-        {
-            return _positions[index];
-        }
-
         /// <summary>Sets as many points as given, up to positionCount; the count itself is not changed.</summary>
         public void SetPositions(Vector3[] positions)
         {
@@ -119,13 +106,6 @@ namespace UnityEngine
                 throw new ArgumentNullException(nameof(positions));
             }
             Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int count = Math.Min(positions.Length, _positions.Length);
-            Array.Copy(_positions, positions, count);
-            return count;
         }
 
         public void Simplify(float tolerance)
@@ -162,16 +142,6 @@ namespace UnityEngine
 
     public enum LineAlignment
     {
-        View = 0,
-        TransformZ = 1
-    }
-
-    public enum LineTextureMode
-    {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3,
-        Static = 4
+        View = 0
     }
 }

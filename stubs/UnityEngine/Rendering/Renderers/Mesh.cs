@@ -104,21 +104,6 @@ namespace UnityEngine
             return (uint)_indices[submesh].Length;
         }
 
-        public uint GetIndexStart(int submesh)
-        {
-            uint start = 0;
-            for (int i = 0; i < submesh; i++)
-            {
-                start += (uint)_indices[i].Length;
-            }
-            return start;
-        }
-
-        public MeshTopology GetTopology(int submesh)
-        {
-            return _topologies[submesh];
-        }
-
         public void Clear()
         {
             Clear(true);
@@ -164,10 +149,6 @@ namespace UnityEngine
             }
         }
 
-        public void Optimize()
-        {
-        }
-
         public void RecalculateBounds()
         {
             Vector3[] points = Positions();
@@ -182,27 +163,6 @@ namespace UnityEngine
                 box.Encapsulate(points[i]);
             }
             _bounds = box;
-        }
-
-        public void RecalculateNormals()
-        {
-            Vector3[] points = Positions();
-            var normals = new Vector3[points.Length];
-            foreach (int[] list in _indices)
-            {
-                for (int i = 0; i + 2 < list.Length; i += 3)
-                {
-                    Vector3 n = Vector3.Cross(points[list[i + 1]] - points[list[i]], points[list[i + 2]] - points[list[i]]);
-                    normals[list[i]] += n;
-                    normals[list[i + 1]] += n;
-                    normals[list[i + 2]] += n;
-                }
-            }
-            for (int i = 0; i < normals.Length; i++)
-            {
-                normals[i] = normals[i].normalized;
-            }
-            _normals = normals;
         }
 
         // ---------------------------------------------------------------- per-attribute data
@@ -272,12 +232,6 @@ namespace UnityEngine
         {
             get { return GetUV2(2); }
             set { SetUV2(2, value); }
-        }
-
-        public Vector2[] uv4
-        {
-            get { return GetUV2(3); }
-            set { SetUV2(3, value); }
         }
 
         public int[] triangles
@@ -354,12 +308,6 @@ namespace UnityEngine
             vertices = inVertices.GetRange(start, length).ToArray();
         }
 
-        public void GetVertices(List<Vector3> vertices)
-        {
-            vertices.Clear();
-            vertices.AddRange(Positions());
-        }
-
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
@@ -375,21 +323,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector3> uvs) => SetChannel(channel, uvs, 3, v => new Vector4(v.x, v.y, v.z, 0f));
         public void SetUVs(int channel, Vector4[] uvs) => SetChannel(channel, uvs, 4, v => v);
         public void SetUVs(int channel, List<Vector4> uvs) => SetChannel(channel, uvs, 4, v => v);
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            uvs.AddRange(GetUV2(channel));
-        }
-
-        public void GetUVs(int channel, List<Vector4> uvs)
-        {
-            uvs.Clear();
-            if (_uvs[channel] != null)
-            {
-                uvs.AddRange(_uvs[channel]);
-            }
-        }
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true, 0);
@@ -458,16 +391,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetIndices(int submesh)
-        {
-            return (int[])_indices[submesh].Clone();
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            return _topologies[submesh] == MeshTopology.Triangles ? (int[])_indices[submesh].Clone() : Array.Empty<int>();
-        }
-
         // ---------------------------------------------------------------- raw vertex data
 
         /// <summary>Gives the mesh a vertex layout of attributes (each in the stream it names) for <paramref name="vertexCount"/> vertices.</summary>
@@ -490,11 +413,6 @@ namespace UnityEngine
                 _streams[s] = new byte[vertexCount * StrideOf(s)];
             }
             _vertices = Array.Empty<Vector3>();
-        }
-
-        public VertexAttributeDescriptor[] GetVertexAttributes()
-        {
-            return _layout != null ? (VertexAttributeDescriptor[])_layout.Clone() : Array.Empty<VertexAttributeDescriptor>();
         }
 
         public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
@@ -596,7 +514,6 @@ namespace UnityEngine
         Triangles = 0,
         Quads = 2,
         Lines = 3,
-        LineStrip = 4,
         Points = 5
     }
 }

@@ -44,12 +44,6 @@ namespace UnityEngine
 
     public sealed class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-
-        public int subMeshStartIndex
-        {
-            get { return 0; }
-        }
 
         private Mesh Shown
         {

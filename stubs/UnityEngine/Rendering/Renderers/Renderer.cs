@@ -32,16 +32,6 @@ namespace UnityEngine
 
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
 
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-
-        public uint renderingLayerMask { get; set; } = 1;
-
-        public int rendererPriority { get; set; }
-
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-
-        public bool staticShadowCaster { get; set; }
-
         /// <summary>Sorting order, kept to the 16-bit range Unity stores it in.</summary>
         public int sortingOrder
         {
@@ -84,12 +74,6 @@ namespace UnityEngine
         internal virtual Bounds LocalExtent
         {
             get { return new Bounds(Vector3.zero, Vector3.zero); }
-        }
-
-        public Bounds localBounds
-        {
-            get { return LocalExtent; }
-            set { }
         }
 
         /// <summary>The world-space box around the local extent as the transform places it.</summary>
@@ -240,28 +224,6 @@ namespace UnityEngine
             return _materials[index];
         }
 
-        public void GetSharedMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(sharedMaterials);
-        }
-
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
-        }
-
-        public void SetSharedMaterials(List<Material> materials)
-        {
-            sharedMaterials = materials?.ToArray();
-        }
-
-        public void SetMaterials(List<Material> materials)
-        {
-            this.materials = materials?.ToArray();
-        }
-
         // ---------------------------------------------------------------- property block
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -299,12 +261,5 @@ namespace UnityEngine
         {
             return _block != null && !_block.IsEmpty;
         }
-    }
-
-    public enum MotionVectorGenerationMode
-    {
-        Camera = 0,
-        Object = 1,
-        ForceNoMotion = 2
     }
 }

@@ -89,10 +89,5 @@ namespace UnityEngine
             int index = IndexOfId(id);
             return index < 0 ? 0 : index - DefaultIndex;
         }
-
-        public static int GetLayerValueFromName(string name)
-        {
-            return GetLayerValueFromID(NameToID(name));
-        }
     }
 }

@@ -141,11 +141,6 @@ namespace UnityEngine
             get { return false; }
         }
 
-        public SpritePackingMode packingMode
-        {
-            get { return _meshType == SpriteMeshType.FullRect ? SpritePackingMode.Rectangle : SpritePackingMode.Tight; }
-        }
-
         /// <summary>The sprite's extent in its own space (units), pivot at the origin.</summary>
         public Bounds bounds
         {
@@ -181,22 +176,6 @@ namespace UnityEngine
                 }
                 return uv;
             }
-        }
-
-        /// <summary>Gives the sprite a mesh of its own: vertices in pixels from the rect's corner, as Unity takes them.</summary>
-        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles)
-        {
-            if (vertices == null || triangles == null)
-            {
-                throw new ArgumentNullException(vertices == null ? nameof(vertices) : nameof(triangles));
-            }
-            var made = new Vector2[vertices.Length];
-            for (int i = 0; i < made.Length; i++)
-            {
-                made[i] = (vertices[i] - _pivot) / _pixelsPerUnit;
-            }
-            _vertices = made;
-            _triangles = (ushort[])triangles.Clone();
         }
 
         public int GetSecondaryTextureCount()
@@ -250,23 +229,11 @@ namespace UnityEngine
         Tight = 1
     }
 
-    public enum SpritePackingMode
-    {
-        Tight = 0,
-        Rectangle = 1
-    }
-
     public enum SpriteDrawMode
     {
         Simple = 0,
         Sliced = 1,
         Tiled = 2
-    }
-
-    public enum SpriteTileMode
-    {
-        Continuous = 0,
-        Adaptive = 1
     }
 
     public enum SpriteMaskInteraction

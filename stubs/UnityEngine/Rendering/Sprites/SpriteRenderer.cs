@@ -23,10 +23,6 @@ namespace UnityEngine
 
         public SpriteDrawMode drawMode { get; set; } = SpriteDrawMode.Simple;
 
-        public SpriteTileMode tileMode { get; set; } = SpriteTileMode.Continuous;
-
-        public float adaptiveModeThreshold { get; set; } = 0.5f;
-
         public SpriteMaskInteraction maskInteraction { get; set; } = SpriteMaskInteraction.None;
 
         public SpriteSortPoint spriteSortPoint { get; set; } = SpriteSortPoint.Center;

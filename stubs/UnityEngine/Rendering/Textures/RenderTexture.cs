@@ -133,10 +133,6 @@ namespace UnityEngine
 
         public int antiAliasing { get; set; } = 1;
 
-        public bool useMipMap { get; set; }
-
-        public bool autoGenerateMips { get; set; } = true;
-
         public bool sRGB
         {
             get { return !_linear; }
@@ -172,14 +168,6 @@ namespace UnityEngine
         public void Release()
         {
             Dropped();
-        }
-
-        public void DiscardContents()
-        {
-        }
-
-        public void MarkRestoreExpected()
-        {
         }
 
         internal override void EngineDestroyed()

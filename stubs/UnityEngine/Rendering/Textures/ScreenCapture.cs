@@ -17,9 +17,6 @@ namespace UnityEngine
 
         public enum StereoScreenCaptureMode
         {
-            LeftEye = 1,
-            RightEye = 2,
-            BothEyes = 3
         }
 
         /// <summary>The screen as it would look: the clear colour of the frontmost camera that draws to it, then whatever the engine's overlays paint.</summary>

@@ -87,51 +87,17 @@ namespace UnityEngine
             set { _wrapV = value; }
         }
 
-        public TextureWrapMode wrapModeW
-        {
-            get { return _wrapW; }
-            set { _wrapW = value; }
-        }
-
         public int anisoLevel { get; set; } = 1;
-
-        public float mipMapBias { get; set; }
 
         public virtual int mipmapCount
         {
             get { return 1; }
         }
 
-        public Vector2 texelSize
-        {
-            get { return new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f); }
-        }
-
-        /// <summary>Counts the times the texture's contents were changed on the "GPU" (each Apply, blit or copy).</summary>
-        public uint updateCount
-        {
-            get { return _updateCount; }
-        }
-
-        public static ulong totalTextureMemory
-        {
-            get { return 0; }
-        }
-
-        public void IncrementUpdateCount()
-        {
-            Touched();
-        }
-
         internal void Touched()
         {
             _updateCount++;
             _totalUpdates++;
-        }
-
-        public System.IntPtr GetNativeTexturePtr()
-        {
-            return new System.IntPtr(GetInstanceID());
         }
     }
 }

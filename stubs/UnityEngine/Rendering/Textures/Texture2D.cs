@@ -111,26 +111,6 @@ namespace UnityEngine
             get { return Stock(ref _black, "UnityBlack", new Color(0f, 0f, 0f, 0f)); }
         }
 
-        public static Texture2D grayTexture
-        {
-            get { return Stock(ref _gray, "UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f)); }
-        }
-
-        public static Texture2D linearGrayTexture
-        {
-            get { return Stock(ref _linearGray, "UnityLinearGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f)); }
-        }
-
-        public static Texture2D redTexture
-        {
-            get { return Stock(ref _red, "UnityRed", new Color(1f, 0f, 0f, 1f)); }
-        }
-
-        public static Texture2D normalTexture
-        {
-            get { return Stock(ref _normal, "UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f)); }
-        }
-
         private static Texture2D Stock(ref Texture2D kept, string name, Color color)
         {
             if (kept is null || kept._destroyed)
@@ -467,18 +447,6 @@ namespace UnityEngine
             return NativeArrayViews.Of<byte, T>(_pixels.Data);
         }
 
-        public byte[] GetRawTextureData()
-        {
-            CheckReadable();
-            return (byte[])_pixels.Data.Clone();
-        }
-
-        public NativeArray<T> GetRawTextureData<T>() where T : struct
-        {
-            CheckReadable();
-            return NativeArrayViews.Of<byte, T>(_pixels.Data);
-        }
-
         public void LoadRawTextureData(byte[] data)
         {
             if (data == null)
@@ -593,10 +561,6 @@ namespace UnityEngine.Experimental.Rendering
     public enum TextureCreationFlags
     {
         None = 0,
-        MipChain = 1,
-        DontInitializePixels = 4,
-        Crunch = 64,
-        DontUploadUponCreate = 1024,
-        IgnoreMipmapLimit = 2048
+        MipChain = 1
     }
 }

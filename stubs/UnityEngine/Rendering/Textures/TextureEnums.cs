@@ -28,8 +28,7 @@ namespace UnityEngine
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureWrapMode
@@ -48,9 +47,7 @@ namespace UnityEngine
         Shadowmap = 3,
         RGB565 = 4,
         ARGB4444 = 5,
-        ARGB1555 = 6,
         Default = 7,
-        ARGB2101010 = 8,
         DefaultHDR = 9,
         ARGB64 = 10,
         ARGBFloat = 11,
@@ -59,8 +56,6 @@ namespace UnityEngine
         RFloat = 14,
         RHalf = 15,
         R8 = 16,
-        ARGBInt = 17,
-        RGInt = 18,
         RInt = 19,
         BGRA32 = 20,
         RGB111110Float = 22,
@@ -82,11 +77,7 @@ namespace UnityEngine
         Unknown = -1,
         None = 0,
         Any = 1,
-        Tex2D = 2,
-        Tex3D = 3,
-        Cube = 4,
-        Tex2DArray = 5,
-        CubeArray = 6
+        Tex2D = 2
     }
 }
 
@@ -160,11 +151,6 @@ namespace UnityEngine.Experimental.Rendering
                 default:
                     return 4;
             }
-        }
-
-        public static GraphicsFormat GetGraphicsFormat(TextureFormat format, bool isSRGB)
-        {
-            return PixelFormats.GraphicsFormatOf(format, isSRGB);
         }
 
         public static bool IsSRGBFormat(GraphicsFormat format)

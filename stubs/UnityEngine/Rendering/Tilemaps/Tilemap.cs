@@ -44,49 +44,6 @@ namespace UnityEngine.Tilemaps
             return GetTile(position) as T;
         }
 
-        public bool HasTile(Vector3Int position)
-        {
-            return GetTile(position) is not null;
-        }
-
-        /// <summary>Puts the tile in the cell (null clears it) and lets the tile refresh the cells it affects.</summary>
-        public void SetTile(Vector3Int position, TileBase tile)
-        {
-            if (tile is null)
-            {
-                _tiles.Remove(position);
-                _data.Remove(position);
-                RefreshAround(position);
-                return;
-            }
-            _tiles[position] = tile;
-            tile.RefreshTile(position, View);
-            RefreshTile(position);
-        }
-
-        public void SetTiles(Vector3Int[] positionArray, TileBase[] tileArray)
-        {
-            for (int i = 0; i < positionArray.Length; i++)
-            {
-                SetTile(positionArray[i], tileArray[i]);
-            }
-        }
-
-        private void RefreshAround(Vector3Int position)
-        {
-            for (int y = -1; y <= 1; y++)
-            {
-                for (int x = -1; x <= 1; x++)
-                {
-                    Vector3Int near = position + new Vector3Int(x, y, 0);
-                    if (_tiles.ContainsKey(near))
-                    {
-                        RefreshTile(near);
-                    }
-                }
-            }
-        }
-
         /// <summary>Asks the cell's tile again what the cell shows.</summary>
         public void RefreshTile(Vector3Int position)
         {
@@ -99,20 +56,6 @@ namespace UnityEngine.Tilemaps
             var data = new TileData { color = Color.white, transform = Matrix4x4.identity, flags = TileFlags.LockColor };
             tile.GetTileData(position, View, ref data);
             _data[position] = data;
-        }
-
-        public void RefreshAllTiles()
-        {
-            foreach (Vector3Int cell in new List<Vector3Int>(_tiles.Keys))
-            {
-                RefreshTile(cell);
-            }
-        }
-
-        public void ClearAllTiles()
-        {
-            _tiles.Clear();
-            _data.Clear();
         }
 
         public Sprite GetSprite(Vector3Int position)
@@ -139,37 +82,14 @@ namespace UnityEngine.Tilemaps
             return _data.TryGetValue(position, out TileData data) ? data.transform : Matrix4x4.identity;
         }
 
-        public void SetTransformMatrix(Vector3Int position, Matrix4x4 transform)
-        {
-            if (_data.TryGetValue(position, out TileData data) && (data.flags & TileFlags.LockTransform) == 0)
-            {
-                data.transform = transform;
-                _data[position] = data;
-            }
-        }
-
-        public Tile.ColliderType GetColliderType(Vector3Int position)
-        {
-            return _data.TryGetValue(position, out TileData data) ? data.colliderType : Tile.ColliderType.None;
-        }
-
         public TileFlags GetTileFlags(Vector3Int position)
         {
             return _data.TryGetValue(position, out TileData data) ? data.flags : TileFlags.None;
         }
 
-        public GameObject GetInstantiatedObject(Vector3Int position)
-        {
-            return null;
-        }
-
         public int GetUsedTilesCount()
         {
             return new HashSet<TileBase>(_tiles.Values).Count;
-        }
-
-        public void CompressBounds()
-        {
         }
 
         // ---------------------------------------------------------------- the grid
@@ -180,36 +100,9 @@ namespace UnityEngine.Tilemaps
             return new Vector3(cellPosition.x * step.x, cellPosition.y * step.y, cellPosition.z * step.z);
         }
 
-        public Vector3 CellToLocalInterpolated(Vector3 cellPosition)
-        {
-            Vector3 step = cellSize + cellGap;
-            return new Vector3(cellPosition.x * step.x, cellPosition.y * step.y, cellPosition.z * step.z);
-        }
-
-        public Vector3Int LocalToCell(Vector3 localPosition)
-        {
-            Vector3 step = cellSize + cellGap;
-            return new Vector3Int(Mathf.FloorToInt(localPosition.x / step.x), Mathf.FloorToInt(localPosition.y / step.y), step.z != 0f ? Mathf.FloorToInt(localPosition.z / step.z) : 0);
-        }
-
-        public Vector3 CellToWorld(Vector3Int cellPosition)
-        {
-            return transform.TransformPoint(CellToLocal(cellPosition));
-        }
-
-        public Vector3Int WorldToCell(Vector3 worldPosition)
-        {
-            return LocalToCell(transform.InverseTransformPoint(worldPosition));
-        }
-
         public Vector3 GetCellCenterLocal(Vector3Int position)
         {
             return CellToLocal(position) + Vector3.Scale(tileAnchor, cellSize);
-        }
-
-        public Vector3 GetCellCenterWorld(Vector3Int position)
-        {
-            return transform.TransformPoint(GetCellCenterLocal(position));
         }
     }
 
@@ -247,16 +140,6 @@ namespace UnityEngine.Tilemaps
 
         public virtual void GetTileData(Vector3Int position, ITilemap tilemap, ref TileData tileData)
         {
-        }
-
-        public virtual bool GetTileAnimationData(Vector3Int position, ITilemap tilemap, ref TileAnimationData tileAnimationData)
-        {
-            return false;
-        }
-
-        public virtual bool StartUp(Vector3Int position, ITilemap tilemap, GameObject go)
-        {
-            return true;
         }
     }
 
@@ -298,22 +181,12 @@ namespace UnityEngine.Tilemaps
         public Tile.ColliderType colliderType { get; set; }
     }
 
-    public struct TileAnimationData
-    {
-        public Sprite[] animatedSprites { get; set; }
-        public float animationSpeed { get; set; }
-        public float animationStartTime { get; set; }
-    }
-
     [Flags]
     public enum TileFlags
     {
         None = 0,
         LockColor = 1,
-        LockTransform = 2,
-        LockAll = 3,
-        InstantiateGameObjectRuntimeOnly = 4,
-        KeepGameObjectRuntimeOnly = 8
+        LockTransform = 2
     }
 
     [RequireComponent(typeof(Tilemap))]
@@ -321,24 +194,15 @@ namespace UnityEngine.Tilemaps
     {
         public enum SortOrder
         {
-            BottomLeft = 0,
-            BottomRight = 1,
-            TopLeft = 2,
-            TopRight = 3
+            TopLeft = 2
         }
 
         public enum Mode
         {
-            Chunk = 0,
-            Individual = 1,
-            SRPBatch = 2
+            Chunk = 0
         }
 
-        public SortOrder sortOrder { get; set; } = SortOrder.BottomLeft;
-
         public Mode mode { get; set; } = Mode.Chunk;
-
-        public Vector3Int chunkSize { get; set; } = new Vector3Int(32, 32, 1);
 
         public SpriteMaskInteraction maskInteraction { get; set; } = SpriteMaskInteraction.None;
 

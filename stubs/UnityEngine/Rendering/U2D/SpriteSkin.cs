@@ -8,17 +8,11 @@ namespace UnityEngine.U2D.Animation
     {
         private Transform[] _boneTransforms = Array.Empty<Transform>();
 
-        public Transform rootBone { get; set; }
-
         public Transform[] boneTransforms
         {
             get { return _boneTransforms; }
             set { _boneTransforms = value ?? Array.Empty<Transform>(); }
         }
-
-        public bool alwaysUpdate { get; set; } = true;
-
-        public bool autoRebind { get; set; }
 
         /// <summary>False: the bent vertices are never worked out here.</summary>
         public bool HasCurrentDeformedVertices()

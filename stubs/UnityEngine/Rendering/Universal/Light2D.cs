@@ -8,17 +8,9 @@ namespace UnityEngine.Rendering.Universal
     {
         public enum LightType
         {
-            Parametric = 0,
-            Freeform = 1,
             Sprite = 2,
             Point = 3,
             Global = 4
-        }
-
-        public enum OverlapOperation
-        {
-            Additive = 0,
-            AlphaBlend = 1
         }
 
         private int[] _targetSortingLayers;
@@ -43,29 +35,6 @@ namespace UnityEngine.Rendering.Universal
 
         public float shadowIntensity { get; set; } = 0.75f;
 
-        public float shadowSoftness { get; set; } = 0.3f;
-
-        public float shadowVolumeIntensity { get; set; } = 0.75f;
-
-        public bool volumetricShadowsEnabled { get; set; }
-
-        public float volumeIntensity { get; set; } = 1f;
-
-        public bool volumetricEnabled { get; set; }
-
-        public int blendStyleIndex { get; set; }
-
-        public int lightOrder { get; set; }
-
-        public OverlapOperation overlapOperation { get; set; } = OverlapOperation.Additive;
-
-        public Sprite lightCookieSprite { get; set; }
-
-        public bool renderVolumetricShadows
-        {
-            get { return volumetricShadowsEnabled && shadowVolumeIntensity > 0f; }
-        }
-
         /// <summary>The sorting layers the light reaches: every layer unless set.</summary>
         public int[] targetSortingLayers
         {
@@ -83,11 +52,6 @@ namespace UnityEngine.Rendering.Universal
                 return _targetSortingLayers;
             }
             set { _targetSortingLayers = value == null ? null : (int[])value.Clone(); }
-        }
-
-        public bool IsLitLayer(int layer)
-        {
-            return Array.IndexOf(targetSortingLayers, layer) >= 0;
         }
 
         internal override void EngineEnable()

@@ -11,10 +11,6 @@ namespace UnityEngine.Rendering.Universal
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
         public MinFloatParameter clamp = new MinFloatParameter(65472f, 0f);
         public ColorParameter tint = new ColorParameter(Color.white, false, false, true);
-        public BoolParameter highQualityFiltering = new BoolParameter(false);
-        public ClampedIntParameter skipIterations = new ClampedIntParameter(1, 0, 16);
-        public TextureParameter dirtTexture = new TextureParameter(null);
-        public MinFloatParameter dirtIntensity = new MinFloatParameter(0f, 0f);
 
         public bool IsActive()
         {
@@ -68,15 +64,7 @@ namespace UnityEngine.Rendering.Universal
     public enum FilmGrainLookup
     {
         Thin1 = 0,
-        Thin2 = 1,
-        Medium1 = 2,
-        Medium2 = 3,
         Medium3 = 4,
-        Medium4 = 5,
-        Medium5 = 6,
-        Medium6 = 7,
-        Large01 = 8,
-        Large02 = 9,
         Custom = 10
     }
 
@@ -105,8 +93,7 @@ namespace UnityEngine.Rendering.Universal
     public enum TonemappingMode
     {
         None = 0,
-        Neutral = 1,
-        ACES = 2
+        Neutral = 1
     }
 
     [Serializable]
@@ -175,8 +162,6 @@ namespace UnityEngine.Rendering.Universal
         public TextureCurveParameter blue = new TextureCurveParameter(new TextureCurve(new[] { new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f) }, 0f, false, new Vector2(0f, 1f)));
         public TextureCurveParameter hueVsHue = new TextureCurveParameter(new TextureCurve(Array.Empty<Keyframe>(), 0.5f, true, new Vector2(0f, 1f)));
         public TextureCurveParameter hueVsSat = new TextureCurveParameter(new TextureCurve(Array.Empty<Keyframe>(), 0.5f, true, new Vector2(0f, 1f)));
-        public TextureCurveParameter satVsSat = new TextureCurveParameter(new TextureCurve(Array.Empty<Keyframe>(), 0.5f, false, new Vector2(0f, 1f)));
-        public TextureCurveParameter lumVsSat = new TextureCurveParameter(new TextureCurve(Array.Empty<Keyframe>(), 0.5f, false, new Vector2(0f, 1f)));
 
         public bool IsActive()
         {

@@ -1,0 +1,11 @@
+namespace Modding
+{
+    /// <summary>What a resource is. The order indexes ResourceIndex's lists and its usual extensions.</summary>
+    public enum ResourceKind
+    {
+        None,
+        Picture,
+        Sound,
+        Text,
+    }
+}
