@@ -369,7 +369,7 @@ namespace Audio
                 _inside = building;
                 _timber = building != null
                     && (building.wall == Building.Wall.Planks || building.wall == Building.Wall.Logs
-                        || building.wall == Building.Wall.Gallery || building.timbers != Building.Timber.None);
+                        || building.wall == Building.Wall.Gallery || building.timbers != Building.Timbering.None);
                 _leaky = building != null && (building.roofing == Building.Roofing.Thatch
                     || building.roofing == Building.Roofing.Bark || building.roofing == Building.Roofing.Shingles);
             }

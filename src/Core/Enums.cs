@@ -87,6 +87,8 @@ namespace Core
             Civilian,
             Soldier,
             Bandit,
+            Red,
+            Blue,
         }
 
         public enum Dir

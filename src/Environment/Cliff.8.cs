@@ -49,15 +49,26 @@ namespace Environment
         }
 
         /// <summary>How high the rock stands at a place in the world, the highest of every cliff there; 0 off rock.</summary>
-        public static float HeightAt(Vector2 world)
+        public static float HeightAt(Vector2 world) => HeightAt(world, All);
+
+        /// <summary>The same, among the cliffs given.</summary>
+        public static float HeightAt(Vector2 world, System.Collections.Generic.IEnumerable<Cliff> cliffs)
         {
             float most = 0f;
-            foreach (var c in All)
+            foreach (var c in cliffs)
             {
                 if (c == null || c._walk == null || !c._bounds.Contains(world)) continue;
                 most = Mathf.Max(most, c.GridAt(c._walk, world));
             }
             return most;
+        }
+
+        /// <summary>Fills a list with the cliffs that reach into a rectangle.</summary>
+        public static void Among(Rect area, System.Collections.Generic.List<Cliff> into)
+        {
+            into.Clear();
+            foreach (var c in All)
+                if (c != null && c._bounds.Overlaps(area)) into.Add(c);
         }
 
         /// <summary>What the other rocks overlapping this one are, as one number: it changes when any of

@@ -93,6 +93,47 @@ namespace Environment
             }
         }
 
+        /// <summary>The heights that shape this rock and reach into the area, each as where it stands,
+        /// how high and how far it reaches, kept here so the work off the main thread reads no
+        /// transforms.</summary>
+        private void Heights(Rect area)
+        {
+            _heights.Clear();
+            foreach (var point in CliffHeight.All)
+            {
+                if (point == null || !point.Shapes(this)) continue;
+                Vector2 at = point.transform.position;
+                float reach = Mathf.Max(0.01f, point.reach);
+                if (!new Rect(at.x - reach, at.y - reach, reach * 2f, reach * 2f).Overlaps(area)) continue;
+                _heights.Add((at, point.height, reach));
+            }
+        }
+
+        /// <summary>Brings the rock round each height kept by Heights to it, softer the further out
+        /// it stands, as CliffHeight.Weight weighs it; where several reach, their heights are
+        /// averaged by weight and the nearest-felt one decides how far the rock is brought.</summary>
+        private void Heighted()
+        {
+            if (_heights.Count == 0) return;
+            for (int i = 0; i < _high.Length; i++)
+            {
+                if (_label[i] == 0) continue;
+                Vector2 at = this.World(_x0 + i % _w + 0.5f, _y0 + i / _w + 0.5f);
+                float sum = 0f, weighed = 0f, most = 0f;
+                foreach (var (point, high, reach) in _heights)
+                {
+                    float weight = Mathf.Clamp01(1f - Vector2.Distance(at, point) / reach);
+                    if (weight <= 0f) continue;
+                    sum += weight;
+                    weighed += weight * high;
+                    most = Mathf.Max(most, weight);
+                }
+                if (sum <= 0f) continue;
+                // A rock cell keeps at least a pixel, so it is still rock where a height brings it down.
+                _high[i] = Mathf.Max(1, Mathf.RoundToInt(Mathf.Lerp(_high[i], weighed / sum / Pixel, most)));
+            }
+        }
+
         /// <summary>How high each column stands, in pixels: a step up for every ledge's depth it
         /// stands in from the edge, up to its shelves and the full height at the last, higher and
         /// lower along its length by vary and each against the next by rough.</summary>

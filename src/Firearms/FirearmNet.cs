@@ -19,6 +19,12 @@ namespace Firearms
     /// </summary>
     public static class FirearmNet
     {
+        /// <summary>
+        /// The tag a firearm message opens with where a sound's set name would stand: empty, which
+        /// is how the sound handler tells a firearm message from a sound.
+        /// </summary>
+        private const string FirearmTag = "";
+
         /// <summary>True while a reported hit is being resolved.</summary>
         public static bool Resolving { get; private set; }
 
@@ -168,7 +174,7 @@ namespace Firearms
             // Every message is the firearm tag, then the kind byte, then its payload; Read
             // switches on that kind byte.
             BitWriter w = BitWriter.Rent();
-            w.Str8(NetTag.Firearm, 120);
+            w.Str8(FirearmTag, 120);
             w.U8((byte)kind);
             return w;
         }

@@ -36,6 +36,9 @@ namespace Interaction
     [DisallowMultipleComponent]
     public class Chest : MonoBehaviour, ISaved, IInteractable, IStorageHost, IRequestsItself
     {
+        /// <summary>How far from the chest a carrier may stand and still move its contents: the window's reach.</summary>
+        public const float HaulRange = StorageWindow.Reach;
+
         /// <summary>What it is. A kind with its own sprites and space.</summary>
         [Header("What it is")]
         public ContainerKind kind;

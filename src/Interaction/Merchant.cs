@@ -3,6 +3,7 @@ using Net.Items;
 using Player;
 using RP.Items;
 using Saving;
+using Storage;
 using UI.Pixel;
 using UnityEngine;
 

@@ -136,7 +136,7 @@ namespace Law
                     line = outline.ToArray(),
                     box = Rect.MinMaxRect(topLeft.x, topLeft.y, bottomRight.x, bottomRight.y),
                     middle = middle,
-                    quick = em.kind != VillageAreaKind.Farm || em.tavern
+                    quick = em.kind != VillageArea.Kind.Village || em.tavern
                 });
             }
 

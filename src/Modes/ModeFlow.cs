@@ -1237,8 +1237,8 @@ namespace Modes
                     // only living npcs that target this very body count
                     if (character is not NpcBrain brain || !brain.IsAlive || brain.Target != body)
                         continue;
-                    if (brain.Current is NpcBrain.State.Hunting or NpcBrain.State.Attacking
-                        or NpcBrain.State.Pursuing or NpcBrain.State.Returning)
+                    if (brain.Current is NpcBrain.State.Chase or NpcBrain.State.Attack
+                        or NpcBrain.State.Circle or NpcBrain.State.BackOff)
                         return true;
                 }
                 return false;

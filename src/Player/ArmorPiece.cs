@@ -617,7 +617,7 @@ namespace Player
             {
                 // Every garment worn over it goes with it, each on its own sprites - worn under
                 // it stays, torn and exposed (Condition.cs 8).
-                foreach (var piece in outfit.TakeOff(this, torn: true))
+                foreach (var piece in outfit.TakeOff(this))
                 {
                     // TakeOff may hand back this piece too; it is parted below, on its own path.
                     if (piece == this) continue;

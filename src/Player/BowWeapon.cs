@@ -227,7 +227,7 @@ namespace Player
                 // holds.
                 if (_arrow == null && !Fetching && !IsPullingBack)
                 {
-                    if (IsSheathed) Draw(sheathe: true);
+                    if (IsSheathed) Draw();
                     else BeginNock();
                 }
                 else NockExtra();

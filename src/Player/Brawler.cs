@@ -133,10 +133,10 @@ namespace Player
             // straight along the line.
             float knock = UnityEngine.Random.Range(12f, 28f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
             a.Fall((Vector2)(Quaternion.Euler(0f, 0f, knock) * (Vector3)along), mineDown);
-            o.Fall(along, hisDown, existingRecovery: true);
+            o.Fall(along, hisDown, rising: o.riseTime);
 
             Noise.Make(at, 6f, NoiseKind.Scuffle, Body);
-            CameraShaker.ShakeAt(CameraShaker.Kind.BodyFall, at, range: 8f);
+            CameraShaker.ShakeAt(CameraShaker.Kind.BodyFall, at, reach: 8f);
 
             // NPCs decide what to do next once they are back on their feet.
             if (Body is NpcBrain first)
@@ -156,7 +156,7 @@ namespace Player
 
             CharacterInventory inventory = who.GetComponentInChildren<CharacterInventory>(true);
 
-            if (inventory != null) inventory.Drop(ground: true);
+            if (inventory != null) inventory.Drop(weapon: true);
             else who.GetComponentInChildren<ActiveRagdoll>(true)?.Disarm();
 
             Shield.On(who)?.Drop();

@@ -123,7 +123,7 @@ namespace Player
             if (!_player && _who.IsAlive && !_shown && Random.value < dropChance)
             {
                 CharacterInventory inventory = _who.GetComponentInChildren<CharacterInventory>();
-                if (inventory != null) inventory.Drop(ground: true);
+                if (inventory != null) inventory.Drop(weapon: true);
             }
 
             // The player, a corpse and a shown fire never panic or flail.

@@ -1019,7 +1019,7 @@ namespace Player
             // A confirmed block can no longer be taken back by Unforesee.
             _foreseenAt = float.NegativeInfinity;
             Noise.Make(point, 8f, NoiseKind.Clash, this);
-            if (PlayerMovement.Mine(this) && !shown) CameraShaker.Shake(parried ? CameraShaker.Kind.Parried : CameraShaker.Kind.Blocked, 1f);
+            if (PlayerMovement.Mine(this) && !shown) CameraShaker.Shake(parried ? CameraShaker.Kind.Parry : CameraShaker.Kind.Block, 1f);
             if (CombatNet.ClientRun(this)) Answered(parried);
             Blocked?.Invoke(parried);
         }
@@ -1046,7 +1046,7 @@ namespace Player
             LastBlockTime = Time.time;
             LastBlockWasParry = parried;
             LastBlockWasPartial = false;
-            if (PlayerMovement.Mine(this)) CameraShaker.Shake(parried ? CameraShaker.Kind.Parried : CameraShaker.Kind.Blocked, 1f);
+            if (PlayerMovement.Mine(this)) CameraShaker.Shake(parried ? CameraShaker.Kind.Parry : CameraShaker.Kind.Block, 1f);
         }
 
         internal bool Unforesee()

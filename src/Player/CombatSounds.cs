@@ -227,7 +227,7 @@ namespace Player
             
             float rate = Random.Range(0.96f, 1.04f);
             
-            AudioSource source = AudioManager.SpawnSound(clip, at, true, range, 0.85f, volume: Level, pitchMin: 0.9f, pitchMax: 1.1f,
+            AudioSource source = AudioManager.SpawnSound(clip, at, true, range, 0.85f * Level, pitchMin: 0.9f, pitchMax: 1.1f,
                 pitch: rate, bus: AudioBus.Combat);
 
             // The clip is pitched by rate, so loudestIn seconds of real time cover loudestIn *

@@ -355,7 +355,7 @@ namespace Player
                 _note = note;
                 return;
             }
-            _sounding = AudioManager.SpawnSound(clip, from, followTarget: _weapon.player.transform,
+            _sounding = AudioManager.SpawnSound(clip, from, parent: _weapon.player.transform,
                 minDistance: carries, volume: vol,
                 pitchMin: 0.9f, pitchMax: 1.1f);
             // Kept so the release fades from the volume the note was spawned at.

@@ -101,7 +101,7 @@ namespace Player
                       Mathf.Clamp(colour, 0, Colours.Length - 1));
             // A bald body keeps the piece but doesn't wear it.
             var on = piece.gameObject;
-            var def = BodyLook.ModBody(BodyLook.Of(body).GotUp);
+            var def = BodyLook.ModBody(BodyLook.Of(body).Skin);
             on.SetActive(def == null || !def.Bald);
         }
 

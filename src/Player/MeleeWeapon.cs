@@ -357,7 +357,7 @@ namespace Player
         /// Riposte technique gets no quickening; with no player the quickening is assumed.
         /// </summary>
         public float RiposteLength(bool parried) {
-            float share = player == null || SkillArms.Knows(player, Technique.Riposte) ? RiposteShare(parried) : 1f;
+            float share = player == null || SkillArms.Knows(player, Technique.Parry) ? RiposteShare(parried) : 1f;
             return DrawTime * CurrentGrip.windup * share * SkillWindup + BladeArrives();
         }
 
@@ -2115,7 +2115,7 @@ namespace Player
                     { _queuedInput = mover.AltHeld ? StrikeInput.Alt : StrikeInput.Normal; Chain(); return; }
                     if (mover.AltHeld && SaberForce.Push(this)) return;
                     _guardShove = GuardShove;
-                    if (_guardShove && !SkillArms.Try(player, Technique.Shove)) { _guardShove = false; return; }
+                    if (_guardShove && !SkillArms.Try(player, Technique.Bind)) { _guardShove = false; return; }
                     StrikeInput input = _guardShove ? StrikeInput.Close : PickInput(mover.AltHeld);
                     Strike picked = _guardShove ? ShoveStrike : StrikeFor(input);
                     // A hook without the Hook technique falls back to the grip's own blow.
@@ -2129,7 +2129,7 @@ namespace Player
                     // The press's server tick bounds which later stamps count for this draw.
                     _windupStamp = PressStamp();
                     _chained = false; _floorChained = false; _combo = 0;
-                    bool quick = Time.time - player.LastBlockTime < riposteWindow && !player.LastBlockWasPartial && SkillArms.Knows(player, Technique.Riposte);
+                    bool quick = Time.time - player.LastBlockTime < riposteWindow && !player.LastBlockWasPartial && SkillArms.Knows(player, Technique.Parry);
                     float follow = FeintFollowScale;
                     _feintFollow = follow < 1f;
                     // Takes the quicker of feint follow-up and riposte. A riposte needs the

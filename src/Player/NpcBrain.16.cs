@@ -148,7 +148,7 @@ namespace Player
             // An unarmed fighter decides every frame instead of waiting for its next think.
             if (Fighting && !IsArmed) React();
             if (_weapon != null && (Fighting || Frightened || (Edgy && Current != State.Care)
-                    || (Current == State.Confront && _case.Rung >= LawRung.Manhandle && !_case.HandsOff)))
+                    || (Current == State.Confront && _case.Rung >= Law.Rung.Threaten && !_case.HandsOff)))
                 _weapon.KeepDrawn();
             // A citizen at rest puts the weapon away and lowers it, if nothing has cause to mistrust him.
             if (Current == State.Idle && !OnErrand && !OnSpot && IsArmed && rb.linearVelocity.sqrMagnitude < 0.05f)

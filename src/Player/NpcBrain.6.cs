@@ -402,7 +402,7 @@ namespace Player
                 if (Ranged && !WallsClear() && !PaviseCovers(Target) && GoToFiringSpot()) return;
                 if (Ranged && !ClearShot()) { SidestepForShot(); return; }
 
-                if (!Ranged && FriendInTheWay(out var edge, overlapping: true))
+                if (!Ranged && FriendInTheWay(out var edge, wide: true))
                 {
                     // -1 means no clearing in progress. After a second of sidestepping a friend,
                     // it attacks anyway.

@@ -290,7 +290,7 @@ private void TickAttack()
             NpcSquad.NoteWindup(Target, this);
             if (BehindInLine && melee != null)
                 melee.WantStrike = (melee.CurrentGrip.attack == Strike.Thrust || melee.CurrentGrip.alt == Strike.Thrust)
-                    ? Strike.Thrust : Strike.Left;
+                    ? Strike.Thrust : Strike.Cut;
             PressForBlow();
             _afterPress = true;
         }

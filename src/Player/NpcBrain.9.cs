@@ -119,7 +119,7 @@ namespace Player
                 return false;
             // Waking comes before the read, keeping the spot they were at.
             if (Asleep)
-                LeaveSpot(keepHome: true);
+                LeaveSpot();
 
             var toMe = crime.victim == this;
             // Being hit is answered by the guard alone; everyone else answers

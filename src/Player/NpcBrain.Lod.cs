@@ -18,7 +18,7 @@ namespace Player
         /// <summary>
         /// False without a Lod. Any tier other than the near tier counts as far.
         /// </summary>
-        private bool FarByTier => Lod != null && Lod.Tier != Gathering.NearTier;
+        private bool FarByTier => Lod != null && Lod.Tier != Core.SimTier.Active;
 
         // ==================================== the mind plan =========================================
         // The activity plan (NpcMindPlan) this man runs, supplied by PlanFor and driven through INpcMind.

@@ -311,11 +311,11 @@ namespace Player
                 // In a fight, helping needs either a break in the fighting or a call.
                 if (!breaking && !called) return 0f;
                 if (!brain.HasTarget || brain.FriendsOnTarget < 1 || brain.Courage < brain.HelpCourage || brain.FightOnTopOfIt()) return 0f;
-                return !brain.FindCare(carried: true) ? 0f : 0.62f + brain.ByLoyalty(0f, 0.25f) + (called ? 0.15f : 0f);
+                return !brain.FindCare(urgentOnly: true) ? 0f : 0.62f + brain.ByLoyalty(0f, 0.25f) + (called ? 0.15f : 0f);
             }
             if (brain.Frightened || brain.Current == NpcBrain.State.SeekWeapon || brain.Current == NpcBrain.State.Care) return 0f;
             if (brain.ThreatWithin(brain.DangerRange) && brain.Courage < brain.HelpCourage) return 0f;
-            if (!brain.FindCare(carried: false)) return 0f;
+            if (!brain.FindCare(urgentOnly: false)) return 0f;
             // Every (0.2) is used here as a score step, not a time.
             return 0.4f + brain.ByLoyalty(0f, Every) + (called ? Every : 0f);
         }

@@ -208,7 +208,7 @@ namespace Player
         {
             if (Showing && MoveSounds.Ready)
             {
-                Sounds.Gear(transform.position, parried ? MoveSounds.Pace.Wade : MoveSounds.Pace.Step, parried ? 0.5f : 0.75f);
+                Sounds.Gear(transform.position, parried ? MoveSounds.Pace.Walk : MoveSounds.Pace.Run, parried ? 0.5f : 0.75f);
             }
         }
 

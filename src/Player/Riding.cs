@@ -599,7 +599,7 @@ namespace Player
                     // Down from a halted horse: he takes it by the lead if he can, else lets it go.
                     Horse rode = _horse;
                     Landed(Vector2.zero, rolled: false, feetHeard: true);
-                    if (_who.Leading == null || !_who.Leading.Take(rode, halting: true))
+                    if (_who.Leading == null || !_who.Leading.Take(rode, inHand: true))
                         rode.Release(transform.position, 0f);
                     return;
                 }
@@ -937,7 +937,7 @@ namespace Player
             }
             GameSounds.At("World/Saddle/" + what, at, volume, 8f, AudioBus.World);
             if (legs != null && MoveSounds.Ready && (what == "Sit" || what == "Strain"))
-                legs.Sounds.Gear(at, what == "Sit" ? MoveSounds.Pace.Sprint : MoveSounds.Pace.Jog, volume * 0.8f);
+                legs.Sounds.Gear(at, what == "Sit" ? MoveSounds.Pace.Sprint : MoveSounds.Pace.Run, volume * 0.8f);
         }
 
         /// <summary>

@@ -1630,7 +1630,7 @@ namespace Player
 
             if (spot.blowSound != null)
                 Audio.AudioManager.SpawnSound(spot.blowSound, spot.WorkGround,
-                    volume: spot.blowVolume, minSeparation: 8, randomPitch: true);
+                    volume: spot.blowVolume, pitchVariation: true);
             else
                 Audio.GameSounds.At(WorkSound(spot, out var range), spot.WorkGround, spot.blowVolume, range, Audio.AudioBus.World);
         }

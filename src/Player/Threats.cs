@@ -483,12 +483,12 @@ namespace Player
                 return;
             }
 
-            // While the formation is fighting, chasing or raiding, its goal is left alone.
+            // While the formation is advancing, fighting or shooting, its goal is left alone.
             switch (band.Given)
             {
-                case NpcBand.Order.Attack:
-                case NpcBand.Order.Pursue:
-                case NpcBand.Order.Raid:
+                case NpcBand.Order.Advance:
+                case NpcBand.Order.Engage:
+                case NpcBand.Order.Shoot:
                     return;
             }
 

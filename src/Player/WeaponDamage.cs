@@ -1821,7 +1821,7 @@ namespace Player
 
             // Shake only for the local attacker striking someone else.
             if (PlayerMovement.Mine(attacker) && !PlayerMovement.Mine(victim))
-                CameraShaker.Shake(parried ? CameraShaker.Kind.LandedOnObstacleShield : CameraShaker.Kind.CollisionWithPlayer,
+                CameraShaker.Shake(parried ? CameraShaker.Kind.Block : CameraShaker.Kind.LandedHit,
                     parried ? 1.2f : 0.8f);
             var flight = Flight;
             if (flight == null && _weapon is MeleeWeapon)

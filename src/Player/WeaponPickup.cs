@@ -350,7 +350,7 @@ namespace Player
             // arc FlyingPart moves the transform along.
             if (_body != null) _body.interpolation = RigidbodyInterpolation2D.None;
             FlyingPart.Toss(transform, groundY, velocity,
-                _weapon != null && _weapon.IsRanged ? Core.Enums.HitMaterial.Arrow : Core.Enums.HitMaterial.Metal);
+                _weapon != null && _weapon.IsRanged ? Core.Enums.HitMaterial.Wood : Core.Enums.HitMaterial.Metal);
         }
 
         /// <summary>

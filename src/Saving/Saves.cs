@@ -174,8 +174,8 @@ namespace Saving
                 var brain = character as Player.NpcBrain;
                 // Only these four states, aimed at the player, count as being hunted.
                 bool chasing = brain != null && brain.IsAlive && brain.Target == player
-                    && (brain.Current == Player.NpcBrain.State.Pursue || brain.Current == Player.NpcBrain.State.Strike
-                        || brain.Current == Player.NpcBrain.State.Withdraw || brain.Current == Player.NpcBrain.State.Surrender);
+                    && (brain.Current == Player.NpcBrain.State.Chase || brain.Current == Player.NpcBrain.State.Attack
+                        || brain.Current == Player.NpcBrain.State.BackOff || brain.Current == Player.NpcBrain.State.Circle);
                 if (chasing) return "Not while somebody is after you.";
             }
             // Rules run in the order they were added, and the first non-empty answer wins.

@@ -117,7 +117,7 @@ namespace Storage
         /// With no slot given, this tops up matching stacks first, then fills empty slots in index
         /// order. It returns what was placed, which may be less than n.
         /// </summary>
-        public int Put(string id, ItemTag tag, int n, int slot, string by)
+        public int Put(string id, ItemTag tag, int n, int slot = -1, string by = null)
         {
             if (string.IsNullOrEmpty(id) || n <= 0) return 0;
             if (slot >= 0)

@@ -107,9 +107,9 @@ namespace World
                 _tank.AskLeave(who);
                 return;
             }
-            // Five controls in a row from GunLoad ask for seats 0 to 4.
+            // Five controls in a row from Weapon1 ask for seats 0 to 4.
             for (int i = 0; i < 5; i++)
-                if (Controls.Down(Control.GunLoad + i)) _tank.AskSeat(who, i);
+                if (Controls.Down(Control.Weapon1 + i)) _tank.AskSeat(who, i);
             if (Controls.Down(Control.NextWeapon))
                 _tank.AskSeat(who, _tank.FreeSeat((_seat.index + 1) % _tank.Seats.Count));
 

@@ -721,7 +721,7 @@ namespace World
             var holder = new GameObject(label);
             holder.transform.SetParent(transform, false);
             var source = holder.AddComponent<AudioSource>();
-            AudioMix.Route(source, inside ? AudioBus.Interior : AudioBus.Ambience);
+            AudioMix.Route(source, inside ? AudioBus.Ambience : AudioBus.AmbienceOutdoor);
             source.resource = resource;
             source.loop = true;
             source.spatialBlend = 0f;

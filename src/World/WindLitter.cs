@@ -363,7 +363,7 @@ namespace World
 
         private static bool Walled(Vector2 at)
         {
-            return NavGrid.At(at) == NavGrid.Blockage.Wall;
+            return NavGrid.At(at) == NavGrid.Solid;
         }
 
         /// <summary>

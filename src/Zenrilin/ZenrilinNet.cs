@@ -53,13 +53,13 @@ namespace Zenrilin
         }
 
         /// <summary>
-        /// Whether the seat's identity is proved: a dev pass with the dev role, a known Steam id,
-        /// or the builder's own local seat.
+        /// Whether the seat's identity is proved: a dev pass (admitted by key) with the dev role, a
+        /// known Steam id, or the builder's own local seat.
         /// </summary>
         private static bool Proved(PlayerSlot who)
         {
             Admission a = NetSession.Admission;
-            bool dev = a != null && a.Auth == AuthKind.DevPass && (who.Roles & PlayerRoles.Dev) != 0;
+            bool dev = a != null && a.Auth == AuthMode.Key && (who.Roles & PlayerRoles.Dev) != 0;
 
             string steam = who.Account != null && Modes.Brawl.ArenaXp.SteamOf(who.Account, out string id) ? id : null;
 

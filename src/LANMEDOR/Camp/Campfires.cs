@@ -355,7 +355,7 @@ namespace RP.Camp
       !Modes.GameModes.Current.InWorld(new UnityEngine.Vector2(x, y));
 
     public bool InVillage(float x, float y) =>
-      Environment.VillageArea.Covers(new UnityEngine.Vector2(x, y), Environment.VillageArea.Round(), 25f);
+      Environment.VillageArea.Covers(new UnityEngine.Vector2(x, y), Environment.VillageArea.Round(null), 25f);
   }
 
   /// <summary>The wood, cooking, roasting, drying and plucking a carried

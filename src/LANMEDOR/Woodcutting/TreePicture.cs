@@ -77,6 +77,71 @@ namespace RP.Woodcutting
             return pixels;
         }
 
+        /// <summary>The tree's picture at full size: its pieces laid over one another in the order the
+        /// tree draws them, mirrored when the tree is. Null when it has no pieces.</summary>
+        static TreePicture ReadOff(ProceduralTree tree)
+        {
+            var picked = tree.Picked;
+            if (picked.count <= 0) return null;
+            // The bounds in sheet pixels about the butt; the butt itself is always inside them.
+            int left = 0, right = 1, bottom = 0, top = 1;
+            for (var i = 0; i < picked.count; i++)
+            {
+                var piece = TreeArt.Pieces[picked.first + i];
+                left = Mathf.Min(left, piece.x);
+                right = Mathf.Max(right, piece.x + piece.rect.width);
+                bottom = Mathf.Min(bottom, piece.y);
+                top = Mathf.Max(top, piece.y + piece.rect.height);
+            }
+            int w = right - left, h = top - bottom;
+            var whole = new Color32[w * h];
+            // A sheet the CPU cannot read is copied onto a render target and read off that.
+            var fromCard = !tree.sheet.isReadable;
+            RenderTexture card = null, was = null;
+            if (fromCard)
+            {
+                card = RenderTexture.GetTemporary(tree.sheet.width, tree.sheet.height);
+                Graphics.Blit(tree.sheet, card);
+                was = RenderTexture.active;
+                RenderTexture.active = card;
+            }
+            try
+            {
+                for (var i = 0; i < picked.count; i++)
+                {
+                    var piece = TreeArt.Pieces[picked.first + i];
+                    var rect = piece.rect;
+                    var pixels = ReadPiece(tree.sheet, fromCard, rect, 1f, 1f);
+                    for (var y = 0; y < rect.height; y++)
+                        for (var x = 0; x < rect.width; x++)
+                        {
+                            // Mirrored, the column at p from the butt lands at -p - 1.
+                            var u = piece.x - left + x;
+                            if (tree.Mirrored) u = w - 1 - u;
+                            var at = (piece.y - bottom + y) * w + u;
+                            whole[at] = Over(whole[at], pixels[y * rect.width + x]);
+                        }
+                }
+            }
+            finally
+            {
+                if (fromCard)
+                {
+                    RenderTexture.active = was;
+                    RenderTexture.ReleaseTemporary(card);
+                }
+            }
+            return new TreePicture
+            {
+                W = w, H = h,
+                FootU = Mathf.Clamp(tree.Mirrored ? right : -left, 0, w - 1),
+                UnderPx = -bottom,
+                // The bole runs up to the underside of the crown.
+                TrunkPx = Mathf.Clamp(picked.under - bottom, 1, h),
+                Whole = whole,
+            };
+        }
+
         static Color32[] Read(Texture2D sheet, int x, int y, int w, int h)
         {
             var raw = sheet.GetPixels(x, y, w, h);

@@ -37,6 +37,25 @@ namespace Modding.Bench
         /// True from construction, since the veil is attached at once, until Close detaches it.
         /// </summary>
         public bool Open => Veil.parent != null;
+
+        Label _status;
+
+        /// <summary>
+        /// A line above the footer buttons telling what is wrong; made on first use.
+        /// </summary>
+        public string Status
+        {
+            get => _status?.text;
+            set
+            {
+                if (_status == null)
+                {
+                    _status = BenchLook.Text("", "b-hint", "error");
+                    Foot.Insert(0, _status);
+                }
+                _status.text = value ?? "";
+            }
+        }
         public void Close() => Veil.RemoveFromHierarchy();
 
         public Button Button(string text, Action click, string kinds = "")

@@ -172,6 +172,9 @@ public static class BenchLook
 
 	public static T Tip<T>(this T e, string tip) where T : VisualElement { e.tooltip = tip; return e; }
 
+	/// <summary>Marks a field as wrong, or takes the mark off.</summary>
+	public static void Mark(VisualElement e, bool error) => e.EnableInClassList("error", error);
+
 	public static VisualElement Prop(string label, VisualElement value, string tip = null)
 	{
 		var row = Box("b-prop");

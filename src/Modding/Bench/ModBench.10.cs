@@ -137,27 +137,7 @@ namespace Modding.Bench
 
         VisualElement FunctionsSection(GraphDoc doc)
         {
-            // Declared first so the click handler can anchor its menu to this same button.
-            Button plus = null;
-            plus = BenchLook.Btn(null, () =>
-            {
-                var names = new List<string>();
-                var kinds = new List<object>();
-                foreach (var k in BenchPick.Kinds)
-                {
-                    names.Add("An on-off switch of " + k.Label);
-                    kinds.Add(k);
-                }
-                names.Add("A thing of its now");
-                kinds.Add(null);
-                BenchMenu.Show(_root, plus, names, 0, i =>
-                {
-                    doc.Mark();
-                    var f = doc.Top.Add(GraphFile.TypeKindOf(kinds[i]), "");
-                    FunctionsChanged(doc);
-                    OpenFunction(doc, f);
-                });
-            }, "plus", "sm ghost");
+            var plus = BenchLook.Btn(null, () => NewFunction(doc), "plus", "sm ghost");
             plus.tooltip = "A new function: nodes of its own, given inputs, giving outputs - a node for this mod's graphs, and for mods that need it";
 
             var list = BenchLook.Section("Functions", plus);

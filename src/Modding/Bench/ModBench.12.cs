@@ -228,13 +228,13 @@ namespace Modding.Bench
                 Button pick = null;
                 pick = BenchLook.Btn(at >= 0 && at < names.Length ? ModRead.Spaced(names[at]) : "?", () =>
                 {
-                    if (ModPick(names, at, pick) is { } got)
+                    BenchMenu.Show(_root, pick, Array.ConvertAll(names, ModRead.Spaced), at, got =>
                     {
                         at = got;
                         pick.text = ModRead.Spaced(names[got]);
                         // The override is written as the enum name, not its number.
                         Alter(group, field, new JValue(names[got]));
-                    }
+                    });
                 }, "chev", "sm drop");
                 pick.style.width = 150;
                 row.Add(pick);

@@ -487,7 +487,10 @@ namespace Modding.Bench
             Field(m, "Version", man, "version", "Shown beside its name; servers match mods by their contents, not this");
             Field(m, "Made by", man, "author", "Shown with the mod in the game's Mods page");
             m.Body.Add(BenchLook.Prop("Thumbnail", BenchLook.Btn("Change", () =>
-                ModPictures.Attach("Pick a thumbnail for the mod", _project.Folder, p => { _project.Thumbnail = p; ThumbShown(); }), "picture", "sm ghost"),
+                {
+                    m.Close();
+                    ThumbSheet();
+                }, "picture", "sm ghost"),
                 "On the Workshop and in the game's Mods page"));
             NeedsProp(m);
             // Every thing's id in the game is prefixed by the mod's id.

@@ -182,7 +182,7 @@ namespace Modding.Bench
             switch (f.Kind)
             {
                 case SettingKind.Toggle:
-                    control.Add(BenchLook.Seg(new[] { "Off", "On" }, Settings.Bool(f.Id) ? 1 : 0, i => Edit(f.Id, i == 1)));
+                    control.Add(BenchLook.Seg(new[] { "Off", "On" }, Settings.Bool(f.Id) ? 1 : 0, i => Settings.Set(f.Id, i == 1)));
                     break;
                 case SettingKind.Choice:
                     // A stored value that is not among the choices gives an index of -1, which is
@@ -190,13 +190,13 @@ namespace Modding.Bench
                     var at = Math.Max(0, Array.IndexOf(f.Choices, Settings.Text(f.Id)));
                     // Four choices or fewer show as a segmented switch; more show as a drop-down.
                     if (f.Choices.Length <= 4)
-                        control.Add(BenchLook.Seg(f.ChoiceLabels, at, i => Edit(f.Id, f.Choices[i])));
+                        control.Add(BenchLook.Seg(f.ChoiceLabels, at, i => Settings.Set(f.Id, f.Choices[i])));
                     else
                     {
-                        // The button is declared first so that its own click can pass it to
-                        // ChooseEach.
+                        // The button is declared first so that its own click can anchor the menu
+                        // to it.
                         Button drop = null;
-                        drop = BenchLook.Btn(f.ChoiceLabels[at], () => ChooseEach(f.ChoiceLabels, drop, i => Edit(f.Id, f.Choices[i])), "chev", "sm drop");
+                        drop = BenchLook.Btn(f.ChoiceLabels[at], () => BenchMenu.Show(_root, drop, f.ChoiceLabels, at, i => Settings.Set(f.Id, f.Choices[i])), "chev", "sm drop");
                         control.Add(drop);
                     }
                     break;
@@ -210,7 +210,7 @@ namespace Modding.Bench
                     dial.AddToClassList("s-slider");
                     // Dragging only updates the readout. Only Set writes the setting.
                     dial.Moving += v => shown.text = Shown(f, (float)v);
-                    dial.Set += v => Edit(f.Id, v);
+                    dial.Set += v => Settings.Set(f.Id, v);
                     control.Add(dial);
                     control.Add(shown);
                     break;
@@ -379,6 +379,56 @@ namespace Modding.Bench
         }
 
         /// <summary>
+        /// Gives the weapon a fresh shot of its own, or takes its shot away for the base's
+        /// tracer; the inspector is drawn again for the one it now has.
+        /// </summary>
+        private void Bolt(bool on)
+        {
+            if (_entry == null || on == (ShotEntry != null)) return;
+            if (on) _entry[ShotSlot] = NewShot();
+            else
+            {
+                _entry.Remove(ShotSlot);
+                if (_slot == ShotSlot) _slot = "picture";
+            }
+            _project.Changed();
+            Rails();
+            Later();
+            Inspector();
+            State();
+        }
+
+        /// <summary>
+        /// One value of the weapon's shot written, or taken out with null; the figure is built
+        /// again a moment later.
+        /// </summary>
+        private void Edit(string key, JToken value)
+        {
+            if (ShotEntry is not JObject shot) return;
+            if (value == null) shot.Remove(key);
+            else shot[key] = value;
+            _project.Changed();
+            Later();
+            State();
+        }
+
+        /// <summary>
+        /// The sound the shot fires with: one of the mod's own shot sounds, picked at random;
+        /// null when it has none, or the one picked can't be read.
+        /// </summary>
+        private AudioClip PickShotClip()
+        {
+            var file = Pick("shot");
+            if (file == null || _project == null) return null;
+            try { return ModSounds.Load(System.IO.Path.Combine(_project.Folder, file)); }
+            catch (System.Exception e) when (e is ModProblem or System.IO.IOException)
+            {
+                Toast(e.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// A fresh shot: a red streak with a pale core, its glow and light, and a burst,
         /// sparks and a scorch where it strikes.
         /// </summary>
@@ -408,10 +458,10 @@ namespace Modding.Bench
             var shot = ShotEntry;
             var s = BenchLook.Section("Shot",
                 BenchLook.Seg(new[] { "Tracer", "Bolt" }, shot != null ? 1 : 0,
-                    i => { Edit(Slots, i == 1 ? ShotSlot : ""); ShowShot(); }));
+                    i => { Bolt(i == 1); ShowShot(); }));
             _strip = new ShotStrip();
             _strip.tooltip = "Click to fire it, with its sound";
-            _strip.Fired += () => _ = Play(_strip.Clip);
+            _strip.Fired += () => Hear(_strip.Clip);
             // Arriving on a page, and on the switch either way, so the fire button always
             // shows the selected shot's own sound.
             _strip.RegisterCallback<AttachToPanelEvent>(_ => _strip.Clip = PickShotClip());
@@ -428,25 +478,30 @@ namespace Modding.Bench
                 ShowShot();
                 return s;
             }
-            s.Add(ColourRow("Colour", "colour", "#ff3b2f", c => { Edit(Slots, ShotSlot); ShowShot(); }, true));
-            s.Add(ColourRow("Core", "core", "#fff0ea", c => { Edit(Slots, ShotSlot); ShowShot(); }, false));
+            s.Add(ColourRow("Colour", "colour", "#ff3b2f", c => { Edit("colour", c); ShowShot(); }, true));
+            s.Add(ColourRow("Core", "core", "#fff0ea", c => { Edit("core", c); ShowShot(); }, false));
             // The slider runs from 1 to 64, with 128 passed as the typed limit. At 40 pixels to a
             // unit, the default of 18 px is 0.45 units.
-            s.Add(ShotSlider(shot, "length", "Length, px", 1f, 64f, 18, true, 1, "Pixels long, at 40 to a unit as the guns are drawn (up to 128 typed)", v => ShowShot(), 128f));
-            s.Add(ShotSlider(shot, "width", "Width, px", 1f, 16f, 3, true, 1, "Pixels wide", v => ShowShot()));
+            s.Add(ShotSlider(shot, "length", "Length, px", 1f, 64f, 18, true, 1, "Pixels long, at 40 to a unit as the guns are drawn (up to 128 typed)", v => { Edit("length", v); ShowShot(); }, 128f));
+            s.Add(ShotSlider(shot, "width", "Width, px", 1f, 16f, 3, true, 1, "Pixels wide", v => { Edit("width", v); ShowShot(); }));
             // A missing key reads as Yes. NewShot writes smoke and cases as false, so this
             // fallback only applies to an entry that lacks the key.
             var glow = ((JToken)shot).Value<bool?>("glow") ?? true;
             s.Add(BenchLook.Prop("Glow", BenchLook.Seg(new[] { "No", "Yes" }, glow ? 1 : 0, i => Edit("glow", i == 1)),
                 "Over the night's dark with a soft halo; without it, painted like everything else"));
-            s.Add(ShotSlider(shot, "light", "Light, units", 0f, 12f, 2.5f, false, 0.1, "How far its colour falls on what it passes; 0 for none", v => ShowShot()));
-            s.Add(ShotSlider(shot, "lightStrength", "Light strength", 0f, 8f, 1.3f, false, 0.1, "How bright its light is as it flies; where it stops it flares brighter still", v => ShowShot()));
+            s.Add(ShotSlider(shot, "light", "Light, units", 0f, 12f, 2.5f, false, 0.1, "How far its colour falls on what it passes; 0 for none", v => { Edit("light", v); ShowShot(); }));
+            s.Add(ShotSlider(shot, "lightStrength", "Light strength", 0f, 8f, 1.3f, false, 0.1, "How bright its light is as it flies; where it stops it flares brighter still", v => { Edit("lightStrength", v); ShowShot(); }));
             var picture = ((JToken)shot).Value<string>("picture");
             var make = BenchLook.Box("row", "grow");
             make.Add(picture != null
                 ? BenchLook.Text(picture, "b-val", "mono", "grow")
                 : BenchLook.Text("drawn from the colours", "faint", "grow"));
-            var draw = BenchLook.Btn(null, () => OpenPicture(new GraphPort(_graph.Model, shot.Property("picture"))), "pen", "sm ghost");
+            var draw = BenchLook.Btn(null, picture != null ? () =>
+            {
+                _slot = ShotSlot;
+                Rails();
+                ShowPicture(false);
+            } : DrawShot, "pen", "sm ghost");
             draw.tooltip = picture != null ? "Draw it" : "Draw a picture of its own, starting from this streak";
             make.Add(draw);
             if (picture != null)
@@ -471,7 +526,7 @@ namespace Modding.Bench
             s.Add(BenchLook.Prop("Burst", BenchLook.Seg(new[] { "None", "Small", "Normal", "Big" }, at,
                     i => Edit("burst", stops[i])),
                 "A burst of its colours where it strikes"));
-            s.Add(ShotSlider(shot, "sparks", "Sparks", 0f, 32f, 8, true, 1, "Sparks of its colour thrown back the way it came", v => ShowShot()));
+            s.Add(ShotSlider(shot, "sparks", "Sparks", 0f, 32f, 8, true, 1, "Sparks of its colour thrown back the way it came", v => { Edit("sparks", v); ShowShot(); }));
             var scorch = ((JToken)shot).Value<bool?>("scorch") ?? true;
             s.Add(BenchLook.Prop("Scorch", BenchLook.Seg(new[] { "No", "Yes" }, scorch ? 1 : 0, i => Edit("scorch", i == 1)),
                 "A burnt mark left on the ground a while"));

@@ -189,18 +189,21 @@ namespace Modding.Bench
             return thumb;
         }
 
+        /// <summary>A thing of the mod by its id, for the thumbnail's "Showing" menu.</summary>
+        private static string Named((JObject Def, bool Thing) x) => NameOf(x.Def) ?? "?";
+
         private void ThumbSheet()
         {
             if (_project == null) return;
             BenchModal m = new BenchModal(_root, "Thumbnail", 660f);
 
             List<(JObject Def, bool Thing)> things = new List<(JObject, bool)>();
-            // Entries from List(true) come first and are flagged true for ModPictures.Of.
+            // Entries from List(true) come first and are flagged true, as weapons, for Select.
             foreach (JToken t in _project.List(true)) if (t is JObject j) things.Add((j, true));
             foreach (JToken t in _project.List(false)) if (t is JObject j) things.Add((j, false));
-            // If nothing matches what the preview holds or wears, FindIndex gives -1, and this
-            // falls back to the first thing.
-            int thing = Mathf.Max(0, things.FindIndex(x => Named(x) == (_preview.Holding?.Def.Name ?? _preview.Wearing?.Def.Name)));
+            // If no thing is the one open on the bench, FindIndex gives -1, and this falls back
+            // to the first thing.
+            int thing = Mathf.Max(0, things.FindIndex(x => x.Def == _entry));
             int facing = _preview.Facing;
             int ground = 0;
             bool named = true;
@@ -220,17 +223,17 @@ namespace Modding.Bench
             Button use = null;
             Button edit = null;
             Button remove = null;
-            PixelPaint shownPic = null;
+            Texture2D shownPic = null;
             PixelPaint draft = null;
 
             void Shown()
             {
                 // Only the texture made for the large preview is destroyed here; the draft stays
                 // alive until Made or Use this replaces it.
-                if (shownPic != null) Destroy(shownPic.Sprite.texture);
-                shownPic = ModPictures.Round(draft ?? ModPictures.Of(ThumbPath));
+                if (shownPic != null) Destroy(shownPic);
+                shownPic = draft != null ? draft.Make() : LoadThumb(ThumbPath);
                 big.Clear();
-                big.style.backgroundImage = new StyleBackground(Background.FromTexture2D(shownPic.ToTexture()));
+                big.style.backgroundImage = shownPic != null ? new StyleBackground(Background.FromTexture2D(shownPic)) : StyleKeyword.None;
                 // Edit and Remove only make sense for an existing thumb.png that no draft is
                 // hiding. Use this shows only while a draft exists.
                 bool own = draft == null && File.Exists(ThumbPath);
@@ -241,12 +244,11 @@ namespace Modding.Bench
 
             void Made()
             {
-                // The old draft is released before a new one replaces it.
-                draft?.Bin();
                 if (things.Count == 0) { draft = null; Shown(); return; }
-                PixelPaint figure = ModPictures.Of(things[thing].Def, things[thing].Thing, facing);
-                draft = ComposeThumb(figure, ground, named ? things[thing].Def.Get("name")?.ToString() : null);
-                figure?.Bin();
+                // The thing is selected on the bench first, so FigurePaint draws it.
+                if (things[thing].Def != _entry || things[thing].Thing != _weapon) Select(things[thing].Def, things[thing].Thing);
+                PixelPaint figure = FigurePaint(Dirs[facing]);
+                draft = ComposeThumb(figure, ground, named ? _project.Title : null);
                 Shown();
                 if (use != null) use.SetEnabled(things.Count > 0);
             }

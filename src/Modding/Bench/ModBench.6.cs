@@ -238,18 +238,21 @@ namespace Modding.Bench
 			var undo = BenchLook.Box("b-tool");
 			undo.Add(new Icon("undo", size: 16));
 			undo.tooltip = "Undo (Ctrl+Z)";
-			undo.RegisterCallback<ClickEvent>(_ => DoCommand(Cmd.Undo));
+			undo.RegisterCallback<ClickEvent>(_ => _filesCanvas.Undo());
 			tools.Add(undo);
 			var redo = BenchLook.Box("b-tool");
 			redo.Add(new Icon("redo", size: 16));
 			redo.tooltip = "Redo (Ctrl+Y)";
-			redo.RegisterCallback<ClickEvent>(_ => DoCommand(Cmd.Redo));
+			redo.RegisterCallback<ClickEvent>(_ => _filesCanvas.Redo());
 			tools.Add(redo);
 			paint.Add(tools);
 			// canvas + palette
 			var col = BenchLook.Box("grow", "o-column");
 			_filesCanvas = new PixelCanvas();
-			_filesCanvas.Painted += Changed;
+			_filesCanvas.Painted += () => {
+				_project.Drawn(o.File);
+				State();
+			};
 			_filesCanvas.StrokeDone += FilesPalette;
 			// A picked colour becomes the ink, and the palette is rebuilt to mark it.
 			_filesCanvas.Picked += c => {
@@ -266,10 +269,10 @@ namespace Modding.Bench
 			_filesCanvas.Show(tex, null, false, null);
 			FilesPalette();
 			// bottom bar
-			_filesBar.Add(BenchLook.Tip(BenchLook.Btn(null, () => _filesCanvas.ZoomBy(0.8f), "minus", "sm ghost"), "Zoom out (-)"));
-			_filesBar.Add(BenchLook.Tip(BenchLook.Btn(null, () => _filesCanvas.ZoomBy(1.25f), "plus", "sm ghost"), "Zoom in (+)"));
-			_filesBar.Add(BenchLook.Tip(BenchLook.Btn("Fit", _filesCanvas.Fit, null, "sm ghost"), "The whole picture in view (F)"));
-			_filesBar.Add(BenchLook.Tip(BenchLook.Btn("Edit outside", EditOutside, "open", "sm"),
+			_filesBar.Add(BenchLook.Tip(BenchLook.Btn(null, () => _filesCanvas.ZoomBy(-1), "minus", "sm ghost"), "Zoom out (-)"));
+			_filesBar.Add(BenchLook.Tip(BenchLook.Btn(null, () => _filesCanvas.ZoomBy(1), "plus", "sm ghost"), "Zoom in (+)"));
+			_filesBar.Add(BenchLook.Tip(BenchLook.Btn("Fit", () => _filesCanvas.Fit(), null, "sm ghost"), "The whole picture in view (F)"));
+			_filesBar.Add(BenchLook.Tip(BenchLook.Btn("Edit outside", () => EditOutside(o.File), "open", "sm"),
 				"Saves it and opens it in your painting program; saving there brings it back here"));
 		}
 
@@ -600,6 +603,34 @@ namespace Modding.Bench
 			_filesMiddle.Add(scroll);
 			search.RegisterValueChangedCallback(_ => WordsRows(w, search, scroll));
 			WordsRows(w, search, scroll);
+		}
+
+		/// <summary>
+		/// The rows of the words table: each line of English the search finds, in either
+		/// language, beside a field for what it is in this one.
+		/// </summary>
+		void WordsRows(Overlay.WordsFile w, TextField search, ScrollView scroll)
+		{
+			scroll.Clear();
+			string query = (search.value ?? "").Trim();
+			foreach (var pair in w.Words) {
+				string english = pair.Key;
+				if (query.Length > 0
+					&& english.IndexOf(query, StringComparison.OrdinalIgnoreCase) < 0
+					&& (pair.Value ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) < 0)
+					continue;
+				var row = BenchLook.Box("o-words-row");
+				row.Add(BenchLook.Text(english, "grow"));
+				var to = BenchLook.Field(pair.Value ?? "", t => {
+					w.Set(english, t);
+					_project.Changed();
+					State();
+					List();
+				}, false, false);
+				to.AddToClassList("grow");
+				row.Add(to);
+				scroll.Add(row);
+			}
 		}
 	}
 }

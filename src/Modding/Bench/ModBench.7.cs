@@ -439,7 +439,7 @@ namespace Modding.Bench
 					chosen = t;
 					if (t == null)
 					{
-						preview.Open(GraphProgram.Starter(""));
+						preview.Open(new GraphDoc("Template.graph.json", new Graphs.Graph()));
 						about.text = "A graph with nothing in it.";
 						return;
 					}
@@ -484,10 +484,10 @@ namespace Modding.Bench
 					field.Focus();
 					return;
 				}
-				// The file is named from the cleaned title under graphs/, and Taken checks it
+				// The file is named from the title made a name under graphs/, and Taken checks it
 				// before anything is added to the manifest.
-				string stem = Files.Naming.Clean(title);
-				string file2 = Files.Naming.Join("graphs", "" + stem + ".graph.json");
+				string stem = GraphDoc.NameOf(title);
+				string file2 = GraphDoc.FileFor(stem);
 				if (Taken(file2))
 				{
 					modal.Status = "There is already a graph called " + stem + ".";
@@ -502,7 +502,7 @@ namespace Modding.Bench
 				}
 				graphs2.Add(file2);
 				// Marked unsaved so it is written on the next save even though nothing was edited.
-				GraphDoc doc = new GraphDoc(file2, chosen != null ? chosen.Graph : GraphProgram.Starter(title))
+				GraphDoc doc = new GraphDoc(file2, chosen != null ? chosen.Graph : new Graphs.Graph { Name = GraphDoc.NameOf(title), Title = title })
 				{
 					Unsaved = true
 				};
@@ -769,10 +769,9 @@ namespace Modding.Bench
 			if (_assetTypes == null)
 			{
 				_assetTypes = new HashSet<string>(StringComparer.Ordinal);
-				string[] types = Patches.AssetIndex.Types;
-				for (int i = 0; i < types.Length; i++)
+				foreach (string t in Patches.AssetIndex.Types)
 				{
-					_assetTypes.Add(types[i]);
+					_assetTypes.Add(t);
 				}
 			}
 			if (type != null)

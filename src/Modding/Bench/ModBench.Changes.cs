@@ -276,14 +276,11 @@ namespace Modding.Bench
                     // Only this node's pickers are skipped; its kids are still visited by the loop
                     // below.
                     if (n.Type == null) continue;
-                    if (keys.TryGetValue(RpWords.Word(n.Name), out RpWords.Key slot))
-                        n.Pick = () => PickFilter.Words(index.Select(k => slot.Catalogue + "/" + k), n.Value as string, hit =>
-                        {
-                            // Picks come back as "catalogue/key", and only the key is written:
-                            // "Items/sword" gives "sword". The change is committed only when Poke
-                            // reports it took.
-                            if (hit != null && n.Poke(hit.Substring(slot.Catalogue.Length + 1))) ChangeCommit(n);
-                        });
+                    // A field is matched to the catalogue's key by its last name: "items[2].icon"
+                    // by "icon".
+                    if (keys.TryGetValue(RpWords.NameOf(n.Key), out RpWords.Key slot))
+                        n.Pick = RpWords.For(slot, _rpIds, v => index.Find(v)?.Kind == ResourceKind.Picture,
+                            v => index.Find(v)?.Kind == ResourceKind.Sound);
                     if (n.Type.IsArray) continue;
                     RuntimeTypeHandle kind = Type.GetTypeHandle(n.Value);
                     // A material picker assigned here replaces any word picker set above on the
@@ -300,7 +297,7 @@ namespace Modding.Bench
                 }
                 // Kids are visited after the whole level, so a level's pickers are all set before
                 // going deeper.
-                foreach (FieldNode n in all) if (n.Kids != null) Go(n.Kids);
+                foreach (FieldNode n in all) if (n.Children != null) Go(n.Children);
             }
             Go(rows);
         }

@@ -39,6 +39,8 @@ namespace Modding.Graphs
             public string Text;
             /// <summary>The graph the text decodes to.</summary>
             public Graph Graph;
+            /// <summary>What the graph says of itself: its note, or nothing.</summary>
+            public string Summary => Graph?.Note ?? "";
         }
 
         /// <summary>The library's files loaded.</summary>

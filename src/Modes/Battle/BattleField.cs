@@ -604,8 +604,8 @@ namespace Modes.Battle
                 if (fe.Target != null && fe.Target.IsAlive) continue;
 
                 // Men busy in these states are not pulled away.
-                if (fe.Current is NpcBrain.State.Suppress or NpcBrain.State.Use
-                    or NpcBrain.State.Suppersed or NpcBrain.State.Care) continue;
+                if (fe.Current is NpcBrain.State.Retreat or NpcBrain.State.SeekWeapon
+                    or NpcBrain.State.Startled or NpcBrain.State.Care) continue;
 
                 NpcBrain near = NearestFoe(f.Side, fe.transform.position);
                 if (near != null) fe.Attack(near);

@@ -69,9 +69,9 @@ namespace Modes.Brawl
         /// Whether a layer is one of the armour layers the check passes over
         /// when it names what a piece would push off.
         /// </summary>
-        static bool Attached(ArmorLayer layer) => layer is ArmorLayer.BodyArmor0 or ArmorLayer.BodyArmor1
-            or ArmorLayer.BodyArmor2 or ArmorLayer.BodyArmor3
-            or ArmorLayer.AttachmentAccessory_Armor or ArmorLayer.BodyArmorAccessory;
+        static bool Attached(ArmorLayer layer) => layer is ArmorLayer.Padding or ArmorLayer.Mail
+            or ArmorLayer.Plate or ArmorLayer.Coat
+            or ArmorLayer.Rondels or ArmorLayer.Shoulders;
 
         /// <summary>
         /// Why a piece may not go on over what is worn, or null - cached
@@ -309,7 +309,7 @@ namespace Modes.Brawl
                 {
                     // An edge slider only where the shield has a binding.
                     int plainShield = BrawlKit.ShieldOf(taken);
-                    if (Points.Binding(plainShield) != Player.ShieldGrip.None) list.Add(new Setting { Kind = SetKind.Edge });
+                    if (Points.Binding(plainShield) != ShieldEdge.None) list.Add(new Setting { Kind = SetKind.Edge });
                     // A buckler that takes a worked look gets the look and its tints.
                     if (BucklerLook.Takes(plainShield))
                     {

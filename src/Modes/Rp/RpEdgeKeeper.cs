@@ -72,7 +72,7 @@ namespace Modes.Rp
             for (int i = 0; i < all.Count; i++)
             {
                 PlayerMovement body = all[i];
-                if (body == null || !body.IsAlive || body.NetMode == AttachMode.Acted) { continue; }
+                if (body == null || !body.IsAlive || body.NetMode == Net.BodyMode.Puppet) { continue; }
                 if (body.Driver is not FollowDriver driver) { continue; }
                 var pos = (Vector2)body.transform.position;
                 // An unknown answer counts as inside, so the body is left alone.

@@ -52,7 +52,7 @@ namespace Net.Bodies
                 // Only a bare piece records its spot; a layered one sends 0 and is placed by its
                 // own layer.
                 var worn = new WornPiece { Content = id, Condition = 255,
-                    Spot = piece.layer == Outfit.Spot.None ? (byte)SpotOf(piece.transform.parent) : (byte)0 };
+                    Spot = piece.layer == Player.ArmorLayer.None ? (byte)SpotOf(piece.transform.parent) : (byte)0 };
                 var paint = piece.GetComponent<ClothingColors>();
                 if (paint != null)
                     for (int p = 0; p < paint.parts.Count && p < 16; p++)
@@ -104,7 +104,7 @@ namespace Net.Bodies
 
         /// <summary>Sort key: layered pieces in outfit order, bare pieces last.</summary>
         static int Rank(ArmorPiece piece)
-            => piece.layer != Outfit.Spot.None ? Outfit.Order(piece.layer) : 1000;
+            => piece.layer != Player.ArmorLayer.None ? Outfit.Order(piece.layer) : 1000;
 
         /// <summary>Which spot a bare piece (no layer of its own) hangs on.</summary>
         static Outfit.Spot SpotOf(Transform bone)

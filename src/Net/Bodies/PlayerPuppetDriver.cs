@@ -147,7 +147,7 @@ namespace Net.Bodies
                 Vector2 way = o.RollWay.sqrMagnitude > 0.01f ? o.RollWay
                     : o.Velocity.sqrMagnitude > 0.01f ? o.Velocity.normalized
                     : body.FacingVector;
-                body.Roll(way, useStamina: true);
+                body.Roll(way, told: true);
             }
             _follow.Apply(body, in o);
             body.TellHeight(o.StandingHeight);

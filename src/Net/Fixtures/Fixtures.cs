@@ -270,11 +270,11 @@ namespace Net.Fixtures
                 return arr;
             }
 
-            public void Restore(JToken data, SectionPhase phase)
+            public void Restore(JToken data, int phase)
             {
                 // Acts only in the CoresRestored phase. A client table ignores saves. With no
                 // table, rows wait in Restored.
-                if (phase != SectionPhase.CoresRestored || data is not JArray arr || _table is { _world: false }) return;
+                if ((SectionPhase)phase != SectionPhase.CoresRestored || data is not JArray arr || _table is { _world: false }) return;
                 var t = _table;
                 foreach (var tok in arr)
                 {

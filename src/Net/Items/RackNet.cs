@@ -244,7 +244,7 @@ namespace Net.Items
             var held = inv.HasWeapon ? inv.HandOverWeapon() : null;
             if (inv.HasWeapon) return Deny.Busy; // swap blocked
             // If the take fails, the held weapon goes back into the hand.
-            if (!inv.TakeWeaponNow(weapon))
+            if (!inv.TakeWeaponNow(weapon, false))
             {
                 if (held != null) inv.EquipDirect(held, true);
                 return Deny.NoRoom;

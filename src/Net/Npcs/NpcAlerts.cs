@@ -62,10 +62,10 @@ namespace Net.Npcs
                 // every other check for them, including the ally test.
                 if (near && brain.Confronting == body && brain.ConfrontRung < Law.Rung.Comply)
                 {
-                    a = Worse(a, brain.ConfrontRung == Law.Rung.Arrest ? AlertEmblem.Alert.Arresting
-                        : brain.ConfrontRung == Law.Rung.Threaten ? AlertEmblem.Alert.Aiming
-                        : brain.ConfrontRung >= Law.Rung.Order ? AlertEmblem.Alert.Ordering
-                        : AlertEmblem.Alert.Spoken);
+                    a = Worse(a, brain.ConfrontRung == Law.Rung.Arrest ? AlertEmblem.Alert.Arrest
+                        : brain.ConfrontRung == Law.Rung.Threaten ? AlertEmblem.Alert.Threatened
+                        : brain.ConfrontRung >= Law.Rung.Order ? AlertEmblem.Alert.Warned
+                        : AlertEmblem.Alert.Noticed);
                     continue;
                 }
                 if (!near || Core.Factions.AreAllies(brain, body)) continue;

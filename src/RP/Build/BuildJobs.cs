@@ -3,7 +3,6 @@ using RP.Camp;
 using UnityEngine;
 using Work;
 using Work.Glue;
-using Logger = Core.Logger;
 using Random = UnityEngine.Random;
 
 namespace RP.Build

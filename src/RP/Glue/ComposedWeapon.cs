@@ -284,7 +284,7 @@ namespace RP.Glue
             {
                 // Through the host's own removal: the viewers are told, the thing leaves the saved pack,
                 // and a destroyed object is not left registered for the next one to reuse its id.
-                Net.Replication.NetEntities.Remove(Net.Replication.NetEntities.IdOf(thing), DespawnReason.Removed);
+                Net.Replication.NetEntities.Remove(Net.Replication.NetEntities.IdOf(thing), (byte)Net.Wire.Sim.DespawnReason.Destroyed);
                 UnityEngine.Object.Destroy(thing);
                 return null;
             }

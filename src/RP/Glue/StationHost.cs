@@ -347,12 +347,12 @@ namespace RP.Glue
                 // A gift shows its object when it has an icon.
                 case NoticeKind.Given:
                     if (IconOf(n.Item) != null) Popups.Item(IconOf(n.Item), StationArt.T(Names.Item(n.Item)), n.Count);
-                    else Popups.Objective(heading, words, false);
+                    else Popups.Objective(heading, words, false, 0, 0);
                     break;
                 // Skill, fee and toll notices get no popup.
                 case NoticeKind.Xp: case NoticeKind.Fee: case NoticeKind.Toll:
                     break;
-                default: Popups.Objective(heading, words, false); break;
+                default: Popups.Objective(heading, words, false, 0, 0); break;
             }
         }
 

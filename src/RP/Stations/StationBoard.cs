@@ -395,7 +395,7 @@ namespace RP.Stations
 			}
 			else if (v.Mismatch)
 			{
-				PixelText.Draw(p, "Your game's recipes differ from the server's", PixelArt.Body, 20, 60, StationArt.Bad, w: 280);
+				PixelText.Draw(p, "Your game's recipes differ from the server's", PixelArt.Body, 20, 60, StationArt.Bad, wrap: 280);
 			}
 			else { List(p); Detail(p, Picked); Panel(p, v); }
 			Foot(p, v);

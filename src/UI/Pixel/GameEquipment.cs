@@ -191,7 +191,7 @@ namespace UI.Pixel
             {
                 Name = Player.Outfit.Named(piece), Description = piece.description,
                 Layer = JournalGame.Words(piece.layer == Player.ArmorLayer.Helmet &&
-                                  piece.material <= Player.ArmorMaterial.Cloth ? "Hat" : piece.layer.ToString()),
+                                  piece.material <= Player.ArmorPiece.Kind.Cloth ? "Hat" : piece.layer.ToString()),
                 Place = PlaceOf(piece.layer),
                 Icon = piece.icon != null ? PixelUI.Pixels(piece.icon) : Front(piece),
             };

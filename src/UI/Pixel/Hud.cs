@@ -1545,7 +1545,7 @@ namespace UI.Pixel
         {
             Player.Impairment impairment = Player.Impairment.Of(_body);
             // The voice chip shows while speaking, while muted with the mic not off, or just after a change.
-            bool mic = Net.Voice.VoiceNet.Live && Net.Voice.VoiceNet.SelfMuted && Net.Voice.VoiceNet.MicMode != Net.Voice.MicMode.Off;
+            bool mic = Net.Voice.VoiceNet.Live && Net.Voice.VoiceNet.SelfMuted && Net.Voice.VoiceNet.MicMode != Net.Voice.VoiceNet.Mic.Off;
             // The voice chip stays for 1.5 s after a capture change.
             bool shows = Net.Voice.VoiceNet.Live && (Net.Voice.VoiceNet.Speaking || mic || UnityEngine.Time.unscaledTime - Net.Voice.VoiceCapture.ChangedAt < 1.5f);
             return new StatusChips.Reading

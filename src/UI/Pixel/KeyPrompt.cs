@@ -58,6 +58,40 @@ namespace UI.Pixel
             _pressed -= dt;
         }
 
+        /// <summary>The card as it stands now: the key cap, the ribbon with the action beside it,
+        /// and the step strip under them while the sequence has more than one step.</summary>
+        public PixelPaint Paint()
+        {
+            var p = new PixelPaint(W, H);
+            bool down = _pressed > 0f;
+            int x = 2 + Mathf.RoundToInt(_nudge.Value);
+            int y = 4 + Mathf.RoundToInt(_drop.Value) + (down ? 1 : 0);
+            int keyW = PixelText.Width(_key, PixelArt.Body);
+            int capW = Mathf.Max(PixelArt.KeyCap.width, keyW + 12);
+            HudArt.Cast(p, x + 1, y + 2, capW, PixelArt.KeyCap.height);
+            RectInt well = PixelDraw.Key(p, x, y, capW, down);
+            PixelText.Draw(p, _key, PixelArt.Body, well.x + (well.width - keyW) / 2, well.y + 1, PixelUI.InkDark);
+            if (!string.IsNullOrEmpty(_text))
+            {
+                int rx = x + capW + 2;
+                int full = Mathf.Min(PixelText.Width(_text, PixelArt.Body) + 12, W - rx - 2);
+                int shown = Mathf.RoundToInt(full * Mathf.Clamp01(_roll.Value));
+                if (shown > 0) Ribbon(p, rx, y + 3, shown, full, _text);
+            }
+            // One mark a step, the current one inked, with the key that cycles them after.
+            float strip = Mathf.Clamp01(_strip.Value);
+            if (_count > 1 && strip > 0.05f)
+            {
+                int sy = y + PixelArt.KeyCap.height + 3;
+                int marks = Mathf.RoundToInt(_count * strip);
+                for (int i = 0; i < marks; i++)
+                    p.Fill(x + 2 + i * 5, sy, 3, 3, i == _index ? PixelUI.InkDark : PixelUI.PaperShade);
+                if (_cycleKey.Length > 0)
+                    PixelText.Draw(p, _cycleKey, PixelArt.Body, x + 2 + _count * 5 + 3, sy - 3, PixelUI.InkDark);
+            }
+            return p;
+        }
+
         // The context line, written along a ribbon that is revealed up to its shown width.
         static void Ribbon(PixelPaint p, int x, int y, int shown, int full, string text)
         {

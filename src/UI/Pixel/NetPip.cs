@@ -49,7 +49,7 @@ namespace UI.Pixel
                 // With no client, MessagesIn stays 0; the count never changes, so after
                 // SilentAfter the grade turns Silent. Real time keeps the silence clock running
                 // when the time scale changes.
-                grade = _quality.Step(hub.RttMs(), client?.Stats.MessagesIn ?? 0,
+                grade = _quality.Step(hub.RttMs(0), client?.Stats.MessagesIn ?? 0,
                     Time.realtimeSinceStartupAsDouble);
             }
 

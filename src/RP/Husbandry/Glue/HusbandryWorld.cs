@@ -684,7 +684,7 @@ namespace RP.Husbandry.Glue
                 case "fowl":
                 {
                     var coop = go.AddComponent<FowlFlock>();
-                    coop.birds = k.Species == "duck" ? FowlFlock.Birds.Duck : k.Species == "goose" ? FowlFlock.Birds.Goose : FowlFlock.Birds.Chicken;
+                    coop.birds = k.Species == "duck" ? FowlFlock.Birds.Ducks : k.Species == "goose" ? FowlFlock.Birds.Geese : FowlFlock.Birds.Chickens;
                     coop.females = coop.males = 0;
                     coop.roam = Mathf.Clamp(roam, 1f, 25f);
                     coop.roost = po.Shelter;
@@ -697,7 +697,7 @@ namespace RP.Husbandry.Glue
                     var herd = go.AddComponent<GrazerFlock>();
                     herd.females = herd.males = herd.young = 0;
                     herd.goats = k.Species == "goat";
-                    herd.cattle = k.Species == "cattle" ? GrazerFlock.Herd.Cattle : GrazerFlock.Herd.Sheep;
+                    herd.cattle = k.Species == "cattle" ? GrazerFlock.Herd.Village : GrazerFlock.Herd.None;
                     herd.roam = Mathf.Max(3f, roam);
                     herd.fold = po.Shelter;
                     herd.seed = (int)pen.Id + 1;

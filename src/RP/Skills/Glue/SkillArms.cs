@@ -69,7 +69,7 @@ namespace RP.Skills.Glue
             {
                 _noteAt = Time.unscaledTime + 6f;
                 Popups.Objective(Loc.T("Not learned yet"), Loc.F("{0}: {1} at {2}", Loc.T(Techniques.En(t)), Loc.T(SkillNames.En(skill)),
-                                 SkillWorld.Rules.Techniques.At(t)));
+                                 SkillWorld.Rules.Techniques.At(t)), false, 0, 0);
             }
             return false;
         }

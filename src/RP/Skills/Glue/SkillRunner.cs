@@ -81,14 +81,14 @@ namespace RP.Skills.Glue
         static void Rose(SkillId skill, int level)
         {
             if (skill == SkillId.Smithing || skill == SkillId.Armouring || skill == SkillId.Leatherwork || Core.Headless.Active) return;
-            Popups.Objective(Loc.T("Skills"), Loc.F("{0} rose to {1}", Loc.T(SkillNames.En(skill)), level));
+            Popups.Objective(Loc.T("Skills"), Loc.F("{0} rose to {1}", Loc.T(SkillNames.En(skill)), level), true, 0, 0);
         }
 
         // A newly learned technique pops up, except on a headless server.
         static void Learned(SkillId skill, Technique technique, int level)
         {
             if (Core.Headless.Active) return;
-            Popups.Objective(Loc.F("{0} rose to {1}", Loc.T(SkillNames.En(skill)), level), Loc.F("Learned: {0}", Loc.T(Techniques.En(technique))));
+            Popups.Objective(Loc.F("{0} rose to {1}", Loc.T(SkillNames.En(skill)), level), Loc.F("Learned: {0}", Loc.T(Techniques.En(technique))), true, 0, 0);
         }
     }
 }
