@@ -294,7 +294,7 @@ namespace Environment
                     finally { System.Threading.Interlocked.Decrement(ref _out); Pump(); }
                 };
                 if (_wide) System.Threading.Tasks.Task.Run(work);
-                else Work.Run("BuildQueue.Job", work, false);
+                else Core.Work.Run("BuildQueue.Job", work, false);
             }
         }
 

@@ -743,7 +743,7 @@ public partial class Building
         if (Mathf.Max(shell.x, shell.y) < 24f || Mathf.Min(shell.x, shell.y) < 8f || tall < 24 || shell.x > 1600f
             || shell.y > 1600f || _wallTop + _volume.roofRise * _scale > 1400f) return;
 
-        Roofed();
+        Roofed(out _);
         for (int i = 1; interior && i <= levels.Count; i++)
         {
             Level level = levels[i - 1];

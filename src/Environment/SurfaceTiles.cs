@@ -517,7 +517,7 @@ namespace Environment
             {
                 tiles = this, tile = tile, hash = hash, paint = paint
             };
-            Work.Run("SurfaceTiles.Fill", () => Filling(fill), false);
+            Core.Work.Run("SurfaceTiles.Fill", () => Filling(fill), false);
         }
 
         private static void Filling(Fill fill)

@@ -73,6 +73,8 @@ namespace Modding
             public Sprite[] Headings;
             public float Sway;
             public Vector3 Size;
+            /// <summary>What the piece is made of, for hits on it; wood unless the manifest says.</summary>
+            public Core.Enums.HitMaterial Material = Core.Enums.HitMaterial.Wood;
         }
 
         /// <summary>One piece of cover put up, from the map's centre.</summary>
@@ -97,6 +99,27 @@ namespace Modding
         {
             public int Cost;
             public string Note;
+
+            /// <summary>Each item carried, with how many of it: a name listed twice is two.</summary>
+            public IEnumerable<(string id, uint each)> Items
+            {
+                get
+                {
+                    var counts = new Dictionary<string, uint>(StringComparer.Ordinal);
+                    var order = new List<string>();
+                    foreach (string id in Carried)
+                    {
+                        if (!counts.ContainsKey(id))
+                        {
+                            counts[id] = 0;
+                            order.Add(id);
+                        }
+                        counts[id]++;
+                    }
+                    foreach (string id in order)
+                        yield return (id, counts[id]);
+                }
+            }
         }
 
         public static void Forget() => All.Clear();
@@ -234,7 +257,10 @@ namespace Modding
             Vector3 size = default;
             if (o["size"] is JArray a && (a.Count == 2 || a.Count == 3))
                 size = new Vector3((float)a[0], (float)a[1], a.Count > 2 ? (float)a[2] : 0f);
-            return new CoverPiece { Name = name, Headings = headings, Sway = ModRead.Number(o, "sway", 0, 2) ?? 0f, Size = size };
+            var material = Core.Enums.HitMaterial.Wood;
+            if (ModRead.Text(o, "material") is string made && !Enum.TryParse(made, true, out material))
+                throw new ModProblem("cover \"" + name + "\": \"material\" is one of " + string.Join(", ", Enum.GetNames(typeof(Core.Enums.HitMaterial))));
+            return new CoverPiece { Name = name, Headings = headings, Sway = ModRead.Number(o, "sway", 0, 2) ?? 0f, Size = size, Material = material };
         }
 
         private static IEnumerable<JObject> Objects(JObject o, string key)

@@ -1178,7 +1178,7 @@ namespace Player
                     // Set before the worker starts, so a later check does not start a second
                     // unpack of the same chunk.
                     parked.state = Unpacking;
-                    Work.Run("BloodCanvas.Unpack", () => Unpack(parked), false);
+                    Core.Work.Run("BloodCanvas.Unpack", () => Unpack(parked), false);
                 }
                 else if (state != Unpacking && !parked.queued)
                 {
@@ -1269,7 +1269,7 @@ namespace Player
                 packing.raw = new Color32[packing.count];
                 NativeArray<Color32>.Copy(Pixels, packing.low, packing.raw, 0, packing.count);
                 Parked[_chunk] = packing;
-                Work.Run("BloodCanvas.Pack", () => Pack(packing), false);
+                Core.Work.Run("BloodCanvas.Pack", () => Pack(packing), false);
             }
             Destroy(gameObject);
         }

@@ -203,9 +203,9 @@ namespace World
                       + "from the world process's?");
                 return false;
             }
-            // A Restore begins at the weather that was being left; anything else at the one
+            // A Join begins at the weather that was being left; anything else at the one
             // that was showing here.
-            _from = how != WeatherApply.Restore ? Snapshot() : Find(fromName) ?? state;
+            _from = how != WeatherApply.Join ? Snapshot() : Find(fromName) ?? state;
             _to = state;
             // Kept at least 0.01 so Update's division never hits zero.
             _blendMinutes = Mathf.Max(0.01f, blendMinutes);

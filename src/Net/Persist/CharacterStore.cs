@@ -452,7 +452,7 @@ namespace Net.Persist
             }
 
             string path = PathOf(account), file;
-            Saving.Recovered had;
+            Saving.AtomicFile.Recovered had;
             CharacterRecord r;
             try { file = Saving.AtomicFile.Recover(path, RecordCodec.IsWhole, out had); }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -466,7 +466,7 @@ namespace Net.Persist
             {
                 // With the file gone but corrupt or parked copies present, starting a fresh
                 // character would overwrite them, so the load is refused.
-                if (had == Saving.Recovered.Corrupt || Saving.AtomicFile.Parked(path).Count > 0)
+                if (had == Saving.AtomicFile.Recovered.Corrupt || Saving.AtomicFile.Parked(path).Count > 0)
                 {
                     how = RecordLoad.Corrupt;
                     error = "the character file is spoilt (kept aside for an admin)";
@@ -503,7 +503,7 @@ namespace Net.Persist
 
             // A good load lifts an earlier read-only mark.
             _readOnly.Remove(account);
-            how = had == Saving.Recovered.Clean ? RecordLoad.Loaded : RecordLoad.Recovered;
+            how = had == Saving.AtomicFile.Recovered.Clean ? RecordLoad.Loaded : RecordLoad.Recovered;
             if (how == RecordLoad.Recovered)
                 Debug.LogWarning($"[save] {account}: the record came back {had}");
             CharacterName.Steam(r, name);

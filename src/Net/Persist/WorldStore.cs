@@ -431,10 +431,10 @@ namespace Net.Persist
                 own = AtomicFile.Recover(WorldPath, IsWhole, out var how);
                 LoadedAs = how switch
                 {
-                    Recovered.Missing => WorldLoad.Fresh,
-                    Recovered.Clean   => WorldLoad.Loaded,
-                    Recovered.FromNew => WorldLoad.RecoveredNew,
-                    Recovered.FromOld => WorldLoad.RecoveredOld,
+                    AtomicFile.Recovered.Missing => WorldLoad.Fresh,
+                    AtomicFile.Recovered.Clean   => WorldLoad.Loaded,
+                    AtomicFile.Recovered.FromNew => WorldLoad.RecoveredNew,
+                    AtomicFile.Recovered.FromOld => WorldLoad.RecoveredOld,
                     _                 => WorldLoad.Corrupt,
                 };
             }

@@ -32,6 +32,9 @@ namespace RP.Events
         /// <summary>Switches the valley's happenings on or off.</summary>
         public static bool On = true;
 
+        /// <summary>The event that carries words told to one player, beside the gamekeepers' 144 and 147.</summary>
+        private const int ValleyToldWords = 145;
+
         /// <summary>
         /// Runs first on each start, so the runner and the book's state from a previous play
         /// session are not carried over when statics survive. The book is restored from no data.
@@ -50,7 +53,7 @@ namespace RP.Events
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void BootNet()
         {
-            NetEvents.On(NetMsg.ValleyToldWords, OnTold, false);
+            NetEvents.On(ValleyToldWords, OnTold, false);
             Damagable.AnyDied -= Died;
             Damagable.AnyDied += Died;
             Stores.Register(new Store());
@@ -708,7 +711,7 @@ namespace RP.Events
             {
                 var w = BitWriter.Rent();
                 w.Str8(words, 120);
-                NetEvents.ToOwner(slot, NetMsg.ValleyToldWords, w);
+                NetEvents.ToOwner(slot, ValleyToldWords, w);
                 w.Return();
             }
         }
