@@ -289,6 +289,23 @@ namespace Modding.Bench
         /// change a field.</summary>
         public void Changed() { _unsavedManifest = true; }
 
+        /// <summary>How many manifests back the history keeps.</summary>
+        private const int MostUndo = 100;
+
+        /// <summary>The manifest as it stood before each change marked
+        /// with `Undo`, the latest last.</summary>
+        private readonly List<JObject> _undo = new List<JObject>();
+
+        /// <summary>Before a change to the manifest: keeps a copy of it as
+        /// it stands, the step an undo goes back to. The manifest itself is
+        /// left as it is, so the entries the screens hold stay its own.</summary>
+        public void Undo()
+        {
+            // Past the most kept, the oldest copy goes.
+            _undo.Add((JObject)Manifest.DeepClone());
+            if (_undo.Count > MostUndo) _undo.RemoveAt(0);
+        }
+
         /// <summary>The drawing document for a picture, kept in the work
         /// folder apart from the mod; opened once and kept.</summary>
         public PixelDoc Doc(string file)

@@ -281,19 +281,6 @@ namespace Modding.Bench
                     if (keys.TryGetValue(RpWords.NameOf(n.Key), out RpWords.Key slot))
                         n.Pick = RpWords.For(slot, _rpIds, v => index.Find(v)?.Kind == ResourceKind.Picture,
                             v => index.Find(v)?.Kind == ResourceKind.Sound);
-                    if (n.Type.IsArray) continue;
-                    RuntimeTypeHandle kind = Type.GetTypeHandle(n.Value);
-                    // A material picker assigned here replaces any word picker set above on the
-                    // same node.
-                    if (!AddressBook.Materials(kind)) continue;
-                    bool named = n.Name == "material";
-                    string root = named ? AddressBook.Armours : null;
-                    // A field named "material" gets a path under the armours root's Material
-                    // folder. Any other field gets the pick joined to its name: "Iron" for "blade"
-                    // gives "Iron_blade".
-                    n.Pick = () => PickFilter.Paths(named ? AddressBook.Role(kind, "battle") : AddressBook.Folders(kind), n.Value as string, hit =>
-                        n.Poke(named ? root + "/Material/" + hit : hit + "_" + n.Name))
-                        .Load(named && PickAssets.MaterialOf(n.Value) is string on ? root + "/Material/" + on : null, hit => n.Poke(root + "/Material/" + hit));
                 }
                 // Kids are visited after the whole level, so a level's pickers are all set before
                 // going deeper.

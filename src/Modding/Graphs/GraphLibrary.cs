@@ -8,7 +8,7 @@ namespace Modding.Graphs
     /// The game's own library of graph scripts and file templates, read through a reader
     /// the host provides.
     /// </summary>
-    public static class GraphLibrary
+    public static partial class GraphLibrary
     {
         /// <summary>The game's name, for what it counts as its own.</summary>
         public const string Mod = "game";
