@@ -29,6 +29,9 @@ namespace Program.Tests
             Assert.Equal(7020, join.Connect.Port);
 
             Assert.Equal(BootAction.Offline, Route("game", "-mode", "battle").Action);
+            BootPlan server = Route("game", "-server", "-mode", "brawl");
+            Assert.Equal(BootAction.Dedicated, server.Action);
+            Assert.Equal("brawl", server.Mode.Info.Id);
 
             BootPlan bad = Route("game", "-port", "70000");
             Assert.Equal(BootAction.Campaign, bad.Action);
