@@ -316,7 +316,7 @@ namespace Games
                 if (!Decide(seat, DecisionKind.Suspicion, _aiRaise, out int extra)) return false;
                 _suspicion[seat] += Decisions.Float(extra);
             }
-            Throw(seat, _strength, a, b, reach);
+            Throw(seat, _strength, pair[0].Spots[a], pair[1].Spots[b], reach);
             // Clears the step state so the next Aim starts a fresh throw.
             _strength = -1f;
             _hasRoll = _raised = _acted = false;
