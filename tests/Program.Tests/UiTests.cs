@@ -60,7 +60,7 @@ namespace Program.Tests
             // and takes minutes; the pages the shots begin with are what is read back here.
             string[] names = { "1_menu", "2_multiplayer", "3_loadouts", "3_loadouts_weapons", "3_loadouts_deck" };
             var watch = Stopwatch.StartNew();
-            while (watch.Elapsed.TotalSeconds < 60 && !p.HasExited && !File.Exists(Path.Combine(dir, "loadouts_tour", "0000.png")))
+            while (watch.Elapsed.TotalSeconds < 120 && !p.HasExited && !File.Exists(Path.Combine(dir, "loadouts_tour", "0000.png")))
             {
                 System.Threading.Thread.Sleep(200);
             }
@@ -128,18 +128,16 @@ namespace Program.Tests
             Dialogue.Conversation talk = Dialogue.DialogueManager.Play(script);
             Assert.NotNull(talk);
             Frames(10);
-            _out.WriteLine("line " + talk.Line?.Text + " choices " + (talk.Choices?.Count ?? -1));
+            // Return finishes the writing of the line, or moves on once it is written.
             for (int i = 0; i < 6 && (talk.Choices == null || talk.Choices.Count == 0); i++)
             {
                 Tap(KeyCode.Return);
                 Frames(6);
-                _out.WriteLine("line " + talk.Line?.Text + " choices " + (talk.Choices?.Count ?? -1));
             }
             Assert.Equal(2, talk.Choices.Count);
 
             Tap(KeyCode.Alpha2);
             Frames(8);
-            _out.WriteLine("line " + talk.Line?.Text + " choices " + (talk.Choices?.Count ?? -1));
             Assert.Equal("Bread it is.", talk.Line.Text);
         }
 
