@@ -527,7 +527,7 @@ namespace Player
         private bool _guardArmed;
         private Character _bodyFound;
         private NpcMindOwn _own;
-        private static readonly string[] Traits;
+        private static readonly string[] Traits = { "nerve", "aggression", "discipline", "awareness", "loyalty", "skill" };
         private static System.Collections.Generic.Dictionary<string, System.Reflection.FieldInfo> _tuned;
         private static string[] _settingNames;
         private WeaponPickup _missile;

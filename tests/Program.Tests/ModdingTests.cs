@@ -1,0 +1,183 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Modding.Graphs;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>Mods as the game finds them, the node catalog their graphs are built from, and the map editor.</summary>
+    [Collection("Engine")]
+    public class ModdingTests
+    {
+        private const int Offset = 7000;
+
+        private const string HelloGraph = @"{
+  ""graph"": 1, ""name"": ""hello"",
+  ""nodes"": [
+    { ""id"": ""a"", ""node"": ""event/Graph.Started"" },
+    { ""id"": ""b"", ""node"": ""call/Game.SetFlag"", ""values"": { ""flag"": ""testmod_seen"", ""value"": 7 } },
+    { ""id"": ""c"", ""node"": ""get/Game.Flag"", ""values"": { ""flag"": ""testmod_seen"" } },
+    { ""id"": ""d"", ""node"": ""call/Graph.Log"" }
+  ],
+  ""wires"": [
+    { ""from"": ""a"", ""out"": ""then"", ""to"": ""b"", ""in"": ""in"" },
+    { ""from"": ""b"", ""out"": ""then"", ""to"": ""d"", ""in"": ""in"" },
+    { ""from"": ""c"", ""out"": ""value"", ""to"": ""d"", ""in"": ""text"" }
+  ]
+}";
+
+        [Fact]
+        public void AModInTheModsFolderLoadsAndItsGraphSetsAStoryFlagWhenTheSceneStarts()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "testmod");
+            Directory.CreateDirectory(Path.Combine(mod, "graphs"));
+            File.WriteAllText(Path.Combine(mod, "mod.json"),
+                @"{ ""id"": ""testmod"", ""title"": ""Test mod"", ""version"": ""1.0"", ""format"": 4, ""graphs"": [ ""graphs/hello.graph.json"" ] }");
+            File.WriteAllText(Path.Combine(mod, "graphs", "hello.graph.json"), HelloGraph);
+            int port = 20000 + Offset + System.Environment.ProcessId % 10000;
+
+            (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "3", "-mods", "testmod");
+
+            Assert.Contains("[Mods] Test mod 1.0 (testmod", output);
+            Assert.Contains("1 graphs", output);
+            // The log line reads the flag the graph's previous node set.
+            Assert.Contains("[Graphs] testmod hello: 7", output);
+            Assert.DoesNotContain("a node provider failed", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void TheNodeCatalogTakesEveryKitBrainNodesIncluded()
+        {
+            TextWriter was = Console.Error;
+            var said = new StringWriter();
+            Console.SetError(said);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                NodeCatalog.Forget();
+                Assert.NotEmpty(NodeCatalog.Nodes);
+            }
+            finally
+            {
+                Console.SetError(was);
+            }
+
+            Assert.DoesNotContain("a node provider failed", said.ToString());
+            Assert.NotNull(NodeCatalog.Find("flow/Branch"));
+            Assert.NotNull(NodeCatalog.Find("call/Game.GiveMoney"));
+            Assert.NotNull(NodeCatalog.Find("get/Game.IsIndoors"));
+            Assert.NotNull(NodeCatalog.Find("brain/one/Think"));
+            Assert.NotNull(GraphNodes.Run("brain/Current"));
+        }
+
+        [Fact]
+        public void ModeMapeditOpensTheModsMapInTheEditorAndCtrlSSavesItsEdit()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "mapmod");
+            Directory.CreateDirectory(Path.Combine(mod, "maps"));
+            File.WriteAllText(Path.Combine(mod, "mod.json"),
+                @"{ ""id"": ""mapmod"", ""title"": ""Map mod"", ""maps"": [ { ""name"": ""test"", ""title"": ""Test"", ""scene"": ""ring"", ""file"": ""maps/test.map.json"" } ] }");
+            string file = Path.Combine(mod, "maps", "test.map.json");
+            File.WriteAllText(file, @"{ ""map"": 1, ""name"": ""test"", ""title"": ""Test"", ""scene"": ""ring"" }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                // What ModeBoot primes for "-mode mapedit -mod mapmod -map test": the offline flow of that mode.
+                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-mode", "mapedit", "-mod", "mapmod", "-map", "test" }, out string error);
+                Assert.Null(error);
+                Assert.True(Modes.ModeFlow.BeginOffline(Modes.GameModes.Find("mapedit")));
+                for (int i = 0; i < 600 && Modding.Bench.MapEdit.MapSession.Current?.Editor == null; i++) EngineHost.Frame();
+
+                Modding.Bench.MapEdit.MapSession session = Modding.Bench.MapEdit.MapSession.Current;
+                Assert.NotNull(session?.Editor);
+                Assert.Empty(session.Problems);
+                // The arena scene's camera, which the stand-in's empty scenes do not hold: the editor steers it and reads keys only with it.
+                var eye = new GameObject("Main Camera");
+                eye.AddComponent<UnityEngine.Camera>();
+                eye.AddComponent<global::Camera.CameraMovement>();
+                Assert.NotNull(session.Doc.AddThing("thing/Falchion", new Vector2(2f, 3f)));
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                InputState.Press(KeyCode.LeftControl);
+                InputState.Tap(KeyCode.S);
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                InputState.Release(KeyCode.LeftControl);
+                EngineHost.Frame();
+
+                Assert.False(session.Doc.Unsaved);
+                Assert.Contains("thing/Falchion", File.ReadAllText(file));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
+        public void TheModBenchMakesANewModFromItsStartPage()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modding.Bench.ModBench.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Assert.True(Modding.Bench.ModBench.IsOpen);
+                var root = GameObject.Find("Mod bench").GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+
+                UnityEngine.UIElements.PanelInput.Click(ButtonOf(root, "New mod"));
+                EngineHost.Frame();
+                var fields = root.Query<UnityEngine.UIElements.TextField>().ToList();
+                UnityEngine.UIElements.PanelInput.Click(fields[fields.Count - 2]);
+                UnityEngine.UIElements.PanelInput.Type("Long Sword");
+                UnityEngine.UIElements.PanelInput.Click(ButtonOf(root, "Make it"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                string made = Path.Combine(data, "Mods", "longsword", "mod.json");
+                Assert.Contains("\"title\": \"Long Sword\"", File.ReadAllText(made));
+                // A new mod is switched on at once, to be tried.
+                Assert.True(Modding.Mods.IsOn("longsword"));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        /// <summary>The bench's button that reads this text.</summary>
+        private static UnityEngine.UIElements.Button ButtonOf(UnityEngine.UIElements.VisualElement root, string text)
+        {
+            foreach (var b in root.Query<UnityEngine.UIElements.Button>().ToList())
+                foreach (var l in b.Query<UnityEngine.UIElements.Label>().ToList())
+                    if (l.text == text) return b;
+            throw new Xunit.Sdk.XunitException("no button \"" + text + "\"");
+        }
+
+        /// <summary>Runs the start as its own process with the given data folder.</summary>
+        private static (int Code, string Output) StartGame(string data, int seconds, params string[] flags)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+            foreach (string f in flags) psi.ArgumentList.Add(f);
+            psi.Environment["GAME_DATA"] = data;
+            using Process p = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            p.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(seconds * 1000)) p.Kill(true);
+            p.WaitForExit();
+            lock (output) return (p.HasExited ? p.ExitCode : -1, output.ToString());
+        }
+    }
+}
