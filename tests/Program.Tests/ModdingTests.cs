@@ -51,6 +51,31 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ModsNamedOnTheCommandLineBringWhatTheyNeedFirstAndNoOthers()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            foreach ((string id, string manifest) in new[]
+            {
+                ("basemod", @"{ ""id"": ""basemod"", ""title"": ""Base mod"", ""version"": ""2.0"" }"),
+                ("other", @"{ ""id"": ""other"", ""title"": ""Other mod"" }"),
+                ("topmod", @"{ ""id"": ""topmod"", ""title"": ""Top mod"", ""requires"": [ { ""id"": ""basemod"", ""version"": ""1.5"" } ] }"),
+            })
+            {
+                Directory.CreateDirectory(Path.Combine(data, "Mods", id));
+                File.WriteAllText(Path.Combine(data, "Mods", id, "mod.json"), manifest);
+            }
+            int port = 20000 + Offset + 1 + System.Environment.ProcessId % 10000;
+
+            (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "1", "-mods", "topmod");
+
+            int baseAt = output.IndexOf("[Mods] Base mod 2.0 (basemod", StringComparison.Ordinal);
+            int topAt = output.IndexOf("[Mods] Top mod (topmod", StringComparison.Ordinal);
+            Assert.True(baseAt >= 0 && topAt > baseAt, output);
+            Assert.DoesNotContain("(other,", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
         public void TheNodeCatalogTakesEveryKitBrainNodesIncluded()
         {
             TextWriter was = Console.Error;
