@@ -29,23 +29,41 @@ namespace Program.Tests
   ]
 }";
 
+        /// <summary>The same through nodes bound from the game's own code: its setter, and its event heard.</summary>
+        private const string BoundGraph = @"{
+  ""graph"": 1, ""name"": ""bound"",
+  ""nodes"": [
+    { ""id"": ""a"", ""node"": ""event/Graph.Started"" },
+    { ""id"": ""b"", ""node"": ""call/Story.StoryFlags.Set"", ""values"": { ""flag"": ""bound_flag"", ""value"": 5 } },
+    { ""id"": ""c"", ""node"": ""event/Story.StoryFlags.Changed"" },
+    { ""id"": ""d"", ""node"": ""call/Graph.Log"" }
+  ],
+  ""wires"": [
+    { ""from"": ""a"", ""out"": ""then"", ""to"": ""b"", ""in"": ""in"" },
+    { ""from"": ""c"", ""out"": ""then"", ""to"": ""d"", ""in"": ""in"" },
+    { ""from"": ""c"", ""out"": ""int322"", ""to"": ""d"", ""in"": ""text"" }
+  ]
+}";
+
         [Fact]
-        public void AModInTheModsFolderLoadsAndItsGraphSetsAStoryFlagWhenTheSceneStarts()
+        public void AModInTheModsFolderLoadsAndItsGraphsSetAStoryFlagWhenTheSceneStarts()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;
             string mod = Path.Combine(data, "Mods", "testmod");
             Directory.CreateDirectory(Path.Combine(mod, "graphs"));
             File.WriteAllText(Path.Combine(mod, "mod.json"),
-                @"{ ""id"": ""testmod"", ""title"": ""Test mod"", ""version"": ""1.0"", ""format"": 4, ""graphs"": [ ""graphs/hello.graph.json"" ] }");
+                @"{ ""id"": ""testmod"", ""title"": ""Test mod"", ""version"": ""1.0"", ""format"": 4, ""graphs"": [ ""graphs/hello.graph.json"", ""graphs/bound.graph.json"" ] }");
             File.WriteAllText(Path.Combine(mod, "graphs", "hello.graph.json"), HelloGraph);
+            File.WriteAllText(Path.Combine(mod, "graphs", "bound.graph.json"), BoundGraph);
             int port = 20000 + Offset + System.Environment.ProcessId % 10000;
 
             (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "3", "-mods", "testmod");
 
             Assert.Contains("[Mods] Test mod 1.0 (testmod", output);
-            Assert.Contains("1 graphs", output);
+            Assert.Contains("2 graphs", output);
             // The log line reads the flag the graph's previous node set.
             Assert.Contains("[Graphs] testmod hello: 7", output);
+            Assert.Contains("[Graphs] testmod bound: 5", output);
             Assert.DoesNotContain("a node provider failed", output);
             Assert.Equal(0, code);
         }
