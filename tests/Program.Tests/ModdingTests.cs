@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Mods as the game finds them, the node catalog their graphs are built from, and the map editor.</summary>
+    /// <summary>Mods as the game finds them, the node catalog their graphs are built from, the map editor and the mod bench.</summary>
     [Collection("Engine")]
     public class ModdingTests
     {
