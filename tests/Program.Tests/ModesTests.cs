@@ -1,0 +1,150 @@
+using System;
+using System.Reflection;
+using Modes;
+using Modes.Battle;
+using Modes.Brawl;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The modes as the start and the title menu reach them: the menu, the battle, the arena, a hosted brawl.</summary>
+    [Collection("Engine")]
+    public class ModesTests : IDisposable
+    {
+        private readonly string _dataWas = System.Environment.GetEnvironmentVariable("GAME_DATA");
+
+        /// <summary>Each test's game keeps its saves and settings in a fresh folder, as <see cref="ModeTests.StartGame"/> gives the start.</summary>
+        public ModesTests()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Directory.CreateTempSubdirectory("game-").FullName);
+        }
+
+        public void Dispose()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", _dataWas);
+        }
+
+        /// <summary>What the game logged since the last boot.</summary>
+        private static readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
+
+        /// <summary>Boots the game in this process and runs frames until the title menu is up.</summary>
+        private static void BootToMenu()
+        {
+            Log.Clear();
+            Application.logMessageReceived -= Heard;
+            Application.logMessageReceived += Heard;
+            // Frames follow real time, as in the start: the world builds some of itself on workers.
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            for (int i = 0; i < 50 && !UI.Pixel.MainMenu.IsUp; i++)
+            {
+                Assert.True(EngineHost.Frame());
+            }
+        }
+
+        private static void Heard(string condition, string stack, LogType type)
+        {
+            lock (Log) Log.AppendLine(condition);
+        }
+
+        /// <summary>Runs frames until the condition holds or the seconds (real time: the world builds some of itself on workers) run out; whether it held.</summary>
+        private static bool FramesUntil(Func<bool> done, double seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (done()) return true;
+                if (!EngineHost.Frame()) return false;
+            }
+            return done();
+        }
+
+        [Fact]
+        public void WithNoModeNamedTheCampaignTitleMenuComesUp()
+        {
+            BootToMenu();
+
+            Assert.True(UI.Pixel.MainMenu.IsUp);
+            Assert.Equal("campaign", GameModes.Current.Info.Id);
+            Assert.False(ModeFlow.Running);
+        }
+
+        [Fact(Skip = "waits on body/Player (a camera to watch through) and body/NPC in Net/Prefabs (issue 10), and in this test process the world settle never ends (Grass.Busy stays true)")]
+        public void TheBattleChosenOnTheMenuIsFoughtUntilOneSideHoldsTheField()
+        {
+            BootToMenu();
+            MenuEntry battle = GameModes.MenuEntriesOf(new[] { GameModes.Find(BattleMode.Id) }).Find(e => e.Id == BattleMode.PlayId);
+            battle.Chosen();
+            Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing, 10), "the battle never began: " + ModeFlow.Stage + " " + ModeFlow.Kind + " " + GameModes.Current.Info.Id + " " + Time.unscaledTime + " " + Time.frameCount + " " + ModeFlow.LastError + "\n" + Log);
+            BattleField field = BattleField.Instance;
+            Assert.NotNull(field);
+
+            // Space sends both hosts in; 5 runs the battle at its fastest.
+            InputState.Tap(KeyCode.Space);
+            InputState.Tap(KeyCode.Alpha5);
+            Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Fighting, 5), "nobody was sent in\n" + Log);
+            Assert.True(field.Standing(0) > 0 && field.Standing(1) > 0);
+            Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Over, 60), $"still fighting: {field.Standing(0)} against {field.Standing(1)}");
+            Assert.InRange(field.Winner, 0, 1);
+            Assert.Equal(0, field.Standing(1 - field.Winner));
+            Assert.True(field.Standing(field.Winner) > 0);
+        }
+
+        [Fact]
+        public void AHostedBrawlOnTheRingStartsAFreeForAllMatch()
+        {
+            int port = 2000 + 20000 + System.Environment.ProcessId % 20000;
+            (int code, string output) = StartGame(20, null, null, "[ArenaGround] The ring:",
+                "-host", "-mode", "brawl", "-map", "ring", "-rules", "ffa", "-port", port.ToString());
+
+            Assert.Contains("[ModeFlow] command line: Host brawl", output);
+            Assert.Contains("[ArenaGround] The ring:", output);
+            Assert.Contains($"[net] hosting brawl on UDP port {port}, up to 16 players", output);
+            Assert.Contains($"[ModeFlow] hosting brawl for 16 on port {port}", output);
+            Assert.Contains("[ModeFlow] Host brawl: Waiting", output);
+        }
+
+        [Fact]
+        public void ADedicatedChestServerStartsAndHoldsTheMatchFromItsConsole()
+        {
+            int port = 2000 + 20000 + System.Environment.ProcessId % 20000 + 1;
+            (int code, string output) = StartGame(20, "READY", "startmatch\nholdmatch\n", null, "-server", "-mode", "brawl", "-rules", "chest", "-port", port.ToString(), "-quitafter", "6");
+
+            Assert.Contains($"READY port={port} world=village mode=brawl", output);
+            Assert.Contains("A fresh match starts.", output);
+            Assert.Contains("Held.", output);
+            Assert.Equal(0, code);
+        }
+
+        /// <summary>The start as its own process, as <see cref="ModeTests.StartGame"/> runs it: lines typed at its console once a line starts with <paramref name="typeAt"/>, and stopped once one starts with <paramref name="stopAt"/>.</summary>
+        private static (int Code, string Output) StartGame(int seconds, string typeAt, string typed, string stopAt, params string[] flags)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+            foreach (string f in flags) psi.ArgumentList.Add(f);
+            psi.Environment["GAME_DATA"] = System.IO.Directory.CreateTempSubdirectory("game-").FullName;
+            using System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            p.OutputDataReceived += (_, e) =>
+            {
+                lock (output) output.AppendLine(e.Data);
+                if (typeAt != null && e.Data != null && e.Data.StartsWith(typeAt))
+                {
+                    p.StandardInput.Write(typed);
+                    p.StandardInput.Flush();
+                }
+                if (stopAt != null && e.Data != null && e.Data.StartsWith(stopAt))
+                {
+                    p.Kill(true);
+                }
+            };
+            p.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(seconds * 1000)) p.Kill(true);
+            p.WaitForExit();
+            lock (output) return (p.HasExited ? p.ExitCode : -1, output.ToString());
+        }
+    }
+}
