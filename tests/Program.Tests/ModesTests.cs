@@ -3,6 +3,7 @@ using System.Reflection;
 using Modes;
 using Modes.Battle;
 using Modes.Brawl;
+using Modes.Profiles;
 using UnityEngine;
 using Xunit;
 
@@ -114,6 +115,32 @@ namespace Program.Tests
             Assert.Contains($"READY port={port} world=village mode=brawl", output);
             Assert.Contains("A fresh match starts.", output);
             Assert.Contains("Held.", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void TheBattleProfileLaysTheMenuOutAndItsAutostartPlaysTheBattle()
+        {
+            BootToMenu();
+            ProfileBoot.Load("battle", out string problem);
+            Assert.Null(problem);
+            System.Collections.Generic.List<MenuEntry> menu = ProfileBoot.Entries(() => { }, () => { });
+            Assert.Equal(new[] { "Battle", MenuPlan.SettingsLabel, MenuPlan.QuitLabel }, menu.ConvertAll(e => e.Label));
+            Assert.Equal(BattleMode.Id, menu[0].Mode.Info.Id);
+
+            (int code, string output) = StartGame(20, null, null, "[ModeFlow] Offline battle: Playing", "-profile", "battle");
+            Assert.Contains("[ModeFlow] command line: Offline battle [profile: Mode battle]", output);
+            Assert.Contains("[ModeFlow] Offline battle: Playing", output);
+        }
+
+        [Fact]
+        public void ADedicatedProfileRunsTheServerItNames()
+        {
+            int port = 2000 + 20000 + System.Environment.ProcessId % 20000 + 2;
+            (int code, string output) = StartGame(20, null, null, null, "-profile", "brawlserver", "-port", port.ToString(), "-quitafter", "3");
+
+            Assert.Contains("[ModeFlow] command line: Dedicated brawl [profile: Dedicated brawl]", output);
+            Assert.Contains($"READY port={port} world=village mode=brawl", output);
             Assert.Equal(0, code);
         }
 
