@@ -71,7 +71,7 @@ namespace Program.Tests
             Assert.False(ModeFlow.Running);
         }
 
-        [Fact(Skip = "waits on body/Player (a camera to watch through) and body/NPC in Net/Prefabs (issue 10), and in this test process the world settle never ends (Grass.Busy stays true)")]
+        [Fact(Skip = "waits on Net/Prefabs with body/Player (a camera to watch through) and body/NPC (issue 10), on NpcBrain.SafeTurns, which nothing fills (Player/NpcBrain.cs:535), and on the world settle ending once the menu camera has gone (Environment/Grass.cs:611)")]
         public void TheBattleChosenOnTheMenuIsFoughtUntilOneSideHoldsTheField()
         {
             BootToMenu();
