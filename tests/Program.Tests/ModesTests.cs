@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The modes as the start and the title menu reach them: the menu, the battle, the arena, a hosted brawl.</summary>
+    /// <summary>The modes as the start and the title menu reach them: the menu, the battle, a hosted brawl, a chest server's console, the build profiles.</summary>
     [Collection("Engine")]
     public class ModesTests : IDisposable
     {
@@ -77,7 +77,7 @@ namespace Program.Tests
             BootToMenu();
             MenuEntry battle = GameModes.MenuEntriesOf(new[] { GameModes.Find(BattleMode.Id) }).Find(e => e.Id == BattleMode.PlayId);
             battle.Chosen();
-            Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing, 10), "the battle never began: " + ModeFlow.Stage + " " + ModeFlow.Kind + " " + GameModes.Current.Info.Id + " " + Time.unscaledTime + " " + Time.frameCount + " " + ModeFlow.LastError + "\n" + Log);
+            Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing, 10), "the battle never began: " + ModeFlow.Stage + " " + ModeFlow.LastError + "\n" + Log);
             BattleField field = BattleField.Instance;
             Assert.NotNull(field);
 
