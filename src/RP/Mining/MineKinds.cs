@@ -2,8 +2,9 @@ namespace RP.Mining
 {
     /// <summary>
     /// What a cell of the mine is; it lives in the low four bits of the cell byte (see
-    /// <see cref="Cell"/>), so there are at most sixteen, and Air, the open cell, is 0. Every ore
-    /// is declared between CopperOre and Iron.
+    /// <see cref="Cell"/>), so there are at most sixteen, and Air, the open cell, is 0. The values
+    /// index MineConfig's Hardness and RoofS tables, in the order of its JSON kind names; every ore
+    /// is declared between IronOre and ClayPocket.
     /// </summary>
     public enum CellKind : byte
     {
@@ -14,22 +15,20 @@ namespace RP.Mining
         HardRock = 4,
         DeepRock = 5,
         Rubble = 6,
-        Bedrock = 7,
-        Surface = 8,
-        CopperOre = 9,
-        Galena = 10,
-        GoldQuartz = 11,
-        Pyrite = 12,
-        AmethystGeode = 13,
-        ClayPocket = 14,
-        IronOre = 15,
+        IronOre = 7,
+        CopperOre = 8,
+        Galena = 9,
+        GoldQuartz = 10,
+        Pyrite = 11,
+        AmethystGeode = 12,
+        ClayPocket = 13,
+        Surface = 14,
+        Bedrock = 15,
 
         /// <summary>The open air above the ground: an open cell like any dug one.</summary>
         Sky = Air,
         /// <summary>The geode, by its stone.</summary>
         Amethyst = AmethystGeode,
-        /// <summary>The last ore.</summary>
-        Iron = IronOre,
     }
 
     /// <summary>What a miner digs with.</summary>

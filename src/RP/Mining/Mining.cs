@@ -31,10 +31,10 @@ namespace RP.Mining
         public static bool Open(byte c) { return (c & KindMask) == 0; }
         public static bool Blocks(byte c) { return (c & KindMask) != 0; }
         /// <summary>
-        /// This depends on CellKind declaring every ore between CopperOre and Iron. Reordering the
+        /// This depends on CellKind declaring every ore between IronOre and ClayPocket. Reordering the
         /// enum changes what counts as ore.
         /// </summary>
-        public static bool IsOre(CellKind k) { return k >= CellKind.CopperOre && k <= CellKind.Iron; }
+        public static bool IsOre(CellKind k) { return k >= CellKind.IronOre && k <= CellKind.ClayPocket; }
 
         public static bool Diggable(CellKind k)
         {

@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Net.Persist;
+using Newtonsoft.Json.Linq;
+using Player;
+using RP;
+using RP.Crafting;
+using RP.Data;
+using RP.Glue;
+using RP.Mining;
+using Saving;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The RP jobs: the data, crafting at a station, mining.</summary>
+    [Collection("Engine")]
+    public class RpTests
+    {
+        private static void Boot()
+        {
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+        }
+
+        [Fact]
+        public void TheRpDataLoadsAndARecipeIsCraftedAtItsStationFromTheBag()
+        {
+            Boot();
+            RpItemRegistry.Reread();
+            RpDataSet data = RpItemRegistry.Boot();
+            foreach (string file in new[] { "items.json", "recipes.json", "stations.json" })
+                Assert.DoesNotContain(data.LoadErrors, e => e.StartsWith(file));
+
+            var world = new RpWorldState(data);
+            const ulong bench = 7, crafter = 1;
+            world.Crafting.AddStation(bench, "workbench");
+            CharacterInventory inv = new GameObject("crafter").AddComponent<CharacterInventory>();
+            inv.AddItem(RpItemRegistry.Item("Log"), 2);
+            var bag = new RpBagStore(inv);
+
+            CraftOutcome began = world.Crafting.Begin(crafter, bench, "split_firewood", bag, 0);
+            Assert.True(began.Ok, began.Reason);
+            CraftOutcome done = world.Crafting.Finish(crafter, began.Token, FinishReport.Timed(), bag, began.Seconds);
+
+            Assert.True(done.Ok, done.Reason);
+            Assert.Equal(1, bag.Count("Log"));
+            Assert.Equal(4, bag.Count("Firewood"));
+        }
+
+        [Fact]
+        public void AMinerDigsAShiftLeavesWithTheCatchLessTheTollAndTheMineIsSavedAndRestored()
+        {
+            Boot();
+            DefaultSections.Register();
+            IStoreSection section = Stores.World.First(s => s.Key == MinesSection.SectionKey);
+            var entrance = new GameObject("Old shaft").AddComponent<MineEntrance>();
+            MineSim sim = entrance.Mine();
+            Assert.Same(sim, entrance.Mine());
+            Assert.True(sim.Join(1, new MinerKit { Tool = MineTool.Pickaxe, Lamp = MineLamp.MinersLamp, Tallow = 3, Props = 20, Basket = true }));
+
+            var pilot = new MineAutopilot(1) { Cells = 40 };
+            var commands = new List<MineCommand>();
+            for (int tick = 0; tick < 200000 && pilot.Now != MineAutopilot.Phase.Done; tick++)
+            {
+                commands.Clear();
+                pilot.Step(sim, commands);
+                foreach (MineCommand c in commands) sim.Apply(in c);
+                sim.Tick();
+            }
+            MineExit exit = sim.TakeExit(1);
+
+            Assert.NotNull(exit);
+            Assert.True(pilot.Dug > 0);
+            Assert.NotEmpty(exit.Load);
+            var haul = new List<KeyValuePair<string, int>>(exit.Load);
+            List<KeyValuePair<string, int>> toll = Urbura.Take(haul, MineEntrance.UrburaTally, RpData.Mine);
+            Assert.NotEmpty(toll);
+            foreach (KeyValuePair<string, int> taken in toll)
+                Assert.Equal(exit.Count(taken.Key) - taken.Value, haul.Find(kv => kv.Key == taken.Key).Value);
+
+            JToken saved = section.Capture();
+            byte[] before = sim.Snapshot();
+            var tally = new Dictionary<string, int>(MineEntrance.UrburaTally);
+            MineEntrance.ForgetAll();
+            section.Restore(saved, 0);
+
+            MineSim back = entrance.Mine();
+            Assert.NotSame(sim, back);
+            Assert.Equal(before, back.Snapshot());
+            Assert.Equal(tally, new Dictionary<string, int>(MineEntrance.UrburaTally));
+        }
+
+        [Fact]
+        public void EveryOreTheMineLaysIsOreAndTakesDiggingWhileRockAndTheOpenKindsAreNot()
+        {
+            var config = new MineConfig();
+            foreach (KeyValuePair<CellKind, int> budget in config.BudgetMilli)
+            {
+                Assert.True(Cell.IsOre(budget.Key), budget.Key + " is laid as ore");
+                Assert.True(config.Hardness[(byte)budget.Key] > 0, budget.Key + " takes digging");
+            }
+            Assert.True(Cell.IsOre(CellKind.ClayPocket));
+            foreach (CellKind rock in new[] { CellKind.Air, CellKind.Soil, CellKind.Rock, CellKind.DeepRock, CellKind.Rubble, CellKind.Surface, CellKind.Bedrock })
+                Assert.False(Cell.IsOre(rock), rock + " is no ore");
+            Assert.Equal(99, config.RoofS[(byte)CellKind.Air]);
+        }
+    }
+}
