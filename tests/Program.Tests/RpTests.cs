@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using Games;
 using Net.Persist;
 using Newtonsoft.Json.Linq;
 using Player;
@@ -11,11 +13,12 @@ using RP.Glue;
 using RP.Mining;
 using Saving;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The RP jobs: the data, crafting at a station, mining.</summary>
+    /// <summary>The RP jobs: the data, crafting at a station, mining, local saves.</summary>
     [Collection("Engine")]
     public class RpTests
     {
@@ -106,6 +109,53 @@ namespace Program.Tests
             foreach (CellKind rock in new[] { CellKind.Air, CellKind.Soil, CellKind.Rock, CellKind.DeepRock, CellKind.Rubble, CellKind.Surface, CellKind.Bedrock })
                 Assert.False(Cell.IsOre(rock), rock + " is no ore");
             Assert.Equal(99, config.RoofS[(byte)CellKind.Air]);
+        }
+
+        [Fact]
+        public void ACampaignIsWrittenWithInkListedLoadedBackAndDeleted()
+        {
+            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            string folder = Directory.CreateTempSubdirectory("game-").FullName;
+            System.Environment.SetEnvironmentVariable("GAME_DATA", folder);
+            try
+            {
+                Boot();
+                Assert.True(Modes.CampaignFlow.NewGame(null, null));
+                for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "MainGame"; i++) EngineHost.Frame();
+                RpItemRegistry.Reread();
+                RpItemRegistry.Boot();
+                var body = new GameObject("Player");
+                body.AddComponent<PlayerMovement>();
+                CharacterInventory bag = body.AddComponent<CharacterInventory>();
+                bag.AddItem(RpItemRegistry.Item("Ink"), 2);
+                EngineHost.Frame();
+                Money.Loose = 37;
+
+                SaveInfo written = Saves.Write(null, out string error);
+
+                Assert.True(written != null, error);
+                Assert.Equal(1, Saves.Ink);
+                SaveInfo listed = Assert.Single(Saves.List());
+                Assert.Equal(written.Slot, listed.Slot);
+                Assert.Equal(Saves.ManualKind, listed.Kind);
+
+                Money.Loose = 5;
+                bool loaded = false;
+                Assert.True(Saves.Load(listed));
+                Saves.Loaded += () => loaded = true;
+                for (int i = 0; i < 300 && !loaded; i++) EngineHost.Frame();
+                Assert.True(loaded);
+                Assert.Equal(37, Money.Loose);
+                Assert.Equal("MainGame", SceneManager.GetActiveScene().name);
+
+                Saves.Delete(listed);
+                Assert.Empty(Saves.List());
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+                Directory.Delete(folder, true);
+            }
         }
     }
 }
