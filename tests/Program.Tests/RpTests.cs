@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The RP jobs: the data, crafting at a station, mining, local saves.</summary>
+    /// <summary>The RP jobs: the data, crafting at a station, mining, local saves, campfires.</summary>
     [Collection("Engine")]
     public class RpTests
     {
@@ -156,6 +156,48 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("GAME_DATA", data);
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void FirewoodIsLaidLitAndPorkRoastedOverIt()
+        {
+            Boot();
+            Assert.True(Modes.CampaignFlow.NewGame(null, null));
+            for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "MainGame"; i++) EngineHost.Frame();
+            RpItemRegistry.Reread();
+            RpItemRegistry.Boot();
+            var body = new GameObject("Player");
+            PlayerMovement cook = body.AddComponent<PlayerMovement>();
+            CharacterInventory bag = body.AddComponent<CharacterInventory>();
+            foreach (string id in new[] { "Firewood", "FlintAndSteel", "TinderFungus", "WillowWithies", "Pork" })
+                bag.AddItem(RpItemRegistry.Item(id), 1);
+            var camp = new RP.Camp.CampBag(bag);
+
+            Assert.True(RP.Camp.Food.Uses(cook, bag, new StackKey(RpItemRegistry.Item("Firewood"), default)));
+            RP.Camp.CampfireState fire = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
+            Assert.Equal(0, camp.Count("Firewood"));
+
+            Chore(cook, fire, Work.ChoreKind.Light, null);
+            Assert.True(fire.Lit);
+            Assert.Equal(0, camp.Count("TinderFungus"));
+            Chore(cook, fire, Work.ChoreKind.Roast, "Pork");
+            Assert.Equal("Pork", fire.Spit.Item);
+            EngineHost.FixedFrameTime = 1f;
+            for (int i = 0; i < 200 && RP.Camp.Cookery.Stage(fire.Spit.Done) != RP.Camp.Doneness.Done; i++) EngineHost.Frame();
+            Chore(cook, fire, Work.ChoreKind.TakeOff, "Pork");
+
+            var pork = new List<RP.Items.ItemStack>();
+            camp.Stacks("Pork", pork);
+            Assert.True(Assert.Single(pork).Tag.IsFood);
+            Assert.NotEqual(0, pork[0].Tag.Fare);
+        }
+
+        /// <summary>A chore at the fire as the camp's jobs run it: begun, the time it takes, finished.</summary>
+        private static void Chore(PlayerMovement worker, RP.Camp.CampfireState fire, Work.ChoreKind kind, string item)
+        {
+            Assert.Null(RP.Camp.CampJobs.Begin(worker, fire.Id, kind, item, out uint ticket, out float seconds));
+            System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(seconds * 0.85f));
+            Assert.Null(RP.Camp.CampJobs.Finish(worker, ticket, out _));
         }
     }
 }
