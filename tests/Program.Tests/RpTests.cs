@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The RP jobs: the data, crafting at a station, mining, local saves, campfires.</summary>
+    /// <summary>The RP jobs: the data, crafting at a station, mining, local saves, campfires, a locked chest.</summary>
     [Collection("Engine")]
     public class RpTests
     {
@@ -198,6 +198,41 @@ namespace Program.Tests
             Assert.Null(RP.Camp.CampJobs.Begin(worker, fire.Id, kind, item, out uint ticket, out float seconds));
             System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(seconds * 0.85f));
             Assert.Null(RP.Camp.CampJobs.Finish(worker, ticket, out _));
+        }
+
+        [Fact]
+        public void ALockedChestRefusesUntilItsKeyUnlocksItThenItsGoodsComeOut()
+        {
+            Boot();
+            Assert.True(Modes.CampaignFlow.NewGame(null, null));
+            for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "MainGame"; i++) EngineHost.Frame();
+            RpItemRegistry.Reread();
+            RpItemRegistry.Boot();
+            var box = new GameObject("Cellar chest");
+            box.SetActive(false);
+            var chest = box.AddComponent<Interaction.Chest>();
+            chest.kind = Storage.ContainerKind.IronBound;
+            chest.hasLock = true;
+            chest.keyId = "cellar";
+            box.SetActive(true);
+            chest.Model.Put("Firewood", default, 3);
+            var body = new GameObject("Player");
+            PlayerMovement carrier = body.AddComponent<PlayerMovement>();
+            CharacterInventory bag = body.AddComponent<CharacterInventory>();
+            var wood = new RpBagStore(bag);
+
+            Assert.True(Interaction.StorageWindow.Open(chest, carrier));
+            Storage.StorageScreen screen = Interaction.StorageWindow.Board.Screen;
+            Assert.True(screen.Locked);
+            Assert.Equal(0, screen.All(Storage.StoreSide.Box));
+            Assert.False(screen.TryUnlock());
+
+            bag.AddItem(Interaction.KeyItems.For("cellar"), 1);
+            Assert.True(screen.CanUnlock);
+            Assert.True(screen.TryUnlock());
+            Assert.False(screen.Locked);
+            Assert.Equal(3, screen.All(Storage.StoreSide.Box));
+            Assert.Equal(3, wood.Count("Firewood"));
         }
     }
 }
