@@ -135,9 +135,10 @@ namespace Saving
 
         public static void Section(string name, Func<JToken> save, Action<JToken> load, SavePhase phase = SavePhase.Early)
         {
-            // Registering a name again replaces the earlier entry and moves it to the end, which
-            // is the order sections are saved and loaded in.
-            Sections.RemoveAll(s => s.Name == name);
+            // Registering a name again in the same phase replaces the earlier entry and moves it to
+            // the end, which is the order sections are saved and loaded in; one name may have an
+            // entry in each phase.
+            Sections.RemoveAll(s => s.Name == name && s.Phase == phase);
             Sections.Add(new Part { Name = name, Save = save, Load = load, Phase = phase });
         }
 

@@ -128,8 +128,11 @@ namespace Program.Tests
                 body.AddComponent<PlayerMovement>();
                 CharacterInventory bag = body.AddComponent<CharacterInventory>();
                 bag.AddItem(RpItemRegistry.Item("Ink"), 2);
+                bag.AddItem(RpItemRegistry.Item("Firewood"), 1);
                 EngineHost.Frame();
                 Money.Loose = 37;
+                Assert.True(RP.Camp.Food.Uses(body.GetComponent<PlayerMovement>(), bag, new StackKey(RpItemRegistry.Item("Firewood"), default)));
+                RP.Camp.CampfireState laid = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
 
                 SaveInfo written = Saves.Write(null, out string error);
 
@@ -140,12 +143,15 @@ namespace Program.Tests
                 Assert.Equal(Saves.ManualKind, listed.Kind);
 
                 Money.Loose = 5;
+                RP.Camp.Campfires.Forget(laid.Id);
                 bool loaded = false;
                 Assert.True(Saves.Load(listed));
                 Saves.Loaded += () => loaded = true;
                 for (int i = 0; i < 300 && !loaded; i++) EngineHost.Frame();
                 Assert.True(loaded);
                 Assert.Equal(37, Money.Loose);
+                RP.Camp.CampfireState back = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
+                Assert.Equal((laid.Id, laid.X, laid.Y), (back.Id, back.X, back.Y));
                 Assert.Equal("MainGame", SceneManager.GetActiveScene().name);
 
                 Saves.Delete(listed);
