@@ -112,7 +112,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ACampaignIsWrittenWithInkListedLoadedBackAndDeleted()
+        public void ACampaignIsWrittenWithInkListedLoadedBackRefusedFromANewerVersionAndDeleted()
         {
             string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
             string folder = Directory.CreateTempSubdirectory("game-").FullName;
@@ -153,6 +153,12 @@ namespace Program.Tests
                 RP.Camp.CampfireState back = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
                 Assert.Equal((laid.Id, laid.X, laid.Y), (back.Id, back.X, back.Y));
                 Assert.Equal("MainGame", SceneManager.GetActiveScene().name);
+
+                for (int i = 0; i < 300 && Saves.Busy; i++) EngineHost.Frame();
+                Assert.False(Saves.Busy);
+                string world = Path.Combine(listed.Folder, Saves.WorldFile);
+                File.WriteAllText(world, File.ReadAllText(world).Replace("\"version\":1", "\"version\":2"));
+                Assert.False(Saves.Load(listed));
 
                 Saves.Delete(listed);
                 Assert.Empty(Saves.List());
