@@ -154,7 +154,8 @@ namespace Program.Tests
                 Assert.Equal((laid.Id, laid.X, laid.Y), (back.Id, back.X, back.Y));
                 Assert.Equal("MainGame", SceneManager.GetActiveScene().name);
 
-                for (int i = 0; i < 300 && Saves.Busy; i++) EngineHost.Frame();
+                var settling = System.Diagnostics.Stopwatch.StartNew();
+                while (Saves.Busy && settling.Elapsed.TotalSeconds < 20) EngineHost.Frame();
                 Assert.False(Saves.Busy);
                 string world = Path.Combine(listed.Folder, Saves.WorldFile);
                 File.WriteAllText(world, File.ReadAllText(world).Replace("\"version\":1", "\"version\":2"));
