@@ -209,7 +209,7 @@ namespace Program.Tests
         private static void Chore(PlayerMovement worker, RP.Camp.CampfireState fire, Work.ChoreKind kind, string item)
         {
             Assert.Null(RP.Camp.CampJobs.Begin(worker, fire.Id, kind, item, out uint ticket, out float seconds));
-            System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(seconds * 0.85f));
+            System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(seconds * 0.85f - 0.2f));
             Assert.Null(RP.Camp.CampJobs.Finish(worker, ticket, out _));
         }
 
