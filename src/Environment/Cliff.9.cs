@@ -142,13 +142,17 @@ namespace Environment
             int count = _keys.Count;
             var deep = new float[count];
             var cells = new int[count];
+            float deepest = 0f;
             for (int i = 0; i < _label.Length; i++)
             {
                 int label = _label[i];
                 if (label == 0) continue;
                 deep[label] += _deep[i];
                 cells[label]++;
+                deepest = Mathf.Max(deepest, _deep[i]);
             }
+            // Each step is narrower where the rock is too thin for them all, so its top is still reached.
+            float tread = Mathf.Max(0.1f, Mathf.Min(ledge, deepest * Pixel / shelves));
             _tall.Clear();
             _flat.Clear();
             _tall.Add(0);
@@ -157,7 +161,7 @@ namespace Environment
             {
                 Vector2Int key = _keys[label];
                 float inward = cells[label] > 0 ? deep[label] / cells[label] * Pixel : 0f;
-                int step = Mathf.Clamp(1 + Mathf.FloorToInt(inward / Mathf.Max(0.1f, ledge)), 1, shelves);
+                int step = Mathf.Clamp(1 + Mathf.FloorToInt(inward / tread), 1, shelves);
                 float high = height * step / shelves;
                 high *= 1f + (Noise(key.x * 0.35f, 0.5f, seed + 5) - 0.5f) * 2f * vary;
                 high *= 1f + (Roll(key.x, key.y, seed + 3) - 0.5f) * 0.5f * rough;

@@ -1,0 +1,144 @@
+using System.Reflection;
+using Environment;
+using Net.Admin;
+using Net.Sync;
+using Net.Wire;
+using UnityEngine;
+using World;
+using WorldLight;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The world: its clock and weather as the server's console turns them, and its buildings.</summary>
+    [Collection("Engine")]
+    public class WorldTests
+    {
+        private static void Boot()
+        {
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+        }
+
+        private static string Console(AdminConsole console, string line)
+        {
+            return console.Run(line, "stdin", AdminConsole.ConsoleIssuer, PlayerRoles.Admin, true);
+        }
+
+        [Fact]
+        public void TheConsoleJumpsTheClockAndTurnsLocksAndReleasesTheWeatherWhileTheClockRunsAndFastForwards()
+        {
+            Boot();
+            // The world's scene holds one clock and one weather system; the stand-in's scenes come empty.
+            var world = new GameObject("World");
+            WorldClock clock = world.AddComponent<WorldClock>();
+            WeatherSystem weather = world.AddComponent<WeatherSystem>();
+            SyncCommands.Register(ClockNet.Hand, WeatherNet.Hand);
+            var console = new AdminConsole(null, null);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            double ran = clock.TotalMinutes;
+            Assert.True(ran > 8 * 60, "the clock runs from its start hour");
+            Assert.Contains("Time wound on 1 h 30 min", Console(console, "time +90"));
+            Assert.InRange(clock.TotalMinutes - ran, 90, 91);
+            Assert.Contains("on to 18:30", Console(console, "time 18:30"));
+            Assert.Equal("18:30", clock.Clock);
+
+            Assert.NotNull(clock.FastForward(6, 0, 1f));
+            Assert.True(clock.IsFastForwarding);
+            for (int i = 0; i < 12; i++) EngineHost.Frame();
+            Assert.False(clock.IsFastForwarding);
+            Assert.Equal(6, clock.Hour);
+
+            Assert.Contains("The weather turns Storm and stays", Console(console, "weather sto lock"));
+            Console(console, "time +12h");
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.Equal("Storm", weather.Current.name);
+            Assert.True(weather.IsLocked);
+            Assert.Contains("changes by chance again", Console(console, "weather release"));
+            Assert.False(weather.IsLocked);
+        }
+    
+
+        [Fact]
+        public void ABuildingOnItsVolumeBuildsItselfWithRoomsAFloorAndADoor()
+        {
+            Boot();
+            var house = new GameObject("House");
+            house.SetActive(false);
+            HeightVolume volume = house.AddComponent<HeightVolume>();
+            volume.size = new Vector2(6f, 4f);
+            volume.points = new System.Collections.Generic.List<Vector2> { new Vector2(-3f, -2f), new Vector2(3f, -2f), new Vector2(3f, 2f), new Vector2(-3f, 2f) };
+            volume.height = 2.5f;
+            volume.openings.Add(new HeightVolume.Opening { name = "Door", center = new Vector2(0f, -2f), size = new Vector2(1f, 0.5f), bottom = 0f, top = 1.8f, filling = HeightVolume.Opening.Filling.Door });
+            Building building = house.AddComponent<Building>();
+            building.kit = new Texture2D(512, 512);
+            building.interior = true;
+            house.SetActive(true);
+            for (int i = 0; i < 30; i++) EngineHost.Frame();
+
+            Assert.Contains(building, Building.All);
+            Assert.True(building.RoomCount > 0, "rooms");
+            Assert.NotEmpty(house.GetComponentsInChildren<SwingingGate>(true));
+        }
+    
+
+        [Fact]
+        public void ACampGeneratorLaysItsPlanAndHooksItsSleepingSpots()
+        {
+            Boot();
+            var camp = new GameObject("Camp");
+            CampGenerator generator = camp.AddComponent<CampGenerator>();
+            for (int i = 0; i < 2; i++) EngineHost.Frame();
+
+            generator.Generate();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+            Assert.False(generator.Plan.Empty);
+            Assert.NotEmpty(generator.Plan.items);
+            Assert.True(generator.Plan.spots.Count >= generator.camp.people, "a place to sleep for each of them");
+            Assert.NotNull(camp.transform.Find(PlaceGenerator.HooksName));
+            Assert.NotEmpty(camp.GetComponentsInChildren<Player.Spot>(true));
+        }
+    
+
+        [Fact]
+        public void TheReliefGivesTheGroundItsHeightsAndACliffStandsUpAlongItsLineToItsHeight()
+        {
+            Boot();
+            // A relief of three by two cells of 10 units from (-10, -10), a step of 0.01 a height.
+            var bytes = new System.Collections.Generic.List<byte>(System.Text.Encoding.ASCII.GetBytes("RLF1"));
+            foreach (float f in new[] { -10f, -10f, 10f }) bytes.AddRange(System.BitConverter.GetBytes(f));
+            bytes.AddRange(System.BitConverter.GetBytes(3));
+            bytes.AddRange(System.BitConverter.GetBytes(2));
+            bytes.AddRange(System.BitConverter.GetBytes(0.01f));
+            foreach (ushort h in new ushort[] { 0, 500, 1000, 0, 500, 1000 }) bytes.AddRange(System.BitConverter.GetBytes(h));
+            var valley = new GameObject("Valley");
+            valley.SetActive(false);
+            valley.AddComponent<ValleyRelief>().relief = new TextAsset(bytes.ToArray());
+            valley.SetActive(true);
+
+            var rock = new GameObject("Rock");
+            rock.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(20f, 0f, 0f), new Unity.Mathematics.float3(30f, 0f, 0f) };
+            rock.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            Cliff cliff = rock.AddComponent<Cliff>();
+            cliff.kit = new Texture2D(512, 512);
+            cliff.vary = 0f;
+            cliff.rough = 0f;
+            bool laid = false;
+            Cliff.Laid += c => laid |= c == cliff;
+            rock.SetActive(true);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!laid && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+
+            Assert.Equal(2.5f, Relief.HeightAt(Vector2.zero), 3);
+            Assert.Equal(5f, Relief.HeightAt(new Vector2(5f, 0f)), 3);
+            Assert.True(laid, "the cliff was laid");
+            // Its columns stand as volumes; blank art leaves nothing of it to draw.
+            Assert.NotEmpty(rock.GetComponentsInChildren<HeightVolume>(true));
+            Assert.InRange(Cliff.HeightAt(new Vector2(25f, 0f)), 0.8f * cliff.height, cliff.height);
+            Assert.Equal(0f, Cliff.HeightAt(new Vector2(25f, 3f)));
+        }
+    }
+}
