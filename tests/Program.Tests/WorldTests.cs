@@ -74,12 +74,24 @@ namespace Program.Tests
             Building building = house.AddComponent<Building>();
             building.kit = new Texture2D(512, 512);
             building.interior = true;
+            PlayerOpacity roof = house.AddComponent<PlayerOpacity>();
             house.SetActive(true);
             for (int i = 0; i < 30; i++) EngineHost.Frame();
 
             Assert.Contains(building, Building.All);
             Assert.True(building.RoomCount > 0, "rooms");
+            Assert.NotNull(house.transform.Find("Building Floor"));
             Assert.NotEmpty(house.GetComponentsInChildren<SwingingGate>(true));
+
+            Player.PlayerMovement body = new GameObject("Body").AddComponent<Player.PlayerMovement>();
+            body.transform.position = building.RoomMiddle(0);
+            Player.PlayerMovement.SetLocal(body);
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.True(roof.IsRevealed, "the roof fades with a body inside");
+            body.transform.position = building.RoomMiddle(0) + new Vector2(5f, 0f);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (roof.IsRevealed && watch.Elapsed.TotalSeconds < 5) EngineHost.Frame();
+            Assert.False(roof.IsRevealed, "and comes back when it walks out");
         }
     
 
