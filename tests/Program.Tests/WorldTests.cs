@@ -1,4 +1,5 @@
 using System.Reflection;
+using Camera;
 using Environment;
 using Net.Admin;
 using Net.Sync;
@@ -151,6 +152,37 @@ namespace Program.Tests
             Assert.NotEmpty(rock.GetComponentsInChildren<HeightVolume>(true));
             Assert.InRange(Cliff.HeightAt(new Vector2(25f, 0f)), 0.8f * cliff.height, cliff.height);
             Assert.Equal(0f, Cliff.HeightAt(new Vector2(25f, 3f)));
+        }
+    
+
+        [Fact]
+        public void TheCameraFollowsItsTargetZoomsAndShakesBackToWhereItWas()
+        {
+            Boot();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.SetActive(false);
+            UnityEngine.Camera view = eye.AddComponent<UnityEngine.Camera>();
+            view.orthographic = true;
+            view.orthographicSize = 5f;
+            CameraMovement follow = eye.AddComponent<CameraMovement>();
+            follow.mouseInfluence = 0f;
+            follow.target = new GameObject("Target").transform;
+            follow.target.position = new Vector3(10f, 4f, 0f);
+            eye.SetActive(true);
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+
+            Assert.InRange(Vector2.Distance(eye.transform.position, new Vector2(10f, 4f)), 0f, 0.05f);
+            Assert.Equal(5f * 1.12f, view.orthographicSize, 2);
+            follow.SetZoom(2f);
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            Assert.Equal(5f * 1.12f / 2f, view.orthographicSize, 2);
+
+            CameraShaker.Shake(CameraShaker.Kind.Blast);
+            EngineHost.Frame();
+            float shaken = Vector2.Distance(eye.transform.position, new Vector2(10f, 4f));
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.InRange(shaken, 0.0001f, 0.06f);
+            Assert.InRange(Vector2.Distance(eye.transform.position, new Vector2(10f, 4f)), 0f, 0.01f);
         }
     }
 }
