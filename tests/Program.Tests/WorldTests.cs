@@ -184,5 +184,28 @@ namespace Program.Tests
             Assert.InRange(shaken, 0.0001f, 0.06f);
             Assert.InRange(Vector2.Distance(eye.transform.position, new Vector2(10f, 4f)), 0f, 0.01f);
         }
+    
+
+        [Fact]
+        public void AFireSpreadsOverTheGroundAndBurnsOut()
+        {
+            Boot();
+            Fire.Start(new Vector2(40f, 40f), 0f, null, 0.5f, 6f);
+            var loose = new System.Collections.Generic.List<Vector2>();
+            float widest = 0f;
+            int frames = 0;
+            do
+            {
+                EngineHost.Frame();
+                Fire.Loose(loose);
+                foreach (Vector2 at in loose) widest = Mathf.Max(widest, Vector2.Distance(at, new Vector2(40f, 40f)));
+            }
+            while (++frames < 4000 && (loose.Count > 0 || frames < 10));
+
+            Assert.True(widest > 0.5f, "it spread " + widest);
+            Assert.Empty(loose);
+            Assert.False(Fire.BurningNear(new Vector2(40f, 40f), 3f));
+            Assert.True(Fire.IsBurnt(new Vector2(40f, 40f)));
+        }
     }
 }
