@@ -207,5 +207,33 @@ namespace Program.Tests
             Assert.False(Fire.BurningNear(new Vector2(40f, 40f), 3f));
             Assert.True(Fire.IsBurnt(new Vector2(40f, 40f)));
         }
+    
+
+        /// <summary>The kinds of the critters living now, by name.</summary>
+        private static System.Collections.Generic.List<string> Living()
+        {
+            var kinds = new System.Collections.Generic.List<string>();
+            object critters = typeof(Critters).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var live = (System.Collections.IList)typeof(Critters).GetField("_live", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(critters);
+            foreach (object critter in live) kinds.Add(critter.GetType().GetField("kind").GetValue(critter).ToString());
+            return kinds;
+        }
+
+        [Fact]
+        public void ButterfliesLiveInViewByDayAndLeaveAtNightForFireflies()
+        {
+            Boot();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.AddComponent<UnityEngine.Camera>().orthographic = true;
+            WorldClock clock = new GameObject("World").AddComponent<WorldClock>();
+            clock.minutesPerSecond = 0f;
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            Assert.Contains("Butterfly", Living());
+
+            clock.Jump(clock.MinutesUntil(23, 0));
+            for (int i = 0; i < 150; i++) EngineHost.Frame();
+            Assert.DoesNotContain("Butterfly", Living());
+            Assert.Contains("Firefly", Living());
+        }
     }
 }
