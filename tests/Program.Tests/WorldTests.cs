@@ -235,5 +235,42 @@ namespace Program.Tests
             Assert.DoesNotContain("Butterfly", Living());
             Assert.Contains("Firefly", Living());
         }
+    
+
+        [Fact]
+        public void AVillageIsMadeAroundTheCameraAndLetGoBehindIt()
+        {
+            Boot();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.AddComponent<UnityEngine.Camera>().orthographic = true;
+            VillageLayout layout = ScriptableObject.CreateInstance<VillageLayout>();
+            layout.box = Rect.MinMaxRect(-10f, -10f, 310f, 10f);
+            layout.pieces = new[]
+            {
+                new VillageLayout.Piece { name = "Well", position = new Vector3(2f, 1f, 0f) },
+                new VillageLayout.Piece { name = "Mill", position = new Vector3(300f, 0f, 0f) },
+            };
+            var village = new GameObject("Village");
+            village.SetActive(false);
+            village.AddComponent<UnityEngine.Splines.SplineContainer>();
+            village.AddComponent<VillageArea>().layout = layout;
+            village.SetActive(true);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            Assert.NotNull(Made(village, "Well"));
+            Assert.Null(Made(village, "Mill"));
+            eye.transform.position = new Vector3(300f, 0f, -10f);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.NotNull(Made(village, "Mill"));
+            Assert.Null(Made(village, "Well"));
+        }
+
+        /// <summary>An active object of that name somewhere under the root.</summary>
+        private static Transform Made(GameObject root, string name)
+        {
+            foreach (Transform t in root.GetComponentsInChildren<Transform>(false))
+                if (t.name == name) return t;
+            return null;
+        }
     }
 }
