@@ -532,7 +532,7 @@ namespace Player
         private static string[] _settingNames;
         private WeaponPickup _missile;
         private float _nextMissile;
-        private static readonly float[] SafeTurns;
+        private static readonly float[] SafeTurns = { 0f, 30f, -30f, 60f, -60f, 90f, -90f };
         private float _pinnedUntil;
         private const float PinnedFor = 1.5f;
         private Vector2 _feetFrom;

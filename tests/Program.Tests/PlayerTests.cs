@@ -1,0 +1,88 @@
+using System.Reflection;
+using Modes;
+using Net;
+using Player;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The bodies, as the game's spawner makes them from src/Resources, and what they do.</summary>
+    [Collection("Engine")]
+    public class PlayerTests
+    {
+        private static void Boot()
+        {
+            EngineHost.FixedFrameTime = 0.02f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            // The game's scene, as the mode loads it: the main menu goes and hands the keys back.
+            SceneManager.LoadScene("MainGame");
+            EngineHost.Frame();
+        }
+
+        /// <summary>Makes the local player's body the way the mode does when this machine's player joins.</summary>
+        private static PlayerMovement SpawnLocal(Vector2 at)
+        {
+            var slot = new PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            return ModeHooks.Bodies.Spawn(slot, SpawnPlan.At(at), BodyMode.Local);
+        }
+
+        [Fact]
+        public void TheSpawnerMakesThePlayersBodyFromItsPrefabWithItsParts()
+        {
+            Boot();
+
+            PlayerMovement body = SpawnLocal(new Vector2(3f, 4f));
+            EngineHost.Frame();
+
+            Assert.NotNull(body);
+            Assert.Same(body, PlayerMovement.Local);
+            Assert.Equal(new Vector2(3f, 4f), (Vector2)body.transform.position);
+            Assert.NotNull(body.rb);
+            Assert.NotNull(body.Health);
+            Assert.NotNull(body.GetComponentInChildren<CharacterInventory>());
+            Assert.True(body.IsAlive);
+        }
+    
+        [Fact]
+        public void TheBoundMoveKeyWalksTheBody()
+        {
+            Boot();
+            PlayerMovement body = SpawnLocal(Vector2.zero);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Vector2 from = body.transform.position;
+
+            Keyboard.current.Press(Key.D);
+            for (int i = 0; i < 25; i++) EngineHost.Frame();
+            Keyboard.current.Release(Key.D);
+
+            Vector2 to = body.transform.position;
+            Assert.True(to.x - from.x > 0.5f, $"moved from {from} to {to}");
+            Assert.True(Mathf.Abs(to.y - from.y) < 0.1f, $"moved from {from} to {to}");
+        }
+    
+        [Fact]
+        public void ASwordBlowLandsOnAnotherBodyAndHurtsIt()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            Character target = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            float before = target.Health.Health;
+            Character attacker = null;
+            Damagable.AnyDamaged += (hit, by, _) => { if (hit == target.Health) attacker = by; };
+            UnityEngine.Camera view = UnityEngine.Camera.main;
+            Mouse.current.MoveTo(view.WorldToScreenPoint(target.transform.position));
+
+            Mouse.current.Press(0);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Mouse.current.Release(0);
+            for (int i = 0; i < 30; i++) EngineHost.Frame();
+
+            Assert.True(target.Health.Health < before, $"health {before} -> {target.Health.Health}");
+            Assert.Same(player, attacker);
+        }
+    }
+}
