@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Core.Enums;
 
 namespace Program.Tests
 {
@@ -44,8 +45,16 @@ namespace Program.Tests
             Assert.NotNull(body.Health);
             Assert.NotNull(body.GetComponentInChildren<CharacterInventory>());
             Assert.True(body.IsAlive);
+            Assert.NotNull(body.GetComponentInChildren<Hurtbox>());
+            Assert.NotNull(UnityEngine.Camera.main);
+
+            Character npc = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(6f, 4f) });
+            Assert.IsType<NpcBrain>(npc);
+            Assert.NotNull(npc.Health);
+            Assert.NotNull(npc.GetComponentInChildren<CharacterInventory>());
+            Assert.NotNull(npc.GetComponentInChildren<Hurtbox>());
         }
-    
+
         [Fact]
         public void TheBoundMoveKeyWalksTheBody()
         {
@@ -62,7 +71,7 @@ namespace Program.Tests
             Assert.True(to.x - from.x > 0.5f, $"moved from {from} to {to}");
             Assert.True(Mathf.Abs(to.y - from.y) < 0.1f, $"moved from {from} to {to}");
         }
-    
+
         [Fact]
         public void ASwordBlowLandsOnAnotherBodyAndHurtsIt()
         {
@@ -72,7 +81,11 @@ namespace Program.Tests
             for (int i = 0; i < 10; i++) EngineHost.Frame();
             float before = target.Health.Health;
             Character attacker = null;
-            Damagable.AnyDamaged += (hit, by, _) => { if (hit == target.Health) attacker = by; };
+            void Heard(Damagable hit, Character by, float _)
+            {
+                if (hit == target.Health) attacker = by;
+            }
+            Damagable.AnyDamaged += Heard;
             UnityEngine.Camera view = UnityEngine.Camera.main;
             Mouse.current.MoveTo(view.WorldToScreenPoint(target.transform.position));
 
@@ -80,9 +93,47 @@ namespace Program.Tests
             for (int i = 0; i < 5; i++) EngineHost.Frame();
             Mouse.current.Release(0);
             for (int i = 0; i < 30; i++) EngineHost.Frame();
+            Damagable.AnyDamaged -= Heard;
 
             Assert.True(target.Health.Health < before, $"health {before} -> {target.Health.Health}");
             Assert.Same(player, attacker);
+        }
+
+        [Fact]
+        public void TheUseKeyBindsACutWithABandageFromTheBag()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            ItemData bandage = bag.ItemAt(0);
+            player.Health.Damage(20f, Vector2.left, DamageType.Physical, 0f, null, player.GetComponentInChildren<Hurtbox>(), WoundKind.Cut);
+            Wounds.Wound cut = player.Wounds.NextToDress();
+            Assert.NotNull(cut);
+
+            Keyboard.current.Tap(Key.Q);
+            for (int i = 0; i < 200; i++) EngineHost.Frame();
+
+            Assert.True(cut.dressed);
+            Assert.Equal(1u, bag.AmountOf(bandage));
+        }
+
+        [Fact]
+        public void AnNpcBodyGoesAboutOnItsOwnBrain()
+        {
+            Boot();
+            Character npc = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+            var brain = Assert.IsType<NpcBrain>(npc);
+            bool patrolled = false;
+
+            for (int i = 0; i < 300; i++)
+            {
+                EngineHost.Frame();
+                patrolled |= brain.Current == NpcBrain.State.Patrol;
+            }
+
+            Assert.True(patrolled);
+            Assert.True(Vector2.Distance(brain.transform.position, new Vector2(3f, 0f)) > 0.5f, $"still at {brain.transform.position}");
         }
     }
 }
