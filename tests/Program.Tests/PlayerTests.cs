@@ -135,5 +135,23 @@ namespace Program.Tests
             Assert.True(patrolled);
             Assert.True(Vector2.Distance(brain.transform.position, new Vector2(3f, 0f)) > 0.5f, $"still at {brain.transform.position}");
         }
+    
+
+        [Fact]
+        public void AMindsTraitIsChangedAndPutBackByName()
+        {
+            Boot();
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = Vector2.zero });
+            EngineHost.Frame();
+            float rolled = brain.Setting("aggression");
+
+            Assert.Contains("aggression", NpcBrain.SettingNames);
+            Assert.True(brain.SetSetting("aggression", 0.95f));
+            Assert.Equal(0.95f, brain.Setting("aggression"));
+            brain.ResetSetting("aggression");
+
+            Assert.Equal(rolled, brain.Setting("aggression"));
+            Assert.False(brain.SetSetting("golf", 1f));
+        }
     }
 }
