@@ -72,6 +72,7 @@ namespace Program.Tests
             Assert.True(Mathf.Abs(to.y - from.y) < 0.1f, $"moved from {from} to {to}");
         }
 
+        /// <summary>The blade's sweep (a Physics2D linecast in WeaponDamage) finds the other body's hurtbox.</summary>
         [Fact]
         public void ASwordBlowLandsOnAnotherBodyAndHurtsIt()
         {
