@@ -1,0 +1,254 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using Modes.Brawl;
+using Net;
+using Net.Wire;
+using Newtonsoft.Json.Linq;
+using Reports;
+using UnityEngine;
+using Xunit;
+using Zenrilin;
+
+namespace Program.Tests
+{
+    /// <summary>Core and the rest: reports, firearms, animals and the game-master tool, through the game's own code.</summary>
+    [Collection("Engine")]
+    public class CoreTests
+    {
+        /// <summary>The address Resources/Testing/ReportKey names for the studio server.</summary>
+        private const int StudioPort = 5080;
+
+        /// <summary>A component whose frame throws, as a fault in the game's code does.</summary>
+        private class Faulty : MonoBehaviour
+        {
+            public static string Token = "";
+
+            private void Update()
+            {
+                throw new InvalidOperationException("a fault in the frame " + Token);
+            }
+        }
+
+        private static string RepoRoot()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (dir != null && !Directory.Exists(Path.Combine(dir, "stubs", "StudioServer")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            }
+            return dir;
+        }
+
+        private static bool PortTaken(int port)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                return client.ConnectAsync("127.0.0.1", port).Wait(200) && client.Connected;
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Starts the studio server's stand-in on the port the build's report key names, once the port is free.</summary>
+        private static Process StartStudio(string data)
+        {
+            var watch = Stopwatch.StartNew();
+            while (PortTaken(StudioPort) && watch.Elapsed.TotalSeconds < 30) System.Threading.Thread.Sleep(250);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string a in new[] { "run", "--project", Path.Combine(RepoRoot(), "stubs", "StudioServer"), "--", "--port", StudioPort.ToString(), "--data", data })
+                psi.ArgumentList.Add(a);
+            Process p = Process.Start(psi);
+            var ready = new System.Threading.ManualResetEventSlim();
+            p.OutputDataReceived += (_, e) => { if (e.Data != null && e.Data.StartsWith("Studio server on")) ready.Set(); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            Assert.True(ready.Wait(60000), "the studio server's stand-in did not start on " + StudioPort);
+            return p;
+        }
+
+        [Fact]
+        public void AFaultInTheFrameAndABugReportReachTheStudioServer()
+        {
+            string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            string game = Directory.CreateTempSubdirectory("game-").FullName;
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", game);
+            using Process studio = StartStudio(data);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.Equal("http://127.0.0.1:" + StudioPort, GameReports.Url);
+                Faulty.Token = Guid.NewGuid().ToString("N");
+                var faulty = new GameObject("faulty").AddComponent<Faulty>();
+                EngineHost.Frame();
+                UnityEngine.Object.Destroy(faulty.gameObject);
+                // As the report window files a player's bug.
+                GameReports.Queue(GameReports.Body("bug", "Combat", "the sword went through the wall " + Faulty.Token));
+
+                string folder = Path.Combine(data, "reports");
+                string[] ours = Array.Empty<string>();
+                var watch = Stopwatch.StartNew();
+                while (watch.Elapsed.TotalSeconds < 15 && ours.Length < 2)
+                {
+                    EngineHost.Frame();
+                    System.Threading.Thread.Sleep(5);
+                    if (Directory.Exists(folder))
+                        ours = Directory.GetFiles(folder, "*.json").Select(File.ReadAllText).Where(s => s.Contains(Faulty.Token)).ToArray();
+                }
+
+                Assert.Equal(2, ours.Length);
+                Assert.Contains(ours, s => s.Contains("\"kind\":\"exception\"") && s.Contains("a fault in the frame"));
+                Assert.Contains(ours, s => s.Contains("\"kind\":\"bug\"") && s.Contains("the sword went through the wall"));
+            }
+            finally
+            {
+                studio.Kill(true);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+            }
+        }
+
+        /// <summary>Hands a request to the world process's handler for its code, as a session does, and reads the reason it gives.</summary>
+        private static Deny Ask(byte code, PlayerSlot who, BitWriter args, out string why)
+        {
+            var reply = new BitWriter();
+            var reader = new BitReader(args.Buffer, 0, args.ByteLength);
+            Deny deny = Requests.HandlerFor(code)(who, ref reader, reply);
+            var back = new BitReader(reply.Buffer, 0, reply.ByteLength);
+            why = reply.ByteLength > 0 ? back.Str8(120) : null;
+            return deny;
+        }
+
+        [Fact]
+        public void TheGameMastersToolServesItsAccountOnlyOnceTheLoginGrantsIt()
+        {
+            string before = System.Environment.GetEnvironmentVariable("STEAM_USER_ID");
+            System.Environment.SetEnvironmentVariable("STEAM_USER_ID", ZenrilinGate.SteamText);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                EngineHost.Frame();
+                var seat = new PlayerSlot { Peer = 1, Account = ZenrilinGate.Account, Name = "gm", IsLocal = true };
+                var enter = new BitWriter();
+                var look = new BitWriter();
+                look.F32(12f);
+                look.F32(-4f);
+
+                Grants.Heard(new JArray("royalguard"));
+                Assert.Equal(Deny.NotAllowed, Ask(192, seat, enter, out string why));
+                Assert.Equal("Not yours to use.", why);
+                Assert.Equal(Deny.NotAllowed, Ask(194, seat, look, out why));
+                Assert.Equal("Zenrilin is not on.", why);
+
+                Grants.Heard(new JArray("zenrilin"));
+                Assert.Equal(Deny.None, Ask(192, seat, enter, out _));
+                Assert.Equal(Deny.None, Ask(194, seat, look, out _));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
+            }
+        }
+            [Fact]
+        public void ABoltGunFiresOnAttackAndReloadsOnTheSecondaryKey()
+        {
+            EngineHost.FixedFrameTime = 0.05f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            EngineHost.Frame();
+            var body = new GameObject("Player");
+            body.AddComponent<Rigidbody2D>();
+            body.AddComponent<Player.PlayerMovement>();
+            var held = new GameObject("rifle");
+            held.transform.SetParent(body.transform);
+            var art = new Texture2D(60, 16);
+            held.AddComponent<SpriteRenderer>().sprite = Sprite.Create(art, new Rect(0, 0, 60, 16), new Vector2(0.5f, 0.5f), 16f);
+            var gun = held.AddComponent<Firearms.Firearm>();
+            gun.boltAction = true;
+            gun.mode = Firearms.Firearm.FireMode.Single;
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+            InputState.Press(KeyCode.Mouse0);
+            for (int i = 0; i < 20; i++) EngineHost.Frame();
+            InputState.Release(KeyCode.Mouse0);
+            for (int i = 0; i < 20; i++) EngineHost.Frame();
+            Assert.True(gun.LastShotAt > 0f);
+            Assert.Equal(29, gun.Rounds);
+            Assert.True(gun.Chambered);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Special));
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.True(gun.IsReloading);
+            for (int i = 0; i < 200 && gun.IsReloading; i++) EngineHost.Frame();
+            Assert.False(gun.IsReloading);
+            Assert.Equal(30, gun.Rounds);
+        }
+            [Fact]
+        public void AFlockOfSheepGrazesAboutItsSpot()
+        {
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            var flock = new GameObject("flock").AddComponent<Animals.GrazerFlock>();
+            flock.transform.position = new Vector3(10f, 2f, 0f);
+            flock.females = 5;
+            flock.males = 0;
+            flock.young = 0;
+            flock.roam = 8f;
+            flock.seed = 7;
+            var seen = new System.Collections.Generic.HashSet<byte>();
+            for (int i = 0; i < 600; i++)
+            {
+                EngineHost.Frame();
+                foreach (Animals.Grazer g in flock.members) seen.Add(g.NetDoing);
+            }
+
+            Assert.Equal(5, flock.members.Count);
+            // What each is doing, as the wire carries it: 2 walking, 3 grazing.
+            Assert.Contains((byte)2, seen);
+            Assert.Contains((byte)3, seen);
+            foreach (Animals.Grazer g in flock.members)
+                Assert.InRange(Vector2.Distance(g.transform.position, flock.Home), 0f, flock.roam * 1.4f);
+        }
+            [Fact]
+        public void TheChosenGraphicsPresetIsLoadedAtTheNextStartAndAnOldSaveStillCounts()
+        {
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                // A machine that is neither a Steam Deck nor on-chip graphics starts on High.
+                Assert.Equal(Core.Detail.Preset.High, Core.Detail.Current);
+
+                Core.Detail.Set(Core.Detail.Preset.UltraLow);
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.Equal(Core.Detail.Preset.UltraLow, Core.Detail.Current);
+                Assert.Equal(2, Core.Detail.Pixels);
+                Assert.False(Core.Detail.Effects);
+
+                // A save from before presets: "detail" 0 was the plain look, now Medium.
+                PlayerPrefs.DeleteKey("graphics");
+                PlayerPrefs.SetInt("detail", 0);
+                PlayerPrefs.Save();
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.Equal(Core.Detail.Preset.Medium, Core.Detail.Current);
+                Assert.Equal(2, Core.Detail.LightLevel);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+            }
+        }
+    }
+}
