@@ -250,5 +250,47 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("GAME_DATA", before);
             }
         }
+            [Fact]
+        public void AHorseIsMountedAndRiddenForwardOnTheReins()
+        {
+            EngineHost.FixedFrameTime = 0.05f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            var beast = new GameObject("horse");
+            beast.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            var horse = beast.AddComponent<Animals.Horse>();
+            var mount = beast.AddComponent<Animals.HorseMount>();
+            horse.wander = 0f;
+            horse.Tack(true, Animals.Saddle.Riding, Animals.Livery.Own);
+            var body = new GameObject("Player");
+            body.transform.position = new Vector3(0.5f, 0.6f, 0f);
+            body.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            var trunk = new GameObject("Body");
+            trunk.transform.SetParent(body.transform, false);
+            new GameObject("HandL").transform.SetParent(trunk.transform, false);
+            new GameObject("HandR").transform.SetParent(trunk.transform, false);
+            new GameObject("Feet").transform.SetParent(body.transform, false);
+            var rider = body.AddComponent<Player.PlayerMovement>();
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            // The interact key on the horse's prompt.
+            Assert.Equal("Mount", mount.InteractionText);
+            Assert.True(mount.Interactable);
+            mount.OnInteracted();
+            for (int i = 0; i < 100 && rider.Riding.Now != Player.Riding.Phase.Seated; i++) EngineHost.Frame();
+            Assert.Equal(Player.Riding.Phase.Seated, rider.Riding.Now);
+            Assert.Same(horse, rider.Riding.Horse);
+
+            // On the reins, forward walks it on the way it faces, and he goes with it.
+            Vector2 from = horse.transform.position;
+            Vector2 ahead = horse.WayToWorld(Vector2.right);
+            InputState.Press(Core.Controls.Key(Core.Control.MoveUp));
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            Vector2 went = (Vector2)horse.transform.position - from;
+            Assert.True(Vector2.Dot(went, ahead) > 1f, $"the horse went {went}, facing {ahead}");
+            Assert.Equal(Player.Riding.Phase.Seated, rider.Riding.Now);
+            Assert.InRange(Vector2.Distance(body.transform.position, horse.transform.position), 0f, 1f);
+        }
     }
 }
