@@ -292,5 +292,45 @@ namespace Program.Tests
             Assert.Equal(Player.Riding.Phase.Seated, rider.Riding.Now);
             Assert.InRange(Vector2.Distance(body.transform.position, horse.transform.position), 0f, 1f);
         }
+            [Fact]
+        public void ARunThatEndedWithoutQuittingIsReportedAsACrashAtTheNextStart()
+        {
+            string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            using Process studio = StartStudio(data);
+            try
+            {
+                string token = Guid.NewGuid().ToString("N");
+                // What a run keeps while it lives: left behind, it says the run never quit.
+                string marker = "{\"started\":1,\"at\":2,\"version\":\"1.0\",\"scene\":\"MainGame\",\"log\":\"last words " + token + "\"}";
+                string game = Directory.CreateTempSubdirectory("game-").FullName;
+                Directory.CreateDirectory(Path.Combine(game, "Reports"));
+                File.WriteAllText(Path.Combine(game, "Reports", "running.json"), marker);
+
+                // The start to the menu, as a player's, stopped after a while.
+                var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+                psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+                psi.Environment["GAME_DATA"] = game;
+                using (Process run = Process.Start(psi))
+                {
+                    run.BeginOutputReadLine();
+                    run.BeginErrorReadLine();
+                    string folder = Path.Combine(data, "reports");
+                    var watch = Stopwatch.StartNew();
+                    while (watch.Elapsed.TotalSeconds < 12 && !(Directory.Exists(folder) && Directory.GetFiles(folder, "*.json").Length > 0))
+                        System.Threading.Thread.Sleep(100);
+                    run.Kill(true);
+                    run.WaitForExit();
+                }
+
+                string[] stored = Directory.Exists(Path.Combine(data, "reports"))
+                    ? Directory.GetFiles(Path.Combine(data, "reports"), "*.json").Select(File.ReadAllText).ToArray()
+                    : Array.Empty<string>();
+                Assert.Contains(stored, r => r.Contains("\"kind\":\"crash\"") && r.Contains("last words " + token));
+            }
+            finally
+            {
+                studio.Kill(true);
+            }
+        }
     }
 }
