@@ -26,15 +26,9 @@ namespace Program.Tests
             System.Environment.SetEnvironmentVariable("GAME_DATA", _dataWas);
         }
 
-        /// <summary>What the game logged since the last boot.</summary>
-        private static readonly System.Text.StringBuilder Log = new System.Text.StringBuilder();
-
         /// <summary>Boots the game in this process and runs frames until the title menu is up.</summary>
         private static void BootToMenu()
         {
-            Log.Clear();
-            Application.logMessageReceived -= Heard;
-            Application.logMessageReceived += Heard;
             // Frames follow real time, as in the start: the world builds some of itself on workers.
             EngineHost.FixedFrameTime = 0f;
             EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
@@ -42,23 +36,6 @@ namespace Program.Tests
             {
                 Assert.True(EngineHost.Frame());
             }
-        }
-
-        private static void Heard(string condition, string stack, LogType type)
-        {
-            lock (Log) Log.AppendLine(condition);
-        }
-
-        /// <summary>Runs frames until the condition holds or the seconds (real time: the world builds some of itself on workers) run out; whether it held.</summary>
-        private static bool FramesUntil(Func<bool> done, double seconds)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                if (done()) return true;
-                if (!EngineHost.Frame()) return false;
-            }
-            return done();
         }
 
         [Fact]
@@ -69,27 +46,6 @@ namespace Program.Tests
             Assert.True(UI.Pixel.MainMenu.IsUp);
             Assert.Equal("campaign", GameModes.Current.Info.Id);
             Assert.False(ModeFlow.Running);
-        }
-
-        [Fact(Skip = "waits on Net/Prefabs with body/Player (a camera to watch through) and body/NPC (issue 10), on NpcBrain.SafeTurns, which nothing fills (Player/NpcBrain.cs:535), and on the world settle ending once the menu camera has gone (Environment/Grass.cs:611)")]
-        public void TheBattleChosenOnTheMenuIsFoughtUntilOneSideHoldsTheField()
-        {
-            BootToMenu();
-            MenuEntry battle = GameModes.MenuEntriesOf(new[] { GameModes.Find(BattleMode.Id) }).Find(e => e.Id == BattleMode.PlayId);
-            battle.Chosen();
-            Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing, 10), "the battle never began: " + ModeFlow.Stage + " " + ModeFlow.LastError + "\n" + Log);
-            BattleField field = BattleField.Instance;
-            Assert.NotNull(field);
-
-            // Space sends both hosts in; 5 runs the battle at its fastest.
-            InputState.Tap(KeyCode.Space);
-            InputState.Tap(KeyCode.Alpha5);
-            Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Fighting, 5), "nobody was sent in\n" + Log);
-            Assert.True(field.Standing(0) > 0 && field.Standing(1) > 0);
-            Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Over, 60), $"still fighting: {field.Standing(0)} against {field.Standing(1)}");
-            Assert.InRange(field.Winner, 0, 1);
-            Assert.Equal(0, field.Standing(1 - field.Winner));
-            Assert.True(field.Standing(field.Winner) > 0);
         }
 
         [Fact]

@@ -350,7 +350,8 @@ namespace UnityEngine
             }
             if (declared.Assembly == _engineAssembly && ElementOf(declared) == null)
             {
-                return CopyEngineValue(value, context);
+                // A null engine value (a UnityEvent, a curve) comes back made, as Unity's serializer fills it.
+                return value == null ? Make(declared) : CopyEngineValue(value, context);
             }
             Type element = ElementOf(declared);
             if (element != null)
