@@ -1,0 +1,144 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The dedicated server's console and two processes playing together, each run from the start.</summary>
+    public class NetTests
+    {
+        private const int Offset = 1000;
+
+        /// <summary>A free port for this test run: the process id plus this class's offset, then the test's own step.</summary>
+        private static int Port(int step) => 20000 + (System.Environment.ProcessId + Offset + step * 7) % 20000;
+
+        [Fact]
+        public void TheServerConsoleAnswersTypedCommandsAndStops()
+        {
+            using var server = GameProcess.Start("-server", "-port", Port(0).ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            server.Type("stat");
+            Assert.True(server.WaitFor("door: up to 24 players", 10), server.Output);
+            server.Type("stop now");
+
+            Assert.Equal(0, server.Exit(15));
+            Assert.Contains("players 0/24", server.Output);
+            Assert.Contains("The server stops now.", server.Output);
+            Assert.Contains("world saved (Shutdown)", server.Output);
+        }
+
+        [Fact]
+        public void AClientJoinsADedicatedServerAndGetsItsBody()
+        {
+            int port = Port(1);
+            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            using (var client = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob"))
+            {
+                Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+                Assert.Contains("Client rp: Loading", client.Output);
+                Assert.DoesNotContain("no body of this player's own", client.Output);
+
+                server.Type("players");
+                Assert.True(server.WaitFor("[player] rtt", 10), server.Output);
+                Assert.Matches(@"Bob #1 \(steam:\d+\) \[player\] rtt \d+ ms at \(", server.Output);
+                client.Kill();
+            }
+
+            Assert.True(server.WaitFor("[leave] account=", 15), server.Output);
+            server.Type("stop now");
+            Assert.Equal(0, server.Exit(15));
+            Assert.Contains("name=Bob peer=1 roles=player", server.Output);
+            Assert.DoesNotContain("no body for Bob", server.Output);
+        }
+
+        /// <summary>The start as its own process with a fresh data folder, its output gathered and its standard input open for typing.</summary>
+        private sealed class GameProcess : IDisposable
+        {
+            private readonly Process _process;
+            private readonly StringBuilder _output = new StringBuilder();
+
+            private GameProcess(Process process)
+            {
+                _process = process;
+            }
+
+            public string Output
+            {
+                get { lock (_output) return _output.ToString(); }
+            }
+
+            public static GameProcess Start(params string[] flags)
+            {
+                var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+                psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+                foreach (string f in flags) psi.ArgumentList.Add(f);
+                psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
+                var game = new GameProcess(Process.Start(psi));
+                game._process.OutputDataReceived += (_, e) => game.Add(e.Data);
+                game._process.ErrorDataReceived += (_, e) => game.Add(e.Data);
+                game._process.BeginOutputReadLine();
+                game._process.BeginErrorReadLine();
+                return game;
+            }
+
+            private void Add(string line)
+            {
+                if (line == null) return;
+                lock (_output) _output.AppendLine(line);
+            }
+
+            /// <summary>Waits until the output holds the text; false when the time runs out or the process ends first.</summary>
+            public bool WaitFor(string text, int seconds)
+            {
+                DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < until)
+                {
+                    if (Output.Contains(text)) return true;
+                    if (_process.HasExited)
+                    {
+                        _process.WaitForExit();
+                        return Output.Contains(text);
+                    }
+                    Thread.Sleep(100);
+                }
+                return false;
+            }
+
+            public void Type(string line)
+            {
+                _process.StandardInput.WriteLine(line);
+                _process.StandardInput.Flush();
+            }
+
+            /// <summary>The exit code, or -1 when it had to be killed after the given time.</summary>
+            public int Exit(int seconds)
+            {
+                if (!_process.WaitForExit(seconds * 1000))
+                {
+                    Kill();
+                    return -1;
+                }
+                _process.WaitForExit();
+                return _process.ExitCode;
+            }
+
+            public void Kill()
+            {
+                if (!_process.HasExited) _process.Kill(true);
+                _process.WaitForExit();
+            }
+
+            public void Dispose()
+            {
+                Kill();
+                _process.Dispose();
+            }
+        }
+    }
+}
