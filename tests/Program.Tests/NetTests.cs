@@ -57,16 +57,68 @@ namespace Program.Tests
             Assert.DoesNotContain("no body for Bob", server.Output);
         }
 
+        [Fact]
+        public void AServerWithoutAuthNoneRefusesAClientThatIsNotListedWithTheReason()
+        {
+            int port = Port(2);
+            using var server = GameProcess.Start("-server", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            using (var client = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob"))
+            {
+                Assert.True(client.WaitFor("[ModeFlow] failed:", 30), client.Output);
+                Assert.Contains("[ModeFlow] failed: Not on this village's list", client.Output);
+            }
+
+            server.Type("stop now");
+            Assert.Equal(0, server.Exit(15));
+            Assert.DoesNotContain("[join]", server.Output);
+        }
+
+        [Fact]
+        public void TheSaveCommandWritesTheWorldAndTheCharacterOfWhoIsOn()
+        {
+            int port = Port(3);
+            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+            string world = Path.Combine(server.Data, "Server", "worlds", "village");
+
+            using (var client = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob"))
+            {
+                Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+                server.Type("save");
+                Assert.True(server.WaitFor("world saved (Admin)", 10), server.Output);
+
+                Assert.Contains("\"reason\":\"Admin\"", File.ReadAllText(Path.Combine(world, "world.json")));
+                // The store writes off the game's thread, the characters after the world.
+                string[] characters = Directory.GetFiles(Path.Combine(world, "characters"), "*.json");
+                for (int i = 0; i < 50 && characters.Length == 0; i++)
+                {
+                    Thread.Sleep(100);
+                    characters = Directory.GetFiles(Path.Combine(world, "characters"), "*.json");
+                }
+                Assert.Single(characters);
+                Assert.Contains("\"name\": \"Bob\"", File.ReadAllText(characters[0]));
+            }
+
+            server.Type("stop now");
+            Assert.Equal(0, server.Exit(15));
+        }
+
         /// <summary>The start as its own process with a fresh data folder, its output gathered and its standard input open for typing.</summary>
         private sealed class GameProcess : IDisposable
         {
             private readonly Process _process;
             private readonly StringBuilder _output = new StringBuilder();
 
-            private GameProcess(Process process)
+            private GameProcess(Process process, string data)
             {
                 _process = process;
+                Data = data;
             }
+
+            /// <summary>The process's GAME_DATA folder.</summary>
+            public string Data { get; }
 
             public string Output
             {
@@ -78,8 +130,9 @@ namespace Program.Tests
                 var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
                 psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
                 foreach (string f in flags) psi.ArgumentList.Add(f);
-                psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
-                var game = new GameProcess(Process.Start(psi));
+                string data = Directory.CreateTempSubdirectory("game-").FullName;
+                psi.Environment["GAME_DATA"] = data;
+                var game = new GameProcess(Process.Start(psi), data);
                 game._process.OutputDataReceived += (_, e) => game.Add(e.Data);
                 game._process.ErrorDataReceived += (_, e) => game.Add(e.Data);
                 game._process.BeginOutputReadLine();

@@ -29,7 +29,7 @@ namespace Net.Persist
             bool respawn = why == SpawnCause.Respawn && CharacterStore.Of(slot) != null;
 
             // Here only phases 0 and 2 do anything. Other phases are ignored.
-            if (why != SpawnCause.StoryMode && !respawn)
+            if (why == SpawnCause.StoryMode && !respawn)
             {
                 if (phase == 0) CharacterStore.BodyReplaced(slot);                       // the account is leaving the body
                 else if (phase == 2) CharacterStore.BodyChanged(body, slot.Account);     // somebody else takes it over
