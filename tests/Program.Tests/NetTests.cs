@@ -2,12 +2,18 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Reflection;
 using System.Threading;
+using Modes;
+using Net;
+using Net.Chat;
+using UnityEngine;
 using Xunit;
 
 namespace Program.Tests
 {
     /// <summary>The dedicated server's console and two processes playing together, each run from the start.</summary>
+    [Collection("Engine")]
     public class NetTests
     {
         private const int Offset = 1000;
@@ -103,6 +109,48 @@ namespace Program.Tests
 
             server.Type("stop now");
             Assert.Equal(0, server.Exit(15));
+        }
+
+        [Fact]
+        public void AClientsSayLineReachesTheServerLog()
+        {
+            int port = Port(4);
+            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            try
+            {
+                // The menu comes up first; the player joins from it once it stands.
+                int shown = 0;
+                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 10));
+                Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
+                Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing, 30), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
+
+                Assert.True(ChatNet.Typed("/s good evening", ChatChannel.Ooc));
+                Assert.True(Frames(() => server.Output.Contains("[chat] Say Bob"), 10), server.Output);
+                Assert.Contains("[chat] Say Bob", server.Output);
+                Assert.Contains(": good evening", server.Output);
+            }
+            finally
+            {
+                ModeFlow.Leave();
+                Frames(() => !ModeFlow.Online, 5);
+                server.Type("stop now");
+                server.Exit(15);
+            }
+        }
+
+        /// <summary>Runs frames until the condition holds; false when the time runs out first.</summary>
+        private static bool Frames(Func<bool> done, int seconds)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                if (done()) return true;
+                EngineHost.Frame();
+            }
+            return done();
         }
 
         /// <summary>The start as its own process with a fresh data folder, its output gathered and its standard input open for typing.</summary>
