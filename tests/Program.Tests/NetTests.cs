@@ -112,7 +112,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AClientsSayLineReachesTheServerLog()
+        public void AClientsSayLineReachesTheServerLogAndAnUnknownWordGoesToTheCommandsWithItsRank()
         {
             int port = Port(4);
             using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
@@ -131,6 +131,12 @@ namespace Program.Tests
                 Assert.True(Frames(() => server.Output.Contains("[chat] Say Bob"), 10), server.Output);
                 Assert.Contains("[chat] Say Bob", server.Output);
                 Assert.Contains(": good evening", server.Output);
+
+                string answer = null;
+                Net.Admin.GmNet.Answered += (_, text) => answer = text;
+                Assert.True(ChatNet.Typed("/players", ChatChannel.Say));
+                Assert.True(Frames(() => answer != null, 10), server.Output);
+                Assert.Equal("Not allowed: 'players' needs helper.", answer);
             }
             finally
             {
