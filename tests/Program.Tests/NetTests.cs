@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Threading;
 using Modes;
@@ -64,21 +65,32 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AServerWithoutAuthNoneRefusesAClientThatIsNotListedWithTheReason()
+        public void TheWhitelistRefusesAnUnlistedClientWithTheReasonAndLetsItInOnceListedWithItsKey()
         {
             int port = Port(2);
             using var server = GameProcess.Start("-server", "-port", port.ToString());
             Assert.True(server.WaitFor("READY port=", 30), server.Output);
 
-            using (var client = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob"))
+            string steamId;
+            using (var refused = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob"))
             {
-                Assert.True(client.WaitFor("[ModeFlow] failed:", 30), client.Output);
-                Assert.Contains("[ModeFlow] failed: Not on this village's list", client.Output);
+                Assert.True(refused.WaitFor("[ModeFlow] failed:", 30), refused.Output);
+                Assert.Contains("[ModeFlow] failed: Not on this village's list", refused.Output);
+                steamId = Regex.Match(refused.Output, @"as steam:(\d+)").Groups[1].Value;
+            }
+            Assert.DoesNotContain("[join]", server.Output);
+
+            server.Type("whitelist add Bob " + steamId);
+            Assert.True(server.WaitFor("Join key: ", 10), server.Output);
+            string key = Regex.Match(server.Output, @"Join key: ([A-Z0-9-]+)").Groups[1].Value;
+            using (var listed = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob", "-key", key))
+            {
+                Assert.True(listed.WaitFor("Client rp: Playing", 30), listed.Output);
+                Assert.True(server.WaitFor("[join] account=steam:" + steamId + " name=Bob", 5), server.Output);
             }
 
             server.Type("stop now");
             Assert.Equal(0, server.Exit(15));
-            Assert.DoesNotContain("[join]", server.Output);
         }
 
         [Fact]
@@ -129,8 +141,7 @@ namespace Program.Tests
 
                 Assert.True(ChatNet.Typed("/s good evening", ChatChannel.Ooc));
                 Assert.True(Frames(() => server.Output.Contains("[chat] Say Bob"), 10), server.Output);
-                Assert.Contains("[chat] Say Bob", server.Output);
-                Assert.Contains(": good evening", server.Output);
+                Assert.Contains("[chat] Say Bob: good evening", server.Output);
 
                 string answer = null;
                 Net.Admin.GmNet.Answered += (_, text) => answer = text;
