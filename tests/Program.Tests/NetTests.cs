@@ -65,6 +65,22 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AHostThroughTheRelayIsJoinedByItsCode()
+        {
+            var relay = ("RELAY_DIR", Directory.CreateTempSubdirectory("relay-").FullName);
+            using var host = GameProcess.StartWith(relay, "-host", "-relay");
+            Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+            string code = Regex.Match(host.Output, @"through Relay, join code ([A-Z0-9]+)").Groups[1].Value;
+            Assert.NotEmpty(code);
+
+            using var client = GameProcess.StartWith(relay, "-join", code, "-name", "Bob");
+            Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+            Assert.Contains("[net] joining a Relay room as steam:", client.Output);
+            Assert.Contains("Client rp: Loading", client.Output);
+            Assert.DoesNotContain("no body of this player's own", client.Output);
+        }
+
+        [Fact]
         public void TheWhitelistRefusesAnUnlistedClientWithTheReasonAndLetsItInOnceListedWithItsKey()
         {
             int port = Port(2);
@@ -190,13 +206,17 @@ namespace Program.Tests
                 get { lock (_output) return _output.ToString(); }
             }
 
-            public static GameProcess Start(params string[] flags)
+            public static GameProcess Start(params string[] flags) => StartWith(null, flags);
+
+            /// <summary>Starts it with one more setting in its environment (a name and a value), or none.</summary>
+            public static GameProcess StartWith((string Name, string Value)? setting, params string[] flags)
             {
                 var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
                 psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
                 foreach (string f in flags) psi.ArgumentList.Add(f);
                 string data = Directory.CreateTempSubdirectory("game-").FullName;
                 psi.Environment["GAME_DATA"] = data;
+                if (setting != null) psi.Environment[setting.Value.Name] = setting.Value.Value;
                 var game = new GameProcess(Process.Start(psi), data);
                 game._process.OutputDataReceived += (_, e) => game.Add(e.Data);
                 game._process.ErrorDataReceived += (_, e) => game.Add(e.Data);
