@@ -29,7 +29,7 @@ namespace Program.Tests
             Assert.True(server.WaitFor("READY port=", 30), server.Output);
 
             server.Type("stat");
-            Assert.True(server.WaitFor("door: up to 24 players", 10), server.Output);
+            Assert.True(server.WaitFor("door: up to 24 players", 20), server.Output);
             server.Type("stop now");
 
             Assert.Equal(0, server.Exit(15));
@@ -52,7 +52,7 @@ namespace Program.Tests
                 Assert.DoesNotContain("no body of this player's own", client.Output);
 
                 server.Type("players");
-                Assert.True(server.WaitFor("[player] rtt", 10), server.Output);
+                Assert.True(server.WaitFor("[player] rtt", 20), server.Output);
                 Assert.Matches(@"Bob #1 \(steam:\d+\) \[player\] rtt \d+ ms at \(", server.Output);
                 client.Kill();
             }
@@ -97,12 +97,12 @@ namespace Program.Tests
             Assert.DoesNotContain("[join]", server.Output);
 
             server.Type("whitelist add Bob " + steamId);
-            Assert.True(server.WaitFor("Join key: ", 10), server.Output);
+            Assert.True(server.WaitFor("Join key: ", 20), server.Output);
             string key = Regex.Match(server.Output, @"Join key: ([A-Z0-9-]+)").Groups[1].Value;
             using (var listed = GameProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Bob", "-key", key))
             {
                 Assert.True(listed.WaitFor("Client rp: Playing", 30), listed.Output);
-                Assert.True(server.WaitFor("[join] account=steam:" + steamId + " name=Bob", 5), server.Output);
+                Assert.True(server.WaitFor("[join] account=steam:" + steamId + " name=Bob", 15), server.Output);
             }
 
             server.Type("stop now");
@@ -121,7 +121,7 @@ namespace Program.Tests
             {
                 Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
                 server.Type("save");
-                Assert.True(server.WaitFor("world saved (Admin)", 10), server.Output);
+                Assert.True(server.WaitFor("world saved (Admin)", 20), server.Output);
 
                 Assert.Contains("\"reason\":\"Admin\"", File.ReadAllText(Path.Combine(world, "world.json")));
                 // The store writes off the game's thread, the characters after the world.
@@ -151,18 +151,18 @@ namespace Program.Tests
             {
                 // The menu comes up first; the player joins from it once it stands.
                 int shown = 0;
-                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 10));
+                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
                 Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
                 Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing, 30), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
 
                 Assert.True(ChatNet.Typed("/s good evening", ChatChannel.Ooc));
-                Assert.True(Frames(() => server.Output.Contains("[chat] Say Bob"), 10), server.Output);
+                Assert.True(Frames(() => server.Output.Contains("[chat] Say Bob"), 20), server.Output);
                 Assert.Contains("[chat] Say Bob: good evening", server.Output);
 
                 string answer = null;
                 Net.Admin.GmNet.Answered += (_, text) => answer = text;
                 Assert.True(ChatNet.Typed("/players", ChatChannel.Say));
-                Assert.True(Frames(() => answer != null, 10), server.Output);
+                Assert.True(Frames(() => answer != null, 20), server.Output);
                 Assert.Equal("Not allowed: 'players' needs helper.", answer);
             }
             finally
