@@ -38,6 +38,15 @@ namespace UnityEngine
         private Vector2 _force;
 
         [NonSerialized]
+        private bool _placed;
+
+        [NonSerialized]
+        private Vector2 _placedAt;
+
+        [NonSerialized]
+        private Vector3 _placedFrom;
+
+        [NonSerialized]
         private float _torque;
 
         [NonSerialized]
@@ -172,11 +181,18 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The body's place: its transform's, in the plane. Setting it moves the body (and its colliders) now.</summary>
+        /// <summary>
+        /// The body's place in the plane. Setting it places the body; as in Unity, its transform
+        /// follows at the next physics step, unless the transform itself was moved since.
+        /// </summary>
         public Vector2 position
         {
             get
             {
+                if (_placed)
+                {
+                    return _placedAt;
+                }
                 Transform t = transform;
                 return t is null ? Vector2.zero : (Vector2)t.position;
             }
@@ -187,8 +203,9 @@ namespace UnityEngine
                 {
                     return;
                 }
-                t.position = new Vector3(value.x, value.y, t.position.z);
-                CollidersMoved();
+                _placed = true;
+                _placedAt = value;
+                _placedFrom = t.position;
             }
         }
 
@@ -354,6 +371,16 @@ namespace UnityEngine
         /// <summary>One physics step of <paramref name="dt"/> seconds.</summary>
         internal void Step(float dt)
         {
+            if (_placed)
+            {
+                _placed = false;
+                Transform placed = transform;
+                if (placed.position == _placedFrom)
+                {
+                    placed.position = new Vector3(_placedAt.x, _placedAt.y, _placedFrom.z);
+                    CollidersMoved();
+                }
+            }
             GameObject go = gameObject;
             if (!_simulated || _bodyType == RigidbodyType2D.Static || go is null || !go.activeInHierarchy)
             {
