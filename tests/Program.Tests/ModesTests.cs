@@ -100,6 +100,92 @@ namespace Program.Tests
             Assert.Equal(0, code);
         }
 
+        /// <summary>Runs frames, as time passes, until <paramref name="done"/> holds or <paramref name="seconds"/> run out.</summary>
+        private static bool FramesUntil(Func<bool> done, float seconds)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < seconds)
+            {
+                EngineHost.Frame();
+            }
+            return done();
+        }
+
+        /// <summary>The campaign's title-menu entry of that id, as the menu lists it.</summary>
+        private static MenuEntry CampaignEntry(string id)
+        {
+            var entries = new System.Collections.Generic.List<MenuEntry>();
+            GameModes.Find("campaign").AddMenuEntries(entries);
+            return entries.Find(e => e.Id == id);
+        }
+
+        [Fact]
+        public void TheCampaignStartsNewContinuesLoadsAndADeathReloadsTheNewestSaveUnderYouFell()
+        {
+            BootToMenu();
+            // The main map's camera, which the stand-in's empty scenes do not hold: with it the loading screen's settle sees the grass done.
+            Action<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> eye = (scene, _) =>
+            {
+                if (scene.name != "MainGame") return;
+                var view = new GameObject("Main Camera") { tag = "MainCamera" };
+                view.AddComponent<UnityEngine.Camera>().orthographic = true;
+                view.AddComponent<global::Camera.CameraMovement>();
+            };
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += eye;
+            int loaded = 0;
+            Action heard = () => loaded++;
+            Saving.Saves.Loaded += heard;
+            try
+            {
+                Assert.False(CampaignEntry("continue").Enabled());
+
+                // New game: the menu fades out and the main map loads behind the loading screen.
+                CampaignEntry("new").Chosen();
+                Assert.True(FramesUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainGame" && !UI.Pixel.LoadingScreen.IsUp, 20f));
+                var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+                Player.PlayerMovement body = ModeHooks.Bodies.Spawn(slot, SpawnPlan.At(new Vector2(2f, 1f)), Net.BodyMode.Local);
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                Assert.NotNull(Saving.Saves.Save(null, Saving.Saves.ManualKind, out string error));
+                Assert.Null(error);
+                Assert.True(CampaignEntry("continue").Enabled());
+
+                // Continue: the newest save comes back.
+                CampaignEntry("continue").Chosen();
+                Assert.True(FramesUntil(() => loaded == 1 && !UI.Pixel.LoadingScreen.IsUp, 20f));
+
+                // Load a save: the journal opens on the diary, and its "Read on from here" loads the chosen entry.
+                CampaignEntry("load").Chosen();
+                var journal = UnityEngine.Object.FindAnyObjectByType<UI.Pixel.Journal>();
+                var chapters = (Array)typeof(UI.Pixel.Journal).GetField("_chapters", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(journal);
+                UI.Pixel.DiaryChapter diary = null;
+                foreach (object c in chapters) diary ??= c as UI.Pixel.DiaryChapter;
+                EngineHost.Frame();
+                Assert.True(diary.Chosen >= 0);
+                diary.Load(diary.Chosen);
+                if (diary.AskingLoad) diary.Load(diary.Chosen);
+                Assert.True(FramesUntil(() => loaded == 2 && !UI.Pixel.LoadingScreen.IsUp, 20f));
+
+                // A death: the newest save loads again under "You fell".
+                body = ModeHooks.Bodies.Spawn(slot, SpawnPlan.At(new Vector2(2f, 1f)), Net.BodyMode.Local);
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                body.Health.Damage(10000f, Vector2.left, Core.Enums.DamageType.Physical, 0f, null, body.GetComponentInChildren<Player.Hurtbox>(), Player.WoundKind.Cut);
+                string above = null;
+                FieldInfo cardOf = typeof(UI.Pixel.LoadingScreen).GetField("_card", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(FramesUntil(() =>
+                {
+                    var screen = UnityEngine.Object.FindAnyObjectByType<UI.Pixel.LoadingScreen>();
+                    if (UI.Pixel.LoadingScreen.IsDown && screen != null) above ??= ((UI.Pixel.LoadingCard)cardOf.GetValue(screen))?.Above;
+                    return loaded == 3;
+                }, 20f));
+                Assert.Equal("You fell", above);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= eye;
+                Saving.Saves.Loaded -= heard;
+            }
+        }
+
         /// <summary>The start as its own process, as <see cref="ModeTests.StartGame"/> runs it: lines typed at its console once a line starts with <paramref name="typeAt"/>, and stopped once one starts with <paramref name="stopAt"/>.</summary>
         private static (int Code, string Output) StartGame(int seconds, string typeAt, string typed, string stopAt, params string[] flags)
         {
