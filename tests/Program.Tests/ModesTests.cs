@@ -119,19 +119,20 @@ namespace Program.Tests
             return entries.Find(e => e.Id == id);
         }
 
+        /// <summary>The main map's camera, which the stand-in's empty scenes do not hold: with it the loading screen's settle sees the grass done.</summary>
+        private static void Eye(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        {
+            if (scene.name != "MainGame") return;
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            view.AddComponent<global::Camera.CameraMovement>();
+        }
+
         [Fact]
         public void TheCampaignStartsNewContinuesLoadsAndADeathReloadsTheNewestSaveUnderYouFell()
         {
             BootToMenu();
-            // The main map's camera, which the stand-in's empty scenes do not hold: with it the loading screen's settle sees the grass done.
-            Action<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> eye = (scene, _) =>
-            {
-                if (scene.name != "MainGame") return;
-                var view = new GameObject("Main Camera") { tag = "MainCamera" };
-                view.AddComponent<UnityEngine.Camera>().orthographic = true;
-                view.AddComponent<global::Camera.CameraMovement>();
-            };
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += eye;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
             int loaded = 0;
             Action heard = () => loaded++;
             Saving.Saves.Loaded += heard;
@@ -181,8 +182,152 @@ namespace Program.Tests
             }
             finally
             {
-                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= eye;
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
                 Saving.Saves.Loaded -= heard;
+            }
+        }
+
+        [Fact]
+        public void AVillageNewcomerGetsTheKitAndTheTypedCommandsAnswerFromClientAndConsole()
+        {
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 3) % 20000;
+            using var server = ServerProcess.Start("-server", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            string answer = null;
+            Action<ushort, string> heard = (_, text) => answer = text;
+            Net.Admin.GmNet.Answered += heard;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            try
+            {
+                int shown = 0;
+                Assert.True(FramesUntil(() => ++shown > 5, 30f));
+                Assert.True(ModeFlow.BeginClient(new Net.ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing, 30f), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
+                // The newcomer's first spawn: bandages in the bag (the torch and the purse need their items).
+                Assert.True(server.WaitFor("adding item: Bandage, 3", 10), server.Output);
+
+                // The character screen's Create, as its button sends it.
+                string made = "waiting";
+                Modes.Rp.CharacterMaking.Send("Jan Kos", Modes.Rp.CharacterLook.Plain, why => made = why);
+                Assert.True(FramesUntil(() => made != "waiting", 20f), server.Output);
+                Assert.Null(made);
+
+                Assert.True(Net.Chat.ChatNet.Typed("/whois Bob", Net.Chat.ChatChannel.Say));
+                Assert.True(FramesUntil(() => answer != null, 20f), server.Output);
+                Assert.StartsWith("Jan Kos", answer);
+                answer = null;
+                Assert.True(Net.Chat.ChatNet.Typed("/faction list", Net.Chat.ChatChannel.Say));
+                Assert.True(FramesUntil(() => answer != null, 20f), server.Output);
+                Assert.Contains("sasov - Šášov: 1 member", answer);
+                answer = null;
+                Assert.True(Net.Chat.ChatNet.Typed("/rank Bob member sasov", Net.Chat.ChatChannel.Say));
+                Assert.True(FramesUntil(() => answer != null, 20f), server.Output);
+                Assert.Equal("Only the faction's leader or a GM may do that.", answer);
+                answer = null;
+                Assert.True(Net.Chat.ChatNet.Typed("/economy", Net.Chat.ChatChannel.Say));
+                Assert.True(FramesUntil(() => answer != null, 20f), server.Output);
+                Assert.Equal("Only a GM or a dev may do that.", answer);
+
+                // The console is a GM: it takes Bob in, ranks him, renames him, and reads the ledger.
+                server.Type("faction add Bob sasov");
+                server.Type("rank Bob captain sasov");
+                Assert.True(server.WaitFor("is captain of Šášov now.", 10), server.Output);
+                server.Type("faction info sasov");
+                Assert.True(server.WaitFor("Captain: Jan Kos (here)", 10), server.Output);
+                server.Type("rename Bob Jan Novak");
+                server.Type("economy");
+                Assert.True(server.WaitFor("[ledger] merchants hold", 10), server.Output);
+                answer = null;
+                Assert.True(Net.Chat.ChatNet.Typed("/whois Bob", Net.Chat.ChatChannel.Say));
+                Assert.True(FramesUntil(() => answer != null, 20f), server.Output);
+                Assert.StartsWith("Jan Novak", answer);
+            }
+            finally
+            {
+                Net.Admin.GmNet.Answered -= heard;
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+                server.Type("stop now");
+                server.Exit(15);
+            }
+        }
+
+        /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
+        private sealed class ServerProcess : IDisposable
+        {
+            private readonly System.Diagnostics.Process _process;
+            private readonly System.Text.StringBuilder _output = new System.Text.StringBuilder();
+
+            private ServerProcess(System.Diagnostics.Process process)
+            {
+                _process = process;
+            }
+
+            public string Output
+            {
+                get { lock (_output) return _output.ToString(); }
+            }
+
+            public static ServerProcess Start(params string[] flags)
+            {
+                var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+                psi.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+                foreach (string f in flags) psi.ArgumentList.Add(f);
+                psi.Environment["GAME_DATA"] = System.IO.Directory.CreateTempSubdirectory("game-").FullName;
+                var game = new ServerProcess(System.Diagnostics.Process.Start(psi));
+                game._process.OutputDataReceived += (_, e) => game.Add(e.Data);
+                game._process.ErrorDataReceived += (_, e) => game.Add(e.Data);
+                game._process.BeginOutputReadLine();
+                game._process.BeginErrorReadLine();
+                return game;
+            }
+
+            private void Add(string line)
+            {
+                if (line == null) return;
+                lock (_output) _output.AppendLine(line);
+            }
+
+            /// <summary>Waits until the output holds the text; false when the time runs out or the process ends first.</summary>
+            public bool WaitFor(string text, int seconds)
+            {
+                DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+                while (DateTime.UtcNow < until && !_process.HasExited)
+                {
+                    if (Output.Contains(text)) return true;
+                    System.Threading.Thread.Sleep(100);
+                }
+                return Output.Contains(text);
+            }
+
+            public void Type(string line)
+            {
+                if (_process.HasExited) return;
+                _process.StandardInput.WriteLine(line);
+                _process.StandardInput.Flush();
+            }
+
+            /// <summary>The exit code, or -1 when it had to be killed after the given time.</summary>
+            public int Exit(int seconds)
+            {
+                if (!_process.WaitForExit(seconds * 1000))
+                {
+                    _process.Kill(true);
+                    _process.WaitForExit();
+                    return -1;
+                }
+                return _process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                if (!_process.HasExited) _process.Kill(true);
+                _process.WaitForExit();
+                _process.Dispose();
             }
         }
 
