@@ -256,6 +256,49 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void ABrawlersDeathIsWatchedAndRespawnedAndTheMatchEndsInAMapVoteThatMovesTheRotationOn()
+        {
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 5) % 20000;
+            // Each frame is a quarter second of play, so the three seconds to a respawn and the vote's 25 pass in a few hundred frames.
+            EngineHost.FixedFrameTime = 0.25f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-map", "ring", "-rules", "ffa" }, out string error);
+            Assert.Null(error);
+            try
+            {
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("brawl"), false, (ushort)port, 16));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the host reached " + ModeFlow.Stage);
+                Assert.Equal("ring", ArenaMap.Current.Id);
+
+                // A death: the spectator's view, then a body again.
+                Player.PlayerMovement body = Player.PlayerMovement.Local;
+                body.Health.Damage(10000f, Vector2.left, Core.Enums.DamageType.Physical, 0f, null, body.GetComponentInChildren<Player.Hurtbox>(), Player.WoundKind.Cut);
+                EngineHost.Frame();
+                Assert.True(ArenaSpectator.Watching);
+                // Outside a siege the dead wait until they ask to come back, with the respawn key.
+                for (int i = 0; i < 4; i++) EngineHost.Frame();
+                InputState.Tap(Core.Controls.Key(Core.Control.Respawn));
+                EngineHost.Frame();
+                Assert.True(ArenaSpectator.Asked);
+                Assert.True(FramesUntil(() => Player.PlayerMovement.Local != null && Player.PlayerMovement.Local != body && Player.PlayerMovement.Local.IsAlive, 15f));
+                Assert.False(ArenaSpectator.Watching);
+
+                // The bout's clock runs out (held while one player is on, so it is ended here as the clock would), and the vote goes to another map.
+                Assert.True(ArenaMatch.Finish());
+                Assert.True(ArenaMatch.Choices.Count > 1);
+                int other = ArenaMatch.Choices.FindIndex(m => m != ArenaMap.Current);
+                ArenaMap next = ArenaMatch.Choices[other];
+                ArenaMatch.Vote(other);
+                Assert.True(FramesUntil(() => ArenaMap.Current == next && ModeFlow.Stage == FlowStage.Playing, 30f), "on " + ArenaMap.Current?.Id + ", " + ModeFlow.Stage);
+            }
+            finally
+            {
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+            }
+        }
+
         /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
         private sealed class ServerProcess : IDisposable
         {
