@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>The modes as the start and the title menu reach them: the menu, the battle, a hosted brawl, a chest server's console, the build profiles.</summary>
+    /// <summary>The modes as the start and the title menu reach them: the menu, the campaign, the battle, a hosted brawl and its rotation, a chest server's console, the RP village's newcomer and typed commands, the build profiles.</summary>
     [Collection("Engine")]
     public class ModesTests : IDisposable
     {
