@@ -209,6 +209,175 @@ namespace Program.Tests
         }
     
 
+        [Fact]
+        public void APalisadeGateIsBarredByItsLeverItsLogLaidBesideItWhenOpenedAndTakenUpAgain()
+        {
+            Boot();
+            var wall = new GameObject("Palisade");
+            wall.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(60f, 0f, 0f), new Unity.Mathematics.float3(68f, 0f, 0f) };
+            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            Fence fence = wall.AddComponent<Fence>();
+            fence.style = Fence.Style.Palisade;
+            fence.palisadeSheet = new Texture2D(1024, 1400);
+            var door = new GameObject("Gate");
+            door.transform.SetParent(wall.transform, false);
+            door.transform.position = new Vector3(64f, 0f, 0f);
+            FenceGate gate = door.AddComponent<FenceGate>();
+            gate.width = 1.6f;
+            gate.barred = true;
+            wall.SetActive(true);
+            GateBar bar = null;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while ((bar == null || bar.Record == null) && watch.Elapsed.TotalSeconds < 10)
+            {
+                EngineHost.Frame();
+                bar = wall.GetComponentInChildren<GateBar>(true);
+            }
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+            Assert.NotNull(bar);
+            Assert.Equal(2, wall.GetComponentsInChildren<SwingingGate>(true).Length);
+            Assert.True(bar.Down, "barred from the start, its log across it");
+            GameObject blocks = wall.transform.Find("Fence Gate Bar").gameObject;
+            Assert.True(blocks.activeSelf, "the way is shut");
+
+            gate.barred = false;
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.False(bar.Down);
+            Assert.False(bar.Record.hasLog);
+            Assert.False(blocks.activeSelf, "the way is open");
+            GateLog laid = Object.FindAnyObjectByType<GateLog>();
+            Assert.NotNull(laid);
+            Assert.InRange(Vector2.Distance(laid.transform.position, new Vector2(64f, 0f)), 0.1f, 2f);
+
+            gate.barred = true;
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.True(bar.Down, "the log beside it is taken up and laid across again");
+            Assert.True(blocks.activeSelf);
+            Assert.False(laid.isActiveAndEnabled);
+        }
+    
+
+        [Fact]
+        public void TheDaysLightDarkensWithTheClockAndATorchBurnsOnlyInTheDark()
+        {
+            Boot();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.AddComponent<UnityEngine.Camera>().orthographic = true;
+            WorldClock clock = new GameObject("World").AddComponent<WorldClock>();
+            clock.minutesPerSecond = 0f;
+            var sky = new GameObject("Global Light 2D");
+            sky.SetActive(false);
+            sky.AddComponent<UnityEngine.Rendering.Universal.Light2D>().lightType = UnityEngine.Rendering.Universal.Light2D.LightType.Global;
+            DayNightLighting day = sky.AddComponent<DayNightLighting>();
+            day.intensity = new AnimationCurve(new Keyframe(0f, 0.2f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0.2f));
+            sky.SetActive(true);
+            var lamp = new GameObject("Torch");
+            lamp.SetActive(false);
+            UnityEngine.Rendering.Universal.Light2D flame = lamp.AddComponent<UnityEngine.Rendering.Universal.Light2D>();
+            lamp.AddComponent<TorchLight>().onlyAtNight = true;
+            lamp.SetActive(true);
+
+            clock.Jump(clock.MinutesUntil(12, 0));
+            for (int i = 0; i < 40; i++) EngineHost.Frame();
+            Assert.Equal(1f, day.globalLight.intensity, 2);
+            Assert.True(day.globalLight.color.grayscale > 0.9f, "white at noon");
+            Assert.InRange(flame.intensity, 0f, 0.05f);
+
+            clock.Jump(clock.MinutesUntil(23, 30));
+            for (int i = 0; i < 40; i++) EngineHost.Frame();
+            Assert.InRange(day.globalLight.intensity, 0.2f, 0.3f);
+            Assert.True(day.globalLight.color.b > day.globalLight.color.r, "moonlit blue at night");
+            Assert.InRange(flame.intensity, 0.7f, 1.25f);
+        }
+    
+
+        [Fact]
+        public void ABoardedDoorIsPrisedOpenABoardAtATimeFromOutside()
+        {
+            Boot();
+            var house = new GameObject("Boarded House");
+            house.SetActive(false);
+            HeightVolume volume = house.AddComponent<HeightVolume>();
+            volume.size = new Vector2(6f, 4f);
+            volume.points = new System.Collections.Generic.List<Vector2> { new Vector2(-3f, -2f), new Vector2(3f, -2f), new Vector2(3f, 2f), new Vector2(-3f, 2f) };
+            volume.height = 2.5f;
+            volume.openings.Add(new HeightVolume.Opening { name = "Door", center = new Vector2(0f, -2f), size = new Vector2(1f, 0.5f), bottom = 0f, top = 1.8f, filling = HeightVolume.Opening.Filling.Door, boarded = true });
+            Building building = house.AddComponent<Building>();
+            building.kit = new Texture2D(512, 512);
+            building.interior = true;
+            house.SetActive(true);
+            for (int i = 0; i < 30; i++) EngineHost.Frame();
+
+            Player.PlayerMovement body = new GameObject("Body").AddComponent<Player.PlayerMovement>();
+            body.transform.position = new Vector3(0f, 3f, 0f);
+            // A body coming into the world has the building built again, over a few frames.
+            for (int i = 0; i < 30; i++) EngineHost.Frame();
+            BoardedDoor boards = house.GetComponentInChildren<BoardedDoor>(false);
+            Assert.NotNull(boards);
+            Assert.Equal(BoardedDoor.Count(1f), boards.Left);
+            SwingingGate[] leaves = house.GetComponentsInChildren<SwingingGate>(false);
+            Assert.All(leaves, leaf => Assert.True(leaf.held, "held shut by the boards"));
+            Assert.False(boards.CanInteract(body), "not from inside");
+            body.transform.position = new Vector3(0f, -3f, 0f);
+            EngineHost.Frame();
+            int before = boards.Left;
+            boards.Interact(body, -1);
+            Assert.Equal(before - 1, boards.Left);
+            Assert.False(boards.CanInteract(body), "a pause between boards");
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (boards.Left > 0 && watch.Elapsed.TotalSeconds < 10)
+            {
+                if (boards.CanInteract(body)) boards.Interact(body, -1);
+                EngineHost.Frame();
+            }
+            Assert.Equal(0, boards.Left);
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.All(leaves, leaf => Assert.False(leaf.held, "the door gives once the last board is off"));
+        }
+    
+
+        /// <summary>The tallest log volume of the palisade standing within reach of x.</summary>
+        private static float LogsAt(GameObject wall, float x, float reach)
+        {
+            float tallest = 0f;
+            foreach (HeightVolume log in wall.GetComponentsInChildren<HeightVolume>(false))
+                if (log.name == "Fence Log" && Mathf.Abs(log.transform.position.x - x) <= reach) tallest = Mathf.Max(tallest, log.height);
+            return tallest;
+        }
+
+        [Fact]
+        public void ACutLaidOverAPalisadeSawsItsLogsDownToTheSill()
+        {
+            Boot();
+            var wall = new GameObject("Palisade");
+            wall.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(80f, 0f, 0f), new Unity.Mathematics.float3(86f, 0f, 0f) };
+            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            Fence fence = wall.AddComponent<Fence>();
+            fence.style = Fence.Style.Palisade;
+            fence.palisadeSheet = new Texture2D(1024, 1400);
+            fence.ruin = 0f;
+            wall.SetActive(true);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (LogsAt(wall, 83f, 3f) == 0f && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(LogsAt(wall, 83f, 0.3f) > 2f, "whole logs stand there");
+
+            var saw = new GameObject("Cut");
+            saw.transform.position = new Vector3(83f, 0f, 0f);
+            FenceCut cut = saw.AddComponent<FenceCut>();
+            cut.from = 0.5f;
+            watch.Restart();
+            while (LogsAt(wall, 83f, 0.3f) > 0.6f && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+            Assert.Equal(0.5f, LogsAt(wall, 83f, 0.3f), 2);
+            Assert.True(LogsAt(wall, 80.5f, 0.3f) > 2f, "the logs beyond it stand whole");
+        }
+    
+
         /// <summary>The kinds of the critters living now, by name.</summary>
         private static System.Collections.Generic.List<string> Living()
         {
