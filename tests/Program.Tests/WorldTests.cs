@@ -378,6 +378,50 @@ namespace Program.Tests
         }
     
 
+        /// <summary>How tall the trunk of a tree stands, as the light sees it.</summary>
+        private static float Bole(ProceduralTree tree)
+        {
+            Transform shape = tree.transform.Find("Tree Trunk Shape");
+            return shape != null ? shape.GetComponent<HeightVolume>().height : 0f;
+        }
+
+        [Fact]
+        public void ATreeGrowsFromItsArtAndStandsAsAStumpOrAYoungTreeAsItsTileWasFelled()
+        {
+            Boot();
+            var spot = new GameObject("Oak");
+            spot.transform.position = new Vector3(120f, 5f, 0f);
+            spot.SetActive(false);
+            ProceduralTree tree = spot.AddComponent<ProceduralTree>();
+            tree.sheet = new Texture2D(64, 64);
+            tree.kinds = ProceduralTree.Kinds.Green;
+            spot.SetActive(true);
+            EngineHost.Frame();
+            Assert.Equal(0, tree.Kind);
+            Assert.Equal(6f, tree.GrownTall, 3);
+            Assert.False(tree.IsStump);
+            Assert.Equal(2f, Bole(tree), 3);
+            Assert.NotNull(spot.GetComponentInChildren<Breakable>());
+
+            // The felling tells its tiles here, and the tree is grown again as each now stands.
+            FelledTrees.Begin();
+            var tile = RP.Woodcutting.TreeKey.At(120f, 5f);
+            FelledTrees.Set(tile, new RP.Woodcutting.TreeView { Stage = RP.Woodcutting.TreeStage.Felled, Growth = RP.Woodcutting.Growth.Stump });
+            tree.Regrow();
+            EngineHost.Frame();
+            Assert.True(tree.IsStump);
+            Assert.Equal(FelledTrees.StumpHeight, Bole(tree), 3);
+            Assert.Null(spot.GetComponentInChildren<Breakable>());
+
+            FelledTrees.Set(tile, new RP.Woodcutting.TreeView { Stage = RP.Woodcutting.TreeStage.Felled, Growth = RP.Woodcutting.Growth.Young });
+            tree.Regrow();
+            EngineHost.Frame();
+            Assert.False(tree.IsStump);
+            Assert.Equal(2f * FelledTrees.YoungTall / 6f, Bole(tree), 3);
+            FelledTrees.End();
+        }
+    
+
         /// <summary>The kinds of the critters living now, by name.</summary>
         private static System.Collections.Generic.List<string> Living()
         {
