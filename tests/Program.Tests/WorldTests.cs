@@ -422,6 +422,49 @@ namespace Program.Tests
         }
     
 
+        /// <summary>An object laid along a spline through the points given.</summary>
+        private static GameObject Along(string name, bool closed, params float[] xy)
+        {
+            var laid = new GameObject(name);
+            laid.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3>();
+            for (int i = 0; i < xy.Length; i += 2) line.Add(new Unity.Mathematics.float3(xy[i], xy[i + 1], 0f));
+            laid.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, closed) };
+            return laid;
+        }
+
+        [Fact]
+        public void AWoodGrowsItsTreesAndLittersItsGroundButNotItsRiverRoadOrFloor()
+        {
+            Boot();
+            GameObject wood = Along("Wood", true, 200f, 0f, 220f, 0f, 220f, 20f, 200f, 20f);
+            ForestArea forest = wood.AddComponent<ForestArea>();
+            forest.sheet = new Texture2D(64, 64);
+            forest.kinds = ProceduralTree.Kinds.Green;
+            forest.tall = new Vector2(4f, 8f);
+            forest.spacing = 4f;
+            GameObject river = Along("River", false, 205f, -5f, 205f, 25f);
+            river.AddComponent<WaterArea>().width = 3f;
+            GameObject lane = Along("Lane", false, 195f, 15f, 225f, 15f);
+            lane.AddComponent<Road>().width = 2f;
+            Platform floor = new GameObject("Floor").AddComponent<Platform>();
+            floor.line.Add(new Vector2(214f, 5f));
+            floor.line.Add(new Vector2(218f, 5f));
+            foreach (GameObject laid in new[] { wood, river, lane }) laid.SetActive(true);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+            Assert.True(wood.GetComponentsInChildren<ProceduralTree>().Length > 10, "its trees are grown");
+            Assert.True(System.Array.Exists(wood.GetComponentsInChildren<ProceduralTree>(), t => t.Kind == 0));
+            Assert.True(ForestArea.Depth(new Vector2(210f, 10f), out bool on) > 0.5f && on);
+            Assert.True(WaterArea.DepthAt(new Vector2(205f, 8f)) > 0.5f);
+            Assert.True(GroundClutter.LeafLitter(new Vector2(212f, 8f)) > 0f, "leaves lie under the trees");
+            Assert.Equal(0f, GroundClutter.LeafLitter(new Vector2(205f, 8f)));
+            Assert.Equal(0f, GroundClutter.LeafLitter(new Vector2(210f, 15f)));
+            Assert.Equal(0f, GroundClutter.LeafLitter(new Vector2(216f, 5f)));
+            Assert.Equal(0f, GroundClutter.LeafLitter(new Vector2(230f, 8f)));
+        }
+    
+
         /// <summary>The kinds of the critters living now, by name.</summary>
         private static System.Collections.Generic.List<string> Living()
         {
