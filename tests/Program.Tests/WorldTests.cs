@@ -465,6 +465,56 @@ namespace Program.Tests
         }
     
 
+        [Fact]
+        public void ABarredGateHackedAtGivesWayAndItsBarFallsToTheGround()
+        {
+            Boot();
+            var wall = new GameObject("Palisade");
+            wall.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(140f, 0f, 0f), new Unity.Mathematics.float3(148f, 0f, 0f) };
+            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            Fence fence = wall.AddComponent<Fence>();
+            fence.style = Fence.Style.Palisade;
+            fence.palisadeSheet = new Texture2D(1024, 1400);
+            fence.logHealth = 40f;
+            var door = new GameObject("Gate");
+            door.transform.SetParent(wall.transform, false);
+            door.transform.position = new Vector3(144f, 0f, 0f);
+            FenceGate gate = door.AddComponent<FenceGate>();
+            gate.width = 1.6f;
+            gate.barred = true;
+            wall.SetActive(true);
+            GateBar bar = null;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while ((bar == null || bar.Record == null) && watch.Elapsed.TotalSeconds < 10)
+            {
+                EngineHost.Frame();
+                bar = wall.GetComponentInChildren<GateBar>(true);
+            }
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(bar.Down);
+            Breakable leaf = null;
+            foreach (SwingingGate wing in wall.GetComponentsInChildren<SwingingGate>(true))
+                leaf ??= wing.GetComponentInChildren<Breakable>(true);
+            Assert.NotNull(leaf);
+
+            watch.Restart();
+            for (int swing = 1; !bar.Record.AnySmashed && watch.Elapsed.TotalSeconds < 10; swing++)
+            {
+                Vector2 at = leaf.ground + new Vector2(0f, 0.8f);
+                leaf.Hit(30f, at, at + Vector2.down, leaf.ground.y, 1f, swing, Player.WoundKind.Cut);
+                EngineHost.Frame();
+            }
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+            Assert.True(bar.Record.AnySmashed, "a wing gave way");
+            Assert.False(bar.Down);
+            Assert.True(bar.Record.gone, "the bar fell with it");
+            Assert.NotNull(Object.FindAnyObjectByType<GateLog>());
+            Assert.False(wall.transform.Find("Fence Gate Bar").gameObject.activeSelf, "the way is open");
+        }
+    
+
         /// <summary>The kinds of the critters living now, by name.</summary>
         private static System.Collections.Generic.List<string> Living()
         {
