@@ -213,6 +213,88 @@ namespace Program.Tests
             Assert.Null(RP.Camp.CampJobs.Finish(worker, ticket, out _));
         }
 
+        private static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) EngineHost.Frame();
+        }
+
+        /// <summary>Holds a key for some frames, then lets it go.</summary>
+        private static void Hold(KeyCode key, int frames)
+        {
+            InputState.Press(key);
+            Frames(frames);
+            InputState.Release(key);
+            Frames(1);
+        }
+
+        private static (PlayerMovement Smith, CharacterInventory Bag) Smith()
+        {
+            RpItemRegistry.Reread();
+            RpItemRegistry.Boot();
+            var body = new GameObject("Player");
+            return (body.AddComponent<PlayerMovement>(), body.AddComponent<CharacterInventory>());
+        }
+
+        [Fact]
+        public void ABladeIsHeatedStruckQuenchedAndTemperedWithTheKeysAndHandedOut()
+        {
+            Boot();
+            (PlayerMovement smith, CharacterInventory bag) = Smith();
+            var hearth = new GameObject("Hearth").AddComponent<RP.Forging.ForgeStation>();
+            hearth.output = "SwordBlade";
+            var pack = new RpBagStore(bag);
+
+            hearth.Interact(smith, -1);
+            Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+            Frames(3);
+            // Into the fire, the bellows held until it glows, out again and four blows.
+            Hold(KeyCode.F, 1);
+            Hold(KeyCode.LeftShift, 70);
+            Hold(KeyCode.F, 1);
+            for (int blow = 0; blow < 4; blow++) Hold(KeyCode.Space, 5);
+            // Back in to the quench heat, Enter held to finish shaping, into the water.
+            Hold(KeyCode.F, 1);
+            InputState.Press(KeyCode.LeftShift);
+            Frames(5);
+            Hold(KeyCode.Return, 7);
+            InputState.Release(KeyCode.LeftShift);
+            Hold(KeyCode.Alpha1, 1);
+            // The temper colours run; Space plunges it, and once the card is up Enter takes it.
+            Frames(20);
+            Hold(KeyCode.Space, 1);
+            Frames(5);
+            Hold(KeyCode.Return, 1);
+            Frames(5);
+
+            Assert.False(UI.Pixel.PixelGameHost.IsOpen);
+            Assert.Equal(1, pack.Count("SwordBlade") + pack.Count("ScrapIron"));
+        }
+
+        [Fact]
+        public void ABloomeryChargeIsTakenAndWorkedAtTheBellowsIntoBlooms()
+        {
+            Boot();
+            (PlayerMovement smith, CharacterInventory bag) = Smith();
+            bag.AddItem(RpItemRegistry.Item("IronOre"), 9);
+            bag.AddItem(RpItemRegistry.Item("Charcoal"), 9);
+            var pack = new RpBagStore(bag);
+            var furnace = new GameObject("Bloomery").AddComponent<RP.Smelting.BloomeryStation>();
+
+            furnace.Interact(smith, -1);
+            Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+            Assert.Equal(0, pack.Count("IronOre") + pack.Count("Charcoal"));
+            // A steady beat: a stroke each time the bellows have filled, until the card is taken.
+            for (int beat = 0; beat < 120 && UI.Pixel.PixelGameHost.IsOpen; beat++)
+            {
+                Hold(KeyCode.Space, 1);
+                Frames(5);
+            }
+
+            Assert.False(UI.Pixel.PixelGameHost.IsOpen);
+            Assert.True(pack.Count("IronBloom") >= 2, "good blooms: " + pack.Count("IronBloom"));
+            Assert.Equal(3, pack.Count("IronBloom") + pack.Count("ScrapIron") + pack.Count("CastIron") + pack.Count("Slag"));
+        }
+
         [Fact]
         public void ALockedChestRefusesUntilItsKeyUnlocksItThenItsGoodsComeOut()
         {
