@@ -296,6 +296,62 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AtTheSmithsCounterCharcoalIsBoughtScrapSoldAndABloomHaggledOver()
+        {
+            Boot();
+            (PlayerMovement buyer, CharacterInventory bag) = Smith();
+            bag.AddItem(RpItemRegistry.Item("ScrapIron"), 2);
+            bag.AddItem(RpItemRegistry.Item("IronBloom"), 1);
+            bag.AddItem(RpItemRegistry.Item("Groschen"), 5);
+            var pack = new RpBagStore(bag);
+            // The host's own slot, as the mode's flow gives it.
+            Net.Roster.Add(new Net.PlayerSlot { Peer = ulong.MaxValue, Account = "local", Name = "Host", IsLocal = true, Body = buyer });
+            var box = new GameObject("Smith's counter");
+            box.SetActive(false);
+            var counter = box.AddComponent<CraftStation>();
+            counter.stationType = "counter";
+            counter.planId = "smith-counter";
+            counter.trader = "smith";
+            box.SetActive(true);
+            Frames(2);
+            // The day's budget, as the market's clock pays it in.
+            StationHost.Active.World.Market.SetPurse("smith", 200);
+
+            counter.OnInteracted();
+            Frames(3);
+            Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+            // The sell tab: the bloom (a haggle) and the scrap; all the scrap sold with the use key.
+            Hold(KeyCode.DownArrow, 1);
+            Hold(Core.Controls.Key(Core.Control.UseItem), 1);
+            Frames(3);
+            Assert.Equal(0, pack.Count("ScrapIron"));
+            Assert.True(RpCoin(bag) > 20, "coin after the sale: " + RpCoin(bag));
+            int before = RpCoin(bag);
+            // The buy tab: one charcoal for two denars.
+            Hold(KeyCode.RightArrow, 1);
+            Hold(KeyCode.Return, 1);
+            Frames(3);
+            Assert.Equal(1, pack.Count("Charcoal"));
+            Assert.Equal(before - 2, RpCoin(bag));
+            // Back to the bloom: Enter opens the haggle, asked lower each time until he takes it.
+            Hold(KeyCode.LeftArrow, 1);
+            Hold(KeyCode.Return, 1);
+            Frames(10);
+            before = RpCoin(bag);
+            for (int round = 0; round < 40 && pack.Count("IronBloom") > 0; round++)
+            {
+                Hold(KeyCode.A, 1);
+                Hold(KeyCode.Return, 1);
+                Frames(25);
+            }
+
+            Assert.Equal(0, pack.Count("IronBloom"));
+            Assert.True(RpCoin(bag) > before, "coin after the haggle: " + RpCoin(bag));
+        }
+
+        private static int RpCoin(CharacterInventory bag) => new RpCoinWallet(bag).Denars;
+
+        [Fact]
         public void ALockedChestRefusesUntilItsKeyUnlocksItThenItsGoodsComeOut()
         {
             Boot();
