@@ -352,6 +352,76 @@ namespace Program.Tests
         private static int RpCoin(CharacterInventory bag) => new RpCoinWallet(bag).Denars;
 
         [Fact]
+        public void GoodsTakenFromAGuardsChestBeforeHisEyesAreFinedWhenHeTakesTheThief()
+        {
+            Boot();
+            // Into the village straight, leaving the menu (and its hold on the controls) behind.
+            SceneManager.LoadScene("MainGame");
+            Frames(2);
+            RpItemRegistry.Reread();
+            RpItemRegistry.Boot();
+            var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            PlayerMovement thief = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+            CharacterInventory bag = thief.GetComponentInChildren<CharacterInventory>();
+            bag.AddItem(RpItemRegistry.Item("Florin"), 1);
+            var guard = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(1.5f, 0f), Facing = Vector2.left });
+            guard.faction = Core.Enums.Faction.Soldier;
+            var box = new GameObject("Guardhouse chest");
+            box.SetActive(false);
+            var chest = box.AddComponent<Interaction.Chest>();
+            chest.owner = guard;
+            box.SetActive(true);
+            chest.Model.Put("IronOre", default, 2);
+            Frames(5);
+            var sentences = new List<Law.Sentence>();
+            Law.Justice.Sentenced += (who, officer, sentence, paid) => sentences.Add(sentence);
+
+            Assert.True(Interaction.StorageWindow.Open(chest, thief));
+            Frames(3);
+            Storage.StorageScreen screen = Interaction.StorageWindow.Board.Screen;
+            Assert.True(screen.TakeUp(Storage.StoreSide.Box, 0));
+            Assert.True(screen.Drop(Storage.StoreSide.Bag, -1).Moved > 0);
+            Hold(KeyCode.Escape, 1);
+            Frames(3);
+            Assert.True(Law.Justice.InTheAct(thief) || Law.Justice.Find(thief) != null);
+
+            // The thief stands and submits; the guard, his own goods gone, arrests and fines him.
+            for (int i = 0; i < 300 && sentences.Count == 0; i++) EngineHost.Frame();
+
+            Assert.Equal(Law.Sentence.Fined, Assert.Single(sentences));
+            Assert.True(new RpCoinWallet(bag).Denars < 100);
+        }
+
+        [Fact]
+        public void ALockPickedUnderAGuardsEyesIsReportedAndThePickingStopped()
+        {
+            Boot();
+            SceneManager.LoadScene("MainGame");
+            Frames(2);
+            RpItemRegistry.Reread();
+            RpItemRegistry.Boot();
+            var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            PlayerMovement picker = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+            picker.GetComponentInChildren<CharacterInventory>().AddItem(RpItemRegistry.Item("Lockpicks"), 1);
+            var guard = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(2f, 0f), Facing = Vector2.left });
+            guard.faction = Core.Enums.Faction.Soldier;
+            var door = new GameObject("Cellar door").AddComponent<Interaction.Lock>();
+            door.transform.position = new Vector3(0.5f, 0f, 0f);
+            Frames(5);
+            var reported = new List<Law.Offence>();
+            Law.Justice.Reported += crime => reported.Add(crime.offence);
+
+            UI.Pixel.Lockpicking.Begin(door);
+            Assert.True(UI.Pixel.Lockpicking.IsOpen);
+            for (int i = 0; i < 100 && UI.Pixel.Lockpicking.IsOpen; i++) EngineHost.Frame();
+
+            Assert.False(UI.Pixel.Lockpicking.IsOpen);
+            Assert.Equal(Law.Offence.Lockpicking, Assert.Single(reported));
+            Assert.Equal(Law.Offence.Lockpicking, Law.Justice.KnownFor(picker));
+            Assert.True(door.locked);
+        }
+
+        [Fact]
         public void ALockedChestRefusesUntilItsKeyUnlocksItThenItsGoodsComeOut()
         {
             Boot();
@@ -387,3 +457,4 @@ namespace Program.Tests
         }
     }
 }
+
