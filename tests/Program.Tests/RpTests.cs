@@ -422,6 +422,24 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void BellowsLeftIdleGiveSlagAndBellowsRushedRunTheIronToCast()
+        {
+            var idle = new RP.Smelting.BellowsSim(20);
+            var rushed = new RP.Smelting.BellowsSim(20);
+            while (!idle.Over) idle.Tick();
+            while (!rushed.Over)
+            {
+                rushed.Pump();
+                rushed.Tick();
+            }
+
+            Assert.All(idle.Results, o => Assert.Equal(RP.Smelting.BloomOutcome.Slag, o));
+            Assert.Equal(0, idle.Total);
+            Assert.Contains(RP.Smelting.BloomOutcome.Cast, rushed.Results);
+            Assert.Contains(rushed.Outputs(), kv => kv.Key == "CastIron");
+        }
+
+        [Fact]
         public void ALockedChestRefusesUntilItsKeyUnlocksItThenItsGoodsComeOut()
         {
             Boot();
