@@ -45,6 +45,25 @@ namespace Program.Tests
   ]
 }";
 
+        /// <summary>A brain's two functions: how much an NPC wants to sit (always most), and sitting down, which sets a story flag.</summary>
+        private const string SitGraph = @"{
+  ""graph"": 1, ""name"": ""sit"",
+  ""functions"": [
+    { ""name"": ""sitscore"", ""pure"": true,
+      ""inputs"": [ { ""name"": ""who"", ""kind"": ""Object"" }, { ""name"": ""running"", ""kind"": ""Bool"" } ], ""outputs"": [ { ""name"": ""score"", ""kind"": ""Float"", ""value"": 1 } ],
+      ""nodes"": [ { ""id"": ""a"", ""node"": ""fn/in"" }, { ""id"": ""b"", ""node"": ""fn/out"" } ] },
+    { ""name"": ""sitdown"",
+      ""inputs"": [ { ""name"": ""who"", ""kind"": ""Object"" } ],
+      ""nodes"": [
+        { ""id"": ""a"", ""node"": ""fn/in"" },
+        { ""id"": ""b"", ""node"": ""call/Game.SetFlag"", ""values"": { ""flag"": ""knights_sat"", ""value"": 3 } },
+        { ""id"": ""c"", ""node"": ""fn/out"" } ],
+      ""wires"": [
+        { ""from"": ""a"", ""out"": ""then"", ""to"": ""b"", ""in"": ""in"" },
+        { ""from"": ""b"", ""out"": ""then"", ""to"": ""c"", ""in"": ""in"" } ] }
+  ]
+}";
+
         [Fact]
         public void AModInTheModsFolderLoadsAndItsGraphsSetAStoryFlagWhenTheSceneStarts()
         {
@@ -189,6 +208,66 @@ namespace Program.Tests
                 Assert.Contains("\"title\": \"Long Sword\"", File.ReadAllText(made));
                 // A new mod is switched on at once, to be tried.
                 Assert.True(Modding.Mods.IsOn("longsword"));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
+        public void TheModkitFlagWritesTheKitAtTheFirstSceneLoad()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            int port = 20000 + 7100 + System.Environment.ProcessId % 10000;
+
+            (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "1", "-modkit");
+
+            string kit = Path.Combine(data, "ModKit");
+            Assert.Contains("[ModKit] ", output);
+            Assert.Contains("graph nodes in Nodes.md and nodes.json", output);
+            Assert.Contains("\"count\"", File.ReadAllText(Path.Combine(kit, "addresses.json")));
+            Assert.Contains("\"format\": 4", File.ReadAllText(Path.Combine(kit, "modkit.json")));
+            Assert.StartsWith("Black Autumn: 1438 - ModKit", File.ReadAllText(Path.Combine(kit, "README.txt")));
+            Assert.Contains("flow/Branch", File.ReadAllText(Path.Combine(kit, "nodes.json")));
+            Assert.True(Directory.Exists(Path.Combine(kit, "Weapons")) && Directory.Exists(Path.Combine(kit, "Armour")));
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void AModsCommandRpPatchAndBrainTakeEffectInTheGame()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "knights");
+            Directory.CreateDirectory(Path.Combine(mod, "brains"));
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""knights"", ""title"": ""Knights"", ""version"": ""1.0"",
+  ""commands"": [ { ""word"": ""knight"", ""what"": ""a knight's kit"" } ],
+  ""patches"": [ { ""patch"": ""rp/items/Log"", ""set"": { ""price"": 9 } } ],
+  ""graphs"": [ ""brains/sit.graph.json"" ], ""brains"": [ ""brains/calm.brain.json"" ] }");
+            File.WriteAllText(Path.Combine(mod, "brains", "sit.graph.json"), SitGraph);
+            // The brain adds an activity of the mod's that every NPC wants most: sitting down, which sets a flag.
+            File.WriteAllText(Path.Combine(mod, "brains", "calm.brain.json"), @"{ ""brain"": 1, ""title"": ""Calm"", ""add"": [ { ""name"": ""Sit"", ""score"": ""sitscore"", ""begin"": ""sitdown"" } ] }");
+            File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""knights"" ] }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.02f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                EngineHost.Frame();
+
+                Modding.Mods.Mod knights = Assert.Single(Modding.Mods.Loaded);
+                Assert.True(knights.Problems.Count == 0, string.Join("\n", knights.Problems));
+                Assert.Equal(9, RP.Glue.RpItemRegistry.Defs.Item("Log").Price);
+                // The mod's word stands in the console's command table; with no body it says so.
+                Assert.Equal("You have no body to dress.", Net.Admin.CommandTable.Run("knight", new Net.Admin.CommandContext { Issuer = "console", Console = true }));
+
+                var npc = (Player.NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+                for (int i = 0; i < 300 && Story.StoryFlags.Get("knights_sat") == 0; i++) EngineHost.Frame();
+
+                Assert.Contains("knights/brains/calm.brain.json", ((Player.INpcMind)npc).Plan?.Source);
+                Assert.Equal(3, Story.StoryFlags.Get("knights_sat"));
             }
             finally
             {
