@@ -275,6 +275,52 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void TheModsMenuSwitchesAModOnWithWhatItNeedsAndOffWithWhatNeedsIt()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            foreach ((string id, string manifest) in new[]
+            {
+                ("basemod", @"{ ""id"": ""basemod"", ""title"": ""Base mod"", ""version"": ""2.0"" }"),
+                ("topmod", @"{ ""id"": ""topmod"", ""title"": ""Top mod"", ""requires"": [ { ""id"": ""basemod"", ""version"": ""1.5"" } ] }"),
+            })
+            {
+                Directory.CreateDirectory(Path.Combine(data, "Mods", id));
+                File.WriteAllText(Path.Combine(data, "Mods", id, "mod.json"), manifest);
+            }
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modding.ModsScreen.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // The list is in id order: the pen starts on basemod; down to topmod, and Enter switches it on.
+                Tap(KeyCode.DownArrow);
+                Tap(KeyCode.Return);
+                Assert.True(Modding.Mods.IsOn("topmod") && Modding.Mods.IsOn("basemod"));
+                Assert.Equal(2, Modding.Mods.Loaded.Count);
+
+                Tap(KeyCode.UpArrow);
+                Tap(KeyCode.Return);
+                Assert.False(Modding.Mods.IsOn("basemod"));
+                Assert.False(Modding.Mods.IsOn("topmod"));
+                Assert.Empty(Modding.Mods.Loaded);
+                Assert.Contains("\"on\": []", File.ReadAllText(Path.Combine(data, "mods-on.json")));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        private static void Tap(KeyCode key)
+        {
+            InputState.Tap(key);
+            for (int i = 0; i < 2; i++) EngineHost.Frame();
+        }
+
         /// <summary>The bench's button that reads this text.</summary>
         private static UnityEngine.UIElements.Button ButtonOf(UnityEngine.UIElements.VisualElement root, string text)
         {
