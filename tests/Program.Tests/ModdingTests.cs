@@ -183,6 +183,57 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheMapEditorsF5TriesTheMapWithItsPeopleAndItemsAndF5GoesBackToEditing()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "playmod");
+            Directory.CreateDirectory(Path.Combine(mod, "maps"));
+            File.WriteAllText(Path.Combine(mod, "mod.json"),
+                @"{ ""id"": ""playmod"", ""title"": ""Play mod"", ""maps"": [ { ""name"": ""field"", ""title"": ""Field"", ""scene"": ""ring"", ""file"": ""maps/field.map.json"" } ] }");
+            File.WriteAllText(Path.Combine(mod, "maps", "field.map.json"), @"{ ""map"": 1, ""name"": ""field"", ""title"": ""Field"", ""scene"": ""ring"" }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-mode", "mapedit", "-mod", "playmod", "-map", "field" }, out string error);
+                Assert.Null(error);
+                // The arena scene's camera, which the stand-in's empty scenes do not hold; kept across the scene's loads,
+                // so the loading screen settles and the editor steers it.
+                var eye = new GameObject("Main Camera");
+                eye.AddComponent<UnityEngine.Camera>();
+                eye.AddComponent<global::Camera.CameraMovement>();
+                UnityEngine.Object.DontDestroyOnLoad(eye);
+                Assert.True(Modes.ModeFlow.BeginOffline(Modes.GameModes.Find("mapedit")));
+                for (int i = 0; i < 600 && Modding.Bench.MapEdit.MapSession.Current?.Editor == null; i++) EngineHost.Frame();
+                Modding.Bench.MapEdit.MapSession session = Modding.Bench.MapEdit.MapSession.Current;
+                for (int i = 0; i < 600 && Modes.ModeFlow.Stage != Modes.FlowStage.Playing; i++) EngineHost.Frame();
+                Modding.Maps.MapBuilt editing = session.Built;
+                Assert.False(editing.Items || editing.People);
+
+                Tap(KeyCode.F5);
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+                // A try: the editor's panel goes and the map is built with its people and items, as a fight has them.
+                Assert.Equal(UnityEngine.UIElements.DisplayStyle.None, session.Editor.Root.style.display.value);
+                Assert.True(session.Built.Items && session.Built.People);
+
+                for (int i = 0; i < 60; i++) EngineHost.Frame();
+                Tap(KeyCode.F5);
+                for (int i = 0; i < 600 && (session.Built == null || session.Built == editing); i++) EngineHost.Frame();
+                Assert.Equal(UnityEngine.UIElements.DisplayStyle.Flex, session.Editor.Root.style.display.value);
+                // The scene is loaded again and the map built afresh for editing.
+                Assert.NotNull(session.Built);
+                Assert.NotSame(editing, session.Built);
+                Assert.False(session.Built.Items || session.Built.People);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
         public void TheModBenchMakesANewModFromItsStartPage()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;
