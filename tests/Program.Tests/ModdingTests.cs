@@ -366,6 +366,48 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void AModIsPublishedToTheWorkshopAsANewItemWithItsFilesAndPage()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string shop = Directory.CreateTempSubdirectory("workshop-").FullName;
+            string mod = Path.Combine(data, "Mods", "shopmod");
+            Directory.CreateDirectory(mod);
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""shopmod"", ""title"": ""Shop mod"", ""version"": ""1.0"" }");
+            var thumb = new Texture2D(4, 4);
+            File.WriteAllBytes(Path.Combine(mod, "thumb.png"), thumb.EncodeToPNG());
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA"), wasShop = System.Environment.GetEnvironmentVariable("STEAM_WORKSHOP_DIR");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            System.Environment.SetEnvironmentVariable("STEAM_WORKSHOP_DIR", shop);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                for (int i = 0; i < 2; i++) EngineHost.Frame();
+                Assert.True(Core.Steam.Ready);
+                Modding.Workshop.Outcome outcome = null;
+
+                Modding.Workshop.Publish(new Modding.Workshop.Item
+                {
+                    Folder = mod, Title = "Shop mod", Description = "A mod for the shop.", Preview = Path.Combine(mod, "thumb.png"),
+                    Tags = new[] { "Weapons" }, Visibility = Modding.Workshop.Seen.Unlisted,
+                }, o => outcome = o);
+                for (int i = 0; i < 60 && outcome == null; i++) EngineHost.Frame();
+
+                Assert.NotNull(outcome);
+                Assert.True(outcome.Done, outcome.Problem);
+                Assert.NotEqual(0UL, outcome.Id);
+                string item = Path.Combine(shop, outcome.Id.ToString());
+                Assert.Contains("Shop mod", File.ReadAllText(Path.Combine(item, "content", "mod.json")));
+                Assert.Contains("A mod for the shop.", File.ReadAllText(Path.Combine(item, "item.json")));
+                Assert.False(Modding.Workshop.Busy);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+                System.Environment.SetEnvironmentVariable("STEAM_WORKSHOP_DIR", wasShop);
+            }
+        }
+
         private static void Tap(KeyCode key)
         {
             InputState.Tap(key);
