@@ -414,6 +414,41 @@ namespace Program.Tests
             for (int i = 0; i < 2; i++) EngineHost.Frame();
         }
 
+        [Fact]
+        public void TheBenchSettingsSheetChangesASettingAndKeepsIt()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modding.Bench.ModBench.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                var root = GameObject.Find("Mod bench").GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+                UnityEngine.UIElements.Button gear = root.Query<UnityEngine.UIElements.Button>().ToList().Find(b => b.tooltip == "Settings");
+
+                UnityEngine.UIElements.PanelInput.Click(gear);
+                EngineHost.Frame();
+                // The first on/off field of the first section: the option not chosen is clicked.
+                UnityEngine.UIElements.VisualElement strip = root.Query(className: "s-pane").First().Query(className: "b-seg").First();
+                UnityEngine.UIElements.VisualElement other = strip.Query(className: "b-seg-opt").ToList().Find(o => !o.ClassListContains("on"));
+                UnityEngine.UIElements.PanelInput.Click(other);
+                EngineHost.Frame();
+
+                Assert.True(other.ClassListContains("on"));
+                Modding.Bench.BenchSettings settings = Modding.Bench.BenchSettings.Current;
+                Assert.Contains(settings.Sections[0].Fields, f => !settings.IsDefault(f.Id));
+                UnityEngine.UIElements.PanelInput.Click(ButtonOf(root, "Done"));
+                EngineHost.Frame();
+                Assert.False(string.IsNullOrEmpty(PlayerPrefs.GetString("bench.settings", "")));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
         /// <summary>The bench's button that reads this text.</summary>
         private static UnityEngine.UIElements.Button ButtonOf(UnityEngine.UIElements.VisualElement root, string text)
         {
