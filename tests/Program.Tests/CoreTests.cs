@@ -157,6 +157,61 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
             }
         }
+        [Fact]
+        public void TheGameMasterSpawnsMovesOrdersAndTakesOverAPersonOfTheWorld()
+        {
+            string before = System.Environment.GetEnvironmentVariable("STEAM_USER_ID");
+            System.Environment.SetEnvironmentVariable("STEAM_USER_ID", ZenrilinGate.SteamText);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                EngineHost.Frame();
+                var seat = new PlayerSlot { Peer = 8101, Account = ZenrilinGate.Account, Name = "gm", IsLocal = true };
+                Grants.Heard(new JArray("zenrilin"));
+                Assert.Equal(Deny.None, Ask(192, seat, new BitWriter(), out _));
+
+                // Two peasants, as the panel's palette asks for them.
+                var spawn = new BitWriter();
+                ZenrilinWire.WriteSpawn(spawn, new ZenrilinSpawnAsk { Entry = "peasant", Count = 2, At = new Vector2(20f, 6f) });
+                var reply = new BitWriter();
+                var reader = new BitReader(spawn.Buffer, 0, spawn.ByteLength);
+                Assert.Equal(Deny.None, Requests.HandlerFor(195)(seat, ref reader, reply));
+                var back = new BitReader(reply.Buffer, 0, reply.ByteLength);
+                Assert.Equal("", back.Str8(120));
+                var ids = new System.Collections.Generic.List<uint>();
+                Assert.NotNull(ZenrilinWire.ReadIds(ref back, ids));
+                Assert.Equal(2, ids.Count);
+                Player.Character first = ZenrilinWorld.CharacterOf(ids[0]);
+                Assert.NotNull(first);
+                EngineHost.Frame();
+
+                // Moved four to the east together.
+                Vector2 was = first.transform.position;
+                var move = new BitWriter();
+                ZenrilinWire.WriteMove(move, ids, new Vector2(4f, 0f));
+                Assert.Equal(Deny.None, Ask(197, seat, move, out string why));
+                Assert.InRange(((Vector2)first.transform.position - was - new Vector2(4f, 0f)).magnitude, 0f, 1.5f);
+
+                // Told to hold where they stand.
+                var order = new BitWriter();
+                ZenrilinWire.WriteOrder(order, ZenrilinOrder.Hold, ids, first.transform.position, 0, Vector2.right);
+                Assert.Equal(Deny.None, Ask(198, seat, order, out why));
+
+                // Taken over, then let go.
+                var possess = new BitWriter();
+                possess.U32(ids[1]);
+                Player.Character second = ZenrilinWorld.CharacterOf(ids[1]);
+                Assert.Equal(Deny.None, Ask(199, seat, possess, out why));
+                Assert.NotNull(second.Driver);
+                Assert.Equal(Deny.None, Ask(200, seat, new BitWriter(), out why));
+                Assert.Null(second.Driver);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
+            }
+        }
             [Fact]
         public void ABoltGunFiresOnAttackAndReloadsOnTheSecondaryKey()
         {
