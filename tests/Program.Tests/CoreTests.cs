@@ -157,6 +157,72 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
             }
         }
+        /// <summary>Plays a one-line dialogue script through the game's dialogue manager, as a scene's script would run the command.</summary>
+        private static void Say(string command)
+        {
+            Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
+            script.name = "ArenaDesk";
+            script.source = "=== start ===\n" + command + "\n-> END\n";
+            script.Compile();
+            Dialogue.DialogueManager.Play(script, bark: true);
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+        }
+
+        [Fact]
+        public void TheArenaRefereesAWaveAndItsDialogueCommandsSendClearAndHeal()
+        {
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            // The referee, the arena and the player, as the scene holds them.
+            GameObject body = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/Player"), new Vector2(0f, 0f));
+            Player.BodyKit.Wake(body);
+            var player = body.GetComponent<Player.PlayerMovement>();
+            var yard = new GameObject("Arena");
+            yard.SetActive(false);
+            var arena = yard.AddComponent<Testing.Arena>();
+            arena.kinds = new[] { new Testing.Arena.Kind { id = "peasant", name = "Peasant", kit = "peasant", skill = 0.3f } };
+            arena.npcPrefab = Net.Bodies.PrefabTable.Get("body/NPC");
+            var gate = new GameObject("FoeGate");
+            gate.transform.position = new Vector3(12f, 0f, 0f);
+            arena.foeGates = new[] { gate.transform };
+            var entry = new GameObject("Entry");
+            entry.transform.position = new Vector3(8f, 0f, 0f);
+            var trial = yard.AddComponent<Alpha.ArenaTrial>();
+            trial.player = player;
+            trial.arena = arena;
+            trial.entry = entry.transform;
+            trial.settle = 0.1f;
+            yard.SetActive(true);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+            // Two peasants picked on the roll.
+            Assert.Null(trial.Begin(new[] { 2 }, 0.3f));
+            for (int i = 0; i < 100 && trial.Stage != Alpha.TrialStage.Fighting; i++) EngineHost.Frame();
+            Assert.Equal(Alpha.TrialStage.Fighting, trial.Stage);
+            Assert.InRange(Vector2.Distance(player.transform.position, entry.transform.position), 0f, 0.5f);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.Equal(2, arena.Standing);
+            foreach (Player.NpcBrain foe in UnityEngine.Object.FindObjectsByType<Player.NpcBrain>(FindObjectsSortMode.None))
+                if (foe.faction == Core.Enums.Faction.Bandit) foe.GetComponent<Damagable>().Kill();
+            for (int i = 0; i < 20 && trial.Stage == Alpha.TrialStage.Fighting; i++) EngineHost.Frame();
+            Assert.Equal(Alpha.TrialStage.Won, trial.Stage);
+
+            // The scripts' test commands.
+            Say("<<test_clear>>");
+            Assert.Equal(0, arena.Standing);
+            Say("<<test_wave peasant 3 friends 0.5>>");
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.Equal(3, arena.Standing);
+            Say("<<test_clear>>");
+            Assert.Equal(0, arena.Standing);
+            var stats = body.GetComponent<Player.CharacterStats>();
+            stats.SetHealth(5f);
+            Say("<<test_heal>>");
+            Assert.Equal(stats.MaxHealth, stats.health);
+        }
+
         [Fact]
         public void TheGameMasterSpawnsMovesOrdersAndTakesOverAPersonOfTheWorld()
         {
