@@ -157,6 +157,47 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
             }
         }
+        [Fact]
+        public void TheFirstKillWinsItsAchievementAndTheRoadCountsUpItsStatOnSteam()
+        {
+            string before = System.Environment.GetEnvironmentVariable("STEAM_DATA_DIR");
+            System.Environment.SetEnvironmentVariable("STEAM_DATA_DIR", Directory.CreateTempSubdirectory("steam-").FullName);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                EngineHost.Frame();
+                Assert.True(Core.Steam.Ready);
+                Assert.True(Core.Achievements.Counting);
+                GameObject me = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/Player"), new Vector2(0f, 0f));
+                Player.BodyKit.Wake(me);
+                GameObject foe = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/NPC"), new Vector2(1f, 0f));
+                Player.BodyKit.Wake(foe);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Assert.True(Steamworks.SteamUserStats.GetAchievement("FIRST_BLOOD", out bool had));
+                Assert.False(had);
+
+                // The player's blow fells him.
+                foe.GetComponent<Damagable>().Damage(10000f, Vector2.right, Core.Enums.DamageType.Physical, 0f, me.GetComponent<Player.PlayerMovement>());
+                EngineHost.Frame();
+                Assert.True(Steamworks.SteamUserStats.GetAchievement("FIRST_BLOOD", out bool won));
+                Assert.True(won);
+
+                // A progress achievement: its stat counts up and it is won at the catalog's mark.
+                for (int i = 0; i < 4; i++) Core.Achievements.Add("THE_LONG_ROAD");
+                Assert.Equal(4, Core.Steam.StatOf("long_road"));
+                Assert.True(Steamworks.SteamUserStats.GetAchievement("THE_LONG_ROAD", out won));
+                Assert.False(won);
+                Core.Achievements.Add("THE_LONG_ROAD");
+                Assert.True(Steamworks.SteamUserStats.GetAchievement("THE_LONG_ROAD", out won));
+                Assert.True(won);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("STEAM_DATA_DIR", before);
+            }
+        }
+
         /// <summary>Plays a one-line dialogue script through the game's dialogue manager, as a scene's script would run the command.</summary>
         private static void Say(string command)
         {
