@@ -212,6 +212,41 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ALanguagePackFetchedFromTheStudioServerIsWhatLocSays()
+        {
+            string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            // The team's German pack, as the studio server keeps it.
+            Directory.CreateDirectory(Path.Combine(data, "text"));
+            File.WriteAllText(Path.Combine(data, "text", "de.json"),
+                "{\"format\":\"" + Core.StudioText.Format + "\",\"lang\":\"de\",\"name\":\"German\",\"native\":\"Deutsch\","
+                + "\"text\":{\"ui\":[{\"en\":\"The arena\",\"to\":\"Die Arena\"}]}}");
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            using Process studio = StartStudio(data);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                EngineHost.Frame();
+                // Picked in the settings.
+                Core.Loc.Language = "de";
+                var watch = Stopwatch.StartNew();
+                while (watch.Elapsed.TotalSeconds < 10 && (Core.Loc.T("The arena") != "Die Arena" || Array.IndexOf(Core.Loc.Languages, "de") < 0))
+                {
+                    EngineHost.Frame();
+                    System.Threading.Thread.Sleep(5);
+                }
+                Assert.Equal("Die Arena", Core.Loc.T("The arena"));
+                Assert.Contains("de", Core.Loc.Languages);
+            }
+            finally
+            {
+                studio.Kill(true);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+            }
+        }
+
+        [Fact]
         public void TheFirstKillWinsItsAchievementAndTheRoadCountsUpItsStatOnSteam()
         {
             string before = System.Environment.GetEnvironmentVariable("STEAM_DATA_DIR");
