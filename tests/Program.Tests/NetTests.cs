@@ -17,7 +17,7 @@ namespace Program.Tests
     [Collection("Engine")]
     public class NetTests
     {
-        private const int Offset = 1000;
+        private const int Offset = 1100;
 
         /// <summary>A free port for this test run: the process id plus this class's offset, then the test's own step.</summary>
         private static int Port(int step) => 20000 + (System.Environment.ProcessId + Offset + step * 7) % 20000;
@@ -172,6 +172,129 @@ namespace Program.Tests
                 server.Type("stop now");
                 server.Exit(15);
             }
+        }
+
+        [Fact]
+        public void AClientWalkingWithAKeyMovesItsBodyOnTheServerToo()
+        {
+            int port = Port(5);
+            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            try
+            {
+                int shown = 0;
+                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
+                SceneCamera();
+                Join(port, server);
+                // A new account makes its character first, as the screen's Done sends it.
+                Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
+                string refused = "";
+                Modes.Rp.CharacterMaking.Send("Bob Miller", Modes.Rp.CharacterLook.Plain, why => refused = why);
+                Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15), "the screen stays: " + refused);
+                // Then the faction screen asks; its first row, chosen with Return, stays a villager.
+                Assert.True(Frames(() => UI.Pixel.FactionScreen.IsOpen, 15));
+                InputState.Tap(KeyCode.Return);
+                Assert.True(Frames(() => !UI.Pixel.FactionScreen.IsOpen, 15));
+                Vector2 from = Player.PlayerMovement.Local.transform.position;
+                Vector2 seenFrom = Where(server, "Bob Miller");
+
+                UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.D);
+                DateTime until = DateTime.UtcNow.AddSeconds(1.5);
+                Frames(() => DateTime.UtcNow > until, 3);
+                UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.D);
+                until = DateTime.UtcNow.AddSeconds(1);
+                Frames(() => DateTime.UtcNow > until, 3);
+
+                Vector2 to = Player.PlayerMovement.Local.transform.position;
+                Vector2 seenTo = Where(server, "Bob Miller");
+                Assert.True(to.x - from.x > 1f, $"the client moved from {from} to {to} ");
+                Assert.True(seenTo.x - seenFrom.x > 1f, $"the server saw it go from {seenFrom} to {seenTo}\n" + server.Output);
+                Assert.True(Vector2.Distance(to, seenTo) < 0.5f, $"the client is at {to}, the server has it at {seenTo}");
+
+                // The other way: a game master's tp on the server puts the client's own body there.
+                server.Type("tp #1 20 -8");
+                Assert.True(Frames(() => Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(20f, -8f)) < 0.5f, 10),
+                    "the client stays at " + (Vector2)Player.PlayerMovement.Local.transform.position + "\n" + server.Output);
+                int stay = 0;
+                Frames(() => ++stay > 50, 5);
+                Assert.True(ModeFlow.Online, server.Output);
+                Assert.True(Vector2.Distance(Where(server, "Bob Miller"), new Vector2(20f, -8f)) < 0.5f, server.Output);
+                Console.WriteLine($"walked {from} -> {to}, the server saw {seenFrom} -> {seenTo}");
+            }
+            finally
+            {
+                ModeFlow.Leave();
+                Frames(() => !ModeFlow.Online, 5);
+                server.Type("stop now");
+                server.Exit(15);
+            }
+        }
+
+        [Fact]
+        public void TheSameAccountJoiningAgainGetsItsCharacterBackWhereItLeft()
+        {
+            int port = Port(6);
+            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            try
+            {
+                int shown = 0;
+                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
+                SceneCamera();
+                Join(port, server);
+                Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
+                Modes.Rp.CharacterMaking.Send("Bob Miller", Modes.Rp.CharacterLook.Plain, null);
+                Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15));
+                server.Type("tp #1 12 6");
+                Assert.True(Frames(() => Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(12f, 6f)) < 0.5f, 10), server.Output);
+                ModeFlow.Leave();
+                Assert.True(Frames(() => !ModeFlow.Online && server.Output.Contains("[leave] account="), 15), server.Output);
+
+                Join(port, server);
+                int settle = 0;
+                Frames(() => ++settle > 50, 5);
+                Assert.False(UI.Pixel.CharacterScreen.Pending);
+                Assert.True(Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(12f, 6f)) < 0.5f,
+                    "back at " + (Vector2)Player.PlayerMovement.Local.transform.position + "\n" + server.Output);
+                Assert.True(Vector2.Distance(Where(server, "Bob Miller"), new Vector2(12f, 6f)) < 0.5f, server.Output);
+            }
+            finally
+            {
+                ModeFlow.Leave();
+                Frames(() => !ModeFlow.Online, 5);
+                server.Type("stop now");
+                server.Exit(15);
+            }
+        }
+
+        /// <summary>The camera the game's scene holds, kept across the load, so the loading screen's grass settles.</summary>
+        private static void SceneCamera()
+        {
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            UnityEngine.Object.DontDestroyOnLoad(view);
+        }
+
+        /// <summary>Joins the server from the menu's join as Bob and waits for the body.</summary>
+        private static void Join(int port, GameProcess server)
+        {
+            Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
+            Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
+        }
+
+        /// <summary>Where the server's `players` command places the named player, the frames running while it answers.</summary>
+        private static Vector2 Where(GameProcess server, string name)
+        {
+            int before = Regex.Matches(server.Output, name + @" #\d+ .* at \(").Count;
+            server.Type("players");
+            Assert.True(Frames(() => Regex.Matches(server.Output, name + @" #\d+ .* at \(").Count > before, 20), server.Output);
+            MatchCollection all = Regex.Matches(server.Output, name + @" #\d+ .* at \(([-\d.]+), ([-\d.]+)\)");
+            Match last = all[all.Count - 1];
+            return new Vector2(float.Parse(last.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(last.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>Runs frames until the condition holds; false when the time runs out first.</summary>
