@@ -271,6 +271,88 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void AServerAnnouncesItselfToTheStudioListAndTheBrowserReadsItBack()
+        {
+            using Process studio = StartStudio(Directory.CreateTempSubdirectory("studio-").FullName);
+            string title = "Test village " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int port = Port(7);
+            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString(), "-listname", title);
+            try
+            {
+                Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Net.Browse.ListedServer row = null;
+                Assert.True(Frames(() =>
+                {
+                    // As the browser's panel does each frame it is open.
+                    Net.Browse.ServerList.Want();
+                    foreach (Net.Browse.ListedServer s in Net.Browse.ServerList.All)
+                        if (s.name == title) row = s;
+                    return row != null;
+                }, 20), "listed: " + string.Join(", ", System.Linq.Enumerable.Select(Net.Browse.ServerList.All, s => s.name)) + "\n" + server.Output);
+
+                Assert.Equal("rp", row.mode);
+                Assert.Equal(port, row.port);
+                Assert.Equal(24, row.max);
+                Assert.True(row.up);
+                Assert.False(row.relay);
+                Assert.Equal("127.0.0.1:" + port, row.Where);
+
+                // Stopped, the server says goodbye and its row leaves the list.
+                server.Type("stop now");
+                Assert.Equal(0, server.Exit(15));
+                Net.Browse.ServerList.Refresh();
+                int stamp = Net.Browse.ServerList.Stamp;
+                Assert.True(Frames(() =>
+                {
+                    Net.Browse.ServerList.Want();
+                    return Net.Browse.ServerList.Stamp != stamp && !System.Linq.Enumerable.Any(Net.Browse.ServerList.All, s => s.name == title);
+                }, 10), server.Output);
+            }
+            finally
+            {
+                server.Kill();
+                studio.Kill(true);
+            }
+        }
+
+        /// <summary>The address Resources/Testing/ReportKey names for the studio server.</summary>
+        private const int StudioPort = 5080;
+
+        /// <summary>Starts the studio server's stand-in on the port the build's report key names, once the port is free.</summary>
+        private static Process StartStudio(string data)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(30);
+            while (PortTaken(StudioPort) && DateTime.UtcNow < until) Thread.Sleep(250);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            string repo = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "stubs", "StudioServer"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            foreach (string a in new[] { "run", "--project", Path.Combine(repo, "stubs", "StudioServer"), "--", "--port", StudioPort.ToString(), "--data", data })
+                psi.ArgumentList.Add(a);
+            Process p = Process.Start(psi);
+            var ready = new ManualResetEventSlim();
+            p.OutputDataReceived += (_, e) => { if (e.Data != null && e.Data.StartsWith("Studio server on")) ready.Set(); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            Assert.True(ready.Wait(60000), "the studio server's stand-in did not start on " + StudioPort);
+            return p;
+        }
+
+        private static bool PortTaken(int port)
+        {
+            try
+            {
+                using var client = new System.Net.Sockets.TcpClient();
+                return client.ConnectAsync("127.0.0.1", port).Wait(200) && client.Connected;
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>The camera the game's scene holds, kept across the load, so the loading screen's grass settles.</summary>
         private static void SceneCamera()
         {
