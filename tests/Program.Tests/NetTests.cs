@@ -365,7 +365,7 @@ namespace Program.Tests
         private static void Join(int port, GameProcess server)
         {
             Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
-            Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
+            Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30), "the client reached " + ModeFlow.Stage + " (" + ModeFlow.LastError + ")\n" + server.Output);
         }
 
         /// <summary>Where the server's `players` command places the named player, the frames running while it answers.</summary>
