@@ -152,6 +152,7 @@ namespace Program.Tests
                 // The menu comes up first; the player joins from it once it stands.
                 int shown = 0;
                 Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
+                SceneCamera();
                 Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
                 Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing, 30), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
 
