@@ -505,9 +505,9 @@ namespace Games
                 Announce(LocalSeat < 0 ? $"{Names[side]} & {Names[side + 2]} take it" : ours ? "Your side takes it!" : "They take the deal", ours || LocalSeat < 0 ? GameArt.Gold : PixelUI.BloodLight, 2f);
                 // An odd pot leaves the extra coin with the side's second seat: 13 splits into 6
                 // and 7.
-                int share = Pot / 2;
+                int share = Pot / 2, rest = Pot - share;
                 Pay(-1, side, share);
-                Pay(-1, side + 2, Pot - share);
+                Pay(-1, side + 2, rest);
                 Say(ours ? Partner : (Here + 1) % 4, ours ? "Well played!" : "Better luck, friends.", 2f);
                 To(Phase.Over);
             }

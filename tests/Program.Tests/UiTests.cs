@@ -172,5 +172,241 @@ namespace Program.Tests
             Assert.NotEqual(0, paid);
             Assert.Equal(table, game.CoinsOf(0) + game.CoinsOf(1) + game.CoinsOf(2));
         }
+
+        [Fact]
+        public void AmbsaceKarnoffelAndPrsiOnAutopilotPlayARoundAndMoneyChangesHands()
+        {
+            Boot();
+            Frames(2);
+            // Long frames: the tables deal, play and pay out on their own clocks.
+            EngineHost.FixedFrameTime = 0.3f;
+            Games.TableGame[] games =
+            {
+                new Games.AmbsaceGame(new[] { "Matej", "Ondrej", "Jan" }, 11),
+                new Games.KarnoffelGame(new[] { "Matej", "Ondrej", "Jan", "Vit" }, 12),
+                new Games.PrsiGame(new[] { "Matej", "Ondrej", "Jan" }, 13),
+            };
+            foreach (Games.TableGame game in games)
+            {
+                int seats = game.SeatCount;
+                int[] before = new int[seats];
+                for (int i = 0; i < seats; i++) before[i] = game.CoinsOf(i);
+                int paid = 0;
+                game.PlayerCoin += groschen => paid += groschen;
+                game.Autopilot = true;
+                PixelGameHost.Show(game);
+                Assert.True(PixelGameHost.IsOpen, game.GetType().Name);
+
+                // The round is played out when the table asks about another.
+                bool staked = false;
+                for (int i = 0; i < 3000 && !(staked && Field<object>(game, "_phase").ToString() == "Again"); i++)
+                {
+                    EngineHost.Frame();
+                    staked |= game.PotCoins > 0;
+                }
+                int total = 0, moved = 0;
+                for (int i = 0; i < seats; i++)
+                {
+                    total += game.CoinsOf(i) - before[i];
+                    moved += Math.Abs(game.CoinsOf(i) - before[i]);
+                }
+                _out.WriteLine($"{game.GetType().Name}: decided {game.Decided}, player paid {paid}, moved {moved}, T {game.Clock}");
+                Assert.True(staked, game.GetType().Name);
+                Assert.Equal(0, game.PotCoins);
+                Assert.Equal(0, total);
+                Assert.NotEqual(0, moved);
+                Assert.Equal(before[0] + paid, game.CoinsOf(0));
+
+                // Escape leaves between rounds, and the table closes.
+                Tap(KeyCode.Escape);
+                for (int i = 0; i < 60 && PixelGameHost.IsOpen; i++) EngineHost.Frame();
+                Assert.True(game.Done, game.GetType().Name);
+                Assert.False(PixelGameHost.IsOpen, game.GetType().Name);
+            }
+        }
+
+        /// <summary>The game's scene with this machine's player in it, as the mode makes it.</summary>
+        private static Player.PlayerMovement InGame()
+        {
+            Boot();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+            Frames(2);
+            var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            Net.Roster.Add(slot);
+            Player.PlayerMovement body = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+            slot.Body = body;
+            Frames(4);
+            return body;
+        }
+
+        private static void Until(Func<bool> done, int frames = 60)
+        {
+            for (int i = 0; i < frames && !done(); i++) EngineHost.Frame();
+        }
+
+        [Fact]
+        public void EscapeOpensThePauseMenuWhoseSettingsRebindTheJournalKeyWhichThenOpensTheJournal()
+        {
+            InGame();
+            Assert.False(PauseMenu.IsOpen);
+            Tap(KeyCode.Escape);
+            Assert.True(PauseMenu.IsOpen);
+            PauseMenu pause = UnityEngine.Object.FindAnyObjectByType<PauseMenu>();
+            string[] items = Field<string[]>(pause, "_items");
+            _out.WriteLine(string.Join("|", items));
+            for (int i = 0; i < items.Length && items[Field<int>(pause, "_item")] != "Settings"; i++) Tap(KeyCode.DownArrow);
+            Tap(KeyCode.Return);
+            Assert.True(Field<bool>(pause, "_settings"));
+
+            // The Controls tab, then down its rows to the journal's, and Enter listens for a key.
+            KeyCode tabRight = (KeyCode)typeof(MenuInput).Assembly.GetType("UI.Pixel.MenuRead")
+                .GetProperty("TabRightKey", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            for (int i = 0; i < 4 && Field<int>(pause, "_tab") != 3; i++) Tap(tabRight);
+            Assert.Equal(3, Field<int>(pause, "_tab"));
+            System.Collections.IList entries = Field<System.Collections.IList>(pause, "_entries");
+            Core.Control? Row() => (Core.Control?)entries[Field<int>(pause, "_row")].GetType().GetField("Control").GetValue(entries[Field<int>(pause, "_row")]);
+            for (int i = 0; i < 80 && Row() != Core.Control.Journal; i++) Tap(KeyCode.DownArrow);
+            Assert.Equal(Core.Control.Journal, Row());
+            Tap(KeyCode.Return);
+            Tap(KeyCode.K);
+            Assert.Equal(KeyCode.K, Core.Controls.Key(Core.Control.Journal));
+
+            // Esc backs out of the settings, and again closes the menu; the new key opens the journal.
+            Tap(KeyCode.Escape);
+            Tap(KeyCode.Escape);
+            Until(() => !PauseMenu.IsOpen);
+            Assert.False(PauseMenu.IsOpen);
+            Frames(4);
+            Tap(KeyCode.K);
+            Until(() => Journal.IsOpen);
+            Assert.True(Journal.IsOpen);
+            Frames(20);
+            Tap(KeyCode.K);
+            Until(() => !Journal.IsOpen);
+            Assert.False(Journal.IsOpen);
+            Core.Controls.Rebind(Core.Control.Journal, Core.Controls.KeyDefault(Core.Control.Journal));
+        }
+
+        [Fact]
+        public void TheMapKeyOpensTheMapAndEscapeShutsItAndTheHudAndAnAreaPopupShow()
+        {
+            InGame();
+            Frames(4);
+            // The map opens on its key's press and is read while it is held a frame.
+            InputState.Press(Core.Controls.Key(Core.Control.Map));
+            Frames(2);
+            InputState.Release(Core.Controls.Key(Core.Control.Map));
+            Until(() => MapScreen.IsOpen);
+            Assert.True(MapScreen.IsOpen);
+            Tap(KeyCode.Escape);
+            Until(() => !MapScreen.IsOpen);
+            Assert.False(MapScreen.IsOpen);
+
+            Hud hud = UnityEngine.Object.FindAnyObjectByType<Hud>();
+            Assert.NotNull(hud);
+            Popups.Area("Ledec", "Vysocina");
+            Frames(20);
+            Popups popups = UnityEngine.Object.FindAnyObjectByType<Popups>();
+            Assert.Single(Field<System.Collections.IList>(popups, "_top"));
+        }
+
+        [Fact]
+        public void OverTheTitleMenuTheConnectSheetOpensForAModeAndEscapeTakesItDown()
+        {
+            Boot();
+            Frames(80);
+            Assert.True(MainMenu.IsUp);
+            // As ModeFlow asks for it when a mode is to be hosted or joined.
+            Modes.ModeHooks.ConnectScreen(Modes.GameModes.Find("arena"));
+            Frames(4);
+            Assert.True(ConnectScreen.IsOpen);
+            ConnectScreen sheet = UnityEngine.Object.FindAnyObjectByType<ConnectScreen>();
+            ConnectForm form = Field<ConnectForm>(sheet, "_form");
+            _out.WriteLine($"page {form.Page} rows {form.Rows.Count}");
+            Assert.NotEmpty(form.Rows);
+            Tap(KeyCode.Escape);
+            Frames(4);
+            Assert.False(ConnectScreen.IsOpen);
+        }
+
+        [Fact]
+        public void TheInteractKeyOpensAChestBesideThePlayer()
+        {
+            Player.PlayerMovement body = InGame();
+            // The scene's interaction manager, as the scene holds it.
+            var manager = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+            var chest = new GameObject("Chest");
+            chest.transform.position = new Vector3(0.8f, 0f, 0f);
+            chest.AddComponent<BoxCollider2D>();
+            var box = chest.AddComponent<Interaction.Chest>();
+            Frames(4);
+            Assert.Same(manager, Interaction.InteractionManager.Active);
+            Assert.IsType<Interaction.Chest>(manager.Current);
+
+            Tap(Core.Controls.Key(Core.Control.Interact));
+            Frames(4);
+            Assert.Same(box, Interaction.StorageWindow.Showing);
+        }
+
+        [Fact]
+        public void AStoryEventRunsOnADialogueSignalByItsFlagConditionAndItsQuestAndFlagsAreSavedAndLoaded()
+        {
+            InGame();
+            Assert.True(Story.QuestLog.Runs);
+            var quest = ScriptableObject.CreateInstance<Story.Quest>();
+            quest.name = "Gate";
+            quest.title = "The Gate";
+            quest.stages.Add(new Story.Quest.Stage { id = "open", title = "Open the gate" });
+
+            // The event as the scene holds it: a signal fires it, a flag decides which list runs.
+            var go = new GameObject("Gate Event");
+            go.SetActive(false);
+            var story = go.AddComponent<Story.StoryEvent>();
+            story.triggers.Add(new Story.DialogueSignalTrigger { signal = "open_gate" });
+            story.condition = new Story.FlagCondition { flag = "gate_key" };
+            story.actions.Add(new Story.SetFlagAction { flag = "gate_open" });
+            story.actions.Add(new Story.StartQuestAction { quest = quest });
+            story.elseActions.Add(new Story.SetFlagAction { flag = "gate_refused", add = true });
+            go.SetActive(true);
+            Frames(2);
+
+            Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
+            script.name = "Warden";
+            script.source = "=== start ===\n<<signal open_gate>>\nWarden: \"The gate.\"\n-> END\n";
+            script.Compile();
+            void Talk()
+            {
+                Dialogue.DialogueManager.Play(script);
+                for (int i = 0; i < 8 && Dialogue.DialogueManager.InConversation; i++)
+                {
+                    Frames(6);
+                    Tap(KeyCode.Return);
+                }
+                Frames(4);
+            }
+
+            Talk();
+            Assert.Equal(1, Story.StoryFlags.Get("gate_refused"));
+            Assert.Equal(0, Story.StoryFlags.Get("gate_open"));
+            Assert.Equal(0, story.Runs);
+
+            Story.StoryFlags.Set("gate_key", 1);
+            Talk();
+            Assert.Equal(1, Story.StoryFlags.Get("gate_open"));
+            Assert.Equal(1, story.Runs);
+            Assert.True(Story.QuestLog.IsActive(quest));
+
+            Saving.SaveInfo save = Saving.Saves.Save("story", Saving.Saves.ManualKind, out string error, true);
+            Assert.True(save != null, error);
+            Story.StoryFlags.Set("gate_open", 0);
+            Story.QuestLog.Reset(quest);
+            Assert.False(Story.QuestLog.IsActive(quest));
+
+            Assert.True(Saving.Saves.Load(save));
+            Frames(2);
+            Until(() => !Saving.Saves.Busy, 1500);
+            Assert.Equal(1, Story.StoryFlags.Get("gate_open"));
+            Assert.True(Story.QuestLog.IsActive(quest));
+        }
     }
 }
