@@ -408,5 +408,35 @@ namespace Program.Tests
             Assert.Equal(1, Story.StoryFlags.Get("gate_open"));
             Assert.True(Story.QuestLog.IsActive(quest));
         }
+    [Fact]
+        public void TheInteractKeyAtAGrindstoneSharpensTheHeldBladeOnAutopilot()
+        {
+            Player.PlayerMovement body = InGame();
+            var manager = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+            var stone = new GameObject("Grindstone");
+            stone.transform.position = new Vector3(0.8f, 0f, 0f);
+            stone.AddComponent<BoxCollider2D>();
+            stone.AddComponent<Interaction.Grindstone>();
+            Frames(4);
+            var inventory = body.GetComponent<Player.CharacterInventory>();
+            Player.ProceduralWeapon blade = inventory.CurrentWeaponHeld != null ? inventory.CurrentWeaponHeld.GetComponentInChildren<Player.ProceduralWeapon>(true) : null;
+            // The blade's look with an edge of the catalogue, as a composed weapon is given one.
+            blade.SetLook(null, null, null, System.Array.Find(Games.WeaponEdges.All, Games.SharpeningGame.Grindable));
+            Frames(2);
+            Assert.IsType<Interaction.Grindstone>(manager.Current);
+            float before = blade.sharpness;
+
+            Tap(Core.Controls.Key(Core.Control.Interact));
+            Assert.True(PixelGameHost.IsOpen);
+            var game = (Games.SharpeningGame)typeof(PixelGameHost).GetField("_game", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(UnityEngine.Object.FindAnyObjectByType<PixelGameHost>());
+            game.Autopilot = true;
+            EngineHost.FixedFrameTime = 0.05f;
+            Until(() => game.Done, 4000);
+            Frames(10);
+            _out.WriteLine($"sharpness {before} -> {blade.sharpness}, overall {game.Overall}");
+            Assert.True(game.Done);
+            Assert.NotEqual(before, blade.sharpness);
+        }
     }
 }
