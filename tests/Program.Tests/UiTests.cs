@@ -245,12 +245,14 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void EscapeOpensThePauseMenuWhoseSettingsRebindTheJournalKeyWhichThenOpensTheJournal()
+        public void EscapeOpensThePauseMenuToItsSoundAndItsSettingsRebindTheJournalKeyWhichThenOpensTheJournal()
         {
             InGame();
             Assert.False(PauseMenu.IsOpen);
             Tap(KeyCode.Escape);
             Assert.True(PauseMenu.IsOpen);
+            // Opening, the menu unfolds its paper: a clip of that sound set, played on the interface bus.
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), a => a.clip != null && a.clip.name == "Unfold1" && a.isPlaying);
             PauseMenu pause = UnityEngine.Object.FindAnyObjectByType<PauseMenu>();
             string[] items = Field<string[]>(pause, "_items");
             _out.WriteLine(string.Join("|", items));
@@ -437,6 +439,33 @@ namespace Program.Tests
             _out.WriteLine($"sharpness {before} -> {blade.sharpness}, overall {game.Overall}");
             Assert.True(game.Done);
             Assert.NotEqual(before, blade.sharpness);
+        }
+    
+        [Fact]
+        public void OnAutopilotAHaggleStrikesAPriceAndAPickpocketTakesFromThePurse()
+        {
+            Boot();
+            Frames(2);
+            EngineHost.FixedFrameTime = 0.1f;
+            var haggle = new Games.HaggleGame(new Games.Haggler { Name = "Kuba", Trade = "smith" },
+                new Games.HaggleWare { Name = "Axe", Worth = 240 }, false, 0.5f, 5, 1000) { Autopilot = Games.HaggleGame.Auto.Fair };
+            PixelGameHost.Show(haggle);
+            Assert.True(PixelGameHost.IsOpen);
+            Until(() => haggle.Done, 2000);
+            _out.WriteLine($"haggle: struck {haggle.Struck} price {haggle.Price} paid {haggle.Paid}");
+            Assert.True(haggle.Done);
+            Assert.True(haggle.Struck);
+            Assert.InRange(haggle.Paid, 1, 1000);
+            Until(() => !PixelGameHost.IsOpen, 100);
+
+            var purse = Games.PickpocketGame.Fill(Games.PurseKind.Girdle, 9);
+            var pick = new Games.PickpocketGame(Games.PurseKind.Girdle, Games.Wearer.Asleep, purse, 0.9f, 9) { Autopilot = true, AutoTakes = 2 };
+            PixelGameHost.Show(pick);
+            Assert.True(PixelGameHost.IsOpen);
+            Until(() => pick.Done, 2000);
+            _out.WriteLine($"pickpocket: took {pick.Taken.Count} caught {pick.Caught} timed out {pick.TimedOut}");
+            Assert.True(pick.Done);
+            Assert.True(pick.Taken.Count > 0 || pick.Caught);
         }
     }
 }
