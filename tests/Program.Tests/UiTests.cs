@@ -223,6 +223,7 @@ namespace Program.Tests
                 Assert.True(game.Done, game.GetType().Name);
                 Assert.False(PixelGameHost.IsOpen, game.GetType().Name);
             }
+            EngineHost.FixedFrameTime = 0.1f;
         }
 
         /// <summary>The game's scene with this machine's player in it, as the mode makes it.</summary>
@@ -232,6 +233,7 @@ namespace Program.Tests
             UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
             Frames(2);
             var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            // The mode's own slot in the roster, and the body bound to it once made.
             Net.Roster.Add(slot);
             Player.PlayerMovement body = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
             slot.Body = body;
@@ -410,7 +412,8 @@ namespace Program.Tests
             Assert.Equal(1, Story.StoryFlags.Get("gate_open"));
             Assert.True(Story.QuestLog.IsActive(quest));
         }
-    [Fact]
+
+        [Fact]
         public void TheInteractKeyAtAGrindstoneSharpensTheHeldBladeOnAutopilot()
         {
             Player.PlayerMovement body = InGame();
@@ -439,8 +442,9 @@ namespace Program.Tests
             _out.WriteLine($"sharpness {before} -> {blade.sharpness}, overall {game.Overall}");
             Assert.True(game.Done);
             Assert.NotEqual(before, blade.sharpness);
+            EngineHost.FixedFrameTime = 0.1f;
         }
-    
+
         [Fact]
         public void OnAutopilotAHaggleStrikesAPriceAndAPickpocketTakesFromThePurse()
         {
