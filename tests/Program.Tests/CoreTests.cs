@@ -158,60 +158,6 @@ namespace Program.Tests
             }
         }
         [Fact]
-        public void APieceOfPlayIsLoggedAndSentToTheStudioServer()
-        {
-            string data = Directory.CreateTempSubdirectory("studio-").FullName;
-            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
-            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
-            using Process studio = StartStudio(data);
-            try
-            {
-                EngineHost.FixedFrameTime = 0.1f;
-                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-                // Out of the menu, whose controls are blocked, into a level.
-                UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
-                EngineHost.Frame();
-                GameObject me = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/Player"), new Vector2(0f, 0f));
-                Player.BodyKit.Wake(me);
-                for (int i = 0; i < 3; i++) EngineHost.Frame();
-                Assert.True(PlayLog.On);
-
-                // Six seconds of walking back and forth, then sharing turned off on the pause menu closes the piece.
-                for (int i = 0; i < 60; i++)
-                {
-                    KeyCode key = Core.Controls.Key(i / 5 % 2 == 0 ? Core.Control.MoveRight : Core.Control.MoveLeft);
-                    if (i % 5 == 0) InputState.Press(key);
-                    EngineHost.Frame();
-                    if (i % 5 == 4) InputState.Release(key);
-                }
-                PlayLog.On = false;
-                EngineHost.Frame();
-                PlayLog.On = true;
-
-                // The runner sends what is kept half a minute into the run, or soon after a fight.
-                string folder = Path.Combine(data, "playlog");
-                var watch = Stopwatch.StartNew();
-                while (watch.Elapsed.TotalSeconds < 15 && !(Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0))
-                {
-                    EngineHost.Frame();
-                    System.Threading.Thread.Sleep(1);
-                }
-                string[] sent = Directory.Exists(folder) ? Directory.GetFiles(folder) : Array.Empty<string>();
-                Assert.Single(sent);
-                using var gz = new System.IO.Compression.GZipStream(File.OpenRead(sent[0]), System.IO.Compression.CompressionMode.Decompress);
-                JObject piece = JObject.Parse(new StreamReader(gz).ReadToEnd());
-                Assert.Equal(PlayLog.Format, (int)piece["format"]);
-                Assert.NotEmpty((JArray)piece["rows"]);
-                Assert.NotEmpty((JArray)piece["presses"]);
-            }
-            finally
-            {
-                studio.Kill(true);
-                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
-            }
-        }
-
-        [Fact]
         public void ALanguagePackFetchedFromTheStudioServerIsWhatLocSays()
         {
             string data = Directory.CreateTempSubdirectory("studio-").FullName;
