@@ -395,6 +395,7 @@ namespace Player {
         private static void ViolenceSeen(Damagable hurt, Character attacker, float damage) {
             // Does nothing when Net.Authority reports a client.
             if (Net.Authority.IsClient || !hurt || !attacker || damage <= 0f || hurt.Owner is not { } victim || victim == attacker) return;
+            SawHarm(attacker, victim);
             var at = (Vector2)victim.transform.position;
             for (int i = 0; i < Character.All.Count; i++) {
                 if (Character.All[i] is not NpcBrain other || other == victim || other == attacker || !other.IsAlive || other.Downed

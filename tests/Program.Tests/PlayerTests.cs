@@ -100,6 +100,81 @@ namespace Program.Tests
             Assert.Same(player, attacker);
         }
 
+        /// <summary>Sprint, crouch, roll and emote, each from the key the controls bind it to.</summary>
+        [Fact]
+        public void TheBoundKeysSprintCrouchRollAndEmote()
+        {
+            Boot();
+            PlayerMovement body = SpawnLocal(Vector2.zero);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            PlayerPrefs.DeleteKey(PlayerMovement.LastEmotePref);
+
+            InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
+            InputState.Press(Core.Controls.Key(Core.Control.Sprint));
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.True(body.IsSprinting);
+            InputState.Release(Core.Controls.Key(Core.Control.Sprint));
+            InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.False(body.IsSprinting);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Crouch));
+            EngineHost.Frame();
+            Assert.True(body.IsCrouching);
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            if (body.IsCrouching)
+            {
+                InputState.Tap(Core.Controls.Key(Core.Control.Crouch));
+                EngineHost.Frame();
+            }
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.False(body.IsCrouching);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Roll));
+            EngineHost.Frame();
+            Assert.True(body.IsRolling);
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            Assert.False(body.IsRolling);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Emote));
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.Equal("Wave", PlayerPrefs.GetString(PlayerMovement.LastEmotePref, ""));
+        }
+
+        /// <summary>A body struck by the player remembers who hurt it and turns on them: it runs, or fights, or clutches its cut and backs off.</summary>
+        [Fact]
+        public void AnNpcStruckByThePlayerTurnsOnThem()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.Null(brain.Target);
+
+            for (int blow = 0; blow < 6 && brain.Target == null; blow++)
+            {
+                // Stepped up to it again, wherever it went after the last blow.
+                player.transform.position = brain.transform.position + new Vector3(-0.9f, 0f, 0f);
+                EngineHost.Frame();
+                Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(brain.transform.position));
+                Mouse.current.Press(0);
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                Mouse.current.Release(0);
+                for (int i = 0; i < 40; i++) EngineHost.Frame();
+            }
+            Assert.Same(player, brain.Target);
+            var seen = new System.Collections.Generic.List<NpcBrain.State>();
+            for (int i = 0; i < 150; i++)
+            {
+                EngineHost.Frame();
+                seen.Add(brain.Current);
+            }
+
+            float apart = Vector2.Distance(brain.transform.position, player.transform.position);
+            bool foughtOrFled = seen.Exists(s => s is NpcBrain.State.Chase or NpcBrain.State.Circle or NpcBrain.State.Attack or NpcBrain.State.Flee or NpcBrain.State.Retreat or NpcBrain.State.SeekWeapon);
+            Assert.True(foughtOrFled || seen.Contains(NpcBrain.State.Care) && apart > 1.2f, $"{apart} apart after {string.Join(",", new System.Collections.Generic.HashSet<NpcBrain.State>(seen))}");
+        }
+
         [Fact]
         public void TheUseKeyBindsACutWithABandageFromTheBag()
         {
