@@ -175,6 +175,35 @@ namespace Program.Tests
             Assert.True(foughtOrFled || seen.Contains(NpcBrain.State.Care) && apart > 1.2f, $"{apart} apart after {string.Join(",", new System.Collections.Generic.HashSet<NpcBrain.State>(seen))}");
         }
 
+        /// <summary>A body set alight burns its health away; rolls cost stamina and smother the fire long before it burns out.</summary>
+        [Fact]
+        public void ABurningBodyLosesHealthAndRollsItOut()
+        {
+            Boot();
+            PlayerMovement body = SpawnLocal(Vector2.zero);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            float health = body.Health.Health;
+            float stamina = body.Stamina.Current;
+
+            Burning fire = Burning.Ignite(body);
+            float litAt = Time.time;
+            for (int i = 0; i < 30; i++) EngineHost.Frame();
+            Assert.True(body.Health.Health < health, $"health {health} -> {body.Health.Health}");
+
+            for (int roll = 0; roll < 2 && fire.IsLit; roll++)
+            {
+                while (!body.CanRoll) EngineHost.Frame();
+                InputState.Tap(Core.Controls.Key(Core.Control.Roll));
+                EngineHost.Frame();
+                Assert.True(body.IsRolling);
+                while (body.IsRolling) EngineHost.Frame();
+                if (roll == 0) Assert.True(body.Stamina.Current < stamina, $"stamina {stamina} -> {body.Stamina.Current}");
+            }
+
+            Assert.False(fire.IsLit);
+            Assert.True(Time.time - litAt < fire.playerFuel, $"out after {Time.time - litAt} s");
+        }
+
         [Fact]
         public void TheUseKeyBindsACutWithABandageFromTheBag()
         {
