@@ -163,16 +163,18 @@ namespace Program.Tests
                 for (int i = 0; i < 40; i++) EngineHost.Frame();
             }
             Assert.Same(player, brain.Target);
-            var seen = new System.Collections.Generic.List<NpcBrain.State>();
-            for (int i = 0; i < 150; i++)
+            var seen = new System.Collections.Generic.HashSet<NpcBrain.State>();
+            bool foughtOrFled = false;
+            float apart = 0f;
+            for (int i = 0; i < 400 && !foughtOrFled && !(seen.Contains(NpcBrain.State.Care) && apart > 1.5f); i++)
             {
                 EngineHost.Frame();
                 seen.Add(brain.Current);
+                foughtOrFled |= brain.Current is NpcBrain.State.Chase or NpcBrain.State.Circle or NpcBrain.State.Attack or NpcBrain.State.Flee or NpcBrain.State.Retreat or NpcBrain.State.SeekWeapon;
+                apart = Vector2.Distance(brain.transform.position, player.transform.position);
             }
 
-            float apart = Vector2.Distance(brain.transform.position, player.transform.position);
-            bool foughtOrFled = seen.Exists(s => s is NpcBrain.State.Chase or NpcBrain.State.Circle or NpcBrain.State.Attack or NpcBrain.State.Flee or NpcBrain.State.Retreat or NpcBrain.State.SeekWeapon);
-            Assert.True(foughtOrFled || seen.Contains(NpcBrain.State.Care) && apart > 1.2f, $"{apart} apart after {string.Join(",", new System.Collections.Generic.HashSet<NpcBrain.State>(seen))}");
+            Assert.True(foughtOrFled || seen.Contains(NpcBrain.State.Care) && apart > 1.5f, $"{apart} apart after {string.Join(",", seen)}");
         }
 
         /// <summary>A body set alight burns its health away; rolls cost stamina and smother the fire long before it burns out.</summary>
@@ -204,6 +206,63 @@ namespace Program.Tests
             Assert.True(Time.time - litAt < fire.playerFuel, $"out after {Time.time - litAt} s");
         }
 
+        /// <summary>A sword on the floor is taken up with the interact key (through the scene's InteractionManager), drawn by its slot key, holstered and dropped.</summary>
+        [Fact]
+        public void ASwordIsPickedUpDrawnHolsteredAndDropped()
+        {
+            Boot();
+            // The mode's own slot for this machine's player, in the roster and bound to its body.
+            var slot = new PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            Roster.Add(slot);
+            PlayerMovement player = ModeHooks.Bodies.Spawn(slot, SpawnPlan.At(Vector2.zero), BodyMode.Local);
+            slot.Body = player;
+            var manager = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+            var loose = Object.Instantiate(Resources.Load<GameObject>("body/Sword"), new Vector3(0.6f, 0f, 0f), Quaternion.identity).GetComponent<WeaponPickup>();
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            WeaponPickup first = bag.CurrentWeaponHeld;
+            Assert.NotNull(first);
+            Assert.Same(loose, manager.Current);
+
+            int SlotOfLoose()
+            {
+                for (int k = 0; k < 5; k++)
+                    if (ReferenceEquals(bag.InSlot(k), loose)) return k;
+                return -1;
+            }
+            // A loose thing's prompt may hide until asked for: the first press shows it, the next takes it.
+            for (int press = 0; press < 2 && SlotOfLoose() < 0; press++)
+            {
+                InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+                for (int i = 0; i < 50; i++) EngineHost.Frame();
+            }
+            int held = SlotOfLoose();
+            Assert.True(held >= 0, "not in any slot");
+
+            for (int key = 0; key < 5 && bag.CurrentWeaponHeld != loose; key++)
+            {
+                InputState.Tap(Core.Controls.Key((Core.Control)((int)Core.Control.Weapon1 + key)));
+                for (int i = 0; i < 60; i++) EngineHost.Frame();
+            }
+            Assert.Same(loose, bag.CurrentWeaponHeld);
+
+            // The draw keeps the hands busy until the game's own four-second let-go.
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            InputState.Tap(Core.Controls.Key(Core.Control.Holster));
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            Assert.Null(bag.CurrentWeaponHeld);
+            Assert.True(loose.Weapon.Stowed);
+
+            InputState.Tap(Core.Controls.Key((Core.Control)((int)Core.Control.Weapon1 + held)));
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            Assert.Same(loose, bag.CurrentWeaponHeld);
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            InputState.Tap(Core.Controls.Key(Core.Control.DropWeapon));
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            Assert.Null(bag.CurrentWeaponHeld);
+            Assert.True(loose.Interactable);
+        }
+
         [Fact]
         public void TheUseKeyBindsACutWithABandageFromTheBag()
         {
@@ -231,7 +290,8 @@ namespace Program.Tests
             var brain = Assert.IsType<NpcBrain>(npc);
             bool patrolled = false;
 
-            for (int i = 0; i < 300; i++)
+            // It stops now and then to look about, so it is given up to twelve seconds.
+            for (int i = 0; i < 600 && !(patrolled && Vector2.Distance(brain.transform.position, new Vector2(3f, 0f)) > 0.5f); i++)
             {
                 EngineHost.Frame();
                 patrolled |= brain.Current == NpcBrain.State.Patrol;
