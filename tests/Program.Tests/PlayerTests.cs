@@ -197,12 +197,12 @@ namespace Program.Tests
                 while (!body.CanRoll) EngineHost.Frame();
                 InputState.Tap(Core.Controls.Key(Core.Control.Roll));
                 EngineHost.Frame();
-                Assert.True(body.IsRolling);
+                Assert.True(body.IsRolling, $"roll {roll} did not start at {Time.time - litAt} s, lit {fire.IsLit}");
                 while (body.IsRolling) EngineHost.Frame();
                 if (roll == 0) Assert.True(body.Stamina.Current < stamina, $"stamina {stamina} -> {body.Stamina.Current}");
             }
 
-            Assert.False(fire.IsLit);
+            Assert.False(fire.IsLit, $"still lit after {Time.time - litAt} s");
             Assert.True(Time.time - litAt < fire.playerFuel, $"out after {Time.time - litAt} s");
         }
 
