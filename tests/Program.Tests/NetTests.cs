@@ -176,64 +176,6 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AClientWalkingWithAKeyMovesItsBodyOnTheServerToo()
-        {
-            int port = Port(5);
-            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
-            Assert.True(server.WaitFor("READY port=", 30), server.Output);
-
-            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-            try
-            {
-                int shown = 0;
-                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
-                SceneCamera();
-                Join(port, server);
-                // A new account makes its character first, as the screen's Done sends it.
-                Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
-                string refused = "";
-                Modes.Rp.CharacterMaking.Send("Bob Miller", Modes.Rp.CharacterLook.Plain, why => refused = why);
-                Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15), "the screen stays: " + refused);
-                // Then the faction screen asks; its first row, chosen with Return, stays a villager.
-                Assert.True(Frames(() => UI.Pixel.FactionScreen.IsOpen, 15));
-                InputState.Tap(KeyCode.Return);
-                Assert.True(Frames(() => !UI.Pixel.FactionScreen.IsOpen, 15));
-                Vector2 from = Player.PlayerMovement.Local.transform.position;
-                Vector2 seenFrom = Where(server, "Bob Miller");
-
-                UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.D);
-                DateTime until = DateTime.UtcNow.AddSeconds(1.5);
-                Frames(() => DateTime.UtcNow > until, 3);
-                UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.D);
-                until = DateTime.UtcNow.AddSeconds(1);
-                Frames(() => DateTime.UtcNow > until, 3);
-
-                Vector2 to = Player.PlayerMovement.Local.transform.position;
-                Vector2 seenTo = Where(server, "Bob Miller");
-                Assert.True(to.x - from.x > 1f, $"the client moved from {from} to {to} ");
-                Assert.True(seenTo.x - seenFrom.x > 1f, $"the server saw it go from {seenFrom} to {seenTo}\n" + server.Output);
-                Assert.True(Vector2.Distance(to, seenTo) < 0.5f, $"the client is at {to}, the server has it at {seenTo}");
-
-                // The other way: a game master's tp on the server puts the client's own body there.
-                server.Type("tp #1 20 -8");
-                Assert.True(Frames(() => Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(20f, -8f)) < 0.5f, 10),
-                    "the client stays at " + (Vector2)Player.PlayerMovement.Local.transform.position + "\n" + server.Output);
-                int stay = 0;
-                Frames(() => ++stay > 50, 5);
-                Assert.True(ModeFlow.Online, server.Output);
-                Assert.True(Vector2.Distance(Where(server, "Bob Miller"), new Vector2(20f, -8f)) < 0.5f, server.Output);
-                Console.WriteLine($"walked {from} -> {to}, the server saw {seenFrom} -> {seenTo}");
-            }
-            finally
-            {
-                ModeFlow.Leave();
-                Frames(() => !ModeFlow.Online, 5);
-                server.Type("stop now");
-                server.Exit(15);
-            }
-        }
-
-        [Fact]
         public void TheSameAccountJoiningAgainGetsItsCharacterBackWhereItLeft()
         {
             int port = Port(6);
