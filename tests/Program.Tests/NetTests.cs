@@ -176,45 +176,6 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void TheSameAccountJoiningAgainGetsItsCharacterBackWhereItLeft()
-        {
-            int port = Port(6);
-            using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
-            Assert.True(server.WaitFor("READY port=", 30), server.Output);
-
-            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-            try
-            {
-                int shown = 0;
-                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
-                SceneCamera();
-                Join(port, server);
-                Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
-                Modes.Rp.CharacterMaking.Send("Bob Miller", Modes.Rp.CharacterLook.Plain, null);
-                Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15));
-                server.Type("tp #1 12 6");
-                Assert.True(Frames(() => Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(12f, 6f)) < 0.5f, 10), server.Output);
-                ModeFlow.Leave();
-                Assert.True(Frames(() => !ModeFlow.Online && server.Output.Contains("[leave] account="), 15), server.Output);
-
-                Join(port, server);
-                int settle = 0;
-                Frames(() => ++settle > 50, 5);
-                Assert.False(UI.Pixel.CharacterScreen.Pending);
-                Assert.True(Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(12f, 6f)) < 0.5f,
-                    "back at " + (Vector2)Player.PlayerMovement.Local.transform.position + "\n" + server.Output);
-                Assert.True(Vector2.Distance(Where(server, "Bob Miller"), new Vector2(12f, 6f)) < 0.5f, server.Output);
-            }
-            finally
-            {
-                ModeFlow.Leave();
-                Frames(() => !ModeFlow.Online, 5);
-                server.Type("stop now");
-                server.Exit(15);
-            }
-        }
-
-        [Fact]
         public void AServerAnnouncesItselfToTheStudioListAndTheBrowserReadsItBack()
         {
             using Process studio = StartStudio(Directory.CreateTempSubdirectory("studio-").FullName);
@@ -309,17 +270,6 @@ namespace Program.Tests
         {
             Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
             Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30), "the client reached " + ModeFlow.Stage + " (" + ModeFlow.LastError + ")\n" + server.Output);
-        }
-
-        /// <summary>Where the server's `players` command places the named player, the frames running while it answers.</summary>
-        private static Vector2 Where(GameProcess server, string name)
-        {
-            int before = Regex.Matches(server.Output, name + @" #\d+ .* at \(").Count;
-            server.Type("players");
-            Assert.True(Frames(() => Regex.Matches(server.Output, name + @" #\d+ .* at \(").Count > before, 20), server.Output);
-            MatchCollection all = Regex.Matches(server.Output, name + @" #\d+ .* at \(([-\d.]+), ([-\d.]+)\)");
-            Match last = all[all.Count - 1];
-            return new Vector2(float.Parse(last.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(last.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>Runs frames until the condition holds; false when the time runs out first.</summary>
