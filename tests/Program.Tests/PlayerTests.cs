@@ -186,6 +186,8 @@ namespace Program.Tests
             for (int i = 0; i < 5; i++) EngineHost.Frame();
             float health = body.Health.Health;
             float stamina = body.Stamina.Current;
+            // It walks on the whole time, so it never stands in the flames it drops behind it.
+            InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
 
             Burning fire = Burning.Ignite(body);
             float litAt = Time.time;
@@ -202,6 +204,7 @@ namespace Program.Tests
                 if (roll == 0) Assert.True(body.Stamina.Current < stamina, $"stamina {stamina} -> {body.Stamina.Current}");
             }
 
+            InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
             Assert.False(fire.IsLit, $"still lit after {Time.time - litAt} s");
             Assert.True(Time.time - litAt < fire.playerFuel, $"out after {Time.time - litAt} s");
         }
@@ -301,6 +304,128 @@ namespace Program.Tests
             Assert.True(Vector2.Distance(brain.transform.position, new Vector2(3f, 0f)) > 0.5f, $"still at {brain.transform.position}");
         }
     
+
+        /// <summary>Gives a spawned body a weapon from its prefab in body/, through the inventory's own equip.</summary>
+        private static WeaponPickup Arm(Character body, string prefab)
+        {
+            var weapon = Object.Instantiate(Resources.Load<GameObject>(prefab), body.transform.position, Quaternion.identity).GetComponent<WeaponPickup>();
+            body.GetComponentInChildren<CharacterInventory>().EquipDirect(weapon);
+            return weapon;
+        }
+
+        /// <summary>The attack key held nocks an arrow from the quiver and draws; let go, the arrow flies and sticks in the other body.</summary>
+        [Fact]
+        public void ABowShotLandsOnAnotherBodyAndHurtsIt()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            Character target = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            WeaponPickup quiver = Arm(player, "body/Quiver");
+            WeaponPickup bow = Arm(player, "body/Bow");
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            Assert.Same(bow, bag.CurrentWeaponHeld);
+            int arrows = ((Quiver)quiver.Weapon).Count;
+            float before = target.Health.Health;
+            Character attacker = null;
+            void Heard(Damagable hit, Character by, float _)
+            {
+                if (hit == target.Health) attacker = by;
+            }
+            Damagable.AnyDamaged += Heard;
+
+            FramesAimedAt(target, 1);
+            Mouse.current.Press(0);
+            FramesAimedAt(target, 100);
+            Assert.True(((BowWeapon)bow.Weapon).IsPullingBack, "not drawn");
+            Mouse.current.Release(0);
+            FramesAimedAt(target, 60);
+            Damagable.AnyDamaged -= Heard;
+
+            Assert.Equal(arrows - 1, ((Quiver)quiver.Weapon).Count);
+            Assert.True(target.Health.Health < before, $"health {before} -> {target.Health.Health}");
+            Assert.Same(player, attacker);
+        }
+
+        /// <summary>A body with a shield on its arm takes the player's sword blow on the shield, not on itself.</summary>
+        [Fact]
+        public void AShieldOnTheArmTakesASwordBlow()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            Character target = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
+            var shield = Object.Instantiate(Resources.Load<GameObject>("body/Shield"), target.transform.position, Quaternion.identity).GetComponent<Shield>();
+            target.GetComponentInChildren<CharacterInventory>().TakeShield(shield);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.Same(shield, Shield.On(target));
+            float before = target.Health.Health, wood = shield.Health;
+
+            FramesAimedAt(target, 1);
+            Mouse.current.Press(0);
+            FramesAimedAt(target, 5);
+            Mouse.current.Release(0);
+            FramesAimedAt(target, 30);
+
+            Assert.True(shield.Health < wood, $"shield {wood} -> {shield.Health}");
+            Assert.Equal(before, target.Health.Health);
+        }
+
+        /// <summary>Runs frames with the cursor kept on a body, as the camera leans after it.</summary>
+        private static void FramesAimedAt(Character target, int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(target.transform.position + new Vector3(0f, 0.45f, 0f)));
+                EngineHost.Frame();
+            }
+        }
+
+        /// <summary>A crossbow spanned, loaded from the bolt case, raised and loosed; then the next-weapon key brings the sword out and the special key throws it.</summary>
+        [Fact]
+        public void ACrossboltAndAThrownSwordLandOnOtherBodies()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            Character first = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            WeaponPickup sword = bag.CurrentWeaponHeld;
+            Arm(player, "body/BoltCase");
+            WeaponPickup crossbow = Arm(player, "body/Crossbow");
+            var bow = (CrossbowWeapon)crossbow.Weapon;
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            float firstBefore = first.Health.Health;
+
+            FramesAimedAt(first, 1);
+            Mouse.current.Press(0);
+            FramesAimedAt(first, 2);
+            Mouse.current.Release(0);
+            for (int i = 0; i < 300 && !bow.Loaded; i++) FramesAimedAt(first, 1);
+            Assert.True(bow.Loaded, "not loaded");
+            Mouse.current.Press(0);
+            FramesAimedAt(first, 10);
+            Assert.True(bow.IsAiming, "not raised");
+            Mouse.current.Release(0);
+            FramesAimedAt(first, 40);
+            Assert.False(bow.Loaded);
+            Assert.True(first.Health.Health < firstBefore, $"health {firstBefore} -> {first.Health.Health}");
+
+            // The other body is met only now, so it has not wandered off.
+            Character second = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = (Vector2)player.transform.position + new Vector2(-2.5f, 0f), Facing = Vector2.right });
+            float secondBefore = second.Health.Health;
+            for (int key = 0; key < 5 && bag.CurrentWeaponHeld != sword; key++)
+            {
+                InputState.Tap(Core.Controls.Key(Core.Control.NextWeapon));
+                FramesAimedAt(second, 60);
+            }
+            Assert.Same(sword, bag.CurrentWeaponHeld);
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) FramesAimedAt(second, 1);
+            InputState.Tap(Core.Controls.Key(Core.Control.Special));
+            FramesAimedAt(second, 100);
+            Assert.Null(bag.CurrentWeaponHeld);
+            Assert.True(second.Health.Health < secondBefore, $"health {secondBefore} -> {second.Health.Health}");
+        }
 
         [Fact]
         public void AMindsTraitIsChangedAndPutBackByName()
