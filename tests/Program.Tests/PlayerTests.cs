@@ -285,6 +285,38 @@ namespace Program.Tests
             Assert.Equal(1u, bag.AmountOf(bandage));
         }
 
+        /// <summary>The next-item key picks a potion from the bag and the use key drinks it off: it heals and the rush comes on.</summary>
+        [Fact]
+        public void ADrinkPickedWithTheItemKeysHealsAndRushes()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            var potion = Resources.Load<ItemData>("body/Potion");
+            Assert.True(bag.AddItem(potion).Item1);
+            player.Health.Damage(40f, Vector2.left, DamageType.Physical, 0f, null, player.GetComponentInChildren<Hurtbox>(), WoundKind.Blunt);
+            float hurt = player.Health.Health;
+
+            for (int key = 0; key < 3 && bag.SelectedKey.Item != potion; key++)
+            {
+                InputState.Tap(Core.Controls.Key(Core.Control.NextItem));
+                EngineHost.Frame();
+            }
+            Assert.Same(potion, bag.SelectedKey.Item);
+            InputState.Tap(Core.Controls.Key(Core.Control.UseItem));
+            EngineHost.Frame();
+            Assert.True(player.Drinking.Active);
+            for (int i = 0; i < 100 && player.Drinking.Active; i++) EngineHost.Frame();
+
+            Assert.False(player.Drinking.Active);
+            Assert.Equal(0u, bag.AmountOf(potion));
+            Assert.True(player.Health.Health >= hurt + 25f, $"health {hurt} -> {player.Health.Health}");
+            // The rush rises over its first moments.
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.True(Rush.Level > 0f);
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
