@@ -349,6 +349,115 @@ namespace Program.Tests
             Assert.True(RpCoin(bag) > before, "coin after the haggle: " + RpCoin(bag));
         }
 
+        /// <summary>Hosts the RP village in this process (on a port of its own, with a fresh data folder) and runs <paramref name="play"/> once the local body stands in it; a camera stands in the scene, as the scene holds one.</summary>
+        private static void Village(int port, System.Action<PlayerMovement> play)
+        {
+            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out _);
+            SceneManager.sceneLoaded += Eye;
+            try
+            {
+                Assert.True(Modes.ModeFlow.BeginHost(Modes.GameModes.Find("rp"), false, (ushort)port, 4));
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (!(Modes.ModeFlow.Stage == Modes.FlowStage.Playing && PlayerMovement.Local != null) && watch.Elapsed.TotalSeconds < 60) EngineHost.Frame();
+                Assert.Equal(Modes.FlowStage.Playing, Modes.ModeFlow.Stage);
+                // The newcomer's character screen: a name and a look, as its Create button sends them.
+                string made = "waiting";
+                Modes.Rp.CharacterMaking.Send("Jan Kos", Modes.Rp.CharacterLook.Plain, why => made = why);
+                for (int i = 0; i < 100 && (made == "waiting" || UI.Pixel.CharacterScreen.Pending); i++) EngineHost.Frame();
+                Assert.Null(made);
+                // Then the faction's choice, put off with Escape: the player stays his own man.
+                for (int i = 0; i < 50 && !UI.Pixel.FactionScreen.IsOpen; i++) EngineHost.Frame();
+                Hold(KeyCode.Escape, 1);
+                Frames(2);
+                Assert.False(Core.Controls.Blocked);
+                play(PlayerMovement.Local);
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Eye;
+                Modes.ModeFlow.Leave();
+                for (int i = 0; i < 50 && Modes.ModeFlow.Online; i++) EngineHost.Frame();
+                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            }
+        }
+
+        private static void Eye(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != "MainGame") return;
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            view.AddComponent<global::Camera.CameraMovement>();
+        }
+
+        /// <summary>A lone orchard tree of the scene's kind, grown where it stands.</summary>
+        private static Environment.ProceduralTree OrchardTree(Vector2 at)
+        {
+            var spot = new GameObject("Orchard tree") { hideFlags = HideFlags.DontSaveInEditor };
+            spot.transform.position = at;
+            spot.SetActive(false);
+            var tree = spot.AddComponent<Environment.ProceduralTree>();
+            tree.sheet = new Texture2D(64, 64);
+            tree.kinds = Environment.ProceduralTree.Kinds.Green;
+            spot.SetActive(true);
+            return tree;
+        }
+
+        [Fact]
+        public void InTheVillageAnOrchardTreesWindfallIsPickedUpAndTheTreeFelledForItsWood()
+        {
+            Village(24011, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                var pack = new RpBagStore(bag);
+                Vector2 foot = (Vector2)body.transform.position + new Vector2(2f, 0f);
+                Environment.ProceduralTree tree = OrchardTree(foot);
+
+                // The windfall under it: the foraging field puts a target there; the chore is held with the interact key.
+                RP.Foraging.ForageTarget windfall = null;
+                for (int i = 0; i < 80 && windfall == null; i++)
+                {
+                    EngineHost.Frame();
+                    windfall = Object.FindObjectsByType<RP.Foraging.ForageTarget>(FindObjectsSortMode.None).FirstOrDefault(t => t.Spot.OnTree);
+                }
+                Assert.NotNull(windfall);
+                string fruit = RP.Foraging.Forage.Of(windfall.Spot.Kind).Item;
+                Work.ChoreOffer offer = RP.Foraging.Forage.Offer(windfall.Spot, 1, false);
+                body.transform.position = windfall.ApproachFor(body.transform.position, offer, false);
+                InputState.Press(Core.Controls.Key(Core.Control.Interact));
+                windfall.Interact(body, 0);
+                for (int i = 0; i < 100 && pack.Count(fruit) == 0; i++) EngineHost.Frame();
+                InputState.Release(Core.Controls.Key(Core.Control.Interact));
+                Assert.Equal(1, pack.Count(fruit));
+
+                // A sword taken up from the ground; its cutting blows (as the blade deals them) notch from the left and
+                // cut through from the right until the tree falls, lands, and its wood is in the bag.
+                var sword = Object.Instantiate(Resources.Load<GameObject>("body/Sword"), body.transform.position, Quaternion.identity).GetComponent<WeaponPickup>();
+                Frames(2);
+                bag.PickUp(sword);
+                for (int i = 0; i < 100 && bag.CurrentWeaponHeld != sword; i++) EngineHost.Frame();
+                Assert.Equal("sword", RP.Woodcutting.WoodlotWorld.ToolInHand(bag));
+                var key = RP.Woodcutting.TreeKey.At(foot.x, foot.y);
+                Environment.Breakable trunk = tree.GetComponentInChildren<Environment.Breakable>();
+                for (int blow = 1; blow < 200 && Environment.FelledTrees.View(key).Stage == RP.Woodcutting.TreeStage.Standing; blow++)
+                {
+                    bool notched = Environment.FelledTrees.View(key).NotchSide != 0;
+                    body.transform.position = foot + new Vector2(notched ? 1.2f : -1.2f, 0f);
+                    trunk.Hit(20f, foot + Vector2.up * 0.5f, body.transform.position, body.GroundY, 1f, blow, WoundKind.Cut, body, null);
+                    Frames(4);
+                }
+                Assert.NotEqual(RP.Woodcutting.TreeStage.Standing, Environment.FelledTrees.View(key).Stage);
+                for (int i = 0; i < 200 && pack.Count("Log") == 0; i++) EngineHost.Frame();
+                Assert.Equal(RP.Woodcutting.TreeStage.Felled, Environment.FelledTrees.View(key).Stage);
+                Assert.True(pack.Count("Log") >= 2, "logs: " + pack.Count("Log"));
+                Assert.True(pack.Count("Brushwood") > 0);
+                Assert.True(tree.IsStump);
+            });
+        }
+
         private static int RpCoin(CharacterInventory bag) => new RpCoinWallet(bag).Denars;
 
         [Fact]
