@@ -458,6 +458,76 @@ namespace Program.Tests
             });
         }
 
+        /// <summary>A river of the scene's kind, laid along a line from <paramref name="from"/> to <paramref name="to"/>.</summary>
+        private static void River(Vector2 from, Vector2 to, float width)
+        {
+            var laid = new GameObject("River");
+            laid.SetActive(false);
+            var line = new List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(from.x, from.y, 0f), new Unity.Mathematics.float3(to.x, to.y, 0f) };
+            laid.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            laid.AddComponent<Environment.WaterArea>().width = width;
+            laid.SetActive(true);
+        }
+
+        [Fact]
+        public void OnTheLordsRiverAFishTrapLeftThreeDaysIsPoachedSeenAndReportedAndALineIsCastAndGivenUp()
+        {
+            Village(24012, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                Vector2 at = body.transform.position;
+                River(at + new Vector2(2.5f, -20f), at + new Vector2(2.5f, 20f), 3f);
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                clock.Jump(clock.MinutesUntil(12, 0));
+                bag.AddItem(RpItemRegistry.Item("WillowFishTrap"), 3);
+                foreach (string tackle in new[] { "FishHooks", "HorsehairLine", "BreadSlice" })
+                    bag.AddItem(RpItemRegistry.Item(tackle), 2);
+                var reported = new List<Law.Offence>();
+                Law.Justice.Reported += crime => reported.Add(crime.offence);
+                // A villager on the bank, who sees what is taken from the lord's water once the newcomer's shelter is over.
+                var villager = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = at + new Vector2(-1.5f, 0f), Facing = Vector2.right });
+                for (int i = 0; i < 300 && !villager.Sees(body); i++) EngineHost.Frame();
+
+                // The fish trap: set at the spot the game finds in wading water, left three days (the clock wound on as a GM
+                // winds it), lifted again;
+                // a trap that comes up empty is set once more.
+                ItemData caught = null;
+                for (int set = 0; set < 3 && caught == null; set++)
+                {
+                    RP.Hunt.TrapSpot spot = Object.FindObjectsByType<RP.Hunt.TrapSpot>(FindObjectsSortMode.None).First(s => s.name == "Fish Trap Spot");
+                    for (int i = 0; i < 20 && !spot.Interactable; i++) EngineHost.Frame();
+                    Assert.True(spot.Interactable);
+                    spot.Interact(body, -1);
+                    Frames(2);
+                    RP.Hunt.TrapView trap = Assert.Single(Object.FindObjectsByType<RP.Hunt.TrapView>(FindObjectsSortMode.None));
+                    clock.Jump(72 * 60);
+                    trap.Interact(body, -1);
+                    Frames(2);
+                    Assert.Empty(Object.FindObjectsByType<RP.Hunt.TrapView>(FindObjectsSortMode.None));
+                    caught = new[] { "Burbot", "RoachOnWithy", "CrayfishBasket", "Barbel" }.Select(Fishing).FirstOrDefault(f => bag.AmountOf(f) > 0);
+                }
+                Assert.NotNull(caught);
+                Assert.True(bag.Rows.Any(r => !r.IsPlain && Net.Items.Instances.TagOf(r.Inst).IsStolen), "the catch is marked as the lord's");
+                Assert.Equal(Law.Offence.Theft, Assert.Single(reported));
+
+                // The line: the fishing spot on the bank casts it into the river and the fishing board comes up.
+                RP.Hunt.FishingSpot bank = Object.FindObjectsByType<RP.Hunt.FishingSpot>(FindObjectsSortMode.None).Single();
+                for (int i = 0; i < 20 && !bank.Interactable; i++) EngineHost.Frame();
+                Assert.True(bank.Interactable);
+                bank.Interact(body, -1);
+                Assert.True(RP.Hunt.Fishing.IsFishing(body));
+                Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+                // Escape held gives the line up before a bite: the board closes and the cast is dropped.
+                Frames(5);
+                Hold(KeyCode.Escape, 12);
+                Frames(2);
+                Assert.False(UI.Pixel.PixelGameHost.IsOpen);
+                Assert.False(RP.Hunt.Fishing.IsFishing(body));
+            });
+        }
+
+        private static ItemData Fishing(string id) => RP.Hunt.Fishing.Item(id);
+
         private static int RpCoin(CharacterInventory bag) => new RpCoinWallet(bag).Denars;
 
         [Fact]
