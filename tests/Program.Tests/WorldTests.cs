@@ -77,7 +77,9 @@ namespace Program.Tests
             building.interior = true;
             PlayerOpacity roof = house.AddComponent<PlayerOpacity>();
             house.SetActive(true);
-            for (int i = 0; i < 30; i++) EngineHost.Frame();
+            var built = System.Diagnostics.Stopwatch.StartNew();
+            while (building.RoomCount == 0 && built.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
 
             Assert.Contains(building, Building.All);
             Assert.True(building.RoomCount > 0, "rooms");
@@ -89,10 +91,15 @@ namespace Program.Tests
             Player.PlayerMovement.SetLocal(body);
             for (int i = 0; i < 3; i++) EngineHost.Frame();
             Assert.True(roof.IsRevealed, "the roof fades with a body inside");
+            for (int i = 0; i < 8; i++) EngineHost.Frame();
+            SpriteRenderer front = house.transform.Find("Building Front").GetComponent<SpriteRenderer>();
+            Assert.Equal(roof.revealedAlpha, front.color.a, 3);
             body.transform.position = building.RoomMiddle(0) + new Vector2(5f, 0f);
             var watch = System.Diagnostics.Stopwatch.StartNew();
             while (roof.IsRevealed && watch.Elapsed.TotalSeconds < 5) EngineHost.Frame();
             Assert.False(roof.IsRevealed, "and comes back when it walks out");
+            for (int i = 0; i < 8; i++) EngineHost.Frame();
+            Assert.Equal(1f, front.color.a, 3);
         }
     
 
@@ -569,6 +576,216 @@ namespace Program.Tests
             for (int i = 0; i < 10; i++) EngineHost.Frame();
             Assert.NotNull(Made(village, "Mill"));
             Assert.Null(Made(village, "Well"));
+        }
+
+        /// <summary>A house of one room and a door on its volume, switched on.</summary>
+        private static Building House(string name, Vector3 at, bool furnished)
+        {
+            var house = new GameObject(name);
+            house.transform.position = at;
+            house.SetActive(false);
+            HeightVolume volume = house.AddComponent<HeightVolume>();
+            volume.size = new Vector2(6f, 4f);
+            volume.points = new System.Collections.Generic.List<Vector2> { new Vector2(-3f, -2f), new Vector2(3f, -2f), new Vector2(3f, 2f), new Vector2(-3f, 2f) };
+            volume.height = 2.5f;
+            volume.openings.Add(new HeightVolume.Opening { name = "Door", center = new Vector2(0f, -2f), size = new Vector2(1f, 0.5f), bottom = 0f, top = 1.8f, filling = HeightVolume.Opening.Filling.Door });
+            Building building = house.AddComponent<Building>();
+            building.kit = new Texture2D(512, 512);
+            building.interior = true;
+            if (furnished) house.AddComponent<Furnishing>();
+            house.SetActive(true);
+            return building;
+        }
+
+        [Fact]
+        public void MarketRuinStackWaysideWorkyardAndChurchyardLayTheirPlansHookTheirSpotsAndAreMadeNearTheView()
+        {
+            Boot();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.AddComponent<UnityEngine.Camera>().orthographic = true;
+            Building shell = House("Burnt House", new Vector3(0f, 0f, 0f), false);
+            RuinGenerator ruin = shell.gameObject.AddComponent<RuinGenerator>();
+            ruin.ruin = new RuinSettings { cause = RuinCause.Fire, decay = 0.8f, overgrown = 0.5f };
+            var places = new System.Collections.Generic.List<PlaceGenerator> { ruin };
+            foreach (System.Type kind in new[] { typeof(MarketGenerator), typeof(StackGenerator), typeof(WaysideGenerator), typeof(WorkyardGenerator), typeof(ChurchyardGenerator) })
+                places.Add((PlaceGenerator)new GameObject(kind.Name).AddComponent(kind));
+            for (int i = 0; i < 2; i++) EngineHost.Frame();
+            foreach (PlaceGenerator place in places) place.Generate();
+            EngineHost.Frame();
+
+            foreach (PlaceGenerator place in places)
+            {
+                Assert.True(place.Plan.items.Count > 0, place.name + " lays its things");
+                Assert.Equal(place.Plan.spots.Count, place.GetComponentsInChildren<Player.Spot>(true).Length);
+            }
+            Assert.True(places[1].Plan.spots.Count > 10, "the market's sellers and buyers");
+            Assert.True(shell.roofless, "the fire took the roof");
+            Assert.True(shell.charred > 0.5f);
+            Assert.Contains(ruin.Plan.shapes, s => s.kind == "ash");
+
+            // Without a kit of props only the piles stand, made as the view comes near them.
+            PlaceGenerator stack = places[2];
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (stack.transform.Find(PlaceGenerator.MadeName) == null && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+            Transform made = stack.transform.Find(PlaceGenerator.MadeName);
+            Assert.NotNull(made);
+            Assert.NotEmpty(made.GetComponentsInChildren<HeightVolume>(true));
+            eye.transform.position = new Vector3(500f, 0f, -10f);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.All(places, place => Assert.Null(place.transform.Find(PlaceGenerator.MadeName)));
+        }
+
+        /// <summary>Stands for a new run: the cache's folder is looked up again and nothing it held in memory is left.</summary>
+        private static void NewRun()
+        {
+            const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static;
+            lock (typeof(GenCache).GetField("Lock", hidden).GetValue(null))
+            {
+                typeof(GenCache).GetField("_folder", hidden).SetValue(null, null);
+                ((System.Collections.IDictionary)typeof(GenCache).GetField("Held", hidden).GetValue(null)).Clear();
+                typeof(GenCache).GetField("_held", hidden).SetValue(null, 0L);
+            }
+        }
+
+        /// <summary>How many times the build times have counted that.</summary>
+        private static int Counted(string what)
+        {
+            var counted = (System.Collections.IDictionary)typeof(BuildTimes).GetField("Counted", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return counted.Contains(what) ? (int)counted[what] : 0;
+        }
+
+        [Fact]
+        public void AHouseIsFurnishedAndWhatItDrewIsKeptOnDiskAndReadBackTheNextRun()
+        {
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            string data = System.IO.Directory.CreateTempSubdirectory("world-").FullName;
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            NewRun();
+            try
+            {
+                Boot();
+                Building house = House("Cottage", new Vector3(-40f, 30f, 0f), true);
+                Furnishing dressed = house.GetComponent<Furnishing>();
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (dressed.Plan.Empty && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+                Assert.Contains(dressed.Plan.items, it => it.prop.StartsWith("Table"));
+                Assert.Contains(dressed.Plan.items, it => it.prop.StartsWith("Chest"));
+                string folder = System.IO.Path.Combine(data, "GenCache");
+                watch.Restart();
+                while (System.IO.Directory.GetFiles(folder, "*.gen").Length == 0 && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+                Assert.NotEmpty(System.IO.Directory.GetFiles(folder, "*.gen"));
+                Assert.Equal((0, 0), (GenCache.Size().entries, System.IO.Directory.GetFiles(folder, "*.part").Length));
+
+                NewRun();
+                Boot();
+                int hits = Counted("Building cache hit");
+                House("Cottage", new Vector3(-40f, 30f, 0f), false);
+                watch.Restart();
+                while (Counted("Building cache hit") == hits && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+                Assert.Equal(hits + 1, Counted("Building cache hit"));
+                // What it still has on the way lands before the next test builds.
+                PropertyInfo busy = typeof(Building).Assembly.GetType("Environment.BuildQueue").GetProperty("Busy");
+                while ((bool)busy.GetValue(null) && watch.Elapsed.TotalSeconds < 20) EngineHost.Frame();
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+                NewRun();
+            }
+        }
+
+        [Fact]
+        public void BirdsAndBeesComeOutByDayAndLeaveAtNight()
+        {
+            Boot();
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.AddComponent<UnityEngine.Camera>().orthographic = true;
+            WorldClock clock = new GameObject("World").AddComponent<WorldClock>();
+            clock.minutesPerSecond = 0f;
+            clock.Jump(clock.MinutesUntil(13, 0));
+            BirdFlock crows = new GameObject("Crows").AddComponent<BirdFlock>();
+            crows.transform.position = new Vector3(2f, 1f, 0f);
+            new GameObject("Hive").AddComponent<BeeHive>().transform.position = new Vector3(-2f, -1f, 0f);
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            Assert.True(crows.Present);
+            Assert.Equal(crows.count, Living().FindAll(kind => kind == "Crow").Count);
+            Assert.Contains("Bee", Living());
+
+            clock.Jump(clock.MinutesUntil(23, 0));
+            // A bee lives 20 s at most, at no more than 0.05 s a frame: 400 frames.
+            for (int i = 0; i < 1000 && (Living().Contains("Crow") || Living().Contains("Bee")); i++) EngineHost.Frame();
+            Assert.False(crows.Present);
+            Assert.DoesNotContain("Crow", Living());
+            Assert.DoesNotContain("Bee", Living());
+        }
+
+        /// <summary>Keeps what the world process tells everyone, as its session would carry it.</summary>
+        private sealed class Told : Net.INetEvents
+        {
+            public readonly System.Collections.Generic.Dictionary<byte, byte[]> Last = new System.Collections.Generic.Dictionary<byte, byte[]>();
+            public void ToAll(byte kind, BitWriter payload) => Last[kind] = payload.Buffer[..payload.ByteLength];
+            public void ToPeer(ulong peer, byte kind, BitWriter payload) => ToAll(kind, payload);
+            public void ToInterest(NetId subject, byte kind, BitWriter payload) { }
+            public void ToRadius(Vector2 at, float radius, byte kind, BitWriter payload) { }
+            public void On(byte kind, Net.NetEventHandler handler, bool atRenderTime) { }
+
+            /// <summary>Hands the last of that kind to this process's handler, as a client hears it.</summary>
+            public void Hear(byte kind)
+            {
+                var read = new BitReader(Last[kind], 0, Last[kind].Length);
+                Net.NetEvents.HandlerFor(kind)(0, ref read);
+            }
+        }
+
+        [Fact]
+        public void TheWorldsClockAndWeatherAreSentAndAClientFollowsThem()
+        {
+            Boot();
+            var told = new Told();
+            Net.NetEvents.Impl = told;
+            try
+            {
+                Net.Authority.Set(Net.Role.Server);
+                var world = new GameObject("World");
+                WorldClock clock = world.AddComponent<WorldClock>();
+                world.AddComponent<WeatherSystem>();
+                var console = new AdminConsole(null, null);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Console(console, "time 18:30");
+                Console(console, "weather sto lock");
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                var read = new BitReader(told.Last[10], 0, told.Last[10].Length);
+                Assert.InRange(ClockMsg.Read(ref read).Minutes - clock.TotalMinutes, -1.0, 0.0);
+                read = new BitReader(told.Last[11], 0, told.Last[11].Length);
+                WeatherMsg sent = WeatherMsg.Read(ref read);
+                Assert.Equal("Storm", sent.Name);
+                Assert.True(sent.Locked);
+
+                Object.Destroy(world);
+                EngineHost.Frame();
+                Net.Authority.Set(Net.Role.Client);
+                var mine = new GameObject("World");
+                WorldClock follows = mine.AddComponent<WorldClock>();
+                WeatherSystem weather = mine.AddComponent<WeatherSystem>();
+                EngineHost.Frame();
+                told.Hear(10);
+                told.Hear(11);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (follows.Hour != 18 && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                Assert.Equal(18, follows.Hour);
+                Assert.Equal("Storm", weather.Current.name);
+                Assert.True(weather.IsLocked);
+                Assert.False(ClockNet.Hand.Ready, "a following clock takes no commands");
+                Assert.False(follows.Jump(60));
+            }
+            finally
+            {
+                Net.Authority.Set(Net.Role.Offline);
+                Net.NetEvents.Impl = null;
+            }
         }
 
         /// <summary>An active object of that name somewhere under the root.</summary>
