@@ -691,6 +691,7 @@ namespace Program.Tests
             {
                 System.Environment.SetEnvironmentVariable("GAME_DATA", was);
                 NewRun();
+                try { System.IO.Directory.Delete(data, true); } catch (System.IO.IOException) { }
             }
         }
 
