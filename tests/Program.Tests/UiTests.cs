@@ -352,6 +352,115 @@ namespace Program.Tests
             Assert.Same(box, Interaction.StorageWindow.Showing);
         }
 
+        /// <summary>A thing the scene holds, beside the player where the interaction manager reaches it.</summary>
+        private static GameObject Beside(string name)
+        {
+            var thing = new GameObject(name);
+            thing.transform.position = new Vector3(0.8f, 0f, 0f);
+            thing.AddComponent<BoxCollider2D>();
+            return thing;
+        }
+
+        [Fact]
+        public void TheInteractKeyReachesARackALockABoardAMerchantAndABed()
+        {
+            Player.PlayerMovement body = InGame();
+            var manager = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+            KeyCode interact = Core.Controls.Key(Core.Control.Interact);
+            var inventory = body.GetComponent<Player.CharacterInventory>();
+            Assert.True(inventory.HasWeapon);
+
+            // A rack with a free slot takes the weapon in hand.
+            GameObject rackAt = Beside("Rack");
+            var slot = new GameObject("Slot").transform;
+            slot.SetParent(rackAt.transform, false);
+            var rack = rackAt.AddComponent<Interaction.WeaponRack>();
+            rack.slots = new[] { slot };
+            Frames(4);
+            Assert.Same(rack, manager.Current);
+            Tap(interact);
+            Frames(4);
+            Assert.Equal(1, rack.Count);
+            Assert.False(inventory.HasWeapon);
+            UnityEngine.Object.Destroy(rackAt);
+
+            // A shut lock with no key carried opens the picking screen to one with picks, and Escape puts it away.
+            var picks = RP.Glue.RpItemRegistry.Item(Interaction.Picklocks.Ring);
+            Assert.NotNull(picks);
+            inventory.AddItem(picks, 1);
+            var lockAt = Beside("Door Lock");
+            var shut = lockAt.AddComponent<Interaction.Lock>();
+            Frames(4);
+            Assert.Same(shut, manager.Current);
+            Tap(interact);
+            Assert.True(Lockpicking.IsOpen);
+            // Once the board has settled, Escape walks away.
+            Frames(10);
+            Tap(KeyCode.Escape);
+            Until(() => !Lockpicking.IsOpen);
+            Assert.False(Lockpicking.IsOpen);
+            Assert.True(shut.locked);
+            UnityEngine.Object.Destroy(lockAt);
+
+            // A town's notice board opens the bounty board screen.
+            var boardAt = Beside("Notice Board");
+            var board = boardAt.AddComponent<Interaction.BountyBoard>();
+            Frames(4);
+            Assert.Same(board, manager.Current);
+            Tap(interact);
+            Assert.True(PixelGameHost.IsOpen);
+            object shown = typeof(PixelGameHost).GetField("_game", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(UnityEngine.Object.FindAnyObjectByType<PixelGameHost>());
+            Assert.IsType<BountyBoardScreen>(shown);
+            Tap(KeyCode.Escape);
+            Until(() => !PixelGameHost.IsOpen);
+            Assert.False(PixelGameHost.IsOpen);
+            UnityEngine.Object.Destroy(boardAt);
+
+            // Where trading is played, a merchant of merchants.json opens the trade on his stock.
+            Modes.GameModes.Select(Modes.GameModes.Find("rp"));
+            var stall = Beside("Stall");
+            var merchant = stall.AddComponent<Interaction.Merchant>();
+            merchant.id = "test-inn";
+            Frames(4);
+            Assert.Same(merchant, manager.Current);
+            Tap(interact);
+            Frames(4);
+            Assert.Same(merchant, Interaction.StorageWindow.Showing);
+            Tap(KeyCode.Escape);
+            Until(() => Interaction.StorageWindow.Showing == null);
+            Assert.Null(Interaction.StorageWindow.Showing);
+            UnityEngine.Object.Destroy(stall);
+            Modes.GameModes.Select(null);
+
+            // A bed fans its three rests; the second, an hour, makes the sleeper whole behind the dark.
+            var stats = body.GetComponent<Player.CharacterStats>();
+            stats.SetHealth(stats.MaxHealth / 2f);
+            var bedAt = Beside("Bed");
+            var bed = bedAt.AddComponent<Interaction.Bed>();
+            Frames(4);
+            Assert.Same(bed, manager.Current);
+            Tap(interact);
+            Frames(2);
+            Tap(KeyCode.Alpha2);
+            Until(() => LoadingScreen.IsDown, 100);
+            Assert.True(LoadingScreen.IsDown);
+            Assert.False(bed.Interactable);
+            // The dark lasts its seconds of real time.
+            var watch = Stopwatch.StartNew();
+            while (!bed.Interactable && watch.Elapsed.TotalSeconds < 10)
+            {
+                EngineHost.Frame();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(bed.Interactable);
+            Assert.Equal(stats.MaxHealth, stats.health);
+            // The campaign's rest is a skip, kept on disk.
+            Assert.Equal("Rested - the game is saved", Field<string>(UnityEngine.Object.FindAnyObjectByType<LoadingScreen>(), "_noticeText"));
+            UnityEngine.Object.Destroy(bedAt);
+            Frames(2);
+        }
+
         [Fact]
         public void AStoryEventRunsOnADialogueSignalByItsFlagConditionAndItsQuestAndFlagsAreSavedAndLoaded()
         {
