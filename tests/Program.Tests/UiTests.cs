@@ -461,6 +461,78 @@ namespace Program.Tests
             Frames(2);
         }
 
+        /// <summary>Runs frames until the condition holds, for at most the given seconds of real time.</summary>
+        private static bool Within(Func<bool> done, double seconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < seconds) EngineHost.Frame();
+            return done();
+        }
+
+        [Fact]
+        public void HostingTheChatBoxPlayerListAndGmConsoleOpenOnTheirKeysAndShowTheSession()
+        {
+            int port = 26000 + System.Environment.ProcessId % 500;
+            Boot();
+            // The camera the arena's scene holds, kept across the load, so the loading screen's grass settles.
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            UnityEngine.Object.DontDestroyOnLoad(view);
+            Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-map", "ring", "-rules", "ffa" }, out string error);
+            Assert.Null(error);
+            try
+            {
+                Assert.True(Modes.ModeFlow.BeginHost(Modes.GameModes.Find("brawl"), false, (ushort)port, 4));
+                Assert.True(Within(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && Player.PlayerMovement.Local != null, 30), "the host reached " + Modes.ModeFlow.Stage);
+                Frames(4);
+
+                // Enter opens the chat box; the typed line goes to the session and comes back to its log.
+                Assert.False(ChatBox.Typing);
+                Within(() => !LoadingScreen.IsUp, 5);
+                // The arena greets a new body with its loadout; Escape leaves it as it is.
+                Tap(KeyCode.Escape);
+                Within(() => !PixelGameHost.IsOpen && !Core.Controls.Blocked, 5);
+                Tap(KeyCode.Return);
+                Assert.True(ChatBox.Typing);
+                UnityEngine.InputSystem.Keyboard.current.Type("good evening");
+                Frames(2);
+                Tap(KeyCode.Return);
+                Assert.False(ChatBox.Typing);
+                Net.Chat.ChatLog log = Net.Chat.ChatNet.Inbox.Log;
+                Assert.True(Within(() => log.Count > 0 && log[log.Count - 1].Line.Text == "good evening", 5));
+
+                // P lists the people in the session: the host, as you.
+                Frames(2);
+                Tap(KeyCode.P);
+                Assert.True(PlayerList.IsOpen);
+                Assert.True(Within(() => Net.Chat.ChatNet.Inbox.People.All.Count == 1, 5));
+                Assert.True(Net.Chat.ChatNet.Inbox.People.All[0].You);
+                Tap(KeyCode.P);
+                Assert.False(PlayerList.IsOpen);
+
+                // F10 opens the GM console, which runs a typed command on the server and shows its answer.
+                Frames(2);
+                Tap(KeyCode.F10);
+                Assert.True(GmConsole.IsOpen);
+                int lines = Net.Admin.GmNet.Log.Lines.Count;
+                UnityEngine.InputSystem.Keyboard.current.Type("players");
+                Frames(2);
+                Tap(KeyCode.Return);
+                Assert.True(Within(() => Net.Admin.GmNet.Log.Lines.Count >= lines + 2, 5));
+                var answer = Net.Admin.GmNet.Log.Lines[Net.Admin.GmNet.Log.Lines.Count - 1];
+                _out.WriteLine($"{answer.Kind}: {answer.Text}");
+                Assert.Equal(ConsoleLog.Kind.Reply, answer.Kind);
+                Assert.StartsWith("1 of 4", answer.Text);
+                Tap(KeyCode.Escape);
+                Assert.False(GmConsole.IsOpen);
+            }
+            finally
+            {
+                Modes.ModeFlow.Leave();
+                Within(() => !Modes.ModeFlow.Online, 5);
+            }
+        }
+
         [Fact]
         public void AStoryEventRunsOnADialogueSignalByItsFlagConditionAndItsQuestAndFlagsAreSavedAndLoaded()
         {
