@@ -534,6 +534,56 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheLoadingScreenCoversBeforeTheSceneSwapsClimbsItsBarWithATipAndLiftsOnceSettled()
+        {
+            Boot();
+            Frames(2);
+            // The camera the game's scene holds, kept across the load, so the grass settles.
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            UnityEngine.Object.DontDestroyOnLoad(view);
+            string from = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+            var card = new LoadingCard { Title = "Ledec", Sub = "on the Sazava" };
+
+            LoadingScreen.Load("MainGame", card);
+            EngineHost.Frame();
+            Assert.True(LoadingScreen.IsUp);
+            Assert.False(LoadingScreen.IsDown);
+            // A card with no tip of its own gets one.
+            Assert.False(string.IsNullOrEmpty(card.Tip));
+
+            // The scene is swapped only once the cover is opaque.
+            for (int i = 0; i < 60 && !LoadingScreen.IsDown; i++)
+            {
+                Assert.Equal(from, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                EngineHost.Frame();
+            }
+            Assert.True(LoadingScreen.IsDown);
+            LoadingScreen screen = UnityEngine.Object.FindAnyObjectByType<LoadingScreen>();
+            float bar = 0f;
+            bool swapped = false;
+            Assert.True(Within(() =>
+            {
+                float shown = Field<float>(screen, "_shownProgress");
+                Assert.True(shown >= bar, $"the bar fell from {bar} to {shown}");
+                bar = shown;
+                swapped |= UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainGame" && LoadingScreen.IsDown;
+                return !LoadingScreen.IsDown;
+            }, 30));
+            Assert.True(swapped);
+            Assert.True(bar > 0.75f, "the bar stood at " + bar);
+
+            // What it painted: the card over the land, not one flat colour.
+            Color32[] px = Field<Texture2D>(screen, "_texture").GetPixels32();
+            Assert.Contains(px, c => c.r != px[0].r || c.g != px[0].g || c.b != px[0].b);
+            // Lifted, it fades out and lets the world's time run again.
+            Until(() => !LoadingScreen.IsUp, 30);
+            Assert.False(LoadingScreen.IsUp);
+            Assert.Equal("MainGame", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
         public void AStoryEventRunsOnADialogueSignalByItsFlagConditionAndItsQuestAndFlagsAreSavedAndLoaded()
         {
             InGame();
