@@ -449,6 +449,226 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void TheBenchEditsAWeaponsNamePictureSoundsAndThumbnailAndSavesThemIntoTheMod()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "benchmod");
+            Directory.CreateDirectory(mod);
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""benchmod"", ""title"": ""Bench mod"", ""version"": ""1.0"",
+  ""weapons"": [ { ""name"": ""longblade"", ""base"": ""Sword"", ""title"": ""Long blade"", ""picture"": ""longblade.png"" } ] }");
+            File.WriteAllBytes(Path.Combine(mod, "longblade.png"), new Texture2D(16, 8).EncodeToPNG());
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "UI", "Paper", "Unfold", "Unfold1.wav"), Path.Combine(mod, "whoosh.wav"));
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modding.Bench.ModBench.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                var root = GameObject.Find("Mod bench").GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+                // The mod's card on the start page opens it, on its first weapon.
+                Press(root.Query(className: "b-card").First());
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // The pixel canvas: the pencil, on by default, draws where it is pressed.
+                var stage = root.Q<Modding.Bench.PixelCanvas>();
+                Vector2 at = stage.worldBound.center;
+                UnityEngine.UIElements.PanelInput.PointerMove(root.panel, at);
+                UnityEngine.UIElements.PanelInput.PointerDown(root.panel, at);
+                UnityEngine.UIElements.PanelInput.PointerUp(root.panel, at);
+                EngineHost.Frame();
+                // The inspector: its name.
+                UnityEngine.UIElements.TextField name = FieldOf(root, "Name", "Long blade");
+                Press(name);
+                UnityEngine.UIElements.PanelInput.Type(" II");
+                UnityEngine.UIElements.PanelInput.Key(KeyCode.Return);
+                EngineHost.Frame();
+                // Its swing sound, one of the mod's folder.
+                Press(Tipped(root, "Add a sound from the mod's folder"));
+                EngineHost.Frame();
+                Press(ItemOf(root, "whoosh.wav"));
+                EngineHost.Frame();
+                Press(ButtonOf(root, "Save"));
+                EngineHost.Frame();
+
+                string manifest = File.ReadAllText(Path.Combine(mod, "mod.json"));
+                Assert.Contains("\"title\": \"Long blade II\"", manifest);
+                Assert.Contains("\"whoosh.wav\"", manifest);
+                var png = new Texture2D(2, 2);
+                png.LoadImage(File.ReadAllBytes(Path.Combine(mod, "longblade.png")));
+                Assert.Contains(png.GetPixels32(), c => c.a > 0);
+
+                // The thumbnail: made from the weapon and kept as the mod's thumb.png.
+                Press(root.Query(className: "b-modthumb").First());
+                EngineHost.Frame();
+                Press(ButtonOf(root, "Make it"));
+                EngineHost.Frame();
+                Press(ButtonOf(root, "Use this"));
+                EngineHost.Frame();
+                Assert.True(File.Exists(Path.Combine(mod, "thumb.png")));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
+        public void AModsWeaponMadeFromOneOfOursIsHandedOutByItsCommandWithItsNameAndNumbers()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "blades");
+            Directory.CreateDirectory(mod);
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""blades"", ""title"": ""Blades"",
+  ""weapons"": [ { ""name"": ""Longblade"", ""base"": ""Sword"", ""title"": ""Long blade"", ""hit"": { ""damage"": 60 } } ],
+  ""commands"": [ { ""word"": ""longblade"", ""what"": ""the long blade"", ""weapon"": ""Longblade"" } ] }");
+            File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""blades"" ] }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.02f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                EngineHost.Frame();
+                Modding.Mods.Mod blades = Assert.Single(Modding.Mods.Loaded);
+                Assert.True(blades.Problems.Count == 0, string.Join("\n", blades.Problems));
+                Assert.Contains("blades.Longblade", Modding.Mods.Weapons);
+
+                var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+                Net.Roster.Add(slot);
+                Player.PlayerMovement body = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+                // As the session's replication ties a player's slot to the body made for it.
+                slot.Body = body;
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+                string said = Net.Admin.CommandTable.Run("longblade", new Net.Admin.CommandContext { Issuer = "Tester (tester)", Console = true });
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+
+                Assert.Equal("The long blade.", said);
+                var held = Player.CharacterInventory.Of(body).CurrentWeaponHeld;
+                Assert.NotNull(held);
+                Assert.Equal("thing/blades.Longblade", Saving.Content.ThingId(held.gameObject));
+                Assert.Equal("Long blade", held.GetComponentInChildren<Player.WeaponPickup>(true).displayName);
+                Assert.Equal(60f, held.GetComponentInChildren<Player.WeaponDamage>(true).damage);
+                Net.Roster.Remove(slot);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
+        public void RefusedByAModdedServerTheClientTakesUpItsModsAndJoinsAgain()
+        {
+            string host = Directory.CreateTempSubdirectory("game-").FullName;
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            foreach (string folder in new[] { host, data })
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "Mods", "joinmod"));
+                File.WriteAllText(Path.Combine(folder, "Mods", "joinmod", "mod.json"), @"{ ""id"": ""joinmod"", ""title"": ""Join mod"", ""version"": ""1.0"" }");
+            }
+            int port = 27000 + System.Environment.ProcessId % 900 + 10;
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", "joinmod" }) psi.ArgumentList.Add(a);
+            psi.Environment["GAME_DATA"] = host;
+            using Process server = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            string Said() { lock (output) return output.ToString(); }
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            try
+            {
+                var ready = Stopwatch.StartNew();
+                while (!Said().Contains("READY port=") && ready.Elapsed.TotalSeconds < 40 && !server.HasExited) System.Threading.Thread.Sleep(100);
+                Assert.True(Said().Contains("READY port="), Said());
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 20f));
+                Assert.False(Modding.Mods.IsOn("joinmod"));
+
+                // Joined from the server list, with no mods on: the server refuses, naming its mods, and the mods page comes up.
+                UI.Pixel.ConnectScreen.JoinListed(Modes.GameModes.Find("rp"), null, new UI.Pixel.ListedGame { Address = "127.0.0.1:" + port, Up = true });
+                Assert.True(FramesUntil(() => Modding.ModsJoin.IsOpen, 30f), "no mods page; the client reached " + Modes.ModeFlow.Stage + "\n" + Said());
+
+                // Its join button: the server's mods are switched on and the join goes again.
+                Tap(KeyCode.Return);
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the client reached " + Modes.ModeFlow.Stage + "\n" + Said());
+                Assert.True(Modding.Mods.IsOn("joinmod"));
+                Assert.Contains(Modding.Mods.Loaded, m => m.Id == "joinmod");
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                Modes.ModeFlow.Leave();
+                FramesUntil(() => !Modes.ModeFlow.Online, 5f);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+                if (!server.HasExited)
+                {
+                    server.StandardInput.WriteLine("stop now");
+                    server.StandardInput.Flush();
+                    if (!server.WaitForExit(15000)) server.Kill(true);
+                }
+            }
+        }
+
+        private static bool FramesUntil(Func<bool> done, float seconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < seconds) EngineHost.Frame();
+            return done();
+        }
+
+        /// <summary>The game scene's camera, which the stand-in's empty scenes do not hold.</summary>
+        private static void Eye(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        {
+            if (scene.name != "MainGame") return;
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            view.AddComponent<global::Camera.CameraMovement>();
+        }
+
+        /// <summary>Clicks an element as the player would: its scroll views first scrolled to bring it into view.</summary>
+        private static void Press(UnityEngine.UIElements.VisualElement e)
+        {
+            Assert.NotNull(e);
+            for (var up = e.parent; up != null; up = up.parent)
+                if (up is UnityEngine.UIElements.ScrollView scroll) scroll.ScrollTo(e);
+            UnityEngine.UIElements.PanelInput.Click(e);
+        }
+
+        /// <summary>The text field a label names, with this text in it.</summary>
+        private static UnityEngine.UIElements.TextField FieldOf(UnityEngine.UIElements.VisualElement root, string label, string value = null)
+        {
+            foreach (var t in root.Query<UnityEngine.UIElements.TextField>().ToList())
+                if (value == null || t.value == value)
+                    foreach (var l in t.parent.Children())
+                        if (l is UnityEngine.UIElements.Label named && named.text == label) return t;
+            throw new Xunit.Sdk.XunitException("no field \"" + label + "\"");
+        }
+
+        /// <summary>The last element whose tooltip starts so.</summary>
+        private static UnityEngine.UIElements.VisualElement Tipped(UnityEngine.UIElements.VisualElement root, string tip)
+        {
+            return root.Query<UnityEngine.UIElements.VisualElement>().ToList().FindLast(e => e.tooltip != null && e.tooltip.StartsWith(tip, StringComparison.Ordinal))
+                ?? throw new Xunit.Sdk.XunitException("nothing tipped \"" + tip + "\"");
+        }
+
+        /// <summary>The last row of a list or menu that reads this text.</summary>
+        private static UnityEngine.UIElements.VisualElement ItemOf(UnityEngine.UIElements.VisualElement root, string text)
+        {
+            return root.Query<UnityEngine.UIElements.VisualElement>().ToList().FindLast(e =>
+                (e.ClassListContains("b-item") || e.ClassListContains("f-menu-row")) && e.Query<UnityEngine.UIElements.Label>().ToList().Exists(l => l.text == text))
+                ?? throw new Xunit.Sdk.XunitException("no row \"" + text + "\"");
+        }
+
         /// <summary>The bench's button that reads this text.</summary>
         private static UnityEngine.UIElements.Button ButtonOf(UnityEngine.UIElements.VisualElement root, string text)
         {
