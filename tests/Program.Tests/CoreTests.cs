@@ -73,6 +73,65 @@ namespace Program.Tests
             return p;
         }
 
+        /// <summary>Runs the start as a process with the game's own flags and a fresh data folder; the exit code and what it logged.</summary>
+        private static (int code, string log) RunStart(int seconds, params string[] flags)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
+            foreach (string flag in flags) psi.ArgumentList.Add(flag);
+            psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
+            var log = new System.Text.StringBuilder();
+            using Process p = Process.Start(psi);
+            p.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            p.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(seconds * 1000))
+            {
+                p.Kill(true);
+                p.WaitForExit();
+                lock (log) Assert.Fail("the run did not quit in " + seconds + " s:\n" + log);
+            }
+            p.WaitForExit();
+            lock (log) return (p.ExitCode, log.ToString());
+        }
+
+        [Fact]
+        public void TheBenchFromTheStartTimesTheHostedVillageAndLogsItsFigures()
+        {
+            // Hosted, the village's player is made with his camera, so the world settles around it
+            // (a campaign run here has no scene player, and its load waits out the grass).
+            (int code, string log) = RunStart(90, "-bench", "1", "-host", "-port", "28011");
+
+            Assert.Equal(0, code);
+            System.Text.RegularExpressions.Match figures = System.Text.RegularExpressions.Regex.Match(log,
+                @"\[Bench\] High, 100 % drawn, \d+x\d+ \| (\d+) frames in ([\d.]+) s \| avg ([\d.]+) fps \([\d.]+ ms\) \| 1% low ([\d.]+) fps");
+            Assert.True(figures.Success, log);
+            Assert.True(int.Parse(figures.Groups[1].Value) > 0);
+            Assert.True(double.Parse(figures.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) >= 1.0);
+        }
+
+        [Fact]
+        public void ARecordJobFromTheStartWritesItsStillAndItsReport()
+        {
+            string dir = Directory.CreateTempSubdirectory("record-").FullName;
+            string job = Path.Combine(dir, "job.json");
+            // One frame is a still: no video, so no ffmpeg.
+            File.WriteAllText(job, "{\"name\":\"still\",\"outDir\":\"" + Path.Combine(dir, "out").Replace("\\", "/")
+                + "\",\"frames\":1,\"width\":64,\"height\":36,\"settle\":0.5,\"loadWait\":40,\"at\":[3,2],\"hour\":12}");
+
+            (int code, string log) = RunStart(90, "-record", job, "-host", "-port", "28012");
+
+            Assert.True(code == 0, log);
+            string report = File.ReadAllText(Path.Combine(dir, "out", "still.json"));
+            Assert.Contains("\"ok\": true", report);
+            Assert.Contains("\"frames\": 1", report);
+            var still = new Texture2D(2, 2);
+            Assert.True(still.LoadImage(File.ReadAllBytes(Path.Combine(dir, "out", "still_f0000.png"))));
+            Assert.Equal(64, still.width);
+            Assert.Equal(36, still.height);
+        }
+
         [Fact]
         public void AFaultInTheFrameAndABugReportReachTheStudioServer()
         {
