@@ -174,6 +174,63 @@ namespace Program.Tests
             }
         }
 
+        private static bool FramesUntil(Func<bool> done, float seconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < seconds) EngineHost.Frame();
+            return done();
+        }
+
+        private static int Stored(string data, string kind)
+        {
+            string folder = Path.Combine(data, kind);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.json.gz").Length : 0;
+        }
+
+        [Fact]
+        public void ThePlayPerformanceAndBalanceLogsAreWrittenAndSentToTheStudioServer()
+        {
+            string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            using Process studio = StartStudio(data);
+            try
+            {
+                // A quarter second of play a frame.
+                EngineHost.FixedFrameTime = 0.25f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                // Some time in the world: the performance log measures only there.
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                for (int i = 0; i < 60; i++) EngineHost.Frame();
+
+                // A hosted brawl: the world is left, and a fight begins.
+                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-map", "ring", "-rules", "ffa" }, out string error);
+                Assert.Null(error);
+                Assert.True(Modes.ModeFlow.BeginHost(Modes.GameModes.Find("brawl"), false, 28013, 16));
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the host reached " + Modes.ModeFlow.Stage);
+                Player.PlayerMovement body = Player.PlayerMovement.Local;
+                InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
+                for (int i = 0; i < 20; i++) EngineHost.Frame();
+                InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
+                for (int i = 0; i < 20; i++) EngineHost.Frame();
+                body.Health.Damage(10000f, Vector2.left, Core.Enums.DamageType.Physical, 0f, null, body.GetComponentInChildren<Player.Hurtbox>(), Player.WoundKind.Cut);
+                for (int i = 0; i < 10; i++) EngineHost.Frame();
+                Modes.ModeFlow.Leave();
+
+                Assert.True(FramesUntil(() => Stored(data, "perflog") > 0 && Stored(data, "playlog") > 0 && Stored(data, "balancelog") > 0, 30f),
+                    $"perf {Stored(data, "perflog")}, play {Stored(data, "playlog")}, balance {Stored(data, "balancelog")}");
+                string game = System.Environment.GetEnvironmentVariable("GAME_DATA");
+                foreach (string kept in new[] { "PerfLog", "PlayLog", "BalanceLog" })
+                    Assert.Empty(Directory.GetFiles(Path.Combine(game, kept), "*.json.gz"));
+            }
+            finally
+            {
+                Modes.ModeFlow.Leave();
+                studio.Kill(true);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+            }
+        }
+
         /// <summary>Hands a request to the world process's handler for its code, as a session does, and reads the reason it gives.</summary>
         private static Deny Ask(byte code, PlayerSlot who, BitWriter args, out string why)
         {
