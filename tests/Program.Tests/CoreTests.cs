@@ -76,10 +76,15 @@ namespace Program.Tests
         /// <summary>Runs the start as a process with the game's own flags and a fresh data folder; the exit code and what it logged.</summary>
         private static (int code, string log) RunStart(int seconds, params string[] flags)
         {
+            return RunStartIn(Directory.CreateTempSubdirectory("game-").FullName, seconds, flags);
+        }
+
+        private static (int code, string log) RunStartIn(string game, int seconds, params string[] flags)
+        {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
             foreach (string flag in flags) psi.ArgumentList.Add(flag);
-            psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
+            psi.Environment["GAME_DATA"] = game;
             var log = new System.Text.StringBuilder();
             using Process p = Process.Start(psi);
             p.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
@@ -172,6 +177,37 @@ namespace Program.Tests
                 studio.Kill(true);
                 System.Environment.SetEnvironmentVariable("GAME_DATA", before);
             }
+        }
+
+        /// <summary>A scripted shot whose setup holds the main thread longer than the hang watch allows.</summary>
+        public sealed class StalledShot : Recording.IShot
+        {
+            public void Setup() => System.Threading.Thread.Sleep(5000);
+            public void Begin() { }
+            public void Tick() { }
+            public void Frame(int n) { }
+            public void End() { }
+            public bool Aim(out Vector2 at) { at = default; return false; }
+            public bool Size(out float size) { size = 0f; return false; }
+        }
+
+        [Fact]
+        public void AMainThreadThatStopsIsWrittenToHangTxt()
+        {
+            string dir = Directory.CreateTempSubdirectory("record-").FullName;
+            string game = Directory.CreateTempSubdirectory("game-").FullName;
+            string job = Path.Combine(dir, "job.json");
+            // The job's plug-in is this assembly: its shot stalls in its setup.
+            File.WriteAllText(job, "{\"name\":\"stall\",\"outDir\":\"" + dir.Replace("\\", "/") + "\",\"frames\":1,\"width\":16,\"height\":16,"
+                + "\"settle\":0.2,\"loadWait\":40,\"shot\":\"" + typeof(StalledShot).Assembly.Location.Replace("\\", "/") + "\"}");
+
+            (int code, string log) = RunStartIn(game, 90, "-record", job, "-host", "-port", "28014");
+
+            string hang = Path.Combine(game, "hang.txt");
+            Assert.True(File.Exists(hang), log);
+            string said = File.ReadAllText(hang);
+            Assert.Contains("the main thread has ended no frame for", said);
+            Assert.Contains("aborting it", said);
         }
 
         private static bool FramesUntil(Func<bool> done, float seconds)
