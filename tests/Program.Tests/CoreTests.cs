@@ -154,8 +154,18 @@ namespace Program.Tests
                 var faulty = new GameObject("faulty").AddComponent<Faulty>();
                 EngineHost.Frame();
                 UnityEngine.Object.Destroy(faulty.gameObject);
-                // As the report window files a player's bug.
-                GameReports.Queue(GameReports.Body("bug", "Combat", "the sword went through the wall " + Faulty.Token));
+                // A player's bug, through the report key and its window: typed, the first kind ticked, sent.
+                for (int i = 0; i < 80; i++) EngineHost.Frame();
+                InputState.Tap(Core.Controls.Key(Core.Control.Report));
+                Assert.True(FramesUntil(() => UI.Pixel.ReportWindow.IsOpen, 5f));
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                UnityEngine.InputSystem.Keyboard.current.Type("the sword went through the wall " + Faulty.Token);
+                InputState.Tap(KeyCode.RightArrow);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                InputState.Press(KeyCode.LeftControl);
+                InputState.Tap(KeyCode.Return);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                InputState.Release(KeyCode.LeftControl);
 
                 string folder = Path.Combine(data, "reports");
                 string[] ours = Array.Empty<string>();
@@ -170,7 +180,7 @@ namespace Program.Tests
 
                 Assert.Equal(2, ours.Length);
                 Assert.Contains(ours, s => s.Contains("\"kind\":\"exception\"") && s.Contains("a fault in the frame"));
-                Assert.Contains(ours, s => s.Contains("\"kind\":\"bug\"") && s.Contains("the sword went through the wall"));
+                Assert.Contains(ours, s => s.Contains("\"kind\":\"bug\"") && s.Contains("\"category\":\"Broken\"") && s.Contains("\"shot\":") && s.Contains("the sword went through the wall"));
             }
             finally
             {
