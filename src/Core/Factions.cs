@@ -21,13 +21,13 @@ namespace Core {
         }
 
         /// <summary>
-        /// Only Bandit and Soldier start fights: a Bandit with any faction that is neither allied
-        /// nor Neutral, a Soldier only with Bandit.
+        /// Bandit, Red and Blue start fights with any faction that is neither allied nor Neutral;
+        /// a Soldier only with Bandit.
         /// </summary>
         public static bool StartsFightsWith(Enums.Faction self, Enums.Faction other) {
             if (AreAllies(self, other) || other == Enums.Faction.Neutral) return false;
             return self == Enums.Faction.Soldier && other == Enums.Faction.Bandit ||
-                   self == Enums.Faction.Bandit;
+                   self == Enums.Faction.Bandit || self == Enums.Faction.Red || self == Enums.Faction.Blue;
         }
 
         /// <summary>

@@ -299,6 +299,61 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The battle field's camera, which the stand-in's empty BrawlArena scene does not hold: with it the loading screen's settle sees the grass done.</summary>
+        private static void BattleEye(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        {
+            if (scene.name != "BrawlArena") return;
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            view.AddComponent<global::Camera.CameraMovement>();
+        }
+
+        [Fact]
+        public void TheBattleFromTheTitleMenuStartsOnSpaceAndItsArmiesFightUntilOneSideIsGone()
+        {
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += BattleEye;
+            try
+            {
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 10f));
+                var entries = new System.Collections.Generic.List<MenuEntry>();
+                GameModes.Find(BattleMode.Id).AddMenuEntries(entries);
+                entries.Find(e => e.Id == BattleMode.PlayId).Chosen();
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && !UI.Pixel.LoadingScreen.IsUp, 20f), "the battle reached " + ModeFlow.Stage);
+                BattleField field = BattleField.Instance;
+                Assert.Equal(BattleField.Phase.Setup, field.Now);
+
+                // Three shieldmen against one mercenary, as the panels' count rows set them.
+                for (int u = 0; u < BattleField.Units.Length; u++)
+                {
+                    field.Left.counts[u] = BattleField.Units[u].id == "shieldman" ? 3 : 0;
+                    field.Right.counts[u] = BattleField.Units[u].id == "mercenary" ? 1 : 0;
+                }
+                BattleField.Save();
+                InputState.Tap(KeyCode.Space);
+                Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Fighting, 10f), "the field is at " + field.Now);
+                Assert.Equal(3, field.Standing(0));
+                Assert.Equal(1, field.Standing(1));
+                foreach (Player.NpcBrain man in UnityEngine.Object.FindObjectsByType<Player.NpcBrain>(FindObjectsSortMode.None))
+                    Assert.True(man.GetComponentInChildren<Player.CharacterInventory>().HasWeapon, man.name + " has no weapon from his kit");
+
+                // A minute of the fight at most.
+                float began = Time.time;
+                Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Over || Time.time - began > 60f, 30f), "still fighting");
+                Assert.Equal(BattleField.Phase.Over, field.Now);
+                Assert.NotEqual(-1, field.Winner);
+                Assert.Equal(0, field.Standing(1 - field.Winner));
+                Assert.True(field.Standing(field.Winner) > 0);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= BattleEye;
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Running, 5f);
+            }
+        }
+
         /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
         private sealed class ServerProcess : IDisposable
         {
