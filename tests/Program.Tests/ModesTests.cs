@@ -354,6 +354,66 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void EachHostedBrawlRuleStartsOnItsMapAndThePickedLoadoutArmsTheHostAsTheRuleAllows()
+        {
+            int port = 21000 + (System.Environment.ProcessId % 50) * 10;
+            EngineHost.FixedFrameTime = 0.25f;
+            foreach (string rules in new[] { "duel", "skirmish", "siege", "gunfight" })
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-rules", rules }, out string error);
+                Assert.Null(error);
+                try
+                {
+                    Assert.True(ModeFlow.BeginHost(GameModes.Find("brawl"), false, (ushort)port++, 16));
+                    Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 20f), rules + ": the host reached " + ModeFlow.Stage);
+                    Assert.Equal(rules, ArenaRules.Current.Id);
+                    // The first body opens the picker: these rules issue no kit of their own.
+                    Assert.True(LoadoutScreen.IsOpen, rules);
+                    var held = Player.PlayerMovement.Local.GetComponentInChildren<Player.CharacterInventory>();
+
+                    // A longbow with a longsword carried: a duel bars the bow and the sword takes its place.
+                    var pick = Loadouts.Fresh(0);
+                    pick.Weapon = Array.IndexOf(BrawlKit.Weapons, "Longbow");
+                    pick.Carried[0] = Array.IndexOf(BrawlKit.Weapons, "Longsword");
+                    BrawlMode.Pick(pick);
+                    EngineHost.Frame();
+                    switch (rules)
+                    {
+                        case "duel":
+                            Assert.Equal("ring", ArenaMap.Current.Id);
+                            Assert.False(Skirmish.Active);
+                            Assert.Equal("Sword(Clone)", held.CurrentWeaponHeld?.name);
+                            break;
+                        case "skirmish":
+                            Assert.True(Skirmish.Active);
+                            // One player alone waits for a second side.
+                            Assert.Equal(Skirmish.Phase.Waiting, Skirmish.Now);
+                            // Bows are allowed: the longbow, whose prefab is not shipped, stays the weapon.
+                            Assert.Null(held.CurrentWeaponHeld);
+                            break;
+                        case "siege":
+                            Assert.Equal("sasov", ArenaMap.Current.Id);
+                            Assert.True(Siege.Active);
+                            Assert.Null(held.CurrentWeaponHeld);
+                            break;
+                        case "gunfight":
+                            Assert.True(Gunfight.Active && Skirmish.Active);
+                            Assert.Equal("ford", ArenaMap.Current.Id);
+                            // The rules issue the knife and the guns (not shipped) in place of the sword a duel would leave.
+                            Assert.Null(held.CurrentWeaponHeld);
+                            break;
+                    }
+                }
+                finally
+                {
+                    ModeFlow.Leave();
+                    FramesUntil(() => !ModeFlow.Online, 5f);
+                }
+            }
+        }
+
         /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
         private sealed class ServerProcess : IDisposable
         {
