@@ -414,6 +414,74 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The studio server's stand-in on the fixed port Resources/Testing/ReportKey names, once another test's has let it go, as CoreTests starts it.</summary>
+        private static System.Diagnostics.Process StartStudio(string data)
+        {
+            const int studioPort = 5080;
+            bool Taken()
+            {
+                try
+                {
+                    using var client = new System.Net.Sockets.TcpClient();
+                    return client.ConnectAsync("127.0.0.1", studioPort).Wait(200) && client.Connected;
+                }
+                catch (AggregateException)
+                {
+                    return false;
+                }
+            }
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (Taken() && watch.Elapsed.TotalSeconds < 30) System.Threading.Thread.Sleep(250);
+            string root = AppContext.BaseDirectory;
+            while (root != null && !System.IO.Directory.Exists(System.IO.Path.Combine(root, "stubs", "StudioServer")))
+                root = System.IO.Path.GetDirectoryName(root.TrimEnd('/'));
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string a in new[] { "run", "--project", System.IO.Path.Combine(root, "stubs", "StudioServer"), "--", "--port", studioPort.ToString(), "--data", data })
+                psi.ArgumentList.Add(a);
+            System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
+            var ready = new System.Threading.ManualResetEventSlim();
+            p.OutputDataReceived += (_, e) => { if (e.Data != null && e.Data.StartsWith("Studio server on")) ready.Set(); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            Assert.True(ready.Wait(60000), "the studio server's stand-in did not start on " + studioPort);
+            return p;
+        }
+
+        [Fact]
+        public void APlayerSignsInWithASteamTicketQueuesForRankedAndReadsTheLeaderboardFromTheStudio()
+        {
+            string data = System.IO.Directory.CreateTempSubdirectory("studio-").FullName;
+            using System.Diagnostics.Process studio = StartStudio(data);
+            try
+            {
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+
+                // Signed in at the start with a Steam web ticket: the studio keeps the account.
+                Assert.True(FramesUntil(() => PlayAccount.Token != null, 15f), "not signed in: " + PlayAccount.Problem);
+                string me = Steamworks.SteamUser.GetSteamID().m_SteamID.ToString();
+                Assert.True(System.IO.File.Exists(System.IO.Path.Combine(data, "accounts", me + ".json")));
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 15f));
+
+                // Ranked: the queue takes him and says how many wait.
+                RankedClient.Queue();
+                Assert.True(FramesUntil(() => RankedClient.InQueue == 1, 10f), "queue: " + RankedClient.Now + " " + RankedClient.Problem);
+                Assert.Equal(RankedClient.State.Queued, RankedClient.Now);
+                RankedClient.Leave();
+                Assert.True(FramesUntil(() => RankedClient.Now == RankedClient.State.Idle && RankedClient.InQueue == 0, 10f), "left: " + RankedClient.Now);
+
+                // The leaderboards open on the ranked board, read from the studio.
+                LeaderboardScreen.Open();
+                var heard = (System.Collections.IDictionary)typeof(LeaderboardScreen).GetField("Heard", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.True(FramesUntil(() => heard.Contains("ranked"), 10f));
+                Assert.Null(typeof(LeaderboardScreen).GetField("_problem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            }
+            finally
+            {
+                studio.Kill(true);
+            }
+        }
+
         /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
         private sealed class ServerProcess : IDisposable
         {
