@@ -482,6 +482,56 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void AnRpHostPutsAMemberOutEndsNoAllianceReadsTheNewcomersCoinInTheLedgerAndStandsUpAgainThirtySecondsAfterFalling()
+        {
+            int port = 21000 + (System.Environment.ProcessId % 50) * 10 + 9;
+            // Each frame is a quarter second of play, so the half minute to a respawn passes in 120 frames.
+            EngineHost.FixedFrameTime = 0.25f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            string answer = null;
+            Action<ushort, string> heard = (_, text) => answer = text;
+            Net.Admin.GmNet.Answered += heard;
+            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out string error);
+            Assert.Null(error);
+            string Typed(string line)
+            {
+                answer = null;
+                Assert.True(Net.Chat.ChatNet.Typed(line, Net.Chat.ChatChannel.Say), line);
+                Assert.True(FramesUntil(() => answer != null, 5f), line);
+                return answer;
+            }
+            try
+            {
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("rp"), false, (ushort)port, 8));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 40f), "the host reached " + ModeFlow.Stage);
+                string me = Net.Roster.Local.Name;
+
+                // The host is a GM: he takes himself into Šášov and puts himself out again.
+                Assert.Equal(me + " is one of Šášov now.", Typed("/faction add " + me + " sasov"));
+                Assert.Equal(me + " is put out of Šášov.", Typed("/faction remove " + me + " sasov"));
+                Assert.Equal("They are not allies.", Typed("/alliance end sasov sasov"));
+                // The newcomer's purse is the day's only coin made.
+                Assert.StartsWith("[ledger] day 0: made 8 d (newcomer 8)", Typed("/ledger"));
+
+                // A fall: half a minute later he is on his feet in a new body.
+                Player.PlayerMovement body = Player.PlayerMovement.Local;
+                body.Health.Damage(10000f, Vector2.left, Core.Enums.DamageType.Physical, 0f, null, body.GetComponentInChildren<Player.Hurtbox>(), Player.WoundKind.Cut);
+                EngineHost.Frame();
+                float fell = Time.unscaledTime;
+                Assert.True(FramesUntil(() => Player.PlayerMovement.Local != null && Player.PlayerMovement.Local != body && Player.PlayerMovement.Local.IsAlive, 20f));
+                Assert.InRange(Time.unscaledTime - fell, Modes.Rp.RpRespawn.After - 0.5f, Modes.Rp.RpRespawn.After + 1f);
+            }
+            finally
+            {
+                Net.Admin.GmNet.Answered -= heard;
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+            }
+        }
+
         /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
         private sealed class ServerProcess : IDisposable
         {
