@@ -19,8 +19,8 @@ namespace Program.Tests
     {
         private const int Offset = 1100;
 
-        /// <summary>A free port for this test run: the process id plus this class's offset, then the test's own step.</summary>
-        private static int Port(int step) => 20000 + (System.Environment.ProcessId + Offset + step * 7) % 20000;
+        /// <summary>A free port of this class's range (22000-22999) for this test run: the process id plus an offset, then the test's own step.</summary>
+        private static int Port(int step) => 22000 + (System.Environment.ProcessId + Offset + step * 7) % 1000;
 
         [Fact]
         public void TheServerConsoleAnswersTypedCommandsAndStops()
@@ -146,13 +146,9 @@ namespace Program.Tests
             using var server = GameProcess.Start("-server", "-auth", "none", "-port", port.ToString());
             Assert.True(server.WaitFor("READY port=", 30), server.Output);
 
-            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            string before = BootPlayer();
             try
             {
-                // The menu comes up first; the player joins from it once it stands.
-                int shown = 0;
-                Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
-                SceneCamera();
                 Assert.True(ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
                 Assert.True(Frames(() => ModeFlow.Stage == FlowStage.Playing, 30), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
 
@@ -168,11 +164,212 @@ namespace Program.Tests
             }
             finally
             {
-                ModeFlow.Leave();
-                Frames(() => !ModeFlow.Online, 5);
+                LeavePlayer(before);
                 server.Type("stop now");
                 server.Exit(15);
             }
+        }
+
+        [Fact]
+        public void AClientOfAHostWalksAndIsMovedAndBothSidesSeeItsBodyThere()
+        {
+            int port = Port(5);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, "Bob", "gm");
+            try
+            {
+                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+                Join(port, host);
+                // A new account makes its character first, as the screen's Done sends it.
+                Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
+                string refused = "";
+                Modes.Rp.CharacterMaking.Send("Bob Miller", Modes.Rp.CharacterLook.Plain, why => refused = why);
+                Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15), "the screen stays: " + refused);
+                // Then the faction screen asks; its first row, chosen with Return, stays a villager.
+                Assert.True(Frames(() => UI.Pixel.FactionScreen.IsOpen, 15));
+                InputState.Tap(KeyCode.Return);
+                Assert.True(Frames(() => !UI.Pixel.FactionScreen.IsOpen, 15));
+                // The host puts the client's body away from where the host's own player stands (the
+                // crowd would press it), and the client's own body is there.
+                Assert.Matches(@"is at \(20, -8\)\.$", AskHost("tp \"Bob Miller\" 20 -8", host));
+                Assert.True(Frames(() => Vector2.Distance(Player.PlayerMovement.Local.transform.position, new Vector2(20f, -8f)) < 0.5f, 10),
+                    "the client stays at " + (Vector2)Player.PlayerMovement.Local.transform.position + "\n" + host.Output);
+                int stay = 0;
+                Frames(() => ++stay > 30, 5);
+                Vector2 from = Player.PlayerMovement.Local.transform.position;
+                Vector2 seenFrom = Where("Bob Miller", host);
+                Assert.True(Vector2.Distance(from, new Vector2(20f, -8f)) < 0.5f, "the client went back to " + from);
+                Assert.True(Vector2.Distance(seenFrom, new Vector2(20f, -8f)) < 0.5f, "the host has it at " + seenFrom);
+
+                // Then the client walks with a key, and the host sees it go.
+                UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.D);
+                DateTime until = DateTime.UtcNow.AddSeconds(1.5);
+                Frames(() => DateTime.UtcNow > until, 3);
+                UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.D);
+                until = DateTime.UtcNow.AddSeconds(1);
+                Frames(() => DateTime.UtcNow > until, 3);
+
+                Vector2 to = Player.PlayerMovement.Local.transform.position;
+                Vector2 seenTo = Where("Bob Miller", host);
+                Assert.True(to.x - from.x > 1f, $"the client moved from {from} to {to}");
+                Assert.True(seenTo.x - seenFrom.x > 1f, $"the host saw it go from {seenFrom} to {seenTo}\n" + host.Output);
+                Assert.True(Vector2.Distance(to, seenTo) < 0.5f, $"the client is at {to}, the host has it at {seenTo}");
+                Assert.True(ModeFlow.Online, host.Output);
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
+        [Fact]
+        public void TheSameAccountJoiningAfterARestartGetsItsCharacterBackFromTheWorldStore()
+        {
+            int port = Port(6);
+            var bob = ("STEAM_USER_ID", "5");
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            using (var server = GameProcess.StartIn(data, null, "-server", "-auth", "none", "-port", port.ToString()))
+            {
+                Assert.True(server.WaitFor("READY port=", 30), server.Output);
+                using (var client = GameProcess.StartWith(bob, "-connect", "127.0.0.1:" + port, "-name", "Bob"))
+                {
+                    Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+                    server.Type("tp Bob 12 6");
+                    Assert.True(server.WaitFor("Bob is at (12, 6).", 20), server.Output);
+                }
+                Assert.True(server.WaitFor("[leave] account=steam:76561197960265733", 15), server.Output);
+                server.Type("stop now");
+                Assert.Equal(0, server.Exit(15));
+                // The first arrival got the starting kit.
+                Assert.Contains("adding item: Bandage", server.Output);
+            }
+
+            // A new server process on the same data: nothing is left of the first but its files.
+            using (var server = GameProcess.StartIn(data, null, "-server", "-auth", "none", "-port", port.ToString()))
+            {
+                Assert.True(server.WaitFor("READY port=", 30), server.Output);
+                Assert.Contains("world village: Loaded", server.Output);
+                using (var client = GameProcess.StartWith(bob, "-connect", "127.0.0.1:" + port, "-name", "Bob"))
+                {
+                    Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+                    server.Type("players");
+                    Assert.True(server.WaitFor("[player] rtt", 20), server.Output);
+                    Assert.Matches(@"Bob #1 \(steam:76561197960265733\) \[player\] rtt \d+ ms at \(12, 6\)", server.Output);
+                }
+                server.Type("stop now");
+                Assert.Equal(0, server.Exit(15));
+                Assert.DoesNotContain("adding item: Bandage", server.Output);
+            }
+        }
+
+        [Fact]
+        public void ChatLinesGoByTheirChannelsAndARefusalComesBackWithItsReason()
+        {
+            int port = Port(8);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, null, null);
+            try
+            {
+                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+                Join(port, host);
+
+                // Five lines at once are the most one may say; the sixth is too fast.
+                Assert.True(ChatNet.Typed("/s good evening", ChatChannel.Ooc));
+                Assert.True(ChatNet.Typed("/y to arms", ChatChannel.Say));
+                Assert.True(ChatNet.Typed("/o brb", ChatChannel.Say));
+                Assert.True(ChatNet.Typed("// back", ChatChannel.Say));
+                Assert.True(ChatNet.Typed("/me bows", ChatChannel.Say));
+                Assert.True(ChatNet.Typed("/w Hal psst", ChatChannel.Say));
+                Assert.True(Frames(() => Heard("System : " + ChatServer.TooFastReason), 15), Lines() + host.Output);
+                foreach (string line in new[] { "[chat] Say Bob: good evening", "[chat] Shout Bob: to arms", "[chat] Ooc Bob: brb", "[chat] Ooc Bob: back", "[chat] Me Bob: bows" })
+                    Assert.True(host.WaitFor(line, 10), line + "\n" + host.Output);
+                Assert.DoesNotContain("psst", host.Output);
+
+                // The allowance comes back with time: a whisper to the host's player, then one to nobody.
+                DateTime until = DateTime.UtcNow.AddSeconds(5);
+                Frames(() => DateTime.UtcNow > until, 6);
+                Assert.True(ChatNet.Typed("/w Hal psst", ChatChannel.Say));
+                Assert.True(host.WaitFor("[chat] Whisper Bob -> Hal: psst", 10), host.Output);
+                Assert.True(Frames(() => Heard("Whisper Bob -> Hal: psst"), 10), Lines());
+                Assert.True(ChatNet.Typed("/w Nobody hi", ChatChannel.Say));
+                Assert.True(Frames(() => Heard("System Nobody: " + Addressee.NobodyReason), 10), Lines());
+
+                // What the player's own machine answers without asking anybody.
+                Assert.True(ChatNet.Typed("/w", ChatChannel.Say));
+                Assert.True(ChatNet.Typed("/r thanks", ChatChannel.Say));
+                Assert.True(ChatNet.Typed("/help", ChatChannel.Say));
+                Assert.True(Heard("System : " + ChatRules.WhomReason), Lines());
+                Assert.True(Heard("System : " + ChatNet.NobodyWhisperedReason), Lines());
+                Assert.True(Heard("System : " + ChatRules.HelpText), Lines());
+                Assert.DoesNotContain("thanks", host.Output);
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
+        [Fact]
+        public void TheConsoleKeepsTheDoorAndTheWireAndTheWorldIsSavedByItselfAndBackedUp()
+        {
+            int port = Port(9);
+            string bob = "steam:76561197960265733";
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            Directory.CreateDirectory(Path.Combine(data, "Server"));
+            File.WriteAllText(Path.Combine(data, "Server", "server.json"), "{ \"autosaveSeconds\": 30 }");
+            using var server = GameProcess.StartIn(data, null, "-server", "-auth", "none", "-port", port.ToString(), "-netsim", "2:0:0");
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+
+            Assert.Equal("'he' could be: heal, help.", server.Ask("he"));
+
+            // A kicked player is told why; a banned account is refused with the ban until it is lifted.
+            using (var client = GameProcess.StartWith(("STEAM_USER_ID", "5"), "-connect", "127.0.0.1:" + port, "-name", "Bob"))
+            {
+                Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+                Assert.Equal("Kicked Bob: too loud", server.Ask("kick Bob too loud"));
+                Assert.True(client.WaitFor("[net] session ended: too loud", 15), client.Output);
+            }
+            Assert.StartsWith("Banned " + bob + ": Banned until ", server.Ask("ban " + bob + " 1 griefing"));
+            using (var client = GameProcess.StartWith(("STEAM_USER_ID", "5"), "-connect", "127.0.0.1:" + port, "-name", "Bob"))
+            {
+                Assert.True(client.WaitFor("[ModeFlow] failed:", 30), client.Output);
+                Assert.Matches(@"\[ModeFlow\] failed: Banned until .* UTC: griefing", client.Output);
+            }
+            Assert.Equal(bob + " may come again.", server.Ask("unban " + bob));
+            Assert.DoesNotContain(bob, File.ReadAllText(Path.Combine(data, "Server", "bans.json")));
+
+            // The whitelist: listed with a role, granted another, opened, shown, taken off, closed.
+            Assert.StartsWith("Added steam:76561197960265800 \"Ann\" [player, gm]. Join key: ", server.Ask("whitelist add Ann 76561197960265800 gm"));
+            Assert.Equal("Ann (steam:76561197960265800) is now player, admin.", server.Ask("grant Ann admin"));
+            Assert.StartsWith("The list is open", server.Ask("whitelist open"));
+            string list = server.Ask("whitelist list");
+            Assert.StartsWith("Open list, 1 listed", list);
+            Assert.Contains("steam:76561197960265800 \"Ann\" [player, admin] key", list);
+            Assert.Equal("Ann (steam:76561197960265800) is off the list.", server.Ask("whitelist remove Ann"));
+            Assert.Equal("The list is closed: only the listed come in.", server.Ask("whitelist close"));
+            string file = File.ReadAllText(Path.Combine(data, "Server", "whitelist.json"));
+            Assert.DoesNotContain("Ann", file);
+            Assert.Matches("\"open\": *false", file);
+
+            Assert.Equal("net: from debug up.", server.Ask("loglevel net debug"));
+            Assert.Equal("net: from debug up.", server.Ask("loglevel net"));
+            Assert.Equal("Network: 200 ms round trip, 30 ms jitter, 3% loss, 0% doubled.", server.Ask("netsim 200:30:3"));
+            Assert.Equal("Network conditions off.", server.Ask("netsim off"));
+            // No scene of this build holds the world clock or the weather (README).
+            Assert.Equal("No world clock is running.", server.Ask("time 12:00"));
+            Assert.Equal("No weather system is running.", server.Ask("weather rain"));
+
+            // server.json's autosave comes by itself; a backup then copies what was saved.
+            Assert.True(server.WaitFor("world saved (Autosave)", 60), server.Output);
+            string world = Path.Combine(data, "Server", "worlds", "village");
+            Assert.Equal("Backing up to " + Path.Combine(world, "backups"), Regex.Replace(server.Ask("backup"), @"[/\\]\d{8}-\d{4}\.$", ""));
+            Assert.True(server.WaitFor("[save] backup ", 15), server.Output);
+            string copy = Directory.GetDirectories(Path.Combine(world, "backups"))[0];
+            Assert.Contains("\"reason\":\"Autosave\"", File.ReadAllText(Path.Combine(copy, "world.json")));
+
+            server.Type("restart now");
+            Assert.Equal(3, server.Exit(15));
+            Assert.Contains("The server restarts now.", server.Output);
         }
 
         [Fact]
@@ -265,6 +462,87 @@ namespace Program.Tests
             UnityEngine.Object.DontDestroyOnLoad(view);
         }
 
+        /// <summary>
+        /// Boots this process's engine as a player's own machine: frames in real time (other classes
+        /// leave game time stepping by a fixed amount), a data folder of its own, the menu standing.
+        /// Returns the GAME_DATA to put back.
+        /// </summary>
+        private static string BootPlayer()
+        {
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            // The menu comes up first; the player joins from it once it stands.
+            int shown = 0;
+            Assert.True(Frames(() => ++shown > 5 && !Environment.Grass.Busy, 30));
+            SceneCamera();
+            return before;
+        }
+
+        /// <summary>Leaves the session, if any, and puts GAME_DATA back.</summary>
+        private static void LeavePlayer(string before)
+        {
+            ModeFlow.Leave();
+            Frames(() => !ModeFlow.Online, 5);
+            System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+        }
+
+        /// <summary>
+        /// A host (Hal, another Steam user than this process's) on the port; with a name, the
+        /// village's list names this process's account under it with the roles given.
+        /// </summary>
+        private static GameProcess StartHost(int port, string listed, string roles)
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            if (listed != null)
+            {
+                string village = Path.Combine(data, "Hosted", "village");
+                Directory.CreateDirectory(village);
+                File.WriteAllText(Path.Combine(village, "whitelist.json"),
+                    "{ \"version\": 1, \"open\": true, \"players\": [ { \"account\": \"steam:" + Net.Session.LocalIdentity.SteamId()
+                    + "\", \"name\": \"" + listed + "\", \"roles\": [\"player\", \"" + roles + "\"] } ] }");
+            }
+            return GameProcess.StartIn(data, ("STEAM_USER_ID", "2"), "-host", "-port", port.ToString(), "-auth", "none", "-name", "Hal");
+        }
+
+        /// <summary>Runs an admin command on the host as this player types it in the chat, and waits for its answer.</summary>
+        private static string AskHost(string command, GameProcess host)
+        {
+            string answer = null;
+            Action<ushort, string> heard = (_, text) => answer = text;
+            Net.Admin.GmNet.Answered += heard;
+            try
+            {
+                Assert.True(ChatNet.Typed("/" + command, ChatChannel.Say));
+                Assert.True(Frames(() => answer != null, 20), command + "\n" + host.Output);
+                return answer;
+            }
+            finally
+            {
+                Net.Admin.GmNet.Answered -= heard;
+            }
+        }
+
+        /// <summary>Where the host's `players` command places the named player.</summary>
+        private static Vector2 Where(string name, GameProcess host)
+        {
+            string answer = AskHost("players", host);
+            Match at = Regex.Match(answer, Regex.Escape(name) + @" #\d+ .* at \(([-\d.]+), ([-\d.]+)\)");
+            Assert.True(at.Success, answer);
+            return new Vector2(float.Parse(at.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(at.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>The chat lines this machine was given, each as "Channel From -> To: Text".</summary>
+        private static string Lines()
+        {
+            var text = new StringBuilder();
+            for (int i = 0; i < ChatNet.Inbox.Log.Count; i++) text.AppendLine(ChatNet.Inbox.Log[i].Line.ToString());
+            return text.ToString();
+        }
+
+        private static bool Heard(string line) => Lines().Contains(line + System.Environment.NewLine);
+
         /// <summary>Joins the server from the menu's join as Bob and waits for the body.</summary>
         private static void Join(int port, GameProcess server)
         {
@@ -308,11 +586,14 @@ namespace Program.Tests
 
             /// <summary>Starts it with one more setting in its environment (a name and a value), or none.</summary>
             public static GameProcess StartWith((string Name, string Value)? setting, params string[] flags)
+                => StartIn(Directory.CreateTempSubdirectory("game-").FullName, setting, flags);
+
+            /// <summary>Starts it on the data folder given, which may hold what an earlier run left.</summary>
+            public static GameProcess StartIn(string data, (string Name, string Value)? setting, params string[] flags)
             {
                 var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
                 psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
                 foreach (string f in flags) psi.ArgumentList.Add(f);
-                string data = Directory.CreateTempSubdirectory("game-").FullName;
                 psi.Environment["GAME_DATA"] = data;
                 if (setting != null) psi.Environment[setting.Value.Name] = setting.Value.Value;
                 var game = new GameProcess(Process.Start(psi), data);
@@ -344,6 +625,41 @@ namespace Program.Tests
                     Thread.Sleep(100);
                 }
                 return false;
+            }
+
+            /// <summary>Types a console command and waits for its answer: the first line the console
+            /// writes after it that is not a timestamped log line (the lines after it that neither are
+            /// nor look like a tagged log line go with it).</summary>
+            public string Ask(string command)
+            {
+                int from = Output.Length;
+                Type(command);
+                DateTime until = DateTime.UtcNow.AddSeconds(20);
+                while (DateTime.UtcNow < until && !_process.HasExited)
+                {
+                    string[] lines = Output.Substring(from).Split('\n');
+                    for (int i = 0; i < lines.Length - 1; i++)
+                    {
+                        if (Logged(lines[i])) continue;
+                        // Let the rest of a many-line answer come.
+                        Thread.Sleep(200);
+                        lines = Output.Substring(from).Split('\n');
+                        var answer = new StringBuilder(lines[i].TrimEnd('\r'));
+                        for (int j = i + 1; j < lines.Length - 1 && !Logged(lines[j]); j++) answer.Append('\n').Append(lines[j].TrimEnd('\r'));
+                        return answer.ToString();
+                    }
+                    Thread.Sleep(100);
+                }
+                Assert.Fail("no answer to " + command + "\n" + Output);
+                return null;
+            }
+
+            /// <summary>A log line of the server's, not an answer: timestamped, tagged as "[net] ...", or one the log file's copy shows.</summary>
+            private bool Logged(string line)
+            {
+                line = line.TrimEnd('\r');
+                return Regex.IsMatch(line, @"^(\d{4}-\d\d-\d\d |\[[A-Za-z]+\] |\s*$)")
+                    || Regex.IsMatch(Output, @"\d\d:\d\d:\d\d [A-Z]+ " + Regex.Escape(line) + "\r?\n");
             }
 
             public void Type(string line)
