@@ -74,7 +74,7 @@ namespace Program.Tests
             Assert.NotEmpty(code);
 
             using var client = GameProcess.StartWith(relay, "-join", code, "-name", "Bob");
-            Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output);
+            Assert.True(client.WaitFor("Client rp: Playing", 30), client.Output + "\nthe host:\n" + host.Output);
             Assert.Contains("[net] joining a Relay room as steam:", client.Output);
             Assert.Contains("Client rp: Loading", client.Output);
             Assert.DoesNotContain("no body of this player's own", client.Output);
