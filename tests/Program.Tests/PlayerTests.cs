@@ -317,6 +317,53 @@ namespace Program.Tests
             Assert.True(Rush.Level > 0f);
         }
 
+        /// <summary>An arming cap and a visored helm on the floor are put on with the interact key; the visor key lets the visor down over the face and lifts it again.</summary>
+        [Fact]
+        public void AHelmIsPutOnAndItsVisorLetDownByTheKeys()
+        {
+            Boot();
+            // The mode's own slot for this machine's player, in the roster and bound to its body.
+            var slot = new PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            Roster.Add(slot);
+            PlayerMovement player = ModeHooks.Bodies.Spawn(slot, SpawnPlan.At(Vector2.zero), BodyMode.Local);
+            slot.Body = player;
+            var manager = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+            GameObject cap = Object.Instantiate(Resources.Load<GameObject>("body/Cap"), new Vector3(0.4f, 0f, 0f), Quaternion.identity);
+            GameObject helm = Object.Instantiate(Resources.Load<GameObject>("body/Helm"), new Vector3(0.7f, 0f, 0f), Quaternion.identity);
+            var piece = helm.GetComponent<ArmorPiece>();
+            var visor = helm.GetComponent<Visor>();
+            Outfit outfit = player.GetComponent<Outfit>();
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            // A helm goes on over a cap or a coif only.
+            Assert.False(outfit.CanWear(piece, out _));
+
+            // The nearest first; a loose thing's prompt may hide until asked for.
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int press = 0; press < 4 && !System.Linq.Enumerable.Contains(outfit.Worn, piece); press++)
+            {
+                // The hands take nothing up while the sword's draw still has them.
+                for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+                InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+                for (int i = 0; i < 100; i++) EngineHost.Frame();
+            }
+            Assert.Contains(cap.GetComponent<ArmorPiece>(), outfit.Worn);
+            Assert.Contains(piece, outfit.Worn);
+            Assert.True(helm.transform.IsChildOf(player.transform));
+            Assert.False(visor.closed);
+            Assert.Equal(visor.openFront, piece.front);
+
+            // The hand goes up to it only when it is free.
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            InputState.Tap(Core.Controls.Key(Core.Control.Visor));
+            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            Assert.True(visor.closed);
+            Assert.Equal(visor.closedFront, piece.front);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Visor));
+            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            Assert.False(visor.closed);
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
