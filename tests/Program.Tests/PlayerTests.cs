@@ -364,6 +364,48 @@ namespace Program.Tests
             Assert.False(visor.closed);
         }
 
+        /// <summary>In the world's clock and weather: sprinting spends stamina and a rest brings it back, rain soaks the body, and hours gone by empty the belly.</summary>
+        [Fact]
+        public void StaminaWetnessAndHungerChangeWithWhatHappensToTheBody()
+        {
+            Boot();
+            // The world's scene holds one clock and one weather system; the stand-in's scenes come empty.
+            var world = new GameObject("World");
+            World.WorldClock clock = world.AddComponent<World.WorldClock>();
+            World.WeatherSystem weather = world.AddComponent<World.WeatherSystem>();
+            PlayerMovement body = SpawnLocal(Vector2.zero);
+            weather.SetWeather("Clear", 0f, true);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Stamina stamina = body.Stamina;
+            var wet = body.GetComponent<Wetness>();
+            Hunger hunger = body.GetComponent<Hunger>();
+            float rested = stamina.Current, fed = hunger.Satiety;
+            Assert.Equal(0f, wet.Value);
+
+            InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
+            InputState.Press(Core.Controls.Key(Core.Control.Sprint));
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            InputState.Release(Core.Controls.Key(Core.Control.Sprint));
+            InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
+            float run = stamina.Current;
+            Assert.True(run < rested, $"stamina {rested} -> {run}");
+            for (int i = 0; i < 150; i++) EngineHost.Frame();
+            Assert.True(stamina.Current > run, $"stamina {run} -> {stamina.Current} at rest");
+
+            weather.SetWeather("Rain", 0f, true);
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            Assert.True(weather.Rain > 0f);
+            float soaked = wet.Value;
+            Assert.True(soaked > 0.02f, $"wet {soaked}");
+            weather.SetWeather("Clear", 0f, true);
+            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            Assert.True(wet.Value < soaked, $"wet {soaked} -> {wet.Value} after the rain");
+
+            Assert.True(clock.Jump(6 * 60));
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(hunger.Satiety < fed - 0.2f, $"satiety {fed} -> {hunger.Satiety} six hours on");
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
