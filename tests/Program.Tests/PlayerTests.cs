@@ -406,6 +406,23 @@ namespace Program.Tests
             Assert.True(hunger.Satiety < fed - 0.2f, $"satiety {fed} -> {hunger.Satiety} six hours on");
         }
 
+        /// <summary>A body near the player says a line for its situation from Barks/en through the game's bark caller, then keeps quiet a while; a situation with no lines is not said.</summary>
+        [Fact]
+        public void AnNpcSaysABarkForItsSituationAndThenKeepsQuiet()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(2f, 0f), Facing = Vector2.left });
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            Assert.Equal("Argh!", Barks.Line("hurt"));
+            Assert.False(BarkCaller.Remark(brain, "no_such_situation"));
+            Assert.True(BarkCaller.Remark(brain, "hurt"));
+            EngineHost.Frame();
+            Assert.False(BarkCaller.Remark(brain, "hurt"));
+            Assert.True(BarkCaller.Remark(brain, "hurt", urgent: true));
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
