@@ -423,6 +423,33 @@ namespace Program.Tests
             Assert.True(BarkCaller.Remark(brain, "hurt", urgent: true));
         }
 
+        /// <summary>A body with bandages sees an ally bleeding from a cut who has none, goes over and binds it with one of its own.</summary>
+        [Fact]
+        public void AnNpcTendsABleedingAllyWithItsBandage()
+        {
+            Boot();
+            var helper = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0f, 0f), Facing = Vector2.right });
+            var hurt = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(2f, 0f), Facing = Vector2.left });
+            // Two villagers, as the spawner's order would side them; the hurt one has no bandage of its own left, the helper carries its two.
+            helper.faction = hurt.faction = Faction.Civilian;
+            hurt.Bandaging.carried = 0;
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            hurt.Health.Damage(20f, Vector2.left, DamageType.Physical, 0f, null, hurt.GetComponentInChildren<Hurtbox>(), WoundKind.Cut);
+            Wounds.Wound cut = hurt.Wounds.NextToDress();
+            Assert.NotNull(cut);
+
+            bool cared = false;
+            for (int i = 0; i < 1000 && !cut.dressed; i++)
+            {
+                EngineHost.Frame();
+                cared |= helper.Current == NpcBrain.State.Care;
+            }
+
+            Assert.True(cared);
+            Assert.True(cut.dressed);
+            Assert.Equal(1, helper.Bandaging.carried);
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
