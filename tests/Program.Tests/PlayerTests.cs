@@ -450,6 +450,38 @@ namespace Program.Tests
             Assert.Equal(1, helper.Bandaging.carried);
         }
 
+        /// <summary>An unarmed villager with no nerve, cut by the armed player, runs from them.</summary>
+        [Fact]
+        public void AnUnarmedVillagerWithNoNerveFleesFromThePlayersBlade()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
+            brain.faction = Faction.Civilian;
+            Assert.True(brain.SetSetting("nerve", 0f));
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            for (int blow = 0; blow < 6 && brain.Target == null; blow++)
+            {
+                player.transform.position = brain.transform.position + new Vector3(-0.9f, 0f, 0f);
+                FramesAimedAt(brain, 1);
+                Mouse.current.Press(0);
+                FramesAimedAt(brain, 5);
+                Mouse.current.Release(0);
+                FramesAimedAt(brain, 40);
+            }
+            Assert.Same(player, brain.Target);
+            bool fled = false;
+            for (int i = 0; i < 300 && !(fled && Vector2.Distance(brain.transform.position, player.transform.position) > 3f); i++)
+            {
+                EngineHost.Frame();
+                fled |= brain.Current == NpcBrain.State.Flee;
+            }
+
+            Assert.True(fled, $"was {brain.Current}");
+            Assert.True(Vector2.Distance(brain.transform.position, player.transform.position) > 3f);
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
