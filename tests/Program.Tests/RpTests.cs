@@ -528,6 +528,48 @@ namespace Program.Tests
 
         private static ItemData Fishing(string id) => RP.Hunt.Fishing.Item(id);
 
+        [Fact]
+        public void InTheVillageABedrollIsPlacedWithTheBuildKeyStockedRaisedAndTakenDownAgain()
+        {
+            Village(24013, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                bag.AddItem(RpItemRegistry.Item("Bedroll"), 1);
+                var pack = new RpBagStore(bag);
+
+                // The build key opens the placer, E steps from the lean-to past the tent to the bedroll, and a click
+                // (left of the body, off the menu's list) puts it down.
+                Hold(Core.Controls.Key(Core.Control.Build), 1);
+                Assert.True(RP.Build.BuildPlacer.Placing);
+                Hold(KeyCode.E, 1);
+                Hold(KeyCode.E, 1);
+                InputState.MousePosition = UnityEngine.Camera.main.WorldToScreenPoint(body.transform.position + new Vector3(-1.5f, 0.5f, 0f));
+                Frames(3);
+                Hold(KeyCode.Mouse0, 1);
+                Assert.False(RP.Build.BuildPlacer.Placing);
+                RP.Build.BuildState bed = Assert.Single(RP.Build.Builds.Known.Values);
+                Assert.Equal(RP.Build.BuildKind.Bedroll, bed.Kind);
+                Assert.False(bed.Done);
+
+                // The chores at it, as its view offers them: the bedroll brought, the work done, and, once it stands, taken down.
+                BuildChore(body, bed, Work.ChoreKind.Bring, "Bedroll");
+                Assert.Equal(0, pack.Count("Bedroll"));
+                BuildChore(body, bed, Work.ChoreKind.Raise, null);
+                Assert.True(bed.Done);
+                BuildChore(body, bed, Work.ChoreKind.Dismantle, null);
+                Assert.Empty(RP.Build.Builds.Known);
+                Assert.Equal(1, pack.Count("Bedroll"));
+            });
+        }
+
+        /// <summary>A chore at a build as the host's build jobs run it: begun, the time it takes, finished.</summary>
+        private static void BuildChore(PlayerMovement worker, RP.Build.BuildState build, Work.ChoreKind kind, string item)
+        {
+            Assert.Null(RP.Build.BuildJobs.Begin(worker, build.Id, kind, item, out uint ticket, out float seconds));
+            System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(System.Math.Max(0f, seconds * 0.85f - 0.2f)));
+            Assert.Null(RP.Build.BuildJobs.Finish(worker, ticket, out _));
+        }
+
         private static int RpCoin(CharacterInventory bag) => new RpCoinWallet(bag).Denars;
 
         [Fact]
