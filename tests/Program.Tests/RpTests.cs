@@ -172,7 +172,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void FirewoodIsLaidLitAndPorkRoastedOverIt()
+        public void FirewoodIsLaidLitStokedAndDousedPorkRoastedOverItAndACarriedFishGoesOff()
         {
             Boot();
             Assert.True(Modes.CampaignFlow.NewGame(null, null));
@@ -182,7 +182,7 @@ namespace Program.Tests
             var body = new GameObject("Player");
             PlayerMovement cook = body.AddComponent<PlayerMovement>();
             CharacterInventory bag = body.AddComponent<CharacterInventory>();
-            foreach (string id in new[] { "Firewood", "FlintAndSteel", "TinderFungus", "WillowWithies", "Pork" })
+            foreach (string id in new[] { "Firewood", "FlintAndSteel", "TinderFungus", "WillowWithies", "Pork", "Waterskin" })
                 bag.AddItem(RpItemRegistry.Item(id), 1);
             var camp = new RP.Camp.CampBag(bag);
 
@@ -203,6 +203,29 @@ namespace Program.Tests
             camp.Stacks("Pork", pork);
             Assert.True(Assert.Single(pork).Tag.IsFood);
             Assert.NotEqual(0, pork[0].Tag.Fare);
+
+            // More wood on it, then water over it.
+            bag.AddItem(RpItemRegistry.Item("Firewood"), 1);
+            double fuel = fire.FuelAt(RP.Camp.Campfires.Now);
+            Chore(cook, fire, Work.ChoreKind.Stoke, "Firewood");
+            Assert.True(fire.FuelAt(RP.Camp.Campfires.Now) > fuel);
+            Assert.Equal(0, camp.Count("Firewood"));
+            Chore(cook, fire, Work.ChoreKind.Douse, null);
+            Assert.False(fire.Burning(RP.Camp.Campfires.Now));
+
+            // A fresh fish carried two days (the scene's clock wound on) goes off in the bag, as the food keeper settles it.
+            Net.Roster.Add(new Net.PlayerSlot { Peer = ulong.MaxValue, Account = "local", Name = "Cook", IsLocal = true, Body = cook });
+            var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+            bag.AddItem(RpItemRegistry.Item("FreshFish"), 1);
+            EngineHost.FixedFrameTime = 0.1f;
+            Frames(5);
+            var fish = new List<RP.Items.ItemStack>();
+            camp.Stacks("FreshFish", fish);
+            Assert.True(Assert.Single(fish).Tag.IsFood);
+            clock.Jump(48 * 60);
+            for (int i = 0; i < 20 && camp.Count("StinkingTrout") == 0; i++) EngineHost.Frame();
+            Assert.Equal(0, camp.Count("FreshFish"));
+            Assert.Equal(1, camp.Count("StinkingTrout"));
         }
 
         /// <summary>A chore at the fire as the camp's jobs run it: begun, the time it takes, finished.</summary>
