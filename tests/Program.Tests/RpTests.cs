@@ -172,6 +172,47 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AStoryEventSavesIntoTheAutosaveAndASleepInABedIntoTheRestSave()
+        {
+            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            string folder = Directory.CreateTempSubdirectory("game-").FullName;
+            System.Environment.SetEnvironmentVariable("GAME_DATA", folder);
+            try
+            {
+                Boot();
+                Assert.True(Modes.CampaignFlow.NewGame(null, null));
+                for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "MainGame"; i++) EngineHost.Frame();
+                PlayerMovement sleeper = new GameObject("Player").AddComponent<PlayerMovement>();
+                sleeper.gameObject.AddComponent<CharacterInventory>();
+                Frames(2);
+
+                // The event as the scene holds it, with its "save the game" step, into the one autosave.
+                var go = new GameObject("Milestone");
+                go.SetActive(false);
+                var story = go.AddComponent<Story.StoryEvent>();
+                story.actions.Add(new Story.SaveGameAction { waitUpTo = 5f });
+                go.SetActive(true);
+                Frames(2);
+                story.Run();
+                for (int i = 0; i < 50 && !Saves.List().Any(s => s.Auto); i++) EngineHost.Frame();
+                Assert.Equal(Saves.AutoKind, Assert.Single(Saves.List()).Kind);
+
+                // A bed: an hour's sleep, the dark, and the rest save written after it.
+                var bed = new GameObject("Bed").AddComponent<Interaction.Bed>();
+                bed.Interact(sleeper, 1);
+                var resting = System.Diagnostics.Stopwatch.StartNew();
+                while (!Saves.List().Any(s => s.Rest) && resting.Elapsed.TotalSeconds < 15) EngineHost.Frame();
+                Assert.Contains(Saves.List(), s => s.Rest && s.Slot == Saves.RestSlot);
+                Assert.Contains(Saves.List(), s => s.Auto && s.Slot == Saves.AutoSlot);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void FirewoodIsLaidLitStokedAndDousedPorkRoastedOverItAndACarriedFishGoesOff()
         {
             Boot();
