@@ -678,6 +678,35 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AtNightTheTownGateIsBarredAndTheWatchConfrontsAManOutInItsStreetsForTheCurfew()
+        {
+            Boot();
+            SceneManager.LoadScene("MainGame");
+            Frames(2);
+            var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            PlayerMovement walker = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+            var guard = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+            guard.faction = Core.Enums.Faction.Soldier;
+            // The town's gate as the scene holds it, with its curfew over the streets round it, and the clock at eleven at night.
+            var gateway = new GameObject("Town gate");
+            gateway.transform.position = new Vector3(10f, 0f, 0f);
+            gateway.SetActive(false);
+            var gate = gateway.AddComponent<Environment.FenceGate>();
+            gateway.AddComponent<Environment.GateCurfew>().townRadius = 40f;
+            gateway.SetActive(true);
+            var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+            clock.Jump(clock.MinutesUntil(23, 0));
+            var steps = new List<Law.Offence>();
+            Law.Justice.Stepped += (lawman, who, charge, rung) => { if (lawman == guard && who == walker) steps.Add(charge); };
+
+            for (int i = 0; i < 300 && steps.Count == 0; i++) EngineHost.Frame();
+
+            Assert.True(Law.Curfew.InForce(walker.transform.position, Law.Justice.Hour));
+            Assert.True(gate.barred);
+            Assert.Contains(Law.Offence.Curfew, steps);
+        }
+
+        [Fact]
         public void ALockPickedUnderAGuardsEyesIsReportedAndThePickingStopped()
         {
             Boot();
