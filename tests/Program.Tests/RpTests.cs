@@ -471,7 +471,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void InTheVillageAnOrchardTreesWindfallIsPickedUpAndTheTreeFelledForItsWood()
+        public void InTheVillageAnOrchardTreesWindfallIsPickedUpAndTheTreeFelledForItsWoodAndWoodcuttingPractised()
         {
             Village(24011, body =>
             {
@@ -505,6 +505,7 @@ namespace Program.Tests
                 for (int i = 0; i < 100 && bag.CurrentWeaponHeld != sword; i++) EngineHost.Frame();
                 Assert.Equal("sword", RP.Woodcutting.WoodlotWorld.ToolInHand(bag));
                 var key = RP.Woodcutting.TreeKey.At(foot.x, foot.y);
+                long practised = RP.Skills.Glue.SkillWorld.Mine.Xp(RP.Skills.SkillId.Woodcutting);
                 Environment.Breakable trunk = tree.GetComponentInChildren<Environment.Breakable>();
                 for (int blow = 1; blow < 200 && Environment.FelledTrees.View(key).Stage == RP.Woodcutting.TreeStage.Standing; blow++)
                 {
@@ -519,6 +520,8 @@ namespace Program.Tests
                 Assert.True(pack.Count("Log") >= 2, "logs: " + pack.Count("Log"));
                 Assert.True(pack.Count("Brushwood") > 0);
                 Assert.True(tree.IsStump);
+                // The fall and its logs are practice: the woodcutting skill rose with the use.
+                Assert.True(RP.Skills.Glue.SkillWorld.Mine.Xp(RP.Skills.SkillId.Woodcutting) > practised);
             });
         }
 
