@@ -142,6 +142,71 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AScriptsSetsConditionsAndCommandsMoveVariablesFlagsMoneyAndTheGamesOwnCommand()
+        {
+            InGame();
+            int purse = Games.Money.Total();
+            string[] tolled = null;
+            // A command of the game's own, registered as a part of it does.
+            Dialogue.DialogueManager.RegisterCommand("toll", (_, command) =>
+            {
+                tolled = command.Args;
+                return false;
+            });
+            Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
+            script.name = "Gate";
+            script.source = "=== start ===\n"
+                + "<<set $coins = 3>>\n"
+                + "<<set $coins += 2>>\n"
+                + "<<set @gate_toll to $coins * 2>>\n"
+                + "<<money 40>>\n"
+                + "<<toll {$coins} \"the north gate\">>\n"
+                + "Guard: \"The toll is {@gate_toll}.\"\n"
+                + "* \"Pay.\" [if money() >= @gate_toll]\n"
+                + "    <<money -10>>\n"
+                + "    <<set $paid = true>>\n"
+                + "* \"Call the captain.\" [if $coins > 10]\n"
+                + "    -> captain\n"
+                + "* \"Swim the moat.\"\n"
+                + "    <<set $paid = false>>\n"
+                + "<<if $paid and flag(\"gate_toll\") == 10>>\n"
+                + "Guard: \"Pass, {=money()} left.\"\n"
+                + "<<else>>\n"
+                + "Guard: \"Wet, then.\"\n"
+                + "<<endif>>\n"
+                + "-> END\n"
+                + "=== captain ===\n"
+                + "Captain: \"No.\"\n"
+                + "-> END\n";
+            script.Compile();
+            try
+            {
+                Dialogue.Conversation talk = Dialogue.DialogueManager.Play(script);
+                Frames(4);
+                Assert.Equal(new[] { "5", "the north gate" }, tolled);
+                Assert.Equal(10, Story.StoryFlags.Get("gate_toll"));
+                Assert.Equal(purse + 40, Games.Money.Total());
+                for (int i = 0; i < 6 && (talk.Choices == null || talk.Choices.Count == 0); i++)
+                {
+                    Assert.Equal("The toll is 10.", talk.Line.Text);
+                    Tap(KeyCode.Return);
+                    Frames(6);
+                }
+                // The captain is not offered: five coins are not more than ten.
+                Assert.Equal(new[] { "Pay.", "Swim the moat." }, System.Linq.Enumerable.Select(talk.Choices, c => c.Text));
+
+                Tap(KeyCode.Alpha1);
+                Frames(8);
+                Assert.Equal(purse + 30, Games.Money.Total());
+                Assert.Equal($"Pass, {purse + 30} left.", talk.Line.Text);
+            }
+            finally
+            {
+                Dialogue.DialogueManager.UnregisterCommand("toll");
+            }
+        }
+
+        [Fact]
         public void AHazardRoundThrownWithTheKeysSettlesThePotWithThePlayer()
         {
             Boot();
