@@ -648,6 +648,51 @@ namespace Program.Tests
             Assert.Equal(1f, Time.timeScale);
         }
 
+        /// <summary>The music sources of the director that sound now, by their clips' names.</summary>
+        private static string[] Sounding(Audio.MusicDirector director)
+        {
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
+                System.Linq.Enumerable.Where(director.GetComponentsInChildren<AudioSource>(true), a => a.isPlaying && a.clip != null && a.volume > 0f),
+                a => a.clip.name));
+        }
+
+        [Fact]
+        public void TheMusicDirectorPlaysThePlacesMusicAndTurnsTenseWhenSomeoneTurnsOnThePlayer()
+        {
+            Player.PlayerMovement body = InGame();
+            // The world's music set and its director, as the game's scene holds them.
+            var set = ScriptableObject.CreateInstance<Audio.MusicSet>();
+            set.explore.tracks.Add(new Audio.MusicTrack { clip = AudioClip.Create("Wander", 44100 * 60, 1, 44100, false) });
+            set.calm.tracks.Add(new Audio.MusicTrack { clip = AudioClip.Create("Hearth", 44100 * 60, 1, 44100, false) });
+            set.tense.tracks.Add(new Audio.MusicTrack { clip = AudioClip.Create("Dread", 44100 * 60, 1, 44100, false) });
+            var director = new GameObject("Music").AddComponent<Audio.MusicDirector>();
+            director.worldMusic = set;
+            var moods = new System.Collections.Generic.List<Audio.MusicMood>();
+            Audio.MusicDirector.MoodChanged += moods.Add;
+
+            // Out in the world, after its start delay, the explore track.
+            Until(() => director.Playing != null, 100);
+            Assert.Equal("Wander", director.Playing?.name);
+            Assert.Contains("Wander", Sounding(director));
+
+            // A town's zone around the player rests calm.
+            var town = new GameObject("Town");
+            town.AddComponent<BoxCollider2D>().size = new Vector2(40f, 40f);
+            town.AddComponent<Audio.MusicZone>().restMood = Audio.MusicMood.Calm;
+            Until(() => director.Playing?.name == "Hearth", 100);
+            Assert.Equal(Audio.MusicMood.Calm, director.Mood);
+            Assert.Contains("Hearth", Sounding(director));
+
+            // Someone near turns on the player, and the music turns tense.
+            var foe = (Player.NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(4f, 0f), Facing = Vector2.left });
+            Frames(2);
+            foe.Attack(body);
+            Until(() => director.Playing?.name == "Dread", 60);
+            Assert.Equal(Audio.MusicMood.Tense, director.Mood);
+            Assert.Contains("Dread", Sounding(director));
+            Assert.Equal(new[] { Audio.MusicMood.Calm, Audio.MusicMood.Tense }, moods);
+        }
+
         [Fact]
         public void AStoryEventRunsOnADialogueSignalByItsFlagConditionAndItsQuestAndFlagsAreSavedAndLoaded()
         {
