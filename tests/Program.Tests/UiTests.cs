@@ -694,6 +694,46 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ABarkIsSaidAloudInTheSpeakersVoiceFromAClipAModGives()
+        {
+            // A mod that gives the default voice one line, as a player's Mods folder holds it.
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string voices = Path.Combine(data, "Mods", "voices", "resources", "Voices", "en", "Default");
+            Directory.CreateDirectory(voices);
+            File.WriteAllText(Path.Combine(data, "Mods", "voices", "mod.json"), @"{ ""id"": ""voices"", ""title"": ""Voices"", ""version"": ""1.0"" }");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "UI", "Paper", "Unfold", "Unfold1.wav"), Path.Combine(voices, "GoodEvening.wav"));
+            File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""voices"" ] }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                InGame();
+                var guard = (Player.NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+                Frames(2);
+                Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
+                script.name = "Watch";
+                script.source = "=== start ===\nGuard: \"Good evening!\"\n-> END\n";
+                script.Compile();
+
+                Dialogue.Conversation bark = Dialogue.DialogueManager.Play(script, null, true,
+                    new System.Collections.Generic.Dictionary<string, UnityEngine.Object> { ["Guard"] = guard });
+                Assert.True(bark.IsBark);
+                Frames(2);
+
+                // The line's key finds the clip however it is punctuated, and it sounds from where he stands.
+                Assert.True(Audio.Voices.IsSpeaking(guard));
+                AudioSource said = Assert.Single(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), a => a.clip != null && a.clip.name.StartsWith("GoodEvening"));
+                Assert.True(said.isPlaying);
+                Assert.Equal(1f, said.spatialBlend);
+                Assert.True(Vector2.Distance(said.transform.position, guard.transform.position) < 0.5f, "voiced at " + said.transform.position);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
         public void AStoryEventRunsOnADialogueSignalByItsFlagConditionAndItsQuestAndFlagsAreSavedAndLoaded()
         {
             InGame();
