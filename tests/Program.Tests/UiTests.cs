@@ -465,6 +465,17 @@ namespace Program.Tests
             Until(() => !Lockpicking.IsOpen);
             Assert.False(Lockpicking.IsOpen);
             Assert.True(shut.locked);
+            // With its key in the bag, the same key turns it open, and again shut, with no picking.
+            shut.keyId = "mill door";
+            inventory.AddItem(Interaction.KeyItems.For(shut.keyId, "the mill door"), 1);
+            Frames(2);
+            Tap(interact);
+            Assert.False(Lockpicking.IsOpen);
+            Assert.False(shut.locked);
+            Assert.True(shut.keyed);
+            Frames(2);
+            Tap(interact);
+            Assert.True(shut.locked);
             UnityEngine.Object.Destroy(lockAt);
 
             // A town's notice board opens the bounty board screen.
