@@ -619,6 +619,150 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A count a graph keeps in saves: one more each time a scene starts.</summary>
+        private const string KeepGraph = @"{
+  ""graph"": 1, ""name"": ""keep"",
+  ""vars"": [ { ""name"": ""count"", ""kind"": ""Int"", ""saved"": true, ""value"": 0 } ],
+  ""nodes"": [
+    { ""id"": ""a"", ""node"": ""event/Graph.Started"" },
+    { ""id"": ""b"", ""node"": ""var/op/add/count"", ""values"": { ""value"": 1 } }
+  ],
+  ""wires"": [ { ""from"": ""a"", ""out"": ""then"", ""to"": ""b"", ""in"": ""in"" } ]
+}";
+
+        [Fact]
+        public void AGraphsSavedCountGoesIntoASaveAndComesBackWhenTheSaveIsLoaded()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "keepmod");
+            Directory.CreateDirectory(Path.Combine(mod, "graphs"));
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""keepmod"", ""title"": ""Keep mod"", ""graphs"": [ ""graphs/keep.graph.json"" ] }");
+            File.WriteAllText(Path.Combine(mod, "graphs", "keep.graph.json"), KeepGraph);
+            File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""keepmod"" ] }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            try
+            {
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                EngineHost.Frame();
+                Modding.Mods.Mod keepmod = Assert.Single(Modding.Mods.Loaded);
+                Assert.True(keepmod.Problems.Count == 0, string.Join("\n", keepmod.Problems));
+                Modding.Graphs.LiveGraph keep = Assert.Single(Modding.Graphs.ModGraphs.Loaded);
+                int Count() => (int)keep.SavedVars()["count"];
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                EngineHost.Frame();
+                int saved = Count();
+                Assert.True(saved >= 2, "count " + saved);
+
+                // The player's body, which a save needs.
+                var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+                Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Saving.SaveInfo save = Saving.Saves.Save("graphsave", Saving.Saves.ManualKind, out string error, true);
+                Assert.True(save != null, error);
+                Assert.Contains("\"keepmod/graphs/keep.graph.json\"", File.ReadAllText(Path.Combine(save.Folder, "world.json")));
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                EngineHost.Frame();
+                Assert.Equal(saved + 1, Count());
+
+                // Loading the save starts the scene again (one more), then gives the graph back what the save kept.
+                Assert.True(Saving.Saves.Load(save));
+                Assert.True(FramesUntil(() => !Saving.Saves.Busy, 60f));
+                Assert.Equal(saved, Count());
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        /// <summary>Where the game is decided, news sent to every player every half second; where it is played, the news heard is logged.</summary>
+        private const string NewsGraph = @"{
+  ""graph"": 1, ""name"": ""news"",
+  ""nodes"": [
+    { ""id"": ""a"", ""node"": ""event/Graph.Every"", ""values"": { ""seconds"": 0.5 } },
+    { ""id"": ""b"", ""node"": ""call/Graph.SendToEveryone"", ""values"": { ""name"": ""news"", ""value"": 42 } },
+    { ""id"": ""c"", ""node"": ""event/Graph.ServerSent"", ""values"": { ""name"": ""news"" } },
+    { ""id"": ""d"", ""node"": ""call/Graph.Log"" }
+  ],
+  ""wires"": [
+    { ""from"": ""a"", ""out"": ""then"", ""to"": ""b"", ""in"": ""in"" },
+    { ""from"": ""c"", ""out"": ""then"", ""to"": ""d"", ""in"": ""in"" },
+    { ""from"": ""c"", ""out"": ""value"", ""to"": ""d"", ""in"": ""text"" }
+  ]
+}";
+
+        [Fact]
+        public void AModdedServersGraphSendsNewsThatTheClientsGraphHears()
+        {
+            string host = Directory.CreateTempSubdirectory("game-").FullName;
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            foreach (string folder in new[] { host, data })
+            {
+                string mod = Path.Combine(folder, "Mods", "newsmod");
+                Directory.CreateDirectory(Path.Combine(mod, "graphs"));
+                File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""newsmod"", ""title"": ""News mod"", ""graphs"": [ ""graphs/news.graph.json"" ] }");
+                File.WriteAllText(Path.Combine(mod, "graphs", "news.graph.json"), NewsGraph);
+            }
+            File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""newsmod"" ] }");
+            int port = 27000 + System.Environment.ProcessId % 900 + 20;
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", "newsmod" }) psi.ArgumentList.Add(a);
+            psi.Environment["GAME_DATA"] = host;
+            using Process server = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            string Said() { lock (output) return output.ToString(); }
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            try
+            {
+                var ready = Stopwatch.StartNew();
+                while (!Said().Contains("READY port=") && ready.Elapsed.TotalSeconds < 40 && !server.HasExited) System.Threading.Thread.Sleep(100);
+                Assert.True(Said().Contains("READY port="), Said());
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 20f));
+
+                Assert.True(Modes.ModeFlow.BeginClient(new Net.ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the client reached " + Modes.ModeFlow.Stage + "\n" + Said());
+                var heard = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(heard);
+                try
+                {
+                    FramesUntil(() => heard.ToString().Contains("[Graphs] newsmod news: 42"), 10f);
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+
+                Assert.True(heard.ToString().Contains("[Graphs] newsmod news: 42"), "received " + Modding.Graphs.GraphNet.Received + "\n" + Said());
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                Modes.ModeFlow.Leave();
+                FramesUntil(() => !Modes.ModeFlow.Online, 5f);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+                if (!server.HasExited)
+                {
+                    server.StandardInput.WriteLine("stop now");
+                    server.StandardInput.Flush();
+                    if (!server.WaitForExit(15000)) server.Kill(true);
+                }
+            }
+        }
+
         private static bool FramesUntil(Func<bool> done, float seconds)
         {
             var watch = Stopwatch.StartNew();

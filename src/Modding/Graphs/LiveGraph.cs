@@ -123,14 +123,14 @@ public sealed class LiveGraph
         foreach (var slot in Program.Events) GraphEvents.Find(Program.Nodes[slot].Def.Id)?.Unlisten(this);
     }
 
-    // the saved variables of local scope, by name; null if there are none
+    // the saved variables of the graph's own scope, by name; null if there are none
     public JObject SavedVars()
     {
         JObject j = null;
         var vars = Program.Graph.Vars;
-        for (int i = 0; i < vars.Count; i++) if (vars[i].Saved && vars[i].Scope == VarScope.Local)
+        for (int i = 0; i < vars.Count; i++) if (vars[i].Saved && vars[i].Scope == VarScope.Graph)
         {
-            // The object is made on the first saved local only, so a graph without one gives null
+            // The object is made on the first saved variable only, so a graph without one gives null
             // rather than an empty object.
             j ??= new JObject();
             j[vars[i].Name] = Value.ToJson(in Vars[i], GraphNet.AddressOf);
@@ -145,7 +145,7 @@ public sealed class LiveGraph
         for (int i = 0; i < vars.Count; i++)
         {
             var v = vars[i];
-            if (v.Saved && v.Scope == VarScope.Local)
+            if (v.Saved && v.Scope == VarScope.Graph)
             {
                 if (data != null && data.TryGetValue(v.Name, out var t) && Value.Read(t, v.Kind, out var x))
                 {
