@@ -515,6 +515,97 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheBenchMakesAGraphWithAFunctionWordsABrainsActivityAChangeAndAMapAndSavesThemIntoTheMod()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "pagemod");
+            Directory.CreateDirectory(mod);
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""pagemod"", ""title"": ""Page mod"", ""version"": ""1.0"" }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modding.Bench.ModBench.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                var root = GameObject.Find("Mod bench").GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+                Press(root.Query(className: "b-card").First());
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // Graphs: a new one, and a function in it.
+                Press(Tipped(root, "A new node graph"));
+                EngineHost.Frame();
+                Press(FieldOf(root, "Name", ""));
+                UnityEngine.UIElements.PanelInput.Type("fire");
+                Press(ButtonOf(root, "Make it"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Press(Tipped(root, "A new function"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // Words: the game's words in a language of the mod's.
+                Press(Tipped(root, "A picture, sound or text of ours"));
+                EngineHost.Frame();
+                Press(ItemOf(root, "Words in a language…"));
+                EngineHost.Frame();
+                Press(FieldOf(root, "Code", ""));
+                UnityEngine.UIElements.PanelInput.Type("cs");
+                Press(FieldOf(root, "Its name", ""));
+                UnityEngine.UIElements.PanelInput.Type("Čeština");
+                Press(ButtonOf(root, "Make it"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                // Brains: an activity of the mod's own for a kind of NPC.
+                Press(ItemOf(root, "Look at a kind"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Press(ButtonOf(root, "An activity of its own"));
+                EngineHost.Frame();
+                Press(FieldOf(root, "Name", ""));
+                UnityEngine.UIElements.PanelInput.Type("Pray");
+                Press(ButtonOf(root, "Make it"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // Changes: one of the game's RP items, changed.
+                Press(Tipped(root, "Change anything of the game's"));
+                EngineHost.Frame();
+                UnityEngine.UIElements.PanelInput.Type("Log");
+                EngineHost.Frame();
+                Press(root.Query(className: "k-row").ToList().Find(r => r.Query<UnityEngine.UIElements.Label>().ToList().Exists(l => l.text == "Log")));
+                EngineHost.Frame();
+                Press(ItemOf(root, "Change it"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Press(FieldOf(root, "Price"));
+                UnityEngine.UIElements.PanelInput.Type("9");
+                UnityEngine.UIElements.PanelInput.Key(KeyCode.Return);
+                EngineHost.Frame();
+                Press(ButtonOf(root, "Save"));
+                EngineHost.Frame();
+
+                string manifest = File.ReadAllText(Path.Combine(mod, "mod.json"));
+                Assert.Contains("graphs/Fire.graph.json", manifest);
+                Assert.Contains("\"NewFunction\"", File.ReadAllText(Path.Combine(mod, "graphs", "Fire.graph.json")));
+                Assert.Contains("texts/cs.json", manifest);
+                Assert.Contains("Čeština", File.ReadAllText(Path.Combine(mod, "texts", "cs.json")));
+                string brain = File.ReadAllText(Path.Combine(mod, "brains", "HighwaymanBandit.brain.json"));
+                Assert.Contains("\"PrayScore\"", brain);
+                Assert.Contains("\"PrayScore\"", File.ReadAllText(Path.Combine(mod, "graphs", "brains.graph.json")));
+                Assert.Contains("rp/items/Log", File.ReadAllText(Path.Combine(mod, "patches", "changes.json")));
+                Assert.Contains("\"price\": 9", File.ReadAllText(Path.Combine(mod, "patches", "changes.json")));
+
+                // Maps: a new one over one of ours, written and opened in the map editor.
+                Press(Tipped(root, "A map of your own"));
+                EngineHost.Frame();
+                Press(ButtonOf(root, "Make it and edit"));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Assert.Contains("\"maps\"", File.ReadAllText(Path.Combine(mod, "mod.json")));
+                Assert.Single(Directory.GetFiles(Path.Combine(mod, "maps"), "*.map.json"));
+                Assert.NotNull(Modding.Bench.MapEdit.MapSession.Current);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
         public void AModsWeaponMadeFromOneOfOursIsHandedOutByItsCommandWithItsNameAndNumbers()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;
