@@ -12,7 +12,8 @@ namespace Program.Tests
     [Collection("Engine")]
     public class ModdingTests
     {
-        private const int Offset = 7000;
+        /// <summary>This class's ports: 27000 to 27999.</summary>
+        private static int Port(int step) => 27000 + System.Environment.ProcessId % 900 + step;
 
         private const string HelloGraph = @"{
   ""graph"": 1, ""name"": ""hello"",
@@ -74,7 +75,7 @@ namespace Program.Tests
                 @"{ ""id"": ""testmod"", ""title"": ""Test mod"", ""version"": ""1.0"", ""format"": 4, ""graphs"": [ ""graphs/hello.graph.json"", ""graphs/bound.graph.json"" ] }");
             File.WriteAllText(Path.Combine(mod, "graphs", "hello.graph.json"), HelloGraph);
             File.WriteAllText(Path.Combine(mod, "graphs", "bound.graph.json"), BoundGraph);
-            int port = 20000 + Offset + System.Environment.ProcessId % 10000;
+            int port = Port(0);
 
             (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "3", "-mods", "testmod");
 
@@ -101,7 +102,7 @@ namespace Program.Tests
                 Directory.CreateDirectory(Path.Combine(data, "Mods", id));
                 File.WriteAllText(Path.Combine(data, "Mods", id, "mod.json"), manifest);
             }
-            int port = 20000 + Offset + 1 + System.Environment.ProcessId % 10000;
+            int port = Port(1);
 
             (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "1", "-mods", "topmod");
 
@@ -270,7 +271,7 @@ namespace Program.Tests
         public void TheModkitFlagWritesTheKitAtTheFirstSceneLoad()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;
-            int port = 20000 + 7100 + System.Environment.ProcessId % 10000;
+            int port = Port(2);
 
             (int code, string output) = StartGame(data, 40, "-server", "-port", port.ToString(), "-quitafter", "1", "-modkit");
 
@@ -515,6 +516,50 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheBenchGivesAGunsShotABoltOfItsOwnAndSavesItIntoTheMod()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "shotmod");
+            Directory.CreateDirectory(mod);
+            File.WriteAllText(Path.Combine(mod, "mod.json"), @"{ ""id"": ""shotmod"", ""title"": ""Shot mod"",
+  ""weapons"": [ { ""name"": ""carbine"", ""base"": ""AKs-74u"", ""picture"": ""carbine.png"", ""grip"": [ 2, 4 ] } ] }");
+            var picture = new Texture2D(16, 8);
+            picture.SetPixel(3, 3, Color.black);
+            File.WriteAllBytes(Path.Combine(mod, "carbine.png"), picture.EncodeToPNG());
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modding.Bench.ModBench.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                var root = GameObject.Find("Mod bench").GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+                Press(root.Query(className: "b-card").First());
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // The shot section's switch from the base's tracer to a bolt of its own, then its width.
+                Press(root.Query(className: "b-seg-opt").ToList().Find(o => o.Query<UnityEngine.UIElements.Label>().ToList().Exists(l => l.text == "Bolt")));
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                UnityEngine.UIElements.TextField width = FieldOf(root, "Width, px");
+                Press(width);
+                width.SelectAll();
+                UnityEngine.UIElements.PanelInput.Type("5");
+                UnityEngine.UIElements.PanelInput.Key(KeyCode.Return);
+                EngineHost.Frame();
+                Press(ButtonOf(root, "Save"));
+                EngineHost.Frame();
+
+                var entry = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(mod, "mod.json")))["weapons"][0];
+                Assert.NotNull(entry["shot"]);
+                Assert.Equal(5, (int)entry["shot"]["width"]);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        [Fact]
         public void TheBenchMakesAGraphWithAFunctionWordsABrainsActivityAChangeAndAMapAndSavesThemIntoTheMod()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;
@@ -661,7 +706,7 @@ namespace Program.Tests
                 Directory.CreateDirectory(Path.Combine(folder, "Mods", "joinmod"));
                 File.WriteAllText(Path.Combine(folder, "Mods", "joinmod", "mod.json"), @"{ ""id"": ""joinmod"", ""title"": ""Join mod"", ""version"": ""1.0"" }");
             }
-            int port = 27000 + System.Environment.ProcessId % 900 + 10;
+            int port = Port(10);
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
             foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", "joinmod" }) psi.ArgumentList.Add(a);
             psi.Environment["GAME_DATA"] = host;
@@ -800,7 +845,7 @@ namespace Program.Tests
                 File.WriteAllText(Path.Combine(mod, "graphs", "news.graph.json"), NewsGraph);
             }
             File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""newsmod"" ] }");
-            int port = 27000 + System.Environment.ProcessId % 900 + 20;
+            int port = Port(20);
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
             foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", "newsmod" }) psi.ArgumentList.Add(a);
             psi.Environment["GAME_DATA"] = host;
