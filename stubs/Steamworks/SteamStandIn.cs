@@ -10,6 +10,15 @@ namespace Steamworks
         /// <summary>Queues a callback as if the client raised it (a friend's join request, say); it runs on the next SteamAPI.RunCallbacks.</summary>
         public static void Post<T>(T callback) => LocalSteam.Post(callback);
 
+        /// <summary>The local user's rich presence under the key, as friends would see it; null where it is not set.</summary>
+        public static string Presence(string key)
+        {
+            lock (LocalSteam.Gate)
+            {
+                return LocalFriends.Presence.TryGetValue(key, out string value) ? value : null;
+            }
+        }
+
         /// <summary>Reads a ticket the stand-in issued: whose it is and the identity it was asked for ("" for a session ticket).</summary>
         public static bool ReadTicket(byte[] ticket, out ulong steamId, out string identity)
         {

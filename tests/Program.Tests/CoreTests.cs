@@ -396,6 +396,48 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void AFriendsInviteFromSteamJoinsHisServerAndSetsThePresenceThatInvitesOthers()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            string steam = System.Environment.GetEnvironmentVariable("STEAM_DATA_DIR");
+            System.Environment.SetEnvironmentVariable("STEAM_DATA_DIR", Directory.CreateTempSubdirectory("steam-").FullName);
+            // The friend's brawl server, which lets in those who bring its word.
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-mode", "brawl", "-port", "28015", "-auth", "none", "-password", "oak7", "-quitafter", "60" })
+                psi.ArgumentList.Add(a);
+            psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
+            using Process server = Process.Start(psi);
+            var ready = new System.Threading.ManualResetEventSlim();
+            server.OutputDataReceived += (_, e) => { if (e.Data != null && e.Data.StartsWith("READY")) ready.Set(); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            try
+            {
+                Assert.True(ready.Wait(60000), "the server did not come up");
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 10f));
+                Assert.Null(Steamworks.SteamStandIn.Presence("connect"));
+
+                // The friend's presence line, handed over as he is picked in the friends list.
+                Steamworks.SteamStandIn.Post(new Steamworks.GameRichPresenceJoinRequested_t { m_rgchConnect = "-connect 127.0.0.1:28015 -invite oak7" });
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the join reached " + Modes.ModeFlow.Stage + " " + Modes.ModeFlow.LastError);
+                Assert.False(Net.Authority.Decides);
+                Assert.Equal("-connect 127.0.0.1:28015 -invite oak7", Steamworks.SteamStandIn.Presence("connect"));
+
+                Modes.ModeFlow.Leave();
+                Assert.True(FramesUntil(() => !Modes.ModeFlow.Online, 10f));
+                Assert.Null(Steamworks.SteamStandIn.Presence("connect"));
+            }
+            finally
+            {
+                Modes.ModeFlow.Leave();
+                server.Kill(true);
+                System.Environment.SetEnvironmentVariable("STEAM_DATA_DIR", steam);
+            }
+        }
+
         /// <summary>Plays a one-line dialogue script through the game's dialogue manager, as a scene's script would run the command.</summary>
         private static void Say(string command)
         {
