@@ -697,6 +697,64 @@ namespace Program.Tests
             Assert.Equal(Player.Riding.Phase.Seated, rider.Riding.Now);
             Assert.InRange(Vector2.Distance(body.transform.position, horse.transform.position), 0f, 1f);
         }
+        [Fact]
+        public void AHorseIsPettedThenLedOnTheReinsBehindThePlayer()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            EngineHost.FixedFrameTime = 0.05f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            var beast = new GameObject("horse");
+            beast.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            var horse = beast.AddComponent<Animals.Horse>();
+            beast.AddComponent<Animals.HorseMount>();
+            horse.wander = 0f;
+            // Bridled: the reins are what is led.
+            horse.Tack(true, Animals.Saddle.Riding, Animals.Livery.Own);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            GameObject me = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/Player"), horse.ToWorld(new Vector2(0.4f, 1.2f)));
+            // His hands, as the player's prefab holds them.
+            Transform trunk = me.transform.Find("Body");
+            var hands = trunk.gameObject.AddComponent<Player.ProceduralHands>();
+            hands.leftHand = new GameObject("HandL").transform;
+            hands.leftHand.SetParent(trunk, false);
+            hands.rightHand = new GameObject("HandR").transform;
+            hands.rightHand.SetParent(trunk, false);
+            Player.BodyKit.Wake(me);
+            var player = me.GetComponent<Player.PlayerMovement>();
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            var pet = beast.GetComponentInChildren<Animals.HorsePet>();
+            var lead = beast.GetComponentInChildren<Animals.HorseLead>();
+
+            // Beside him: a stroke along the mane, and none again until it is done.
+            Assert.Equal("Pet", pet.InteractionText);
+            Assert.True(pet.Interactable);
+            pet.OnInteracted();
+            EngineHost.Frame();
+            Assert.False(pet.Interactable);
+            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            Assert.True(pet.Interactable);
+
+            // In front of his head: the reins taken, and he follows the player who walks off.
+            me.transform.position = horse.ToWorld(new Vector2(1.3f, 0f));
+            me.GetComponent<Rigidbody2D>().position = me.transform.position;
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.Equal("Lead", lead.InteractionText);
+            Assert.True(lead.Interactable);
+            lead.OnInteracted();
+            EngineHost.Frame();
+            Assert.Same(horse, player.Leading.Led);
+            Assert.Same(me.transform, horse.LedBy);
+            Vector2 from = horse.transform.position;
+            Vector2 away = ((Vector2)me.transform.position - from).normalized;
+            InputState.Press(away.x >= 0f ? Core.Controls.Key(Core.Control.MoveRight) : Core.Controls.Key(Core.Control.MoveLeft));
+            for (int i = 0; i < 80; i++) EngineHost.Frame();
+            Vector2 went = (Vector2)horse.transform.position - from;
+            Assert.True(Mathf.Abs(went.x) > 1f && Mathf.Sign(went.x) == Mathf.Sign(away.x), $"the horse went {went}");
+            Assert.Same(horse, player.Leading.Led);
+        }
+
             [Fact]
         public void ARunThatEndedWithoutQuittingIsReportedAsACrashAtTheNextStart()
         {
