@@ -701,7 +701,7 @@ namespace Program.Tests
         public void AHorseIsPettedThenLedOnTheReinsBehindThePlayer()
         {
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
-            EngineHost.FixedFrameTime = 0.05f;
+            EngineHost.FixedFrameTime = 0.1f;
             EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
             UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
             EngineHost.Frame();
@@ -733,7 +733,7 @@ namespace Program.Tests
             pet.OnInteracted();
             EngineHost.Frame();
             Assert.False(pet.Interactable);
-            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            for (int i = 0; i < 25; i++) EngineHost.Frame();
             Assert.True(pet.Interactable);
 
             // In front of his head: the reins taken, and he follows the player who walks off.
@@ -749,7 +749,7 @@ namespace Program.Tests
             Vector2 from = horse.transform.position;
             Vector2 away = ((Vector2)me.transform.position - from).normalized;
             InputState.Press(away.x >= 0f ? Core.Controls.Key(Core.Control.MoveRight) : Core.Controls.Key(Core.Control.MoveLeft));
-            for (int i = 0; i < 80; i++) EngineHost.Frame();
+            for (int i = 0; i < 20; i++) EngineHost.Frame();
             Vector2 went = (Vector2)horse.transform.position - from;
             Assert.True(Mathf.Abs(went.x) > 1f && Mathf.Sign(went.x) == Mathf.Sign(away.x), $"the horse went {went}");
             Assert.Same(horse, player.Leading.Led);
