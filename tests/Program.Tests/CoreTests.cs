@@ -625,6 +625,58 @@ namespace Program.Tests
             foreach (Animals.Grazer g in flock.members)
                 Assert.InRange(Vector2.Distance(g.transform.position, flock.Home), 0f, flock.roam * 1.4f);
         }
+        [Fact]
+        public void HensAndPigsLiveInTheirHerdsAndAPigStruckDeadIsLaidAsACarcass()
+        {
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            var laid = new System.Collections.Generic.List<(Component body, Animals.Drops.Body drop)>();
+            Animals.Carcasses.Laid += (body, drop) => laid.Add((body, drop));
+            var flock = new GameObject("hens").AddComponent<Animals.FowlFlock>();
+            flock.transform.position = new Vector3(-10f, 2f, 0f);
+            flock.females = 4;
+            flock.males = 1;
+            flock.seed = 3;
+            var herd = new GameObject("pigs").AddComponent<Animals.SwineHerd>();
+            herd.transform.position = new Vector3(12f, -3f, 0f);
+            herd.sows = 2;
+            herd.boars = 1;
+            herd.young = 0;
+            herd.seed = 5;
+            var hens = new System.Collections.Generic.HashSet<byte>();
+            var pigs = new System.Collections.Generic.HashSet<byte>();
+            for (int i = 0; i < 300; i++)
+            {
+                EngineHost.Frame();
+                foreach (Animals.Fowl f in flock.members) hens.Add(f.NetDoing);
+                foreach (Animals.Swine p in herd.members) pigs.Add(p.NetDoing);
+            }
+
+            Assert.Equal(5, flock.members.Count);
+            Assert.Equal(3, herd.members.Count);
+            // What each is doing, as the wire carries it: both walk (1) and find something else to do.
+            Assert.Contains((byte)1, hens);
+            Assert.Contains((byte)1, pigs);
+            Assert.True(hens.Count > 2 && pigs.Count > 2, $"hens {string.Join(",", hens)}, pigs {string.Join(",", pigs)}");
+            foreach (Animals.Fowl f in flock.members)
+                Assert.InRange(Vector2.Distance(f.transform.position, flock.Home), 0f, flock.roam * 2f);
+            foreach (Animals.Swine p in herd.members)
+                Assert.InRange(Vector2.Distance(p.transform.position, herd.Home), 0f, herd.roam * 2f);
+
+            // A sow struck down: she dies where she stands and is laid as a carcass.
+            Animals.Swine sow = herd.members.Find(p => p.DropBody.female);
+            Assert.Empty(laid);
+            sow.GetComponent<Environment.Breakable>().Hit(10000f, sow.transform.position, (Vector2)sow.transform.position + Vector2.left, sow.transform.position.y, 1f, 1, Player.WoundKind.Cut);
+            EngineHost.Frame();
+            Assert.True(sow.Dead);
+            Assert.Single(laid);
+            Assert.Same(sow, laid[0].body);
+            Assert.Equal("Sow", laid[0].drop.kind);
+            Assert.True(laid[0].drop.female);
+        }
+
             [Fact]
         public void TheChosenGraphicsPresetIsLoadedAtTheNextStartAndAnOldSaveStillCounts()
         {
