@@ -482,6 +482,30 @@ namespace Program.Tests
             Assert.True(Vector2.Distance(brain.transform.position, player.transform.position) > 3f);
         }
 
+        /// <summary>A body on a day of work, home and bed is at work by day and goes home when the world clock reaches the evening.</summary>
+        [Fact]
+        public void AnNpcsDayTakesItFromWorkToHomeWithTheHour()
+        {
+            Boot();
+            // The world's scene holds its clock; the stand-in's scenes come empty.
+            World.WorldClock clock = new GameObject("World").AddComponent<World.WorldClock>();
+            EngineHost.Frame();
+            Assert.True(clock.Jump(clock.MinutesUntil(9, 0)));
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = Vector2.zero });
+            var day = brain.gameObject.AddComponent<NpcSchedule>();
+            day.blocks.Add(new NpcSchedule.Block { name = "Work", start = 8f, activity = new StandActivity { place = new Vector2(4f, 0f) } });
+            day.blocks.Add(new NpcSchedule.Block { name = "Home", start = 18f, activity = new StandActivity { place = new Vector2(-4f, 1f) } });
+            day.blocks.Add(new NpcSchedule.Block { name = "Bed", start = 22f, activity = new StandActivity { place = new Vector2(-4f, 3f) } });
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            Assert.Equal("Work", day.Current?.name);
+            Assert.True(Vector2.Distance(brain.transform.position, new Vector2(4f, 0f)) < 1f, $"at {brain.transform.position} by day");
+
+            Assert.True(clock.Jump(clock.MinutesUntil(18, 5)));
+            for (int i = 0; i < 500 && Vector2.Distance(brain.transform.position, new Vector2(-4f, 1f)) > 1f; i++) EngineHost.Frame();
+            Assert.Equal("Home", day.Current?.name);
+            Assert.True(Vector2.Distance(brain.transform.position, new Vector2(-4f, 1f)) < 1f, $"at {brain.transform.position} at evening");
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
