@@ -506,6 +506,31 @@ namespace Program.Tests
             Assert.True(Vector2.Distance(brain.transform.position, new Vector2(-4f, 1f)) < 1f, $"at {brain.transform.position} at evening");
         }
 
+        /// <summary>A sack shouldered puts the sword away and slows the walk; the drop key sets it down where the body stands.</summary>
+        [Fact]
+        public void AHeavySackIsCarriedSlowerAndSetDownByTheDropKey()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            float free = player.CurrentMaxSpeed;
+            Heavy sack = Resources.Load<Heavy>("Heavies/Sack");
+            Assert.Contains(sack, Heavy.All);
+
+            Assert.True(player.Carrying.Take(sack));
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(player.Carrying.Active);
+            Assert.True(bag.CurrentWeaponHeld.Weapon.IsSheathed);
+            Assert.True(player.CurrentMaxSpeed < free * 0.7f, $"speed {free} -> {player.CurrentMaxSpeed}");
+
+            InputState.Tap(Core.Controls.Key(Core.Control.DropWeapon));
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.False(player.Carrying.Active);
+            Assert.NotNull(bag.CurrentWeaponHeld);
+            Assert.NotNull(GameObject.Find("SackLying(Clone)"));
+        }
+
         [Fact]
         public void AnNpcBodyGoesAboutOnItsOwnBrain()
         {
