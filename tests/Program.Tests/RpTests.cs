@@ -525,6 +525,31 @@ namespace Program.Tests
             });
         }
 
+        [Fact]
+        public void InTheVillageABeggarIsGivenADenarThroughHisAlmsOptionAndRemembersTheGiver()
+        {
+            Village(24014, body =>
+            {
+                CharacterInventory purse = body.GetComponent<CharacterInventory>();
+                int had = new RpCoinWallet(purse).Denars;
+                // A villager seated at a begging place, as the village's lives seat their beggar there.
+                var beggar = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = (Vector2)body.transform.position + new Vector2(1f, 0f), Facing = Vector2.left });
+                Life.Alms.Take(beggar, new Life.Alms.Seat { Id = "church porch", At = beggar.transform.position });
+                Frames(2);
+                var alms = beggar.GetComponentInChildren<Life.AlmsTalk>();
+                Assert.NotNull(alms);
+                Assert.True(alms.CanInteract(body));
+
+                alms.Interact(body, 0);
+                Frames(3);
+
+                Assert.Equal(had - 1, new RpCoinWallet(purse).Denars);
+                Assert.Equal(1, new RpCoinWallet(beggar.GetComponent<CharacterInventory>()).Denars);
+                Life.Bond bond = Life.Acquaintance.Book.Of(Life.Acquaintance.PersonOf(beggar), Law.Reputation.AccountOf(body), Life.Acquaintance.Now);
+                Assert.True(bond.Gave > 0f);
+            });
+        }
+
         /// <summary>A river of the scene's kind, laid along a line from <paramref name="from"/> to <paramref name="to"/>.</summary>
         private static void River(Vector2 from, Vector2 to, float width)
         {
