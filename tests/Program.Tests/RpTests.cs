@@ -550,6 +550,40 @@ namespace Program.Tests
             });
         }
 
+        [Fact]
+        public void OnMarketDayAStallOnTheVillageGreenIsRentedForFourCoins()
+        {
+            Village(24015, body =>
+            {
+                CharacterInventory purse = body.GetComponent<CharacterInventory>();
+                int had = new RpCoinWallet(purse).Denars;
+                // The castle village's area as the scene holds it, round the body, and the clock at nine on market day.
+                Vector2 at = body.transform.position;
+                var village = new GameObject("Šášov Podhradie");
+                village.SetActive(false);
+                var ring = new List<Unity.Mathematics.float3>();
+                foreach (Vector2 corner in new[] { new Vector2(-20f, -20f), new Vector2(20f, -20f), new Vector2(20f, 20f), new Vector2(-20f, 20f) })
+                    ring.Add(new Unity.Mathematics.float3(at.x + corner.x, at.y + corner.y, 0f));
+                village.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(ring, UnityEngine.Splines.TangentMode.Linear, true) };
+                village.AddComponent<Environment.VillageArea>();
+                village.SetActive(true);
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                double marketMorning = (RP.Events.MarketDayRules.Weekday + 7 * (1 + (int)(clock.TotalMinutes / (7 * 1440)))) * 1440d + 9 * 60;
+                clock.Jump(marketMorning - clock.TotalMinutes);
+                Assert.True(RP.Events.MarketDay.Town(out _));
+
+                // At the first stall's front the stall spot offers renting; the rent is taken.
+                body.transform.position = RP.Events.MarketDay.PlayerStall(0);
+                RP.Events.StallSpot stall = Object.FindObjectsByType<RP.Events.StallSpot>(FindObjectsSortMode.None).Single(s => s.Index == 0);
+                for (int i = 0; i < 20 && !stall.Interactable; i++) EngineHost.Frame();
+                Assert.True(stall.Interactable);
+                stall.Interact(body, -1);
+
+                Assert.Equal(0, RP.Events.MarketDay.Stalls.StallOf(Law.Reputation.AccountOf(body), RP.Events.MarketDay.Today));
+                Assert.Equal(had - 4, new RpCoinWallet(purse).Denars);
+            });
+        }
+
         /// <summary>A river of the scene's kind, laid along a line from <paramref name="from"/> to <paramref name="to"/>.</summary>
         private static void River(Vector2 from, Vector2 to, float width)
         {
