@@ -584,6 +584,39 @@ namespace Program.Tests
             });
         }
 
+        [Fact]
+        public void InTheVillageTheBarberSurgeonBindsAHurtManForHisFee()
+        {
+            Village(24016, body =>
+            {
+                CharacterInventory purse = body.GetComponent<CharacterInventory>();
+                purse.AddItem(RpItemRegistry.Item("Denar"), 20);
+                int had = new RpCoinWallet(purse).Denars;
+                // The valley's relief and a barber's shop as the scene holds them; the village's lives give him his craft.
+                new GameObject("Valley Relief").AddComponent<Environment.ValleyRelief>();
+                var barber = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = (Vector2)body.transform.position + new Vector2(1.5f, 0f), Facing = Vector2.left });
+                barber.gameObject.AddComponent<Interaction.Merchant>().kind = Life.BarberCare.Kind;
+                Life.BarberCare care = null;
+                for (int i = 0; i < 30 && care == null; i++)
+                {
+                    EngineHost.Frame();
+                    care = barber.GetComponentInChildren<Life.BarberCare>();
+                }
+                Assert.NotNull(care);
+                Assert.False(care.Interactable);
+
+                CharacterStats stats = body.Health.stats;
+                stats.SetHealth(stats.MaxHealth * 0.7f, false);
+                Assert.True(care.Interactable);
+                int fee = Life.BarberCare.Fee(body);
+                care.Interact(body, -1);
+
+                Assert.Equal(stats.MaxHealth, stats.health);
+                Assert.Equal(had - fee, new RpCoinWallet(purse).Denars);
+                Assert.False(care.Interactable);
+            });
+        }
+
         /// <summary>A river of the scene's kind, laid along a line from <paramref name="from"/> to <paramref name="to"/>.</summary>
         private static void River(Vector2 from, Vector2 to, float width)
         {
