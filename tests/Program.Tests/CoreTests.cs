@@ -597,6 +597,48 @@ namespace Program.Tests
             Assert.False(gun.IsReloading);
             Assert.Equal(30, gun.Rounds);
         }
+        [Fact]
+        public void AMatchlockTouchedOffIsSpentAndIsLoadedAgainStepByStep()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            EngineHost.FixedFrameTime = 0.05f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            EngineHost.Frame();
+            var body = new GameObject("Player");
+            body.AddComponent<Rigidbody2D>();
+            body.AddComponent<Player.PlayerMovement>();
+            var held = new GameObject("matchlock");
+            held.transform.SetParent(body.transform);
+            var art = new Texture2D(60, 16);
+            held.AddComponent<SpriteRenderer>().sprite = Sprite.Create(art, new Rect(0, 0, 60, 16), new Vector2(0.5f, 0.5f), 16f);
+            var gun = held.AddComponent<Firearms.Firearm>();
+            gun.muzzleLoader = true;
+            gun.mode = Firearms.Firearm.FireMode.Single;
+            // A sound barrel: it neither bursts nor fouls on this shot.
+            gun.burstChance = 0f;
+            gun.jamChance = 0f;
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(gun.Loaded);
+
+            // The match touched to the pan: the powder burns down, the ball goes, and the barrel is empty.
+            InputState.Press(KeyCode.Mouse0);
+            for (int i = 0; i < 40; i++) EngineHost.Frame();
+            InputState.Release(KeyCode.Mouse0);
+            for (int i = 0; i < 20; i++) EngineHost.Frame();
+            Assert.True(gun.LastShotAt > 0f);
+            Assert.False(gun.Loaded);
+
+            // Loaded again: powder, ball, ram, prime.
+            InputState.Tap(Core.Controls.Key(Core.Control.Special));
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.True(gun.IsReloading);
+            for (int i = 0; i < 600 && gun.IsReloading; i++) EngineHost.Frame();
+            Assert.False(gun.IsReloading);
+            Assert.True(gun.Loaded);
+        }
+
             [Fact]
         public void AFlockOfSheepGrazesAboutItsSpot()
         {
