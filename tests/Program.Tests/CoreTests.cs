@@ -749,6 +749,53 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("GAME_DATA", before);
             }
         }
+        [Fact]
+        public void TheLanguageKeyRoundsTheLanguagesAndItsPadButtonRebindIsKeptForTheNextStart()
+        {
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            try
+            {
+                EngineHost.FixedFrameTime = 0.1f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Assert.Equal("en", Core.Loc.Language);
+
+                // The key walks on to the next language, Slovak, and round again.
+                InputState.Tap(Core.Controls.Key(Core.Control.Language));
+                for (int i = 0; i < 2; i++) EngineHost.Frame();
+                Assert.Equal("sk", Core.Loc.Language);
+                InputState.Tap(Core.Controls.Key(Core.Control.Language));
+                for (int i = 0; i < 2; i++) EngineHost.Frame();
+                Assert.Equal("en", Core.Loc.Language);
+
+                // Put on the pad's top button, as the controls page stores a pressed button; it says which verb shares it.
+                Assert.Equal(Core.Control.CombatMode, Core.PadBinds.Rebind(Core.Control.Language, new Core.PadBind(Core.PadButton.North)));
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                var pad = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Gamepad>();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Assert.Equal(Core.PadButton.North, Core.Controls.PadKey(Core.Control.Language).Button);
+                pad.buttonNorth.Press();
+                EngineHost.Frame();
+                pad.buttonNorth.Release();
+                EngineHost.Frame();
+                Assert.Equal("sk", Core.Loc.Language);
+
+                // Back to its default, which is not the top button.
+                Core.PadBinds.Default(Core.Control.Language);
+                Assert.NotEqual(Core.PadButton.North, Core.Controls.PadKey(Core.Control.Language).Button);
+                pad.buttonNorth.Press();
+                EngineHost.Frame();
+                pad.buttonNorth.Release();
+                EngineHost.Frame();
+                Assert.Equal("sk", Core.Loc.Language);
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+            }
+        }
+
             [Fact]
         public void AHorseIsMountedAndRiddenForwardOnTheReins()
         {
