@@ -483,13 +483,20 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AnRpHostPutsAMemberOutEndsNoAllianceReadsTheNewcomersCoinInTheLedgerAndStandsUpAgainThirtySecondsAfterFalling()
+        public void AnRpHostPutsAMemberOutEndsNoAllianceReadsTheNewcomersCoinInTheLedgerStandsUpAgainAfterAFallAndVotesTheNightAway()
         {
             int port = 21000 + (System.Environment.ProcessId % 50) * 10 + 9;
             // Each frame is a quarter second of play, so the half minute to a respawn passes in 120 frames.
             EngineHost.FixedFrameTime = 0.25f;
             EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            // The main map's world clock, as its scene holds one.
+            World.WorldClock clock = null;
+            Action<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> world = (scene, _) =>
+            {
+                if (scene.name == "MainGame") clock = new GameObject("World").AddComponent<World.WorldClock>();
+            };
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += world;
             string answer = null;
             Action<ushort, string> heard = (_, text) => answer = text;
             Net.Admin.GmNet.Answered += heard;
@@ -515,6 +522,16 @@ namespace Program.Tests
                 // The newcomer's purse is the day's only coin made.
                 Assert.StartsWith("[ledger] day 0: made 8 d (newcomer 8)", Typed("/ledger"));
 
+                // Night: his vote is the one needed, and the clock races on towards the morning.
+                Typed("/time 23:00");
+                Assert.Equal(World.DayPeriod.Night, clock.Period);
+                EngineHost.Frame();
+                InputState.Tap(Core.Controls.Key(Core.Control.Vote));
+                Assert.True(FramesUntil(() => clock.IsFastForwarding, 5f), "no sleep at " + clock.Clock);
+                // A racing world clock makes each frame of the stand-in very long: the scene's clock goes now.
+                UnityEngine.Object.DestroyImmediate(clock.gameObject);
+                clock = null;
+
                 // A fall: half a minute later he is on his feet in a new body.
                 Player.PlayerMovement body = Player.PlayerMovement.Local;
                 body.Health.Damage(10000f, Vector2.left, Core.Enums.DamageType.Physical, 0f, null, body.GetComponentInChildren<Player.Hurtbox>(), Player.WoundKind.Cut);
@@ -527,6 +544,8 @@ namespace Program.Tests
             {
                 Net.Admin.GmNet.Answered -= heard;
                 UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= world;
+                if (clock != null) UnityEngine.Object.DestroyImmediate(clock.gameObject);
                 ModeFlow.Leave();
                 FramesUntil(() => !ModeFlow.Online, 5f);
             }
