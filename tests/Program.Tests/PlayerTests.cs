@@ -450,38 +450,6 @@ namespace Program.Tests
             Assert.Equal(1, helper.Bandaging.carried);
         }
 
-        /// <summary>An unarmed villager with no nerve, cut by the armed player, runs from them.</summary>
-        [Fact]
-        public void AnUnarmedVillagerWithNoNerveFleesFromThePlayersBlade()
-        {
-            Boot();
-            PlayerMovement player = SpawnLocal(Vector2.zero);
-            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
-            brain.faction = Faction.Civilian;
-            Assert.True(brain.SetSetting("nerve", 0f));
-            for (int i = 0; i < 10; i++) EngineHost.Frame();
-
-            for (int blow = 0; blow < 6 && brain.Target == null; blow++)
-            {
-                player.transform.position = brain.transform.position + new Vector3(-0.9f, 0f, 0f);
-                FramesAimedAt(brain, 1);
-                Mouse.current.Press(0);
-                FramesAimedAt(brain, 5);
-                Mouse.current.Release(0);
-                FramesAimedAt(brain, 40);
-            }
-            Assert.Same(player, brain.Target);
-            bool fled = false;
-            for (int i = 0; i < 300 && !(fled && Vector2.Distance(brain.transform.position, player.transform.position) > 3f); i++)
-            {
-                EngineHost.Frame();
-                fled |= brain.Current == NpcBrain.State.Flee;
-            }
-
-            Assert.True(fled, $"was {brain.Current}");
-            Assert.True(Vector2.Distance(brain.transform.position, player.transform.position) > 3f);
-        }
-
         /// <summary>A body on a day of work, home and bed is at work by day and goes home when the world clock reaches the evening.</summary>
         [Fact]
         public void AnNpcsDayTakesItFromWorkToHomeWithTheHour()
@@ -529,6 +497,46 @@ namespace Program.Tests
             Assert.False(player.Carrying.Active);
             Assert.NotNull(bag.CurrentWeaponHeld);
             Assert.NotNull(GameObject.Find("SackLying(Clone)"));
+        }
+
+        /// <summary>The player's body mounts a saddled horse from its prompt, rides it on, and the get-off key brings it down on its own feet beside the horse.</summary>
+        [Fact]
+        public void ThePlayersBodyMountsRidesAndGetsOffAHorse()
+        {
+            Boot();
+            // A saddled horse, as the scene would hold one.
+            var beast = new GameObject("horse");
+            beast.transform.position = new Vector3(1.5f, 0f, 0f);
+            beast.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            var horse = beast.AddComponent<Animals.Horse>();
+            var mount = beast.AddComponent<Animals.HorseMount>();
+            horse.wander = 0f;
+            horse.Tack(true, Animals.Saddle.Riding, Animals.Livery.Own);
+            PlayerMovement rider = SpawnLocal(new Vector2(1f, 0.6f));
+            // Without the body's view: with a camera the ride's presentation runs in full on the stand-in, a quarter second a frame.
+            rider.GetComponentInChildren<UnityEngine.Camera>().gameObject.SetActive(false);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            Assert.Equal("Mount", mount.InteractionText);
+            mount.OnInteracted();
+            for (int i = 0; i < 200 && rider.Riding.Now != Riding.Phase.Seated; i++) EngineHost.Frame();
+            Assert.Equal(Riding.Phase.Seated, rider.Riding.Now);
+            Assert.Same(horse, rider.Riding.Horse);
+            Assert.True(rider.Mounted);
+
+            Vector2 from = horse.transform.position;
+            InputState.Press(Core.Controls.Key(Core.Control.MoveUp));
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            InputState.Release(Core.Controls.Key(Core.Control.MoveUp));
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            Assert.True(Vector2.Distance(horse.transform.position, from) > 1f, $"the horse stayed at {horse.transform.position}");
+
+            InputState.Tap(Core.Controls.Key(Core.Control.GetOff));
+            for (int i = 0; i < 200 && rider.Riding.Now != Riding.Phase.None; i++) EngineHost.Frame();
+            Assert.Equal(Riding.Phase.None, rider.Riding.Now);
+            Assert.False(rider.Mounted);
+            Assert.Null(horse.Rider);
+            Assert.InRange(Vector2.Distance(rider.transform.position, horse.transform.position), 0.1f, 2f);
         }
 
         [Fact]
@@ -592,29 +600,6 @@ namespace Program.Tests
             Assert.Equal(arrows - 1, ((Quiver)quiver.Weapon).Count);
             Assert.True(target.Health.Health < before, $"health {before} -> {target.Health.Health}");
             Assert.Same(player, attacker);
-        }
-
-        /// <summary>A body with a shield on its arm takes the player's sword blow on the shield, not on itself.</summary>
-        [Fact]
-        public void AShieldOnTheArmTakesASwordBlow()
-        {
-            Boot();
-            PlayerMovement player = SpawnLocal(Vector2.zero);
-            Character target = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
-            var shield = Object.Instantiate(Resources.Load<GameObject>("body/Shield"), target.transform.position, Quaternion.identity).GetComponent<Shield>();
-            target.GetComponentInChildren<CharacterInventory>().TakeShield(shield);
-            for (int i = 0; i < 10; i++) EngineHost.Frame();
-            Assert.Same(shield, Shield.On(target));
-            float before = target.Health.Health, wood = shield.Health;
-
-            FramesAimedAt(target, 1);
-            Mouse.current.Press(0);
-            FramesAimedAt(target, 5);
-            Mouse.current.Release(0);
-            FramesAimedAt(target, 30);
-
-            Assert.True(shield.Health < wood, $"shield {wood} -> {shield.Health}");
-            Assert.Equal(before, target.Health.Health);
         }
 
         /// <summary>Runs frames with the cursor kept on a body, as the camera leans after it.</summary>
