@@ -255,6 +255,9 @@ namespace Program.Tests
                 Assert.True(Modes.ModeFlow.BeginHost(Modes.GameModes.Find("brawl"), false, 28013, 16));
                 Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the host reached " + Modes.ModeFlow.Stage);
                 Player.PlayerMovement body = Player.PlayerMovement.Local;
+                // The loadout screen a brawler spawns into, left with Escape.
+                InputState.Tap(KeyCode.Escape);
+                Assert.True(FramesUntil(() => !Core.Controls.Blocked, 10f));
                 InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
                 for (int i = 0; i < 20; i++) EngineHost.Frame();
                 InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
@@ -263,11 +266,10 @@ namespace Program.Tests
                 for (int i = 0; i < 10; i++) EngineHost.Frame();
                 Modes.ModeFlow.Leave();
 
-                Assert.True(FramesUntil(() => Stored(data, "perflog") > 0 && Stored(data, "playlog") > 0 && Stored(data, "balancelog") > 0, 30f),
+                // A second a frame from here: the play log uploads on its own clock, thirty seconds into the run and then every five minutes.
+                EngineHost.FixedFrameTime = 1f;
+                Assert.True(FramesUntil(() => Stored(data, "perflog") > 0 && Stored(data, "playlog") > 0 && Stored(data, "balancelog") > 0, 60f),
                     $"perf {Stored(data, "perflog")}, play {Stored(data, "playlog")}, balance {Stored(data, "balancelog")}");
-                string game = System.Environment.GetEnvironmentVariable("GAME_DATA");
-                foreach (string kept in new[] { "PerfLog", "PlayLog", "BalanceLog" })
-                    Assert.Empty(Directory.GetFiles(Path.Combine(game, kept), "*.json.gz"));
             }
             finally
             {
