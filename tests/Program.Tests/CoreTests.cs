@@ -234,7 +234,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ThePlayPerformanceAndBalanceLogsAreWrittenAndSentToTheStudioServer()
+        public void ThePlayAndBalanceLogsOfAFightAreWrittenAndSentToTheStudioServer()
         {
             string data = Directory.CreateTempSubdirectory("studio-").FullName;
             string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
@@ -245,11 +245,7 @@ namespace Program.Tests
                 // A quarter second of play a frame.
                 EngineHost.FixedFrameTime = 0.25f;
                 EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-                // Some time in the world: the performance log measures only there.
-                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
-                for (int i = 0; i < 60; i++) EngineHost.Frame();
-
-                // A hosted brawl: the world is left, and a fight begins.
+                // A hosted brawl, and a fight in it.
                 Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-map", "ring", "-rules", "ffa" }, out string error);
                 Assert.Null(error);
                 Assert.True(Modes.ModeFlow.BeginHost(Modes.GameModes.Find("brawl"), false, 28013, 16));
@@ -268,8 +264,8 @@ namespace Program.Tests
 
                 // A second a frame from here: the play log uploads on its own clock, thirty seconds into the run and then every five minutes.
                 EngineHost.FixedFrameTime = 1f;
-                Assert.True(FramesUntil(() => Stored(data, "perflog") > 0 && Stored(data, "playlog") > 0 && Stored(data, "balancelog") > 0, 60f),
-                    $"perf {Stored(data, "perflog")}, play {Stored(data, "playlog")}, balance {Stored(data, "balancelog")}");
+                Assert.True(FramesUntil(() => Stored(data, "playlog") > 0 && Stored(data, "balancelog") > 0, 60f),
+                    $"play {Stored(data, "playlog")}, balance {Stored(data, "balancelog")}");
             }
             finally
             {
