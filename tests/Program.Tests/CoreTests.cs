@@ -189,13 +189,13 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>A scripted shot whose setup holds the main thread longer than the hang watch allows.</summary>
+        /// <summary>A scripted shot whose frame holds the main thread longer than the hang watch allows.</summary>
         public sealed class StalledShot : Recording.IShot
         {
-            public void Setup() => System.Threading.Thread.Sleep(5000);
+            public void Setup() { }
             public void Begin() { }
             public void Tick() { }
-            public void Frame(int n) { }
+            public void Frame(int n) => System.Threading.Thread.Sleep(5000);
             public void End() { }
             public bool Aim(out Vector2 at) { at = default; return false; }
             public bool Size(out float size) { size = 0f; return false; }
@@ -207,7 +207,7 @@ namespace Program.Tests
             string dir = Directory.CreateTempSubdirectory("record-").FullName;
             string game = Directory.CreateTempSubdirectory("game-").FullName;
             string job = Path.Combine(dir, "job.json");
-            // The job's plug-in is this assembly: its shot stalls in its setup.
+            // The job's plug-in is this assembly: its shot stalls in its frame.
             File.WriteAllText(job, "{\"name\":\"stall\",\"outDir\":\"" + dir.Replace("\\", "/") + "\",\"frames\":1,\"width\":16,\"height\":16,"
                 + "\"settle\":0.2,\"loadWait\":40,\"shot\":\"" + typeof(StalledShot).Assembly.Location.Replace("\\", "/") + "\"}");
 

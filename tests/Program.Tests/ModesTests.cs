@@ -401,8 +401,8 @@ namespace Program.Tests
                         case "gunfight":
                             Assert.True(Gunfight.Active && Skirmish.Active);
                             Assert.Equal("ford", ArenaMap.Current.Id);
-                            // The rules issue the knife and the guns (not shipped) in place of the sword a duel would leave.
-                            Assert.Null(held.CurrentWeaponHeld);
+                            // The rules issue the knife and the guns in place of the sword a duel would leave: of these only the rifle is shipped.
+                            Assert.NotNull(held.CurrentWeaponHeld?.GetComponent<Firearms.Firearm>());
                             break;
                     }
                 }

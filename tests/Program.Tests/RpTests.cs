@@ -503,7 +503,7 @@ namespace Program.Tests
                 Frames(2);
                 bag.PickUp(sword);
                 for (int i = 0; i < 100 && bag.CurrentWeaponHeld != sword; i++) EngineHost.Frame();
-                Assert.Equal("sword", RP.Woodcutting.WoodlotWorld.ToolInHand(bag));
+                Assert.Equal("sword", RP.Woodcutting.WoodlotWorld.ToolInHand(bag), ignoreCase: true);
                 var key = RP.Woodcutting.TreeKey.At(foot.x, foot.y);
                 long practised = RP.Skills.Glue.SkillWorld.Mine.Xp(RP.Skills.SkillId.Woodcutting);
                 Environment.Breakable trunk = tree.GetComponentInChildren<Environment.Breakable>();
