@@ -215,6 +215,13 @@ namespace Program.Tests
                 Assert.True(seenTo.x - seenFrom.x > 1f, $"the host saw it go from {seenFrom} to {seenTo}\n" + host.Output);
                 Assert.True(Vector2.Distance(to, seenTo) < 0.5f, $"the client is at {to}, the host has it at {seenTo}");
                 Assert.True(ModeFlow.Online, host.Output);
+
+                // Bandages the host gives reach the client's own bag.
+                var bag = Player.PlayerMovement.Local.GetComponentInChildren<Player.CharacterInventory>();
+                var bandage = Resources.Load<Player.ItemData>("body/Bandage");
+                uint had = bag.AmountOf(bandage);
+                Assert.Equal("Bob got 2 x Bandage.", AskHost("give \"Bob Miller\" Bandage 2", host));
+                Assert.True(Frames(() => bag.AmountOf(bandage) == had + 2, 10), $"the bag holds {bag.AmountOf(bandage)} bandages after {had}\n" + host.Output);
             }
             finally
             {
