@@ -560,8 +560,8 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
             }
         }
-            [Fact]
-        public void ABoltGunFiresOnAttackAndReloadsOnTheSecondaryKey()
+        /// <summary>A gun of the name in the hand of a player's body in the arena's scene.</summary>
+        private static Firearms.Firearm GunInHand(string name)
         {
             EngineHost.FixedFrameTime = 0.05f;
             EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
@@ -571,11 +571,17 @@ namespace Program.Tests
             var body = new GameObject("Player");
             body.AddComponent<Rigidbody2D>();
             body.AddComponent<Player.PlayerMovement>();
-            var held = new GameObject("rifle");
+            var held = new GameObject(name);
             held.transform.SetParent(body.transform);
             var art = new Texture2D(60, 16);
             held.AddComponent<SpriteRenderer>().sprite = Sprite.Create(art, new Rect(0, 0, 60, 16), new Vector2(0.5f, 0.5f), 16f);
-            var gun = held.AddComponent<Firearms.Firearm>();
+            return held.AddComponent<Firearms.Firearm>();
+        }
+
+        [Fact]
+        public void ABoltGunFiresOnAttackAndReloadsOnTheSecondaryKey()
+        {
+            var gun = GunInHand("rifle");
             gun.boltAction = true;
             gun.mode = Firearms.Firearm.FireMode.Single;
             for (int i = 0; i < 5; i++) EngineHost.Frame();
@@ -599,19 +605,7 @@ namespace Program.Tests
         public void AMatchlockTouchedOffIsSpentAndIsLoadedAgainStepByStep()
         {
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
-            EngineHost.FixedFrameTime = 0.05f;
-            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
-            EngineHost.Frame();
-            EngineHost.Frame();
-            var body = new GameObject("Player");
-            body.AddComponent<Rigidbody2D>();
-            body.AddComponent<Player.PlayerMovement>();
-            var held = new GameObject("matchlock");
-            held.transform.SetParent(body.transform);
-            var art = new Texture2D(60, 16);
-            held.AddComponent<SpriteRenderer>().sprite = Sprite.Create(art, new Rect(0, 0, 60, 16), new Vector2(0.5f, 0.5f), 16f);
-            var gun = held.AddComponent<Firearms.Firearm>();
+            var gun = GunInHand("matchlock");
             gun.muzzleLoader = true;
             gun.mode = Firearms.Firearm.FireMode.Single;
             // A sound barrel: it neither bursts nor fouls on this shot.

@@ -700,6 +700,22 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>Starts a dedicated server through the start with the mod on, its output gathered for said.</summary>
+        private static Process StartModdedServer(string data, int port, string mod, out Func<string> said)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", mod }) psi.ArgumentList.Add(a);
+            psi.Environment["GAME_DATA"] = data;
+            Process server = Process.Start(psi);
+            var output = new System.Text.StringBuilder();
+            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            said = () => { lock (output) return output.ToString(); };
+            return server;
+        }
+
         [Fact]
         public void RefusedByAModdedServerTheClientTakesUpItsModsAndJoinsAgain()
         {
@@ -711,16 +727,7 @@ namespace Program.Tests
                 File.WriteAllText(Path.Combine(folder, "Mods", "joinmod", "mod.json"), @"{ ""id"": ""joinmod"", ""title"": ""Join mod"", ""version"": ""1.0"" }");
             }
             int port = Port(10);
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", "joinmod" }) psi.ArgumentList.Add(a);
-            psi.Environment["GAME_DATA"] = host;
-            using Process server = Process.Start(psi);
-            var output = new System.Text.StringBuilder();
-            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
-            string Said() { lock (output) return output.ToString(); }
+            using Process server = StartModdedServer(host, port, "joinmod", out Func<string> Said);
             string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", data);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
@@ -850,16 +857,7 @@ namespace Program.Tests
             }
             File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""newsmod"" ] }");
             int port = Port(20);
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-auth", "none", "-port", port.ToString(), "-mods", "newsmod" }) psi.ArgumentList.Add(a);
-            psi.Environment["GAME_DATA"] = host;
-            using Process server = Process.Start(psi);
-            var output = new System.Text.StringBuilder();
-            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
-            string Said() { lock (output) return output.ToString(); }
+            using Process server = StartModdedServer(host, port, "newsmod", out Func<string> Said);
             string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", data);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
