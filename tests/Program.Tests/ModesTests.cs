@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using Modes;
 using Modes.Battle;
@@ -548,6 +549,80 @@ namespace Program.Tests
                 if (clock != null) UnityEngine.Object.DestroyImmediate(clock.gameObject);
                 ModeFlow.Leave();
                 FramesUntil(() => !ModeFlow.Online, 5f);
+            }
+        }
+
+        [Fact]
+        public void ABrawlHostWithTheStudiosSecretVouchesForASignedInPlayerAndReportsHisXpWhenTheBoutEnds()
+        {
+            string data = System.IO.Directory.CreateTempSubdirectory("studio-").FullName;
+            using System.Diagnostics.Process studio = StartStudio(data);
+            var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            studio.OutputDataReceived += (_, e) => { if (e.Data != null) heard.Enqueue(e.Data); };
+            bool Heard(string line) => heard.ToArray().Any(h => h.Contains(line));
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 6) % 20000;
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += BattleEye;
+            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-map", "ring", "-rules", "ffa", "-listsecret", "studio-test" }, out string error);
+            Assert.Null(error);
+            ServerProcess client = null;
+            try
+            {
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("brawl"), false, (ushort)port, 16));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the host reached " + ModeFlow.Stage);
+
+                // A player from the start, signed in to the studio with his Steam ticket, sends his token once he has a body.
+                client = ServerProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Kaja");
+                Assert.True(FramesUntil(() => Net.Roster.All.Any(s => !s.IsLocal && s.Body != null), 40f), client.Output);
+                Assert.True(FramesUntil(() => Heard("POST /api/play/verify 200"), 20f), client.Output);
+
+                // Ten seconds alive earn him one xp; the bout's end reports it.
+                FramesUntil(() => false, 11f);
+                Assert.True(ArenaMatch.Finish());
+                string account = System.IO.Path.Combine(data, "accounts", Steamworks.SteamUser.GetSteamID().m_SteamID + ".json");
+                Assert.True(FramesUntil(() => Heard("POST /api/play/xp 200"), 20f));
+                using var saved = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(account));
+                Assert.True(saved.RootElement.GetProperty("xp").GetInt32() >= 1, saved.RootElement.ToString());
+                Assert.True(saved.RootElement.GetProperty("seconds").GetInt32() >= 10, saved.RootElement.ToString());
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= BattleEye;
+                client?.Dispose();
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+                studio.Kill(true);
+            }
+        }
+
+        [Fact]
+        public void ADedicatedBrawlServerStartedFromTheCommandLineTakesAClientsGiveUpOverTheFactionRequestsOfTheSameId()
+        {
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 7) % 20000;
+            using var server = ServerProcess.Start("-server", "-mode", "brawl", "-rules", "ffa", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += BattleEye;
+            try
+            {
+                Assert.True(ModeFlow.BeginClient(new Net.ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Kaja" }));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the client reached " + ModeFlow.Stage + "\n" + server.Output);
+                Player.PlayerMovement body = Player.PlayerMovement.Local;
+                FramesUntil(() => Time.time - body.Health.LastStruckAt >= BrawlMode.GiveUpAfterHit, 10f);
+
+                // The pause menu's Respawn: the server lets him fall, and he watches.
+                BrawlMode.GiveUp();
+                Assert.True(FramesUntil(() => !body.IsAlive || ArenaSpectator.Watching, 10f), server.Output);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= BattleEye;
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+                server.Type("stop now");
+                server.Exit(15);
             }
         }
 

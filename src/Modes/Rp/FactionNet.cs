@@ -20,7 +20,11 @@ namespace Modes.Rp
 
         public static readonly int[] ConductDays = { 1, 3, 7 };
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        /// <summary>
+        /// Before the scene load, where the command line already selects its mode: a mode whose
+        /// handlers share these ids registers after them and keeps them.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         static void Boot()
         {
             RegisterNet();
