@@ -626,6 +626,107 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void ARankedBrawlHostedFromTheStartOffersItsSlotToTheStudioEveryFewSeconds()
+        {
+            string data = System.IO.Directory.CreateTempSubdirectory("studio-").FullName;
+            using System.Diagnostics.Process studio = StartStudio(data);
+            int polls = 0;
+            studio.OutputDataReceived += (_, e) => { if (e.Data != null && e.Data.Contains("POST /api/ranked/slot 200")) System.Threading.Interlocked.Increment(ref polls); };
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 9) % 20000;
+            try
+            {
+                using var host = ServerProcess.Start("-host", "-mode", "brawl", "-rules", "ranked", "-slot", "duel-1", "-listsecret", "studio-test", "-port", port.ToString());
+                Assert.True(host.WaitFor("[ModeFlow] Host brawl: Playing", 40), host.Output);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (polls < 2 && watch.Elapsed.TotalSeconds < 15) System.Threading.Thread.Sleep(100);
+                Assert.True(polls >= 2, "the studio heard " + polls + " slot polls\n" + host.Output);
+            }
+            finally
+            {
+                studio.Kill(true);
+            }
+        }
+
+        /// <summary>A request from a joined player's game, handed to the host's handler as his session hands it on arrival.</summary>
+        private static Net.Deny Asks(Net.PlayerSlot who, byte request, Action<Net.Wire.BitWriter> write)
+        {
+            var args = new Net.Wire.BitWriter();
+            write(args);
+            var read = new Net.Wire.BitReader(args.Buffer, 0, args.ByteLength);
+            return Net.Requests.HandlerFor(request)(who, ref read, new Net.Wire.BitWriter());
+        }
+
+        [Fact]
+        public void AVillageGuestTradesCoinForTheHostsBandageAndHisLogOutSavesHimWhereHeStoodAndSendsHisGameBackToTheMenu()
+        {
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 8) % 20000;
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out string error);
+            Assert.Null(error);
+            ServerProcess guestGame = null;
+            int Bandages(Player.CharacterInventory bag) => RP.Economy.TradeTable.Held(Interaction.BagStore.Side(bag), Modes.Rp.RpMode.SpawnBandage, RP.Items.ItemTag.None);
+            int Coin(Player.CharacterInventory bag) => new RP.Glue.RpCoinWallet(bag).Denars;
+            try
+            {
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("rp"), false, (ushort)port, 8));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 40f), "the host reached " + ModeFlow.Stage);
+                guestGame = ServerProcess.Start("-connect", "127.0.0.1:" + port, "-name", "Kaja");
+                Net.PlayerSlot guest = null;
+                Assert.True(FramesUntil(() => (guest = Net.Roster.All.FirstOrDefault(s => !s.IsLocal && s.Body != null)) != null, 40f), guestGame.Output);
+                Player.PlayerMovement host = Player.PlayerMovement.Local;
+                Player.PlayerMovement guestBody = (Player.PlayerMovement)guest.Body;
+                var hostBag = Player.CharacterInventory.Of(host);
+                var guestBag = Player.CharacterInventory.Of(guestBody);
+                Assert.True(FramesUntil(() => Bandages(hostBag) == 3 && Bandages(guestBag) == 3, 10f));
+                int hostCoin = Coin(hostBag), guestCoin = Coin(guestBag);
+
+                // The host steps up to his guest and asks at the prompt on him; the guest asks back, and the table opens.
+                host.transform.position = guestBody.transform.position + Vector3.right;
+                guestBody.transform.Find(Modes.Rp.TradeAsk.Child).GetComponent<Modes.Rp.TradeAsk>().Interact(host, -1);
+                Assert.Equal(RP.Economy.TradeWhy.Asked, Modes.Rp.PlayerTradeNet.LastWhy);
+                Assert.Equal(Net.Deny.None, Asks(guest, 226, w => w.Str8(Net.Roster.Local.Account, 255)));
+                Assert.NotNull(Modes.Rp.PlayerTradeNet.Current);
+
+                // A bandage for three denars, accepted by both.
+                var mine = new RP.Economy.TradeOffer();
+                mine.Goods.Add(new RP.Economy.TradeLine(Modes.Rp.RpMode.SpawnBandage, RP.Items.ItemTag.None, 1));
+                Modes.Rp.PlayerTradeNet.SetOffer(mine);
+                Assert.Equal(RP.Economy.TradeWhy.None, Modes.Rp.PlayerTradeNet.LastWhy);
+                Assert.Equal(Net.Deny.None, Asks(guest, 227, w => Modes.Rp.PlayerTradeNet.WriteOffer(w, new RP.Economy.TradeOffer { Coin = 3 })));
+                Modes.Rp.PlayerTradeNet.AcceptTable();
+                Assert.Equal(Net.Deny.None, Asks(guest, 228, w => w.VarU((uint)Modes.Rp.PlayerTradeNet.Table.Of(guest.Account).Version)));
+                Assert.Null(Modes.Rp.PlayerTradeNet.Current);
+                Assert.True(Modes.Rp.PlayerTradeNet.LastDone);
+                Assert.Equal((2, hostCoin + 3), (Bandages(hostBag), Coin(hostBag)));
+                Assert.Equal((4, guestCoin - 3), (Bandages(guestBag), Coin(guestBag)));
+
+                // His pause menu's "Log out": a minute later he is saved where he stood, his body goes and his game is sent off.
+                Vector2 stood = guestBody.transform.position;
+                Assert.Equal(Net.Deny.None, Asks(guest, 112, w => w.Bool(true)));
+                float asked = Time.unscaledTime;
+                EngineHost.FixedFrameTime = 0.25f;
+                Assert.True(FramesUntil(() => !Net.Roster.All.Contains(guest), 30f), guestGame.Output);
+                Assert.True(Time.unscaledTime - asked >= Modes.Rp.RpLogout.Wait, "gone after " + (Time.unscaledTime - asked) + " s");
+                EngineHost.FixedFrameTime = 0f;
+                Assert.True(FramesUntil(() => guestBody == null, 2f));
+                Net.Persist.CharacterRecord record = Net.Persist.CharacterStore.Of(guest.Account);
+                Assert.True(record?.Pos != null && Vector2.Distance(stood, record.Pos.Value) < 0.5f, "saved at " + record?.Pos);
+                Assert.True(guestGame.WaitFor("You have left the valley.", 10), guestGame.Output);
+                Assert.True(guestGame.WaitFor("scene MainMenu loaded", 20), guestGame.Output);
+            }
+            finally
+            {
+                EngineHost.FixedFrameTime = 0f;
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                guestGame?.Dispose();
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+            }
+        }
+
         /// <summary>The start as a dedicated server in its own process with a fresh data folder, its output gathered and its console open for typing.</summary>
         private sealed class ServerProcess : IDisposable
         {

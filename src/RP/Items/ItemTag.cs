@@ -235,6 +235,31 @@ namespace RP.Items
             return new ItemTag(f, q, d, m, cut, day, place, src, made, fare);
         }
 
+        /// <summary>The dot-separated text form <see cref="Parse"/> reads back; None is empty.</summary>
+        public override string ToString()
+        {
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            var parts = new System.Collections.Generic.List<string>();
+            if (HasQuality) parts.Add("q" + Quality.ToString(c));
+            if (HasDocument) parts.Add("d" + DocId.ToString(c));
+            if (IsIron) parts.Add("i");
+            if (IsBrittle) parts.Add("b");
+            if (HasMaker) parts.Add("m" + Maker.ToString(c));
+            if (IsKey) parts.Add("k" + KeyCut.ToString(c));
+            if (IsStolen)
+            {
+                parts.Add("s" + StolenDay.ToString(c));
+                if (StolenPlace != 0) parts.Add("v" + StolenPlace.ToString(c));
+                if (StolenFrom != 0) parts.Add("o" + StolenFrom.ToString(c));
+            }
+            if (IsFood)
+            {
+                parts.Add("f" + MadeAt.ToString(c));
+                if (Fare != 0) parts.Add("c" + Fare.ToString(c));
+            }
+            return string.Join(".", parts);
+        }
+
         // ---- value equality ----
         public bool Equals(ItemTag o) => Flags == o.Flags && Quality == o.Quality
             && DocId == o.DocId && Maker == o.Maker && KeyCut == o.KeyCut
