@@ -648,6 +648,56 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void ACastleGuardOffersTheHostAnErrandHeTakesAndHisDeliveryIsPaidFromTheStewardsPurse()
+        {
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 10) % 20000;
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out string error);
+            Assert.Null(error);
+            try
+            {
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("rp"), false, (ushort)port, 8));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 40f), "the host reached " + ModeFlow.Stage);
+                Player.PlayerMovement me = Player.PlayerMovement.Local;
+                string account = Net.Roster.Local.Account;
+
+                // The castle and one of its guards beside the host, as the main map holds them.
+                new GameObject("SasovCastle").transform.position = me.transform.position + new Vector3(10f, 0f, 0f);
+                GameObject made = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/NPC"), (Vector2)me.transform.position + Vector2.right);
+                Player.BodyKit.Wake(made);
+                var guard = made.GetComponent<Player.NpcBrain>();
+                Assert.True(FramesUntil(() => guard.transform.Find("Work") != null, 5f));
+                var work = guard.transform.Find("Work").GetComponent<Modes.Rp.WorkAsk>();
+
+                // Asked, he names an errand; asked again, the host takes it and the pay leaves the steward's purse.
+                work.Interact(me, -1);
+                RP.Jobs.Job offer = Modes.Rp.JobsNet.PendingFrom(guard);
+                Assert.NotNull(offer);
+                Assert.Equal("Take the work", work.InteractionText);
+                work.Interact(me, -1);
+                RP.Jobs.Job job = Assert.Single(Modes.Rp.JobsNet.Board.Of(account));
+                Assert.Equal(RP.Jobs.JobState.Open, job.State);
+                Assert.Equal(RP.Jobs.JobKind.Fetch, job.Kind);
+
+                // He comes back with the goods and is paid.
+                var bag = Player.CharacterInventory.Of(me);
+                Assert.True(bag.AddItem(Saving.Content.Item("item/" + job.Item), (uint)job.Count).Item1);
+                int coin = new RP.Glue.RpCoinWallet(bag).Denars;
+                work.Interact(me, -1);
+                Assert.Equal(RP.Jobs.JobState.Done, job.State);
+                Assert.Equal(coin + job.Pay, new RP.Glue.RpCoinWallet(bag).Denars);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+            }
+        }
+
         /// <summary>A request from a joined player's game, handed to the host's handler as his session hands it on arrival.</summary>
         private static Net.Deny Asks(Net.PlayerSlot who, byte request, Action<Net.Wire.BitWriter> write)
         {
