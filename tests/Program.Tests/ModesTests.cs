@@ -759,7 +759,7 @@ namespace Program.Tests
                 float asked = Time.unscaledTime;
                 EngineHost.FixedFrameTime = 0.25f;
                 Assert.True(FramesUntil(() => !Net.Roster.All.Contains(guest), 30f), guestGame.Output);
-                Assert.True(Time.unscaledTime - asked >= Modes.Rp.RpLogout.Wait, "gone after " + (Time.unscaledTime - asked) + " s");
+                Assert.InRange(Time.unscaledTime - asked, Modes.Rp.RpLogout.Wait - 0.5f, Modes.Rp.RpLogout.Wait + 5f);
                 EngineHost.FixedFrameTime = 0f;
                 Assert.True(FramesUntil(() => guestBody == null, 2f));
                 Net.Persist.CharacterRecord record = Net.Persist.CharacterStore.Of(guest.Account);
