@@ -581,10 +581,22 @@ namespace Program.Tests
                 FramesUntil(() => false, 11f);
                 Assert.True(ArenaMatch.Finish());
                 string account = System.IO.Path.Combine(data, "accounts", Steamworks.SteamUser.GetSteamID().m_SteamID + ".json");
-                Assert.True(FramesUntil(() => Heard("POST /api/play/xp 200"), 20f));
-                using var saved = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(account));
-                Assert.True(saved.RootElement.GetProperty("xp").GetInt32() >= 1, saved.RootElement.ToString());
-                Assert.True(saved.RootElement.GetProperty("seconds").GetInt32() >= 10, saved.RootElement.ToString());
+                string saved = null;
+                int Kept(string field)
+                {
+                    try
+                    {
+                        saved = System.IO.File.ReadAllText(account);
+                        using var json = System.Text.Json.JsonDocument.Parse(saved);
+                        return json.RootElement.GetProperty(field).GetInt32();
+                    }
+                    catch (Exception e) when (e is System.IO.IOException || e is System.Text.Json.JsonException)
+                    {
+                        return -1;
+                    }
+                }
+                Assert.True(FramesUntil(() => Kept("xp") >= 1, 20f), saved);
+                Assert.True(Kept("seconds") >= 10, saved);
             }
             finally
             {
