@@ -674,5 +674,36 @@ namespace Program.Tests
             Assert.Equal(rolled, brain.Setting("aggression"));
             Assert.False(brain.SetSetting("golf", 1f));
         }
+
+        /// <summary>A body drilling blows from a side lane at the player, who holds the guard key up behind the shield on his arm: the shield takes the blows, the body behind it none.</summary>
+        [Fact]
+        public void AShieldRaisedByTheGuardKeyTakesTheBlowsInsteadOfTheBody()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            var foe = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(1.2f, 0f), Facing = Vector2.left });
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Arm(foe, "body/Sword");
+            var shield = Object.Instantiate(Resources.Load<GameObject>("body/Shield"), player.transform.position, Quaternion.identity).GetComponent<Shield>();
+            bag.TakeShield(shield);
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            Assert.Same(shield, Shield.On(player));
+            float before = player.Health.Health, wood = shield.Health;
+
+            InputState.Press(Core.Controls.Key(Core.Control.Guard));
+            FramesAimedAt(foe, 20);
+            Assert.True(shield.Raised);
+            // Drill orders as the training yard gives them. A side lane: a cut from the top lane goes over a rim at the roll of a die.
+            // Close: a blocked blow shoves the body back, and it steps in again only when more than 0.35 off its set distance.
+            foe.Drill = new NpcBrain.DrillOrders { Partner = player, Strikes = true, Lane = Lane.Right, Distance = 0.7f, Windup = 0.5f, Pause = 0.5f };
+            for (int i = 0; i < 600 && foe.DrillBlows < 3; i++) FramesAimedAt(foe, 1);
+            FramesAimedAt(foe, 40);
+            InputState.Release(Core.Controls.Key(Core.Control.Guard));
+
+            Assert.Equal(3, foe.DrillBlows);
+            Assert.True(shield.Health < wood, $"shield {wood} -> {shield.Health}");
+            Assert.Equal(before, player.Health.Health);
+        }
     }
 }
