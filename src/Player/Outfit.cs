@@ -491,6 +491,8 @@ namespace Player
             // The spot is found before anything is detached, so a missing bone refuses the piece
             // with nothing detached.
             Transform spot = FreeSpot(piece.layer, replaced);
+            // Carried on in a hand, the piece is already on the body; it does not replace itself.
+            replaced.Remove(piece);
             if (spot == null)
             {
                 return false;

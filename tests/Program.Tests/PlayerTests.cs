@@ -705,5 +705,41 @@ namespace Program.Tests
             Assert.True(shield.Health < wood, $"shield {wood} -> {shield.Health}");
             Assert.Equal(before, player.Health.Health);
         }
+
+        /// <summary>The player's body, with the hands its prefab gives it, walks up before a bridled horse's head, takes the reins with the interact key and walks off with the horse behind.</summary>
+        [Fact]
+        public void ThePlayerTakesAHorsesReinsByTheInteractKeyAndLeadsIt()
+        {
+            Boot();
+            var beast = new GameObject("horse");
+            beast.AddComponent<Rigidbody2D>().gravityScale = 0f;
+            var horse = beast.AddComponent<Animals.Horse>();
+            beast.AddComponent<Animals.HorseMount>();
+            horse.wander = 0f;
+            horse.Tack(true, Animals.Saddle.Riding, Animals.Livery.Own);
+            PlayerMovement player = SpawnLocal(horse.ToWorld(new Vector2(1.3f, 0f)));
+            var manager = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+            // Without the body's view, as in the ride: its presentation runs in full on the stand-in.
+            player.GetComponentInChildren<UnityEngine.Camera>().gameObject.SetActive(false);
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.NotNull(player.GetComponentInChildren<ProceduralHands>());
+            var lead = Assert.IsType<Animals.HorseLead>(manager.Current);
+            Assert.Equal("Lead", lead.InteractionText);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.Same(horse, player.Leading.Led);
+            Assert.Same(player.transform, horse.LedBy);
+
+            Vector2 from = horse.transform.position;
+            Vector2 away = ((Vector2)player.transform.position - from).normalized;
+            KeyCode walk = Core.Controls.Key(away.x >= 0f ? Core.Control.MoveRight : Core.Control.MoveLeft);
+            InputState.Press(walk);
+            for (int i = 0; i < 60; i++) EngineHost.Frame();
+            InputState.Release(walk);
+            Vector2 went = (Vector2)horse.transform.position - from;
+            Assert.True(Mathf.Sign(went.x) == Mathf.Sign(away.x) && Mathf.Abs(went.x) > 1f, $"the horse went {went}");
+            Assert.Same(horse, player.Leading.Led);
+        }
     }
 }
