@@ -741,5 +741,40 @@ namespace Program.Tests
             Assert.True(Mathf.Sign(went.x) == Mathf.Sign(away.x) && Mathf.Abs(went.x) > 1f, $"the horse went {went}");
             Assert.Same(horse, player.Leading.Led);
         }
+
+        /// <summary>A fiddle in hand is bowed: with the attack key held, the cursor swept round the body sounds its notes, and others hear music.</summary>
+        [Fact]
+        public void AFiddleInHandIsBowedByTheCursorSweptRoundWithTheAttackKeyHeld()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            WeaponPickup fiddle = Arm(player, "body/Fiddle");
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            Assert.Same(fiddle, bag.CurrentWeaponHeld);
+            Assert.True(fiddle.GetComponent<Fiddle>().Using);
+            int notes = 0;
+            void Heard(Vector2 at, float range, NoiseKind kind)
+            {
+                if (kind == NoiseKind.Music) notes++;
+            }
+            Noise.Made += Heard;
+
+            Mouse.current.Press(0);
+            for (int i = 0; i < 60; i++)
+            {
+                // A sweep to and fro, a tenth of a turn a frame: each turn back is a new stroke.
+                float angle = Mathf.PingPong(i * 0.6f, 3f);
+                Vector3 cursor = player.transform.position + new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * 1.5f;
+                Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(cursor));
+                EngineHost.Frame();
+            }
+            Mouse.current.Release(0);
+            EngineHost.Frame();
+            Noise.Made -= Heard;
+
+            Assert.True(notes >= 2, $"{notes} notes");
+        }
     }
 }
