@@ -776,5 +776,36 @@ namespace Program.Tests
 
             Assert.True(notes >= 2, $"{notes} notes");
         }
+
+        /// <summary>A soldier goes to a comrade down on broken legs with a bandit near him, takes hold of him and drags him off, out of the bandit's way.</summary>
+        [Fact]
+        public void AnNpcDragsADownedComradeAwayFromAThreat()
+        {
+            Boot();
+            var helper = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0f, 0f), Facing = Vector2.right });
+            var hurt = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(2.5f, 0f), Facing = Vector2.left });
+            helper.faction = hurt.faction = Faction.Soldier;
+            // The bandit stands at the helper's back: near enough to the downed man, out of the helper's sight.
+            PlayerMovement bandit = SpawnLocal(new Vector2(-4f, 0f));
+            bandit.faction = Faction.Bandit;
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            // As a lost leg begins it.
+            hurt.GetComponentInChildren<Crawl>().Begin();
+            Assert.True(hurt.Downed);
+            Vector2 lay = hurt.transform.position;
+
+            bool held = false;
+            for (int i = 0; i < 600 && !held; i++)
+            {
+                EngineHost.Frame();
+                held = helper.Dragging.Active && helper.Dragging.Holding == hurt;
+            }
+            Assert.True(held, $"the helper is {helper.Current} at {helper.transform.position}");
+            // Hauling, it walks at less than half its pace.
+            for (int i = 0; i < 200; i++) EngineHost.Frame();
+
+            Vector2 went = (Vector2)hurt.transform.position - lay;
+            Assert.True(went.x > 0.6f, $"the downed man went {went}");
+        }
     }
 }
