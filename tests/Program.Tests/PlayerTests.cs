@@ -807,5 +807,182 @@ namespace Program.Tests
             Vector2 went = (Vector2)hurt.transform.position - lay;
             Assert.True(went.x > 0.6f, $"the downed man went {went}");
         }
+
+        /// <summary>This class's ports for a game hosted in the test's process: 25400 to 25899.</summary>
+        private static int Port(int step) => 25400 + System.Environment.ProcessId % 100 * 5 + step;
+
+        /// <summary>Hosts the RP world in this process (on a port of its own, with a fresh data folder) and runs <paramref name="play"/> once this machine's body stands in it; a camera stands in the scene, as the scene holds one.</summary>
+        private static void Hosted(int port, System.Action<PlayerMovement> play)
+        {
+            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Directory.CreateTempSubdirectory("game-").FullName);
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out _);
+            SceneManager.sceneLoaded += Eye;
+            try
+            {
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("rp"), false, (ushort)port, 4));
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (!(ModeFlow.Stage == FlowStage.Playing && PlayerMovement.Local != null) && watch.Elapsed.TotalSeconds < 60) EngineHost.Frame();
+                Assert.Equal(FlowStage.Playing, ModeFlow.Stage);
+                play(PlayerMovement.Local);
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Eye;
+                ModeFlow.Leave();
+                for (int i = 0; i < 50 && ModeFlow.Online; i++) EngineHost.Frame();
+                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            }
+        }
+
+        private static void Eye(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != "MainGame") return;
+            var view = new GameObject("Main Camera") { tag = "MainCamera" };
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            view.AddComponent<global::Camera.CameraMovement>();
+        }
+
+        /// <summary>The NPC bodies of this name that stand in the world.</summary>
+        private static System.Collections.Generic.List<NpcBrain> Npcs(string name)
+        {
+            var found = new System.Collections.Generic.List<NpcBrain>();
+            foreach (Character body in Character.All)
+                if (body is NpcBrain brain && brain != null && brain.name == name) found.Add(brain);
+            return found;
+        }
+
+        /// <summary>On a hosting process the NPC maker makes a brigand and a watchman from their kits, each given to the network; their brains go for each other and the blows land.</summary>
+        [Fact]
+        public void OnAHostTheNpcMakerMakesMenWhoseBrainsFight()
+        {
+            Hosted(Port(0), player =>
+            {
+                EngineHost.FixedFrameTime = 0.05f;
+                Vector2 at = (Vector2)player.transform.position + new Vector2(10f, 0f);
+                NpcBrain brigand = NpcMaker.Make(new NpcMaker.Order { Name = "Brigand", Kit = "brigand", Side = Faction.Bandit, Id = 0x7B000001u }, at + new Vector2(2.5f, 0f), Vector2.left);
+                NpcBrain watchman = NpcMaker.Make(new NpcMaker.Order { Name = "Watchman", Kit = "watchman", Side = Faction.Soldier, Id = 0x7B000002u }, at, Vector2.right);
+                Assert.NotNull(brigand);
+                Assert.NotNull(watchman);
+                Assert.Equal(Faction.Bandit, brigand.faction);
+                Assert.Equal(Faction.Soldier, watchman.faction);
+                Assert.NotNull(Net.Bodies.NetBody.Of(brigand));
+                Character struck = null;
+                void Heard(Damagable hit, Character by, float _)
+                {
+                    if (by == brigand || by == watchman) struck ??= hit.Owner;
+                }
+                Damagable.AnyDamaged += Heard;
+                var seen = new System.Collections.Generic.HashSet<NpcBrain.State>();
+                try
+                {
+                    for (int i = 0; i < 600 && struck == null; i++)
+                    {
+                        EngineHost.Frame();
+                        seen.Add(brigand.Current);
+                    }
+                }
+                finally
+                {
+                    Damagable.AnyDamaged -= Heard;
+                }
+
+                Assert.True(struck != null, $"no blow landed; the brigand was {string.Join(",", seen)}, aimed at {brigand.Target}");
+                Assert.True(brigand.Target == watchman || watchman.Target == brigand, $"{brigand.Target} / {watchman.Target}");
+            });
+        }
+
+        /// <summary>A body with no nerve left, badly hurt by the player, is frightened off: it backs away and then runs from them.</summary>
+        [Fact]
+        public void ABadlyHurtNpcWithNoNerveFleesFromItsAttacker()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(4f, 0f), Facing = Vector2.left });
+            Assert.True(brain.SetSetting("nerve", 0f));
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            // Blows landed half a second apart as the blade lands them, on no part, so nothing bleeds it into clutching a wound or breaks its legs;
+            // it has no bandage to go off and bind itself with.
+            brain.Bandaging.carried = 0;
+            float blow = brain.Health.MaxHealth * 0.15f;
+            for (int i = 0; i < 5 && brain.Target == null; i++)
+            {
+                brain.Health.Damage(blow, Vector2.right, DamageType.Physical, 0f, player);
+                NpcBrain.Struck(brain, player, true, blow);
+                for (int f = 0; f < 25 && brain.Target == null; f++) EngineHost.Frame();
+            }
+            var seen = new System.Collections.Generic.List<NpcBrain.State>();
+            Character from = null;
+            float apart = 4f;
+            for (int i = 0; i < 800 && !(seen.Contains(NpcBrain.State.Flee) && apart > 8f); i++)
+            {
+                EngineHost.Frame();
+                if (seen.Count == 0 || seen[seen.Count - 1] != brain.Current) seen.Add(brain.Current);
+                if (brain.Current == NpcBrain.State.Flee && from == null) from = brain.Target;
+                apart = Vector2.Distance(brain.transform.position, player.transform.position);
+            }
+
+            Assert.True(seen.Contains(NpcBrain.State.Flee), $"{apart} apart after {string.Join(",", seen)}");
+            Assert.Same(player, from);
+            Assert.True(apart > 8f, $"{apart} apart after {string.Join(",", seen)}");
+        }
+
+        /// <summary>In the RP world, which lets villagers be, a village the host's player comes near is peopled with its guards and folk through the NPC maker.</summary>
+        [Fact]
+        public void AmbientFolkPeopleAVillageNearTheHostsPlayer()
+        {
+            Hosted(Port(1), player =>
+            {
+                // The valley and a village's area as the scene holds them, beside the player.
+                Vector2 at = (Vector2)player.transform.position + new Vector2(30f, 0f);
+                new GameObject("Valley Relief").AddComponent<Environment.ValleyRelief>();
+                var village = new GameObject("Village");
+                village.SetActive(false);
+                var ring = new System.Collections.Generic.List<Unity.Mathematics.float3>();
+                foreach (Vector2 corner in new[] { new Vector2(-15f, -15f), new Vector2(15f, -15f), new Vector2(15f, 15f), new Vector2(-15f, 15f) })
+                    ring.Add(new Unity.Mathematics.float3(at.x + corner.x, at.y + corner.y, 0f));
+                village.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(ring, UnityEngine.Splines.TangentMode.Linear, true) };
+                village.AddComponent<Environment.VillageArea>();
+                village.SetActive(true);
+
+                for (int i = 0; i < 300 && (Npcs("Village Guard").Count < AmbientFolk.GuardsPerVillage || AmbientFolk.Count <= AmbientFolk.GuardsPerVillage); i++) EngineHost.Frame();
+
+                Assert.Equal(AmbientFolk.GuardsPerVillage, Npcs("Village Guard").Count);
+                Assert.True(AmbientFolk.Count > AmbientFolk.GuardsPerVillage, $"{AmbientFolk.Count} made");
+                NpcBrain guard = Npcs("Village Guard")[0];
+                Assert.Equal(Faction.Soldier, guard.faction);
+                Assert.NotNull(Net.Bodies.NetBody.Of(guard));
+                Vector2 off = (Vector2)guard.transform.position - at;
+                Assert.True(Mathf.Abs(off.x) < 15f && Mathf.Abs(off.y) < 15f, $"at {guard.transform.position}, outside the village");
+            });
+        }
+
+        /// <summary>In the RP world, which lets threats be, a bandits' camp the host's player is some way off is manned with a band of brigands.</summary>
+        [Fact]
+        public void ThreatsManABanditCampSomeWayOffTheHostsPlayer()
+        {
+            Hosted(Port(2), player =>
+            {
+                Vector2 at = (Vector2)player.transform.position + new Vector2(50f, 0f);
+                var camp = new GameObject("Camp");
+                camp.transform.position = at;
+                camp.SetActive(false);
+                var generator = camp.AddComponent<Environment.CampGenerator>();
+                generator.camp.kind = Environment.CampKind.Bandits;
+                generator.camp.people = 3;
+                camp.SetActive(true);
+
+                // The camps are looked for again every fifteen seconds.
+                for (int i = 0; i < 300 && Npcs("Brigand").Count < 3; i++) EngineHost.Frame();
+
+                var band = Npcs("Brigand");
+                Assert.Equal(3, band.Count);
+                Assert.All(band, man => Assert.Equal(Faction.Bandit, man.faction));
+                Assert.All(band, man => Assert.True(Vector2.Distance(man.transform.position, at) < 10f, $"at {man.transform.position}"));
+                Assert.True(Threats.Count >= 3, $"{Threats.Count} counted");
+            });
     }
 }
