@@ -557,7 +557,6 @@ namespace Program.Tests
             Assert.True(patrolled);
             Assert.True(Vector2.Distance(brain.transform.position, new Vector2(3f, 0f)) > 0.5f, $"still at {brain.transform.position}");
         }
-    
 
         /// <summary>Gives a spawned body a weapon from its prefab in body/, through the inventory's own equip.</summary>
         private static WeaponPickup Arm(Character body, string prefab)
@@ -984,5 +983,86 @@ namespace Program.Tests
                 Assert.All(band, man => Assert.True(Vector2.Distance(man.transform.position, at) < 10f, $"at {man.transform.position}"));
                 Assert.True(Threats.Count >= 3, $"{Threats.Count} counted");
             });
+        }
+
+        /// <summary>A closed or open line of points as the scene's splines hold them.</summary>
+        private static void Line(GameObject on, bool closed, params Vector2[] points)
+        {
+            var knots = new System.Collections.Generic.List<Unity.Mathematics.float3>();
+            foreach (Vector2 p in points) knots.Add(new Unity.Mathematics.float3(p.x, p.y, 0f));
+            on.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(knots, UnityEngine.Splines.TangentMode.Linear, closed) };
+        }
+
+        /// <summary>In the RP world the lawman posted at the castle's gate bars it when the clock reaches the night and lifts it at dawn;
+        /// spoken to through his gate talk he keeps it barred to a stranger and opens it to a man of the town.</summary>
+        [Fact]
+        public void TheCastleGatesWardenBarsItAtNightOpensItToATownsmanAndLiftsItAtDawn()
+        {
+            Hosted(Port(3), player =>
+            {
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                Assert.True(clock.Jump(clock.MinutesUntil(12, 0)));
+                // The castle, its bailey and the bailey's west wall with a gate in the middle, as the scene holds them.
+                Vector2 c = (Vector2)player.transform.position + new Vector2(30f, 0f);
+                new GameObject("SasovCastle").transform.position = c;
+                var wall = new GameObject("Castle wall");
+                wall.SetActive(false);
+                Line(wall, false, c + new Vector2(-10f, -10f), c + new Vector2(-10f, 10f));
+                var stone = wall.AddComponent<Environment.CastleWall>();
+                stone.gates.Add(new Environment.CastleWall.Gate { at = 0.5f, width = 2f });
+                var bailey = new GameObject("Bailey");
+                bailey.SetActive(false);
+                Line(bailey, true, c + new Vector2(-10f, -10f), c + new Vector2(10f, -10f), c + new Vector2(10f, 10f), c + new Vector2(-10f, 10f));
+                bailey.AddComponent<Environment.CastleArea>().walls.Add(stone);
+                wall.SetActive(true);
+                bailey.SetActive(true);
+                Vector2 gate = c + new Vector2(-10f, 0f);
+                var guard = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = gate + new Vector2(2.5f, 0f), Facing = Vector2.left });
+                guard.faction = Faction.Soldier;
+
+                // The town's gate is looked for every thirty seconds.
+                GateWarden.Kept kept = null;
+                for (int i = 0; i < 600 && kept == null; i++)
+                {
+                    EngineHost.Frame();
+                    kept = GateWarden.WardedBy(guard);
+                }
+                Assert.NotNull(kept);
+                Assert.True(Vector2.Distance(gate, kept.middle) < 0.01f, $"the gate at {kept.middle}");
+                Assert.False(kept.Barred);
+
+                Assert.True(clock.Jump(clock.MinutesUntil(22, 0)));
+                for (int i = 0; i < 200 && !kept.Barred; i++) EngineHost.Frame();
+                Assert.True(kept.Barred, "not barred at night");
+
+                // The stranger outside asks to be let in and is not.
+                player.transform.position = gate + new Vector2(-1.5f, 0f);
+                GateTalk talk = guard.GetComponentInChildren<GateTalk>();
+                Assert.NotNull(talk);
+                talk.OnInteractionBegin();
+                Assert.True(talk.Interactable);
+                talk.Interact(player, 0);
+                for (int i = 0; i < 40; i++) EngineHost.Frame();
+                Assert.Empty(kept.passers);
+                Assert.True(kept.Barred, "opened to a stranger");
+
+                // Taken into the town by the host's own command, he asks again and the warden lifts the bar.
+                Assert.True(Net.Chat.ChatNet.Typed("/faction add " + Net.Roster.Local.Name + " sasov", Net.Chat.ChatChannel.Say));
+                for (int i = 0; i < 20 && !GateWarden.Friend(player, "sasov"); i++) EngineHost.Frame();
+                Assert.True(GateWarden.Friend(player, "sasov"));
+                talk.OnInteractionBegin();
+                talk.Interact(player, 0);
+                for (int i = 0; i < 200 && kept.Barred; i++) EngineHost.Frame();
+                Assert.False(kept.Barred, "not opened to a townsman");
+
+                // He goes off without passing; the night's bar goes up again, and comes off in the morning.
+                player.transform.position = gate + new Vector2(-20f, 0f);
+                for (int i = 0; i < 200 && !kept.Barred; i++) EngineHost.Frame();
+                Assert.True(kept.Barred, "not barred again");
+                Assert.True(clock.Jump(clock.MinutesUntil(7, 0)));
+                for (int i = 0; i < 200 && kept.Barred; i++) EngineHost.Frame();
+                Assert.False(kept.Barred, "not lifted at dawn");
+            });
+        }
     }
 }
