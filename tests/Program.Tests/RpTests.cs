@@ -882,6 +882,92 @@ namespace Program.Tests
             Assert.Equal(3, screen.All(Storage.StoreSide.Box));
             Assert.Equal(3, wood.Count("Firewood"));
         }
+
+        [Fact]
+        public void AtTheHerdsmansCounterAEweIsBoughtIntoHisPenWateredShornAndSoldBack()
+        {
+            Village(35001, body =>
+            {
+                // The rp mode opened the husbandry with the kinds of animals.json.
+                Assert.True(RP.Husbandry.Glue.Husbandry.Active);
+                RP.Husbandry.HusbandrySim sim = RP.Husbandry.Glue.Husbandry.Sim;
+                Assert.Equal("sheep", sim.Config.Kind("Ewe").Species);
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                bag.AddItem(RpItemRegistry.Item("Denar"), 40);
+                bag.AddItem(RpItemRegistry.Item("Bucket"), 1);
+                bag.AddItem(RpItemRegistry.Item("SheepShears"), 1);
+                var pack = new RpBagStore(bag);
+                ulong me = RP.Husbandry.Glue.Husbandry.ActorOf(body);
+                Vector2 at = body.transform.position;
+                // His yard, an empty byre round where he stands and a sty beside it, as the host's test yard lays them, and
+                // the herdsman's counter at his side, as the scene holds it.
+                List<RP.Husbandry.PenRecord> pens = RP.Husbandry.TestYard.Lay(sim, me, at.x + 4.5f, at.y, 8f, 6f, new string[0], new string[0]);
+                var counter = new GameObject("Herdsman's counter");
+                counter.transform.position = at + new Vector2(1.5f, 0f);
+                RP.Husbandry.Glue.LivestockCounter desk = counter.AddComponent<RP.Husbandry.Glue.LivestockCounter>();
+                Frames(3);
+
+                // The board at the counter: the first beast for sale, a ewe, asked for and bought (Enter twice) into his byre.
+                int had = RpCoin(bag);
+                desk.Interact(body, -1);
+                Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+                Hold(KeyCode.Return, 1);
+                Hold(KeyCode.Return, 1);
+                Frames(3);
+                RP.Husbandry.AnimalRecord ewe = Assert.Single(sim.AnimalList, a => a.Owner == me);
+                Assert.Equal("Ewe", ewe.Kind);
+                Assert.Equal(pens[0].Id, ewe.Pen);
+                Assert.Equal(had - 30, RpCoin(bag));
+                Hold(KeyCode.Escape, 1);
+                Frames(5);
+                Assert.False(UI.Pixel.PixelGameHost.IsOpen);
+
+                // The chores: the byre's water trough filled from the bucket, the ewe shorn for her wool.
+                var trough = Object.FindObjectsByType<RP.Husbandry.Glue.PenPlace>(FindObjectsSortMode.None)
+                    .Single(p => p.Pen == pens[0].Id && p.Spot == Work.WorkSpot.WaterTrough);
+                int water = pens[0].Water;
+                Chore(trough, body, "ater");
+                Assert.True(pens[0].Water > water, "water " + pens[0].Water);
+                RP.Husbandry.Glue.AnimalTag beast = null;
+                for (int i = 0; i < 20 && beast == null; i++)
+                {
+                    EngineHost.Frame();
+                    beast = Object.FindObjectsByType<RP.Husbandry.Glue.AnimalTag>(FindObjectsSortMode.None).FirstOrDefault();
+                }
+                Assert.NotNull(beast);
+                Chore(beast, body, "hear");
+                Assert.Equal(1, pack.Count("Wool"));
+
+                // Sold back at the counter (the sell tab, Enter twice): the ewe is his no more, his coin less the toll.
+                desk.Interact(body, -1);
+                Hold(KeyCode.RightArrow, 1);
+                Hold(KeyCode.Return, 1);
+                Hold(KeyCode.Return, 1);
+                Frames(3);
+                Assert.DoesNotContain(sim.AnimalList, a => a.Owner == me);
+                Assert.True(RpCoin(bag) > had - 30, "coin after the sale: " + RpCoin(bag));
+                Hold(KeyCode.Escape, 1);
+            });
+        }
+
+        /// <summary>A chore at a target as its interaction menu offers it: picked by name, held with the interact key from beside it until it ends.</summary>
+        private static void Chore(Work.Glue.ChoreTarget target, PlayerMovement body, string option)
+        {
+            body.transform.position = target.WorkPoint + new Vector2(0f, -0.6f);
+            Frames(1);
+            target.OnInteractionBegin();
+            List<string> names = target.GetComponent<Interaction.ExtraInteractions>().Options.Select(o => o.Name).ToList();
+            int pick = names.FindIndex(n => n.Contains(option));
+            Assert.True(pick >= 0, string.Join(" | ", names));
+            InputState.Press(Core.Controls.Key(Core.Control.Interact));
+            target.Interact(body, pick);
+            var runner = Work.Glue.WorkRunner.For(body);
+            Assert.True(runner.Busy, string.Join(" | ", names));
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (runner.Busy && watch.Elapsed.TotalSeconds < 20) EngineHost.Frame();
+            InputState.Release(Core.Controls.Key(Core.Control.Interact));
+            target.OnInteractionEnd();
+            Frames(2);
+        }
     }
 }
-
