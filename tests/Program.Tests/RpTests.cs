@@ -969,5 +969,48 @@ namespace Program.Tests
             target.OnInteractionEnd();
             Frames(2);
         }
+
+        [Fact]
+        public void AWildEweKilledIsSkinnedAndButcheredForItsHideAndMuttonAndAHenKilledDropsFeathers()
+        {
+            Village(35002, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                bag.AddItem(RpItemRegistry.Item("Knife"), 1);
+                Vector2 at = body.transform.position;
+                // A flock of sheep and one of hens grazing near him, as the valley holds them.
+                var flock = new GameObject("flock").AddComponent<Animals.GrazerFlock>();
+                flock.transform.position = at + new Vector2(3f, 0f);
+                flock.females = 1; flock.males = 0; flock.young = 0; flock.roam = 1f; flock.seed = 7;
+                var hens = new GameObject("hens").AddComponent<Animals.FowlFlock>();
+                hens.transform.position = at + new Vector2(-3f, 0f);
+                hens.females = 1; hens.males = 0; hens.roam = 1f; hens.seed = 3;
+                for (int i = 0; i < 20 && (flock.members.Count == 0 || hens.members.Count == 0); i++) EngineHost.Frame();
+
+                // The hen struck dead: her feathers fall round her.
+                Animals.Fowl hen = hens.members[0];
+                hen.GetComponent<Environment.Breakable>().Hit(10000f, hen.transform.position, at, at.y, 1f, 1, WoundKind.Cut, body);
+                Frames(3);
+                Assert.True(Dropped("Feathers") >= 2, "feathers: " + Dropped("Feathers"));
+
+                // The ewe struck dead by him is laid as a carcass to dress: nothing falls at once, her hide comes off
+                // with the knife and her mutton with it after, and then nothing is left of her.
+                Animals.Grazer ewe = flock.members[0];
+                ewe.GetComponent<Environment.Breakable>().Hit(10000f, ewe.transform.position, at, at.y, 1f, 2, WoundKind.Cut, body);
+                Frames(3);
+                Work.Glue.CarcassTag carcass = ewe.GetComponent<Work.Glue.CarcassTag>();
+                Assert.NotNull(carcass);
+                Assert.Equal(0, Dropped("Sheepskin") + Dropped("Mutton"));
+                Chore(carcass, body, "kin");
+                Assert.Equal(1, Dropped("Sheepskin"));
+                Chore(carcass, body, "utcher");
+                Assert.InRange(Dropped("Mutton"), 2, 3);
+                Assert.True(carcass == null);
+            });
+        }
+
+        /// <summary>How many of an item lie on the ground.</summary>
+        private static int Dropped(string id) => Object.FindObjectsByType<ItemPickup>(FindObjectsSortMode.None)
+            .Where(p => p.ItemData == RpItemRegistry.Item(id)).Sum(p => (int)p.Amount);
     }
 }
