@@ -1012,5 +1012,38 @@ namespace Program.Tests
         /// <summary>How many of an item lie on the ground.</summary>
         private static int Dropped(string id) => Object.FindObjectsByType<ItemPickup>(FindObjectsSortMode.None)
             .Where(p => p.ItemData == RpItemRegistry.Item(id)).Sum(p => (int)p.Amount);
+
+        [Fact]
+        public void TheLordsGamekeeperSellsLeaveToFishForFourDenarsAndTheLetterCoversTheBearer()
+        {
+            Village(35003, body =>
+            {
+                CharacterInventory purse = body.GetComponent<CharacterInventory>();
+                purse.AddItem(RpItemRegistry.Item("Denar"), 10);
+                int had = RpCoin(purse);
+                // The valley's relief and the lord's hall, as the scene holds them; the keeper walks his round there.
+                new GameObject("Valley Relief").AddComponent<Environment.ValleyRelief>();
+                new GameObject("SasovCastle").transform.position = body.transform.position + new Vector3(0f, 8f, 0f);
+                NpcBrain keeper = null;
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (!RP.Hunt.Gamekeepers.Any(out keeper, null) && watch.Elapsed.TotalSeconds < 30) EngineHost.Frame();
+                Assert.NotNull(keeper);
+                string lord = Holdings.Of("SasovCastle");
+                Assert.False(RP.Hunt.Preserve.HasLeave(body, lord, RP.Hunt.Quarry.Fish));
+
+                // Beside him, his second door: leave to fish, bought with the first option.
+                body.transform.position = keeper.transform.position + new Vector3(1f, 0f, 0f);
+                Frames(1);
+                RP.Hunt.KeeperTalk talk = keeper.GetComponentInChildren<RP.Hunt.KeeperTalk>();
+                Assert.NotNull(talk);
+                Assert.True(talk.CanInteract(body));
+                talk.Interact(body, 0);
+
+                Assert.Equal(had - RP.Hunt.GameRights.PriceOf("fish"), RpCoin(purse));
+                Assert.Equal(RP.Hunt.GameRights.PriceOf("fish"), RpCoin(keeper.GetComponent<CharacterInventory>()));
+                Assert.True(RP.Hunt.Preserve.HasLeave(body, lord, RP.Hunt.Quarry.Fish));
+                Assert.False(RP.Hunt.Preserve.HasLeave(body, lord, RP.Hunt.Quarry.SmallGame));
+            });
+        }
     }
 }
