@@ -1045,5 +1045,49 @@ namespace Program.Tests
                 Assert.False(RP.Hunt.Preserve.HasLeave(body, lord, RP.Hunt.Quarry.SmallGame));
             });
         }
+
+        [Fact]
+        public void InTheVillageAGardenBedIsSownWateredDayByDayAsTheClockIsWoundOnAndItsTurnipsHarvested()
+        {
+            Village(35004, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                bag.AddItem(RpItemRegistry.Item("TurnipSeed"), 1);
+                bag.AddItem(RpItemRegistry.Item("Bucket"), 1);
+                var pack = new RpBagStore(bag);
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                Frames(2);
+                // His garden bed, dug and standing beside him as the world's save brings it back.
+                var bed = new RP.Build.BuildState
+                {
+                    Id = 1, Kind = RP.Build.BuildKind.GardenBed, X = body.transform.position.x + 1.5f, Y = body.transform.position.y,
+                    Owner = Work.Glue.Dressing.ActorOf(body), Placed = RP.Build.Builds.Now, Visited = RP.Build.Builds.Now,
+                    Done = true, Health = RP.Build.BuildSpecs.Of(RP.Build.BuildKind.GardenBed).Health,
+                };
+                RP.Build.Builds.Restore(new List<RP.Build.BuildState> { bed });
+
+                BuildChore(body, bed, Work.ChoreKind.Sow, "TurnipSeed");
+                Assert.Equal(0, pack.Count("TurnipSeed"));
+                Assert.Equal(RP.Build.GardenStage.Sown, RP.Build.Garden.Stage(bed.Plot, RP.Build.Builds.Now));
+                // Nothing to harvest while it is green.
+                Assert.Equal("nothing", RP.Build.BuildJobs.Begin(body, bed.Id, Work.ChoreKind.Harvest, "Turnip", out _, out _));
+
+                // Watered each morning, the clock wound on a day (as a GM winds it) and the bed's day passed, until it is ripe.
+                int days = 0;
+                for (; days < 8 && !RP.Build.Garden.Ready(bed.Plot, RP.Build.Builds.Now); days++)
+                {
+                    if (bed.Plot.Wet < 0.75f) BuildChore(body, bed, Work.ChoreKind.Watering, null);
+                    Assert.Equal(1f, bed.Plot.Wet);
+                    clock.Jump(24 * 60);
+                    Frames(25);
+                }
+                Assert.True(RP.Build.Garden.Ready(bed.Plot, RP.Build.Builds.Now), "grown " + bed.Plot.Grown);
+                Assert.InRange(days, 3, 7);
+
+                BuildChore(body, bed, Work.ChoreKind.Harvest, "Turnip");
+                Assert.Null(bed.Plot);
+                Assert.InRange(pack.Count("Turnip"), 4, 8);
+            });
+        }
     }
 }
