@@ -1089,5 +1089,26 @@ namespace Program.Tests
                 Assert.InRange(pack.Count("Turnip"), 4, 8);
             });
         }
+
+        [Fact]
+        public void ADedicatedVillageServerStartedFromTheCommandLineKeepsItsHerdsInTheWorldItSaves()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "Start.dll"));
+            foreach (string flag in new[] { "-server", "-port", "35005", "-quitafter", "4" }) psi.ArgumentList.Add(flag);
+            psi.Environment["GAME_DATA"] = data;
+            using var server = System.Diagnostics.Process.Start(psi);
+            server.OutputDataReceived += (_, _) => { };
+            server.ErrorDataReceived += (_, _) => { };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            Assert.True(server.WaitForExit(90_000));
+            Assert.Equal(0, server.ExitCode);
+
+            // The husbandry opened in the world process with the village's mode, so its herd book is saved with the world.
+            JObject world = JObject.Parse(File.ReadAllText(Path.Combine(data, "Server", "worlds", "village", "world.json")));
+            Assert.NotNull(world["sections"]?["animals"]?["husbandry"]);
+        }
     }
 }

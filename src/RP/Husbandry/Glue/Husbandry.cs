@@ -106,6 +106,8 @@ namespace RP.Husbandry.Glue
                 // the same seed carries over and AsClient is set.
                 if (role == Role.Client && Active) Begin(_seed);
             };
+            // A mode the start selected before this hook (as a dedicated server's does) opens it now.
+            if (HasLivestock(GameModes.Current) && !Active && !AsClient) Begin();
         }
 
         static bool HasLivestock(GameMode mode) =>
