@@ -1090,24 +1090,43 @@ namespace Program.Tests
             });
         }
 
-        [Fact]
-        public void ADedicatedVillageServerStartedFromTheCommandLineKeepsItsHerdsInTheWorldItSaves()
+        /// <summary>Runs the start as a process with the game's own flags and <paramref name="game"/> as its data folder; what it logged, once it quit by itself.</summary>
+        private static string RunStart(string game, int seconds, params string[] flags)
         {
-            string data = Directory.CreateTempSubdirectory("game-").FullName;
             var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "Start.dll"));
-            foreach (string flag in new[] { "-server", "-port", "35005", "-quitafter", "4" }) psi.ArgumentList.Add(flag);
-            psi.Environment["GAME_DATA"] = data;
-            using var server = System.Diagnostics.Process.Start(psi);
-            server.OutputDataReceived += (_, _) => { };
-            server.ErrorDataReceived += (_, _) => { };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
-            Assert.True(server.WaitForExit(90_000));
-            Assert.Equal(0, server.ExitCode);
+            foreach (string flag in flags) psi.ArgumentList.Add(flag);
+            psi.Environment["GAME_DATA"] = game;
+            var log = new System.Text.StringBuilder();
+            using System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
+            p.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            p.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(seconds * 1000))
+            {
+                p.Kill(true);
+                p.WaitForExit();
+                lock (log) Assert.Fail("the run did not quit in " + seconds + " s:\n" + log);
+            }
+            p.WaitForExit();
+            lock (log) Assert.True(p.ExitCode == 0, "exit " + p.ExitCode + ":\n" + log);
+            lock (log) return log.ToString();
+        }
 
+        [Fact]
+        public void TheVillageServerFromTheStartPutsUpTheStationsOfItsPlanAndKeepsItsHerdsInTheWorldItSaves()
+        {
+            string game = Directory.CreateTempSubdirectory("game-").FullName;
+            string log = RunStart(game, 60, "-server", "-port", "36001", "-quitafter", "3");
+
+            Assert.Contains("[RP stations] 2 stations of the SasovPodhradie plan in place (2 planned)", log);
+            Assert.DoesNotContain("[RP stations] plan:", log);
+            // The world it saved on quitting holds both stations, each under its own key and type.
+            JObject world = JObject.Parse(File.ReadAllText(Path.Combine(game, "Server", "worlds", "village", "world.json")));
+            var stations = world["sections"]["stations"]["crafting"]["stations"].Select(s => (string)s["type"]).OrderBy(t => t).ToList();
+            Assert.Equal(new[] { "counter", "workbench" }, stations);
             // The husbandry opened in the world process with the village's mode, so its herd book is saved with the world.
-            JObject world = JObject.Parse(File.ReadAllText(Path.Combine(data, "Server", "worlds", "village", "world.json")));
             Assert.NotNull(world["sections"]?["animals"]?["husbandry"]);
         }
     }

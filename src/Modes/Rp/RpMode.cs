@@ -105,6 +105,7 @@ namespace Modes.Rp
             // Whether the player was fighting is ignored.
             ModeRules.LingerHook = (slot, fighting) => RpLogout.LingerFor(slot);
             RP.Woodcutting.Woodcutting.Begin(1438ul);
+            RP.Glue.StationSpawner.SpawnVillage();
             Hunger.NeedsNoFood = FactionWorld.LeadsSasov;
         }
 

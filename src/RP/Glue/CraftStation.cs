@@ -25,6 +25,7 @@ namespace RP.Glue
         public GameObject[] stateLooks;
 
         int _shown = -1;
+        bool _started;
 
         public string Id => planId;
         public ulong Key => StationKeys.Of(planId);
@@ -32,9 +33,17 @@ namespace RP.Glue
         public ulong Owner => string.IsNullOrEmpty(ownerAccount) ? 0 : ActorIds.Of(ownerAccount);
         public bool IsCounter => !string.IsNullOrEmpty(trader);
 
+        /// <summary>A station added by code gets its fields after AddComponent has enabled it, so
+        /// the first registration waits for Start; later enables register at once.</summary>
+        void Start()
+        {
+            _started = true;
+            OnEnable();
+        }
+
         void OnEnable()
         {
-            StationHost.Ensure().Register(this);
+            if (_started) StationHost.Ensure().Register(this);
         }
 
         void OnDisable()
