@@ -1129,5 +1129,65 @@ namespace Program.Tests
             // The husbandry opened in the world process with the village's mode, so its herd book is saved with the world.
             Assert.NotNull(world["sections"]?["animals"]?["husbandry"]);
         }
+
+        /// <summary>A village of the scene's kind round <paramref name="at"/>, its layout holding an inn: the inn's door, its tap and a bed, as the generated village files them.</summary>
+        private static GameObject Inn(string name, Vector2 at, Vector2 door)
+        {
+            var layout = ScriptableObject.CreateInstance<Environment.VillageLayout>();
+            layout.groups = new[] { "Spots" };
+            layout.pieces = new[]
+            {
+                new Environment.VillageLayout.Piece { name = "Spot inn door", position = door, from = 0, count = 1 },
+                new Environment.VillageLayout.Piece { name = "Spot inn tap", position = door + new Vector2(1f, 2f), from = 1, count = 1 },
+                new Environment.VillageLayout.Piece { name = "Spot inn bed", position = door + new Vector2(-1f, 3f), from = 2, count = 1 },
+            };
+            layout.parts = new[]
+            {
+                new Environment.VillageLayout.Part { component = 1, type = "Player.Spot, Program", json = "{\"id\":\"inn/door\",\"household\":\"inn\"}" },
+                new Environment.VillageLayout.Part { component = 1, type = "Player.Spot, Program", json = "{\"id\":\"inn/tap\",\"household\":\"inn\"}" },
+                new Environment.VillageLayout.Part { component = 1, type = "Player.Spot, Program", json = "{\"id\":\"inn/sleep\",\"household\":\"inn\"}" },
+            };
+            var village = new GameObject(name);
+            village.SetActive(false);
+            var ring = new List<Unity.Mathematics.float3>();
+            foreach (Vector2 corner in new[] { new Vector2(-20f, -20f), new Vector2(20f, -20f), new Vector2(20f, 20f), new Vector2(-20f, 20f) })
+                ring.Add(new Unity.Mathematics.float3(at.x + corner.x, at.y + corner.y, 0f));
+            village.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(ring, UnityEngine.Splines.TangentMode.Linear, true) };
+            village.AddComponent<Environment.VillageArea>().layout = layout;
+            village.SetActive(true);
+            return village;
+        }
+
+        [Fact]
+        public void OnAnEveningInTheVillageTavernMenAreWalkedInAndPlayTheirRoundsOfDice()
+        {
+            Village(36011, body =>
+            {
+                Vector2 door = (Vector2)body.transform.position + new Vector2(3f, 0f);
+                // The ground round the inn, as the player's walk there has the grid lay it.
+                var ground = new Rect(door - Vector2.one * 40f, Vector2.one * 80f);
+                Core.NavGrid.Want(ground);
+                for (int i = 0; i < 300 && !Core.NavGrid.Known(ground); i++) EngineHost.Frame();
+                Inn("Šášov Podhradie", body.transform.position, door);
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                clock.Jump(clock.MinutesUntil(19, 0));
+
+                // The evening's drinkers are walked in from the lanes round about.
+                RP.Events.TavernEvenings.Tavern inn = null;
+                for (int i = 0; i < 300 && inn == null; i++)
+                {
+                    EngineHost.Frame();
+                    inn = RP.Events.TavernEvenings.Nearest(door, 6f);
+                }
+                Assert.NotNull(inn);
+                Assert.Equal(door, inn.Front);
+                Assert.True(RP.Events.TavernEvenings.Names(inn, 4).Length >= 2);
+
+                // With the player at the table, the rounds come one after another.
+                float first = inn.NextRound;
+                for (int i = 0; i < 600 && inn.NextRound == first; i++) EngineHost.Frame();
+                Assert.True(inn.NextRound > first, "no round was played");
+            });
+        }
     }
 }
