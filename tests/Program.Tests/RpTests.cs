@@ -1147,10 +1147,16 @@ namespace Program.Tests
                 new Environment.VillageLayout.Part { component = 1, type = "Player.Spot, Program", json = "{\"id\":\"inn/tap\",\"household\":\"inn\"}" },
                 new Environment.VillageLayout.Part { component = 1, type = "Player.Spot, Program", json = "{\"id\":\"inn/sleep\",\"household\":\"inn\"}" },
             };
+            return Hamlet(name, at, 20f, layout);
+        }
+
+        /// <summary>A village area of the scene's kind: a square ring <paramref name="half"/> each way round <paramref name="at"/>, with its layout if it has one.</summary>
+        private static GameObject Hamlet(string name, Vector2 at, float half, Environment.VillageLayout layout = null)
+        {
             var village = new GameObject(name);
             village.SetActive(false);
             var ring = new List<Unity.Mathematics.float3>();
-            foreach (Vector2 corner in new[] { new Vector2(-20f, -20f), new Vector2(20f, -20f), new Vector2(20f, 20f), new Vector2(-20f, 20f) })
+            foreach (Vector2 corner in new[] { new Vector2(-half, -half), new Vector2(half, -half), new Vector2(half, half), new Vector2(-half, half) })
                 ring.Add(new Unity.Mathematics.float3(at.x + corner.x, at.y + corner.y, 0f));
             village.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(ring, UnityEngine.Splines.TangentMode.Linear, true) };
             village.AddComponent<Environment.VillageArea>().layout = layout;
@@ -1187,6 +1193,69 @@ namespace Program.Tests
                 float first = inn.NextRound;
                 for (int i = 0; i < 600 && inn.NextRound == first; i++) EngineHost.Frame();
                 Assert.True(inn.NextRound > first, "no round was played");
+            });
+        }
+
+        [Fact]
+        public void APeddlerWalksHisRoundBetweenTwoVillagesAndSellsAtEach()
+        {
+            Village(36012, body =>
+            {
+                Vector2 at = body.transform.position;
+                new GameObject("Valley Relief").AddComponent<Environment.ValleyRelief>();
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                clock.Jump(clock.MinutesUntil(9, 0));
+                if (Life.PeddlerPlan.IsSunday(Life.PeddlerPlan.DayOf(clock.TotalMinutes))) clock.Jump(clock.MinutesUntil(9, 0));
+                Vector2 west = at + new Vector2(-9f, 0f), east = at + new Vector2(9f, 0f);
+                Hamlet("Brezie", west, 6f);
+                Hamlet("Lazy", east, 6f);
+
+                // The village's lives plan a round between the two and make its peddler where his timetable has him
+                // (made again when the valley's places are counted anew, so he is looked up each time).
+                var peddlers = new List<NpcBrain>();
+                NpcBrain Peddler()
+                {
+                    Life.Lives.Peddlers(peddlers);
+                    return peddlers.Count == 1 ? peddlers[0] : null;
+                }
+                Life.PeddlerActivity Round(NpcBrain man) => (Life.PeddlerActivity)man.GetComponent<NpcSchedule>().blocks[0].activity;
+                NpcBrain peddler = null;
+                for (int i = 0; i < 300 && peddler == null; i++)
+                {
+                    EngineHost.Frame();
+                    peddler = Peddler();
+                }
+                Assert.NotNull(peddler);
+                Assert.IsType<Life.PeddlerActivity>(peddler.GetComponent<NpcSchedule>().blocks[0].activity);
+                Interaction.Merchant stall = peddler.GetComponent<Interaction.Merchant>();
+                Assert.NotNull(stall);
+                Assert.Equal("Peddler", stall.title);
+
+                // The morning goes on until he sets out along the road from the village he sells at.
+                Vector2 home = ((Vector2)peddler.transform.position - west).sqrMagnitude < ((Vector2)peddler.transform.position - east).sqrMagnitude ? west : east;
+                Vector2 to = home == west ? east : west;
+                Assert.Equal("selling", Round(peddler).Describe());
+                for (int step = 0; step < 400 && !(peddler != null && ((Vector2)peddler.transform.position - home).magnitude > 4f); step++)
+                {
+                    clock.Jump(1);
+                    Frames(2);
+                    peddler = Peddler();
+                }
+                Assert.True(peddler != null && ((Vector2)peddler.transform.position - home).magnitude > 4f, "the peddler never left " + home);
+
+                // The same man walks the road to the other village and cries his wares there.
+                NpcBrain walker = peddler;
+                bool midway = false;
+                for (int i = 0; i < 1500 && !(Round(walker).Describe() == "selling" && ((Vector2)walker.transform.position - to).magnitude < 5f); i++)
+                {
+                    if (i % 10 == 0) clock.Jump(1);
+                    EngineHost.Frame();
+                    midway |= ((Vector2)walker.transform.position - (home + to) / 2f).magnitude < 3f;
+                }
+                Assert.Same(walker, Peddler());
+                Assert.True(midway, "the peddler was never seen on the road between the villages");
+                Assert.True(((Vector2)walker.transform.position - to).magnitude < 5f, "the peddler stands at " + walker.transform.position + ", the village at " + to);
+                Assert.Equal("selling", Round(walker).Describe());
             });
         }
     }
