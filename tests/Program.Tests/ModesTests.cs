@@ -648,8 +648,8 @@ namespace Program.Tests
             int port = 20000 + (System.Environment.ProcessId + 2100 + 9) % 20000;
             try
             {
-                using var host = ServerProcess.Start("-host", "-mode", "brawl", "-rules", "ranked", "-slot", "duel-1", "-listsecret", "studio-test", "-port", port.ToString());
-                Assert.True(host.WaitFor("[ModeFlow] Host brawl: Playing", 40), host.Output);
+                using var host = ServerProcess.Start("-server", "-mode", "brawl", "-rules", "ranked", "-slot", "duel-1", "-listsecret", "studio-test", "-port", port.ToString());
+                Assert.True(host.WaitFor("[ModeFlow] Dedicated brawl: Playing", 40), host.Output);
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 while (polls < 2 && watch.Elapsed.TotalSeconds < 15) System.Threading.Thread.Sleep(100);
                 Assert.True(polls >= 2, "the studio heard " + polls + " slot polls\n" + host.Output);
