@@ -180,15 +180,7 @@ namespace Program.Tests
             {
                 Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
                 Join(port, host);
-                // A new account makes its character first, as the screen's Done sends it.
-                Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
-                string refused = "";
-                Modes.Rp.CharacterMaking.Send("Bob Miller", Modes.Rp.CharacterLook.Plain, why => refused = why);
-                Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15), "the screen stays: " + refused);
-                // Then the faction screen asks; its first row, chosen with Return, stays a villager.
-                Assert.True(Frames(() => UI.Pixel.FactionScreen.IsOpen, 15));
-                InputState.Tap(KeyCode.Return);
-                Assert.True(Frames(() => !UI.Pixel.FactionScreen.IsOpen, 15));
+                MakeCharacter("Bob Miller");
                 // The host puts the client's body away from where the host's own player stands (the
                 // crowd would press it), and the client's own body is there.
                 Assert.Matches(@"is at \(20, -8\)\.$", AskHost("tp \"Bob Miller\" 20 -8", host));
@@ -222,6 +214,61 @@ namespace Program.Tests
                 uint had = bag.AmountOf(bandage);
                 Assert.Equal("Bob got 2 x Bandage.", AskHost("give \"Bob Miller\" Bandage 2", host));
                 Assert.True(Frames(() => bag.AmountOf(bandage) == had + 2, 10), $"the bag holds {bag.AmountOf(bandage)} bandages after {had}\n" + host.Output);
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
+        [Fact]
+        public void AClientTakesUpASwordTheHostLaysDownAndItsBlowHurtsTheHostsPlayer()
+        {
+            int port = Port(10);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, "Bob", "gm");
+            try
+            {
+                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+                Join(port, host);
+                MakeCharacter("Bob Miller");
+                Assert.Equal("Hal is at (20, -8).", AskHost("tp Hal 20 -8", host));
+                Assert.Equal("Bob is at (20.9, -8).", AskHost("tp \"Bob Miller\" 20.9 -8", host));
+                Player.PlayerMovement me = Player.PlayerMovement.Local;
+                Assert.True(Frames(() => Vector2.Distance(me.transform.position, new Vector2(20.9f, -8f)) < 0.5f, 10), "the client stays at " + (Vector2)me.transform.position);
+                Player.Character hal = null;
+                Assert.True(Frames(() =>
+                {
+                    foreach (Player.Character body in UnityEngine.Object.FindObjectsByType<Player.Character>(FindObjectsSortMode.None))
+                        if (body != me && Vector2.Distance(body.transform.position, new Vector2(20f, -8f)) < 0.5f) hal = body;
+                    return hal != null;
+                }, 10), "no body of Hal's there on the client");
+
+                // The host lays a sword at Bob's feet; his interact key takes it up, and the host lets him keep it.
+                Assert.Equal("Made thing Sword at (21.3, -8).", AskHost("spawn thing Sword 21.3 -8", host));
+                new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+                var bag = me.GetComponentInChildren<Player.CharacterInventory>();
+                Assert.True(Frames(() => UnityEngine.Object.FindObjectsByType<Player.WeaponPickup>(FindObjectsSortMode.None).Length > 0, 10));
+                InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+                DateTime kept = DateTime.UtcNow.AddSeconds(2);
+                Frames(() => DateTime.UtcNow > kept, 4);
+                Assert.True(bag.CurrentWeaponHeld != null, "the sword went back\n" + host.Output);
+
+                // Swung at Hal until the spawn's shelter (15 s) is over and a blow lands: the host
+                // judges Bob's claim, hurts its own player and tells the client his health.
+                float health = hal.Health.Health;
+                DateTime until = DateTime.UtcNow.AddSeconds(40);
+                while (DateTime.UtcNow < until && hal.Health.Health >= health)
+                {
+                    UnityEngine.InputSystem.Mouse.current.MoveTo(Camera.CameraMovement.Active.View.WorldToScreenPoint(hal.transform.position));
+                    UnityEngine.InputSystem.Mouse.current.Press(0);
+                    for (int i = 0; i < 5; i++) EngineHost.Frame();
+                    UnityEngine.InputSystem.Mouse.current.Release(0);
+                    DateTime swung = DateTime.UtcNow.AddSeconds(1.5);
+                    Frames(() => DateTime.UtcNow > swung, 3);
+                }
+                Assert.True(hal.Health.Health < health, $"Hal's health {health} -> {hal.Health.Health}\n" + host.Output);
+                Assert.True(hal.IsAlive);
             }
             finally
             {
@@ -511,6 +558,18 @@ namespace Program.Tests
                     + "\", \"name\": \"" + listed + "\", \"roles\": [\"player\", \"" + roles + "\"] } ] }");
             }
             return GameProcess.StartIn(data, ("STEAM_USER_ID", "2"), "-host", "-port", port.ToString(), "-auth", "none", "-name", "Hal");
+        }
+
+        /// <summary>A new account makes its character first, as the screen's Done sends it; then the faction screen's first row, chosen with Return, keeps it a villager.</summary>
+        private static void MakeCharacter(string name)
+        {
+            Assert.True(Frames(() => UI.Pixel.CharacterScreen.IsOpen, 15));
+            string refused = "";
+            Modes.Rp.CharacterMaking.Send(name, Modes.Rp.CharacterLook.Plain, why => refused = why);
+            Assert.True(Frames(() => !UI.Pixel.CharacterScreen.Pending, 15), "the screen stays: " + refused);
+            Assert.True(Frames(() => UI.Pixel.FactionScreen.IsOpen, 15));
+            InputState.Tap(KeyCode.Return);
+            Assert.True(Frames(() => !UI.Pixel.FactionScreen.IsOpen, 15));
         }
 
         /// <summary>Runs an admin command on the host as this player types it in the chat, and waits for its answer.</summary>

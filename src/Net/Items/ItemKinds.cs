@@ -1,13 +1,13 @@
 namespace Net.Items
 {
-    /// <summary>How an interactable is used online: not at all, here on the client, by a request to the world process, or as a carried object or an anchored one.</summary>
+    /// <summary>How an interactable is used online: not at all, here on the client, or by a request to the world process; a carried object and an anchored one both go by request (the world process answers only Request).</summary>
     public enum NetUse : byte
     {
         None = 0,
         Here = 1,
         Request = 2,
-        Object = 3,
-        Anchored = 4,
+        Object = Request,
+        Anchored = Request,
     }
 
     /// <summary>What an item instance holds beside its item: nothing, written text, or a tag. One byte on the wire and in the save.</summary>
