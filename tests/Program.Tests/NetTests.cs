@@ -277,6 +277,65 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AClientSearchesTheDeadHostsSackAndWhatItTakesOutAndPutsInIsSeenOnTheHost()
+        {
+            int port = Port(11);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, "Bob", "gm");
+            try
+            {
+                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+                Join(port, host);
+                MakeCharacter("Bob Miller");
+                Assert.Equal("Hal is at (20, -8).", AskHost("tp Hal 20 -8", host));
+                Assert.Equal("Bob is at (21, -8).", AskHost("tp \"Bob Miller\" 21 -8", host));
+                Player.PlayerMovement me = Player.PlayerMovement.Local;
+                Player.Character hal = null;
+                Assert.True(Frames(() =>
+                {
+                    foreach (Player.Character body in UnityEngine.Object.FindObjectsByType<Player.Character>(FindObjectsSortMode.None))
+                        if (body != me && Vector2.Distance(body.transform.position, new Vector2(20f, -8f)) < 0.5f) hal = body;
+                    return hal != null && Vector2.Distance(me.transform.position, new Vector2(21f, -8f)) < 0.5f;
+                }, 10), "no body of Hal's there on the client");
+
+                // Hal carries two logs (an item the RP registry makes at runtime) when he dies; his sack on
+                // the client is opened through the host, and shows what the host filled it with.
+                Assert.Equal("Hal got 2 x Log.", AskHost("give Hal Log 2", host));
+                Assert.Equal("Hal is dead.", AskHost("kill Hal", host));
+                Interaction.Chest sack = null;
+                Assert.True(Frames(() => (sack = Interaction.Remains.On(hal.gameObject)) != null, 10), "no sack on Hal's body");
+                sack.Interact(me, -1);
+                Assert.True(Frames(() => Interaction.StorageWindow.Link != null, 10), "the sack did not open\n" + host.Output);
+                Storage.IStorageLink link = Interaction.StorageWindow.Link;
+                int Row(Storage.IStoreSide side, string id)
+                {
+                    for (int i = 0; i < side.Count; i++) if (side[i].Id == id && side[i].Count > 0) return i;
+                    return -1;
+                }
+                int Count(Storage.IStoreSide side, string id) => Row(side, id) < 0 ? 0 : side[Row(side, id)].Count;
+                Assert.Equal(2, Count(link.Box, "Log"));
+                int bread = Count(link.Box, "BreadSlice");
+                int mine = Count(link.Bag, "BreadSlice");
+                Assert.True(mine > 0, "the starting kit's bread did not reach the client's bag");
+
+                // The logs taken out reach Bob's bag, and the host has them there.
+                Assert.Equal(2, link.Move(Storage.StoreSide.Box, Row(link.Box, "Log"), -1, 2).Moved);
+                Assert.True(Frames(() => Count(link.Box, "Log") == 0 && Count(link.Bag, "Log") == 2, 10), "the logs stay in the sack\n" + host.Output);
+                Assert.Equal("Bob gave up 2 x Log.", AskHost("take \"Bob Miller\" Log 2", host));
+                Assert.True(Frames(() => Count(link.Bag, "Log") == 0, 10));
+
+                // A slice of bread put in is in the sack as the host tells it.
+                Assert.Equal(1, link.Move(Storage.StoreSide.Bag, Row(link.Bag, "BreadSlice"), -1, 1).Moved);
+                Assert.True(Frames(() => Count(link.Box, "BreadSlice") == bread + 1, 10), "the sack holds " + Count(link.Box, "BreadSlice") + " slices\n" + host.Output);
+                Assert.Equal(mine - 1, Count(link.Bag, "BreadSlice"));
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
+        [Fact]
         public void TheSameAccountJoiningAfterARestartGetsItsCharacterBackFromTheWorldStore()
         {
             int port = Port(6);

@@ -9,8 +9,11 @@ namespace Net.Replication
     /// refer to content.
     ///
     /// The ids come from the content catalogue, followed by anything
-    /// mods register in code; a mod that replaces a catalogue entry keeps
-    /// that entry's id.
+    /// mods register in code, then the items the RP registry makes at
+    /// runtime ("item/" + id, in its register order, which both sides
+    /// read from the same data); a mod that replaces a catalogue entry
+    /// keeps that entry's id, and an RP item the catalogue already lists
+    /// keeps the catalogue's.
     ///
     /// Built on first use and dropped when play restarts.</summary>
     public static class NetContent
@@ -51,6 +54,12 @@ namespace Net.Replication
             {
                 ids.Add(id);
                 assets.Add(asset);
+            }
+
+            foreach (string id in RP.Glue.RpItemRegistry.Defs.RegisterOrder())
+            {
+                ids.Add(Saving.Content.ItemKind + id);
+                assets.Add(RP.Glue.RpItemRegistry.Item(id));
             }
 
             // A change whose id is not listed is ignored. A matching one replaces the asset but
