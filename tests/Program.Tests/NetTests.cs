@@ -335,6 +335,23 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A container's rows carry their tags as text (the wire's move, the chest's snapshot and its save): each kind of tag reads back as it was.</summary>
+        [Fact]
+        public void AStacksTagReadsBackFromItsTextForm()
+        {
+            var tags = new[]
+            {
+                RP.Items.ItemTag.OfQuality(74, iron: true, maker: 9, brittle: true),
+                RP.Items.ItemTag.OfDocument(120, 3),
+                RP.Items.ItemTag.OfKey(77),
+                RP.Items.ItemTag.OfQuality(40).WithStolen(12, 3, 7),
+                RP.Items.ItemTag.None.WithFood(600, 2),
+            };
+            foreach (RP.Items.ItemTag tag in tags)
+                Assert.Equal(tag, RP.Items.ItemTag.Parse(tag.ToString()));
+            Assert.Equal("", RP.Items.ItemTag.None.ToString());
+        }
+
         [Fact]
         public void TheSameAccountJoiningAfterARestartGetsItsCharacterBackFromTheWorldStore()
         {
