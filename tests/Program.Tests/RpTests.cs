@@ -1120,12 +1120,12 @@ namespace Program.Tests
             string game = Directory.CreateTempSubdirectory("game-").FullName;
             string log = RunStart(game, 60, "-server", "-port", "36001", "-quitafter", "3");
 
-            Assert.Contains("[RP stations] 2 stations of the SasovPodhradie plan in place (2 planned)", log);
+            Assert.Contains("[RP stations] 3 stations of the SasovPodhradie plan in place (3 planned)", log);
             Assert.DoesNotContain("[RP stations] plan:", log);
             // The world it saved on quitting holds both stations, each under its own key and type.
             JObject world = JObject.Parse(File.ReadAllText(Path.Combine(game, "Server", "worlds", "village", "world.json")));
             var stations = world["sections"]["stations"]["crafting"]["stations"].Select(s => (string)s["type"]).OrderBy(t => t).ToList();
-            Assert.Equal(new[] { "counter", "workbench" }, stations);
+            Assert.Equal(new[] { "counter", "counter", "workbench" }, stations);
             // The husbandry opened in the world process with the village's mode, so its herd book is saved with the world.
             Assert.NotNull(world["sections"]?["animals"]?["husbandry"]);
         }
