@@ -601,6 +601,61 @@ namespace Program.Tests
             Assert.False(gun.IsReloading);
             Assert.Equal(30, gun.Rounds);
         }
+
+        /// <summary>A rifle from its prefab in the hand of the player's body, spawned as the mode spawns it, with its camera, so the cursor aims.</summary>
+        [Fact]
+        public void ARoundFiredAtABodyInFrontOfTheGunHurtsIt()
+        {
+            EngineHost.FixedFrameTime = 0.02f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+            EngineHost.Frame();
+            var slot = new PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            Player.PlayerMovement player = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+            Player.Character target = Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(4f, 0f), Facing = Vector2.left });
+            var bag = player.GetComponentInChildren<Player.CharacterInventory>();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            var pickup = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Modding/AKs-74u"), player.transform.position, Quaternion.identity).GetComponent<Player.WeaponPickup>();
+            bag.EquipDirect(pickup);
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            var gun = Assert.IsType<Firearms.Firearm>(pickup.Weapon);
+            gun.mode = Firearms.Firearm.FireMode.Single;
+            gun.jamChance = 0f;
+            float before = target.Health.Health;
+            Player.Character by = null;
+            void Heard(Damagable hit, Player.Character who, float _)
+            {
+                if (hit == target.Health) by = who;
+            }
+
+            void Aimed(int frames)
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    UnityEngine.InputSystem.Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(target.transform.position + new Vector3(0f, 0.45f, 0f)));
+                    EngineHost.Frame();
+                }
+            }
+            Damagable.AnyDamaged += Heard;
+            try
+            {
+                Aimed(30);
+                Assert.Equal(before, target.Health.Health);
+                UnityEngine.InputSystem.Mouse.current.Press(0);
+                Aimed(3);
+                UnityEngine.InputSystem.Mouse.current.Release(0);
+                Aimed(30);
+            }
+            finally
+            {
+                Damagable.AnyDamaged -= Heard;
+            }
+
+            Assert.Equal(gun.magazineSize - 1, gun.Rounds);
+            Assert.True(target.Health.Health < before, $"health {before} -> {target.Health.Health}");
+            Assert.Same(player, by);
+        }
+
         [Fact]
         public void AMatchlockTouchedOffIsSpentAndIsLoadedAgainStepByStep()
         {
