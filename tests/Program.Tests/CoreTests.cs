@@ -606,15 +606,18 @@ namespace Program.Tests
         [Fact]
         public void ARoundFiredAtABodyInFrontOfTheGunHurtsIt()
         {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
             EngineHost.FixedFrameTime = 0.02f;
             EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
             UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
             EngineHost.Frame();
             var slot = new PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
             Player.PlayerMovement player = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
-            Player.Character target = Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(4f, 0f), Facing = Vector2.left });
+            // A training dummy four metres in front of him, as the arena's scene stands one: a body held on its spot.
+            Alpha.TrainingDummy.At(new Vector2(4f, 0f), Net.Bodies.PrefabTable.Get("body/NPC"));
             var bag = player.GetComponentInChildren<Player.CharacterInventory>();
             for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Player.Character target = UnityEngine.Object.FindObjectsByType<Player.NpcBrain>(FindObjectsSortMode.None).Single();
             var pickup = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Modding/AKs-74u"), player.transform.position, Quaternion.identity).GetComponent<Player.WeaponPickup>();
             bag.EquipDirect(pickup);
             for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
