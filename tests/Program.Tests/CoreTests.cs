@@ -275,6 +275,46 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void APieceOfPlayInTheWorldIsWrittenToThePerformanceLogAndSentToTheStudioServer()
+        {
+            string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            string game = Directory.CreateTempSubdirectory("game-").FullName;
+            string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", game);
+            using Process studio = StartStudio(data);
+            try
+            {
+                // What a fresh process starts from, which earlier tests in this one leave behind: the log's
+                // folder under their data folder, their open piece, and the flag of a load they left covered.
+                const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static;
+                typeof(PerfLog).GetField("_folder", hidden).SetValue(null, null);
+                PerfLog.Forget();
+                typeof(Environment.BuildTimes).GetField("_loadFrom", hidden).SetValue(null, -1d);
+                // A quarter second of play a frame.
+                EngineHost.FixedFrameTime = 0.25f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                // Fifteen seconds in the world: the performance log measures only there, a row each ten.
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainGame");
+                for (int i = 0; i < 60; i++) EngineHost.Frame();
+                // Back to the menu: the piece ends, is written, and goes out.
+                UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+
+                Assert.True(FramesUntil(() => Stored(data, "perflog") > 0, 30f), "nothing stored");
+                Assert.True(FramesUntil(() => Directory.GetFiles(Path.Combine(game, "PerfLog"), "*.json.gz").Length == 0, 10f), "the piece was kept after it was sent");
+                using var gz = new System.IO.Compression.GZipStream(File.OpenRead(Directory.GetFiles(Path.Combine(data, "perflog"), "*.json.gz")[0]), System.IO.Compression.CompressionMode.Decompress);
+                JObject piece = JObject.Parse(new StreamReader(gz).ReadToEnd());
+                Assert.Equal("MainMenu", (string)piece["scene"]);
+                Assert.NotEmpty((JArray)piece["rows"]);
+                Assert.True((int)piece["rows"][0]["n"] >= 30);
+            }
+            finally
+            {
+                studio.Kill(true);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", before);
+            }
+        }
+
         /// <summary>Hands a request to the world process's handler for its code, as a session does, and reads the reason it gives.</summary>
         private static Deny Ask(byte code, PlayerSlot who, BitWriter args, out string why)
         {
