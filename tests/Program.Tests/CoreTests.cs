@@ -700,6 +700,61 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AClientsShotGoesToTheServerAndComesBackAsTheServersRound()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            // A gunfight server, whose rules hand every body the rifle.
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-mode", "brawl", "-rules", "gunfight", "-port", "28016", "-auth", "none", "-quitafter", "90" })
+                psi.ArgumentList.Add(a);
+            psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
+            using Process server = Process.Start(psi);
+            var said = new System.Text.StringBuilder();
+            var ready = new System.Threading.ManualResetEventSlim();
+            server.OutputDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); if (e.Data != null && e.Data.StartsWith("READY")) ready.Set(); };
+            server.ErrorDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            try
+            {
+                Assert.True(ready.Wait(60000), "the server did not come up");
+                // Frames in real time, as the server runs them, and the camera the game's scene holds, so the load settles.
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 10f));
+                var view = new GameObject("Main Camera") { tag = "MainCamera" };
+                view.AddComponent<UnityEngine.Camera>().orthographic = true;
+                UnityEngine.Object.DontDestroyOnLoad(view);
+                Assert.True(Modes.ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = 28016, Name = "Bob" }));
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the join reached " + Modes.ModeFlow.Stage + " " + Modes.ModeFlow.LastError + "\n" + said);
+                Player.PlayerMovement me = Player.PlayerMovement.Local;
+                var bag = me.GetComponentInChildren<Player.CharacterInventory>();
+                // A loadout picked: the rules put the rifle in his hands; the picker is left with Escape.
+                BrawlMode.Pick(Loadouts.Fresh(0));
+                Assert.True(FramesUntil(() => bag.CurrentWeaponHeld?.GetComponent<Firearms.Firearm>() != null, 15f), "no rifle in hand: " + bag.CurrentWeaponHeld?.name + "\n" + said);
+                InputState.Tap(KeyCode.Escape);
+                Assert.True(FramesUntil(() => !Core.Controls.Blocked, 10f));
+                var gun = bag.CurrentWeaponHeld.GetComponent<Firearms.Firearm>();
+                FramesUntil(() => !bag.HandsBusy && gun.IsDrawn, 10f);
+                int rounds = gun.Rounds;
+
+                // The trigger held a moment, the cursor ahead of him: the client plays its rounds at once and sends
+                // them to the server, whose own rounds come back to it as the server's shots.
+                UnityEngine.InputSystem.Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(me.transform.position + new Vector3(3f, 0.45f, 0f)));
+                InputState.Press(KeyCode.Mouse0);
+                FramesUntil(() => false, 0.3f);
+                InputState.Release(KeyCode.Mouse0);
+                Assert.True(FramesUntil(() => Firearms.FirearmNet.ShotsHeard > 0, 10f), $"heard {Firearms.FirearmNet.ShotsHeard}, rounds {rounds} -> {gun.Rounds}, shot at {gun.LastShotAt}\n" + said);
+            }
+            finally
+            {
+                Modes.ModeFlow.Leave();
+                FramesUntil(() => !Modes.ModeFlow.Online, 5f);
+                server.Kill(true);
+            }
+        }
+
+        [Fact]
         public void AMatchlockTouchedOffIsSpentAndIsLoadedAgainStepByStep()
         {
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);

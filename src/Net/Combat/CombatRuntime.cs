@@ -43,6 +43,8 @@ namespace Net.Combat
         const byte KindClaim          = 95;
         const byte KindVitals         = 96;
         const byte KindSound          = 97;
+        // The sound a guard or a gun sends on to those who hear it (DuelFidelity, FirearmNet).
+        const byte KindSoundHeard     = 77;
         const byte KindBlowResult     = 98;
         const byte KindArrowHit       = 99;
         const byte KindContactRefused = 101;
@@ -1711,6 +1713,7 @@ namespace Net.Combat
             NetEvents.On(KindBind,    OnBindHeard);
             NetEvents.On(KindVitals,  OnVitalsHeard);
             NetEvents.On(KindSound,   OnSoundHeard);
+            NetEvents.On(KindSoundHeard, OnSoundHeard);
             NetEvents.On(KindBlowResult, OnResultHeard);
             Damagable.AnyDied    -= OnAnyDied;
             Damagable.AnyDied    += OnAnyDied;
