@@ -79,7 +79,8 @@ namespace Program.Tests
             return RunStartIn(Directory.CreateTempSubdirectory("game-").FullName, seconds, flags);
         }
 
-        private static (int code, string log) RunStartIn(string game, int seconds, params string[] flags)
+        /// <summary>Runs the start as a process with <paramref name="game"/> as its data folder; its exit code and what it logged, once it quit by itself.</summary>
+        internal static (int code, string log) RunStartIn(string game, int seconds, params string[] flags)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));

@@ -221,6 +221,26 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>Joins the RP host as Bob Miller, puts Hal at (20, -8) and Bob at (<paramref name="x"/>, -8), and finds Hal's body on the client.</summary>
+        private static Player.Character BesideHal(int port, GameProcess host, float x)
+        {
+            string at = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+            Join(port, host);
+            MakeCharacter("Bob Miller");
+            Assert.Equal("Hal is at (20, -8).", AskHost("tp Hal 20 -8", host));
+            Assert.Equal($"Bob is at ({at}, -8).", AskHost($"tp \"Bob Miller\" {at} -8", host));
+            Player.PlayerMovement me = Player.PlayerMovement.Local;
+            Player.Character hal = null;
+            Assert.True(Frames(() =>
+            {
+                foreach (Player.Character body in UnityEngine.Object.FindObjectsByType<Player.Character>(FindObjectsSortMode.None))
+                    if (body != me && Vector2.Distance(body.transform.position, new Vector2(20f, -8f)) < 0.5f) hal = body;
+                return hal != null && Vector2.Distance(me.transform.position, new Vector2(x, -8f)) < 0.5f;
+            }, 10), "no body of Hal's there on the client");
+            return hal;
+        }
+
         [Fact]
         public void AClientTakesUpASwordTheHostLaysDownAndItsBlowHurtsTheHostsPlayer()
         {
@@ -229,20 +249,8 @@ namespace Program.Tests
             using GameProcess host = StartHost(port, "Bob", "gm");
             try
             {
-                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
-                Join(port, host);
-                MakeCharacter("Bob Miller");
-                Assert.Equal("Hal is at (20, -8).", AskHost("tp Hal 20 -8", host));
-                Assert.Equal("Bob is at (20.9, -8).", AskHost("tp \"Bob Miller\" 20.9 -8", host));
+                Player.Character hal = BesideHal(port, host, 20.9f);
                 Player.PlayerMovement me = Player.PlayerMovement.Local;
-                Assert.True(Frames(() => Vector2.Distance(me.transform.position, new Vector2(20.9f, -8f)) < 0.5f, 10), "the client stays at " + (Vector2)me.transform.position);
-                Player.Character hal = null;
-                Assert.True(Frames(() =>
-                {
-                    foreach (Player.Character body in UnityEngine.Object.FindObjectsByType<Player.Character>(FindObjectsSortMode.None))
-                        if (body != me && Vector2.Distance(body.transform.position, new Vector2(20f, -8f)) < 0.5f) hal = body;
-                    return hal != null;
-                }, 10), "no body of Hal's there on the client");
 
                 // The host lays a sword at Bob's feet; his interact key takes it up, and the host lets him keep it.
                 Assert.Equal("Made thing Sword at (21.3, -8).", AskHost("spawn thing Sword 21.3 -8", host));
@@ -284,19 +292,8 @@ namespace Program.Tests
             using GameProcess host = StartHost(port, "Bob", "gm");
             try
             {
-                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
-                Join(port, host);
-                MakeCharacter("Bob Miller");
-                Assert.Equal("Hal is at (20, -8).", AskHost("tp Hal 20 -8", host));
-                Assert.Equal("Bob is at (21, -8).", AskHost("tp \"Bob Miller\" 21 -8", host));
+                Player.Character hal = BesideHal(port, host, 21f);
                 Player.PlayerMovement me = Player.PlayerMovement.Local;
-                Player.Character hal = null;
-                Assert.True(Frames(() =>
-                {
-                    foreach (Player.Character body in UnityEngine.Object.FindObjectsByType<Player.Character>(FindObjectsSortMode.None))
-                        if (body != me && Vector2.Distance(body.transform.position, new Vector2(20f, -8f)) < 0.5f) hal = body;
-                    return hal != null && Vector2.Distance(me.transform.position, new Vector2(21f, -8f)) < 0.5f;
-                }, 10), "no body of Hal's there on the client");
 
                 // Hal carries two logs (an item the RP registry makes at runtime) when he dies; his sack on
                 // the client is opened through the host, and shows what the host filled it with.

@@ -810,40 +810,6 @@ namespace Program.Tests
         /// <summary>This class's ports for a game hosted in the test's process: 25400 to 25899.</summary>
         private static int Port(int step) => 25400 + System.Environment.ProcessId % 100 * 5 + step;
 
-        /// <summary>Hosts the RP world in this process (on a port of its own, with a fresh data folder) and runs <paramref name="play"/> once this machine's body stands in it; a camera stands in the scene, as the scene holds one.</summary>
-        private static void Hosted(int port, System.Action<PlayerMovement> play)
-        {
-            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
-            System.Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Directory.CreateTempSubdirectory("game-").FullName);
-            EngineHost.FixedFrameTime = 0.1f;
-            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-            ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out _);
-            SceneManager.sceneLoaded += Eye;
-            try
-            {
-                Assert.True(ModeFlow.BeginHost(GameModes.Find("rp"), false, (ushort)port, 4));
-                var watch = System.Diagnostics.Stopwatch.StartNew();
-                while (!(ModeFlow.Stage == FlowStage.Playing && PlayerMovement.Local != null) && watch.Elapsed.TotalSeconds < 60) EngineHost.Frame();
-                Assert.Equal(FlowStage.Playing, ModeFlow.Stage);
-                play(PlayerMovement.Local);
-            }
-            finally
-            {
-                SceneManager.sceneLoaded -= Eye;
-                ModeFlow.Leave();
-                for (int i = 0; i < 50 && ModeFlow.Online; i++) EngineHost.Frame();
-                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
-            }
-        }
-
-        private static void Eye(Scene scene, LoadSceneMode mode)
-        {
-            if (scene.name != "MainGame") return;
-            var view = new GameObject("Main Camera") { tag = "MainCamera" };
-            view.AddComponent<UnityEngine.Camera>().orthographic = true;
-            view.AddComponent<global::Camera.CameraMovement>();
-        }
-
         /// <summary>The NPC bodies of this name that stand in the world.</summary>
         private static System.Collections.Generic.List<NpcBrain> Npcs(string name)
         {
@@ -857,7 +823,7 @@ namespace Program.Tests
         [Fact]
         public void OnAHostTheNpcMakerMakesMenWhoseBrainsFight()
         {
-            Hosted(Port(0), player =>
+            RpTests.Village(Port(0), player =>
             {
                 EngineHost.FixedFrameTime = 0.05f;
                 Vector2 at = (Vector2)player.transform.position + new Vector2(10f, 0f);
@@ -890,7 +856,7 @@ namespace Program.Tests
 
                 Assert.True(struck != null, $"no blow landed; the brigand was {string.Join(",", seen)}, aimed at {brigand.Target}");
                 Assert.True(brigand.Target == watchman || watchman.Target == brigand, $"{brigand.Target} / {watchman.Target}");
-            });
+            }, newcomer: false);
         }
 
         /// <summary>A body with no nerve left, badly hurt by the player, is frightened off: it backs away and then runs from them.</summary>
@@ -933,7 +899,7 @@ namespace Program.Tests
         [Fact]
         public void AmbientFolkPeopleAVillageNearTheHostsPlayer()
         {
-            Hosted(Port(1), player =>
+            RpTests.Village(Port(1), player =>
             {
                 // The valley and a village's area as the scene holds them, beside the player.
                 Vector2 at = (Vector2)player.transform.position + new Vector2(30f, 0f);
@@ -956,14 +922,14 @@ namespace Program.Tests
                 Assert.NotNull(Net.Bodies.NetBody.Of(guard));
                 Vector2 off = (Vector2)guard.transform.position - at;
                 Assert.True(Mathf.Abs(off.x) < 15f && Mathf.Abs(off.y) < 15f, $"at {guard.transform.position}, outside the village");
-            });
+            }, newcomer: false);
         }
 
         /// <summary>In the RP world, which lets threats be, a bandits' camp the host's player is some way off is manned with a band of brigands.</summary>
         [Fact]
         public void ThreatsManABanditCampSomeWayOffTheHostsPlayer()
         {
-            Hosted(Port(2), player =>
+            RpTests.Village(Port(2), player =>
             {
                 Vector2 at = (Vector2)player.transform.position + new Vector2(50f, 0f);
                 var camp = new GameObject("Camp");
@@ -982,7 +948,7 @@ namespace Program.Tests
                 Assert.All(band, man => Assert.Equal(Faction.Bandit, man.faction));
                 Assert.All(band, man => Assert.True(Vector2.Distance(man.transform.position, at) < 10f, $"at {man.transform.position}"));
                 Assert.True(Threats.Count >= 3, $"{Threats.Count} counted");
-            });
+            }, newcomer: false);
         }
 
         /// <summary>A closed or open line of points as the scene's splines hold them.</summary>
@@ -998,7 +964,7 @@ namespace Program.Tests
         [Fact]
         public void TheCastleGatesWardenBarsItAtNightOpensItToATownsmanAndLiftsItAtDawn()
         {
-            Hosted(Port(3), player =>
+            RpTests.Village(Port(3), player =>
             {
                 var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
                 Assert.True(clock.Jump(clock.MinutesUntil(12, 0)));
@@ -1062,7 +1028,7 @@ namespace Program.Tests
                 Assert.True(clock.Jump(clock.MinutesUntil(7, 0)));
                 for (int i = 0; i < 200 && kept.Barred; i++) EngineHost.Frame();
                 Assert.False(kept.Barred, "not lifted at dawn");
-            });
+            }, newcomer: false);
         }
     }
 }

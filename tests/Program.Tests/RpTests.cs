@@ -413,8 +413,8 @@ namespace Program.Tests
             Assert.True(RpCoin(bag) > before, "coin after the haggle: " + RpCoin(bag));
         }
 
-        /// <summary>Hosts the RP village in this process (on a port of its own, with a fresh data folder) and runs <paramref name="play"/> once the local body stands in it; a camera stands in the scene, as the scene holds one.</summary>
-        private static void Village(int port, System.Action<PlayerMovement> play)
+        /// <summary>Hosts the RP village in this process (on a port of its own, with a fresh data folder) and runs <paramref name="play"/> once the local body stands in it, as a <paramref name="newcomer"/> who made his character or as the host's bare body; a camera stands in the scene, as the scene holds one.</summary>
+        internal static void Village(int port, System.Action<PlayerMovement> play, bool newcomer = true)
         {
             string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
@@ -428,6 +428,11 @@ namespace Program.Tests
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 while (!(Modes.ModeFlow.Stage == Modes.FlowStage.Playing && PlayerMovement.Local != null) && watch.Elapsed.TotalSeconds < 60) EngineHost.Frame();
                 Assert.Equal(Modes.FlowStage.Playing, Modes.ModeFlow.Stage);
+                if (!newcomer)
+                {
+                    play(PlayerMovement.Local);
+                    return;
+                }
                 // The newcomer's character screen: a name and a look, as its Create button sends them.
                 string made = "waiting";
                 Modes.Rp.CharacterMaking.Send("Jan Kos", Modes.Rp.CharacterLook.Plain, why => made = why);
@@ -1090,39 +1095,16 @@ namespace Program.Tests
             });
         }
 
-        /// <summary>Runs the start as a process with the game's own flags and <paramref name="game"/> as its data folder; what it logged, once it quit by itself.</summary>
-        private static string RunStart(string game, int seconds, params string[] flags)
-        {
-            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "Start.dll"));
-            foreach (string flag in flags) psi.ArgumentList.Add(flag);
-            psi.Environment["GAME_DATA"] = game;
-            var log = new System.Text.StringBuilder();
-            using System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
-            p.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
-            p.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            if (!p.WaitForExit(seconds * 1000))
-            {
-                p.Kill(true);
-                p.WaitForExit();
-                lock (log) Assert.Fail("the run did not quit in " + seconds + " s:\n" + log);
-            }
-            p.WaitForExit();
-            lock (log) Assert.True(p.ExitCode == 0, "exit " + p.ExitCode + ":\n" + log);
-            lock (log) return log.ToString();
-        }
-
         [Fact]
         public void TheVillageServerFromTheStartPutsUpTheStationsOfItsPlanAndKeepsItsHerdsInTheWorldItSaves()
         {
             string game = Directory.CreateTempSubdirectory("game-").FullName;
-            string log = RunStart(game, 60, "-server", "-port", "36001", "-quitafter", "3");
+            (int code, string log) = CoreTests.RunStartIn(game, 60, "-server", "-port", "36001", "-quitafter", "3");
+            Assert.True(code == 0, "exit " + code + ":\n" + log);
 
             Assert.Contains("[RP stations] 3 stations of the SasovPodhradie plan in place (3 planned)", log);
             Assert.DoesNotContain("[RP stations] plan:", log);
-            // The world it saved on quitting holds both stations, each under its own key and type.
+            // The world it saved on quitting holds every station, each under its own key and type.
             JObject world = JObject.Parse(File.ReadAllText(Path.Combine(game, "Server", "worlds", "village", "world.json")));
             var stations = world["sections"]["stations"]["crafting"]["stations"].Select(s => (string)s["type"]).OrderBy(t => t).ToList();
             Assert.Equal(new[] { "counter", "counter", "workbench" }, stations);
