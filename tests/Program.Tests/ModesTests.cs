@@ -464,7 +464,9 @@ namespace Program.Tests
                 Assert.True(System.IO.File.Exists(System.IO.Path.Combine(data, "accounts", me + ".json")));
                 Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 15f));
 
-                // Ranked: the queue takes him and says how many wait.
+                // Ranked: the queue takes him and says how many wait. The first status poll is put off a
+                // few seconds, so its answer cannot cross the queue's own on the way back.
+                typeof(RankedClient).GetField("_nextAsk", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, UnityEngine.Time.unscaledTime + 3f);
                 RankedClient.Queue();
                 Assert.True(FramesUntil(() => RankedClient.InQueue == 1, 10f), "queue: " + RankedClient.Now + " " + RankedClient.Problem);
                 Assert.Equal(RankedClient.State.Queued, RankedClient.Now);

@@ -831,6 +831,8 @@ namespace Program.Tests
                 NpcBrain watchman = NpcMaker.Make(new NpcMaker.Order { Name = "Watchman", Kit = "watchman", Side = Faction.Soldier, Id = 0x7B000002u }, at, Vector2.right);
                 Assert.NotNull(brigand);
                 Assert.NotNull(watchman);
+                // Each man's nerve is rolled as he is made; a low roll sends him off before he fights.
+                Assert.True(brigand.SetSetting("nerve", 1f) && watchman.SetSetting("nerve", 1f));
                 Assert.Equal(Faction.Bandit, brigand.faction);
                 Assert.Equal(Faction.Soldier, watchman.faction);
                 Assert.NotNull(Net.Bodies.NetBody.Of(brigand));
