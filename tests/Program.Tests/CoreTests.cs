@@ -118,20 +118,22 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ARecordJobFromTheStartWritesItsStillAndItsReport()
+        public void ARecordJobFromTheStartWritesItsVideoItsStillsAndItsReport()
         {
             string dir = Directory.CreateTempSubdirectory("record-").FullName;
             string job = Path.Combine(dir, "job.json");
-            // One frame is a still: no video, so no ffmpeg.
+            // Three frames make a video through ffmpeg, their stills kept beside it.
             File.WriteAllText(job, "{\"name\":\"still\",\"outDir\":\"" + Path.Combine(dir, "out").Replace("\\", "/")
-                + "\",\"frames\":1,\"width\":64,\"height\":36,\"settle\":0.5,\"loadWait\":40,\"at\":[3,2],\"hour\":12}");
+                + "\",\"ffmpeg\":\"ffmpeg\",\"pngs\":true,\"frames\":3,\"width\":64,\"height\":36,\"settle\":0.5,\"loadWait\":40,\"at\":[3,2],\"hour\":12}");
 
             (int code, string log) = RunStart(90, "-record", job, "-host", "-port", "28012");
 
             Assert.True(code == 0, log);
             string report = File.ReadAllText(Path.Combine(dir, "out", "still.json"));
             Assert.Contains("\"ok\": true", report);
-            Assert.Contains("\"frames\": 1", report);
+            Assert.Contains("\"frames\": 3", report);
+            byte[] video = File.ReadAllBytes(Path.Combine(dir, "out", "still.mp4"));
+            Assert.Equal("ftyp", System.Text.Encoding.ASCII.GetString(video, 4, 4));
             var still = new Texture2D(2, 2);
             Assert.True(still.LoadImage(File.ReadAllBytes(Path.Combine(dir, "out", "still_f0000.png"))));
             Assert.Equal(64, still.width);
