@@ -1179,6 +1179,69 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AtNightHighwaymenComeToTheFireOfAManTendingItAloneOutsideTheVillage()
+        {
+            Village(36013, body =>
+            {
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                clock.Jump(clock.MinutesUntil(22, 0));
+
+                // A fire laid and lit at his feet.
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                foreach (string id in new[] { "Firewood", "FlintAndSteel", "TinderFungus" }) bag.AddItem(RpItemRegistry.Item(id), 1);
+                Assert.True(RP.Camp.Food.Uses(body, bag, new StackKey(RpItemRegistry.Item("Firewood"), default)));
+                RP.Camp.CampfireState fire = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
+                Chore(body, fire, Work.ChoreKind.Light, null);
+
+                // The valley's book as a saved world brings it back: he came two days ago and has lit two fires since;
+                // and the night's roll comes up.
+                string account = Law.Reputation.AccountOf(body);
+                RP.Events.ValleyEvents.Book.Restore(new JObject
+                {
+                    ["came"] = new JObject { [account] = clock.TotalMinutes - 2880 },
+                    ["fires"] = new JObject { [account] = 2 },
+                });
+                Roll(new Sure());
+                try
+                {
+                    for (int i = 0; i < 300 && RP.Events.ValleyEvents.Book.RunningOf(RP.Events.EventKind.Raid) == 0; i++) EngineHost.Frame();
+                    Assert.Equal(1, RP.Events.ValleyEvents.Book.RunningOf(RP.Events.EventKind.Raid));
+                    Vector2 camp = new Vector2(fire.X, fire.Y);
+                    var men = Character.All.OfType<NpcBrain>().Where(m => m.faction == Core.Enums.Faction.Bandit).ToList();
+                    Assert.True(men.Count >= 2, men.Count + " highwaymen");
+                    Assert.All(men, m => Assert.True(((Vector2)m.transform.position - camp).magnitude > 35f));
+
+                    // They walk in on the fire from where they came, out of the player's sight as they set out.
+                    bool near = false;
+                    for (int i = 0; i < 1500 && !near; i++)
+                    {
+                        EngineHost.Frame();
+                        near = men.Any(m => ((Vector2)m.transform.position - camp).magnitude < 22f);
+                    }
+                    Assert.True(near, "the highwaymen stand at " + string.Join(", ", men.Select(m => m.transform.position)) + ", the fire at " + camp);
+                }
+                finally
+                {
+                    Roll(new System.Random());
+                    RP.Events.ValleyEvents.Book.Restore(null);
+                }
+            });
+        }
+
+        /// <summary>The valley's roll: its runner's dice replaced by <paramref name="dice"/>.</summary>
+        private static void Roll(System.Random dice)
+        {
+            var runner = typeof(RP.Events.ValleyEvents).GetField("_runner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            typeof(RP.Events.ValleyEvents).GetField("_roll", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(runner, dice);
+        }
+
+        /// <summary>Dice that always come up lowest.</summary>
+        private sealed class Sure : System.Random
+        {
+            protected override double Sample() => 0d;
+        }
+
+        [Fact]
         public void APeddlerWalksHisRoundBetweenTwoVillagesAndSellsAtEach()
         {
             Village(36012, body =>

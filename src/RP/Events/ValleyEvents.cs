@@ -215,6 +215,8 @@ namespace RP.Events
                 brain.torchChance = 1f;
             }
             if (moved) BodyKit.Wake(go);
+            // Held awake while his happening runs, so he walks to it out of every player's sight.
+            if (brain.Lod != null) brain.Lod.Hold();
             return brain;
         }
 
@@ -657,7 +659,10 @@ namespace RP.Events
             if (u.Bounty != null && u.Lord != null && Bounties.OnHead(u.Bounty) > 0)
                 BountyNet.Clear(u.Bounty, u.Lord, out _, out _);
             foreach (var man in u.Men)
+            {
+                if (man != null && man.Lod != null) man.Lod.Release();
                 if (man != null && man.IsAlive) Life.Lives.LetGo(man.gameObject);
+            }
         }
 
         /// <summary>Ends every happening at once.</summary>
