@@ -1228,6 +1228,50 @@ namespace Program.Tests
             });
         }
 
+        [Fact]
+        public void AtNightAThiefComesToTheLogShedOfAManAwayPicksItsLockAndCarriesOffItsGoods()
+        {
+            Village(36014, body =>
+            {
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                clock.Jump(clock.MinutesUntil(23, 0));
+
+                // His finished log shed, forty paces off, with firewood in it, as the saved world brings it back.
+                ulong owner = Work.Glue.Dressing.ActorOf(body);
+                Vector2 at = (Vector2)body.transform.position + new Vector2(0f, 40f);
+                RP.Build.Builds.Restore(new List<RP.Build.BuildState>
+                {
+                    new RP.Build.BuildState { Id = 7, Kind = RP.Build.BuildKind.Shed, X = at.x, Y = at.y, Owner = owner,
+                        Placed = clock.TotalMinutes - 2880, Visited = clock.TotalMinutes, Worked = 150, Done = true, Health = 400 },
+                });
+                Frames(2);
+                var shed = Interaction.Chest.Find(new Net.Wire.WorldKey(Net.Wire.Fnv.Hash64("build/7")));
+                Assert.NotNull(shed);
+                shed.Model.Put("Firewood", default, 3);
+
+                // The valley's book: he came two days ago; and the night's roll comes up.
+                RP.Events.ValleyEvents.Book.Restore(new JObject { ["came"] = new JObject { ["a:" + owner] = clock.TotalMinutes - 2880 } });
+                Roll(new Sure());
+                try
+                {
+                    for (int i = 0; i < 300 && RP.Events.ValleyEvents.Book.RunningOf(RP.Events.EventKind.ShedThief) == 0; i++) EngineHost.Frame();
+                    Assert.Equal(1, RP.Events.ValleyEvents.Book.RunningOf(RP.Events.EventKind.ShedThief));
+                    NpcBrain thief = Assert.Single(Character.All.OfType<NpcBrain>().Where(m => m.faction == Core.Enums.Faction.Bandit));
+
+                    // He walks to the door, works at the lock a while, and the firewood goes into his bag.
+                    var loot = new RpBagStore(CharacterInventory.Of(thief));
+                    for (int i = 0; i < 1500 && loot.Count("Firewood") == 0; i++) EngineHost.Frame();
+                    Assert.True(loot.Count("Firewood") == 3, "the thief stands at " + thief.transform.position + ", the shed at " + at);
+                    Assert.Equal(0, Enumerable.Range(0, shed.Model.Count).Sum(i => shed.Model[i].Count));
+                }
+                finally
+                {
+                    Roll(new System.Random());
+                    RP.Events.ValleyEvents.Book.Restore(null);
+                }
+            });
+        }
+
         /// <summary>The valley's roll: its runner's dice replaced by <paramref name="dice"/>.</summary>
         private static void Roll(System.Random dice)
         {
