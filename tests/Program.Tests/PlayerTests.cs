@@ -148,6 +148,10 @@ namespace Program.Tests
             Boot();
             PlayerMovement player = SpawnLocal(Vector2.zero);
             var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
+            // Its nerve is rolled as it is made, and a bandage sends it off to bind itself: with its nerve
+            // held and no bandage, it answers the blows themselves.
+            Assert.True(brain.SetSetting("nerve", 1f));
+            brain.Bandaging.carried = 0;
             for (int i = 0; i < 10; i++) EngineHost.Frame();
             Assert.Null(brain.Target);
 
