@@ -1003,13 +1003,6 @@ namespace Program.Tests
             horse.Tack(true, Animals.Saddle.Riding, Animals.Livery.Own);
             for (int i = 0; i < 5; i++) EngineHost.Frame();
             GameObject me = Player.BodyKit.Make(Net.Bodies.PrefabTable.Get("body/Player"), horse.ToWorld(new Vector2(0.4f, 1.2f)));
-            // His hands, as the player's prefab holds them.
-            Transform trunk = me.transform.Find("Body");
-            var hands = trunk.gameObject.AddComponent<Player.ProceduralHands>();
-            hands.leftHand = new GameObject("HandL").transform;
-            hands.leftHand.SetParent(trunk, false);
-            hands.rightHand = new GameObject("HandR").transform;
-            hands.rightHand.SetParent(trunk, false);
             Player.BodyKit.Wake(me);
             var player = me.GetComponent<Player.PlayerMovement>();
             for (int i = 0; i < 10; i++) EngineHost.Frame();
