@@ -327,7 +327,9 @@ namespace Camera
                     float aimFactor = 1f + AimLean * Mathf.SmoothStep(0f, 1f, _aim);
 
                     // Aim 4 units right with influence 0.3 leans 1.2 units; at full aim, 3.12.
-                    lookOffset = (aim - (Vector2)target.position)
+                    // The mouse's aim is read through this camera, so it is measured from the
+                    // view's middle; from the target, the lean would move the aim it is made from.
+                    lookOffset = (aim - (stick ? (Vector2)target.position : (Vector2)transform.position))
                         * (mouseInfluence * aimFactor * _mouseLean *
                            (_feel != null ? _feel.LeanScale : 1f));
 

@@ -622,6 +622,23 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheViewLeansTowardTheMouseOverADrawnGunAndHoldsThere()
+        {
+            var gun = GunInHand("rifle");
+            var view = new GameObject("View");
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            var rig = view.AddComponent<Camera.CameraMovement>();
+            rig.target = gun.transform.parent;
+            // The mouse in the view's top right corner, the gun held up: the view reaches out toward it and settles.
+            InputState.MousePosition = new Vector3(1920f, 1080f, 0f);
+            InputState.Press(KeyCode.Mouse0);
+            for (int i = 0; i < 100; i++) EngineHost.Frame();
+            InputState.Release(KeyCode.Mouse0);
+            Vector2 lean = view.transform.position - rig.target.position;
+            Assert.True(lean.x > 1f && lean.y > 1f && lean.magnitude < 30f, "leaned " + lean);
+        }
+
+        [Fact]
         public void ABoltGunFiresOnAttackAndReloadsOnTheSecondaryKey()
         {
             var gun = GunInHand("rifle");
@@ -738,14 +755,15 @@ namespace Program.Tests
                 InputState.Tap(KeyCode.Escape);
                 Assert.True(FramesUntil(() => !Core.Controls.Blocked, 10f));
                 var gun = bag.CurrentWeaponHeld.GetComponent<Firearms.Firearm>();
-                FramesUntil(() => !bag.HandsBusy && gun.IsDrawn, 10f);
+                FramesUntil(() => !bag.HandsBusy, 10f);
                 int rounds = gun.Rounds;
 
-                // The trigger held a moment, the cursor ahead of him: the client plays its rounds at once and sends
+                // The trigger held, the cursor ahead of him: the client plays its rounds at once and sends
                 // them to the server, whose own rounds come back to it as the server's shots.
-                UnityEngine.InputSystem.Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(me.transform.position + new Vector3(3f, 0.45f, 0f)));
+                UnityEngine.InputSystem.Mouse.current.MoveTo(Camera.CameraMovement.Active.View.WorldToScreenPoint(me.transform.position + new Vector3(3f, 0.45f, 0f)));
                 InputState.Press(KeyCode.Mouse0);
-                FramesUntil(() => false, 0.3f);
+                // Held until the rifle, lowered at his side while idle, comes up and a round leaves it.
+                FramesUntil(() => gun.LastShotAt > 0f, 5f);
                 InputState.Release(KeyCode.Mouse0);
                 Assert.True(FramesUntil(() => Firearms.FirearmNet.ShotsHeard > 0, 10f), $"heard {Firearms.FirearmNet.ShotsHeard}, rounds {rounds} -> {gun.Rounds}, shot at {gun.LastShotAt}\n" + said);
             }
