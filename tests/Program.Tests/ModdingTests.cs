@@ -747,7 +747,7 @@ namespace Program.Tests
 
                 // Its join button: the server's mods are switched on and the join goes again.
                 Tap(KeyCode.Return);
-                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the client reached " + Modes.ModeFlow.Stage + "\n" + Said());
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the client reached " + Modes.ModeFlow.Stage + " " + Modes.ModeFlow.LastError + "\n" + Said());
                 Assert.True(Modding.Mods.IsOn("joinmod"));
                 Assert.Contains(Modding.Mods.Loaded, m => m.Id == "joinmod");
             }
@@ -871,7 +871,7 @@ namespace Program.Tests
                 Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 20f));
 
                 Assert.True(Modes.ModeFlow.BeginClient(new Net.ConnectRequest { Address = "127.0.0.1", Port = (ushort)port, Name = "Bob" }));
-                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the client reached " + Modes.ModeFlow.Stage + "\n" + Said());
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing, 30f), "the client reached " + Modes.ModeFlow.Stage + " " + Modes.ModeFlow.LastError + "\n" + Said());
                 var heard = new StringWriter();
                 TextWriter console = Console.Out;
                 Console.SetOut(heard);
