@@ -895,5 +895,56 @@ namespace Program.Tests
             p.WaitForExit();
             lock (output) return (p.HasExited ? p.ExitCode : -1, output.ToString());
         }
+
+        [Fact]
+        public void TwoPlayersQueuedForRankedAreMatchedOnTheDuelServerThatOffersItsSlotAndTheGameJoinsIt()
+        {
+            string data = System.IO.Directory.CreateTempSubdirectory("studio-").FullName;
+            using System.Diagnostics.Process studio = StartStudio(data);
+            var heard = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            studio.OutputDataReceived += (_, e) => { if (e.Data != null) heard.Enqueue(e.Data); };
+            int port = 20000 + (System.Environment.ProcessId + 2100 + 11) % 20000;
+            // The duel server lets anyone knock, as a LAN test does: a keyed server with no list turns every player away.
+            using var duel = ServerProcess.Start("-server", "-mode", "brawl", "-rules", "ranked", "-slot", "duel-1", "-listsecret", "studio-test", "-auth", "none", "-port", port.ToString());
+            EngineHost.FixedFrameTime = 0f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += BattleEye;
+            try
+            {
+                Assert.True(FramesUntil(() => PlayAccount.Token != null && UI.Pixel.MainMenu.IsUp, 20f), "not signed in: " + PlayAccount.Problem);
+                Assert.True(duel.WaitFor("[ModeFlow] Dedicated brawl: Playing", 40), duel.Output);
+
+                // The other player's game signs in with its own Steam ticket and queues.
+                using var web = new System.Net.Http.HttpClient { BaseAddress = new Uri("http://127.0.0.1:5080") };
+                string Post(string path, string json, string token)
+                {
+                    using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, path) { Content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+                    if (token != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                    using var response = web.Send(request);
+                    string text = response.Content.ReadAsStringAsync().Result;
+                    Assert.True(response.IsSuccessStatusCode, path + ": " + text);
+                    return text;
+                }
+                const string other = "76561197960269999";
+                string ticket = Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes("steam-standin-ticket|" + other + "|" + PlayAccount.Identity + "|0a1b2c"));
+                string signedIn = Post("/api/play/signin", "{\"ticket\":\"" + ticket + "\",\"steamid\":\"" + other + "\",\"name\":\"Kaja\"}", null);
+                string token = System.Text.Json.JsonDocument.Parse(signedIn).RootElement.GetProperty("token").GetString();
+                Post("/api/ranked/queue", "{\"name\":\"Kaja\",\"protocol\":21}", token);
+
+                // This game queues too: the studio pairs the two on the duel server, and the game joins it.
+                RankedClient.Queue();
+                Assert.True(FramesUntil(() => RankedClient.Opponent == "Kaja", 30f), "queue: " + RankedClient.Now + " " + RankedClient.Problem + "\n" + string.Join("\n", heard));
+                Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing, 40f), "the player reached " + ModeFlow.Stage + " " + RankedClient.Now + " " + ModeFlow.LastError + "\n" + duel.Output);
+                Assert.Equal(RankedClient.State.Ready, RankedClient.Now);
+                Assert.True(duel.WaitFor("[join] account=steam:" + Steamworks.SteamUser.GetSteamID().m_SteamID + " ", 10), duel.Output);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= BattleEye;
+                ModeFlow.Leave();
+                FramesUntil(() => !ModeFlow.Online, 5f);
+                studio.Kill(true);
+            }
+        }
     }
 }
