@@ -1347,5 +1347,38 @@ namespace Program.Tests
                 Assert.Equal("selling", Round(walker).Describe());
             });
         }
+
+        [Fact]
+        public void InTheCampaignAPlayerWithoutTackleAtTheRiverIsToldHeNeedsHooksAndLine()
+        {
+            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            EngineHost.FixedFrameTime = 0.1f;
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            SceneManager.sceneLoaded += Eye;
+            try
+            {
+                // A new campaign from the title menu: no RP item has been asked for before the cast.
+                for (int i = 0; i < 50 && !UI.Pixel.MainMenu.IsUp; i++) EngineHost.Frame();
+                var entries = new List<Modes.MenuEntry>();
+                Modes.GameModes.Find("campaign").AddMenuEntries(entries);
+                entries.Find(e => e.Id == "new").Chosen();
+                for (int i = 0; i < 300 && !(SceneManager.GetActiveScene().name == "MainGame" && !UI.Pixel.LoadingScreen.IsUp); i++) EngineHost.Frame();
+                Assert.Equal("MainGame", SceneManager.GetActiveScene().name);
+                var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+                PlayerMovement body = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(new Vector2(2f, 1f)), Net.BodyMode.Local);
+                Frames(5);
+                Vector2 at = body.transform.position;
+                River(at + new Vector2(2.5f, -20f), at + new Vector2(2.5f, 20f), 3f);
+
+                Assert.Equal(RP.Hunt.FishWords.NoTackle, RP.Hunt.Fishing.Begin(body, at + new Vector2(2.5f, 0f), out _));
+                Assert.False(RP.Hunt.Fishing.IsFishing(body));
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Eye;
+                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            }
+        }
     }
 }

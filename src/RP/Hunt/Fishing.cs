@@ -110,7 +110,7 @@ namespace RP.Hunt
 
         public static ItemData Item(string id)
         {
-            return Saving.Content.Item("item/" + id);
+            return RP.Glue.RpItemRegistry.Item(id);
         }
 
         public static byte Begin(Character who, Vector2 at, out Session session)
