@@ -1640,6 +1640,23 @@ namespace Player
             }
         }
 
+        /// <summary>
+        /// Starts a hands routine. A routine that ends before its first wait has freed the hands
+        /// before StartCoroutine returns, so it is not kept as the running one.
+        /// </summary>
+        private Coroutine StartHands(IEnumerator routine)
+        {
+            _handsEnded = false;
+            var started = StartCoroutine(Ending(routine));
+            return _handsEnded ? null : started;
+        }
+
+        private IEnumerator Ending(IEnumerator routine)
+        {
+            yield return routine;
+            _handsEnded = true;
+        }
+
         SavePhase ISaved.Phase => SavePhase.Late;
 
         JToken ISaved.Save()
@@ -1896,6 +1913,7 @@ namespace Player
 
         private bool _ownKeys;
         private Coroutine _handsRoutine;
+        private bool _handsEnded;
 
         private static CharacterInventory _keysFrom;
         private CharacterStats _characterStats;
@@ -2114,7 +2132,7 @@ namespace Player
             if (Controls.Down(Control.DropWeapon) && _currentWeapon != null && _handsRoutine == null)
             {
                 // The main weapon is dropped through a routine so a sheathed one is drawn first.
-                _handsRoutine = StartCoroutine(DropRoutine());
+                _handsRoutine = StartHands(DropRoutine());
                 return;
             }
 
@@ -2668,7 +2686,7 @@ namespace Player
             // back.
             pickup.Interactable = false;
             _pickingUp = pickup;
-            _handsRoutine = StartCoroutine(PickUpRoutine(pickup));
+            _handsRoutine = StartHands(PickUpRoutine(pickup));
             // _pickUpRoutine marks which routine is the pickup, for CancelPickUp.
             _pickUpRoutine = _handsRoutine;
         }
@@ -2837,7 +2855,7 @@ namespace Player
             if (weapon.IsAttacking) return;
 
             ThrowStartedFrame = Time.frameCount;
-            _handsRoutine = StartCoroutine(ThrowRoutine());
+            _handsRoutine = StartHands(ThrowRoutine());
         }
 
         public bool ThrowWeapon()
@@ -2847,7 +2865,7 @@ namespace Player
             if (_currentWeapon == null || _handsRoutine != null || !ThrowsAllowed) return false;
 
             ThrowStartedFrame = Time.frameCount;
-            _handsRoutine = StartCoroutine(ThrowRoutine());
+            _handsRoutine = StartHands(ThrowRoutine());
             return true;
         }
 
@@ -3166,7 +3184,7 @@ namespace Player
             // Reach is checked once here and again every frame in the routine.
             if (!WithinReach(pickup)) return;
 
-            _handsRoutine = StartCoroutine(SwapRoutine(pickup, stowOld));
+            _handsRoutine = StartHands(SwapRoutine(pickup, stowOld));
         }
 
         private IEnumerator SwapRoutine(WeaponPickup pickup, Action<WeaponPickup> stowOld)
@@ -3480,7 +3498,7 @@ namespace Player
             {
                 // The slot put away is remembered so the next holster draws it again.
                 _holstered = SlotOf(_currentWeapon);
-                _handsRoutine = StartCoroutine(HolsterRoutine(_currentWeapon));
+                _handsRoutine = StartHands(HolsterRoutine(_currentWeapon));
                 return;
             }
 
@@ -3516,7 +3534,7 @@ namespace Player
             }
 
             if (item is WeaponPickup weapon && (weapon == _currentWeapon || weapon == _offHand))
-                _handsRoutine = StartCoroutine(HolsterRoutine(weapon));
+                _handsRoutine = StartHands(HolsterRoutine(weapon));
         }
 
         /// <summary>
@@ -3539,7 +3557,7 @@ namespace Player
                 // Taking out a stowed shield needs the left hand; putting one away always works.
                 if (shield.Stowed && !CanStrapShield) return;
 
-                _handsRoutine = StartCoroutine(ShieldRoutine(shield));
+                _handsRoutine = StartHands(ShieldRoutine(shield));
                 return;
             }
 
@@ -3561,7 +3579,7 @@ namespace Player
             // The main weapon is never moved to the off hand.
             if (offHand && weapon == _currentWeapon) return;
 
-            _handsRoutine = StartCoroutine(SwitchRoutine(weapon, offHand));
+            _handsRoutine = StartHands(SwitchRoutine(weapon, offHand));
         }
 
         /// <summary>
@@ -4133,7 +4151,7 @@ namespace Player
             // A physical drop needs the pickup prefab.
             if (physical && !itemPickupPrefab) return (false, "itemPickupPrefab missing");
 
-            _handsRoutine = StartCoroutine(DropItemRoutine(armor, key, amount, physical));
+            _handsRoutine = StartHands(DropItemRoutine(armor, key, amount, physical));
             return (true, null);
         }
 
@@ -4159,7 +4177,7 @@ namespace Player
 
             pickup.Interactable = false;
             _pickingUp = pickup;
-            _handsRoutine = StartCoroutine(PickUpItemRoutine(pickup));
+            _handsRoutine = StartHands(PickUpItemRoutine(pickup));
             _pickUpRoutine = _handsRoutine;
         }
 

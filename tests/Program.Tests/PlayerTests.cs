@@ -1036,5 +1036,27 @@ namespace Program.Tests
                 Assert.False(kept.Barred, "not lifted at dawn");
             }, newcomer: false);
         }
+
+        /// <summary>A hands routine that is done at once - the sheathed sword put away - frees the hands at once, so the holster key straight after draws it again.</summary>
+        [Fact]
+        public void TheHandsAreFreeAsSoonAsTheSwordIsPutAway()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            WeaponPickup sword = bag.CurrentWeaponHeld;
+            Assert.NotNull(sword);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Holster));
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.Null(bag.CurrentWeaponHeld);
+            Assert.False(bag.HandsBusy);
+
+            InputState.Tap(Core.Controls.Key(Core.Control.Holster));
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+            Assert.Same(sword, bag.CurrentWeaponHeld);
+            Assert.False(bag.HandsBusy);
+        }
     }
 }
