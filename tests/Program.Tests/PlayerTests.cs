@@ -253,7 +253,7 @@ namespace Program.Tests
             }
             Assert.Same(loose, bag.CurrentWeaponHeld);
 
-            // The draw keeps the hands busy until the game's own four-second let-go.
+            // The hands are let go of once the draw is done.
             for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
             InputState.Tap(Core.Controls.Key(Core.Control.Holster));
             for (int i = 0; i < 100; i++) EngineHost.Frame();
