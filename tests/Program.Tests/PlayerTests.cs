@@ -1058,5 +1058,17 @@ namespace Program.Tests
             Assert.Same(sword, bag.CurrentWeaponHeld);
             Assert.False(bag.HandsBusy);
         }
+
+        /// <summary>An NPC slain falls and thinks no more: it neither chases nor strikes from the ground.</summary>
+        [Fact]
+        public void ASlainNpcFallsAndThinksNoMore()
+        {
+            Boot();
+            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(2f, 0f), Facing = Vector2.left });
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            brain.GetComponent<Damagable>().Kill();
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.False(brain.enabled);
+        }
     }
 }
