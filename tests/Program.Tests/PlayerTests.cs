@@ -145,27 +145,35 @@ namespace Program.Tests
         [Fact]
         public void AnNpcStruckByThePlayerTurnsOnThem()
         {
-            Boot();
-            PlayerMovement player = SpawnLocal(Vector2.zero);
-            var brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
-            // Its nerve is rolled as it is made, and a bandage sends it off to bind itself: with its nerve
-            // held and no bandage, it answers the blows themselves.
-            Assert.True(brain.SetSetting("nerve", 1f));
-            brain.Bandaging.carried = 0;
-            for (int i = 0; i < 10; i++) EngineHost.Frame();
-            Assert.Null(brain.Target);
-
-            for (int blow = 0; blow < 6 && brain.Target == null; blow++)
+            PlayerMovement player = null;
+            NpcBrain brain = null;
+            // A blow that finds the heart (a roll in Vitals) throws it down for 30 s, and it bleeds out
+            // where it lies, so it shows nothing: then a fresh one is struck.
+            for (int tries = 0; tries < 3 && (brain == null || brain.IsDown || !brain.IsAlive); tries++)
             {
-                // Stepped up to it again, wherever it went after the last blow.
-                player.transform.position = brain.transform.position + new Vector3(-0.9f, 0f, 0f);
-                EngineHost.Frame();
-                Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(brain.transform.position));
-                Mouse.current.Press(0);
-                for (int i = 0; i < 5; i++) EngineHost.Frame();
-                Mouse.current.Release(0);
-                for (int i = 0; i < 40; i++) EngineHost.Frame();
+                Boot();
+                player = SpawnLocal(Vector2.zero);
+                brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
+                // Its nerve is rolled as it is made, and a bandage sends it off to bind itself: with its nerve
+                // held and no bandage, it answers the blows themselves.
+                Assert.True(brain.SetSetting("nerve", 1f));
+                brain.Bandaging.carried = 0;
+                for (int i = 0; i < 10; i++) EngineHost.Frame();
+                Assert.Null(brain.Target);
+
+                for (int blow = 0; blow < 6 && brain.Target == null; blow++)
+                {
+                    // Stepped up to it again, wherever it went after the last blow.
+                    player.transform.position = brain.transform.position + new Vector3(-0.9f, 0f, 0f);
+                    EngineHost.Frame();
+                    Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(brain.transform.position));
+                    Mouse.current.Press(0);
+                    for (int i = 0; i < 5; i++) EngineHost.Frame();
+                    Mouse.current.Release(0);
+                    for (int i = 0; i < 40; i++) EngineHost.Frame();
+                }
             }
+            Assert.True(brain.IsAlive && !brain.IsDown, "thrown down by every try");
             Assert.Same(player, brain.Target);
             var seen = new System.Collections.Generic.HashSet<NpcBrain.State>();
             bool foughtOrFled = false;
