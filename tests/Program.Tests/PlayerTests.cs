@@ -696,6 +696,8 @@ namespace Program.Tests
             CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
             for (int i = 0; i < 5; i++) EngineHost.Frame();
             Arm(foe, "body/Sword");
+            // A drill partner who holds his nerve when his blows are turned.
+            Assert.True(foe.SetSetting("nerve", 1f));
             var shield = Object.Instantiate(Resources.Load<GameObject>("body/Shield"), player.transform.position, Quaternion.identity).GetComponent<Shield>();
             bag.TakeShield(shield);
             for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
