@@ -236,11 +236,10 @@ namespace Unity.Netcode.Transports.UTP
                     return;
                 }
                 ulong id = (ulong)Interlocked.Increment(ref _nextId);
-                if (!Adopt(id, socket))
+                if (!Adopt(id, socket, TransportEventKind.Accepted))
                 {
                     return;
                 }
-                Raise(new TransportEvent { Kind = TransportEventKind.Accepted, Connection = id });
             }
         }
 
@@ -252,10 +251,7 @@ namespace Unity.Netcode.Transports.UTP
                 Socket socket = TryConnect(address, port);
                 if (socket != null)
                 {
-                    if (Adopt(0, socket))
-                    {
-                        Raise(new TransportEvent { Kind = TransportEventKind.Connected, Connection = 0 });
-                    }
+                    Adopt(0, socket, TransportEventKind.Connected);
                     return;
                 }
                 // A refused connection answers at once; waiting out the attempt's time paces the
@@ -305,8 +301,8 @@ namespace Unity.Netcode.Transports.UTP
             }
         }
 
-        /// <summary>Takes a connected socket on as a peer; false (and the socket closed) once the link has stopped.</summary>
-        private bool Adopt(ulong id, Socket socket)
+        /// <summary>Takes a connected socket on as a peer and queues its event before its reader can queue a frame; false (and the socket closed) once the link has stopped.</summary>
+        private bool Adopt(ulong id, Socket socket, TransportEventKind happened)
         {
             socket.NoDelay = true;
             var peer = new Peer(this, id, socket);
@@ -319,6 +315,7 @@ namespace Unity.Netcode.Transports.UTP
                 }
                 _peers[id] = peer;
             }
+            Raise(new TransportEvent { Kind = happened, Connection = id });
             Interlocked.Increment(ref _writers);
             new Thread(peer.WriteLoop) { IsBackground = true, Name = "netcode send " + id }.Start();
             new Thread(peer.ReadLoop) { IsBackground = true, Name = "netcode receive " + id }.Start();
