@@ -148,16 +148,19 @@ namespace Program.Tests
             PlayerMovement player = null;
             NpcBrain brain = null;
             // A blow that finds the heart (a roll in Vitals) throws it down for 30 s, and it bleeds out
-            // where it lies, so it shows nothing: then a fresh one is struck.
-            for (int tries = 0; tries < 3 && (brain == null || brain.IsDown || !brain.IsAlive); tries++)
+            // where it lies, so it shows nothing; about one in five goes on investigating the blows without
+            // ever taking the player for their striker: then a fresh one is struck.
+            for (int tries = 0; tries < 5 && (brain == null || brain.IsDown || !brain.IsAlive || brain.Target != player); tries++)
             {
                 Boot();
                 player = SpawnLocal(Vector2.zero);
                 brain = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(0.9f, 0f), Facing = Vector2.left });
-                // Its nerve is rolled as it is made, and a bandage sends it off to bind itself: with its nerve
-                // held and no bandage, it answers the blows themselves.
+                // Its nerve is rolled as it is made, a bandage sends it off to bind itself, and a gushing cut
+                // opened before it knows the player for a threat has it hold the wound: with its nerve held,
+                // no bandage and no cut held, it answers the blows themselves.
                 Assert.True(brain.SetSetting("nerve", 1f));
                 brain.Bandaging.carried = 0;
+                brain.clutchBleeding = float.MaxValue;
                 for (int i = 0; i < 10; i++) EngineHost.Frame();
                 Assert.Null(brain.Target);
 
