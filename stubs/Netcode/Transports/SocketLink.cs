@@ -284,13 +284,9 @@ namespace Unity.Netcode.Transports.UTP
                     ip = found[0];
                 }
                 socket = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                // A blocking connect on this thread, closed if it outlasts the attempt: an awaited one
-                // is finished on the thread pool, and a pool kept busy by others let attempts time out.
-                Socket closing = socket;
                 using (var timeout = new CancellationTokenSource(_connectTimeoutMs))
-                using (timeout.Token.Register(() => closing.Dispose()))
                 {
-                    socket.Connect(new IPEndPoint(ip, port));
+                    socket.ConnectAsync(new IPEndPoint(ip, port), timeout.Token).AsTask().GetAwaiter().GetResult();
                 }
                 return socket;
             }
