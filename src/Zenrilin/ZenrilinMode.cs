@@ -58,6 +58,7 @@ namespace Zenrilin
             GameObject holder = new GameObject("Zenrilin Mode") { hideFlags = HideFlags.HideAndDontSave };
             Object.DontDestroyOnLoad(holder);
             _runner = holder.AddComponent<Runner>();
+            holder.AddComponent<ZenrilinDesk>();
         }
 
         static Runner _runner;

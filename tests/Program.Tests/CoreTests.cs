@@ -603,6 +603,140 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
             }
         }
+        [Fact]
+        public void TheGameMastersDeskOnAClientOfADedicatedRpServerSpawnsDeletesSetsTheSkyPilotsAndAsksTheServerByItsClicks()
+        {
+            // The studio keeps the game master's account with its grant; the RP server vouches for him there.
+            string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            Directory.CreateDirectory(Path.Combine(data, "accounts"));
+            File.WriteAllText(Path.Combine(data, "accounts", ZenrilinGate.SteamText + ".json"),
+                "{\"steamid\":\"" + ZenrilinGate.SteamText + "\",\"name\":\"gm\",\"grants\":[\"zenrilin\"]}");
+            using Process studio = StartStudio(data);
+            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            string before = System.Environment.GetEnvironmentVariable("STEAM_USER_ID");
+            System.Environment.SetEnvironmentVariable("STEAM_USER_ID", ZenrilinGate.SteamText);
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Start.dll"), "-server", "-port", "7910", "-auth", "none", "-listsecret", "studio-test", "-quitafter", "240" })
+                psi.ArgumentList.Add(a);
+            psi.Environment["GAME_DATA"] = Directory.CreateTempSubdirectory("game-").FullName;
+            using Process server = Process.Start(psi);
+            var said = new System.Text.StringBuilder();
+            var ready = new System.Threading.ManualResetEventSlim();
+            server.OutputDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); if (e.Data != null && e.Data.StartsWith("READY")) ready.Set(); };
+            server.ErrorDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            string Log() { lock (said) return said.ToString(); }
+            float scale = 1f;
+            // Where a target of the panel, as it was painted last, lies on the screen.
+            Vector3 On(ZenrilinPanel.Act act, int value)
+            {
+                RectInt at = ZenrilinDesk.Panel.Hits.Last(h => h.Act == act && h.Value == value).At;
+                return new Vector3((at.x + at.width / 2f) * scale, Screen.height - (at.y + at.height / 2f) * scale, 0f);
+            }
+            void Click(Vector3 at)
+            {
+                InputState.MousePosition = at;
+                InputState.Tap(KeyCode.Mouse0);
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+            }
+            Vector3 Seen(Vector2 world) => UnityEngine.Camera.main.WorldToScreenPoint(world);
+            ZenrilinMark? Mark(uint id) => ZenrilinNet.Marks.Where(m => m.Id == id).Select(m => (ZenrilinMark?)m).FirstOrDefault();
+            // A peasant put down where the view's middle is, as the server rolls him back.
+            uint PutDown(System.Collections.Generic.List<uint> known)
+            {
+                Vector2 ground = UnityEngine.Camera.main.transform.position;
+                Click(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
+                ZenrilinMark made = default;
+                Assert.True(FramesUntil(() => (made = ZenrilinNet.Marks.FirstOrDefault(m => m.Made && !known.Contains(m.Id))).Id != 0, 15f), ZenrilinNet.Said + "\n" + Log());
+                known.Add(made.Id);
+                Assert.InRange((made.At - ground).magnitude, 0f, 3f);
+                return made.Id;
+            }
+            try
+            {
+                Assert.True(ready.Wait(60000), "the server did not come up\n" + Log());
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp && PlayAccount.Token != null, 20f), "not signed in: " + PlayAccount.Problem);
+                var view = new GameObject("Main Camera") { tag = "MainCamera" };
+                view.AddComponent<UnityEngine.Camera>().orthographic = true;
+                view.AddComponent<Camera.CameraMovement>();
+                UnityEngine.Object.DontDestroyOnLoad(view);
+                Assert.True(Modes.ModeFlow.BeginClient(new ConnectRequest { Address = "127.0.0.1", Port = 7910, Name = "gm" }));
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && Player.PlayerMovement.Local != null, 40f), "the join reached " + Modes.ModeFlow.Stage + " " + Modes.ModeFlow.LastError + "\n" + Log());
+                scale = UI.Pixel.PixelUI.Scale;
+                KeyCode f2 = Core.Controls.Key(Core.Control.Zenrilin);
+
+                // 1. F2 takes the seat (once the studio has vouched for him) and the panel is painted; F2 again gives it back.
+                for (int i = 0; i < 4 && !ZenrilinMode.Active; i++)
+                {
+                    InputState.Tap(f2);
+                    FramesUntil(() => ZenrilinMode.Active, 5f);
+                }
+                Assert.True(FramesUntil(() => ZenrilinDesk.Panel != null && ZenrilinDesk.Panel.Hits.Count > 0, 5f), ZenrilinNet.Said + "\n" + Log());
+                Assert.Contains("took the camera", Log());
+                InputState.Tap(f2);
+                Assert.True(FramesUntil(() => !ZenrilinMode.Active && ZenrilinDesk.Panel == null, 5f));
+                InputState.Tap(f2);
+                Assert.True(FramesUntil(() => ZenrilinDesk.Panel != null && ZenrilinDesk.Panel.Hits.Count > 0 && ZenrilinNet.Marks.Count > 0, 10f), ZenrilinNet.Said);
+
+                // 2. The palette's peasant, then the ground: he stands there on the server. A click on him picks him, and Delete takes him away.
+                Click(On(ZenrilinPanel.Act.Entry, 0));
+                var known = ZenrilinNet.Marks.Where(m => m.Made).Select(m => m.Id).ToList();
+                uint first = PutDown(known);
+                Click(Seen(Mark(first).Value.At));
+                Assert.True(FramesUntil(() => ZenrilinDesk.Panel.Hits.Any(h => h.Act == ZenrilinPanel.Act.Pilot), 3f), "he was not picked");
+                InputState.Tap(KeyCode.Delete);
+                Assert.True(FramesUntil(() => Mark(first) == null, 10f), ZenrilinNet.Said);
+
+                // 3. Noon and a clear sky from the top bar: the server rules on both (this RP server runs no world clock or weather of its own).
+                Click(On(ZenrilinPanel.Act.Hour, 2));
+                Assert.True(FramesUntil(() => ZenrilinNet.Said == "No world clock is running.", 10f), ZenrilinNet.Said);
+                Click(On(ZenrilinPanel.Act.Weather, 0));
+                Assert.True(FramesUntil(() => ZenrilinNet.Said == "No weather system is running.", 10f), ZenrilinNet.Said);
+
+                // 4. A second peasant taken over, walked right by the move key, and handed back.
+                uint second = PutDown(known);
+                Click(Seen(Mark(second).Value.At));
+                Assert.True(FramesUntil(() => ZenrilinDesk.Panel.Hits.Any(h => h.Act == ZenrilinPanel.Act.Pilot), 3f), "he was not picked");
+                Click(On(ZenrilinPanel.Act.Pilot, 0));
+                Assert.True(FramesUntil(() => ZenrilinNet.Piloting == second, 10f), ZenrilinNet.Said);
+                Vector2 stood = Mark(second).Value.At;
+                KeyCode right = Core.Controls.Key(Core.Control.MoveRight);
+                InputState.Press(right);
+                bool walked = FramesUntil(() => Mark(second).Value.At.x - stood.x > 1.5f, 10f);
+                InputState.Release(right);
+                Assert.True(walked, "he stood at " + stood + ", now " + Mark(second).Value.At);
+                InputState.Tap(KeyCode.Space);
+                Assert.True(FramesUntil(() => ZenrilinNet.Piloting == 0, 10f));
+
+                // 5. The Server tab, the first player, and who he is.
+                Click(On(ZenrilinPanel.Act.Tab, -1));
+                string answer = null;
+                Action<ushort, string> heard = (_, text) => answer = text;
+                Net.Admin.GmNet.Answered += heard;
+                try
+                {
+                    Click(On(ZenrilinPanel.Act.Command, (int)ZenrilinPanel.Cmd.Whois));
+                    Assert.True(FramesUntil(() => answer != null, 10f));
+                }
+                finally
+                {
+                    Net.Admin.GmNet.Answered -= heard;
+                }
+                Assert.Contains(ZenrilinGate.Account, answer);
+            }
+            finally
+            {
+                Modes.ModeFlow.Leave();
+                FramesUntil(() => !Modes.ModeFlow.Online, 5f);
+                server.Kill(true);
+                studio.Kill(true);
+                System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
+            }
+        }
+
         /// <summary>A gun of the name in the hand of a player's body in the arena's scene.</summary>
         private static Firearms.Firearm GunInHand(string name)
         {
