@@ -58,6 +58,10 @@ namespace Zenrilin
         string _said;
         float _saidAt = float.NegativeInfinity;
 
+        /// <summary> Clears the statics when play starts without a domain reload. </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics() => Panel = null;
+
         void Awake()
         {
             _surface = new PixelSurface("Zenrilin", Order, transform);
@@ -81,7 +85,11 @@ namespace Zenrilin
                 if (_on) Off();
                 return;
             }
-            _on = true;
+            if (!_on)
+            {
+                _on = true;
+                _followed = global::Camera.CameraMovement.Active?.target;
+            }
             UnityEngine.Camera cam = UnityEngine.Camera.main;
             if (cam == null) return;
             bool piloting = ZenrilinNet.Piloting != 0;
@@ -118,7 +126,6 @@ namespace Zenrilin
 
             var follow = global::Camera.CameraMovement.Active;
             if (follow == null) return;
-            if (_followed == null && follow.target != null) _followed = follow.target;
             follow.target = piloted != null ? piloted.transform : _inBody && _own != null ? _own.transform : null;
         }
 
