@@ -162,7 +162,7 @@ namespace Player
             float level = forward;
             if (Aimed != null)
             {
-                Vector2 to = (Vector2)Aimed.transform.position - hand;
+                Vector2 to = Aiming.CenterMass(Aimed) - hand;
                 if (to.sqrMagnitude > 0.01f)
                     level = forward + Mathf.Clamp(Mathf.DeltaAngle(forward, Mathf.Atan2(to.y, to.x) * Mathf.Rad2Deg), -30f, 30f);
             }
@@ -178,7 +178,7 @@ namespace Player
             Character hit = null;
             if (Aimed != null)
             {
-                if (Aimed.IsAlive && Vector2.Distance(Aimed.transform.position, tip) < Reach) hit = Aimed;
+                if (Aimed.IsAlive && Vector2.Distance(Aiming.CenterMass(Aimed), tip) < Reach) hit = Aimed;
             }
             else
             {
