@@ -825,7 +825,7 @@ namespace Program.Tests
         }
 
         /// <summary>This class's ports for a game hosted in the test's process: 25400 to 25899.</summary>
-        private static int Port(int step) => 25400 + System.Environment.ProcessId % 100 * 5 + step;
+        private static int Port(int step) => 25400 + System.Environment.ProcessId % 50 * 10 + step;
 
         /// <summary>The NPC bodies of this name that stand in the world.</summary>
         private static System.Collections.Generic.List<NpcBrain> Npcs(string name)
@@ -1082,6 +1082,117 @@ namespace Program.Tests
             brain.GetComponent<Damagable>().Kill();
             for (int i = 0; i < 5; i++) EngineHost.Frame();
             Assert.False(brain.enabled);
+        }
+
+        /// <summary>Hosts a brawl under these rules in this process, the data folder's mods on, and hands the host's player to <paramref name="play"/> once the picker is up.</summary>
+        private static void Brawl(int port, string rules, string data, System.Action<PlayerMovement> play)
+        {
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            EngineHost.FixedFrameTime = 0.1f;
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                ModeArgs.Current = ModeArgs.Parse(new[] { "game", "-host", "-mode", "brawl", "-rules", rules }, out string error);
+                Assert.Null(error);
+                Assert.True(ModeFlow.BeginHost(GameModes.Find("brawl"), false, (ushort)port, 16));
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (!(ModeFlow.Stage == FlowStage.Playing && PlayerMovement.Local != null) && watch.Elapsed.TotalSeconds < 60) EngineHost.Frame();
+                Assert.True(PlayerMovement.Local != null, rules + ": the host reached " + ModeFlow.Stage);
+                Assert.Equal(rules, Modes.Brawl.ArenaRules.Current.Id);
+                play(PlayerMovement.Local);
+            }
+            finally
+            {
+                ModeFlow.Leave();
+                for (int i = 0; i < 50 && ModeFlow.Online; i++) EngineHost.Frame();
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
+        /// <summary>The things in the body's five slots.</summary>
+        private static System.Collections.Generic.List<Component> Slots(PlayerMovement body)
+        {
+            var bag = body.GetComponentInChildren<CharacterInventory>();
+            var held = new System.Collections.Generic.List<Component>();
+            for (int slot = 0; slot < CharacterInventory.WeaponSlotCount; slot++)
+                if (bag.InSlot(slot) is Component thing && thing != null) held.Add(thing);
+            return held;
+        }
+
+        /// <summary>A brawler who picks a crossbow and carries a heater shield gets both from the catalog: the crossbow in his hands, the shield in a slot.</summary>
+        [Fact]
+        public void ABrawlerWhoPicksACrossbowAndAShieldHoldsBoth()
+        {
+            Brawl(Port(5), "ffa", System.IO.Directory.CreateTempSubdirectory("game-").FullName, player =>
+            {
+                var pick = Modes.Brawl.Loadouts.Fresh(0);
+                pick.Weapon = System.Array.IndexOf(Modes.Brawl.BrawlKit.Weapons, "Crossbow");
+                pick.Carried[0] = Modes.Brawl.BrawlKit.ShieldCode(System.Array.IndexOf(Modes.Brawl.BrawlKit.Shields, "HeaterShield"));
+                Modes.Brawl.BrawlMode.Pick(pick);
+                for (int i = 0; i < 100 && !(Slots(PlayerMovement.Local).Exists(t => t.GetComponentInChildren<Shield>(true) != null)); i++) EngineHost.Frame();
+
+                var bag = PlayerMovement.Local.GetComponentInChildren<CharacterInventory>();
+                Assert.IsType<CrossbowWeapon>(bag.CurrentWeaponHeld?.GetComponentInChildren<ProceduralWeapon>(true));
+                Assert.Contains(Slots(PlayerMovement.Local), t => t.GetComponentInChildren<Shield>(true) != null);
+            });
+        }
+
+        /// <summary>In a hosted siege of a mod's, with its shop of kits, the host who takes up the Crossbowman's kit is armed with its crossbow.</summary>
+        [Fact]
+        public void TheSiegeShopsCrossbowmanKitArmsItsBuyer()
+        {
+            string data = System.IO.Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = System.IO.Path.Combine(data, "Mods", "gatehold");
+            System.IO.Directory.CreateDirectory(mod);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(mod, "mod.json"), @"{ ""id"": ""gatehold"", ""title"": ""Gate hold"", ""version"": ""1.0"",
+  ""sieges"": [ { ""name"": ""hold"", ""attackers"": [ { ""name"": ""Peasants"", ""weapon"": ""thing/Pitchfork"" } ],
+    ""kits"": [ { ""title"": ""Militiaman"", ""weapon"": ""Spear"" }, { ""title"": ""Crossbowman"", ""weapon"": ""Crossbow"", ""carried"": [ ""Pavise"" ] } ] } ] }");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""gatehold"" ] }");
+            Brawl(Port(6), "gatehold/hold", data, player =>
+            {
+                Modes.Brawl.BrawlMode.Pick(Modes.Brawl.Loadouts.Fresh(0));
+                Assert.True(Modes.Brawl.SiegeShop.Active);
+                Modes.Brawl.SiegeShop.Ask(1);
+                Assert.Equal(1, Modes.Brawl.SiegeShop.MyWorn);
+                WeaponPickup held = null;
+                for (int i = 0; i < 100 && !((held = PlayerMovement.Local?.GetComponentInChildren<CharacterInventory>().CurrentWeaponHeld)?.GetComponentInChildren<ProceduralWeapon>(true) is CrossbowWeapon); i++) EngineHost.Frame();
+
+                Assert.IsType<CrossbowWeapon>(held?.GetComponentInChildren<ProceduralWeapon>(true));
+            });
+        }
+
+        /// <summary>In the RP world, which lets threats be, the guard posts the host's player comes near are manned from the garrison's kits: men-at-arms on the ground and crossbowmen on the wall walk, each armed.</summary>
+        [Fact]
+        public void ThreatsManAGarrisonWithItsSoldiersAndCrossbowmen()
+        {
+            RpTests.Village(Port(4), player =>
+            {
+                Vector2 at = (Vector2)player.transform.position + new Vector2(30f, 0f);
+                var wall = new GameObject("Wall Walk").AddComponent<Environment.Platform>();
+                wall.height = 3f;
+                wall.width = 2f;
+                wall.line.Add(at + new Vector2(-6f, 8f));
+                wall.line.Add(at + new Vector2(6f, 8f));
+                foreach (Vector2 post in new[] { at, at + new Vector2(0f, 8f) })
+                {
+                    var guard = new GameObject("Guard Post");
+                    guard.SetActive(false);
+                    guard.transform.position = post;
+                    GuardPost kept = guard.AddComponent<GuardPost>();
+                    kept.tier = GuardPost.Tier.Soldier;
+                    kept.count = 2;
+                    guard.SetActive(true);
+                }
+
+                for (int i = 0; i < 300 && (Npcs("Man-at-Arms").Count < 2 || Npcs("Crossbowman").Count < 2); i++) EngineHost.Frame();
+
+                Assert.Equal(2, Npcs("Man-at-Arms").Count);
+                Assert.Equal(2, Npcs("Crossbowman").Count);
+                Assert.All(Npcs("Man-at-Arms"), man => Assert.Equal(Faction.Soldier, man.faction));
+                Assert.All(Npcs("Crossbowman"), man => Assert.IsType<CrossbowWeapon>(man.GetComponentInChildren<CharacterInventory>().CurrentWeaponHeld?.GetComponentInChildren<ProceduralWeapon>(true)));
+                Assert.All(Npcs("Man-at-Arms"), man => Assert.NotNull(man.GetComponentInChildren<CharacterInventory>().CurrentWeaponHeld));
+            }, newcomer: false);
         }
     }
 }
