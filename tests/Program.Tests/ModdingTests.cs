@@ -283,8 +283,8 @@ namespace Program.Tests
             Assert.StartsWith("Black Autumn: 1438 - ModKit", File.ReadAllText(Path.Combine(kit, "README.txt")));
             Assert.Contains("flow/Branch", File.ReadAllText(Path.Combine(kit, "nodes.json")));
             Assert.True(Directory.Exists(Path.Combine(kit, "Weapons")) && Directory.Exists(Path.Combine(kit, "Armour")));
-            // Our gun in the catalog, written out with its picture and its numbers for modders to start from.
-            Assert.Contains("[ModKit] 1 weapons", output);
+            // Our guns in the catalog, each the one plain gun, written out with its picture and its numbers for modders to start from.
+            Assert.Contains("[ModKit] 5 weapons", output);
             Assert.True(File.Exists(Path.Combine(kit, "Weapons", "AKs-74u.png")));
             Assert.Contains("\"base\"", File.ReadAllText(Path.Combine(kit, "Weapons", "AKs-74u.json")));
             Assert.Equal(0, code);

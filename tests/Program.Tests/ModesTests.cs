@@ -391,18 +391,18 @@ namespace Program.Tests
                             Assert.True(Skirmish.Active);
                             // One player alone waits for a second side.
                             Assert.Equal(Skirmish.Phase.Waiting, Skirmish.Now);
-                            // Bows are allowed: the longbow, whose prefab is not shipped, stays the weapon.
-                            Assert.Null(held.CurrentWeaponHeld);
+                            // Bows are allowed: the longbow, the catalog's plain bow, stays the weapon.
+                            Assert.Equal("Bow(Clone)", held.CurrentWeaponHeld?.name);
                             break;
                         case "siege":
                             Assert.Equal("sasov", ArenaMap.Current.Id);
                             Assert.True(Siege.Active);
-                            Assert.Null(held.CurrentWeaponHeld);
+                            Assert.Equal("Bow(Clone)", held.CurrentWeaponHeld?.name);
                             break;
                         case "gunfight":
                             Assert.True(Gunfight.Active && Skirmish.Active);
                             Assert.Equal("ford", ArenaMap.Current.Id);
-                            // The rules issue the knife and the guns in place of the sword a duel would leave: of these only the rifle is shipped.
+                            // The rules issue the knife and the guns in place of the sword a duel would leave, and a gun is held.
                             Assert.NotNull(held.CurrentWeaponHeld?.GetComponent<Firearms.Firearm>());
                             break;
                     }
