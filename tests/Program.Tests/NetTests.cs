@@ -256,7 +256,8 @@ namespace Program.Tests
                 Assert.Equal("Made thing Sword at (21.3, -8).", AskHost("spawn thing Sword 21.3 -8", host));
                 new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
                 var bag = me.GetComponentInChildren<Player.CharacterInventory>();
-                Assert.True(Frames(() => UnityEngine.Object.FindObjectsByType<Player.WeaponPickup>(FindObjectsSortMode.None).Length > 0, 10));
+                // The RP mode's starting torch is a pickup too: the sword is waited for by name.
+                Assert.True(Frames(() => System.Array.Exists(UnityEngine.Object.FindObjectsByType<Player.WeaponPickup>(FindObjectsSortMode.None), p => p.name.StartsWith("Sword")), 10));
                 InputState.Tap(Core.Controls.Key(Core.Control.Interact));
                 DateTime kept = DateTime.UtcNow.AddSeconds(2);
                 Frames(() => DateTime.UtcNow > kept, 4);
