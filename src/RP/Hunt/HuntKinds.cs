@@ -39,7 +39,6 @@ namespace RP.Hunt
     /// <summary>Where a cast stands, from the line going in to the fish landed or lost; sent as a number.</summary>
     public enum Cast : byte
     {
-        Empty,
         Waiting,
         Biting,
         Fighting,
@@ -47,6 +46,7 @@ namespace RP.Hunt
         Missed,
         Snapped,
         Slipped,
+        Empty,
     }
 }
 
