@@ -693,6 +693,103 @@ namespace Program.Tests
         private static ItemData Fishing(string id) => RP.Hunt.Fishing.Item(id);
 
         [Fact]
+        public void ALineCastAtTheRiverBitesIsStruckWoundInAndLandsItsFishAndACastThatNothingBitesEndsByItself()
+        {
+            Village(7921, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                Vector2 at = body.transform.position;
+                River(at + new Vector2(2.5f, -20f), at + new Vector2(2.5f, 20f), 3f);
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                foreach (string tackle in new[] { "FishHooks", "HorsehairLine", "BreadSlice" })
+                    bag.AddItem(RpItemRegistry.Item(tackle), 10);
+                RP.Hunt.FishingSpot bank = Object.FindObjectsByType<RP.Hunt.FishingSpot>(FindObjectsSortMode.None).Single();
+
+                // In the cool of the morning a line is cast until a fish takes the bait (one drawn empty is given up with
+                // Escape); its bite is struck and the fish wound in as the game's own angler plays it, pressing the keys.
+                clock.Jump(clock.MinutesUntil(7, 0));
+                RP.Hunt.FishFight fight = null;
+                for (int cast = 0; cast < 8 && fight?.State != RP.Hunt.Cast.Landed; cast++)
+                {
+                    fight = CastLine(bank, body, out bool bites);
+                    if (!bites)
+                    {
+                        Hold(KeyCode.Escape, 12);
+                        continue;
+                    }
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (!fight.Over && watch.Elapsed.TotalSeconds < 120)
+                    {
+                        RP.Hunt.FishFight.Angler(fight, out bool lift, out bool strike, out float lean);
+                        Key(KeyCode.Space, lift || strike);
+                        Key(KeyCode.D, lean > 0f);
+                        Key(KeyCode.A, lean < 0f);
+                        EngineHost.Frame();
+                    }
+                    foreach (KeyCode key in new[] { KeyCode.Space, KeyCode.D, KeyCode.A }) InputState.Release(key);
+                    Assert.True(fight.Over, "the fight: " + fight.State);
+                    CloseBoard();
+                }
+                Assert.Equal(RP.Hunt.Cast.Landed, fight.State);
+                ItemData landed = Fishing(fight.Catch.Id);
+                Assert.Equal(1u, bag.AmountOf(landed));
+                Assert.False(RP.Hunt.Fishing.IsFishing(body));
+                // Landed fish are no bait for what follows.
+                bag.RemoveItem(landed, 1);
+
+                // At midnight a line is cast until none is drawn to bite; left alone it runs out of the fishes'
+                // patience and ends as empty, its board waiting only for the press that closes it.
+                clock.Jump(clock.MinutesUntil(0, 0));
+                bool empty = false;
+                for (int cast = 0; cast < 12 && !empty; cast++)
+                {
+                    fight = CastLine(bank, body, out bool bites);
+                    if (bites)
+                    {
+                        Hold(KeyCode.Escape, 12);
+                        continue;
+                    }
+                    empty = true;
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (!fight.Over && watch.Elapsed.TotalSeconds < 120) EngineHost.Frame();
+                    Assert.Equal(RP.Hunt.Cast.Empty, fight.State);
+                    Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+                    CloseBoard();
+                }
+                Assert.True(empty, "every cast at midnight drew a bite");
+                Assert.False(RP.Hunt.Fishing.IsFishing(body));
+            });
+        }
+
+        /// <summary>Casts from the spot on the bank once it offers the line, and hands back the fight its board plays, and whether the host's draw bites.</summary>
+        private static RP.Hunt.FishFight CastLine(RP.Hunt.FishingSpot bank, PlayerMovement body, out bool bites)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!bank.Interactable && watch.Elapsed.TotalSeconds < 20) EngineHost.Frame();
+            Assert.True(bank.Interactable);
+            bank.Interact(body, -1);
+            Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+            bites = !RP.Hunt.Fishing.Of(body).Catch.None;
+            object shown = typeof(UI.Pixel.PixelGameHost).GetField("_game", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(Object.FindAnyObjectByType<UI.Pixel.PixelGameHost>());
+            return Assert.IsType<RP.Hunt.FishingBoard>(shown).Fight;
+        }
+
+        /// <summary>Presses Enter, as the player closes an ended board, until it is gone.</summary>
+        private static void CloseBoard()
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (UI.Pixel.PixelGameHost.IsOpen && watch.Elapsed.TotalSeconds < 20) Hold(KeyCode.Return, 1);
+            Assert.False(UI.Pixel.PixelGameHost.IsOpen);
+        }
+
+        private static void Key(KeyCode key, bool down)
+        {
+            if (down) InputState.Press(key);
+            else InputState.Release(key);
+        }
+
+        [Fact]
         public void InTheVillageABedrollIsPlacedWithTheBuildKeyStockedRaisedAndTakenDownAgain()
         {
             Village(24013, body =>
