@@ -986,7 +986,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AtTheHerdsmansCounterAEweIsBoughtIntoHisPenWateredShornAndSoldBack()
+        public void AtTheHerdsmansCounterAEweIsBoughtIntoHisPenWateredShornForPracticeAndSoldBack()
         {
             Village(35001, body =>
             {
@@ -1037,8 +1037,12 @@ namespace Program.Tests
                     beast = Object.FindObjectsByType<RP.Husbandry.Glue.AnimalTag>(FindObjectsSortMode.None).FirstOrDefault();
                 }
                 Assert.NotNull(beast);
+                RP.Skills.ActorSkills skills = sim.Settings.Skills.Of(me);
+                long practised = skills.Xp(RP.Skills.SkillId.Husbandry);
                 Chore(beast, body, "hear");
                 Assert.Equal(1, pack.Count("Wool"));
+                // The shearing is practice: his husbandry rose with it.
+                Assert.True(skills.Xp(RP.Skills.SkillId.Husbandry) > practised, "husbandry xp " + skills.Xp(RP.Skills.SkillId.Husbandry));
 
                 // Sold back at the counter (the sell tab, Enter twice): the ewe is his no more, his coin less the toll.
                 desk.Interact(body, -1);
