@@ -761,6 +761,73 @@ namespace Program.Tests
             });
         }
 
+        [Fact]
+        public void OutsideTheVillageASnareCheckedAfterItsWaitPutsItsCatchInTheBagAndAHazelThicketGivesItsNuts()
+        {
+            Village(7922, body =>
+            {
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                var pack = new RpBagStore(bag);
+                bag.AddItem(RpItemRegistry.Item("HareSnare"), 10);
+                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+                clock.Jump(clock.MinutesUntil(18, 0));
+
+                // Out on open ground that the game takes for snaring: off the road, outside the village.
+                Vector2 home = body.transform.position;
+                Vector2 field = Enumerable.Range(1, 30).SelectMany(r => Enumerable.Range(0, 8).Select(i =>
+                        home + new Vector2(Mathf.Cos(i * Mathf.PI / 4f), Mathf.Sin(i * Mathf.PI / 4f)) * (r * 8f)))
+                    .First(p => Modes.GameModes.Current.InWorld(p) && RP.Hunt.Snaring.SnareGround(p)
+                                && Enumerable.Range(0, 8).All(i => RP.Hunt.Snaring.SnareGround(p + new Vector2(Mathf.Cos(i * Mathf.PI / 4f), Mathf.Sin(i * Mathf.PI / 4f)) * 3f)));
+                body.transform.position = field;
+
+                // The snare set, left a day and a night and taken up again; one that comes up empty is set once more.
+                RP.Hunt.TrapSpot spot = Object.FindObjectsByType<RP.Hunt.TrapSpot>(FindObjectsSortMode.None).First(s => s.name == "Snare Spot");
+                ItemData caught = null;
+                for (int set = 0; set < 8 && caught == null; set++)
+                {
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (!spot.Interactable && watch.Elapsed.TotalSeconds < 20) EngineHost.Frame();
+                    Assert.True(spot.Interactable);
+                    spot.Interact(body, -1);
+                    Frames(2);
+                    RP.Hunt.TrapView snare = Assert.Single(Object.FindObjectsByType<RP.Hunt.TrapView>(FindObjectsSortMode.None));
+                    clock.Jump(30 * 60);
+                    snare.Interact(body, -1);
+                    Frames(2);
+                    Assert.Empty(Object.FindObjectsByType<RP.Hunt.TrapView>(FindObjectsSortMode.None));
+                    caught = new[] { "HareCarcass", "HazelGrouse", "PartridgeBrace" }.Select(Fishing).FirstOrDefault(c => c != null && bag.AmountOf(c) > 0);
+                }
+                Assert.NotNull(caught);
+
+                // A hazel thicket about him: the foraging field puts its bushes there, and one is gathered for its nuts.
+                var thicket = new GameObject("Hazel thicket");
+                thicket.SetActive(false);
+                thicket.transform.position = field;
+                var ground = thicket.AddComponent<Environment.FoliageArea>();
+                ground.size = new Vector2(24f, 24f);
+                ground.bushes = Environment.FoliageArea.BushKind.Thicket;
+                ground.species = Environment.FoliageArea.Species.Hazel;
+                thicket.SetActive(true);
+                body.transform.position = field + new Vector2(2f, 0f);
+                RP.Foraging.ForageTarget hazel = null;
+                var look = System.Diagnostics.Stopwatch.StartNew();
+                while (hazel == null && look.Elapsed.TotalSeconds < 20)
+                {
+                    EngineHost.Frame();
+                    hazel = Object.FindObjectsByType<RP.Foraging.ForageTarget>(FindObjectsSortMode.None).FirstOrDefault(t => t.Spot.Kind == RP.Foraging.ForageKind.Hazelnuts);
+                }
+                Assert.NotNull(hazel);
+                Work.ChoreOffer offer = RP.Foraging.Forage.Offer(hazel.Spot, 1, false);
+                body.transform.position = hazel.ApproachFor(body.transform.position, offer, false);
+                InputState.Press(Core.Controls.Key(Core.Control.Interact));
+                hazel.Interact(body, 0);
+                var gather = System.Diagnostics.Stopwatch.StartNew();
+                while (pack.Count("Hazelnuts") == 0 && gather.Elapsed.TotalSeconds < 30) EngineHost.Frame();
+                InputState.Release(Core.Controls.Key(Core.Control.Interact));
+                Assert.Equal(1, pack.Count("Hazelnuts"));
+            });
+        }
+
         /// <summary>Casts from the spot on the bank once it offers the line, and hands back the fight its board plays, and whether the host's draw bites.</summary>
         private static RP.Hunt.FishFight CastLine(RP.Hunt.FishingSpot bank, PlayerMovement body, out bool bites)
         {
