@@ -774,10 +774,9 @@ namespace Program.Tests
 
                 // Out on open ground that the game takes for snaring: off the road, outside the village.
                 Vector2 home = body.transform.position;
-                Vector2 field = Enumerable.Range(1, 30).SelectMany(r => Enumerable.Range(0, 8).Select(i =>
-                        home + new Vector2(Mathf.Cos(i * Mathf.PI / 4f), Mathf.Sin(i * Mathf.PI / 4f)) * (r * 8f)))
-                    .First(p => Modes.GameModes.Current.InWorld(p) && RP.Hunt.Snaring.SnareGround(p)
-                                && Enumerable.Range(0, 8).All(i => RP.Hunt.Snaring.SnareGround(p + new Vector2(Mathf.Cos(i * Mathf.PI / 4f), Mathf.Sin(i * Mathf.PI / 4f)) * 3f)));
+                Vector2 Way(int i) => new Vector2(Mathf.Cos(i * Mathf.PI / 4f), Mathf.Sin(i * Mathf.PI / 4f));
+                Vector2 field = Enumerable.Range(1, 30).SelectMany(r => Enumerable.Range(0, 8).Select(i => home + Way(i) * (r * 8f)))
+                    .First(p => Modes.GameModes.Current.InWorld(p) && RP.Hunt.Snaring.SnareGround(p) && Enumerable.Range(0, 8).All(i => RP.Hunt.Snaring.SnareGround(p + Way(i) * 3f)));
                 body.transform.position = field;
 
                 // The snare set, left a day and a night and taken up again; one that comes up empty is set once more.
