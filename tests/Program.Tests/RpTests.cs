@@ -215,25 +215,8 @@ namespace Program.Tests
         [Fact]
         public void FirewoodIsLaidLitStokedAndDousedPorkRoastedOverItAndACarriedFishGoesOff()
         {
-            Boot();
-            Assert.True(Modes.CampaignFlow.NewGame(null, null));
-            for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "MainGame"; i++) EngineHost.Frame();
-            RpItemRegistry.Reread();
-            RpItemRegistry.Boot();
-            var body = new GameObject("Player");
-            PlayerMovement cook = body.AddComponent<PlayerMovement>();
-            CharacterInventory bag = body.AddComponent<CharacterInventory>();
-            foreach (string id in new[] { "Firewood", "FlintAndSteel", "TinderFungus", "WillowWithies", "Pork", "Waterskin" })
-                bag.AddItem(RpItemRegistry.Item(id), 1);
+            RP.Camp.CampfireState fire = LitFire(out PlayerMovement cook, out CharacterInventory bag, "WillowWithies", "Pork", "Waterskin");
             var camp = new RP.Camp.CampBag(bag);
-
-            Assert.True(RP.Camp.Food.Uses(cook, bag, new StackKey(RpItemRegistry.Item("Firewood"), default)));
-            RP.Camp.CampfireState fire = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
-            Assert.Equal(0, camp.Count("Firewood"));
-
-            Chore(cook, fire, Work.ChoreKind.Light, null);
-            Assert.True(fire.Lit);
-            Assert.Equal(0, camp.Count("TinderFungus"));
             Chore(cook, fire, Work.ChoreKind.Roast, "Pork");
             Assert.Equal("Pork", fire.Spit.Item);
             EngineHost.FixedFrameTime = 1f;
@@ -267,6 +250,51 @@ namespace Program.Tests
             for (int i = 0; i < 20 && camp.Count("StinkingTrout") == 0; i++) EngineHost.Frame();
             Assert.Equal(0, camp.Count("FreshFish"));
             Assert.Equal(1, camp.Count("StinkingTrout"));
+        }
+
+        [Fact]
+        public void PorkPutInAClayPotAtALitFireIsLadledOutAsTwoBowlsOfStewAndThePotComesBack()
+        {
+            RP.Camp.CampfireState fire = LitFire(out PlayerMovement cook, out CharacterInventory bag, "ClayCookingPot", "Waterskin", "Pork");
+            var camp = new RP.Camp.CampBag(bag);
+            Chore(cook, fire, Work.ChoreKind.Pot, "Pork");
+            Assert.Equal("ClayCookingPot", fire.Pot.Item);
+            Assert.Equal(0, camp.Count("ClayCookingPot"));
+            EngineHost.FixedFrameTime = 1f;
+            for (int i = 0; i < 200 && RP.Camp.Cookery.Stage(fire.Pot.Done) != RP.Camp.Doneness.Done; i++) EngineHost.Frame();
+            Chore(cook, fire, Work.ChoreKind.Ladle, "ClayCookingPot");
+
+            Assert.Null(fire.Pot);
+            Assert.Equal(1, camp.Count("ClayCookingPot"));
+            var stew = new List<RP.Items.ItemStack>();
+            camp.Stacks("StewBowl", stew);
+            Assert.Equal(2, Assert.Single(stew).Count);
+            Assert.True(stew[0].Tag.IsFood);
+        }
+
+        /// <summary>A new campaign's scene with a cook at a fire he laid from his firewood and lit with
+        /// flint, steel and tinder; his bag holds the other items named.</summary>
+        private static RP.Camp.CampfireState LitFire(out PlayerMovement cook, out CharacterInventory bag, params string[] items)
+        {
+            Boot();
+            Assert.True(Modes.CampaignFlow.NewGame(null, null));
+            for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "MainGame"; i++) EngineHost.Frame();
+            RpItemRegistry.Reread();
+            RpItemRegistry.Boot();
+            var body = new GameObject("Player");
+            cook = body.AddComponent<PlayerMovement>();
+            bag = body.AddComponent<CharacterInventory>();
+            foreach (string id in new[] { "Firewood", "FlintAndSteel", "TinderFungus" }) bag.AddItem(RpItemRegistry.Item(id), 1);
+            foreach (string id in items) bag.AddItem(RpItemRegistry.Item(id), 1);
+            var camp = new RP.Camp.CampBag(bag);
+
+            Assert.True(RP.Camp.Food.Uses(cook, bag, new StackKey(RpItemRegistry.Item("Firewood"), default)));
+            RP.Camp.CampfireState fire = Assert.Single(RP.Camp.Campfires.Book.Fires.Values);
+            Assert.Equal(0, camp.Count("Firewood"));
+            Chore(cook, fire, Work.ChoreKind.Light, null);
+            Assert.True(fire.Lit);
+            Assert.Equal(0, camp.Count("TinderFungus"));
+            return fire;
         }
 
         /// <summary>A chore at the fire as the camp's jobs run it: begun, the time it takes, finished.</summary>
