@@ -1,9 +1,11 @@
+using System.Linq;
 using System.Reflection;
 using Camera;
 using Environment;
 using Net.Admin;
 using Net.Sync;
 using Net.Wire;
+using Player;
 using UnityEngine;
 using World;
 using WorldLight;
@@ -787,6 +789,89 @@ namespace Program.Tests
                 Net.Authority.Set(Net.Role.Offline);
                 Net.NetEvents.Impl = null;
             }
+        }
+
+        [Fact]
+        public void AFlockWithItsRamAndLambsGrazesAndAWildSwineHerdIsMadeAboutItsSpot()
+        {
+            Boot();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("ArenaAlpha");
+            EngineHost.Frame();
+            // A flock as it comes: a ram, and each ewe with a lamb at her heels more often than not.
+            var flock = new GameObject("flock").AddComponent<Animals.GrazerFlock>();
+            flock.transform.position = new Vector3(10f, 2f, 0f);
+            flock.seed = 7;
+            var herd = new GameObject("boar").AddComponent<Animals.SwineHerd>();
+            herd.transform.position = new Vector3(-12f, -3f, 0f);
+            herd.wild = true;
+            herd.seed = 5;
+            var seen = new System.Collections.Generic.HashSet<byte>();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!(seen.Contains(2) && seen.Contains(3)) && watch.Elapsed.TotalSeconds < 60)
+            {
+                EngineHost.Frame();
+                foreach (Animals.Grazer g in flock.members) seen.Add(g.NetDoing);
+            }
+
+            var kinds = flock.members.ConvertAll(g => g.breed.kind);
+            Assert.Single(kinds, k => k == Animals.GrazerKind.Ram);
+            Assert.Contains(Animals.GrazerKind.Lamb, kinds);
+            Assert.Equal(flock.females, kinds.FindAll(k => k == Animals.GrazerKind.Ewe).Count);
+            Assert.All(flock.members.FindAll(g => g.breed.kind == Animals.GrazerKind.Lamb), lamb => Assert.NotNull(lamb.mother));
+            // What they do, as the wire carries it: 2 walking, 3 grazing.
+            Assert.Contains((byte)2, seen);
+            Assert.Contains((byte)3, seen);
+
+            var pigs = herd.members.ConvertAll(p => p.breed.kind);
+            Assert.Equal(herd.boars, pigs.FindAll(k => k == Animals.SwineKind.WildBoar).Count);
+            Assert.Equal(herd.sows, pigs.FindAll(k => k == Animals.SwineKind.WildSow).Count);
+            Assert.Contains(Animals.SwineKind.Squeaker, pigs);
+            Assert.All(herd.members, p => Assert.InRange(Vector2.Distance(p.transform.position, herd.Home), 0f, herd.roam * 2f));
+        }
+
+        [Fact]
+        public void ARamBoughtAtTheHerdsmansCounterStandsInHisPenAndTheNextDealGoesThrough()
+        {
+            RpTests.Village(35301, body =>
+            {
+                RP.Husbandry.HusbandrySim sim = RP.Husbandry.Glue.Husbandry.Sim;
+                CharacterInventory bag = body.GetComponent<CharacterInventory>();
+                bag.AddItem(RP.Glue.RpItemRegistry.Item("Denar"), 80);
+                ulong me = RP.Husbandry.Glue.Husbandry.ActorOf(body);
+                Vector2 at = body.transform.position;
+                // His empty byre and sty, and the counter at his side, as the scene holds them.
+                var pens = RP.Husbandry.TestYard.Lay(sim, me, at.x + 4.5f, at.y, 8f, 6f, new string[0], new string[0]);
+                var counter = new GameObject("Herdsman's counter");
+                counter.transform.position = at + new Vector2(1.5f, 0f);
+                RP.Husbandry.Glue.LivestockCounter desk = counter.AddComponent<RP.Husbandry.Glue.LivestockCounter>();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+
+                // The board's second beast, the ram, asked for and bought (Enter twice); then the first, a ewe.
+                desk.Interact(body, -1);
+                Assert.True(UI.Pixel.PixelGameHost.IsOpen);
+                foreach (KeyCode key in new[] { KeyCode.DownArrow, KeyCode.Return, KeyCode.Return, KeyCode.UpArrow, KeyCode.Return, KeyCode.Return })
+                {
+                    InputState.Tap(key);
+                    for (int i = 0; i < 3; i++) EngineHost.Frame();
+                }
+                var mine = sim.AnimalList.Where(a => a.Owner == me).Select(a => a.Kind).ToList();
+                Assert.Equal(new[] { "Ram", "Ewe" }, mine);
+                InputState.Tap(KeyCode.Escape);
+
+                RP.Husbandry.Glue.AnimalTag ram = null;
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (ram == null && watch.Elapsed.TotalSeconds < 20)
+                {
+                    EngineHost.Frame();
+                    ram = System.Array.Find(Object.FindObjectsByType<RP.Husbandry.Glue.AnimalTag>(FindObjectsSortMode.None), t => t.Kind == "Ram");
+                }
+                Assert.NotNull(ram);
+                Animals.Grazer beast = ram.GetComponent<Animals.Grazer>();
+                Assert.Equal(Animals.GrazerKind.Ram, beast.breed.kind);
+                Vector2 stands = ram.transform.position;
+                Assert.InRange(stands.x, pens[0].X - pens[0].W * 0.5f, pens[0].X + pens[0].W * 0.5f);
+                Assert.InRange(stands.y, pens[0].Y - pens[0].H * 0.5f, pens[0].Y + pens[0].H * 0.5f);
+            });
         }
 
         /// <summary>An active object of that name somewhere under the root.</summary>
