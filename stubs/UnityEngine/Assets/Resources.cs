@@ -7,7 +7,8 @@ namespace UnityEngine
     /// <summary>
     /// Reads the folder Resources beside the running program (see <see cref="ResourceStore"/> for
     /// how files become assets). Art asked for by a path that has no file (a texture, sprite,
-    /// sound) comes back as a blank placeholder from <see cref="Placeholders"/> (see SoundFiles and the rendering stand-in's AssetMakers).
+    /// sound) comes back as a blank placeholder from <see cref="Placeholders"/> (see SoundFiles and the rendering stand-in's AssetMakers); a
+    /// .mixer file is read by <see cref="Audio.AudioMixer"/>.
     /// </summary>
     public static class Resources
     {
@@ -27,6 +28,7 @@ namespace UnityEngine
         static Resources()
         {
             SoundFiles.Register();
+            FileMakers.TryAdd(typeof(Audio.AudioMixer), Audio.AudioMixer.Read);
         }
 
         public static T Load<T>(string path) where T : Object

@@ -55,6 +55,41 @@ namespace UnityEngine.Audio
             _exposed[parameter] = value;
         }
 
+        /// <summary>
+        /// A mixer asset (.mixer) as JSON: "groups" names each group's parent (parents first),
+        /// "exposed" each parameter's value, "snapshots" each snapshot's own values. Null for any other file.
+        /// </summary>
+        internal static Object Read(string file)
+        {
+            if (!file.EndsWith(".mixer", StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+            using (System.Text.Json.JsonDocument document = SerialReader.Parse(System.IO.File.ReadAllText(file)))
+            {
+                System.Text.Json.JsonElement root = document.RootElement;
+                var mixer = new AudioMixer(System.IO.Path.GetFileNameWithoutExtension(file));
+                var groups = new Dictionary<string, AudioMixerGroup> { { "Master", mixer._groups[0] } };
+                foreach (System.Text.Json.JsonProperty group in root.GetProperty("groups").EnumerateObject())
+                {
+                    groups[group.Name] = mixer.AddGroup(group.Name, groups[group.Value.GetString()]);
+                }
+                foreach (System.Text.Json.JsonProperty parameter in root.GetProperty("exposed").EnumerateObject())
+                {
+                    mixer.Expose(parameter.Name, parameter.Value.GetSingle());
+                }
+                foreach (System.Text.Json.JsonProperty snapshot in root.GetProperty("snapshots").EnumerateObject())
+                {
+                    AudioMixerSnapshot made = mixer.AddSnapshot(snapshot.Name);
+                    foreach (System.Text.Json.JsonProperty value in snapshot.Value.EnumerateObject())
+                    {
+                        made.Set(value.Name, value.Value.GetSingle());
+                    }
+                }
+                return mixer;
+            }
+        }
+
         // ---------------------------------------------------------------- the game's side
 
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
