@@ -874,6 +874,60 @@ namespace Program.Tests
             });
         }
 
+        [Fact]
+        public void TheMusicVolumeSetInTheSettingsReachesTheMixerAndGoingIndoorsMovesItToInside()
+        {
+            RpTests.Village(35302, body =>
+            {
+                UnityEngine.Audio.AudioMixer mixer = Audio.AudioMix.Mixer;
+                Assert.NotNull(mixer);
+                void Tap(KeyCode key)
+                {
+                    InputState.Tap(key);
+                    for (int i = 0; i < 2; i++) EngineHost.Frame();
+                }
+
+                // Escape, down to Settings, the Sound tab, down from Everything to Music, and a step down.
+                Tap(KeyCode.Escape);
+                Assert.True(UI.Pixel.PauseMenu.IsOpen);
+                // The menu's paper unfolds on the interface's group.
+                Assert.Contains(Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), a => a.clip != null && a.clip.name == "Unfold1" && a.outputAudioMixerGroup?.name == "Interface");
+                UI.Pixel.PauseMenu pause = Object.FindAnyObjectByType<UI.Pixel.PauseMenu>();
+                T Field<T>(string name) => (T)typeof(UI.Pixel.PauseMenu).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pause);
+                for (int i = 0; i < 10 && Field<string[]>("_items")[Field<int>("_item")] != "Settings"; i++) Tap(KeyCode.DownArrow);
+                Tap(KeyCode.Return);
+                Assert.True(Field<bool>("_settings"));
+                foreach (KeyCode key in new[] { KeyCode.E, KeyCode.DownArrow, KeyCode.LeftArrow })
+                    Tap(key);
+                Assert.Equal(0.25f, Audio.AudioMix.Get(Audio.MixVolume.Music), 3);
+                Assert.True(mixer.GetFloat("MusicVolume", out float music));
+                Assert.Equal(Audio.AudioMix.Decibels(0.25f), music, 2);
+                Tap(KeyCode.Escape);
+                Tap(KeyCode.Escape);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (UI.Pixel.PauseMenu.IsOpen && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+
+                // A house's inside, as the scene holds one: walking in muffles the outdoor ambience by the Inside snapshot.
+                var inside = new GameObject("Cottage inside");
+                inside.transform.position = (Vector2)body.transform.position + new Vector2(6f, 0f);
+                inside.AddComponent<BoxCollider2D>().isTrigger = true;
+                inside.GetComponent<BoxCollider2D>().size = new Vector2(4f, 3f);
+                Audio.InteriorZone zone = inside.AddComponent<Audio.InteriorZone>();
+                Assert.True(mixer.GetFloat("AmbienceOutdoorCutoff", out float open));
+                Assert.Equal(22000f, open);
+                body.transform.position = inside.transform.position;
+                float cutoff = open;
+                watch.Restart();
+                while (cutoff > 900f && watch.Elapsed.TotalSeconds < 20)
+                {
+                    EngineHost.Frame();
+                    mixer.GetFloat("AmbienceOutdoorCutoff", out cutoff);
+                }
+                Assert.Same(zone, Audio.InteriorZone.Current);
+                Assert.Equal(900f, cutoff);
+            });
+        }
+
         /// <summary>An active object of that name somewhere under the root.</summary>
         private static Transform Made(GameObject root, string name)
         {
