@@ -625,10 +625,20 @@ namespace Program.Tests
             Assert.True(shell.charred > 0.5f);
             Assert.Contains(ruin.Plan.shapes, s => s.kind == "ash");
 
-            // Without a kit of props only the piles stand, made as the view comes near them.
-            PlaceGenerator stack = places[2];
+            // What the places lay is made from the kit's props as the view comes near them: the stack's piles, and every prop
+            // of the market's plan, loose or in a pile, the loose ones standing on their footprints.
+            PlaceGenerator market = places[1], stack = places[2];
+            var laid = new System.Collections.Generic.HashSet<string>();
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (stack.transform.Find(PlaceGenerator.MadeName) == null && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+            while ((!market.Plan.items.All(it => laid.Contains(it.prop)) || stack.transform.Find(PlaceGenerator.MadeName) == null) && watch.Elapsed.TotalSeconds < 10)
+            {
+                EngineHost.Frame();
+                Transform stalls = market.transform.Find(PlaceGenerator.MadeName);
+                if (stalls != null) laid.UnionWith(stalls.GetComponentsInChildren<Transform>(true).Select(t => t.name.Replace("(Clone)", "")));
+            }
+            Assert.Empty(market.Plan.items.Select(it => it.prop).Where(prop => !laid.Contains(prop)).Distinct());
+            PolygonCollider2D well = market.GetComponentsInChildren<PolygonCollider2D>(true).Single(c => c.name == "Well(Clone)");
+            Assert.Equal(GenSizes.Of("Well").x, well.points.Max(q => q.x) - well.points.Min(q => q.x), 3);
             Transform made = stack.transform.Find(PlaceGenerator.MadeName);
             Assert.NotNull(made);
             Assert.NotEmpty(made.GetComponentsInChildren<HeightVolume>(true));
@@ -830,10 +840,22 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ARamBoughtAtTheHerdsmansCounterStandsInHisPenAndTheNextDealGoesThrough()
+        public void TheVillagesStationsStandWithTheirPropsAndARamBoughtAtTheHerdsmansCounterStandsInHisPenAndTheNextDealGoesThrough()
         {
             RpTests.Village(35301, body =>
             {
+                // The stations of the village's plan, each built of the kit's props as its plan's look has it.
+                foreach ((string station, string prop) in new[] { ("village-workbench", "Workbench"), ("smith-counter", "Counter_Goods"), ("herdsman-counter", "Counter_Goods") })
+                {
+                    GameObject built = GameObject.Find("RP " + station);
+                    Assert.NotNull(built);
+                    Transform part = built.transform.Find("RP look/" + prop + "(Clone)");
+                    Assert.NotNull(part);
+                    Assert.Equal((Vector2)built.transform.position, (Vector2)part.position);
+                    Assert.NotNull(part.GetComponent<SpriteRenderer>().sprite);
+                    Assert.NotNull(part.GetComponent<PolygonCollider2D>());
+                }
+
                 RP.Husbandry.HusbandrySim sim = RP.Husbandry.Glue.Husbandry.Sim;
                 CharacterInventory bag = body.GetComponent<CharacterInventory>();
                 bag.AddItem(RP.Glue.RpItemRegistry.Item("Denar"), 80);
