@@ -626,11 +626,12 @@ namespace Program.Tests
             Assert.Contains(ruin.Plan.shapes, s => s.kind == "ash");
 
             // What the places lay is made from the kit's props as the view comes near them: the stack's piles, and every prop
-            // of the market's plan, loose or in a pile, the loose ones standing on their footprints.
+            // of the market's plan, loose or in a pile, the loose ones standing on their footprints, and its ground.
             PlaceGenerator market = places[1], stack = places[2];
             var laid = new System.Collections.Generic.HashSet<string>();
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            while ((!market.Plan.items.All(it => laid.Contains(it.prop)) || stack.transform.Find(PlaceGenerator.MadeName) == null) && watch.Elapsed.TotalSeconds < 10)
+            bool Mud() => market.GetComponentsInChildren<DirtArea>(true).Any(mud => mud.name == "Mud at the well" && mud.kind == DirtArea.Kind.Mud);
+            while ((!market.Plan.items.All(it => laid.Contains(it.prop)) || !Mud() || stack.transform.Find(PlaceGenerator.MadeName) == null) && watch.Elapsed.TotalSeconds < 10)
             {
                 EngineHost.Frame();
                 Transform stalls = market.transform.Find(PlaceGenerator.MadeName);
@@ -639,6 +640,7 @@ namespace Program.Tests
             Assert.Empty(market.Plan.items.Select(it => it.prop).Where(prop => !laid.Contains(prop)).Distinct());
             PolygonCollider2D well = market.GetComponentsInChildren<PolygonCollider2D>(true).Single(c => c.name == "Well(Clone)");
             Assert.Equal(GenSizes.Of("Well").x, well.points.Max(q => q.x) - well.points.Min(q => q.x), 3);
+            Assert.True(Mud(), "the mud at the well");
             Transform made = stack.transform.Find(PlaceGenerator.MadeName);
             Assert.NotNull(made);
             Assert.NotEmpty(made.GetComponentsInChildren<HeightVolume>(true));
