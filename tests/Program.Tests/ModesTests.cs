@@ -188,6 +188,51 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A save written in a new game; the game started again comes up at its title menu, whose Load a save opens the journal on the diary's saves and stays open with nobody in the world, and the entry picked loads.</summary>
+        [Fact]
+        public void TheTitleMenusLoadASaveShowsTheDiarysSavesAndLoadsThePickedOne()
+        {
+            BootToMenu();
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            int loaded = 0;
+            Action heard = () => loaded++;
+            try
+            {
+                CampaignEntry("new").Chosen();
+                Assert.True(FramesUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainGame" && !UI.Pixel.LoadingScreen.IsUp, 20f));
+                var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+                ModeHooks.Bodies.Spawn(slot, SpawnPlan.At(new Vector2(2f, 1f)), Net.BodyMode.Local);
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                Assert.NotNull(Saving.Saves.Save(null, Saving.Saves.ManualKind, out string error));
+
+                BootToMenu();
+                Saving.Saves.Loaded += heard;
+                Assert.True(UI.Pixel.MainMenu.IsUp);
+                Assert.True(CampaignEntry("load").Enabled());
+                CampaignEntry("load").Chosen();
+                var journal = UnityEngine.Object.FindAnyObjectByType<UI.Pixel.Journal>();
+                FieldInfo phase = typeof(UI.Pixel.Journal).GetField("_phase", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(FramesUntil(() => !UI.Pixel.Journal.IsOpen || phase.GetValue(journal).ToString() == "Open", 10f));
+                Assert.True(UI.Pixel.Journal.IsOpen, "the journal shut at the title menu");
+                var chapters = (Array)typeof(UI.Pixel.Journal).GetField("_chapters", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(journal);
+                UI.Pixel.DiaryChapter diary = null;
+                foreach (object c in chapters) diary ??= c as UI.Pixel.DiaryChapter;
+                Assert.True(diary.Reading);
+                Assert.Single(diary.Entries);
+
+                diary.Choose(0);
+                diary.Load(diary.Chosen);
+                Assert.True(FramesUntil(() => loaded == 1 && !UI.Pixel.LoadingScreen.IsUp, 20f));
+                Assert.Equal("MainGame", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.False(UI.Pixel.Journal.IsOpen);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                Saving.Saves.Loaded -= heard;
+            }
+        }
+
         [Fact]
         public void AVillageNewcomerGetsTheKitAndTheTypedCommandsAnswerFromClientAndConsole()
         {

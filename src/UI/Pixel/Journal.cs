@@ -270,8 +270,8 @@ namespace UI.Pixel
             // Unscaled, so the book still animates while the game's time scale is zero.
             float dt = Time.unscaledDeltaTime;
             // The pages belong to the player the book was opened for, so it shuts at once when
-            // that player is gone, replaced or dead.
-            if (_phase != Phase.Shut &&
+            // that player is gone, replaced or dead. A book opened from the menu has no player.
+            if (_phase != Phase.Shut && !_menu &&
                 (JournalGame.Player == null || JournalGame.Player != _openedFor || !JournalGame.Player.IsAlive))
             {
                 ShutNow();
