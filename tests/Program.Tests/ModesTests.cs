@@ -567,8 +567,8 @@ namespace Program.Tests
                 Assert.Equal(me + " is one of Šášov now.", Typed("/faction add " + me + " sasov"));
                 Assert.Equal(me + " is put out of Šášov.", Typed("/faction remove " + me + " sasov"));
                 Assert.Equal("They are not allies.", Typed("/alliance end sasov sasov"));
-                // The newcomer's purse is the day's only coin made.
-                Assert.StartsWith("[ledger] day 0: made 8 d (newcomer 8)", Typed("/ledger"));
+                // The newcomer's purse is the day's only coin made, on the day the clock is on when it asks (it runs on while the village settles).
+                Assert.StartsWith($"[ledger] day {clock.Day}: made 8 d (newcomer 8)", Typed("/ledger"));
 
                 // Night: his vote is the one needed, and the clock races on towards the morning.
                 Typed("/time 23:00");
