@@ -213,6 +213,8 @@ namespace Modding
 			NetContent.Forget();
 			ServerFactsUnity.Forget();
 			Ensure();
+			// The console's words the mods now on bring.
+			Net.Admin.DevCommands.Register();
 		}
 
 		public static IReadOnlyDictionary<string, Object> Changed { get { Ensure(); return ChangedCopies; } }

@@ -371,6 +371,48 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A mod switched on in the mods menu of a running game brings its word to the console of a game hosted afterwards.</summary>
+        [Fact]
+        public void AModSwitchedOnInTheModsMenuThenAHostedGameAnswersTheModsWord()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            Directory.CreateDirectory(Path.Combine(data, "Mods", "knights"));
+            File.WriteAllText(Path.Combine(data, "Mods", "knights", "mod.json"), @"{ ""id"": ""knights"", ""title"": ""Knights"",
+  ""commands"": [ { ""word"": ""knight"", ""what"": ""a knight's kit"", ""weapon"": ""AKs-74u"" } ] }");
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Eye;
+            try
+            {
+                EngineHost.FixedFrameTime = 0f;
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Assert.True(FramesUntil(() => UI.Pixel.MainMenu.IsUp, 20f));
+                Assert.Empty(Modding.Mods.Loaded);
+                Modding.ModsScreen.Open();
+                for (int i = 0; i < 3; i++) EngineHost.Frame();
+                Tap(KeyCode.Return);
+                Assert.True(Modding.Mods.IsOn("knights"));
+                Tap(KeyCode.Escape);
+
+                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-host", "-mode", "rp" }, out string error);
+                Assert.Null(error);
+                Assert.True(Modes.ModeFlow.BeginHost(Modes.GameModes.Find("rp"), false, (ushort)Port(30), 8));
+                Assert.True(FramesUntil(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && Player.PlayerMovement.Local != null, 40f), "the host reached " + Modes.ModeFlow.Stage);
+                // The word, run at the hosted game's console for the host's player, dresses his body.
+                string said = Net.Admin.CommandTable.Run("knight", new Net.Admin.CommandContext { Issuer = Net.Admin.AdminNet.IssuerOf(Net.Roster.Local), Console = true });
+                Assert.Equal("A knight's kit.", said);
+                var held = Player.CharacterInventory.Of(Player.PlayerMovement.Local).CurrentWeaponHeld;
+                Assert.Equal("thing/AKs-74u", held != null ? Saving.Content.ThingId(held.gameObject) : null);
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Eye;
+                Modes.ModeFlow.Leave();
+                FramesUntil(() => !Modes.ModeFlow.Online, 5f);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+        }
+
         [Fact]
         public void AModIsPublishedToTheWorkshopAsANewItemWithItsFilesAndPage()
         {
