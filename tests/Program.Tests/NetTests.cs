@@ -333,6 +333,44 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A client of a dedicated siege, whose mod sells two kits, asks the shop for the second; the server takes the ask, and the client holds the kit's sword.</summary>
+        [Fact]
+        public void AClientBuysASiegeKitAndHoldsIt()
+        {
+            int port = Port(12);
+            const string Manifest = @"{ ""id"": ""siegemod"", ""title"": ""Siege mod"", ""sieges"": [ { ""name"": ""hold"", ""attackers"": [ { ""name"": ""Peasants"" } ],
+  ""kits"": [ { ""title"": ""Militia"" }, { ""title"": ""Sergeant"", ""weapon"": ""Longsword"" } ] } ] }";
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            Directory.CreateDirectory(Path.Combine(data, "Mods", "siegemod"));
+            File.WriteAllText(Path.Combine(data, "Mods", "siegemod", "mod.json"), Manifest);
+            using var server = GameProcess.StartIn(data, null, "-server", "-mode", "brawl", "-rules", "siegemod/hold", "-mods", "siegemod", "-auth", "none", "-port", port.ToString());
+            Assert.True(server.WaitFor("READY port=", 30), server.Output);
+            string before = BootPlayer();
+            try
+            {
+                // The client switches the same mod on, as its mods menu would.
+                string mine = Path.Combine(System.Environment.GetEnvironmentVariable("GAME_DATA"), "Mods", "siegemod");
+                Directory.CreateDirectory(mine);
+                File.WriteAllText(Path.Combine(mine, "mod.json"), Manifest);
+                Modding.Mods.Switch("siegemod", true);
+                Join(port, server);
+                Assert.True(Frames(() => Modes.Brawl.SiegeShop.Active, 15), "no siege shop on the client\n" + server.Output);
+                Assert.Equal(0, Modes.Brawl.SiegeShop.MyWorn);
+                Player.CharacterInventory Bag() => Player.CharacterInventory.Of(Player.PlayerMovement.Local);
+                string sword = Saving.Content.Prefab("thing/Longsword").name + "(Clone)";
+
+                Modes.Brawl.SiegeShop.Ask(1);
+                Assert.True(Frames(() => Modes.Brawl.SiegeShop.MyWorn == 1 && Bag()?.CurrentWeaponHeld?.name == sword, 15),
+                    $"worn {Modes.Brawl.SiegeShop.MyWorn}, held {Bag()?.CurrentWeaponHeld?.name}\n" + server.Output);
+            }
+            finally
+            {
+                LeavePlayer(before);
+                server.Type("stop now");
+                server.Exit(15);
+            }
+        }
+
         /// <summary>A container's rows carry their tags as text (the wire's move, the chest's snapshot and its save): each kind of tag reads back as it was.</summary>
         [Fact]
         public void AStacksTagReadsBackFromItsTextForm()
