@@ -12,17 +12,18 @@ namespace Environment
     /// Logs on the floor that can be picked up, carried and laid down again.
     /// The host decides: it keeps which logs are gone and where laid-down ones lie, tells every
     /// client when one changes, and answers a client's request for the whole list. The same code
-    /// runs in single player and on the host.
+    /// runs in single player and on the host. Online, any other heavy put down is laid the same
+    /// way, lying as its own body.
     /// </summary>
     public static class BarLogs
     {
         /// <summary>
         /// Message ids on the wire. Host and clients must agree on them, and each one is tied to
-        /// its handler in Hook.
+        /// its handler in Hook. Requests 52 to 55 are the locks' (LockNet).
         /// </summary>
         public const byte ReqTake = 51;
-        public const byte ReqLay = 52;
-        public const byte ReqList = 53;
+        public const byte ReqLay = 56;
+        public const byte ReqList = 57;
         public const byte EvLog = 50;
 
         // The game's own log, looked up by name on first access.
@@ -61,6 +62,13 @@ namespace Environment
             _log = null; _hooked = _asked = false; _laid = 0;
         }
 
+        /// <summary>
+        /// Hooked at the start, so the world process answers a heavy put down wherever no gate has
+        /// shown.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        private static void Boot() => Hook();
+
         public static Heavy Log
         {
             get
@@ -81,6 +89,8 @@ namespace Environment
         {
             public Vector2 at;
             public bool present, spawned;
+            /// <summary>The id of the heavy laid there; 0 for the log.</summary>
+            public byte heavy;
         }
 
         /// <summary>
@@ -94,7 +104,10 @@ namespace Environment
             // Called from Register and Lay as well, so the handlers must only be added once.
             if (_hooked) return;
             _hooked = true;
+            // Taken off first: these outlive the statics reset on every play.
+            Carrying.LaidDown -= OnLaidDown;
             Carrying.LaidDown += OnLaidDown;
+            SceneManager.activeSceneChanged -= Forget;
             SceneManager.activeSceneChanged += Forget;
             Requests.Handle(ReqTake, OnTake);
             Requests.Handle(ReqLay, OnLay);
@@ -129,16 +142,16 @@ namespace Environment
         /// </summary>
         internal static void Unregister(GateLog log) { if (Live.TryGetValue(log.Key, out var here) && here == log) Live.Remove(log.Key); }
 
-        /// <summary>Lay a fresh log on the floor here, spawned at the laying's place, and say so.</summary>
-        public static void Lay(Vector2 at, bool fell)
+        /// <summary>Lay a fresh log (or the heavy given) on the floor here, spawned at the laying's place, and say so.</summary>
+        public static void Lay(Vector2 at, bool fell, Heavy what = null)
         {
             // Only the deciding side lays logs. Clients ask for it through ReqLay.
             if (!Authority.Decides) return;
             Hook();
             WorldKey key = WorldKey.Of("glog:laid:" + (++_laid));
             // Must be recorded before Tell, which sends only what Changed holds.
-            Changed[key] = new LogState { at = at, present = true, spawned = true };
-            GateLog.Spawn(key, at, fell);
+            Changed[key] = new LogState { at = at, present = true, spawned = true, heavy = what != null ? what.Id : (byte)0 };
+            GateLog.Spawn(key, at, fell, what);
             Tell(key);
         }
 
@@ -175,7 +188,8 @@ namespace Environment
 
         internal static void PickUp(GateLog log, Character who)
         {
-            if (who == null || who.Carrying == null || Log == null) return;
+            Heavy heavy = log.Heavy;
+            if (who == null || who.Carrying == null || heavy == null) return;
             if (Authority.IsClient)
             {
                 WorldKey key = log.Key;
@@ -183,12 +197,12 @@ namespace Environment
                 w.U64(key.Value);
                 // The client takes the log only once the host grants it. `who` is checked again
                 // because it may be gone by the time the reply comes.
-                Requests.Send(ReqTake, w, null, (Deny result, ref BitReader payload) => { if (result == Deny.None && who != null && who.Carrying != null) who.Carrying.Take(Log); });
+                Requests.Send(ReqTake, w, null, (Deny result, ref BitReader payload) => { if (result == Deny.None && who != null && who.Carrying != null) who.Carrying.Take(heavy); });
                 w.Return();
                 return;
             }
             // On the host and in single player, the log goes only if the carry accepted it.
-            if (!who.Carrying.Take(Log)) return;
+            if (!who.Carrying.Take(heavy)) return;
             Remove(log);
         }
 
@@ -223,11 +237,12 @@ namespace Environment
 
         private static void OnLaidDown(Character who, Heavy what, Vector2 at)
         {
-            // Offline, a laid-down log is not recorded here.
-            if (what == null || what != Log || !Authority.Online) return;
-            if (Authority.Decides) { Lay(at, false); return; }
+            // Offline, a laid-down heavy is not recorded here: its body is spawned where it was put
+            // down.
+            if (what == null || !Authority.Online) return;
+            if (Authority.Decides) { Lay(at, false, what); return; }
             var w = BitWriter.Rent();
-            w.F32(at.x); w.F32(at.y);
+            w.F32(at.x); w.F32(at.y); w.U8(what.Id);
             Requests.Send(ReqLay, w, null, null);
             w.Return();
         }
@@ -244,13 +259,14 @@ namespace Environment
         }
 
         /// <summary>
-        /// The field order must match Read: key, present, spawned, x, y.
+        /// The field order must match Read: key, present, spawned, x, y, heavy.
         /// </summary>
         private static void Write(BitWriter w, WorldKey key, LogState state)
         {
             w.U64(key.Value);
             w.Bool(state.present); w.Bool(state.spawned);
             w.F32(state.at.x); w.F32(state.at.y);
+            w.U8(state.heavy);
         }
 
         private static void Read(ref BitReader r, out WorldKey key, out LogState state)
@@ -259,6 +275,7 @@ namespace Environment
             state = new LogState { present = r.Bool(), spawned = r.Bool() };
             // C# evaluates arguments left to right, so x is read before y.
             state.at = new Vector2(r.F32(), r.F32());
+            state.heavy = r.U8();
         }
 
         private static void Apply(WorldKey key, LogState state)
@@ -267,7 +284,7 @@ namespace Environment
             Live.TryGetValue(key, out var here);
             if (!state.present) { if (here != null) here.Gone(); return; }
             // A scene log that is present needs nothing. A spawned one missing here is made again.
-            if (state.spawned && !here) GateLog.Spawn(key, state.at, false);
+            if (state.spawned && !here) GateLog.Spawn(key, state.at, false, Heavy.Of(state.heavy));
         }
 
         internal static void AskAgain() { if (Authority.IsClient && !_asked && Live.Count > 0) AskAll(); }
@@ -309,7 +326,7 @@ namespace Environment
             if (((Vector2)body.transform.position - (Vector2)log.transform.position).sqrMagnitude > 2.2f * 2.2f || !log.Reaches(body)) return Deny.TooFar;
             // The host only counts the log. The client takes it into its carry when this reply
             // arrives.
-            Count(body, 1);
+            if (log.Heavy == Log) Count(body, 1);
             Remove(log);
             return Deny.None;
         }
@@ -317,14 +334,17 @@ namespace Environment
         private static Deny OnLay(PlayerSlot who, ref BitReader args, BitWriter reply)
         {
             Vector2 at = new Vector2(args.F32(), args.F32());
+            Heavy what = Heavy.Of(args.U8());
             Character body = who != null ? who.Body : null;
-            // The player must be holding at least one counted log.
-            if (body == null || !Held.TryGetValue(who, out int n) || n <= 0) return Deny.NotAllowed;
+            // The player must be holding at least one counted log; another heavy must be one that
+            // lies where it is put down.
+            int n = 0;
+            if (body == null || what == null || (what == Log ? !Held.TryGetValue(who, out n) || n <= 0 : what.lies == null)) return Deny.NotAllowed;
             // NaN makes the distance comparison false, so it is refused separately. The reach is 3
             // units (squared, 9).
             if (float.IsNaN(at.x) || float.IsNaN(at.y) || ((Vector2)body.transform.position - at).sqrMagnitude > 3f * 3f) return Deny.TooFar;
-            Held[who] = n - 1;
-            Lay(at, false);
+            if (what == Log) Held[who] = n - 1;
+            Lay(at, false, what);
             return Deny.None;
         }
 

@@ -9,7 +9,8 @@ namespace Environment
     /// can pick it up.
     ///
     /// A log laid in a scene takes its key from where it lies; one spawned at run time is handed its
-    /// key, and is destroyed rather than hidden when it goes.
+    /// key, and is destroyed rather than hidden when it goes. One spawned for another heavy put down
+    /// lies as that heavy's own body, and taking it up takes that heavy.
     /// </summary>
     public class GateLog : MonoBehaviour, IInteractable, IRequestsItself
     {
@@ -32,14 +33,23 @@ namespace Environment
         /// <summary>Made at run time rather than laid in the scene.</summary>
         public bool Spawned { get; private set; }
 
+        /// <summary>What taking it up takes: the bar log, or the other heavy it lies as.</summary>
+        public Player.Heavy Heavy => _heavy != null ? _heavy : BarLogs.Log;
+
+        /// <summary>The heavy other than the log whose body this is; null for a log.</summary>
+        Player.Heavy _heavy;
+
         public bool Interactable { get; set; } = true;
 
         public string InteractionText =>
-            BarLogs.Log != null && !string.IsNullOrEmpty(BarLogs.Log.takeText) ? BarLogs.Log.takeText : "Pick up";
+            Heavy != null && !string.IsNullOrEmpty(Heavy.takeText) ? Heavy.takeText : "Pick up";
 
-        internal static GateLog Spawn(WorldKey key, Vector2 at, bool fell)
+        internal static GateLog Spawn(WorldKey key, Vector2 at, bool fell, Player.Heavy heavy = null)
         {
-            var go = new GameObject("Gate Log") { hideFlags = HideFlags.DontSave };
+            // Another heavy than the log lies as the body it leaves where it is put down.
+            Player.Heavy other = heavy != null && heavy != BarLogs.Log && heavy.lies != null ? heavy : null;
+            var go = other != null ? Instantiate(other.lies) : new GameObject("Gate Log");
+            go.hideFlags = HideFlags.DontSave;
             // Kept inactive until Key and Spawned are set, so Awake and OnEnable run only after
             // both are set.
             go.SetActive(false);
@@ -48,8 +58,10 @@ namespace Environment
             var log = go.AddComponent<GateLog>();
             log.Key = key;
             log.Spawned = true;
+            log._heavy = other;
             go.SetActive(true);
             _spawning = false;
+            if (other != null) return log;
             // Headless machines play no sound. A log that fell gets the falling sound, and any
             // other gets the drop.
             if (fell && !Core.Headless.Active)
@@ -67,10 +79,14 @@ namespace Environment
                 Key = WorldKey.Of("glog:" + Mathf.RoundToInt(transform.position.x * 32f) + "," +
                                   Mathf.RoundToInt(transform.position.y * 32f));
 
-            var sr = GetComponent<SpriteRenderer>();
-            if (sr == null) sr = gameObject.AddComponent<SpriteRenderer>();
-            sr.sprite = Look();
-            sr.spriteSortPoint = SpriteSortPoint.Pivot;
+            // Another heavy's body is drawn as it is.
+            if (_heavy == null)
+            {
+                var sr = GetComponent<SpriteRenderer>();
+                if (sr == null) sr = gameObject.AddComponent<SpriteRenderer>();
+                sr.sprite = Look();
+                sr.spriteSortPoint = SpriteSortPoint.Pivot;
+            }
 
             var box = GetComponent<BoxCollider2D>();
             if (box == null) box = gameObject.AddComponent<BoxCollider2D>();
@@ -106,12 +122,12 @@ namespace Environment
         public void OnInteracted() => Interact(Player.PlayerMovement.Find(), -1);
 
         /// <summary>
-        /// The actor must be carrying something, but not a log already, and must stand within 1.8
-        /// units.
+        /// The actor must be able to carry, not carrying this heavy already, and must stand within
+        /// 1.8 units.
         /// </summary>
         public bool CanInteract(Player.Character actor) =>
             Interactable && isActiveAndEnabled && actor != null && actor.IsAlive && actor.Carrying != null &&
-            BarLogs.Log != null && !BarLogs.Carries(actor) &&
+            Heavy != null && actor.Carrying.Load != Heavy &&
             ((Vector2)actor.transform.position - (Vector2)transform.position).sqrMagnitude < 1.8f * 1.8f &&
             Reaches(actor);
 

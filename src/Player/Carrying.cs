@@ -151,7 +151,8 @@ namespace Player
                 if (Copy) return;
                 LaidDown?.Invoke(_self, load, transform.position);
 
-                // Online the lying body is not spawned here.
+                // Online the lying body is not spawned here: the world process lays it for every
+                // peer (BarLogs).
                 if (!Authority.Online)
                     Instantiate(load.lies, new Vector3(transform.position.x, transform.position.y, 0f), Quaternion.identity);
             }

@@ -371,6 +371,38 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A client's sack set down by the drop key on a host: the host lays it where it was put down and tells the client, on whose side it lies there, and the interact key takes it up again from the host.</summary>
+        [Fact]
+        public void AClientsSackPutDownOnAHostLiesThereOnBothSidesAndIsTakenUpAgain()
+        {
+            int port = Port(13);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, "Bob", "gm");
+            try
+            {
+                BesideHal(port, host, 25f);
+                Player.PlayerMovement me = Player.PlayerMovement.Local;
+                new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+                Player.Heavy sack = Resources.Load<Player.Heavy>("Heavies/Sack");
+                // Shouldered as from a heap of them; the drop key sets it down, and the client lays nothing itself.
+                Assert.True(me.Carrying.Take(sack));
+                InputState.Tap(Core.Controls.Key(Core.Control.DropWeapon));
+                Environment.GateLog laid = null;
+                Assert.True(Frames(() => (laid = UnityEngine.Object.FindAnyObjectByType<Environment.GateLog>()) != null, 10), "no sack lies on the client\n" + host.Output);
+                Assert.False(me.Carrying.Active);
+                Assert.Same(sack, laid.Heavy);
+                Assert.True(Vector2.Distance(laid.transform.position, me.transform.position) < 0.5f, $"laid at {(Vector2)laid.transform.position}, the client at {(Vector2)me.transform.position}");
+
+                // Taken up again: the host grants it and both sides lose the lying sack.
+                InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+                Assert.True(Frames(() => me.Carrying.Load == sack && laid == null, 10), "the sack was not taken up\n" + host.Output);
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
         /// <summary>A container's rows carry their tags as text (the wire's move, the chest's snapshot and its save): each kind of tag reads back as it was.</summary>
         [Fact]
         public void AStacksTagReadsBackFromItsTextForm()
