@@ -672,7 +672,7 @@ namespace Program.Tests
                 var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
                 clock.Jump(clock.MinutesUntil(12, 0));
                 bag.AddItem(RpItemRegistry.Item("WillowFishTrap"), 3);
-                foreach (string tackle in new[] { "FishHooks", "HorsehairLine", "BreadSlice" })
+                foreach (string tackle in new[] { "FishHooks", "HorsehairLine" })
                     bag.AddItem(RpItemRegistry.Item(tackle), 2);
                 var reported = new List<Law.Offence>();
                 Law.Justice.Reported += crime => reported.Add(crime.offence);
@@ -702,7 +702,9 @@ namespace Program.Tests
                 Assert.True(bag.Rows.Any(r => !r.IsPlain && Net.Items.Instances.TagOf(r.Inst).IsStolen), "the catch is marked as the lord's");
                 Assert.Equal(Law.Offence.Theft, Assert.Single(reported));
 
-                // The line: the fishing spot on the bank casts it into the river and the fishing board comes up.
+                // The line: the fishing spot on the bank casts it into the river and the fishing board comes up. Its bait is
+                // fresh bread, as bread kept over the trap's three days has gone mouldy.
+                bag.AddItem(RpItemRegistry.Item("BreadSlice"), 2);
                 RP.Hunt.FishingSpot bank = Object.FindObjectsByType<RP.Hunt.FishingSpot>(FindObjectsSortMode.None).Single();
                 for (int i = 0; i < 20 && !bank.Interactable; i++) EngineHost.Frame();
                 Assert.True(bank.Interactable);

@@ -839,8 +839,6 @@ namespace Program.Tests
             Assert.Equal(herd.sows, pigs.FindAll(k => k == Animals.SwineKind.WildSow).Count);
             Assert.Contains(Animals.SwineKind.Squeaker, pigs);
             Assert.All(herd.members, p => Assert.InRange(Vector2.Distance(p.transform.position, herd.Home), 0f, herd.roam * 2f));
-            // The sheets asked for land before the next boot drops their pending loads, which the game's sheet cache would wait on for good.
-            while (World.BakedSheets.Busy && watch.Elapsed.TotalSeconds < 90) EngineHost.Frame();
         }
 
         [Fact]

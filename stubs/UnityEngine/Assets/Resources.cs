@@ -100,10 +100,34 @@ namespace UnityEngine
         private Object _asset;
         private bool _loaded;
 
+        /// <summary>The loads not yet finished. A boot drops the queued work of the frame, so it finishes these at once.</summary>
+        private static readonly HashSet<ResourceRequest> Pending = new HashSet<ResourceRequest>();
+
+        static ResourceRequest()
+        {
+            EngineHost.Resetting += () =>
+            {
+                ResourceRequest[] left;
+                lock (Pending)
+                {
+                    left = new ResourceRequest[Pending.Count];
+                    Pending.CopyTo(left);
+                }
+                foreach (ResourceRequest request in left)
+                {
+                    request.Complete();
+                }
+            };
+        }
+
         internal ResourceRequest(string path, Type type)
         {
             _path = path;
             _type = type;
+            lock (Pending)
+            {
+                Pending.Add(this);
+            }
             EngineHost.RunOnMainThread(Complete);
         }
 
@@ -127,6 +151,10 @@ namespace UnityEngine
                 }
                 _loaded = true;
                 _asset = ResourceStore.Load(_path, _type);
+            }
+            lock (Pending)
+            {
+                Pending.Remove(this);
             }
             Finish();
         }
