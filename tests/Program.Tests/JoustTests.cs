@@ -92,6 +92,10 @@ namespace Program.Tests
             Assert.Same(second, lost);
             Assert.Same(first, joust.Winner);
             Assert.False(second.Riding.Sat);
+            // The lists go with the scene, and the ground they leave has its litter worked out again before the next boot,
+            // which would leave those repaints queued for good.
+            SceneManager.LoadScene("MainGame");
+            do EngineHost.Frame(); while (Environment.GroundClutter.Busy && clock.Elapsed.TotalSeconds < 660);
         }
     }
 }
