@@ -346,7 +346,7 @@ namespace Program.Tests
         }
 
         /// <summary>The battle field's camera, which the stand-in's empty BrawlArena scene does not hold: with it the loading screen's settle sees the grass done.</summary>
-        private static void BattleEye(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        internal static void BattleEye(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
         {
             if (scene.name != "BrawlArena") return;
             var view = new GameObject("Main Camera") { tag = "MainCamera" };

@@ -1153,7 +1153,7 @@ namespace Program.Tests
         }
 
         /// <summary>A chore at a target as its interaction menu offers it: picked by name, held with the interact key from beside it until it ends.</summary>
-        private static void Chore(Work.Glue.ChoreTarget target, PlayerMovement body, string option)
+        internal static void Chore(Work.Glue.ChoreTarget target, PlayerMovement body, string option)
         {
             body.transform.position = target.WorkPoint + new Vector2(0f, -0.6f);
             Frames(1);
@@ -1212,7 +1212,7 @@ namespace Program.Tests
         }
 
         /// <summary>How many of an item lie on the ground.</summary>
-        private static int Dropped(string id) => Object.FindObjectsByType<ItemPickup>(FindObjectsSortMode.None)
+        internal static int Dropped(string id) => Object.FindObjectsByType<ItemPickup>(FindObjectsSortMode.None)
             .Where(p => p.ItemData == RpItemRegistry.Item(id)).Sum(p => (int)p.Amount);
 
         [Fact]

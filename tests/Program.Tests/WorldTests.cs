@@ -952,6 +952,119 @@ namespace Program.Tests
             });
         }
 
+        /// <summary>The battle screen's arms row, turned by the wheel over it, offers no arms and the eight the heraldry holds;
+        /// in the RP world a guard post of Šášov's is manned by the threats with a man-at-arms in his lord's arms, who wears its tabard.</summary>
+        [Fact]
+        public void TheBattleScreenOffersTheEightArmsAndAGarrisonManWearsHisLordsTabard()
+        {
+            string data = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", System.IO.Directory.CreateTempSubdirectory("game-").FullName);
+            Boot();
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += ModesTests.BattleEye;
+            try
+            {
+                Assert.True(NetTests.Frames(() => UI.Pixel.MainMenu.IsUp, 10));
+                var entries = new System.Collections.Generic.List<Modes.MenuEntry>();
+                Modes.GameModes.Find(Modes.Battle.BattleMode.Id).AddMenuEntries(entries);
+                entries.Find(e => e.Id == Modes.Battle.BattleMode.PlayId).Chosen();
+                Assert.True(NetTests.Frames(() => Modes.ModeFlow.Stage == Modes.FlowStage.Playing && !UI.Pixel.LoadingScreen.IsUp, 20), "the battle reached " + Modes.ModeFlow.Stage);
+                Modes.Battle.BattleField field = Modes.Battle.BattleField.Instance;
+                // The left panel's arms row, under its heading: canvas rows 26 to 38.
+                int scale = UI.Pixel.PixelUI.Scale;
+                InputState.MousePosition = new Vector3(40.5f * scale, Screen.height - 32.5f * scale, 0f);
+                var offered = new System.Collections.Generic.HashSet<string>();
+                for (int i = 0; i < 9; i++)
+                {
+                    InputState.Scroll(Vector2.up);
+                    EngineHost.Frame();
+                    EngineHost.Frame();
+                    offered.Add(field.Left.arms);
+                }
+                Assert.Equal(new[] { "", "Austria", "Celje", "Chalice", "Hungary", "Hunyadi", "Kremnica", "Stiavnica", "Zvolen" }, offered.OrderBy(a => a));
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= ModesTests.BattleEye;
+                Modes.ModeFlow.Leave();
+                NetTests.Frames(() => !Modes.ModeFlow.Running, 5);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            }
+
+            RpTests.Village(35303, player =>
+            {
+                var post = new GameObject("Guard Post");
+                post.SetActive(false);
+                post.transform.position = player.transform.position + new Vector3(30f, 0f, 0f);
+                GuardPost kept = post.AddComponent<GuardPost>();
+                kept.tier = GuardPost.Tier.Soldier;
+                post.SetActive(true);
+                string arms = Threats.ArmsOf(kept.faction);
+                HeraldryCatalog.Party party = HeraldryCatalog.Of(arms);
+                Assert.Equal("Celje", arms);
+                Assert.NotNull(party);
+
+                NpcBrain man = null;
+                bool tabard = false;
+                Assert.True(NetTests.Frames(() =>
+                {
+                    man = Object.FindObjectsByType<NpcBrain>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == "Man-at-Arms");
+                    Outfit outfit = man != null ? man.GetComponentInChildren<Outfit>(true) : null;
+                    tabard = outfit != null && outfit.Worn.Any(piece => piece != null && Saving.Content.Bare(piece.gameObject.name) == party.tabard.name);
+                    return tabard;
+                }, 30), man == null ? "the post is not manned" : "he wears no tabard");
+            }, newcomer: false);
+        }
+
+        /// <summary>On a hosted game the dev word horse, typed by a client the host lists as a dev, makes a horse in front of him, which the client sees there.</summary>
+        [Fact]
+        public void OnAHostedGameTheDevWordHorseMakesAHorseAClientSees()
+        {
+            int port = 35304;
+            string before = NetTests.BootPlayer();
+            using var host = NetTests.StartHost(port, "Bob", "dev");
+            try
+            {
+                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+                NetTests.Join(port, host);
+                NetTests.MakeCharacter("Bob Miller");
+                Assert.Equal("A horse in front of you.", NetTests.AskHost("horse", host));
+                Animals.Horse seen = null;
+                Assert.True(NetTests.Frames(() => (seen = Object.FindAnyObjectByType<Animals.Horse>()) != null, 10), "no horse on the client\n" + host.Output);
+                Assert.InRange(Vector2.Distance(seen.transform.position, PlayerMovement.Local.transform.position), 0f, 3f);
+            }
+            finally
+            {
+                NetTests.LeavePlayer(before);
+            }
+        }
+
+        /// <summary>In the RP world a cow of a grazing herd, struck dead, is laid as a carcass: skinned with the knife for her hide, then butchered for her beef, and nothing is left of her.</summary>
+        [Fact]
+        public void ACowOfAGrazingHerdStruckDeadIsSkinnedAndButcheredIntoItsDrops()
+        {
+            RpTests.Village(35305, body =>
+            {
+                body.GetComponent<CharacterInventory>().AddItem(RP.Glue.RpItemRegistry.Item("Knife"), 1);
+                Vector2 at = body.transform.position;
+                var herd = new GameObject("herd").AddComponent<Animals.GrazerFlock>();
+                herd.cattle = Animals.GrazerFlock.Herd.Village;
+                herd.transform.position = at + new Vector2(3f, 0f);
+                herd.females = 1; herd.males = 0; herd.young = 0; herd.roam = 3f; herd.seed = 7;
+                Assert.True(NetTests.Frames(() => herd.members.Count > 0, 10));
+
+                Animals.Grazer cow = herd.members[0];
+                Assert.Equal(Animals.GrazerKind.Cow, cow.breed.kind);
+                cow.GetComponent<Breakable>().Hit(10000f, cow.transform.position, at, at.y, 1f, 2, WoundKind.Cut, body);
+                Work.Glue.CarcassTag carcass = null;
+                Assert.True(NetTests.Frames(() => (carcass = cow.GetComponent<Work.Glue.CarcassTag>()) != null, 10));
+                RpTests.Chore(carcass, body, "kin");
+                Assert.Equal(1, RpTests.Dropped("Rawhide"));
+                RpTests.Chore(carcass, body, "utcher");
+                Assert.InRange(RpTests.Dropped("Beef"), 4, 6);
+                Assert.True(carcass == null);
+            });
+        }
+
         /// <summary>An active object of that name somewhere under the root.</summary>
         private static Transform Made(GameObject root, string name)
         {
