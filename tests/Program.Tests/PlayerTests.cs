@@ -1194,5 +1194,168 @@ namespace Program.Tests
                 Assert.All(Npcs("Man-at-Arms"), man => Assert.NotNull(man.GetComponentInChildren<CharacterInventory>().CurrentWeaponHeld));
             }, newcomer: false);
         }
+
+        /// <summary>A palisade gate's bar lifted off comes into the lifter's arms as the bar log; carried off, put down and taken up again, and brought back, it is laid across again and the gate is barred.</summary>
+        [Fact]
+        public void AGatesBarLiftedCarriedAndSetBackBarsItAgain()
+        {
+            Boot();
+            // A palisade with a barred gate, as the scene holds one.
+            var wall = new GameObject("Palisade");
+            wall.SetActive(false);
+            Line(wall, false, new Vector2(60f, 0f), new Vector2(68f, 0f));
+            Environment.Fence fence = wall.AddComponent<Environment.Fence>();
+            fence.style = Environment.Fence.Style.Palisade;
+            fence.palisadeSheet = new Texture2D(1024, 1400);
+            var door = new GameObject("Gate");
+            door.transform.SetParent(wall.transform, false);
+            door.transform.position = new Vector3(64f, 0f, 0f);
+            door.AddComponent<Environment.FenceGate>().barred = true;
+            wall.SetActive(true);
+            Environment.GateBar bar = null;
+            for (int i = 0; i < 500 && (bar == null || !bar.Down); i++)
+            {
+                EngineHost.Frame();
+                bar = wall.GetComponentInChildren<Environment.GateBar>(true);
+            }
+            Assert.True(bar != null && bar.Down, "the gate is not barred to begin with");
+            PlayerMovement player = SpawnLocal(new Vector2(64f, -1f));
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            if (!bar.CanInteract(player)) player.transform.position = new Vector3(64f, 1f, 0f);
+            EngineHost.Frame();
+
+            // Lifted off, the bar is the log in his arms.
+            bar.Interact(player, -1);
+            EngineHost.Frame();
+            Assert.False(bar.Down);
+            Assert.NotNull(Environment.BarLogs.Log);
+            Assert.Same(Environment.BarLogs.Log, player.Carrying.Load);
+
+            // Carried off.
+            Vector2 stood = player.transform.position;
+            InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
+            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(player.transform.position.x - stood.x > 0.5f, $"carried from {stood} to {(Vector2)player.transform.position}");
+            Assert.True(Environment.BarLogs.Carries(player));
+
+            // Put down there, it lies as a log and is taken up again.
+            InputState.Tap(Core.Controls.Key(Core.Control.DropWeapon));
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            Assert.False(player.Carrying.Active);
+            Environment.GateLog laid = Object.FindAnyObjectByType<Environment.GateLog>();
+            Assert.NotNull(laid);
+            Assert.True(Vector2.Distance(laid.transform.position, player.transform.position) < 0.5f, $"laid at {(Vector2)laid.transform.position}");
+            laid.Interact(player, -1);
+            EngineHost.Frame();
+            Assert.True(Environment.BarLogs.Carries(player));
+            Assert.False(laid.isActiveAndEnabled);
+
+            // Brought back and set across the gate, it bars it again.
+            InputState.Press(Core.Controls.Key(Core.Control.MoveLeft));
+            for (int i = 0; i < 50; i++) EngineHost.Frame();
+            InputState.Release(Core.Controls.Key(Core.Control.MoveLeft));
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            Assert.True(bar.CanInteract(player), $"at {(Vector2)player.transform.position}, lifted at {stood}");
+            bar.Interact(player, -1);
+            for (int i = 0; i < 100 && !bar.Down; i++) EngineHost.Frame();
+            Assert.True(bar.Down, "the gate is not barred again");
+            Assert.False(player.Carrying.Active);
+        }
+
+        /// <summary>In the RP world a castle's battlemented walls get heaps of stones; a stone taken from one on the wall walk is thrown, and flies.</summary>
+        [Fact]
+        public void ACastlesWallsGetStoneHeapsAndAStoneTakenFromOneIsThrown()
+        {
+            // The castle's bailey and its wall with a flight of stairs up to its walk, as the scene holds them when it loads.
+            void Castle(Scene scene, LoadSceneMode mode)
+            {
+                if (scene.name != "MainGame") return;
+                new GameObject("Wall stairs").AddComponent<Environment.WallStairs>().transform.position = new Vector3(101.5f, -4f, 0f);
+                var wall = new GameObject("Castle wall");
+                wall.SetActive(false);
+                Line(wall, false, new Vector2(100f, -10f), new Vector2(100f, 16f));
+                var stone = wall.AddComponent<Environment.CastleWall>();
+                stone.kit = new Texture2D(512, 512);
+                var bailey = new GameObject("Bailey");
+                bailey.SetActive(false);
+                Line(bailey, true, new Vector2(100f, -10f), new Vector2(120f, -10f), new Vector2(120f, 16f), new Vector2(100f, 16f));
+                bailey.AddComponent<Environment.CastleArea>().walls.Add(stone);
+                wall.SetActive(true);
+                bailey.SetActive(true);
+            }
+            SceneManager.sceneLoaded += Castle;
+            try
+            {
+                RpTests.Village(Port(7), player =>
+                {
+                    Environment.HeavyPile heap = null;
+                    for (int i = 0; i < 300 && heap == null; i++)
+                    {
+                        EngineHost.Frame();
+                        heap = Environment.HeavyPile.All.Find(p => p != null && p.heavy != null && p.heavy.name == "Stone");
+                    }
+                    Assert.NotNull(heap);
+                    Assert.True(Environment.HeavyPile.All.Count >= 2, $"{Environment.HeavyPile.All.Count} heaps along 26 units of wall");
+                    // Each heap settles onto the wall walk once the wall stands (it looks once a second).
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (heap.Raised < 1f && watch.Elapsed.TotalSeconds < 10) EngineHost.Frame();
+                    Assert.True(heap.Raised > 1f, $"the heap lies at height {heap.Raised}");
+
+                    // Up on the wall walk by the heap, a stone is taken and thrown.
+                    player.transform.position = heap.transform.position;
+                    player.TellHeight(heap.Raised);
+                    for (int i = 0; i < 5; i++) EngineHost.Frame();
+                    Assert.True(heap.CanInteract(player), $"standing at {player.standingHeight}, the heap at {heap.Raised}");
+                    heap.Interact(player, -1);
+                    Assert.Same(heap.heavy, player.Carrying.Load);
+                    Mouse.current.MoveTo(UnityEngine.Camera.main.WorldToScreenPoint(heap.transform.position + new Vector3(-5f, 0f, 0f)));
+                    Mouse.current.Press(0);
+                    for (int i = 0; i < 20; i++) EngineHost.Frame();
+                    Mouse.current.Release(0);
+                    for (int i = 0; i < 2; i++) EngineHost.Frame();
+                    Assert.False(player.Carrying.Active);
+                    Arrow flying = System.Array.Find(Object.FindObjectsByType<Arrow>(FindObjectsSortMode.None), a => a.name.StartsWith("Stone"));
+                    Assert.NotNull(flying);
+                    Assert.True(flying.blunt);
+                });
+            }
+            finally
+            {
+                SceneManager.sceneLoaded -= Castle;
+            }
+        }
+
+        /// <summary>A founded faction's iron-bound chest is lifted, as the faction screen asks it, goes with the man carrying it, and is set down where he puts it down.</summary>
+        [Fact]
+        public void AFactionsChestIsLiftedAndCarriedOff()
+        {
+            RpTests.Village(Port(8), player =>
+            {
+                Interaction.Treasury chest = Interaction.Treasury.Found("lifters", "The lifters", (Vector2)player.transform.position + Vector2.right, player);
+                Assert.NotNull(chest);
+                Assert.Equal(Storage.ContainerKind.IronBound, chest.Chest.kind);
+                Vector2 from = chest.transform.position;
+
+                Net.Items.BountyNet.ChestOp(chest, Net.Items.BountyNet.Op.Lift);
+                Assert.True(chest.Carried);
+                Assert.Same(Interaction.Treasury.HeavyOf(Storage.ContainerKind.IronBound), player.Carrying.Load);
+
+                InputState.Press(Core.Controls.Key(Core.Control.MoveRight));
+                for (int i = 0; i < 80; i++) EngineHost.Frame();
+                InputState.Release(Core.Controls.Key(Core.Control.MoveRight));
+                for (int i = 0; i < 5; i++) EngineHost.Frame();
+                Assert.True(Vector2.Distance(chest.transform.position, player.transform.position) < 0.5f, $"the chest at {(Vector2)chest.transform.position}, its bearer at {(Vector2)player.transform.position}");
+                Assert.True(Vector2.Distance(chest.transform.position, from) > 1f, $"the chest went from {from} to {(Vector2)chest.transform.position}");
+
+                InputState.Tap(Core.Controls.Key(Core.Control.DropWeapon));
+                for (int i = 0; i < 10 && chest.Carried; i++) EngineHost.Frame();
+                Assert.False(chest.Carried);
+                Assert.False(player.Carrying.Active);
+                Assert.True(Vector2.Distance(chest.State.At, player.transform.position) < 0.5f, $"set down at {chest.State.At}, its bearer at {(Vector2)player.transform.position}");
+            });
+        }
     }
 }
