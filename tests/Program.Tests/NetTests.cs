@@ -222,7 +222,7 @@ namespace Program.Tests
         }
 
         /// <summary>Joins the RP host as Bob Miller, puts Hal at (20, -8) and Bob at (<paramref name="x"/>, -8), and finds Hal's body on the client.</summary>
-        private static Player.Character BesideHal(int port, GameProcess host, float x)
+        internal static Player.Character BesideHal(int port, GameProcess host, float x)
         {
             string at = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
             Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
@@ -665,7 +665,7 @@ namespace Program.Tests
         /// leave game time stepping by a fixed amount), a data folder of its own, the menu standing.
         /// Returns the GAME_DATA to put back.
         /// </summary>
-        private static string BootPlayer()
+        internal static string BootPlayer()
         {
             string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
@@ -679,7 +679,7 @@ namespace Program.Tests
         }
 
         /// <summary>Leaves the session, if any, and puts GAME_DATA back.</summary>
-        private static void LeavePlayer(string before)
+        internal static void LeavePlayer(string before)
         {
             ModeFlow.Leave();
             Frames(() => !ModeFlow.Online, 5);
@@ -690,7 +690,7 @@ namespace Program.Tests
         /// A host (Hal, another Steam user than this process's) on the port; with a name, the
         /// village's list names this process's account under it with the roles given.
         /// </summary>
-        private static GameProcess StartHost(int port, string listed, string roles)
+        internal static GameProcess StartHost(int port, string listed, string roles)
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;
             if (listed != null)
@@ -717,7 +717,7 @@ namespace Program.Tests
         }
 
         /// <summary>Runs an admin command on the host as this player types it in the chat, and waits for its answer.</summary>
-        private static string AskHost(string command, GameProcess host)
+        internal static string AskHost(string command, GameProcess host)
         {
             string answer = null;
             Action<ushort, string> heard = (_, text) => answer = text;
@@ -761,7 +761,7 @@ namespace Program.Tests
         }
 
         /// <summary>Runs frames until the condition holds; false when the time runs out first.</summary>
-        private static bool Frames(Func<bool> done, int seconds)
+        internal static bool Frames(Func<bool> done, int seconds)
         {
             DateTime until = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < until)
@@ -773,7 +773,7 @@ namespace Program.Tests
         }
 
         /// <summary>The start as its own process with a fresh data folder, its output gathered and its standard input open for typing.</summary>
-        private sealed class GameProcess : IDisposable
+        internal sealed class GameProcess : IDisposable
         {
             private readonly Process _process;
             private readonly StringBuilder _output = new StringBuilder();

@@ -824,7 +824,7 @@ namespace Program.Tests
             Assert.True(went.x > 0.6f, $"the downed man went {went}");
         }
 
-        /// <summary>This class's ports for a game hosted in the test's process: 25400 to 25899.</summary>
+        /// <summary>This class's ports for a hosted game, in the test's process or from the start: 25400 to 25899.</summary>
         private static int Port(int step) => 25400 + System.Environment.ProcessId % 50 * 10 + step;
 
         /// <summary>The NPC bodies of this name that stand in the world.</summary>
@@ -1356,6 +1356,43 @@ namespace Program.Tests
                 Assert.False(player.Carrying.Active);
                 Assert.True(Vector2.Distance(chest.State.At, player.transform.position) < 0.5f, $"set down at {chest.State.At}, its bearer at {(Vector2)player.transform.position}");
             });
+        }
+
+        /// <summary>A client of a hosted RP game shoulders a sack from a heap of them the host's GM lays beside him: the host grants it and his own body carries it; asked again, the host turns him away, as its copy of him carries the sack already.</summary>
+        [Fact]
+        public void AClientShouldersASackFromAPileAndTheHostSeesHimCarryIt()
+        {
+            int port = Port(9);
+            string before = NetTests.BootPlayer();
+            using NetTests.GameProcess host = NetTests.StartHost(port, "Bob", "gm");
+            try
+            {
+                NetTests.BesideHal(port, host, 25f);
+                PlayerMovement me = PlayerMovement.Local;
+                new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+                Assert.Equal("Made thing SackPile at (25.6, -8).", NetTests.AskHost("spawn thing SackPile 25.6 -8", host));
+                Environment.HeavyPile heap = null;
+                Assert.True(NetTests.Frames(() => (heap = Object.FindAnyObjectByType<Environment.HeavyPile>()) != null, 10), "no heap on the client\n" + host.Output);
+                Heavy sack = Resources.Load<Heavy>("Heavies/Sack");
+                Assert.Same(sack, heap.heavy);
+                float free = me.CurrentMaxSpeed;
+
+                InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+                Assert.True(NetTests.Frames(() => me.Carrying.Load == sack, 10), "the sack is not on his shoulder\n" + host.Output);
+                System.DateTime kept = System.DateTime.UtcNow.AddSeconds(2);
+                NetTests.Frames(() => System.DateTime.UtcNow > kept, 4);
+                Assert.Same(sack, me.Carrying.Load);
+                Assert.True(me.CurrentMaxSpeed < free * 0.7f, $"speed {free} -> {me.CurrentMaxSpeed}");
+
+                // Asked for another, the host answers that the heap is not his to use now.
+                Assert.True(Net.Items.InteractNet.Use(heap, -1, me));
+                Assert.True(host.WaitFor("[interact] Bob: gone - SackPile(Clone)", 10), host.Output);
+                Assert.Same(sack, me.Carrying.Load);
+            }
+            finally
+            {
+                NetTests.LeavePlayer(before);
+            }
         }
     }
 }

@@ -114,7 +114,11 @@ namespace Net.Items
             // touched after Return.
             BitWriter w = BitWriter.Rent();
             new InteractArgs { Target = r, Option = option }.Write(w);
-            Requests.Send(1, w, predicted);
+            // A heap's load is taken up by his own body once the world process agrees, as a bar
+            // log is (BarLogs.PickUp): the world process's copy only follows what his body carries.
+            Requests.Send(1, w, predicted, target is Environment.HeavyPile pile
+                ? (Deny result, ref BitReader payload) => { if (result == Deny.None && me != null && me.Carrying != null) me.Carrying.Take(pile.heavy); }
+                : null);
             w.Return();
             return true;
         }
