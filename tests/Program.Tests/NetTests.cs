@@ -222,7 +222,7 @@ namespace Program.Tests
         }
 
         /// <summary>Joins the RP host as Bob Miller, puts Hal at (20, -8) and Bob at (<paramref name="x"/>, -8), and finds Hal's body on the client.</summary>
-        private static Player.Character BesideHal(int port, GameProcess host, float x)
+        internal static Player.Character BesideHal(int port, GameProcess host, float x)
         {
             string at = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
             Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
