@@ -17,11 +17,11 @@ namespace Modding.Patches
         Asmdef,
     }
 
-    /// <summary>What a patch key does: sets, adds to a list ("key+"), takes from one ("key-"), or cuts the thing out.</summary>
+    /// <summary>What a patch key does: sets (None and Set, one op by both names its callers use), adds to a list ("key+"), takes from one ("key-"), or cuts the thing out.</summary>
     public enum PatchOp
     {
         None,
-        Set,
+        Set = None,
         Append,
         Take,
         Cut,
