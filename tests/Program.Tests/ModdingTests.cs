@@ -234,6 +234,75 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A mod map of a stone house, a castle wall with a gate put on it, a fence, a road, a wood and a stone pile.</summary>
+        private const string YardMap = @"{ ""map"": 1, ""name"": ""yard"", ""title"": ""Yard"", ""scene"": ""ring"", ""pieces"": [
+  { ""id"": ""house"", ""kind"": ""building/stone-house"", ""x"": 0, ""y"": 0, ""lines"": [ { ""closed"": true, ""knots"": [
+    { ""x"": -2, ""y"": -1.25, ""mode"": ""line"" }, { ""x"": 2, ""y"": -1.25, ""mode"": ""line"" }, { ""x"": 2, ""y"": 1.25, ""mode"": ""line"" }, { ""x"": -2, ""y"": 1.25, ""mode"": ""line"" } ] } ] },
+  { ""id"": ""wall"", ""kind"": ""wall/castle-wall"", ""x"": 0, ""y"": 12, ""lines"": [ { ""knots"": [ { ""x"": -8, ""y"": 0, ""mode"": ""line"" }, { ""x"": 8, ""y"": 0, ""mode"": ""line"" } ] } ] },
+  { ""id"": ""gate"", ""kind"": ""wall/wall-gate"", ""x"": 0, ""y"": 12 },
+  { ""id"": ""fence"", ""kind"": ""fence/post-and-rail-fence"", ""x"": 14, ""y"": 0, ""lines"": [ { ""knots"": [ { ""x"": -4, ""y"": 0, ""mode"": ""line"" }, { ""x"": 4, ""y"": 0, ""mode"": ""line"" } ] } ] },
+  { ""id"": ""road"", ""kind"": ""road/stone-road"", ""x"": 0, ""y"": -8, ""lines"": [ { ""knots"": [ { ""x"": -6, ""y"": 0 }, { ""x"": 0, ""y"": 1.5 }, { ""x"": 6, ""y"": 0 } ] } ] },
+  { ""id"": ""wood"", ""kind"": ""wood/forest"", ""x"": -24, ""y"": 0, ""lines"": [ { ""closed"": true, ""knots"": [ { ""x"": -8, ""y"": -5 }, { ""x"": 8, ""y"": -5 }, { ""x"": 8, ""y"": 5 }, { ""x"": -8, ""y"": 5 } ] } ] },
+  { ""id"": ""pile"", ""kind"": ""building/stone-pile"", ""x"": 6, ""y"": 6 } ] }";
+
+        [Fact]
+        public void AModMapPlayedInTheMapEditorStandsEachOfItsPiecesWithItsComponent()
+        {
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string mod = Path.Combine(data, "Mods", "yardmod");
+            Directory.CreateDirectory(Path.Combine(mod, "maps"));
+            File.WriteAllText(Path.Combine(mod, "mod.json"),
+                @"{ ""id"": ""yardmod"", ""title"": ""Yard mod"", ""maps"": [ { ""name"": ""yard"", ""title"": ""Yard"", ""scene"": ""ring"", ""file"": ""maps/yard.map.json"" } ] }");
+            File.WriteAllText(Path.Combine(mod, "maps", "yard.map.json"), YardMap);
+            string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
+            System.Environment.SetEnvironmentVariable("GAME_DATA", data);
+            TextWriter wasOut = Console.Out, wasError = Console.Error;
+            var said = new StringWriter();
+            Console.SetOut(said);
+            Console.SetError(said);
+            try
+            {
+                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-mode", "mapedit", "-mod", "yardmod", "-map", "yard" }, out string error);
+                Assert.Null(error);
+                // The arena scene's camera, which the stand-in's empty scenes do not hold; kept across the load, so the loading screen settles.
+                var eye = new GameObject("Main Camera");
+                eye.AddComponent<UnityEngine.Camera>();
+                eye.AddComponent<global::Camera.CameraMovement>();
+                UnityEngine.Object.DontDestroyOnLoad(eye);
+                Assert.True(Modes.ModeFlow.BeginOffline(Modes.GameModes.Find("mapedit")));
+                for (int i = 0; i < 600 && Modding.Bench.MapEdit.MapSession.Current?.Built == null; i++) EngineHost.Frame();
+                Modding.Bench.MapEdit.MapSession session = Modding.Bench.MapEdit.MapSession.Current;
+                Modding.Maps.MapBuilt built = session.Built;
+
+                Assert.Empty(session.Problems);
+                foreach ((string id, Type kind) in new[] { ("house", typeof(Environment.Building)), ("wall", typeof(Environment.CastleWall)), ("gate", typeof(Environment.WallGate)),
+                    ("fence", typeof(Environment.Fence)), ("road", typeof(Environment.Road)), ("wood", typeof(Environment.ForestArea)), ("pile", typeof(Environment.HeavyPile)) })
+                {
+                    Assert.True(built.Pieces.TryGetValue(id, out GameObject piece) && piece != null && piece.activeInHierarchy, id);
+                    Assert.NotNull(piece.GetComponent(kind));
+                }
+                // The wall is built with the gate put on it as its way through.
+                var wall = built.Pieces["wall"].GetComponent<Environment.CastleWall>();
+                var gate = built.Pieces["gate"].GetComponent<Environment.WallGate>();
+                for (int i = 0; i < 600 && !System.Linq.Enumerable.Any(wall.BuiltGates, g => g.owner == gate); i++) EngineHost.Frame();
+                Assert.Contains(wall.BuiltGates, g => g.owner == gate);
+                // The map goes, and the ground it leaves has its litter worked out again before the next boot,
+                // which would leave those repaints queued for good.
+                Modding.Maps.MapBuild.Clear(built);
+                var clock = Stopwatch.StartNew();
+                do EngineHost.Frame(); while (Environment.GroundClutter.Busy && clock.Elapsed.TotalSeconds < 120);
+            }
+            finally
+            {
+                Console.SetOut(wasOut);
+                Console.SetError(wasError);
+                System.Environment.SetEnvironmentVariable("GAME_DATA", was);
+            }
+            Assert.DoesNotContain("MapKit is missing", said.ToString());
+            Assert.DoesNotContain("this build has no", said.ToString());
+        }
+
         [Fact]
         public void TheModBenchMakesANewModFromItsStartPage()
         {
