@@ -1577,5 +1577,136 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("GAME_DATA", data);
             }
         }
+
+        /// <summary>A guard who sees a man take goods of his says the law's arrest line, which floats over his head.</summary>
+        [Fact]
+        public void AGuardWhoSeesATheftSaysTheArrestLine()
+        {
+            NpcBrain guard = InTown(new Vector2(3f, 0f), out PlayerMovement thief);
+            guard.faction = Core.Enums.Faction.Soldier;
+
+            Assert.True(Law.Justice.Report(Law.Offence.Theft, thief, guard, thief.transform.position));
+            string said = null;
+            for (int i = 0; i < 100 && said == null; i++)
+            {
+                EngineHost.Frame();
+                said = SaidOver(guard);
+            }
+
+            Assert.Equal("You're under arrest. Come quietly.", said);
+        }
+
+        /// <summary>The village scene with the player standing in it and a man of the place at <paramref name="at"/>, facing him.</summary>
+        private static NpcBrain InTown(Vector2 at, out PlayerMovement player)
+        {
+            Boot();
+            SceneManager.LoadScene("MainGame");
+            Frames(2);
+            var slot = new Net.PlayerSlot { IsLocal = true, Name = "Tester", Account = "tester" };
+            player = Modes.ModeHooks.Bodies.Spawn(slot, Modes.SpawnPlan.At(Vector2.zero), Net.BodyMode.Local);
+            var man = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = at, Facing = Vector2.left });
+            Frames(5);
+            return man;
+        }
+
+        /// <summary>The bark floating over a body's head, as the dialogue view shows it.</summary>
+        private static string SaidOver(Character who)
+        {
+            var view = Object.FindAnyObjectByType<UI.Pixel.DialogueView>();
+            var barks = (System.Collections.IList)typeof(UI.Pixel.DialogueView).GetField("_barks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+            foreach (object said in barks)
+                if (said.GetType().GetField("Who").GetValue(said) == who)
+                    return ((UI.Pixel.SpeechBubble)said.GetType().GetField("Bubble").GetValue(said)).Line.Text;
+            return null;
+        }
+
+        /// <summary>A training yard as the scene holds it, its trainer with his sword and his lines: the trainer's talk opens the
+        /// lesson and hands the player the sword, and with it in the yard the trainer speaks his first instruction.</summary>
+        [Fact]
+        public void ATrainingYardsLessonSpeaksItsFirstInstruction()
+        {
+            NpcBrain trainer = InTown(new Vector2(2f, 0f), out PlayerMovement pupil);
+            // His own sword in hand, and the training one he hands over at his side.
+            CharacterInventory his = trainer.GetComponentInChildren<CharacterInventory>();
+            his.EquipDirect(Object.Instantiate(Resources.Load<GameObject>("body/Sword"), trainer.transform.position, Quaternion.identity).GetComponent<WeaponPickup>());
+            var sword = Object.Instantiate(Resources.Load<GameObject>("body/Sword"), trainer.transform.position, Quaternion.identity).GetComponent<WeaponPickup>();
+            his.EquipDirect(sword, false);
+            Frames(5);
+            var ground = new GameObject("Training yard");
+            ground.SetActive(false);
+            ground.AddComponent<UnityEngine.Splines.SplineContainer>();
+            var yard = ground.AddComponent<Story.TrainingYard>();
+            yard.trainer = trainer;
+            yard.rack.Add(new Story.TrainingYard.Choice { id = "sword", pickup = sword });
+            yard.lines = Script("Yard", "=== lesson_lock ===\nTrainer: \"Lock your eyes on me, and keep them there.\"\n-> END\n");
+            ground.SetActive(true);
+            var said = new List<string>();
+            void Shown(Dialogue.Conversation talk, Dialogue.DialogueLine line) => said.Add(line.Text);
+            Dialogue.DialogueManager.LineShown += Shown;
+            try
+            {
+                Dialogue.DialogueManager.Play(Script("Trainer", "=== start ===\n<<lesson open sword>>\n-> END\n"));
+                for (int i = 0; i < 200 && said.Count == 0; i++) EngineHost.Frame();
+
+                Assert.Same(sword, pupil.GetComponentInChildren<CharacterInventory>().CurrentWeaponHeld);
+                Assert.True(yard.Running);
+                Assert.Equal("Lock your eyes on me, and keep them there.", Assert.Single(said));
+            }
+            finally
+            {
+                Dialogue.DialogueManager.LineShown -= Shown;
+                yard.Stop();
+            }
+        }
+
+        /// <summary>A dialogue script of the given text, as a scene's asset holds it.</summary>
+        private static Dialogue.DialogueScript Script(string name, string source)
+        {
+            Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
+            script.name = name;
+            script.source = source;
+            script.Compile();
+            return script;
+        }
+
+        /// <summary>A blow that opens a man's trunk pulls his guts out, and his organs and meat fly from the GoreSheet.</summary>
+        [Fact]
+        public void ABodyTornOpenThrowsItsPiecesFromTheGoreSheet()
+        {
+            NpcBrain man = InTown(new Vector2(2f, 0f), out _);
+            Hurtbox trunk = man.GetComponentsInChildren<Hurtbox>().First(h => h.region == Hurtbox.Region.Torso);
+
+            WeaponDamage.Open(trunk, trunk.Center, Vector2.right, 1f, true, false, true);
+
+            GoreSheet sheet = GoreSheet.Loaded;
+            List<Sprite> thrown = Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Giblet").Select(r => r.sprite).ToList();
+            Assert.Contains(thrown, s => sheet.meat.Contains(s));
+            Assert.Contains(thrown, s => sheet.liver.Contains(s) || sheet.lungs.Contains(s));
+        }
+
+        /// <summary>A cow grazing with her herd lows now and then: the CritterSounds' moo, played where she stands.</summary>
+        [Fact]
+        public void AGrazingCowLowsWithTheCritterSoundsMoo()
+        {
+            Boot();
+            SceneManager.LoadScene("MainGame");
+            Frames(2);
+            var herd = new GameObject("herd").AddComponent<Animals.GrazerFlock>();
+            herd.cattle = Animals.GrazerFlock.Herd.Village;
+            herd.females = 1; herd.males = 0; herd.young = 0; herd.roam = 4f; herd.seed = 7;
+            UnityEngine.Audio.AudioResource moo = Environment.CritterSounds.Get().moo;
+            AudioSource lowing = null;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (lowing == null && watch.Elapsed.TotalSeconds < 60)
+            {
+                EngineHost.Frame();
+                lowing = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).FirstOrDefault(a => a.resource == moo && a.isPlaying);
+            }
+
+            Assert.NotNull(lowing);
+            Animals.Grazer cow = Assert.Single(herd.members);
+            Assert.Equal(Animals.GrazerKind.Cow, cow.breed.kind);
+            Assert.True(Vector2.Distance(lowing.transform.position, cow.transform.position) < 1f, "lowed at " + lowing.transform.position);
+        }
     }
 }
