@@ -403,6 +403,49 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>
+        /// Past two minutes of play, by the host's own ticks (its net clock is real time, so the test waits them out),
+        /// a client still sees the host's player go where the host puts him, and once he is back on his feet after a
+        /// fall, his new body too.
+        /// </summary>
+        [Fact]
+        public void AClientStillSeesTheHostsPlayerMoveAfterTwoMinutesOfPlayAndHisBodyRespawnedAfterThat()
+        {
+            int port = Port(14);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, "Bob", "gm");
+            try
+            {
+                Player.Character hal = BesideHal(port, host, 23f);
+                Player.PlayerMovement me = Player.PlayerMovement.Local;
+                double joined = Net.Replication.ReplicationRuntime.ServerTickNow;
+                double Played() => (Net.Replication.ReplicationRuntime.ServerTickNow - joined) / Net.Replication.ReplicationRuntime.TickHz;
+                bool There(Player.Character body, float x, float y) => body != null && Vector2.Distance(body.transform.position, new Vector2(x, y)) < 0.5f;
+
+                // Well past the minute that spends the first allowance of snapshot bytes, Hal goes where the host puts him.
+                Assert.True(Frames(() => Played() > 92, 150), "played " + Played());
+                Assert.Equal("Hal is at (21, -6).", AskHost("tp Hal 21 -6", host));
+                Assert.True(Frames(() => There(hal, 21f, -6f), 10), $"after {Played():0} s of play Hal stays at {(Vector2)hal.transform.position}\n" + host.Output);
+
+                // He falls, and half a minute later, past two minutes of play, he is back in a new body, which goes where the host puts it.
+                Assert.Equal("Hal is dead.", AskHost("kill Hal", host));
+                Player.Character again = null;
+                Assert.True(Frames(() =>
+                {
+                    foreach (Player.Character body in UnityEngine.Object.FindObjectsByType<Player.Character>(FindObjectsSortMode.None))
+                        if (body != me && body != hal && body.IsAlive) again = body;
+                    return again != null;
+                }, 45), "no new body of Hal's on the client\n" + host.Output);
+                Assert.True(Played() > 120, "played " + Played());
+                Assert.Equal("Hal is at (20, -8).", AskHost("tp Hal 20 -8", host));
+                Assert.True(Frames(() => There(again, 20f, -8f), 10), $"after {Played():0} s of play Hal's new body stays at {(Vector2)again.transform.position}\n" + host.Output);
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
         /// <summary>A container's rows carry their tags as text (the wire's move, the chest's snapshot and its save): each kind of tag reads back as it was.</summary>
         [Fact]
         public void AStacksTagReadsBackFromItsTextForm()

@@ -375,7 +375,7 @@ namespace Net.Wire
                 // refill. Tick 97 after 100 wraps to 4294967293, fails the test and refills
                 // nothing.
                 if (elapsed < 2147483648u) // monotonic: a stall refills, a reorder does not refund
-                    c.Bucket.Refill(elapsed / _cfg.TickHz);
+                    c.Bucket.Refill(elapsed / (float)_cfg.TickHz);
             }
             c.Started = true;
             c.LastTick = tick;
