@@ -240,8 +240,9 @@ namespace Program.Tests
         public void ThePlayAndBalanceLogsOfAFightAreWrittenAndSentToTheStudioServer()
         {
             string data = Directory.CreateTempSubdirectory("studio-").FullName;
+            string game = Directory.CreateTempSubdirectory("game-").FullName;
             string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
-            System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
+            System.Environment.SetEnvironmentVariable("GAME_DATA", game);
             using Process studio = StartStudio(data);
             try
             {
@@ -265,10 +266,16 @@ namespace Program.Tests
                 for (int i = 0; i < 10; i++) EngineHost.Frame();
                 Modes.ModeFlow.Leave();
 
+                // Leaving closes the fight's balance piece: it is written off the game's thread, and sent five seconds of play after it closed.
+                Assert.True(FramesUntil(() => !Modes.ModeFlow.Online, 10f), "the host stays online");
+                var written = Stopwatch.StartNew();
+                while (Stored(game, "BalanceLog") == 0 && Stored(data, "balancelog") == 0 && written.Elapsed.TotalSeconds < 30) System.Threading.Thread.Sleep(100);
+                Assert.True(Stored(game, "BalanceLog") > 0 || Stored(data, "balancelog") > 0, "no balance piece was written");
+                Assert.True(FramesUntil(() => Stored(data, "balancelog") > 0, 60f), $"balance {Stored(data, "balancelog")}, kept {Stored(game, "BalanceLog")}");
+
                 // A second a frame from here: the play log uploads on its own clock, thirty seconds into the run and then every five minutes.
                 EngineHost.FixedFrameTime = 1f;
-                Assert.True(FramesUntil(() => Stored(data, "playlog") > 0 && Stored(data, "balancelog") > 0, 60f),
-                    $"play {Stored(data, "playlog")}, balance {Stored(data, "balancelog")}");
+                Assert.True(FramesUntil(() => Stored(data, "playlog") > 0, 60f), $"play {Stored(data, "playlog")}, kept {Stored(game, "PlayLog")}");
             }
             finally
             {
