@@ -710,6 +710,11 @@ namespace Program.Tests
         /// </summary>
         internal static string BootPlayer()
         {
+            // The last test's scene goes first, and the ground's repaints and surface tiles that it queues, leaving, land:
+            // the boot drops the objects that work them off, and a load's settle would then wait on them for good.
+            foreach (GameObject root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) UnityEngine.Object.Destroy(root);
+            PropertyInfo tiles = typeof(Environment.GroundClutter).Assembly.GetType("Environment.SurfaceTiles").GetProperty("Busy");
+            Frames(() => !Environment.GroundClutter.Busy && !(bool)tiles.GetValue(null), 30);
             string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
             EngineHost.FixedFrameTime = 0f;
