@@ -710,9 +710,11 @@ namespace Program.Tests
         /// </summary>
         internal static string BootPlayer()
         {
-            // The last test's scene goes first, and the ground's repaints and surface tiles that it queues, leaving, land:
-            // the boot drops the objects that work them off, and a load's settle would then wait on them for good.
+            // The last test's scene goes first, and the ground work queued as it and earlier worlds went lands: a boot drops
+            // the objects that work it off (the repaint asked for here makes the litter's again), and a load's settle would
+            // then wait on it for good.
             foreach (GameObject root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) UnityEngine.Object.Destroy(root);
+            Environment.GroundClutter.Repaint(new Rect(0f, 0f, 1f, 1f));
             PropertyInfo tiles = typeof(Environment.GroundClutter).Assembly.GetType("Environment.SurfaceTiles").GetProperty("Busy");
             Frames(() => !Environment.GroundClutter.Busy && !(bool)tiles.GetValue(null), 30);
             string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
