@@ -711,12 +711,19 @@ namespace Program.Tests
         internal static string BootPlayer()
         {
             // The last test's scene goes first, and the ground work queued as it and earlier worlds went lands: a boot drops
-            // the objects that work it off (the repaint asked for here makes the litter's again), and a load's settle would
-            // then wait on it for good.
+            // the objects that work it off, and a load's settle would then wait on it for good. So the litter's worker is
+            // made again by a repaint asked for here, and the surface tiles' pump is run by hand.
             foreach (GameObject root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) UnityEngine.Object.Destroy(root);
             Environment.GroundClutter.Repaint(new Rect(0f, 0f, 1f, 1f));
-            PropertyInfo tiles = typeof(Environment.GroundClutter).Assembly.GetType("Environment.SurfaceTiles").GetProperty("Busy");
-            Frames(() => !Environment.GroundClutter.Busy && !(bool)tiles.GetValue(null), 30);
+            Type surfaces = typeof(Environment.GroundClutter).Assembly.GetType("Environment.SurfaceTiles");
+            MethodInfo pump = surfaces.GetMethod("Pump", BindingFlags.NonPublic | BindingFlags.Static);
+            PropertyInfo tiling = surfaces.GetProperty("Busy");
+            Frames(() =>
+            {
+                if (!Environment.GroundClutter.Busy && !(bool)tiling.GetValue(null)) return true;
+                pump.Invoke(null, null);
+                return false;
+            }, 30);
             string before = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", Directory.CreateTempSubdirectory("game-").FullName);
             EngineHost.FixedFrameTime = 0f;

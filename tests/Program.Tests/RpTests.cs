@@ -1626,11 +1626,9 @@ namespace Program.Tests
         public void ATrainingYardsLessonSpeaksItsFirstInstruction()
         {
             NpcBrain trainer = InTown(new Vector2(2f, 0f), out PlayerMovement pupil);
-            // His own sword in hand, and the training one he hands over at his side.
-            CharacterInventory his = trainer.GetComponentInChildren<CharacterInventory>();
-            his.EquipDirect(Object.Instantiate(Resources.Load<GameObject>("body/Sword"), trainer.transform.position, Quaternion.identity).GetComponent<WeaponPickup>());
-            var sword = Object.Instantiate(Resources.Load<GameObject>("body/Sword"), trainer.transform.position, Quaternion.identity).GetComponent<WeaponPickup>();
-            his.EquipDirect(sword, false);
+            // His own sword in hand, and the training one he hands over on the yard's rack.
+            trainer.GetComponentInChildren<CharacterInventory>().EquipDirect(Object.Instantiate(Resources.Load<GameObject>("body/Sword"), trainer.transform.position, Quaternion.identity).GetComponent<WeaponPickup>());
+            var sword = Object.Instantiate(Resources.Load<GameObject>("body/Sword"), trainer.transform.position + Vector3.up, Quaternion.identity).GetComponent<WeaponPickup>();
             Frames(5);
             var ground = new GameObject("Training yard");
             ground.SetActive(false);
