@@ -196,16 +196,7 @@ namespace Program.Tests
             System.Environment.SetEnvironmentVariable("GAME_DATA", data);
             try
             {
-                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-mode", "mapedit", "-mod", "playmod", "-map", "field" }, out string error);
-                Assert.Null(error);
-                // The arena scene's camera, which the stand-in's empty scenes do not hold; kept across the scene's loads,
-                // so the loading screen settles and the editor steers it.
-                var eye = new GameObject("Main Camera");
-                eye.AddComponent<UnityEngine.Camera>();
-                eye.AddComponent<global::Camera.CameraMovement>();
-                UnityEngine.Object.DontDestroyOnLoad(eye);
-                Assert.True(Modes.ModeFlow.BeginOffline(Modes.GameModes.Find("mapedit")));
+                OpenMapEditor("playmod", "field");
                 for (int i = 0; i < 600 && Modding.Bench.MapEdit.MapSession.Current?.Editor == null; i++) EngineHost.Frame();
                 Modding.Bench.MapEdit.MapSession session = Modding.Bench.MapEdit.MapSession.Current;
                 for (int i = 0; i < 600 && Modes.ModeFlow.Stage != Modes.FlowStage.Playing; i++) EngineHost.Frame();
@@ -232,6 +223,21 @@ namespace Program.Tests
             {
                 System.Environment.SetEnvironmentVariable("GAME_DATA", was);
             }
+        }
+
+        /// <summary>Boots and opens the mod's map in the map editor, as `-mode mapedit -mod M -map N` does.</summary>
+        private static void OpenMapEditor(string mod, string map)
+        {
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-mode", "mapedit", "-mod", mod, "-map", map }, out string error);
+            Assert.Null(error);
+            // The arena scene's camera, which the stand-in's empty scenes do not hold; kept across the scene's loads,
+            // so the loading screen settles and the editor steers it.
+            var eye = new GameObject("Main Camera");
+            eye.AddComponent<UnityEngine.Camera>();
+            eye.AddComponent<global::Camera.CameraMovement>();
+            UnityEngine.Object.DontDestroyOnLoad(eye);
+            Assert.True(Modes.ModeFlow.BeginOffline(Modes.GameModes.Find("mapedit")));
         }
 
         /// <summary>A mod map of a stone house, a castle wall with a gate put on it, a fence, a road, a wood and a stone pile.</summary>
@@ -262,15 +268,7 @@ namespace Program.Tests
             Console.SetError(said);
             try
             {
-                EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
-                Modes.ModeArgs.Current = Modes.ModeArgs.Parse(new[] { "game", "-mode", "mapedit", "-mod", "yardmod", "-map", "yard" }, out string error);
-                Assert.Null(error);
-                // The arena scene's camera, which the stand-in's empty scenes do not hold; kept across the load, so the loading screen settles.
-                var eye = new GameObject("Main Camera");
-                eye.AddComponent<UnityEngine.Camera>();
-                eye.AddComponent<global::Camera.CameraMovement>();
-                UnityEngine.Object.DontDestroyOnLoad(eye);
-                Assert.True(Modes.ModeFlow.BeginOffline(Modes.GameModes.Find("mapedit")));
+                OpenMapEditor("yardmod", "yard");
                 for (int i = 0; i < 600 && Modding.Bench.MapEdit.MapSession.Current?.Built == null; i++) EngineHost.Frame();
                 Modding.Bench.MapEdit.MapSession session = Modding.Bench.MapEdit.MapSession.Current;
                 Modding.Maps.MapBuilt built = session.Built;
