@@ -1596,6 +1596,35 @@ namespace Program.Tests
             Assert.Equal("You're under arrest. Come quietly.", said);
         }
 
+        /// <summary>In a fight a brigand who first sees the player says his spot_enemy line, and his fellow, with nothing in
+        /// his hands and no nerve, breaks and runs with his flee line.</summary>
+        [Fact]
+        public void InAFightAManWhoSpotsHisFoeAndOneWhoRunsSayTheirLines()
+        {
+            NpcBrain brigand = InTown(new Vector2(3f, 1f), out PlayerMovement player);
+            var runner = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(3f, -1f), Facing = Vector2.left });
+            brigand.GetComponentInChildren<CharacterInventory>().EquipDirect(Object.Instantiate(Resources.Load<GameObject>("body/Sword"), brigand.transform.position, Quaternion.identity).GetComponent<WeaponPickup>());
+            Assert.True(brigand.SetSetting("nerve", 1f) && runner.SetSetting("nerve", 0f));
+            // The bark caller takes in who is about every two seconds; a man it has not taken in yet changes state unheard.
+            var caller = Object.FindAnyObjectByType<BarkCaller>();
+            var known = (System.Collections.IDictionary)typeof(BarkCaller).GetField("_was", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(caller);
+            for (int i = 0; i < 100 && !(known.Contains(brigand) && known.Contains(runner)); i++) EngineHost.Frame();
+
+            // The player stands for the castle, whom brigands fall on at sight.
+            player.faction = Core.Enums.Faction.Soldier;
+            brigand.faction = runner.faction = Core.Enums.Faction.Bandit;
+            var heard = new HashSet<string>();
+            for (int i = 0; i < 600 && !(heard.Contains("brigand: There he is! Get him!") && heard.Contains("runner: Run! Run for your life!")); i++)
+            {
+                EngineHost.Frame();
+                heard.Add("brigand: " + SaidOver(brigand));
+                heard.Add("runner: " + SaidOver(runner));
+            }
+
+            Assert.Contains("brigand: There he is! Get him!", heard);
+            Assert.Contains("runner: Run! Run for your life!", heard);
+        }
+
         /// <summary>The village scene with the player standing in it and a man of the place at <paramref name="at"/>, facing him.</summary>
         private static NpcBrain InTown(Vector2 at, out PlayerMovement player)
         {
