@@ -989,6 +989,8 @@ namespace Program.Tests
             gateway.SetActive(true);
             var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
             clock.Jump(clock.MinutesUntil(23, 0));
+            // The guard stands his watch at a post in the street, facing along it towards the walker, as the village's folk post a watchman.
+            guard.gameObject.AddComponent<NpcSchedule>().blocks.Add(new NpcSchedule.Block { name = "Watch", start = 0f, activity = new GuardActivity { place = guard.transform.position, facing = Core.Enums.Dir.Left } });
             var steps = new List<Law.Offence>();
             Law.Justice.Stepped += (lawman, who, charge, rung) => { if (lawman == guard && who == walker) steps.Add(charge); };
 
