@@ -478,6 +478,8 @@ public class Guts : MonoBehaviour
 					put.name = item.Prefab.name;
 					put.transform.localPosition = Vector3.zero;
 					put.transform.localRotation = Quaternion.identity;
+					// Worn, as Outfit.Wear leaves a piece: its pickup is no loose thing to take.
+					if (put.TryGetComponent(out ItemPickup pickup)) pickup.Equip(slot);
 				}
 			}
 			Outfit.Arrange(body.transform);

@@ -370,19 +370,27 @@ namespace Program.Tests
                 BattleField field = BattleField.Instance;
                 Assert.Equal(BattleField.Phase.Setup, field.Now);
 
-                // Three shieldmen against one mercenary, as the panels' count rows set them.
+                // Three shieldmen in Austria's arms against one mercenary in Celje's, as the panels' count and arms rows set them.
                 for (int u = 0; u < BattleField.Units.Length; u++)
                 {
                     field.Left.counts[u] = BattleField.Units[u].id == "shieldman" ? 3 : 0;
                     field.Right.counts[u] = BattleField.Units[u].id == "mercenary" ? 1 : 0;
                 }
+                field.Left.arms = "Austria";
+                field.Right.arms = "Celje";
                 BattleField.Save();
                 InputState.Tap(KeyCode.Space);
                 Assert.True(FramesUntil(() => field.Now == BattleField.Phase.Fighting, 10f), "the field is at " + field.Now);
                 Assert.Equal(3, field.Standing(0));
                 Assert.Equal(1, field.Standing(1));
                 foreach (Player.NpcBrain man in UnityEngine.Object.FindObjectsByType<Player.NpcBrain>(FindObjectsSortMode.None))
+                {
                     Assert.True(man.GetComponentInChildren<Player.CharacterInventory>().HasWeapon, man.name + " has no weapon from his kit");
+                    // The kits show no arms, so each man wears a sash dyed in his side's paint.
+                    Player.ArmorPiece sash = man.GetComponentsInChildren<Player.ArmorPiece>(true).Single(piece => piece.name == "Sash");
+                    string arms = man.faction == Core.Enums.Faction.Red ? "Austria" : "Celje";
+                    Assert.Equal((Color32)Player.HeraldryCatalog.Of(arms).paint, Loadouts.DyeOf(sash.GetComponent<Player.PieceFinish>().tints[3]).Colour);
+                }
 
                 // A minute of the fight at most.
                 float began = Time.time;
@@ -430,19 +438,19 @@ namespace Program.Tests
                         case "duel":
                             Assert.Equal("ring", ArenaMap.Current.Id);
                             Assert.False(Skirmish.Active);
-                            Assert.Equal("Sword(Clone)", held.CurrentWeaponHeld?.name);
+                            Assert.Equal("Longsword(Clone)", held.CurrentWeaponHeld?.name);
                             break;
                         case "skirmish":
                             Assert.True(Skirmish.Active);
                             // One player alone waits for a second side.
                             Assert.Equal(Skirmish.Phase.Waiting, Skirmish.Now);
-                            // Bows are allowed: the longbow, the catalog's plain bow, stays the weapon.
-                            Assert.Equal("Bow(Clone)", held.CurrentWeaponHeld?.name);
+                            // Bows are allowed: the longbow stays the weapon.
+                            Assert.Equal("Longbow(Clone)", held.CurrentWeaponHeld?.name);
                             break;
                         case "siege":
                             Assert.Equal("sasov", ArenaMap.Current.Id);
                             Assert.True(Siege.Active);
-                            Assert.Equal("Bow(Clone)", held.CurrentWeaponHeld?.name);
+                            Assert.Equal("Longbow(Clone)", held.CurrentWeaponHeld?.name);
                             break;
                         case "gunfight":
                             Assert.True(Gunfight.Active && Skirmish.Active);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -500,6 +501,65 @@ namespace Program.Tests
                 server.Type("stop now");
                 Assert.Equal(0, server.Exit(15));
                 Assert.DoesNotContain("adding item: Bandage", server.Output);
+            }
+        }
+
+        /// <summary>
+        /// On a dedicated server a client takes up what the console lays at his feet: a gambeson, an arming cap
+        /// and the kettle hat that goes over it, a heater shield and a hatchet. The server keeps each by its id;
+        /// after a save and a restart on the same data he rejoins holding and wearing them, and the hatchet in
+        /// his hand is woodcutting's axe.
+        /// </summary>
+        [Fact]
+        public void WhatAClientTakesFromTheConsoleIsKeptByItsIdAcrossARestart()
+        {
+            int port = Port(15);
+            string data = Directory.CreateTempSubdirectory("game-").FullName;
+            string characters = Path.Combine(data, "Server", "worlds", "village", "characters");
+            string[] things = { "Gambeson", "ArmingCap", "Kettlehat", "HeaterShield", "Hatchet" };
+            string Id(Component thing) => thing != null ? Saving.Content.ThingId(thing.gameObject) : null;
+            bool Has(Player.PlayerMovement me, string thing) => Id(Player.CharacterInventory.Of(me).CurrentWeaponHeld) == "thing/" + thing
+                || Id(Player.Shield.On(me)) == "thing/" + thing || me.GetComponent<Player.Outfit>().Worn.Any(piece => Id(piece) == "thing/" + thing);
+            string Saved() => Directory.Exists(characters) ? string.Concat(Directory.GetFiles(characters, "*.json").Select(File.ReadAllText)) : "";
+            string before = BootPlayer();
+            try
+            {
+                using (GameProcess server = GameProcess.StartIn(data, null, "-server", "-auth", "none", "-port", port.ToString()))
+                {
+                    Assert.True(server.WaitFor("READY port=", 30), server.Output);
+                    Join(port, server);
+                    MakeCharacter("Bob Miller");
+                    Assert.Equal("Bob is at (20, -8).", server.Ask("tp Bob 20 -8"));
+                    var interaction = new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+                    foreach (string thing in things)
+                    {
+                        Assert.Equal("Made thing " + thing + " at (20.4, -8).", server.Ask("spawn thing " + thing + " 20.4 -8"));
+                        Assert.True(Frames(() => interaction.Current is Component offered && offered.name == thing + "(Clone)", 10), thing + " is not offered\n" + server.Output);
+                        InputState.Tap(Core.Controls.Key(Core.Control.Interact));
+                        Assert.True(Frames(() => Has(Player.PlayerMovement.Local, thing), 10), thing + " was not taken\n" + server.Output);
+                    }
+
+                    // The server's own record of him names each by its id.
+                    server.Type("save");
+                    Assert.True(server.WaitFor("world saved (Admin)", 20), server.Output);
+                    Assert.True(Frames(() => things.All(thing => Saved().Contains("\"thing/" + thing + "\"")), 10), Saved());
+                    server.Type("stop now");
+                    Assert.Equal(0, server.Exit(15));
+                }
+                Assert.True(Frames(() => !ModeFlow.Running && UI.Pixel.MainMenu.IsUp, 20), "the client stays at " + ModeFlow.Stage);
+
+                using (GameProcess server = GameProcess.StartIn(data, null, "-server", "-auth", "none", "-port", port.ToString()))
+                {
+                    Assert.True(server.WaitFor("READY port=", 30), server.Output);
+                    Join(port, server);
+                    Player.PlayerMovement me = Player.PlayerMovement.Local;
+                    Assert.True(Frames(() => things.All(thing => Has(me, thing)), 15), "he came back without some of them\n" + server.Output);
+                    Assert.Equal("Hatchet", RP.Woodcutting.WoodlotWorld.ToolInHand(Player.CharacterInventory.Of(me)));
+                }
+            }
+            finally
+            {
+                LeavePlayer(before);
             }
         }
 
