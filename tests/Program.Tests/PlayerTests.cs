@@ -147,10 +147,13 @@ namespace Program.Tests
         {
             PlayerMovement player = null;
             NpcBrain brain = null;
-            // A blow that finds the heart (a roll in Vitals) throws it down for 30 s, and it bleeds out
-            // where it lies, so it shows nothing; about one in five goes on investigating the blows without
-            // ever taking the player for their striker: then a fresh one is struck.
-            for (int tries = 0; tries < 5 && (brain == null || brain.IsDown || !brain.IsAlive || brain.Target != player); tries++)
+            var seen = new System.Collections.Generic.HashSet<NpcBrain.State>();
+            bool foughtOrFled = false;
+            float apart = 0f;
+            // A blow that finds the heart (a roll in Vitals) throws it down for 30 s, and one that cuts its throat
+            // has it die on its feet a few seconds on, so it shows nothing; about one in five goes on investigating
+            // the blows without ever taking the player for their striker: then a fresh one is struck.
+            for (int tries = 0; tries < 5 && !foughtOrFled && !(seen.Contains(NpcBrain.State.Care) && apart > 1.5f); tries++)
             {
                 Boot();
                 player = SpawnLocal(Vector2.zero);
@@ -175,21 +178,21 @@ namespace Program.Tests
                     Mouse.current.Release(0);
                     for (int i = 0; i < 40; i++) EngineHost.Frame();
                 }
-            }
-            Assert.True(brain.IsAlive && !brain.IsDown, "thrown down by every try");
-            Assert.Same(player, brain.Target);
-            var seen = new System.Collections.Generic.HashSet<NpcBrain.State>();
-            bool foughtOrFled = false;
-            float apart = 0f;
-            for (int i = 0; i < 400 && !foughtOrFled && !(seen.Contains(NpcBrain.State.Care) && apart > 1.5f); i++)
-            {
-                EngineHost.Frame();
-                seen.Add(brain.Current);
-                foughtOrFled |= brain.Current is NpcBrain.State.Chase or NpcBrain.State.Circle or NpcBrain.State.Attack or NpcBrain.State.Flee or NpcBrain.State.Retreat or NpcBrain.State.SeekWeapon;
-                apart = Vector2.Distance(brain.transform.position, player.transform.position);
+                if (brain.Target != player) continue;
+
+                seen.Clear();
+                apart = 0f;
+                for (int i = 0; i < 400 && brain.IsAlive && !brain.IsDown && !foughtOrFled && !(seen.Contains(NpcBrain.State.Care) && apart > 1.5f); i++)
+                {
+                    EngineHost.Frame();
+                    seen.Add(brain.Current);
+                    foughtOrFled |= brain.Current is NpcBrain.State.Chase or NpcBrain.State.Circle or NpcBrain.State.Attack or NpcBrain.State.Flee or NpcBrain.State.Retreat or NpcBrain.State.SeekWeapon;
+                    apart = Vector2.Distance(brain.transform.position, player.transform.position);
+                }
             }
 
-            Assert.True(foughtOrFled || seen.Contains(NpcBrain.State.Care) && apart > 1.5f, $"{apart} apart after {string.Join(",", seen)}");
+            Assert.True(foughtOrFled || seen.Contains(NpcBrain.State.Care) && apart > 1.5f,
+                $"{apart} apart after {string.Join(",", seen)}, alive {brain.IsAlive}, down {brain.IsDown}, after {brain.Target}");
         }
 
         /// <summary>A body set alight burns its health away; rolls cost stamina and smother the fire long before it burns out.</summary>
@@ -1004,6 +1007,11 @@ namespace Program.Tests
                 Vector2 gate = c + new Vector2(-10f, 0f);
                 var guard = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = gate + new Vector2(2.5f, 0f), Facing = Vector2.left });
                 guard.faction = Faction.Soldier;
+                // Posted there as the castle's watch posts its men, with a post of his own where he stands; else the
+                // post of the watch's captain, laid at the castle's middle once the watch is made, became his.
+                HomePost post = guard.gameObject.AddComponent<HomePost>();
+                post.At = guard.transform.position;
+                post.Range = 30f;
 
                 // The town's gate is looked for every thirty seconds.
                 GateWarden.Kept kept = null;
