@@ -563,6 +563,32 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>On an RP host a new character made in the plain look wears every piece of it: the ones under, a Krpce on each foot, and his dye's russet tunic.</summary>
+        [Fact]
+        public void ANewCharacterWearsEveryPieceOfHisLook()
+        {
+            int port = Port(16);
+            string before = BootPlayer();
+            using GameProcess host = StartHost(port, null, null);
+            try
+            {
+                Assert.True(host.WaitFor("[ModeFlow] Host rp: Playing", 30), host.Output);
+                Join(port, host);
+                MakeCharacter("Bob Miller");
+                var outfit = Player.PlayerMovement.Local.GetComponent<Player.Outfit>();
+                string[] look = Modes.Rp.CharacterLook.Plain.Pieces().Select(piece => "thing/" + piece).OrderBy(id => id).ToArray();
+                string[] Worn() => outfit.Worn.Select(piece => Saving.Content.ThingId(piece.gameObject)).OrderBy(id => id).ToArray();
+                Assert.Contains("thing/TunicRusset", look);
+                Assert.True(Frames(() => Worn().SequenceEqual(look), 15), "he wears " + string.Join(", ", Worn()) + "\n" + host.Output);
+                foreach (string foot in new[] { "FootL", "FootR" })
+                    Assert.Contains(outfit.Worn, piece => Saving.Content.ThingId(piece.gameObject) == "thing/Krpce" && piece.transform.IsChildOf(outfit.Part(foot)));
+            }
+            finally
+            {
+                LeavePlayer(before);
+            }
+        }
+
         [Fact]
         public void ChatLinesGoByTheirChannelsAndARefusalComesBackWithItsReason()
         {

@@ -335,6 +335,21 @@ namespace Program.Tests
             Assert.True(Rush.Level > 0f);
         }
 
+        /// <summary>A man of the place is dressed in an arming cap and the kettle hat over it, each on his head.</summary>
+        [Fact]
+        public void AManOfThePlaceWearsAKettleHatOverAnArmingCap()
+        {
+            Boot();
+            Character man = Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = Vector2.zero });
+            Outfit outfit = man.GetComponent<Outfit>();
+            foreach (string id in new[] { "ArmingCap", "Kettlehat" })
+            {
+                var piece = Object.Instantiate(Outfitter.Thing(id), Vector3.zero, Quaternion.identity).GetComponent<ArmorPiece>();
+                Assert.True(outfit.Wear(piece, out _), id + " is refused");
+                Assert.True(piece.transform.IsChildOf(outfit.Part("Head")), id + " is not on his head");
+            }
+        }
+
         /// <summary>An arming cap and a visored helm on the floor are put on with the interact key; the visor key lets the visor down over the face and lifts it again.</summary>
         [Fact]
         public void AHelmIsPutOnAndItsVisorLetDownByTheKeys()
