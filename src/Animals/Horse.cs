@@ -2579,14 +2579,14 @@ namespace Animals
             if (_rider != null)
                 player = null;
             // 12.25 is 3.5 squared: a local player within 3.5, while it stands, draws its look.
-            if (!moving && player != null && ((Vector2)player.transform.position - at).sqrMagnitude < 12.25f &&
-                _mood != Mood.Look)
+            bool near = player != null && ((Vector2)player.transform.position - at).sqrMagnitude < 12.25f;
+            if (!moving && near && _mood != Mood.Look)
             {
                 _mood = Mood.Look;
                 _moodUntil = now + Random.Range(3f, 7f);
             }
 
-            if (_mood == Mood.Look && player != null)
+            if (_mood == Mood.Look && near)
                 _lookAt = player.transform.position;
             if (now > _moodUntil && !_going)
                 NextMood(now);
