@@ -80,6 +80,7 @@ namespace Animals
             x = x.normalized;
             var sideOnX = y - x * Vector3.Dot(y, x);
             y = sideOnX.normalized;
+            _packedCount = -1;
             // reach bounds the blob with a sphere about middle, widened by blend.
             blobs.Add(new Blob
             {
@@ -98,6 +99,7 @@ namespace Animals
         /// <param name="part">0 the body, 1 the head (counted separately, for the mane), 2 the horns, which are part of neither.</param>
         public void Limb(Vector3 a, Vector3 b, float ra, float rb, Stuff stuff, float blend, float flat = 1f, int part = 0)
         {
+            _packedCount = -1;
             blobs.Add(new Blob
             {
                 limb = true,
@@ -266,6 +268,7 @@ namespace Animals
             last.cutAway = away.normalized;
             last.cutAt   = at;
             blobs[blobs.Count - 1] = last;
+            _packedCount = -1;
         }
 
         public static float Distance(in Blob blob, Vector3 p)
