@@ -323,7 +323,7 @@ namespace Animals
 			Falling();
 			if (_horse.IsDown)
 			{
-				StopChew(false);
+				StopChew(true);
 				return;
 			}
 			// Resetting _beat while seen restarts the cycle from its top when the horse leaves
