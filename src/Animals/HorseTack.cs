@@ -157,7 +157,7 @@ namespace Animals
                     Flap(ref m, 0.120f, -0.060f, 0.86f, 0.03f, 0f);
                     m.flap = Stuff.Padding;
                     Over(ref m, 0.050f, 0f, 0.020f); // the traces ride over the wither
-                    m.breast = false;
+                    m.breast = false; m.crupper = false;
                     Haunch(ref m, -0.150f, 0.84f, 0.70f, 0);
                     break;
             }
