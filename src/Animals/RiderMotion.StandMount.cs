@@ -215,7 +215,7 @@ namespace Animals
             into.nod = 5f * Bump(Seg(e, 2.66f, 2.94f));
             Hints(into, s, Vector3.right, Vector3.right);
             into.overR = into.overL = false;
-            into.seated = 1f;
+            into.seated = S(Seg(e, 2.36f, 2.8f));
             // Everything blends to rest except the feet.
             Vector3 holdR = into.footR, holdL = into.footL;
             // Full weight is reached at e = 3.14, exactly Length.
