@@ -229,14 +229,14 @@ namespace Animals
             // is about 1.0 and exp(-0.7) is about 0.50, so the foot is pushed by about 0.025 Own
             // units.
             var roomForFoot = f.Own(0.05f) * slip;
-            var offAt = f.Tack(new Vector3(0.04f + roomForFoot, 0.58f, -0.32f));
-            var nearAtIron = f.Tack(new Vector3(-0.06f - roomForFoot, 0.62f, 0.30f));
+            var offAt = f.Tack(new Vector3(0.04f + roomForFoot, 0.58f, side * 0.32f));
+            var nearAtIron = f.Tack(new Vector3(-0.06f - roomForFoot, 0.62f, -side * 0.30f));
 
             // The right foot always takes IronFoot(-1) and the left IronFoot(1), whatever the
             // side. The two run one after the other: right over 1.42 to 1.54, left over 1.54 to
             // 1.66.
-            pre.footR = Vector3.Lerp(offAt, f.IronFoot(-1), S(Seg(t, 1.42f, 1.54f)));
-            pre.footL = Vector3.Lerp(nearAtIron, f.IronFoot(1), S(Seg(t, 1.54f, 1.66f)));
+            pre.footR = Vector3.Lerp(side < 0 ? offAt : nearAtIron, f.IronFoot(-1), S(Seg(t, 1.42f, 1.54f)));
+            pre.footL = Vector3.Lerp(side < 0 ? nearAtIron : offAt, f.IronFoot(1), S(Seg(t, 1.54f, 1.66f)));
             // She drops onto each metal in turn and stops there: her weight takes it.
             pre.ironR = t > 1.54f;
             // Each iron flag turns on only when that foot's lerp has finished.
@@ -419,8 +419,8 @@ namespace Animals
             pre.hip = Vector3.up * (f.Standing - f.Px(2f) * Bump(settle)) + landing;
             pre.up = RiderFrame.Lean(RiderFrame.Dir(turnAway), 6f * (1f - S(settle)) + 8f * Bump(settle));
             // The final settle pins each foot to its spot, 1.9 px either side of the landing.
-            pre.footR = side < 0 ? outR : outL;
-            pre.footL = side < 0 ? outL : outR;
+            pre.footR = outR;
+            pre.footL = outL;
         }
     }
 
