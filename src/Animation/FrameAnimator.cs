@@ -286,8 +286,10 @@ namespace Animation
                     : new WaitForSeconds(delay);
             }
 
-            // Hard makes the first play go through even if something else has started an
-            // unstoppable animation.
+            // A play requested while the delay was pending wins, so the default is skipped.
+            if (_currentAnimID != -1)
+                yield break;
+
             PlayAnimation(startID, AnimationPlayForce.Hard);
         }
 
@@ -381,7 +383,7 @@ namespace Animation
             if (IsBlockedByUnstoppable(force))
                 return;
 
-            if (_currentAnimID == animationID && _isPlaying && force != AnimationPlayForce.Hard)
+            if (_currentAnimID == animationID && _isPlaying && force == AnimationPlayForce.None)
                 return;
 
             _currentAnimID = animationID;
