@@ -150,7 +150,7 @@ namespace Audio
             // Non-spatial and given the highest AudioSource priority. ignoreListenerPause keeps it
             // sounding while the listener is paused.
             s.playOnAwake = false; s.loop = false; s.spatialBlend = 0f;
-            s.priority = 0; s.volume = 0f;
+            s.priority = 0; s.volume = 1f;
             s.outputAudioMixerGroup = output != null ? output : AudioMix.Group(AudioBus.Music);
             s.ignoreListenerPause = true;
             return s;
