@@ -191,6 +191,11 @@ namespace Audio
                 string key = Key(Take.Replace(take.name, string.Empty));
                 if (!ready.TryGetValue(key, out List<AudioClip> takes)) ready[key] = takes = new List<AudioClip>();
                 takes.Add(take);
+                // Also kept under its whole name, so a line that itself ends in a number is found.
+                string whole = Key(take.name);
+                if (whole.Length == 0 || string.Equals(whole, key, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!ready.TryGetValue(whole, out List<AudioClip> named)) ready[whole] = named = new List<AudioClip>();
+                named.Add(take);
             }
 
             // The studio's clips as well: each replaces the files' takes of the same line.
@@ -284,14 +289,22 @@ namespace Audio
             // A padded clip that has been destroyed reads as null here and is made again.
             if (Padded.TryGetValue(clip, out AudioClip held) && held != null) return held;
 
-            // Past 40 entries every padded clip is destroyed at once and the cache starts over.
+            // Past 40 entries every padded clip no audio source still holds is destroyed and dropped.
             if (Padded.Count > 40)
             {
-                foreach (AudioClip spent in Padded.Values)
+                HashSet<AudioClip> inUse = new HashSet<AudioClip>();
+                foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 {
-                    if (spent != null) UnityEngine.Object.Destroy(spent);
+                    if (source.clip != null) inUse.Add(source.clip);
                 }
-                Padded.Clear();
+                List<AudioClip> drop = new List<AudioClip>();
+                foreach (KeyValuePair<AudioClip, AudioClip> entry in Padded)
+                {
+                    if (entry.Value != null && inUse.Contains(entry.Value)) continue;
+                    if (entry.Value != null) UnityEngine.Object.Destroy(entry.Value);
+                    drop.Add(entry.Key);
+                }
+                foreach (AudioClip spent in drop) Padded.Remove(spent);
             }
 
             // GetData needs the samples held in memory, which DecompressOnLoad gives; a clip that

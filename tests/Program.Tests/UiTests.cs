@@ -713,6 +713,8 @@ namespace Program.Tests
             Directory.CreateDirectory(voices);
             File.WriteAllText(Path.Combine(data, "Mods", "voices", "mod.json"), @"{ ""id"": ""voices"", ""title"": ""Voices"", ""version"": ""1.0"" }");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "UI", "Paper", "Unfold", "Unfold1.wav"), Path.Combine(voices, "GoodEvening.wav"));
+            // A line ending in a number, recorded as a clip named after its words.
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "UI", "Paper", "Unfold", "Unfold1.wav"), Path.Combine(voices, "Gate 7.wav"));
             File.WriteAllText(Path.Combine(data, "mods-on.json"), @"{ ""on"": [ ""voices"" ] }");
             string was = System.Environment.GetEnvironmentVariable("GAME_DATA");
             System.Environment.SetEnvironmentVariable("GAME_DATA", data);
@@ -737,6 +739,7 @@ namespace Program.Tests
                 Assert.True(said.isPlaying);
                 Assert.Equal(1f, said.spatialBlend);
                 Assert.True(Vector2.Distance(said.transform.position, guard.transform.position) < 0.5f, "voiced at " + said.transform.position);
+                Assert.Equal("Gate 7", Audio.Voices.Clip("Gate 7!")?.name);
             }
             finally
             {
