@@ -158,6 +158,7 @@ namespace Camera
         {
             Damagable.AnyDamaged -= OnDamaged;
             Damagable.AnyDied -= OnDied;
+            if (Current == this) Current = null;
             if (_player != null) _player.Blocked -= OnBlocked;
             _player = null;
             // Released at once, pause or not, because Update will not come round again to do it.

@@ -780,6 +780,22 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AThreatWhileTheViewsFeelIsSwitchedOffLeavesTimeAtFullSpeed()
+        {
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            EngineHost.Frame();
+            var view = new GameObject("View");
+            view.AddComponent<UnityEngine.Camera>().orthographic = true;
+            var feel = view.AddComponent<Camera.CameraFeel>();
+            EngineHost.Frame();
+            // Switched off, its Update never comes round to end a slow, so an enemy's threat must not start one.
+            feel.enabled = false;
+            Camera.CameraFeel.Threat();
+            EngineHost.Frame();
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
         public void ABoltGunFiresOnAttackAndReloadsOnTheSecondaryKey()
         {
             var gun = GunInHand("rifle");
