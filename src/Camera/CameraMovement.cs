@@ -202,6 +202,7 @@ namespace Camera
             // 5.6 to 2.8.
             _zoom = Mathf.Max(0.01f, zoom);
             _zoomSpeed = speed;
+            if (ReturnBlend >= 1f) _returnBlend = 0f;
             UpdateDesiredFOV();
         }
 
