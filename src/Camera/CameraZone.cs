@@ -107,7 +107,7 @@ namespace Camera
 		{
 			// Trigger colliders, puppets and anything but a PlayerMovement's own Rigidbody body
 			// are ignored.
-			if (other.isTrigger || other.GetComponentInParent<Player.Character> () is not Player.PlayerMovement player ||
+			if (!enabled || other.isTrigger || other.GetComponentInParent<Player.Character> () is not Player.PlayerMovement player ||
 			    Net.Authority.IsPuppet (player) || !OwnBody (other))
 				return;
 
