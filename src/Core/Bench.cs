@@ -191,7 +191,7 @@ namespace Core
 			Application.Quit();
 		}
 
-		/// <summary>The average of a recorder's samples; a float marker's sample is read from the bit pattern of the float it holds.</summary>
+		/// <summary>The average of a recorder's samples, converted from nanoseconds to milliseconds; a float marker's sample is read from the bit pattern of the float it holds.</summary>
 		static double SpanMs(ProfilerRecorder recorder)
 		{
 			double total = 0;
@@ -201,7 +201,7 @@ namespace Core
 				var sample = recorder.GetSample(i).Value;
 				total += floats ? BitConverter.Int32BitsToSingle((int)sample) : sample;
 			}
-			return total / recorder.Count;
+			return total / recorder.Count / 1e6;
 		}
 	}
 }
