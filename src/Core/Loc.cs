@@ -300,6 +300,13 @@ namespace Core {
                     part[n] = part.Count + 1;
                     pattern.Append("(.+?)");
                 }
+                // A line read again keeps its place but takes the later wording.
+                int at = Patterns.FindIndex(p => p.Match.ToString() == pattern + "$");
+                if (at >= 0) {
+                    Patterns[at].To = entry.to;
+                    Patterns[at].Part = part;
+                    return;
+                }
                 // Singleline lets the captures span line breaks in text of several lines.
                 Patterns.Add(new Pattern {
                     Match = new Regex(pattern + "$", RegexOptions.Singleline),
