@@ -137,6 +137,8 @@ public class NavMark : MonoBehaviour
 	{
 		// The colliders come off the map first, so old marks never linger beside the new ones.
 		Forget();
+		// The ground laid before is dirtied too, so cells the colliders have left do not keep old marks.
+		if (_laid.width > 0f || _laid.height > 0f) NavGrid.Dirty(_laid);
 
 		bool any = false;
 		Bounds bounds = default;
@@ -151,8 +153,8 @@ public class NavMark : MonoBehaviour
 			any = true;
 		}
 
-		// With no colliders nothing is dirtied and the last laid rectangle stands.
-		if (!any) return;
+		// With no colliders nothing new is laid, and no rectangle is kept.
+		if (!any) { _laid = default; return; }
 
 		_laid = Rect.MinMaxRect(bounds.min.x, bounds.min.y, bounds.max.x, bounds.max.y);
 		NavGrid.Dirty(_laid);
