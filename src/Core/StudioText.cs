@@ -719,7 +719,7 @@ namespace Core
             var heard = new Dictionary<string, Dictionary<string, AudioClip>>(StringComparer.OrdinalIgnoreCase);
             foreach (Take take in fetching)
             {
-                if (!On || at != Version) return;
+                if (!On || at != Version) { Again(pack); return; }
                 // Files are named by audio id, so a take kept from an earlier version is reused
                 // without downloading it again.
                 string file = Path.Combine(dir, take.Audio + "." + take.Ext);
@@ -741,10 +741,18 @@ namespace Core
                 if (!heard.TryGetValue(where[1], out var set)) heard[where[1]] = set = new Dictionary<string, AudioClip>(StringComparer.OrdinalIgnoreCase);
                 set[where[2]] = clip;
             }
-            if (!On || at != Version) return;
+            if (!On || at != Version) { Again(pack); return; }
             // The language's clips are replaced all at once, after every take has been tried.
             Heard[pack.Lang] = heard;
             Audio.Voices.Forget();
+        }
+
+        /// <summary>A pack whose takes stopped part way: it may be heard again, and is now when it is still the current language's.</summary>
+        static void Again(Pack pack)
+        {
+            if (!On || !Packs.TryGetValue(pack.Lang, out Pack now) || now != pack) return;
+            Hearing.Remove(pack.Lang + "/" + pack.Version);
+            if (Same(pack.Lang, Loc.Language)) Hear(pack);
         }
 
         static async Task<AudioClip> Clip(string file, string ext)
