@@ -211,11 +211,12 @@ namespace Dialogue
             switch (instruction.Op)
             {
                 case DialogueProgram.Op.Line:
-                    // Advanced before the test, so a line whose condition is false is simply
-                    // skipped. It is also advanced before OnLine, so a Continue from inside the
-                    // callback resumes after this line.
+                    // Tested before advancing, so the condition sees this line's node, and a line
+                    // whose condition is false is simply skipped. It is advanced before OnLine, so
+                    // a Continue from inside the callback resumes after this line.
+                    bool shown = instruction.Condition == null || Test(instruction.Condition, instruction);
                     _pc++;
-                    if (instruction.Condition != null && !Test(instruction.Condition, instruction))
+                    if (!shown)
                     {
                         break;
                     }
