@@ -110,7 +110,7 @@ namespace Dialogue
         }
 
         public override bool Equals(object obj) => obj is DialogueValue other && Equals(other);
-        public override int GetHashCode() => Type == Kind.Text ? (_text ?? "").GetHashCode() : _number.GetHashCode();
+        public override int GetHashCode() => Type == Kind.Text ? Parse(_text).AsNumber.GetHashCode() : _number.GetHashCode();
 
         /// <summary>
         /// Reads a literal the way the script wrote it - numbers as numbers, <c>true</c>/<c>false</c> as
