@@ -323,7 +323,7 @@ namespace Environment
         private static readonly Predicate<Job> Gone = job =>
         {
             // Unity's == also treats a destroyed owner as null.
-            if (job.owner != null) return false;
+            if (ReferenceEquals(job.owner, null) || job.owner != null) return false;
             Counted(job.owner, -1);
             return true;
         };
