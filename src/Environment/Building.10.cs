@@ -617,7 +617,9 @@ namespace Environment
         {
             foreach (Passage passage in passages)
                 if (Course(passage, out Vector2 p, out Vector2 dir, out float half)
-                    && Mathf.Abs(dir.x * (py - p.y) - dir.y * (px - p.x)) <= half)
+                    && Mathf.Abs(dir.x * (py - p.y) - dir.y * (px - p.x)) <= half
+                    && Vector2.Dot(new Vector2(px, py) - p, dir) >= 0f
+                    && Vector2.Dot(new Vector2(px, py) - p, dir) <= ((Vector2)World(passage.b) / Pixel - p).magnitude)
                     return true;
             return false;
         }
