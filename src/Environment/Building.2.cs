@@ -47,6 +47,14 @@ namespace Environment
 				}
 			}
 			var edge = new Dictionary<Vector2Int, Vector2Int>();
+			// A corner shared by two cells touching only diagonally starts two edges; the second
+			// is kept here.
+			var saddle = new Dictionary<Vector2Int, Vector2Int>();
+			void Link(Vector2Int from, Vector2Int to)
+			{
+				if (edge.ContainsKey(from)) saddle[from] = to;
+				else edge[from] = to;
+			}
 			var start = new Vector2Int(-1, -1);
 			for (int y = 0; y < height; y++)
 			{
@@ -57,21 +65,25 @@ namespace Environment
 					// keyed by their start corner, going counter-clockwise round the filled area.
 					// The first bottom edge found, in the lowest row, becomes the start of the
 					// trace.
-					if (!In(x, y - 1)) { edge[new Vector2Int(x, y)] = new Vector2Int(x + 1, y); if (start.x < 0) start = new Vector2Int(x, y); }
-					if (!In(x + 1, y)) edge[new Vector2Int(x + 1, y)] = new Vector2Int(x + 1, y + 1);
-					if (!In(x, y + 1)) edge[new Vector2Int(x + 1, y + 1)] = new Vector2Int(x, y + 1);
-					if (!In(x - 1, y)) edge[new Vector2Int(x, y + 1)] = new Vector2Int(x, y);
+					if (!In(x, y - 1)) { Link(new Vector2Int(x, y), new Vector2Int(x + 1, y)); if (start.x < 0) start = new Vector2Int(x, y); }
+					if (!In(x + 1, y)) Link(new Vector2Int(x + 1, y), new Vector2Int(x + 1, y + 1));
+					if (!In(x, y + 1)) Link(new Vector2Int(x + 1, y + 1), new Vector2Int(x, y + 1));
+					if (!In(x - 1, y)) Link(new Vector2Int(x, y + 1), new Vector2Int(x, y));
 				}
 			}
 			var corners = new List<Vector2>();
-			Vector2Int cursor = start;
+			Vector2Int cursor = start, heading = Vector2Int.right;
 			// Only the loop that passes through the start corner is traced, so separate pieces and
 			// holes are not part of the result. The cap of four edges per cell bounds the walk. If
 			// no cell was filled, start stays at (-1,-1) and corners stays empty.
 			for (int n = 0; n < width * height * 4 && edge.TryGetValue(cursor, out Vector2Int onto); n++)
 			{
 				corners.Add(new Vector2(left + cursor.x, bottom + cursor.y));
-				cursor = onto;
+				Vector2Int next = onto;
+				// At a corner with two edges, the one turning left from the way in is taken.
+				if (saddle.TryGetValue(cursor, out Vector2Int other) && other - cursor == new Vector2Int(-heading.y, heading.x)) next = other;
+				heading = next - cursor;
+				cursor = next;
 				if (cursor == start) break;
 			}
 			return Poly.Of(Simplified(corners, 0.8f), false);

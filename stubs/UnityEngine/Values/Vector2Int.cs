@@ -18,6 +18,7 @@ namespace UnityEngine
         public static Vector2Int zero => new Vector2Int(0, 0);
         public static Vector2Int one => new Vector2Int(1, 1);
         public static Vector2Int down => new Vector2Int(0, -1);
+        public static Vector2Int right => new Vector2Int(1, 0);
 
         public int sqrMagnitude => x * x + y * y;
 
