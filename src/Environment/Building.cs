@@ -785,19 +785,18 @@ namespace Environment
             if (group.Count == 1)
                 return;
 
-            int biggest = 0;
+            int biggest = -1;
             float most = -1f;
+            for (int i = 0; i < group.Count; i++)
+                most = Mathf.Max(most, Mathf.Abs(shapes[i].Area()));
             for (int i = 0; i < group.Count; i++)
             {
                 float area = Mathf.Abs(shapes[i].Area());
-                // A member must beat the best area by more than 0.5 to win. Within 0.5 the lower
-                // hash wins, so 10.0 against 10.3 goes by hash. Every member computes the same
+                // Every member within 0.5 of the largest area may win, and the lowest hash among
+                // them does, so 10.0 against 10.3 goes by hash. Every member computes the same
                 // winner.
-                if (area > most + 0.5f || (Mathf.Abs(area - most) <= 0.5f && group[i].GetHashCode() < group[biggest].GetHashCode()))
-                {
-                    most = area;
+                if (area >= most - 0.5f && (biggest < 0 || group[i].GetHashCode() < group[biggest].GetHashCode()))
                     biggest = i;
-                }
             }
             // A building that is not the winner only records what absorbed it. The winner lists
             // the rest and takes the union of all shapes as its base.
