@@ -83,6 +83,8 @@ namespace Environment
 
             // ---- a tree, because there always is one ----------------------------------------
             Vector2 tree = new Vector2(-W * 0.5f + 2.2f, D * 0.5f - 2f);
+            // when the bone house holds that corner, the tree stands below it instead
+            if (boneSpot && (tree - bone).magnitude < 2.6f) tree = new Vector2(tree.x, bone.y - 2.6f);
             plan.Put("Trees/Tree", tree);
 
             // ---- graves ---------------------------------------------------------------------
