@@ -183,7 +183,7 @@ namespace Environment
             var lip = new List<Vector2>();
             var drop = new List<Vector2>();
             //One column past the end so the last run closes.
-            for (int x = 0; x <= w; x += 2)
+            for (int x = 0; x < w + 2; x += 2)
             {
                 // The 3-pixel minimum matches Hidden and FaceVolumes. Only every second column is
                 // sampled.
@@ -306,8 +306,8 @@ namespace Environment
                 for (int y = 0; y < c; y++)
                 {
                     int to = (raised + y) * _pw + x;
-                    // The copy is written in reverse, so the run lands flipped top to bottom.
-                    int from = c - 1 - y;
+                    // The copy is written in order, so the run keeps its orientation.
+                    int from = y;
                     _pixels[to] = saved[from];
                     _drawn[to] = true;
                     _depth[to] = savedDepth[from];
