@@ -197,6 +197,7 @@ namespace Environment
         private readonly List<(FenceGate gate, GameObject bar)> _bars = new List<(FenceGate, GameObject)>();
         private readonly List<Vector2> _standing = new List<Vector2>();
         private readonly List<(Vector2 middle, NavBlock block)> _wallBlocks = new List<(Vector2, NavBlock)>();
+        private readonly List<(PostPiece from, PostPiece to)> _panels = new List<(PostPiece, PostPiece)>();
 
         /// <summary>The live fences.</summary>
         private static readonly List<Fence> Listed = new List<Fence>();
@@ -857,6 +858,7 @@ namespace Environment
             _bars.Clear();
             _standing.Clear();
             _wallBlocks.Clear();
+            _panels.Clear();
             // Bounds and the run cache are worked out again before the steps start, because Opens
             // and Saws read them.
             Reached();
@@ -1049,7 +1051,7 @@ namespace Environment
                 if (_posts[i].gateAfter != null) { Gate(_posts[i], _posts[i + 1], _posts[i].gateAfter, heights); yield return null; continue; }
                 if (!blocksWay) continue;
                 var block = Block(_posts[i].at, _posts[i + 1].at, 0.24f);
-                // A bay is blocked only while a rail across it still has an end up.
+                // A bay is blocked only while a rail across it still has an end up, or its wattle panel stands.
                 block.enabled = Held(_posts[i], _posts[i + 1]);
                 _spans.Add((_posts[i], _posts[i + 1], block));
                 yield return null;
@@ -1084,6 +1086,7 @@ namespace Environment
                 Panels[(dx, dy, tall, look)] = made;
             }
             Use(made);
+            _panels.Add((a, b));
             var ground = (left.at + right.at) * 0.5f + Vector2.up * 0.012f;
             // The pivot puts the left post's snapped foot yBase pixels above the picture's
             // bottom-left corner.
@@ -1120,6 +1123,8 @@ namespace Environment
                 Chips(ground, tall * Pixel * 0.5f, way, 7);
                 _pieces.Remove(piece);
                 Kill(piece);
+                _panels.Remove((a, b));
+                Reblock();
             };
         }
 
@@ -1300,7 +1305,7 @@ namespace Environment
             return wall;
         }
 
-        /// <summary>The way between two posts is blocked only while a rail across them still stands.</summary>
+        /// <summary>The way between two posts is blocked only while a rail, or a wattle panel, across them still stands.</summary>
         private void Reblock()
         {
             foreach (var (from, to, block) in _spans)
@@ -1313,6 +1318,7 @@ namespace Environment
 
         private bool Held(PostPiece from, PostPiece to)
         {
+            if (style == Style.Wattle) return _panels.Contains((from, to));
             foreach (var rail in _rails)
             {
                 // A rail may run either way. A span counts as held while it lies within the rail's

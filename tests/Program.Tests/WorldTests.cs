@@ -266,6 +266,30 @@ namespace Program.Tests
             Assert.True(blocks.activeSelf);
             Assert.False(laid.isActiveAndEnabled);
         }
+
+        [Fact]
+        public void AWattleFenceBlocksTheWayAcrossEveryBayWhereItsPanelStands()
+        {
+            Boot();
+            var wall = new GameObject("Wattle");
+            wall.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(80f, 0f, 0f), new Unity.Mathematics.float3(84f, 0f, 0f) };
+            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            Fence fence = wall.AddComponent<Fence>();
+            fence.style = Fence.Style.Wattle;
+            fence.broken = 0f;
+            wall.SetActive(true);
+            Core.NavBlock[] bays = new Core.NavBlock[0];
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (bays.Length == 0 && watch.Elapsed.TotalSeconds < 10)
+            {
+                EngineHost.Frame();
+                bays = wall.GetComponentsInChildren<Core.NavBlock>(true);
+            }
+
+            Assert.NotEmpty(bays);
+            Assert.All(bays, bay => Assert.True(bay.enabled, "a standing panel shuts its bay"));
+        }
     
 
         [Fact]
