@@ -253,7 +253,8 @@ namespace Environment
             foreach (var blow in Record.blows) Lay(blow, false);
 
             // Setting _drop to 1 skips the landing: a replayed bar is simply there.
-            _in = _drop = Down ? 1f : 0f;
+            _in = Down ? 1f : 0f;
+            _drop = 1f;
             // Matching _shownIn to Down keeps Update from taking the replayed state for a fresh
             // arrival.
             _shownIn = Down;
