@@ -147,7 +147,7 @@ namespace Environment
             var rows = Mathf.RoundToInt(size / Back) + front;
 
             // A map of another size replaces the kept one.
-            var map = _map is { } reused && reused.Fits(columns, rows, front) ? reused.At(origin) : _map = new Map(origin, columns, rows, front);
+            var map = _map is { } reused && reused.Fits(columns, rows, front) ? reused : _map = new Map(origin, columns, rows, front);
 
             // The arrays stand while their size does, zeroed before each build - and a
             // level's allocation is never dropped, only outgrown.
@@ -272,7 +272,7 @@ namespace Environment
             }
 
             // Published only after the column pass, which runs without yielding.
-            Built = map;
+            Built = map.At(origin);
         }
 
         /// <summary>
