@@ -102,14 +102,19 @@ namespace Environment
                 FieldSoil.Forget();
 
             // The hidden pieces are neither saved nor unloaded with the scene, so they are
-            // destroyed here.
-            Gone(_holder);
+            // destroyed here. A holder under an object being deactivated in edit mode cannot be
+            // destroyed now, so it is kept for reuse when this object is enabled again.
+            if (Application.isPlaying || gameObject.activeInHierarchy)
+            {
+                Gone(_holder);
+                _holder = null;
+                _renderer = null;
+            }
+
             Gone(_quad);
             Gone(_material);
             Gone(_lut);
 
-            _holder = null;
-            _renderer = null;
             _quad = null;
             _material = null;
             _lut = null;
