@@ -77,7 +77,7 @@ namespace Environment
         };
 
         //  Whether the grass keeps growing on this ground at all.
-        public bool Grows => kind == Kind.LooseStone || kind == Kind.ForestFloor || kind == Kind.WoodYard || kind == Kind.FernMoss || kind == Kind.Heath || kind == Kind.Leaves;
+        public bool Grows => kind == Kind.LooseStone || kind == Kind.WoodYard || kind == Kind.FernMoss || kind == Kind.Heath || kind == Kind.Leaves;
 
         //  How strongly this one ground is at the point - the middle less one round the edge - so that where two are there the strongest of them is the answer, and the overlays give way to one another by the strength instead of drawing one straight over the other. The shaped ground being what is there where that is set.
         public float Strength(Vector2 at)
