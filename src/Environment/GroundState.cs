@@ -1002,7 +1002,7 @@ namespace Environment
         {
             for (var i = 0; i < map.pixels.Length; i++)
             {
-                map.pixels[i] = new Color32((byte)(map.wear[i] * 255f), (byte)(map.charred[i] * 255f), (byte)(map.basin[i] * 255f), (byte)(map.blood[i] * 255f));
+                map.pixels[i] = new Color32((byte)(map.wear[i] * 255f), (byte)(map.charred[i] * 255f), (byte)(Mathf.Clamp01(map.basin[i]) * 255f), (byte)(map.blood[i] * 255f));
             }
 
             map.texture.SetPixelData(map.pixels, 0, 0);
