@@ -319,7 +319,7 @@ namespace Environment
             line.transform.SetParent(transform, false);
             var edge = line.AddComponent<EdgeCollider2D>();
             // The collider spans the full -half to half even when some lengths failed to load.
-            edge.points = new[] { new Vector2(c.x - half, c.y), new Vector2(c.x + half, c.y) };
+            edge.points = new[] { new Vector2(-half, 0f), new Vector2(half, 0f) };
             edge.edgeRadius = 0.04f;
             _tilt.Add(line);
         }
@@ -354,8 +354,8 @@ namespace Environment
             //the sand inside the rails
             foreach (Vector2 at in new[]
             {
-                c + new Vector2(-reach, -rail + 0.25f), c + new Vector2(reach, -rail + 0.25f),
-                c + new Vector2(reach, rail - 0.35f), c + new Vector2(-reach, rail - 0.35f)
+                new Vector2(-reach, -rail + 0.25f), new Vector2(reach, -rail + 0.25f),
+                new Vector2(reach, rail - 0.35f), new Vector2(-reach, rail - 0.35f)
             })
                 spline.Add(new BezierKnot(new Unity.Mathematics.float3(at.x, at.y, 0f)), TangentMode.Linear);
             spline.Closed = true;

@@ -97,5 +97,31 @@ namespace Program.Tests
             SceneManager.LoadScene("MainGame");
             do EngineHost.Frame(); while (Environment.GroundClutter.Busy && clock.Elapsed.TotalSeconds < 660);
         }
+
+        /// <summary>
+        /// Lists laid away from the world's origin lay the tilt's collider line and the sand within
+        /// the rails where the tilt is drawn, not as far out again.
+        /// </summary>
+        [Fact]
+        public void ListsAwayFromTheOriginLayTheTiltLineAndTheSandUnderTheTilt()
+        {
+            Boot();
+            var lists = new GameObject("lists");
+            lists.transform.position = new Vector3(12f, 7f, 0f);
+            lists.AddComponent<Environment.Lists>();
+            EngineHost.Frame();
+            var line = GameObject.Find("Lists Tilt Line");
+            Vector2[] ends = line.GetComponent<EdgeCollider2D>().points;
+            Vector2 a = line.transform.TransformPoint(ends[0]), b = line.transform.TransformPoint(ends[1]);
+            Assert.Equal(12f, (a.x + b.x) * 0.5f, 3);
+            Assert.Equal(7f, a.y, 3);
+            var sand = GameObject.Find("Lists Sand").GetComponent<UnityEngine.Splines.SplineContainer>();
+            Vector2 low = sand.transform.TransformPoint(sand.Spline[0].Position), high = sand.transform.TransformPoint(sand.Spline[2].Position);
+            Assert.Equal(12f, (low.x + high.x) * 0.5f, 3);
+            Assert.Equal(6.95f, (low.y + high.y) * 0.5f, 3);
+            SceneManager.LoadScene("MainGame");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            do EngineHost.Frame(); while (Environment.GroundClutter.Busy && clock.Elapsed.TotalSeconds < 60);
+        }
     }
 }
