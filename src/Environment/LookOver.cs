@@ -40,7 +40,7 @@ namespace Environment
         public static void Add(Action step)
         {
             // Ignored outside play mode. A delegate already held (same method and target) isn't
-            // added twice, and nothing here ever takes one out.
+            // added twice, and one whose target object is destroyed is taken out by the runner.
             if (step == null || !Application.isPlaying) return;
             if (!Steps.Contains(step)) Steps.Add(step);
             if (_runner) return;
@@ -68,6 +68,12 @@ namespace Environment
                 // Count is read each time round, so a step added during the pass runs this same
                 // frame. One step's exception is logged and the rest still run.
                 for (int i = 0; i < Steps.Count; i++)
+                {
+                    if (Steps[i].Target is UnityEngine.Object o && !o)
+                    {
+                        Steps.RemoveAt(i--);
+                        continue;
+                    }
                     try
                     {
                         Steps[i]();
@@ -76,6 +82,7 @@ namespace Environment
                     {
                         Debug.LogException(e);
                     }
+                }
             }
         }
     }
