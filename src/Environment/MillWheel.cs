@@ -303,7 +303,7 @@ namespace Environment
             // from the left, R = 42 and both races 4 units (128 pixels), x runs from -170 to 170.
             int west = from < 0 ? -r - head : -r - tail;
             int east = from < 0 ? r + tail : r + head;
-            var canvas = new Canvas(west - 4, -6, east + 4, w + 8);
+            var canvas = new Canvas(west - 4, -6, east + 4, w + 8 + Mathf.CeilToInt(tail * 0.06f + 1.5f));
             for (int x = west; x <= east; x++)
             {
                 // x * from > r holds beyond the wheel on the water's side. There and under the
