@@ -688,6 +688,7 @@ public class ProceduralTree : MonoBehaviour
 	public const int KindCount = 23;
 
 	/// Looks the standing trees over for having moved, once every frame.
+	[ExecuteAlways]
 	private sealed class Watcher : MonoBehaviour
 	{
 		private static Watcher _made;
@@ -696,7 +697,7 @@ public class ProceduralTree : MonoBehaviour
 			// Only one watcher is ever made. It is hidden and kept across scene loads.
 			if (_made != null) return;
 			var go = new GameObject("Tree Watcher") { hideFlags = HideFlags.HideAndDontSave };
-			Object.DontDestroyOnLoad(go);
+			if (Application.isPlaying) Object.DontDestroyOnLoad(go);
 			_made = go.AddComponent<Watcher>();
 		}
 		void LateUpdate() => ProceduralTree.LookOver();
