@@ -69,6 +69,7 @@ namespace Environment
 		private SpriteRenderer _renderer;
 		private Sprite _sprite0;
 		private bool _flip0;
+		private Vector3 _scale0;
 		private Vector2[][] _paths0;
 		private VolumeWas[] _volumes0;
 		private Vector3[] _mouths0, _vents0;
@@ -160,6 +161,7 @@ namespace Environment
 				PropHeadings.Want(p);
 				
 				_wanting = true;
+				_applied = false;
 			}
 			
 			// Keep runs before anything is changed, and only once a heading other than 0 is laid.
@@ -193,6 +195,7 @@ namespace Environment
 			
 			_sprite0 = _renderer != null ? _renderer.sprite : null;
 			_flip0   = _renderer != null && _renderer.flipX;
+			_scale0  = transform.localScale;
 
 			if (TryGetComponent(out PolygonCollider2D poly))
 			{
@@ -345,6 +348,8 @@ namespace Environment
 				_renderer.flipX   = _flip0;
 				_renderer.enabled = true;
 			}
+			
+			transform.localScale = _scale0;
 			
 			if (_paths0 != null && TryGetComponent(out PolygonCollider2D poly))
 			{
