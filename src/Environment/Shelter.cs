@@ -48,7 +48,7 @@ namespace Environment
             for (int i = Near.Count - 1; i >= 0; i--)
             {
                 HeightVolume v = Near[i];
-                if (v == null || !v.isActiveAndEnabled || v.ignoredByHits) continue;
+                if (v == null || !v.isActiveAndEnabled || v.OnBody || v.ignoredByHits) continue;
                 // Only ground-level volumes, with a base at or below 0.01, count here and in the
                 // walk.
                 if (v.baseHeight > 0.01f) continue;
