@@ -280,7 +280,7 @@ namespace Environment
                     string meaning = GenParts.Any(roll, family);
                     float lift = t * liftEach * GenParts.H(meaning);
                     plan.Part(pile, meaning, centre + across * (-n * width * 0.5f + width * (i + 0.5f)) + roll.Jitter((1f - tidy) * 0.1f),
-                        lift: lift, layer: t + (centre.y < 0f ? 4 : 0));
+                        lift: lift, layer: t + (family == GenParts.Sack ? 4 : 0));
                     top = Mathf.Max(top, lift + GenParts.H(meaning));
                 }
             }
