@@ -23,7 +23,7 @@ namespace Environment
         /// <summary>
         /// Guarded, so a ramp enabled twice is listed once.
         /// </summary>
-        void OnEnable() { if (!All.Contains(this)) All.Add(this); }
+        void OnEnable() { if (!All.Contains(this)) All.Add(this); Join(platform, lower); }
         void Start()
         {
             if (ladder) LadderEnd.Made(this);
