@@ -209,7 +209,12 @@ namespace Environment
         {
             // Remakes only when the ledges toggle disagrees with whether faces are loaded, since
             // Clear leaves _faces null.
+#if UNITY_EDITOR
+            // Deferred, since objects can't be destroyed at once from inside OnValidate.
+            if (isActiveAndEnabled && ledges != (_faces != null)) UnityEditor.EditorApplication.delayCall += Remake;
+#else
             if (isActiveAndEnabled && ledges != (_faces != null)) Remake();
+#endif
         }
 
         void Remake()
@@ -475,7 +480,7 @@ namespace Environment
         {
             var camera = Camera.main;
             if (camera == null) return;
-            var byZoom = false;
+            var byZoom = camera.orthographic;
             var half = camera.orthographic ? camera.orthographicSize : 20;
             var centre = (Vector2)camera.transform.position;
             var extent = new Vector2(half * camera.aspect, half) * 2;
