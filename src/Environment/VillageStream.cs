@@ -583,6 +583,18 @@ namespace Environment
             {
                 Object.DestroyImmediate(thing);
             }
+#if UNITY_EDITOR
+            else
+            {
+                UnityEditor.EditorApplication.delayCall += () =>
+                {
+                    if (thing != null)
+                    {
+                        Object.DestroyImmediate(thing);
+                    }
+                };
+            }
+#endif
         }
 
         #endregion
