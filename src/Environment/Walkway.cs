@@ -258,7 +258,9 @@ namespace Environment
                 // EdgeCollider2D doesn't close its path, so the first point is repeated. The
                 // outline was already copied, so the shadow's points don't get it.
                 outer.Add(outer[0]);
-                edge.points = outer.ToArray();
+                var local = new Vector2[outer.Count];
+                for (int i = 0; i < outer.Count; i++) local[i] = floorPiece.transform.InverseTransformPoint(outer[i]);
+                edge.points = local;
                 floor.blocks.Add(edge);
                 for (int r = 0; r < deckRibbons; r++)
                     Carve(PointAt(line, run, total * r / deckRibbons, out _),
