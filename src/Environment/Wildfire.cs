@@ -195,7 +195,8 @@ namespace Environment
             _flames.RemoveAll(flame => flame.flame == null || !flame.flame.IsLit);
 
             // Dead flames are pruned first so they don't hold slots under the cap.
-            if (_flames.Count >= MostFlames || Fire.BurningNear(at, FlamesApart))
+            if (_flames.Count >= MostFlames ||
+                _flames.Exists(lit => (lit.at - at).sqrMagnitude < FlamesApart * FlamesApart))
                 return false;
 
             var intensity = Mathf.Lerp(0.9f, 1.5f, fuel) * Random.Range(0.85f, 1.15f);
