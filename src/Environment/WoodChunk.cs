@@ -159,8 +159,11 @@ namespace Environment
             // The Breakable is now where the health is. Here the wood is knocked down instead of
             // ticking down, and the damage is a property of the wood rather than of the object
             // the tree happened to be authored on this time.
-            breaks.health = float.MaxValue;
-            breaks.Struck += me.Struck;
+            if (breaks != null)
+            {
+                breaks.health = float.MaxValue;
+                breaks.Struck += me.Struck;
+            }
 
             me._body = FindBody(drawn.gameObject);
             return me;
@@ -219,9 +222,9 @@ namespace Environment
                         if (colour.a == 0) continue;
                         int x = at + u, y = zt + v;
                         if (x < 0 || y < 0 || x >= sw || y >= sh) continue;
-                        // Crown pixels are kept only over wood the trunk picture already has;
-                        // those over its empty pixels are left out.
-                        if (image[y * sw + x].a == 0) continue;
+                        // Crown pixels over wood the trunk picture already has are blended onto
+                        // it; those over its empty pixels are taken as they are.
+                        if (image[y * sw + x].a == 0) { image[y * sw + x] = colour; continue; }
 
                         // A leaf is semi-transparent and part of the canopy, and the picture
                         // is binary: ATop it onto what is there and the green stays green and
