@@ -323,7 +323,7 @@ namespace Environment
             int run = 0, offset = 0;
             for (int x = 0; x < w; x++)
             {
-                float away = Mathf.Clamp01(side > 0 ? (float)(to - x) / span : (float)(x - from) / span);
+                float away = Mathf.Clamp01(side > 0 ? (float)(x - from) / span : (float)(to - x) / span);
                 if (run <= 0)
                 {
                     // Steps hold for one or two columns. A rarer bigger jump holds two columns and
