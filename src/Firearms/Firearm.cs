@@ -1120,11 +1120,16 @@ namespace Firearms
                 FirearmNet.RoundsRefused++;
                 return;
             }
-            // The jam roll is made here on the server for a client's round. The client never rolls
-            // its own.
+            // The jam and burst rolls are made here on the server for a client's round. The client
+            // never rolls its own.
             if (Random.value < jamChance)
             {
                 Jam();
+                return;
+            }
+            if (muzzleLoader && Random.value < burstChance)
+            {
+                BurstBarrel();
                 return;
             }
             KeepDrawn();
