@@ -109,10 +109,14 @@ namespace Firearms
             Play("Shot", at);
             Play("ShotFar", at);
             StopLoops(0.02f);
+            foreach (var old in _loops)
+                if (old != null)
+                    AudioManager.StopSound(old);
+            _loops.Clear();
             var into = 0f;
             // The loops start a random layout offset into their recording, less offsetOneShot and
             // never below zero. An offset of 0.3 with offsetOneShot 0.1 starts 0.2 s in.
-            if (_settings.offsets != null && _settings.offsets.Length > 0)
+            if (_settings != null && _settings.offsets != null && _settings.offsets.Length > 0)
                 into = Mathf.Max(0f, _settings.offsets[Random.Range(0, _settings.offsets.Length)] - _settings.offsetOneShot);
             foreach (var name in new[] { "Loop", "LoopFar" })
             {
@@ -123,8 +127,7 @@ namespace Firearms
                 source.time = Mathf.Min(into, source.clip.length - 0.01f);
                 SoundPlace.Loudness(source, 0f);
                 source.volume = 0f;
-                // All loops in the list share one volume, including any left from an earlier
-                // burst.
+                // All loops in the list share one volume.
                 _loops.Add(source);
             }
             Running = true;
