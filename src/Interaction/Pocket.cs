@@ -283,7 +283,7 @@ namespace Interaction
             }
 
             // The server checks again for itself, whatever the client saw.
-            if (!Interactable || !Unwatched(mover, out var player)) return;
+            if (!isActiveAndEnabled || _busy || PixelGameHost.IsOpen || Things.Count == 0 || !Unwatched(mover, out var player)) return;
             _thief = mover;
             // Unwatched has already run Find, so _owner is current. This reads the wearer the same
             // way UnseenBy does.
