@@ -196,21 +196,34 @@ namespace Interaction
         static void Purse(Pocket purse, Storage.StorageModel into)
         {
             var pieces = 0;
+            // What does not fit in the sack is dropped a little off the body.
+            var at = (Vector2)purse.transform.position + Random.insideUnitCircle * 0.6f;
             foreach (var thing in purse.Contents)
             {
                 if (thing.Item is ItemData item)
                 {
-                    var stack = KeyItems.Stack(item, Mathf.Max(1, thing.Pieces));
-                    into.Put(stack.Id, stack.Tag, stack.Count);
+                    PutOrDrop(into, item, Mathf.Max(1, thing.Pieces), at);
                 }
                 else pieces += Mathf.Max(0, thing.Worth);
             }
 
-            Coins(pieces, into);
+            // Groschen first, then denars.
+            PutOrDrop(into, Saving.Content.Item("Groschen"), pieces / 4, at);
+            PutOrDrop(into, Saving.Content.Item("Denar"), pieces % 4, at);
             CoinBook.Made("loot", pieces);
             // The purse is marked empty, so it is not taken from twice.
             RP.Economy.PurseBook.Shared.Emptied(CoinBook.PurseKeyOf(purse.GetComponentInParent<Character>()), purse.Rolled);
             purse.enabled = false;
+        }
+
+        /// <summary>Puts n of an item into the sack and drops what does not fit at the given spot.</summary>
+        static void PutOrDrop(Storage.StorageModel into, ItemData item, int n, Vector2 at)
+        {
+            if (n <= 0 || !item) return;
+            var stack = KeyItems.Stack(item, n);
+            var gone = Mathf.Max(0, into.Put(stack.Id, stack.Tag, stack.Count));
+            var spill = DeathLoot.Overflow(stack.Count, gone);
+            if (spill > 0) WorldItems.Spawn(item, spill, at, default, default);
         }
 
         /// <summary>Coin into item stacks: groschen first, then denars.</summary>
