@@ -33,13 +33,14 @@ public class InventorySlots : MonoBehaviour
         if (!_inv) SetInventory(Viewer);
         
         _slots = GetComponent<UISlots>();
-        // Only the sign of the index change counts. A forward jump of any size selects the next
-        // item once; any other change, including none, selects the previous one once.
+        // The inventory steps as many places as the index changed, in the same direction; no
+        // change steps nothing.
         if (_slots) _slots.selectionChanged.AddListener(()=>
             {
-                if (_slots.CurrentIndex - _oldSelection > 0)
+                var delta = _slots.CurrentIndex - _oldSelection;
+                for (var i = 0; i < delta; i++)
                     _inv?.SelectNext();
-                else
+                for (var i = 0; i > delta; i--)
                     _inv?.SelectPrev();
 
                 _oldSelection = _slots.CurrentIndex;
