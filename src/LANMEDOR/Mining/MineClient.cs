@@ -70,7 +70,7 @@ namespace RP.Mining
         public byte[] TakeUp()
         {
             MineSim.Miner me = Replica?.Get(Actor);
-            if (me != null && !Gone && Replica.Ticks - _lastPose >= PoseEveryTicks
+            if (me != null && !Gone && (_lastPose == long.MinValue || Replica.Ticks - _lastPose >= PoseEveryTicks)
                 && (me.X != _poseX || me.Y != _poseY) && _out.Count < 64)
             {
                 _lastPose = Replica.Ticks;
