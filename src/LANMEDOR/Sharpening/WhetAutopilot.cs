@@ -33,13 +33,14 @@ namespace RP.Sharpening
 
       switch (sim.Phase)
       {
-        case WhetPhase.AwaitFlip: have.Flip = sim.Clock - sim.PhaseAt > .5; break;
-        case WhetPhase.Done: have.Leave = sim.Clock - sim.PhaseAt > 1.4; break;
+        case WhetPhase.AwaitFlip: have.Flip = sim.Clock - sim.PhaseAt > .5; _planned = -1; break;
+        case WhetPhase.Done: have.Leave = sim.Clock - sim.PhaseAt > 1.4; _planned = -1; break;
         case WhetPhase.Strokes:
           int due = sim.NextBeat; if (due < 0) break;
           // The stroke time is fixed once per beat and kept until the stroke fires, so jitter is
-          // drawn once, not every frame.
-          if (_planned < 0)
+          // drawn once, not every frame. A time already past at the last step was missed and is
+          // drawn again.
+          if (_planned < 0 || sim.Clock - dt >= _at)
           {
             _planned = due; _flub = fl;
             float off = fl switch
