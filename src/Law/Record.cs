@@ -181,13 +181,14 @@ namespace Law
         {
             if (who == null || offence == Offence.None) return null;
             var r = Of(who);
+            var known = r.Known(now, Tuning);
             AddHeat(who, Offences.Heat(offence), now);
             // The sum is taken in long so a large extraFine cannot overflow. A negative extraFine
             // adds nothing, and a negative maxFine caps the fine at zero.
             long total = (long)r.FineNow(now, Tuning) + Offences.Fine(offence) + Math.Max(0, extraFine);
             r.fine = (int)Math.Min(total, Math.Max(0, Tuning.maxFine));
             r.fineAt = now;
-            r.worst = r.Known(now, Tuning) == Offence.None ? offence : Offences.Worse(r.worst, offence);
+            r.worst = known == Offence.None ? offence : Offences.Worse(r.worst, offence);
             r.last = offence;
             r.lastAt = now;
             if (Offences.Violent(offence))

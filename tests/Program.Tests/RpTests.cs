@@ -1031,6 +1031,20 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AMinorOffenceAfterAMurderHasLapsedIsKnownAsItselfAlone()
+        {
+            var book = new Law.LawBook<object>();
+            var who = new object();
+            book.Commit(who, Law.Offence.Murder, 0f);
+            // A day later the murder's heat and fine are long gone.
+            Assert.Equal(Law.Offence.None, book.Find(who).Known(86400f, book.Tuning));
+
+            Law.LawRecord r = book.Commit(who, Law.Offence.Trespass, 86400f);
+
+            Assert.Equal(Law.Offence.Trespass, r.Known(86400f, book.Tuning));
+        }
+
+        [Fact]
         public void BellowsLeftIdleGiveSlagAndBellowsRushedRunTheIronToCast()
         {
             var idle = new RP.Smelting.BellowsSim(20);
