@@ -272,7 +272,7 @@ namespace Modding.Bench
             box.RegisterCallback<KeyDownEvent>(e =>
             {
                 // Enter in the hex field commits the typed value instead of closing.
-                if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && e.target != hex)
+                if ((e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) && !(e.target is VisualElement ta && (ta == hex || hex.Contains(ta))))
                 {
                     Close();
                 }
