@@ -245,7 +245,7 @@ namespace Modding.Bench
             box.RegisterCallback<PointerDownEvent>(e =>
             {
                 if (e.button != 0) return;
-                string row = RowAt(b, e.localPosition.y);
+                string row = RowAt(b, e.localPosition.x, e.localPosition.y);
                 var r = row == null ? null : b.Rows.FirstOrDefault(x => x.Id == row);
                 // The first press of a double-click has already come through as a single click, so
                 // a double-click picks and then opens.
@@ -308,6 +308,19 @@ namespace Modding.Bench
             float top = 28 + (string.IsNullOrEmpty(b.Sub) ? 0 : 18);
             int i = Mathf.FloorToInt((y - top) / 18);
             return y >= top && i >= 0 && i < b.Rows.Count ? b.Rows[i].Id : null;
+        }
+
+        /// <summary>
+        /// Which row a point is over. Wide boxes hold Deep rows to a column, Across columns side by side.
+        /// </summary>
+        private static string RowAt(Box b, float x, float y)
+        {
+            if (!b.Wide) return RowAt(b, y);
+            float top = 28 + (string.IsNullOrEmpty(b.Sub) ? 0 : 18);
+            int c = Mathf.Clamp(Mathf.FloorToInt(x / (b.At.width / b.Across)), 0, b.Across - 1);
+            int i = Mathf.FloorToInt((y - top) / 18);
+            int k = c * b.Deep + i;
+            return y >= top && i >= 0 && i < b.Deep && k < b.Rows.Count ? b.Rows[k].Id : null;
         }
 
         private static void Border(VisualElement v, Color c, float w)
