@@ -764,6 +764,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ANewChangeWhileTheModsPatchFileHasAMistakeGoesToAFileOfItsOwnAndLeavesThatFileAlone()
+        {
+            var manifest = Newtonsoft.Json.Linq.JObject.Parse(@"{ ""patches"": [ ""patches/changes.json"" ] }");
+            var book = Modding.Bench.Changes.PatchBook.Read(manifest, _ => @"[ { ""patch"": ""rp/items/Log"", ");
+            Assert.NotEmpty(book.Problems);
+            var written = new System.Collections.Generic.Dictionary<string, string>();
+
+            book.Make(Modding.Bench.Changes.PatchBook.Kinds.Patch, "rp/items/Axe");
+            book.Save(manifest, (file, text) => written[file] = text);
+
+            Assert.Contains("rp/items/Axe", Assert.Single(written).Value);
+            Assert.DoesNotContain("patches/changes.json", written.Keys);
+        }
+
+        [Fact]
         public void AModsWeaponMadeFromOneOfOursIsHandedOutByItsCommandWithItsNameAndNumbers()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;

@@ -280,7 +280,9 @@ namespace Modding.Bench.Changes
                 sheet.Entries = (JArray)of["entries"].DeepClone();
                 sheet.Wrapped = (bool)of["wrapped"];
 
-                sheet.Unsaved = true; // A step back or forth is a change the disk does not have yet.
+                // A step back or forth is a change the disk does not have yet. A file that could not be read is left as it is on disk.
+                if (!Broken(sheet))
+                    sheet.Unsaved = true;
                 Sheets.Add(sheet);
             }
         }
@@ -321,17 +323,31 @@ namespace Modding.Bench.Changes
         /// </summary>
         public PatchSheet Home()
         {
-            // Inline sheets are passed over. The first file sheet in order wins, even one that
-            // Read found a problem with.
+            // Inline sheets are passed over. The first file sheet in order wins, unless
+            // Read found a problem with it.
             foreach (PatchSheet sheet in Sheets)
-                if (!sheet.Inline)
+                if (!sheet.Inline && !Broken(sheet))
                     return sheet;
 
             // The new sheet is added last and marked unsaved, so the next Save writes it and lists
             // it in the manifest.
-            PatchSheet made = new PatchSheet { File = DefaultFile, Unsaved = true };
+            string file = DefaultFile;
+            for (int n = 2; Sheet(file) != null; n++)
+                file = Folder + "changes" + n + ".json";
+            PatchSheet made = new PatchSheet { File = file, Unsaved = true };
             Sheets.Add(made);
             return made;
+        }
+
+        /// <summary>Whether Read found a problem with the sheet's file.</summary>
+        private bool Broken(PatchSheet sheet)
+        {
+            foreach (string problem in Problems)
+                if (problem.StartsWith(sheet.File + " has a mistake on line ", StringComparison.Ordinal)
+                    || problem == sheet.File + " holds a list of entries: [ { ... }, ... ]")
+                    return true;
+
+            return false;
         }
 
         /// <summary>A new entry of the kind, about the address, in the sheet given or else in Home.</summary>
