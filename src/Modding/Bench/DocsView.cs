@@ -124,6 +124,15 @@ namespace Modding.Bench
 
 			// The textures the pictures were loaded into go when the docs are detached.
 			RegisterCallback<DetachFromPanelEvent>(_ => Drop());
+			// Attached again, the page being read is built anew so its pictures are loaded again.
+			RegisterCallback<AttachToPanelEvent>(_ =>
+			{
+				var shown = _current == null ? null : _book.Page(_current);
+				if (shown != null)
+				{
+					Show(shown);
+				}
+			});
 		}
 
 		#region Navigating
