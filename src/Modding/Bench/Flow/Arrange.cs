@@ -138,12 +138,13 @@ namespace Modding.Bench.Flow
                 foreach (Wire w in doc.Graph.Wires)
                 {
                     if (w.From != n.Id || !in_group.Contains(w.To) || w.To == n.Id) continue;
-                    // Each target moves once, by the first wire reaching it; later wires into it
-                    // are ignored so it is not pulled twice.
-                    if (!done.Add(w.To)) continue;
                     PinDef pin = doc.PinOf(w.From, w.Out, true);
                     // Data wires are left alone; only execution wires straighten.
-                    if (pin != null && pin.IsExec) moved |= Straighten(doc, w);
+                    if (pin == null || !pin.IsExec) continue;
+                    // Each target moves once, by the first execution wire reaching it; later wires
+                    // into it are ignored so it is not pulled twice.
+                    if (!done.Add(w.To)) continue;
+                    moved |= Straighten(doc, w);
                 }
             }
             return moved;
@@ -176,6 +177,7 @@ namespace Modding.Bench.Flow
             List<Wire> onward = g.Wires.FindAll(w => w.From == dot.Id);
             // Every wire in is joined to every wire out: one in and three out make three wires.
             g.Wires.RemoveAll(w => w.To == dot.Id || w.From == dot.Id);
+            g.Nodes.Remove(dot);
             foreach (Wire a in into)
             foreach (Wire b in onward)
             {
