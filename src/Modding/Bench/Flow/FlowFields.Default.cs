@@ -150,8 +150,8 @@ namespace Modding.Bench.Flow
                         f.RegisterValueChangedCallback(e =>
                         {
                             // Blank clears the value. Text that isn't a JSON array is put back to
-                            // the value the field was built with.
-                            try { set(string.IsNullOrWhiteSpace(e.newValue) ? null : JArray.Parse(e.newValue)); }
+                            // the last stored value.
+                            try { var j = string.IsNullOrWhiteSpace(e.newValue) ? null : JArray.Parse(e.newValue); value = j; set(j); }
                             catch (JsonException) { f.SetValueWithoutNotify(value?.ToString(Formatting.None) ?? ""); }
                         });
                         return f;
