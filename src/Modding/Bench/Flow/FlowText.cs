@@ -59,6 +59,7 @@ namespace Modding.Bench.Flow
         {
             // FormD splits an accented letter into its base and the accent, so "é" measures as
             // "e". A character whose first part is not below 127 measures as "o".
+            if (char.IsSurrogate(c)) return 'o';
             string bare = c.ToString().Normalize(NormalizationForm.FormD);
             return bare.Length > 0 && bare[0] < 127 ? bare[0] : 'o';
         }
