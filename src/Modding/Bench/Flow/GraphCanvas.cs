@@ -480,7 +480,7 @@ public sealed class GraphCanvas : VisualElement
         // ---- wire ----
         if (WireAt(local, out bool nearEnd) is { } hit)
         {
-            if (nearEnd)
+            if (nearEnd && !Doc.ReadOnly)
             {
                 // Grab a wire's target end to move it.
                 StartWire(new PinRef { Node = hit.To, Pin = hit.In, Out = false }, false, hit);
