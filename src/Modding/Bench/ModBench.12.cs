@@ -222,9 +222,10 @@ namespace Modding.Bench
             {
                 var names = Enum.GetNames(type);
                 var values = Ints(type);
-                // The shown choice is found by integer value. A non-integer token shows the first
-                // name, and an unmatched value shows "?".
-                var at = from is { Type: JTokenType.Integer } v ? Array.IndexOf(values, (int)v) : 0;
+                // The shown choice is found by integer value or by enum name. Any other token shows
+                // the first name, and an unmatched value shows "?".
+                var at = from is { Type: JTokenType.Integer } v ? Array.IndexOf(values, (int)v)
+                    : from is { Type: JTokenType.String } s ? Array.IndexOf(names, (string)s) : 0;
                 Button pick = null;
                 pick = BenchLook.Btn(at >= 0 && at < names.Length ? ModRead.Spaced(names[at]) : "?", () =>
                 {
