@@ -148,6 +148,8 @@ namespace Modding.Bench
 
         bool Changing => _entry?.Value<string>("changes") != null;
 
+        bool _saved;
+
         void Marks()
         {
             if (!_weapon || _entry == null) return;
@@ -581,6 +583,7 @@ namespace Modding.Bench
         void Save()
         {
             if (_project == null) return;
+            _saved = false;
             try
             {
                 SaveGraphs();
@@ -588,6 +591,7 @@ namespace Modding.Bench
                 _project.Save();
                 // Marked stale only after a full save; on failure the toast gives the reason, and
                 // State and List still refresh.
+                _saved = true;
                 _gameStale = true;
                 Toast("Saved");
             }
@@ -635,6 +639,7 @@ namespace Modding.Bench
 
             // Saving comes before Run so the game reads the files as they are on the bench.
             Save();
+            if (!_saved) return;
             // An entry that changes an item is tried by that name; a new one is prefixed with the
             // project id, so id "mymod" and name "axe" give "mymod.axe".
             var entryName = _entry == null ? null : Changing ? NameOf(_entry)
