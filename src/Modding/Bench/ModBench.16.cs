@@ -327,7 +327,7 @@ namespace Modding.Bench
                     Settings.Rebind(k.Id, new KeyBind(e.keyCode, e.ctrlKey || e.commandKey, e.shiftKey, e.altKey));
                 // The capturing flag stays set for 150 ms after the key is taken, not cleared at
                 // once.
-                b.schedule.Execute(() => BenchKeys.Capturing = false).StartingIn(150);
+                _root.schedule.Execute(() => BenchKeys.Capturing = false).StartingIn(150);
                 // Redrawing the section replaces this button and works out the conflicts again
                 // with the new binding.
                 ShowSettings("keys");
