@@ -494,7 +494,7 @@ namespace Modding.Bench
             bool done = false;
             field.RegisterCallback<KeyDownEvent>(e =>
             {
-                if (e.keyCode is KeyCode.Return or KeyCode.KeypadEnter) { done = true; field.Blur(); }
+                if (e.keyCode is KeyCode.Return or KeyCode.KeypadEnter) { field.Blur(); }
                 else if (e.keyCode == KeyCode.Escape) { done = true; field.RemoveFromHierarchy(); }
             });
             field.RegisterCallback<FocusOutEvent>(_ =>
