@@ -135,14 +135,18 @@ namespace Modding.Bench
 
                     if (!outcome.Done)
                     {
+                        // A send that made the item but failed later: another click updates that item.
+                        if (outcome.Id != 0)
+                            id = outcome.Id;
                         state.text = outcome.Problem;
                         send.SetEnabled(true);
                         return;
                     }
 
                     m.Close();
-                    // This id is the one captured when the sheet opened, so a first publish still
-                    // says "Published" even though the manifest now holds the new id.
+                    // This id is the one captured when the sheet opened, or the one a failed send
+                    // made, so a first publish that succeeds at once still says "Published" even
+                    // though the manifest now holds the new id.
                     Toast(id == 0 ? "Published to the Workshop" : "Updated on the Workshop");
                     if (outcome.NeedsAgreement)
                     {
