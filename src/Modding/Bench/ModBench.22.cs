@@ -176,7 +176,7 @@ namespace Modding.Bench {
         /// </summary>
         private sealed class NumberScrub {
             public bool integral;
-            public int pointer;
+            public int pointer = -1;
             public float from;
             public double start;
             public double scrubbed;
