@@ -44,9 +44,9 @@ namespace Modding.Bench
                 // A name that MapIds.Valid refuses is rejected before anything is written, and the
                 // modal stays open.
                 if (!MapIds.Valid(name) || (name != n && !MapIds.Valid(name))) { Toast("A map's name is lower-case letters, digits and _"); return; }
-                // Only names listed in mod.json are checked here. UniqueMap also checks the files
-                // on disk, but only for the suggested name.
-                if (MapSession.Listed(_project.Manifest).Exists(x => x.name == name))
+                // Names listed in mod.json are checked here, and so are the files on disk, as
+                // UniqueMap does for the suggested name.
+                if (MapSession.Listed(_project.Manifest).Exists(x => x.name == name) || File.Exists(MapSession.FileOf(_project.Folder, name)))
                 { Toast("The mod has a map called that already"); return; }
                 // An empty title falls back to the name. Bare is dropped for a siege arena; an
                 // arena MapSession.Ours doesn't know still allows it.
