@@ -395,7 +395,9 @@ namespace Modding.Bench
             string sheet = Sheet(work, file);
             string dir = Path.GetDirectoryName(sheet);
             string stem = Path.GetFileName(file);
-            Unsaved = false;
+            // Flagged until the whole session is on disk, since the old
+            // layer files are gone from here on.
+            Unsaved = true;
 
             // Old layer files go first, so none beyond this session's layers
             // are left behind.
@@ -406,6 +408,7 @@ namespace Modding.Bench
             if (Plain)
             {
                 if (File.Exists(sheet)) File.Delete(sheet);
+                Unsaved = false;
                 return;
             }
 
@@ -458,6 +461,7 @@ namespace Modding.Bench
                 ["refs"] = refs,
             };
             File.WriteAllText(sheet, root.ToString(Newtonsoft.Json.Formatting.Indented));
+            Unsaved = false;
         }
 
         /// <summary>
