@@ -152,10 +152,14 @@ namespace Modding.Brains
                 under[a] = new();
                 foreach (BrainPart part in Calls(a.Function))
                 {
-                    Item u = Choice(b, part);
+                    Item u = choices.FirstOrDefault(x => x.Name == part.Id);
+                    if (u == null)
+                    {
+                        u = Choice(b, part);
+                        reads[u] = Readings(u.Function);
+                        choices.Add(u);
+                    }
                     under[a].Add(u);
-                    reads[u] = Readings(u.Function);
-                    choices.Add(u);
                 }
             }
             List<(Item, string)> actives = new(); // every choice that answers what is happening right now, and where it goes
