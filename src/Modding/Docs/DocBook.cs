@@ -162,7 +162,8 @@ namespace Modding.Docs
                 ["pictures"] = pictures,
                 ["graphs"] = graphs,
                 ["nodes"] = JObject.FromObject(Nodes),
-                ["families"] = JObject.FromObject(Families)
+                ["families"] = JObject.FromObject(Families),
+                ["swaps"] = JObject.FromObject(Swaps)
             };
         }
 
@@ -228,6 +229,10 @@ namespace Modding.Docs
             if (o["families"] is JObject families)
             {
                 foreach (var prop in families.Properties()) book.Families[prop.Name] = (string)prop.Value;
+            }
+            if (o["swaps"] is JObject swaps)
+            {
+                foreach (var prop in swaps.Properties()) book.Swaps[prop.Name] = (string)prop.Value;
             }
             return book;
         }
