@@ -394,7 +394,7 @@ namespace Modding.Docs
             // break comes back whole, with newlines turned to spaces.
             for (int i = 0; i < about.Length - 1; i++)
                 if ((about[i] == '.' || about[i] == ':') && about[i + 1] == ' ' && i > 12 &&
-                    !(i >= 2 && about.Substring(i - 2, 3) == "e.g"))
+                    !(i >= 3 && about.Substring(i - 3, 4) == "e.g."))
                     return about.Substring(0, about[i] == ':' ? i : i + 1).Trim();
             return about;
         }
