@@ -59,8 +59,9 @@ namespace Modding.Graphs
         {
             Frame f = _free.Count > 0 ? _free.Pop() : new Frame();
             f.Size(Program);
-            // Every frame rented from this program shares this one node memory.
-            f.Memory = Memory;
+            // Each rented frame has its own node memory, cleared for this call.
+            if (f.Memory == null || f.Memory == Memory || f.Memory.Length != Memory.Length) f.Memory = new Value[Memory.Length];
+            else System.Array.Clear(f.Memory, 0, f.Memory.Length);
             f.Function = this;
             // The Vars array is reused when its length still matches.
             if (f.Vars == null || f.Vars.Length != _start.Length) f.Vars = new Value[_start.Length];
