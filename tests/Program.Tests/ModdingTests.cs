@@ -779,6 +779,24 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void SwappingTwoInputsOfAFunctionSwapsTheValueAndTheWireOfEachCallToIt()
+        {
+            var g = new Graph();
+            var call = new GraphNode { Id = "c", Node = "fn/x" };
+            call.Values["a"] = 1;
+            call.Values["b"] = 2;
+            g.Nodes.Add(call);
+            g.Wires.Add(new Wire { From = "s", Out = "v", To = "c", In = "a" });
+            var swap = new System.Collections.Generic.Dictionary<string, string> { ["a"] = "b", ["b"] = "a" };
+
+            GraphFile.Follow(g, "fn/x", swap, null);
+
+            Assert.Equal(2, (int)call.Values["a"]);
+            Assert.Equal(1, (int)call.Values["b"]);
+            Assert.Equal("b", Assert.Single(g.Wires).In);
+        }
+
+        [Fact]
         public void AModsWeaponMadeFromOneOfOursIsHandedOutByItsCommandWithItsNameAndNumbers()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;

@@ -607,22 +607,24 @@ namespace Modding.Graphs
         private static int Repin(Graph g, GraphNode n, IReadOnlyDictionary<string, string> inputs, IReadOnlyDictionary<string, string> outputs)
         {
             int n1 = 0;
-            if (inputs != null) foreach (KeyValuePair<string, string> r in inputs)
+            if (inputs != null)
                 {
                     // A pin mapped to its own name is left alone.
-                    if (r.Key == r.Value) continue;
                     // The value moves to the new name, or is dropped when the pin is gone; either
                     // counts as one change.
-                    if (n.Values.TryGetValue(r.Key, out JToken v)) { n.Values.Remove(r.Key); if (r.Value != null) n.Values[r.Value] = v; n1++; }
-                    n1 += g.Wires.RemoveAll(w => r.Value == null && w.To == n.Id && w.In == r.Key);   // a member the shape dropped takes its wire with it
-                    foreach (Wire w in g.Wires) if (r.Value != null && w.To == n.Id && w.In == r.Key) { w.In = r.Value; n1++; }
+                    Dictionary<string, JToken> taken = new Dictionary<string, JToken>(StringComparer.Ordinal);
+                    foreach (KeyValuePair<string, string> r in inputs)
+                        if (r.Key != r.Value && n.Values.TryGetValue(r.Key, out JToken v)) { n.Values.Remove(r.Key); taken[r.Key] = v; n1++; }
+                    foreach (KeyValuePair<string, string> r in inputs)
+                        if (r.Value != null && taken.TryGetValue(r.Key, out JToken v2)) n.Values[r.Value] = v2;
+                    n1 += g.Wires.RemoveAll(w => w.To == n.Id && w.In != null && inputs.TryGetValue(w.In, out string gone) && gone == null);   // a member the shape dropped takes its wire with it
+                    foreach (Wire w in g.Wires) if (w.To == n.Id && w.In != null && inputs.TryGetValue(w.In, out string to) && to != null && to != w.In) { w.In = to; n1++; }
                 }
             // Only wires are moved here; Values are keyed by in-pin names alone.
-            if (outputs != null) foreach (KeyValuePair<string, string> r in outputs)
+            if (outputs != null)
                 {
-                    if (r.Key == r.Value) continue;
-                    n1 += g.Wires.RemoveAll(w => r.Value == null && w.From == n.Id && w.Out == r.Key);
-                    foreach (Wire w in g.Wires) if (r.Value != null && w.From == n.Id && w.Out == r.Key) { w.Out = r.Value; n1++; }
+                    n1 += g.Wires.RemoveAll(w => w.From == n.Id && w.Out != null && outputs.TryGetValue(w.Out, out string gone) && gone == null);
+                    foreach (Wire w in g.Wires) if (w.From == n.Id && w.Out != null && outputs.TryGetValue(w.Out, out string to) && to != null && to != w.Out) { w.Out = to; n1++; }
                 }
             return n1;
         }
