@@ -51,7 +51,7 @@ public static class GraphRunner
                 if (Waiting[i].WakeAt <= now) { Due.Add(Waiting[i]); Waiting.RemoveAt(i); }
             // A run of a graph that is no longer live is dropped here: it is out of Waiting and
             // not given back to the pool.
-            for (int i = Due.Count - 1; i >= 0; i--) { var run = Due[i]; if (!run.Graph.Live) continue; Resume(run); }
+            for (int i = Due.Count - 1; i >= 0; i--) { var run = Due[i]; if (!run.Graph.Live) continue; try { Resume(run); } catch (Exception e) { Debug.LogException(e); } }
             Due.Clear();
         }
         GraphTimers.Tick(now);
