@@ -247,7 +247,7 @@ namespace Modding.Graphs
                 GraphNodes.Out("value", PinKind.Any),
                 /* The player the message reached - nothing where the game
                  * installed none. */
-                GraphNodes.Out("player", PinKind.Object, "Player.PlayerMovement")),
+                GraphNodes.Out("player", PinKind.Object, "Player.Character")),
                 Heard);
         }
 
