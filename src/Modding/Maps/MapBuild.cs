@@ -333,8 +333,9 @@ public static class MapBuild {
 			go.name = b.Prefix + "." + t.id;
 			go.transform.localPosition = at;
 			go.transform.localRotation = UnityEngine.Quaternion.Euler(0, 0, t.turn);
+			var had = problems.Count;
 			Settings(b, go, t, problems);
-			if (go == null) return;
+			if (problems.Count > had) return;
 			go.transform.SetParent(b.Root.transform, true);
 		} else if (t.thing.StartsWith("item/", StringComparison.Ordinal) || t.thing.StartsWith("thing/", StringComparison.Ordinal)) {
 			if (b.Items) {
