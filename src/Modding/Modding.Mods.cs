@@ -545,7 +545,7 @@ namespace Modding
 			var that = new List<ServerMod>();
 			foreach (var other in server)
 			{
-				var ours = _found.Find(f => f.Id == other.Id);
+				var ours = _found?.Find(f => f.Id == other.Id);
 				// A match needs the same id, no problem and the same hash. Reading Hash here reads
 				// every file of that mod.
 				if (ours != null && ours.Problem == null && ours.Hash == other.Hash) same.Add(ours); else that.Add(other);
