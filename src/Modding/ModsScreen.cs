@@ -48,7 +48,7 @@ namespace Modding
         /// Frames stepped: the first is skipped so the window's own size has
         /// landed in Screen
         private int _frames;
-        private int _top;
+        private int _top, _shown = 1;
         private Vector2Int _mouse;
         private string _said;
         private int _saidFor;
@@ -110,7 +110,11 @@ namespace Modding
 
             // The wheel turns the list
             if (input.Wheel != 0 && All.Count > 0)
+            {
                 _top = Mathf.Clamp(_top - (int)Mathf.Sign(input.Wheel), 0, Mathf.Max(0, All.Count - 1));
+                // The pen stays among the rows in view, so the next paint keeps the scroll.
+                _mod = Mathf.Clamp(_mod, _top, Mathf.Min(All.Count - 1, _top + _shown - 1));
+            }
 
             _mouse = input.Mouse;
             // Hovering moves the pen; only a click over something also chooses it.
@@ -580,6 +584,7 @@ namespace Modding
             }
 
             int shown = Mathf.Max(1, r.height / RowH);
+            _shown = shown;
             // The window scrolls so the picked row is always in view.
             if (_mod < _top) _top = _mod;
             else if (_mod >= _top + shown) _top = _mod - shown + 1;
