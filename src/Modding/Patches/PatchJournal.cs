@@ -227,6 +227,22 @@ namespace Modding.Patches
                 return copy;
             }
 
+            // a HashSet, Queue or Stack becomes a new one of the same type, each item copied
+            if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(HashSet<>) || t.GetGenericTypeDefinition() == typeof(Queue<>) || t.GetGenericTypeDefinition() == typeof(Stack<>)))
+            {
+                Type def = t.GetGenericTypeDefinition();
+                object copy = def == typeof(HashSet<>) ? Activator.CreateInstance(t, t.GetProperty("Comparer").GetValue(value)) : Activator.CreateInstance(t);
+                // Recorded before the items, so an item pointing back at its own collection gets the copy.
+                done[value] = copy;
+                MethodInfo add = t.GetMethod(def == typeof(HashSet<>) ? "Add" : def == typeof(Queue<>) ? "Enqueue" : "Push");
+                List<object> items = new List<object>();
+                foreach (object item in (System.Collections.IEnumerable)value) items.Add(Copy(item, done, depth + 1));
+                // a Stack enumerates from the top, so it is pushed back bottom first
+                if (def == typeof(Stack<>)) items.Reverse();
+                foreach (object item in items) add.Invoke(copy, new[] { item });
+                return copy;
+            }
+
             // any other reference type from System is shared as it is
             if (!t.IsValueType && t.Namespace != null && t.Namespace.StartsWith("System", StringComparison.Ordinal)) return value;
 
