@@ -135,6 +135,7 @@ namespace Modes.Battle
                 Set(_kept.left, "marksman", 3);
                 Set(_kept.right, "brigand", 12);
                 Set(_kept.right, "mercenary", 3);
+                Save();
                 return;
             }
 
