@@ -379,7 +379,7 @@ namespace Modes.Battle
                     Kind = Kind.Slider, Label = BattleRoster.Traits.Names[trait], V = v, Value = Mathf.RoundToInt(v * 100f).ToString(),
                     // Dragging rounds to a twentieth; the arrows step by one.
                     Slide = t => { var traits = host.traits[focus]; traits[trait] = Mathf.Round(t * 20f) / 20f; host.traits[focus] = traits; host.preset = BattleField.Preset.Custom; },
-                    Turn = way => { var traits = host.traits[focus]; traits[trait] = traits[trait] + 0.05f * Math.Sign(way); host.traits[focus] = traits; host.preset = BattleField.Preset.Custom; BattleField.Save(); },
+                    Turn = way => { var traits = host.traits[focus]; traits[trait] = Mathf.Clamp01(traits[trait] + 0.05f * Math.Sign(way)); host.traits[focus] = traits; host.preset = BattleField.Preset.Custom; BattleField.Save(); },
                 });
             }
         }
