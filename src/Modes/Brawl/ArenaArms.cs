@@ -390,7 +390,7 @@ public sealed class ArenaArms : MonoBehaviour
                 w.Str8(has ? Hilts.Text(across[i].Item2) : "", 120);
                 for (int r = 0; r < 3; r++)
                 {
-                    w.U8(has ? across[i].Item3[r] : (byte)0);
+                    w.U8(has && r < across[i].Item3.Length ? across[i].Item3[r] : (byte)0);
                 }
             }
             (int make, Arms field) = BannersOf.TryGetValue(id, out (int, Arms) g2) ? g2 : (0, (Arms)null);
