@@ -506,7 +506,7 @@ namespace Modes.Brawl
         /// <summary>Does this colourable part carry the arms?</summary>
         /// <remarks>
         /// Heraldry marks, clasps and rivets never do. Every other part of a
-        /// coat does; on plate, only cloth and velvet parts do.
+        /// coat or cloak does; on plate, only cloth and velvet parts do.
         /// </remarks>
         public static bool Bears(ArmorPiece piece, ClothingColors.Part part)
         {
@@ -514,7 +514,7 @@ namespace Modes.Brawl
             // A part with no name is treated as an empty name.
             var name = (part.name ?? "").ToLowerInvariant();
             if (name.Contains("heraldry") || name.Contains("clasp") || name.Contains("rivet")) return false;
-            if (piece.layer == ArmorLayer.Coat) return true;
+            if (piece.layer == ArmorLayer.Coat || piece.layer == ArmorLayer.Cloak) return true;
             return piece.layer == ArmorLayer.Plate &&
                    (name.Contains("cloth") || name.Contains("velvet"));
         }
