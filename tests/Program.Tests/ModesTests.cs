@@ -468,6 +468,17 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void ALoadoutsBuildIsKeptWhenTheLoadoutsAreReadAgain()
+        {
+            EngineHost.Boot(Assembly.Load("Program"), Start.Scenes);
+            Loadouts.Forget();
+            Loadouts.Saved[0].Girth = 3;
+            Loadouts.Save();
+            Loadouts.Forget();
+            Assert.Equal(3, Loadouts.Saved[0].Girth);
+        }
+
         /// <summary>The studio server's stand-in on the fixed port Resources/Testing/ReportKey names, once another test's has let it go, as CoreTests starts it.</summary>
         private static System.Diagnostics.Process StartStudio(string data)
         {

@@ -297,7 +297,7 @@ namespace Modes.Brawl
 						string edge = o.Value<string>("edge");
 						// The older "hide" and "lining" both read as the binding of the set's shield.
 						l.Edge = edge == "hide" || edge == "lining" ? Points.Binding(Points.LookShield(l)) : edge == "uncovered" ? ShieldEdge.Uncovered : ShieldEdge.None;
-						l.Girth = 0;
+						l.Girth = Mathf.Clamp(o.Value<int?>("girth") ?? 0, 0, GirthSteps);
 						l.Eyes = Mathf.Clamp(o.Value<int?>("eyes") ?? 0, 0, BodyLook.Eyes.Length - 1);
 						l.Skin = Mathf.Clamp(o.Value<int?>("skin") ?? 0, 0, BodyLook.SkinCount - 1);
 						l.Hair = Mathf.Clamp(o.Value<int?>("hair") ?? 0, 0, HairLook.Hairs.Length - 1);
