@@ -427,6 +427,8 @@ namespace Modes.Brawl
             // The mirrored x values make the box span from -max(|lo.x|, |hi.x|) to +max(|lo.x|,
             // |hi.x|). A sprite flipped on X still lands inside it.
             yield return m.MultiplyPoint3x4(new Vector3(-lo.x, lo.y));
+            yield return m.MultiplyPoint3x4(new Vector3(-hi.x, lo.y));
+            yield return m.MultiplyPoint3x4(new Vector3(-lo.x, hi.y));
             yield return m.MultiplyPoint3x4(new Vector3(-hi.x, hi.y));
         }
 
