@@ -710,7 +710,7 @@ namespace Modes.Brawl
         /// What the defenders have won back of the line last lost, 0..1.
         public static float Regain { get; private set; }
         /// The last line taken: null before any has fallen.
-        public static SiegeLine Lost => Line > 0 && Line - 1 < SiegeLine.All.Count ? SiegeLine.All[Line - 1] : null;
+        public static SiegeLine Lost => Line > StartLine && Line - 1 < SiegeLine.All.Count ? SiegeLine.All[Line - 1] : null;
 
         private const float RegainClear = 3f;
 
