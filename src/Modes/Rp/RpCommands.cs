@@ -21,11 +21,11 @@ namespace Modes.Rp
             if (ctx.Console || string.IsNullOrEmpty(ctx.Issuer)) { return null; }
             PlayerSlot by = Roster.ByAccount(ctx.Issuer);
             if (by != null) { return by; }
-            // The issuer may be a display name instead of an account. The name match ignores case,
+            // The issuer may be a display name instead of an account. The name match is exact,
             // and the first match in Roster.All wins.
             foreach (PlayerSlot slot in Roster.All)
             {
-                if (slot != null && string.Equals(slot.Name, ctx.Issuer, StringComparison.OrdinalIgnoreCase)) { return slot; }
+                if (slot != null && string.Equals(slot.Name, ctx.Issuer, StringComparison.Ordinal)) { return slot; }
             }
             return null;
         }
