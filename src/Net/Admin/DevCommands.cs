@@ -230,7 +230,7 @@ namespace Net.Admin
             // the player is already wearing
             record.Worn.Clear();
             record.WornState.Clear();
-            foreach (string worn in command.Worn) record.Worn.Add(worn);
+            foreach (string worn in command.Worn) { record.Worn.Add(worn); record.WornState.Add(null); }
 
             var crystal = Player.Lightsaber.Crystal.Blue;
             // A crystal name that does not parse leaves named false. The weapon then gets a null
