@@ -2238,6 +2238,9 @@ namespace Net.Combat
             RecoilWord w = RecoilWord.Read(ref args);
             Character attacker = Body(w.Attacker);
             if (who == null || who.Body == null || attacker == null) return Deny.Gone;
+            if (!GameModes.Current.CanHarm(attacker, who.Body)) return Deny.NotAllowed;
+            var reach = new ClaimWord { Attacker = w.Attacker, Victim = IdOf(who.Body), Kind = BlowKind.Blade };
+            if (!Reaches(attacker, who.Body, in reach, OneWayOf(who) + OneWayOf(Roster.ByBody(attacker)))) return Deny.Invalid;
 
             if (Authority.Simulates(attacker))
             {
