@@ -477,7 +477,7 @@ namespace Net.Combat
             for (int i = Foreseen.Count - 1; i >= 0; i--)
             {
                 Shown s = Foreseen[i];
-                if (s.Victim != victim || s.Hand != hand || s.Seq != key) continue;
+                if (s.Victim != victim || s.Hand != hand || (s.Seq & 0xF) != key) continue;
                 Foreseen.RemoveAt(i);
                 shown = s;
                 return true;
