@@ -276,6 +276,7 @@ namespace Net.Fixtures
                 // table, rows wait in Restored.
                 if ((SectionPhase)phase != SectionPhase.CoresRestored || data is not JArray arr || _table is { _world: false }) return;
                 var t = _table;
+                if (t == null) _lastWorld = null;
                 foreach (var tok in arr)
                 {
                     // A malformed row is skipped on its own, and the rest of the section still
