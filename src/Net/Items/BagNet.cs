@@ -84,10 +84,12 @@ namespace Net.Items
             // bodies.
             Owners.Clear();
             var all = Roster.All;
+            int remote = 0;
             for (int i = 0; i < all.Count; i++)
             {
                 var slot = all[i];
                 if (slot == null || slot.IsLocal) continue;          // our own record's the server's straight word
+                remote++;
                 var body = slot.Body;
                 var inv = body != null ? CharacterInventory.Of(body) : null;
                 if (inv != null) Owners[inv] = slot;
@@ -101,8 +103,8 @@ namespace Net.Items
                 SendFull(slot, inv);
             }
             // Counting first keeps the usual tick free of lookups; a sweep happens only when there
-            // are more entries than players.
-            if (SentFor.Count > all.Count)
+            // are more entries than remote players.
+            if (SentFor.Count > remote)
             {
                 // Leavers are collected first because removing from SentFor while enumerating its
                 // keys would throw.
