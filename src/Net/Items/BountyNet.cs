@@ -97,6 +97,7 @@ namespace Net.Items
             // ended still holds its treasuries and board.
             if (role == Role.Offline && (_role == Role.Server || _role == Role.Host))
             {
+                _lastKeys = null; _lastBoard = null;
                 _lastKeys = new Keys().Capture(); _lastBoard = new Board().Capture();
                 Bounties.Clear(); Treasury.Rows.Clear(); Known.Clear();
                 Owed.Clear();
