@@ -286,6 +286,16 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A peer granted a change is waited for while the change is due, and one that matches is never corrected.</summary>
+        [Fact]
+        public void AGrantedLoadoutChangeIsWaitedForAndAMatchingOneIsLeftAlone()
+        {
+            var agreement = new Net.Items.LoadoutAgreement();
+            agreement.Granted(5, 0);
+            Assert.Equal(Net.Items.AgreementStep.None, agreement.Tick(5, 1, false, false));
+            Assert.Equal(Net.Items.AgreementStep.None, agreement.Tick(5, 10, true, false));
+        }
+
         [Fact]
         public void AClientSearchesTheDeadHostsSackAndWhatItTakesOutAndPutsInIsSeenOnTheHost()
         {

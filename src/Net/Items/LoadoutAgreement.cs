@@ -109,7 +109,7 @@ namespace Net.Items
                     _peers.Remove(peer);
                     return AgreementStep.Correct;
                 }
-                if (sameAsAgreed && (double.IsNaN(were.Expect) || now < were.Expect))
+                if (sameAsAgreed || (!double.IsNaN(were.Expect) && now < were.Expect))
                 {
                     return AgreementStep.None;
                 }
