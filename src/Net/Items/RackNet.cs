@@ -196,6 +196,15 @@ namespace Net.Items
         {
             // Only clients lay told content. The host's racks already hold the real weapons.
             if (Authority.IsClient && _told.TryGetValue(rack.NetKey, out var ids)) Lay(rack, ids);
+            LayPending(rack);
+        }
+
+        // Solo play has no runner, so a pending loaded look is laid here instead.
+        private static void LayPending(Interaction.WeaponRack rack)
+        {
+            if (_runner != null || !Authority.Decides || !_restored.TryGetValue(rack.NetKey, out var look)) return;
+            _restored.Remove(rack.NetKey);
+            Restore(rack, look);
         }
 
         // Host: both requests name a rack and the requester's body must stand within reach of it.
@@ -355,6 +364,8 @@ namespace Net.Items
                     for (var i = 0; i < look.Length; i++) look[i] = (string)names[i] ?? "";
                     _restored[new WorldKey(value)] = look;
                 }
+                foreach (var rack in Interaction.WeaponRack.All)
+                    if (rack != null) LayPending(rack);
             }
         }
     }
