@@ -96,9 +96,15 @@ namespace Net.Npcs
             }
             // Apply ignores any horse that is not NetDriven, so the copy must be marked driven
             // before updates reach it.
+            horse.wander = spawn.Wander;
             horse.NetDrive(true);
             horse.NetPlace(pose.Position, pose.Heading);
             HorseNet.Copied(horse, adopted, in pose);
+            HorseTrack copiedTrack = HorseNet.TrackOf(go);
+            if (copiedTrack != null)
+            {
+                copiedTrack.Record = spawn.Record;
+            }
             return go;
         }
 
