@@ -519,8 +519,9 @@ namespace Net.Npcs
         {
             BodyEvent ev = BodyEvent.Read(ref r);
             Character c = CharacterOf(ev.Npc);
-            // Events for dead or unknown characters are dropped.
-            if (c == null || !c.IsAlive) return;
+            // Events for unknown characters are dropped; for dead ones only the end edges pass.
+            if (c == null) return;
+            if (!c.IsAlive && ev.Kind != BodyEventKind.BandageEnd && ev.Kind != BodyEventKind.DragEnd) return;
             try
             {
                 switch (ev.Kind)
