@@ -17,7 +17,7 @@ namespace Net.Npcs
             // The two prefixes keep named spots and unnamed spots from hashing the same text. An
             // unnamed spot at (1.1, -0.2) hashes "spot@4,-1".
             uint key = string.IsNullOrEmpty(id)
-                ? Wire.Fnv.Hash32("spot@" + Quarter(x) + "," + Quarter(y))
+                ? Wire.Fnv.Hash32("spot@" + Quarter(x).ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + Quarter(y).ToString(System.Globalization.CultureInfo.InvariantCulture))
                 : Wire.Fnv.Hash32("spot:" + id);
             // 0 means None, so a hash that comes out as 0 is stored as 1.
             return key == 0u ? 1u : key;
