@@ -416,13 +416,12 @@ namespace Net.Npcs
         }
 
         /// <summary>
-        /// Keep the man already being talked to while he fits, and while a conversation is on or
-        /// he is still occupied.
+        /// Keep the man already being talked to while he fits, and while a conversation is on.
         /// </summary>
         private static bool Keeps(Player.NpcBrain brain, Player.Character me, bool talk)
         {
-            // Outside a conversation, the NPC is kept only while it is still occupied.
-            return Fits(brain, me) && (talk || brain.Occupied);
+            // Outside a conversation, the NPC is not kept: its occupied flag may be our own booking.
+            return Fits(brain, me) && talk;
         }
 
         /// <summary>Whether this NPC could be the one we are talking to, and is still there to be.</summary>
@@ -444,7 +443,7 @@ namespace Net.Npcs
             return UnityEngine.Time.unscaledTime - _fannedAt < FannedFor && Fits(_fanned, me);
         }
 
-        /// <summary>The first NPC in reach that is occupied, or else, in a conversation, the first scripted one.</summary>
+        /// <summary>In a conversation, the first NPC in reach that is occupied, or else the first scripted one.</summary>
         private static Player.NpcBrain Scan(Player.Character me, bool talk)
         {
             Player.NpcBrain scripted = null;
@@ -457,7 +456,7 @@ namespace Net.Npcs
                     continue;
                 }
                 // An occupied one is taken at once, and remembered for a moment.
-                if (brain.Occupied)
+                if (talk && brain.Occupied)
                 {
                     _fanned = brain;
                     _fannedAt = UnityEngine.Time.unscaledTime;
