@@ -709,6 +709,20 @@ namespace Program.Tests
             Assert.Contains("The server restarts now.", server.Output);
         }
 
+        /// <summary>A world whose file is lost comes back from its newest whole backup, not as a fresh world.</summary>
+        [Fact]
+        public void AWorldWhoseFileIsLostComesBackFromItsBackup()
+        {
+            string world = Directory.CreateTempSubdirectory("world-").FullName;
+            var writer = new Net.Persist.StoreWriter(null);
+            var store = new Net.Persist.WorldStoreCore(world, "village", writer);
+            Assert.Equal(Net.Persist.WorldLoad.Fresh, store.Load());
+            Assert.True(store.Save(new Saving.IStoreSection[0], "Manual", out _));
+            Assert.NotNull(Net.Persist.Backups.Make(world, DateTime.UtcNow));
+            File.Delete(Net.Persist.StorePaths.WorldFile(world));
+            Assert.Equal(Net.Persist.WorldLoad.FromBackup, new Net.Persist.WorldStoreCore(world, "village", writer).Load());
+        }
+
         [Fact]
         public void AServerAnnouncesItselfToTheStudioListAndTheBrowserReadsItBack()
         {

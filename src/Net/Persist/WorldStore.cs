@@ -454,7 +454,7 @@ namespace Net.Persist
             if (own != null) doc = ReadDoc(own);
 
             // The world itself is missing or would not read: a backup is the best we have.
-            if (doc == null && LoadedAs != WorldLoad.Fresh)
+            if (doc == null)
             {
                 string copy = Backups.NewestWhole(WorldDir, IsWhole);
                 if (copy != null)
