@@ -215,7 +215,7 @@ namespace Net.Tables
             _committed -= n;
             // A round start inside the trimmed part becomes the new first entry.
             _roundStart = Math.Max(0, _roundStart - n);
-            if (_pendingRound >= 0) _pendingRound -= n;
+            if (_pendingRound >= 0) _pendingRound = Math.Max(0, _pendingRound - n);
         }
 
         private int IndexOf(ushort seq)
