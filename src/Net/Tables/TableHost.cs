@@ -85,6 +85,8 @@ namespace Net.Tables
                 // The act is dropped before it is checked, so a refused act is never tried again
                 // and the seat must send a new one.
                 _acts.RemoveAt(i);
+                // An act whose seat and kind have had a decision since its seq is stale.
+                if (Seq.Diff(a.ExpectSeq, Log.FirstSeq) < 0 || Log.HasSince(a.ExpectSeq, seat, kind)) break;
                 if (table.Legal(seat, kind, a.Value))
                 {
                     value = a.Value;
