@@ -223,10 +223,10 @@ namespace Net.Wire
 
         /// How long a step may count for.
         double Dt(in MoveInput prev, in MoveInput next, ref double ahead) {
-            // Client time between moves, zero if it went backwards or is NaN.
+            // Client time between moves, zero if it went backwards, is NaN or is infinite.
             double clientStep = next.ClientSeconds - prev.ClientSeconds;
             double gap = next.ServerSeconds - prev.ServerSeconds;
-            if (double.IsNaN(clientStep) || clientStep <= 0) clientStep = 0;
+            if (double.IsNaN(clientStep) || double.IsInfinity(clientStep) || clientStep <= 0) clientStep = 0;
             if (double.IsNaN(gap))
                 gap = 0;
 
