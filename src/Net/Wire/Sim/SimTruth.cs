@@ -67,6 +67,7 @@ namespace Net.Wire.Sim
                 if (tick == _tick[head])
                 {
                     _pos[head] = pos; _vel[head] = vel; _jump[head] |= jump;
+                    if (jump) _lastJump[slot] = tick;
                     return;
                 }
             }
