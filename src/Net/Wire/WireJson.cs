@@ -30,6 +30,8 @@ namespace Net.Wire
                 // Without this setting, Newtonsoft turns date-like strings into DateTime values,
                 // and Text would return a reformatted string instead of what the file says.
                 r.DateParseHandling = DateParseHandling.None;
+                // Comments before the value are skipped, so the value itself is what gets read.
+                while (r.Read() && r.TokenType == JsonToken.Comment) { }
                 var token = JToken.ReadFrom(r);
                 // JToken.ReadFrom stops after one value. Anything but comments after it gets the
                 // document refused rather than half-read.
