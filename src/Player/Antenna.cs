@@ -82,7 +82,15 @@ namespace Player
             // The pieces from the last cut go first. With a null sprite the antenna stays empty.
             for (int i = transform.childCount - 1; i >= 0; i--)
             {
-                Destroy(transform.GetChild(i).gameObject);
+                var old = transform.GetChild(i).gameObject;
+                if (Application.isPlaying)
+                {
+                    Destroy(old);
+                }
+                else
+                {
+                    DestroyImmediate(old);
+                }
             }
 
             if (sprite == null)
