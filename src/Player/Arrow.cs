@@ -1321,7 +1321,7 @@ namespace Player
                 part = hold.part,
                 shield = hold.shield,
                 material = hold.odds.material,
-                stayedIn = bounce != Fate.Bounce && !fall_short
+                stayedIn = !blunt && bounce != Fate.Bounce && !fall_short
             });
 
             // a blunt one never goes in: it thuds against it and falls, or bounces off a wall
