@@ -207,7 +207,7 @@ namespace Player
             // and the conversation check decide.
             if (_instance == null || who == null || !who.IsAlive || string.IsNullOrEmpty(line)) return false;
 
-            Character player = Net.Roster.Local?.Body;
+            Character player = Own;
             if (player == null) return false;
             float distance = ((Vector2)who.transform.position - (Vector2)player.transform.position).sqrMagnitude;
             if (distance > _instance.range * _instance.range) return false;
