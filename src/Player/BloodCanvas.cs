@@ -93,7 +93,7 @@ namespace Player
         {
             foreach (BloodCanvas canvas in Ground.Values)
             {
-                if (canvas != null && canvas._root != null) Destroy(canvas._root);
+                if (canvas != null) Destroy(canvas._root != null ? canvas._root : canvas.gameObject);
             }
             Ground.Clear();
             Parked.Clear();
