@@ -1102,7 +1102,7 @@ namespace Player
             IsPullingBack = false;
 
             // Snapped back to rest, or the spring would carry the old draw on past it.
-            _pullbackPosition = drawBegin.localPosition;
+            if (drawBegin != null) _pullbackPosition = drawBegin.localPosition;
             UpdatePullTarget(0f);
             UpdatePullFlex();
             UpdateStringPositions();
