@@ -120,7 +120,7 @@ namespace Player
                 // and 1 (certain) in aspen.
                 float blow = Mathf.Clamp01(b.force) * b.heft;
                 // The more worn and notched the haft, the more a blunt blow tells.
-                float give = (1f - whole + notched);
+                float give = 1f + (1f - whole) + notched;
                 return Roll(dice) < Mathf.Clamp01((blow * 0.9f - 0.45f) * give / tough) ? Haft.Snapped : Haft.Glance;
             }
 
