@@ -63,6 +63,12 @@ namespace Player
             if (who == null) return null;
             if (!who.TryGetComponent(out Burning burning))
                 burning = who.gameObject.AddComponent<Burning>();
+            // A fire that was only shown gives way to a real one, lit afresh
+            if (burning._shown)
+            {
+                burning._shown = false;
+                burning.PutOut();
+            }
             burning.Catch();
             return burning;
         }
@@ -81,7 +87,7 @@ namespace Player
                 if (!lit) return;
                 burning = who.gameObject.AddComponent<Burning>();
             }
-            burning._shown = true;
+            if (!burning.IsLit) burning._shown = true;
             if (lit) burning.Catch();
             else burning.PutOut();
         }

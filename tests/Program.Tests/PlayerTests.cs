@@ -227,6 +227,22 @@ namespace Program.Tests
             Assert.True(Time.time - litAt < fire.playerFuel, $"out after {Time.time - litAt} s");
         }
 
+        /// <summary>A body once only shown alight, then set on fire for real, burns like any other.</summary>
+        [Fact]
+        public void ABodyOnceShownAlightBurnsWhenSetOnFireForReal()
+        {
+            Boot();
+            PlayerMovement body = SpawnLocal(Vector2.zero);
+            for (int i = 0; i < 5; i++) EngineHost.Frame();
+            float health = body.Health.Health;
+
+            Burning.Show(body, true);
+            Burning.Show(body, false);
+            Burning fire = Burning.Ignite(body);
+            for (int i = 0; i < 60 && body.Health.Health >= health; i++) EngineHost.Frame();
+            Assert.True(body.Health.Health < health, $"health {health} -> {body.Health.Health}, lit {fire.IsLit}");
+        }
+
         /// <summary>A sword on the floor is taken up with the interact key (through the scene's InteractionManager), drawn by its slot key, holstered and dropped.</summary>
         [Fact]
         public void ASwordIsPickedUpDrawnHolsteredAndDropped()
