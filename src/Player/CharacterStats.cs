@@ -385,8 +385,8 @@ namespace Player
         
         public void AddEffectPerTick(float value, float tickRate, float duration, DamageType type)
         {
-            // Zero or negative amounts, rates or durations are ignored and never added.
-            if (value <= 0f || tickRate <= 0f || duration <= 0) return;
+            // Zero amounts, and zero or negative rates or durations, are ignored and never added.
+            if (value == 0f || tickRate <= 0f || duration <= 0) return;
 
             _effectsOverTime.Add(new EffectOverTime(value, tickRate, duration, type));
         }
