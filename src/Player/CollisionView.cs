@@ -46,7 +46,8 @@ namespace Player
 
         static void Draw(ScriptableRenderContext context, Camera cam)
         {
-            if (!On || cam != Camera.main)
+            if (cam != Camera.main) return;
+            if (!On)
             {
                 Trail.Clear();
                 return;
