@@ -102,7 +102,7 @@ namespace Player
                 _self.ClearFacingOverride();
             }
 
-            if (_held != null) Dragged.Remove(_held);
+            if (!ReferenceEquals(_held, null)) Dragged.Remove(_held);
 
             _body = null;
             _held = null;
@@ -114,7 +114,7 @@ namespace Player
             {
                 // The rigidbody can be destroyed while held, and this still takes the entry out of
                 // the set.
-                if (_held != null) Release();
+                if (!ReferenceEquals(_held, null)) Release();
                 return;
             }
 
