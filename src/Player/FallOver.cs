@@ -216,6 +216,9 @@ namespace Player
         {
             // Puts the scales, flippers and legs back at once, from any stage.
             if (!IsDown) return;
+            Vector2 stand = (Vector2)Root.position + _standBody;
+            _body.position = new Vector3(stand.x, stand.y, _body.position.z);
+            _body.rotation = Quaternion.Euler(0f, 0f, _standAngle);
             Restore();
             _stage = Stage.Standing;
         }
