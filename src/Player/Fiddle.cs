@@ -344,6 +344,7 @@ namespace Player
             _marks?.Show(false);
             Release(0.1f);
             Drone(false);
+            foreach (var g in _letGo) if (g.src != null) g.src.Stop();
             // The aim angle is forgotten, so re-enabling counts no turn.
             _letGo.Clear(); _note = -1; _bowing = -1; _droning = false; _lastAngle = float.NaN;
             _lean = 0f;
