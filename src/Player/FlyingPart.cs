@@ -72,7 +72,7 @@ namespace Player
             flying._clean = true;
             flying._sound = sound;
             flying.LandSet = null; // the usual landing sound, for its material
-            flying._restore = restore ? body : null;
+            flying._restore = restore ? body : flying._restore;
             return flying;
         }
 
@@ -106,7 +106,11 @@ namespace Player
             // where it was.
             foreach (var joint in GetComponents<Joint2D>()) Destroy(joint);
             // It is moved by hand from here on, so its body stops simulating.
-            if (TryGetComponent(out Rigidbody2D body)) body.simulated = false;
+            if (TryGetComponent(out Rigidbody2D body))
+            {
+                if (_clean && body.simulated) _restore = body; // a thing set off again after it came to rest
+                body.simulated = false;
+            }
             // A point on the floor with a height over it, the floor no higher than where it starts.
             var start = (Vector2)transform.position;
             // The floor stays at or under the start, so the height never begins below zero.
