@@ -184,9 +184,9 @@ namespace Player
             // For example, a full-strength sprint in rain 0.5 gives 1 × 1.6 × (1 + 1) = 3.2.
             var foot = Mathf.Clamp01(strength) * (running ? 1.6f : 1) * (1 + rain * 2);
 
-            // On dry ground the level is held at 0.35 at most, and only wet mud takes it to 1.
+            // On dry ground the level only grows up to 0.35, and only wet mud takes it to 1.
             // With stepsToCake 160, full-strength walking in deep mud gains 1/160 per step.
-            Level = Mathf.Min(dirt.wet ? 1 : 0.35f, Level + dirt.amount * foot / stepsToCake);
+            Level = Mathf.Max(Level, Mathf.Min(dirt.wet ? 1 : 0.35f, Level + dirt.amount * foot / stepsToCake));
 
             // Reach is in sheet pixels. The 0.2 floor lets even clean legs take specks a little
             // way above the boots.
@@ -226,7 +226,7 @@ namespace Player
             var dirt = Underfoot();
             if (dirt.amount <= 0.05f || _marks == null) return;
 
-            Level = Mathf.Min(dirt.wet ? 1 : 0.35f, Level + dirt.amount * 0.2f);
+            Level = Mathf.Max(Level, Mathf.Min(dirt.wet ? 1 : 0.35f, Level + dirt.amount * 0.2f));
 
             var count = Some(Mathf.Lerp(8, 40, dirt.amount));
             var worn = _marks.Worn();
