@@ -451,7 +451,8 @@ namespace Player
                 return;
             }
             Work(_cutter, ref _nextCutter, 1);
-            Work(_holder, ref _nextHolder, 2);
+            if (_edge != null)
+                Work(_holder, ref _nextHolder, 2);
         }
 
         private bool Holds()
