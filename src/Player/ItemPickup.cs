@@ -190,7 +190,7 @@ namespace Player
             {
                 if (!pull)
                     continue;
-                if (pull.Interactable && Vector2.Distance(transform.position, pull.transform.position) <= mergeRadius)
+                if (pull._pullMaster == this && Vector2.Distance(transform.position, pull.transform.position) <= mergeRadius)
                 {
                     amount += pull.Amount;
                     // Destroy takes effect at the end of the frame, so clearing Interactable first
