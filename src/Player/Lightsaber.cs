@@ -129,7 +129,12 @@ namespace Player
         }
 
 
-        void OnDisable() => StopLoops();
+        void OnDisable()
+        {
+            StopLoops();
+            // Cleared so the next LateUpdate after enabling sees the change and ignites again.
+            _want = false;
+        }
         void OnDestroy()
         {
             StopLoops();
