@@ -206,8 +206,13 @@ namespace Player
                 var gone = new List<SpriteRenderer>();
                 foreach (var state in LooseKept.Keys)
                     if (state == null) gone.Add(state);
-                foreach (var state in gone) LooseKept.Remove(state);
+                foreach (var state in gone)
+                {
+                    LooseKept[state].Holders--;
+                    LooseKept.Remove(state);
+                }
             }
+            if (LooseKept.TryGetValue(renderer, out var old) && old != marks) old.Holders--;
             LooseKept[renderer] = marks;
         }
 
@@ -219,8 +224,9 @@ namespace Player
             if (!SheetLayout.Fits(sheet)) return null;
             if (!_sheets.TryGetValue(sheet, out var marks))
             {
-                // A set the renderer already shows is reused.
-                marks = Shown(renderer) ?? new MarkSheet(sheet);
+                // A set the renderer already shows for this sheet is reused.
+                var shown = Shown(renderer);
+                marks = shown != null && shown.Sheet == sheet ? shown : new MarkSheet(sheet);
                 Hold(sheet, marks);
                 // Every renderer of this character drawing the same sheet shows it too.
                 foreach (var render in _renderers)
