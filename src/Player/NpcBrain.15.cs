@@ -715,7 +715,7 @@ namespace Player
                         TheyBlocked((sized != null ? sized.damage : PaviseFetch) * mine.PowerOf(mine.CurrentGrip, mine.Current));
                     }
                     // The guard that soaked the blow, as opposed to the parry that turned it.
-                    if (!Target.LastBlockWasPartial)
+                    if (!Target.LastBlockWasParry && !Target.LastBlockWasPartial)
                     {
                         // The run restarts at 1 after 6 s without a soaked blow.
                         _guardedStreak = now - _lastGuardedAt < 6f ? _guardedStreak + 1 : 1;
