@@ -153,7 +153,7 @@ namespace Player
     	/// directions never count as outside.
     	/// </summary>
     	public static bool Outside(Vector2 them, Vector2 over, Vector2 outWay) =>
-    		outWay.sqrMagnitude > 0.5f && Vector2.Dot(them - over, outWay) > 0.2f;
+    		outWay.sqrMagnitude > Vector2.kEpsilon && Vector2.Dot(them - over, outWay) > 0.2f;
 
     	public static bool Stones(float off, float reach, float drop, float below) =>
     		off <= reach && drop >= below;

@@ -38,6 +38,7 @@ namespace UnityEngine
             }
         }
 
+        public const float kEpsilon = 0.00001f;
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 up => new Vector2(0f, 1f);
