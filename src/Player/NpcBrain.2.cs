@@ -341,7 +341,7 @@ namespace Player
                 if (Mathf.Abs(across) < other.Radius + 0.35f)
                 {
                     // The sidestep multiplies this side into its step.
-                    _shotSide = Mathf.Sign(across);
+                    _shotSide = -Mathf.Sign(across);
                     return false;
                 }
             }
