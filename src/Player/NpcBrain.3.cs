@@ -171,7 +171,7 @@ namespace Player {
 
         private int CarriedShield() {
             for (int i = 0; i < 5; i++)
-                if (_inventory.InSlot(i) is Shield z && z.Stowed && z.Owner == this) return i;
+                if (_inventory != null && _inventory.InSlot(i) is Shield z && z.Stowed && z.Owner == this) return i;
             return -1;
         }
 
