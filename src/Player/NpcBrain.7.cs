@@ -100,7 +100,7 @@ private void TickAttack()
                 float step = Mathf.DeltaAngle(wanted, our);
                 if (Mathf.Abs(step) > 20f)
                 {
-                    Vector2 around = new Vector2(-to.y, to.x) / distance * Mathf.Sign(step);
+                    Vector2 around = new Vector2(to.y, -to.x) / distance * Mathf.Sign(step);
                     MoveInput += around * windupAdvance;
                 }
             }
