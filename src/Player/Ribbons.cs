@@ -105,6 +105,7 @@ namespace Player
 
         void Build()
         {
+            OnDestroy();
             _strands = new Strand[ribbons.Length];
             float px = 1f / pixelsPerUnit;
             for (int i = 0; i < ribbons.Length; i++)
