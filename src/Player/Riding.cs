@@ -1264,8 +1264,9 @@ namespace Player
                 if (Busy) Abandon();
                 return;
             }
-            Vector2 carried = _horse != null ? _horse.Velocity * 0.5f : Vector2.zero;
-            if (_horse != null)
+            bool flying = Now == Phase.Airborne;
+            Vector2 carried = flying ? _flying : _horse != null ? _horse.Velocity * 0.5f : Vector2.zero;
+            if (_horse != null && !flying)
             {
                 Vector2 beside = _horse.ToWorld(new Vector2(_horse.Cut.seat.x, _side * (_horse.HalfWidth + 0.25f)));
                 Put(beside);
@@ -1273,7 +1274,7 @@ namespace Player
                 _horse.Release(beside, 1f);
             }
             Unborrow();
-            Restore(carried, false);
+            Restore(carried, flying);
             Now = Phase.None;
             if (_horse != null && _horse.RiddenBy == _who) _horse.RiddenBy = null;
             _horse = null;
