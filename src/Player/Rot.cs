@@ -21,12 +21,21 @@ namespace Player
             // a second Rot.
             if (body == null) return;
             if (!body.TryGetComponent(out Rot rot)) rot = body.AddComponent<Rot>();
+            rot.enabled = true;
             rot._starts = starts;
             // At least one second, so the progress below never divides by zero and a tiny time
             // cannot jump straight to fully dry.
             rot._takes = Mathf.Max(1f, takes);
             rot._gone = gone;
             rot._age = 0f;
+            rot._nextStep = 0f;
+            // The parts get back the colours they had when gathered.
+            for (int i = 0; i < rot._flesh.Count; i++)
+            {
+                Flesh f = rot._flesh[i];
+                if (f.sprite != null) f.sprite.color = f.colour;
+                if (f.blood != null) f.blood.color = f.bloodColour;
+            }
             // Emptying the list makes the next step gather the parts and their colours afresh.
             rot._flesh.Clear();
         }

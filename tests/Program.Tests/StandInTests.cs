@@ -37,6 +37,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ABodyRestartedAfterItDriedOutIsRemovedAtItsNewTime()
+        {
+            Boot();
+            var body = new GameObject("body");
+            Rot.Begin(body, 0f, 1f, 0f);
+            Rot rot = body.GetComponent<Rot>();
+            for (int i = 0; i < 100 && rot.enabled; i++) EngineHost.Frame();
+            Assert.False(rot.enabled);
+
+            Rot.Begin(body, 0f, 1f, 0.5f);
+            for (int i = 0; i < 200 && body != null; i++) EngineHost.Frame();
+            Assert.True(body == null);
+        }
+
+        [Fact]
         public void AClickOnABenchMenuRowPicksItAndClosesTheMenu()
         {
             Boot();
