@@ -120,7 +120,7 @@ namespace Player
                 ? (_middle - (Vector2)p).normalized
                 : Vector2.down;
             // Near the rim means the struck pixel or one of its eight neighbours is not solid.
-            bool nearRim = FromRim(p) <= 1;
+            bool nearRim = FromRim(p) == 0;
             switch (kind)
             {
                 case WoundKind.Cut:
