@@ -106,7 +106,8 @@ namespace Player
         {
             // Inside choices hand their exit to the inside activity; every other kind leaves its
             // spot.
-            if (_choice != null && _choice.Kind == VillageDay.Choice.How.Inside) _inside?.End(schedule);
+            var ending = _redoing ? _last : _choice;
+            if (ending != null && ending.Kind == VillageDay.Choice.How.Inside) _inside?.End(schedule);
             else schedule.Brain.LeaveSpot(false);
             // Our own refreshes are transitions, not expiries: keep the choice and its deadline.
             if (!_redoing) _stale = true;
