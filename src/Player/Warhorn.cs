@@ -263,8 +263,10 @@ public class Warhorn : MonoBehaviour, IHeldUse, IInstrument {
   void OnDisable() {
     _marks?.Show(false);
     Release(.05f);
+    foreach (var item in _letGo) if (item.source != null) item.source.Stop();
     _letGo.Clear();
     _call = -1;
+    if (_blowing >= 0 && _weapon != null && _weapon.player is PlayerMovement stopped && stopped == PlayerMovement.Local) LuteNet.Send(Stop);
     _blowing = -1;
     _up = 0f;
     if (_mainGrip) _mainGrip.localPosition = _mainRest;
