@@ -164,7 +164,9 @@ namespace Player
             var look = weapon != null ? weapon.weaponSprite : null;
             var whole = look != null ? look.sprite : null;
             if (whole == null) return;
+            HaftMap.BaseName(whole, out int cutEnd);
             CutRow = row;
+            row -= cutEnd;
             KeptUpper = upper;
             BladeBroken = blade;
             Spend(weapon);
