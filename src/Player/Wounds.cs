@@ -420,7 +420,7 @@ namespace Player
                 wound.bleedLeft -= dt;
                 // Example: the player closes 0.005 a second, so the worst wound takes 200 s, or 50
                 // s dressed or stitched. Others close at 0.002 a second: 500 s.
-                wound.severity -= closing * (wound.dressed || wound.stitched ? dressedCloses : 1f) * dt;
+                wound.severity = Mathf.Max(0f, wound.severity - closing * (wound.dressed || wound.stitched ? dressedCloses : 1f) * dt);
                 // A dressed wound soaks its band instead of dripping. A stitched wound that is not
                 // dressed still drips.
                 if (flow > 0f && wound.dressed) SoakThrough(wound, flow);
