@@ -214,6 +214,7 @@ namespace Player
             Seeping.Start(limb, wasDown ? 8f : 20f);
             Sort(limb);
             Rot.Begin(limb.gameObject, rotStarts, rotTakes, despawnAfter);
+            SpawnEffect(part, limb);
             // This runs last, after the part has gone; a head kills the body.
             ApplyCost(part.kind);
             return true;
