@@ -110,8 +110,8 @@ namespace Player
             {
                 // Only households with a door or a bed are kept. A ground piece or work spots
                 // alone are dropped.
-                if (!home.Lived) continue;
                 Settle(home);
+                if (!home.Lived) continue;
                 int plot = home.Key.LastIndexOf("/plot", System.StringComparison.Ordinal);
                 // "/plot" is 5 characters, so a key "A/plot3" takes Woodpile 3.
                 if (plot >= 0 && int.TryParse(home.Key.Substring(plot + 5), out int number) && woodpiles.TryGetValue(number, out Vector2 pile))
@@ -264,7 +264,7 @@ namespace Player
                 for (int p = piece.from; p < piece.from + piece.count && p < layout.parts.Length; p++)
                 {
                     VillageLayout.Part part = layout.parts[p];
-                    if (part.path != last || part.component != component || part.type.Length > 0) continue;
+                    if (part.path != last || part.component != component || part.type.Length == 0) continue;
                     enabled = part.on;
                     if (part.json.Length > 0) JsonUtility.FromJsonOverwrite(part.json, facts);
                 }

@@ -604,6 +604,23 @@ namespace Program.Tests
             Assert.Null(Made(village, "Well"));
         }
 
+        [Fact]
+        public void AVillageHouseholdWithADoorButNoBedIsKeptInTheVillageBook()
+        {
+            Boot();
+            VillageLayout layout = ScriptableObject.CreateInstance<VillageLayout>();
+            layout.pieces = new[] { new VillageLayout.Piece { name = "Spot shed door", position = new Vector3(4f, 2f, 0f), from = 0, count = 1 } };
+            layout.parts = new[] { new VillageLayout.Part { component = 1, type = "Player.Spot, Program", json = "{\"id\":\"shed/door\",\"household\":\"shed\"}" } };
+            var village = new GameObject("Village");
+            village.SetActive(false);
+            VillageArea area = village.AddComponent<VillageArea>();
+            area.layout = layout;
+
+            VillageBook book = VillageBook.Of(area);
+            Assert.NotNull(book);
+            Assert.Equal(new Vector2(4f, 2f), Assert.Single(book.Households).Front);
+        }
+
         /// <summary>A house of one room and a door on its volume, switched on.</summary>
         private static Building House(string name, Vector3 at, bool furnished)
         {
