@@ -310,7 +310,7 @@ namespace RP.Build
                     Tell(b);
             }
             // Rot runs at most once per 60 of Now; _lastRot starts at 0.
-            if (now - _lastRot < 60) return;
+            if (now >= _lastRot && now - _lastRot < 60) return;
             _lastRot = now;
             // Rot takes structures out of the book itself; this loop only updates the views and
             // listeners.
