@@ -161,7 +161,7 @@ namespace Audio
 
         void OnTriggerEnter2D(Collider2D other)
         {
-            if (other.isTrigger || !Player.PlayerMovement.Mine(other.GetComponentInParent<Player.Character>()) || !OwnBody(other)) return;
+            if (!enabled || other.isTrigger || !Player.PlayerMovement.Mine(other.GetComponentInParent<Player.Character>()) || !OwnBody(other)) return;
             // The character can have several colliders. Only the first one to enter registers the
             // zone.
             if (_overlaps++ > 0) return;
