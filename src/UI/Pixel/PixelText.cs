@@ -102,7 +102,7 @@ namespace UI.Pixel
 				PixelUI.GlyphPixels(out int _);
 				if (_glyphs.TryGetValue(c, out g)) return g;
 			}
-			string n = c.ToString().Normalize(NormalizationForm.FormD);
+			string n = char.IsSurrogate(c) ? "" : c.ToString().Normalize(NormalizationForm.FormD);
 			// FormD puts the base letter first, so 'é' falls back to 'e'.
 			if (n.Length > 0 && _glyphs.TryGetValue(n[0], out g)) return g;
 			return _glyphs.TryGetValue('?', out g) ? g : default;
