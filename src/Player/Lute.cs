@@ -499,6 +499,7 @@ namespace Player
 				marks.Show(false);
 			}
 			this._heldBand = -1;
+			this._letGo.ForEach((ValueTuple<AudioSource, float, float, float> g) => { if (g.Item1 != null) g.Item1.Stop(); });
 			this._ringing.Clear();
 			this._letGo.Clear();
 			this._rock = (this._flick = 0f);
