@@ -666,7 +666,7 @@ namespace Player
 				float side = offset.x * along.y - offset.y * along.x;
 				if (Mathf.Abs(side) < other.Radius + 0.6f)
 				{
-					_shotSide = Mathf.Sign(side);
+					_shotSide = -Mathf.Sign(side);
 					return false;
 				}
 			}
