@@ -240,7 +240,9 @@ namespace Player
         {
             _marks?.Show(false);
             Release();
+            foreach (var item in _letGo) if (item.source != null) item.source.Stop();
             _letGo.Clear();
+            if (_weapon != null && _weapon.player is PlayerMovement who && who == PlayerMovement.Local && _holding >= 0) LuteNet.Send(Stop);
             _holding = -1;
             if (_offGrip != null) _offGrip.localPosition = _offRest;
         }
