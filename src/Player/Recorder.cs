@@ -400,8 +400,10 @@ namespace Player
         {
             _marks?.Show(false);
             Release(0.06f);
+            foreach (var item in _letGo) if (item.source != null) item.source.Stop();
             _letGo.Clear();
             _note = -1;
+            if (_blowing >= 0 && _weapon != null && _weapon.player is PlayerMovement owner && owner == PlayerMovement.Local) LuteNet.Send(Stop);
             _blowing = -1;
             _nod = 0f;
             if (_mainGrip != null) _mainGrip.localPosition = _mainRest;
