@@ -446,9 +446,11 @@ namespace Player
         {
             _marks?.Show(false);
             Release(0.08f);
+            foreach (var item in _letGo) if (item.source != null) item.source.Stop();
             _letGo.Clear();
             // Reset so the next enable starts silent with no note held.
             _note = -1;
+            if (_blowing >= 0 && _weapon != null && _weapon.player is PlayerMovement hush && hush == PlayerMovement.Local) LuteNet.Send(Stop);
             _blowing = -1;
             _sway = 0f;
             if (_offGrip != null)
