@@ -405,8 +405,10 @@ namespace Player
         {
             _marks?.Show(false);
             Release(0.06f);
+            foreach (var item in _letGo) if (item.source != null) item.source.Stop();
             _letGo.Clear();
             _note = _take = -1;
+            if (_blowing >= 0 && _weapon && _weapon.player is PlayerMovement held && held == PlayerMovement.Local) Net.Bodies.LuteNet.Send(Stop);
             _blowing = _unsent = -1;
             _out = 0f;
             if (_slide != null) _slide.transform.localPosition = Vector3.zero;
