@@ -196,8 +196,8 @@ namespace Interaction
         static void Purse(Pocket purse, Storage.StorageModel into)
         {
             var pieces = 0;
-            // What does not fit in the sack is dropped a little off the body.
-            var at = (Vector2)purse.transform.position + Random.insideUnitCircle * 0.6f;
+            // What does not fit in the sack is dropped beside the body.
+            var at = Beside(purse.GetComponentInParent<Character>());
             foreach (var thing in purse.Contents)
             {
                 if (thing.Item is ItemData item)
