@@ -473,7 +473,7 @@ namespace RP.Camp
             else
             {
                 dish = Cookery.Dish(c.In, out bowls);
-                if (dish == null) return "That is too little for a pot.";
+                if (dish == null) { bag.Take(c.Item, 1); f.Pot = c; return "That is too little for a pot."; }
                 byte fare = Fare.Of(Cookery.CookOf(stage), Kept.None);
                 var fe = FoodBook.Of(dish);
                 bag.Give(dish, bowls, fe != null ? Tagged(fe, fare, c.Spent, now) : ItemTag.None);
