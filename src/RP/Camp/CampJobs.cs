@@ -64,7 +64,7 @@ namespace RP.Camp
             // An early finish never had the work.
             if (Time.realtimeSinceStartup - j.Began < j.Seconds * 0.85f - 0.25f) return "too_fast";
             Working.Remove(worker);
-            CampfireState f = Campfires.Book.Get(j.Fire);
+            CampfireState f = Campfires.Book.Get(j.Fire) ?? Campfires.HearthFor(j.Fire, worker.transform.position);
             if (f == null || !worker.IsAlive) return "nothing";
             if (Vector2.Distance(worker.transform.position, new Vector2(f.X, f.Y)) > 3.6f) return TooFar;
             return CampOffers.Do(worker, f, j.Kind, j.Item, out said);
