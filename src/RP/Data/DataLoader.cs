@@ -143,7 +143,7 @@ namespace RP.Data
             craft.StationFee = craft.StationFee > 0 ? craft.StationFee : data.Economy.StationFee;
             if (craft.ChargeFee == null)
                 craft.ChargeFee = (actor, station, fee) => { IWallet w = WalletOf?.Invoke(actor); return w == null || Market.ChargeStationFee(actor, w, PendingEconomyEvents); };
-            Crafting = new CraftService(data.Recipes, data.Items, data.Stations, Skills, craft);
+            Crafting = data.NewCraftService(Skills, craft);
         }
 
         public List<CraftEvent> Tick(double now, double realSeconds, double gameMinutes, int onlinePlayers,
