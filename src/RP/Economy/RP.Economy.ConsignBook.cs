@@ -111,8 +111,15 @@ namespace RP.Economy
                 || _lots.FindAll(l => l.Shop == shop && l.Left > 0).Count >= LotsPerShop) return ConsignWhy.TooMany;
             // Held is checked before Take, so a bag short of n is refused before anything is
             // pulled.
-            if (TradeTable.Held(hands.Bag, id, tag) < n) return ConsignWhy.Missing;
-            if (!Take(hands.Bag, id, tag, n, owner)) return ConsignWhy.Missing;
+            var had = TradeTable.Held(hands.Bag, id, tag);
+            if (had < n) return ConsignWhy.Missing;
+            if (!Take(hands.Bag, id, tag, n, owner))
+            {
+                // What came out before the refusal goes back into the bag.
+                int pulled = (int)(had - TradeTable.Held(hands.Bag, id, tag));
+                if (pulled > 0) hands.Bag.Put(id, tag, pulled, -1, owner);
+                return ConsignWhy.Missing;
+            }
             // Name is not set here. It stays null and is saved as an empty string.
             lot = new ConsignLot { Id = _next++, Owner = owner, Shop = shop, Item = id, Tag = tag, Left = n, Price = price, Day = Now };
             _lots.Add(lot);
