@@ -110,6 +110,7 @@ namespace RP.Events
             // look; -1 at start forces the first build.
             if (_areas == VillageArea.All.Count) return;
             _areas = VillageArea.All.Count;
+            foreach (Tavern old in Taverns) Close(old);
             Taverns.Clear();
             foreach (VillageArea area in VillageArea.All)
             {
@@ -183,9 +184,9 @@ namespace RP.Events
                 foreach (Tavern t in Taverns)
                 {
                     bool custom = PlayersNear(t.Front, Near) > 0;
-                    if (!open || !custom) { Close(t); continue; }
-                    // Evening starts at int.MinValue, so a tavern is peopled the first time it is
-                    // open and then once per day.
+                    if (!open || !custom) { Close(t); t.Evening = int.MinValue; continue; }
+                    // Evening starts at int.MinValue and goes back to it when the tavern is let go,
+                    // so a tavern is peopled whenever it is open with a player near and empty.
                     if (t.Evening != day) People(t, day);
                     Tend(t);
                 }
