@@ -513,8 +513,8 @@ namespace RP.Forging
                 // Coals lying below the piece first, then the piece, then the coals above it.
                 foreach (var c in coals)
                 {
-                    // Pass 0 takes the coals whose top row is above PieceY and pass 1 takes the
-                    // rest. The coals at or below PieceY are therefore drawn over the piece.
+                    // Pass 0 takes the coals whose top row is at or below PieceY and pass 1 takes
+                    // the rest. The coals above PieceY are therefore drawn over the piece.
                     if ((pass == 0) != (c.Y >= PieceY)) continue;
                     // frame / 10 follows t in tenth-second steps, so the coal flicker updates ten
                     // times per unit of t. Speed is cycles per unit of t.
