@@ -405,12 +405,16 @@ namespace RP.Hunt
                 lordName, right.UntilDay);
             // The whole price leaves the buyer's purse for the keeper's.
             if (!Money.Pay(price, purse, CharacterInventory.Of(keeper))) return LeavePurse;
-            CoinBook.Gone("fee.leave", price, buyer);
             // The day number is 1-based: Preserve.Now 3000 gives 3000 / 1440 = 2, then 3.
             var slipped = Encoding.UTF8.GetBytes(GameRights.Encode(right, sk ? "Hájnik" : "The gamekeeper",
                 lordName, (int)(day / 1440d) + 1).ToString(Newtonsoft.Json.Formatting.None));
             var instance = Instances.Table.Create("item/WrittenCharter", InstanceKind.Text, slipped);
-            if (instance.IsNone || !purse.AddItem(new StackKey(slip, instance), 1).Item1) return LeavePurse;
+            if (instance.IsNone || !purse.AddItem(new StackKey(slip, instance), 1).Item1)
+            {
+                Money.Pay(price, CharacterInventory.Of(keeper), purse);
+                return LeavePurse;
+            }
+            CoinBook.Gone("fee.leave", price, buyer);
             BarkCaller.Remark(keeper, "keeper_sold", false);
             return LeaveWords;
         }
