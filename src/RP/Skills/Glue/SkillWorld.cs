@@ -168,7 +168,7 @@ namespace RP.Skills.Glue
                 // a player body replicates on every client, but the book is this
                 // machine's alone: a remote one is the told copy, and none before
                 // it arrives is no skill rather than someone else's
-                return PlayerMovement.Mine(player) ? _toldOnce ? Told.Level(id) : 0 : 50;
+                return PlayerMovement.Mine(player) && _toldOnce ? Told.Level(id) : 0;
             }
 
             return NpcLevel(body);
