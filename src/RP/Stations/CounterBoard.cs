@@ -119,7 +119,11 @@ namespace RP.Stations
                 Cues.Add("World/Item/Pick", 0.2f, 1.3f);
             }
             // A positive wheel moves the window up. Only lists longer than the window scroll.
-            if (input.Wheel != 0 && Count > Rows) _top = Mathf.Clamp(_top - input.Wheel, 0, Count - Rows);
+            if (input.Wheel != 0 && Count > Rows)
+            {
+                _top = Mathf.Clamp(_top - input.Wheel, 0, Count - Rows);
+                _sel = Mathf.Clamp(_sel, _top, _top + Rows - 1);
+            }
             Mouse(input);
             // Re-clamps after a tab switch or a mouse pick, so the Act below gets a row that
             // exists.
@@ -136,11 +140,11 @@ namespace RP.Stations
         void Mouse(in GameInput input)
         {
             var m = input.Mouse;
-            // The tab strip, y 26 to 37, is split at x 160, and the left half is Sell. A click
-            // here changes tab only and acts on no row.
+            // The tab strip, y 26 to 37, is split at x 90, where the Buy tab is drawn, and the part
+            // left of it is Sell. A click here changes tab only and acts on no row.
             if (m.y >= 26 && m.y < 38 && input.Click)
             {
-                bool sell = m.x < 160;
+                bool sell = m.x < 90;
                 if (sell != Selling) { Selling = sell; _sel = _top = 0; }
                 return;
             }
