@@ -273,8 +273,8 @@ namespace RP.Woodcutting
                 // leaves its successor in place.
                 if (Shown.TryGetValue(key, out ProceduralTree cur) && ReferenceEquals(cur, tree))
                     Shown.Remove(key);
-                // the tree is no longer watched
-                if (Watched.TryGetValue(key, out TreeFixture f))
+                // the key is no longer watched once no tree is shown there
+                if (!Shown.ContainsKey(key) && Watched.TryGetValue(key, out TreeFixture f))
                 {
                     Fixtures.Unregister(f);
                     Watched.Remove(key);
