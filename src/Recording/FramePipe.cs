@@ -89,6 +89,8 @@ namespace Recording
       catch (Exception e)
       {
         Error = e.Message; // every later frame would die the same way
+        // Later frames are taken off and dropped so Add never blocks.
+        foreach (var _ in _queue.GetConsumingEnumerable()) { }
       }
     }
 
