@@ -53,8 +53,8 @@ namespace Recording
     // True for a live object that is not part of a scene.
     public static bool IsAsset(Object o)
     {
-      return o is GameObject g ? !g.scene.IsValid() :
-        o is Component c ? !c.gameObject.scene.IsValid() : o != null;
+      return o != null && (o is GameObject g ? !g.scene.IsValid() :
+        o is Component c ? !c.gameObject.scene.IsValid() : true);
     }
   }
 }
