@@ -162,7 +162,10 @@ namespace Recording
         yield return null;
       }
 
-      Directory.CreateDirectory(job.outDir);
+      if (!string.IsNullOrEmpty(job.outDir))
+      {
+        Directory.CreateDirectory(job.outDir);
+      }
       Log($"job {job.name} {job.width}x{job.height} {job.frames} frames");
 
       if (!string.IsNullOrEmpty(job.scene) &&
