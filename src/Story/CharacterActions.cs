@@ -183,6 +183,7 @@ namespace Story
                         yield return null;
                     }
                     if (pauseAtEach > 0f) yield return new WaitForSeconds(pauseAtEach);
+                    if (ctx.Cancelled) yield break;
                 }
                 // One frame per lap. Without it, a loop whose waypoints are all null or reached at
                 // once would spin forever inside one frame.
