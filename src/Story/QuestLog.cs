@@ -117,7 +117,7 @@ namespace Story
 			}
 			// Runs over the gathered copy, because CheckStageDone can move stages and raise
 			// Changed.
-			foreach (Quest quest in Rechecking) CheckStageDone(quest, Entries[quest]);
+			foreach (Quest quest in Rechecking.ToArray()) if (Entries.TryGetValue(quest, out Entry entry)) CheckStageDone(quest, entry);
 		}
 
 		/// <summary>Every quest with a recorded state.</summary>
