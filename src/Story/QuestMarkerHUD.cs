@@ -61,8 +61,9 @@ namespace Story
 		void Place(QuestMarker marker, Camera view)
 		{
 			Vector3 screen = view.WorldToScreenPoint(marker.transform.position);
-			if (screen.z < 0f) screen = new Vector3(Screen.width - screen.x, Screen.height - screen.y, 0f); // Behind the camera: mirror through the centre so the arrow still points the right way.
-			bool onScreen = screen.x >= 0f && screen.x <= Screen.width && screen.y >= 0f && screen.y <= Screen.height;
+			bool behind = screen.z < 0f;
+			if (behind) screen = new Vector3(Screen.width - screen.x, Screen.height - screen.y, 0f); // Behind the camera: mirror through the centre so the arrow still points the right way.
+			bool onScreen = !behind && screen.x >= 0f && screen.x <= Screen.width && screen.y >= 0f && screen.y <= Screen.height;
 			bool wanted = marker.IsShown && !onScreen;
 
 			if (!_arrows.TryGetValue(marker, out Arrow arrow))
@@ -89,7 +90,7 @@ namespace Story
 			// and x = 1880. Capping reach at 1 keeps a fading arrow on its marker when the marker
 			// is inside the rectangle.
 			float reach = Mathf.Min(limitX / Mathf.Max(0.0001f, Mathf.Abs(direction.x)), limitY / Mathf.Max(0.0001f, Mathf.Abs(direction.y)));
-			Vector2 onEdge = centre + direction * Mathf.Min(1f, reach);
+			Vector2 onEdge = centre + direction * (behind ? reach : Mathf.Min(1f, reach));
 
 			// An overlay canvas must be given a null camera here.
 			Camera overlay = _canvas != null && _canvas.renderMode != RenderMode.ScreenSpaceOverlay ? _canvas.worldCamera : null;
