@@ -28,12 +28,12 @@ namespace Story
 
         /// <summary>
         /// Order keeps the overlay above ordinary canvases; UnderLoading is the order used while
-        /// the loading screen is up, so that screen stays on top. BarsOrder is the sorting order of
-        /// the nested bars canvas.
+        /// the loading screen is up, so that screen stays on top. BarsOrder is how far above Order
+        /// the nested bars canvas sorts.
         /// </summary>
         const int Order = 30000, UnderLoading = 499, BarsOrder = 10;
 
-        Canvas _canvas;
+        Canvas _canvas, _barsCanvas;
         Image _fade;
         RectTransform _top, _bottom;
         Coroutine _fading, _bars;
@@ -91,6 +91,7 @@ namespace Story
         {
             // Behind the loading screen while it is up.
             _canvas.sortingOrder = LoadingScreen.IsUp ? UnderLoading : Order;
+            _barsCanvas.sortingOrder = LoadingScreen.IsUp ? UnderLoading : Order + BarsOrder;
         }
 
         /// <summary>
@@ -212,7 +213,9 @@ namespace Story
             Canvas barsCanvas = barsGameObject.AddComponent<Canvas>();
 
             barsCanvas.overrideSorting = true;
-            barsCanvas.sortingOrder = BarsOrder;
+            barsCanvas.sortingOrder = LoadingScreen.IsUp ? UnderLoading : Order + BarsOrder;
+
+            overlay._barsCanvas = barsCanvas;
 
             overlay._top = Panel(barsGameObject.transform, "Top Bar", new(0, 1), Vector2.one);
             overlay._bottom = Panel(barsGameObject.transform, "Bottom Bar", Vector2.zero, new(1, 0));
