@@ -28,6 +28,10 @@ namespace Story
 
         Collider2D _area;
 
+        // Set once Start has run. Until then the caller of For may not have subscribed, so whoever
+        // is found inside is counted without raising Entered, and Start raises it for them.
+        bool _started;
+
         /// <summary>
         ///     Someone entered the area.
         /// </summary>
@@ -78,6 +82,14 @@ namespace Story
             return area.TryGetComponent(out StoryAreaRelay relay) ? relay : area.gameObject.AddComponent<StoryAreaRelay>();
         }
 
+        void Start()
+        {
+            _started = true;
+
+            foreach (Character character in new List<Character>(_inside.Keys))
+                if (character != null) Entered?.Invoke(character);
+        }
+
         void OnEnable()
         {
             // Whoever is already standing inside when the relay is switched on counts as entering.
@@ -126,7 +138,7 @@ namespace Story
                 _inside[character] = hitboxes = new();
 
             // The first collider in is the character entering; more of them stay one presence.
-            if (hitboxes.Add(other) && hitboxes.Count == 1) Entered?.Invoke(character);
+            if (hitboxes.Add(other) && hitboxes.Count == 1 && _started) Entered?.Invoke(character);
         }
 
         void OnTriggerExit2D(Collider2D other)
