@@ -228,7 +228,7 @@ namespace UI.Pixel
             }
             // A speaker keeps one bark. Any earlier bark from the same speaker starts leaving.
             foreach (var old in _barks)
-                if (old.Who == who) old.Bubble.Leave();
+                if (old.Who == who) old.Left = 0f;
             var saying = new Said
             {
                 Conversation = conversation,
@@ -408,7 +408,7 @@ namespace UI.Pixel
         {
             if (_instance == null || who == null) return;
             foreach (var said in _instance._barks)
-                if (said.Who == who && !said.Bubble.Leaving) said.Bubble.Leave();
+                if (said.Who == who && !said.Bubble.Leaving) said.Left = 0f;
         }
 
         public void ShowLine(Dialogue.Conversation conversation, Dialogue.DialogueLine line)
