@@ -130,7 +130,7 @@ namespace UI.Pixel
             if (from >= 100)
             {
                 Player.ArmorPiece wore = from - 100 < _pieces.Count ? _pieces[from - 100] : null;
-                if (wore != null && to == Off) inv.TakeOff(wore);
+                if (wore != null && to == Off) TakeOff(inv, wore);
                 return;
             }
             Component thing = from >= 0 && from < _held.Length ? _held[from] : null;
