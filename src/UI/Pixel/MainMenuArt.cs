@@ -220,7 +220,7 @@ namespace UI.Pixel
                     int trail = Mathf.RoundToInt(Mathf.Lerp(from, cy - sh / 2, lag * lag * lag));
                     if (trail < top - 4) Smear(p, Seal, cx - sw / 2, trail, top - trail, 0.45f - k * 0.12f);
                 }
-                Squashed(p, Seal, cx, top + sh / 2, 0.92f, 1.1f, 1f);
+                Squashed(p, Seal, cx, top + sh, 0.92f, 1.1f, 1f);
                 return;
             }
 
