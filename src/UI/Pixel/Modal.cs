@@ -73,7 +73,7 @@ namespace UI.Pixel
         static bool Alive(object owner)
         {
             UnityEngine.Object o = owner as UnityEngine.Object;
-            return o == null ? owner != null : o != null;
+            return ReferenceEquals(o, null) ? owner != null : o != null;
         }
     }
 
