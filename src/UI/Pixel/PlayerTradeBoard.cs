@@ -162,6 +162,9 @@ namespace UI.Pixel
             // Back cancels the trade itself and closes at once, without the closing countdown.
             if (input.Back) { Cancel?.Invoke(); Done = true; return; }
 
+            // The first row shown, worked out as Paint does, so a click lands on the row under it.
+            int fit = (new RectInt(4, 4, 182, 214).yMax - 22 - ListTop) / Row;
+            int first = Mathf.Clamp(Focus - fit + 1, 0, Mathf.Max(0, count - fit));
             if (input.Up) Focus = (Focus + count - 1) % count;
             if (input.Down) Focus = (Focus + 1) % count;
             // Keeps Focus in range if the bag shrank since the last frame.
@@ -175,10 +178,11 @@ namespace UI.Pixel
 
             if (input.Click && input.Mouse.x >= 10 && input.Mouse.x < 182)
             {
-                // Rows are 18 px high from y 30, so a click at y 66 picks row 2. A click always
-                // adds one of that row.
-                int i = (input.Mouse.y - ListTop) / Row;
-                if (i >= 0 && i < count) { Focus = i; Change(1); }
+                // Rows are 18 px high from y 30, so a click at y 66 picks the third row shown. A
+                // click always adds one of that row.
+                int r = (input.Mouse.y - ListTop) / Row;
+                int i = first + r;
+                if (r >= 0 && i < count) { Focus = i; Change(1); }
             }
 
             // Accepting here, not when the shilling was tossed: it replaces someone's bag and
