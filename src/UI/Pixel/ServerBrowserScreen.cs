@@ -232,9 +232,8 @@ namespace UI.Pixel
                         Cursors.Want(CursorArt.Kind.Hand);
                         // Hover alone doesn't take the highlight. Only movement or a click does.
                         if (moved || clicked) _view.Game = game;
-                        if (clicked) Choose();
                         // Returns so the same click doesn't also reach the Choose below.
-                        return;
+                        if (clicked) { Choose(); return; }
                     }
 
                 for (int i = 0; i < Buttons.Length; i++)
@@ -244,8 +243,7 @@ namespace UI.Pixel
                         // A button shows as lit only while Game is -1, so hovering a button clears
                         // the game highlight.
                         if (moved || clicked) { _view.Game = -1; _view.Lit = (Button)i; }
-                        if (clicked) Choose();
-                        return;
+                        if (clicked) { Choose(); return; }
                     }
             }
 
