@@ -217,9 +217,9 @@ public class UIManager : MonoBehaviour, IAnimationListener
         
         if (nextChapter != IndexByName(_current))
         {
-            // In a new chapter, an index past its page count wraps to 0, and a negative index
+            // In a new chapter, stepping forward lands on its first page, and a negative index
             // wraps to its last page.
-            if (nextPage >= pairs[nextChapter].pages.Length) 
+            if (dir > 0) 
                 nextPage = 0;
             else if (nextPage < 0) 
                 nextPage = pairs[nextChapter].pages.Length - 1;
@@ -255,8 +255,11 @@ public class UIManager : MonoBehaviour, IAnimationListener
         _isOpening = true;
         _animating = "Open";
         _animatedAt = Time.unscaledTime;
-        if (overridePage != null && PageExists(overridePage))
+        if (overridePage != null && PageExists(overridePage) && overridePage != _current)
+        {
             _current = overridePage;
+            _currentPage = 0;
+        }
         bookAnimator?.PlayAnimation("Open", AnimationPlayForce.None);
     }
     
