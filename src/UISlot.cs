@@ -79,6 +79,9 @@ public class UISlot : MonoBehaviour
         if (data == null || data.itemName == null || data.itemName == "") return;
         itemSlot.sprite = data.sprite ?? emptyIcon;
         SetQuantityRight(data.quantityRight);
+        if (data.quantityLeft != 0) SetQuantityLeft(data.quantityLeft);
+        SetEffectRight(data.effectRight);
+        SetEffectLeft(data.effectLeft);
         _current = data;
         if (_new != null)
             _incoming = _new;
