@@ -26,7 +26,7 @@ public class UISlots : MonoBehaviour
 
     public UnityEvent selectionChanged;
 
-    public int CurrentIndex => position;
+    public int CurrentIndex => position + primarySlotID;
     
     [CanBeNull] public SlotData CurrentItem
     {
@@ -34,7 +34,7 @@ public class UISlots : MonoBehaviour
         {
             if (!isInsideArray(CurrentIndex))
                 return null;
-            return items[position];
+            return items[CurrentIndex];
         }
     }
 
@@ -82,7 +82,7 @@ public class UISlots : MonoBehaviour
         loadItems();
         // The slots are reloaded first; if the position is unchanged, the move below is a no-op
         // and no arrival animation plays.
-        MoveToIndex(position);
+        MoveToIndex(position + primarySlotID);
     }
 
     public void Move(int dir)
@@ -130,7 +130,7 @@ public class UISlots : MonoBehaviour
         selectionChanged?.Invoke();
     }
 
-    [CanBeNull] public SlotData getPrimary => items[position + primarySlotID];
+    [CanBeNull] public SlotData getPrimary => isInsideArray(position + primarySlotID) ? items[position + primarySlotID] : null;
     [ButtonMethod] public void MoveRight() => Move(1);
     [ButtonMethod] public void MoveLeft() => Move(-1);
     /// <summary>
