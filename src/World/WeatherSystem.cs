@@ -476,7 +476,7 @@ namespace World
             if (_to == null) return new WeatherState();
             return new WeatherState
             {
-                name = _to.name, rain = Rain, fog = Fog, light = Light,
+                name = _to.name, rain = Rain, snow = Snow, fog = Fog, light = Light,
                 tint = Tint, wind = Wind, lightning = _to.lightning,
                 ambience = _to.ambience, ambienceVolume = _to.ambienceVolume,
                 insideAmbience = _to.insideAmbience, insideVolume = _to.insideVolume,
