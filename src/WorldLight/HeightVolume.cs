@@ -1920,7 +1920,7 @@ namespace WorldLight
         }
 
         /// <summary>The same, with its local bounds already read.</summary>
-        public float TopAt(Vector2 local, Rect box) => WallTopAt(local) + (HasRoof ? roofRise * RoofProfile(local, box) : 0f);
+        public float TopAt(Vector2 local, Rect box) => shape == Shape.Sphere ? TopAt(local) : WallTopAt(local) + (HasRoof ? roofRise * RoofProfile(local, box) : 0f);
 
         /// <summary>How high its walls reach at a point: Sides Up To plus the corners' rises blended across a polygon, never
         /// below its base.</summary>
@@ -2116,7 +2116,7 @@ namespace WorldLight
             }
 
             // Past the walls: only the overhanging roof is left.
-            if (!HasRoof || !UnderRoof(local)) return false;
+            if (!HasRoof || !HasOverhang || !UnderRoof(local)) return false;
             // Outside the footprint only the overhanging roof is solid: a slab roofThickness deep
             // under the roof's top. Because the roof's slope carries on past the walls, this slab
             // sits lower than the wall tops.
