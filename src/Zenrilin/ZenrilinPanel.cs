@@ -267,9 +267,9 @@ public sealed class ZenrilinPanel
 	{
 		// Both lists are rebuilt on every call, so they only describe the last frame. A call with
 		// a null painter records the same sheets and targets without drawing them.
+		_hover = HitAt(mouse, out var over) ? over : null;
 		Hits.Clear();
 		Solid.Clear();
-		_hover = HitAt(mouse, out var over) ? over : null;
 
 		// The ground under everything first, so the sheets and the marks sit
 		// on top of it. Areas are not drawn while piloting.
@@ -284,7 +284,7 @@ public sealed class ZenrilinPanel
 			// Piloting stops here: no sheets, top bar or click targets are recorded, and only
 			// PilotBar's box counts as Solid.
 			PilotBar(p, v, size);
-			Foot(p, size, PilotKeys);
+			if (p != null) Foot(p, size, PilotKeys);
 			return;
 		}
 
