@@ -131,7 +131,10 @@ namespace Zenrilin
                     // Every ask is spawned, but only the first message Spawn returns is kept for
                     // the log.
                     foreach (var ask in ZenrilinCompose.Place(t.Group, t.At, t.Turn))
-                        if (word == null) word = ZenrilinWorld.Spawn(in ask, null);
+                    {
+                        string said = ZenrilinWorld.Spawn(in ask, null);
+                        if (word == null) word = said;
+                    }
                     break;
                 case ZenrilinDo.Announce:
                     // With no chat server running, the notice goes to the loading screen instead.
