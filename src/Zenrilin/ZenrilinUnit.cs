@@ -90,6 +90,7 @@ namespace Zenrilin
 			if (Order == ZenrilinOrder.Hold || Order == ZenrilinOrder.Guard || Order == ZenrilinOrder.Move)
 			{
 				OrderAt = to;
+				if (Record != null) Record.OrderAt = to;
 				Post().At = to;
 				_brain.CancelTravel();
 			}
