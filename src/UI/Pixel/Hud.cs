@@ -1402,10 +1402,11 @@ namespace UI.Pixel
                 // A point behind the camera comes back mirrored with z below zero. It is turned
                 // back through the screen's middle so the pointer faces toward the marker, not
                 // away.
-                if (world.z < 0f) world = new Vector3(Screen.width - world.x, Screen.height - world.y, 0f);
+                bool behind = world.z < 0f;
+                if (behind) world = new Vector3(Screen.width - world.x, Screen.height - world.y, 0f);
                 Vector2 pixels = new Vector2(world.x / PixelUI.Scale, (Screen.height - world.y) / PixelUI.Scale);
                 // Shown while the marker is off screen and the quest tab is open.
-                bool wanted = (pixels.x < 0 || pixels.y < 0 || pixels.x > screen.x || pixels.y > screen.y) &&
+                bool wanted = (behind || pixels.x < 0 || pixels.y < 0 || pixels.x > screen.x || pixels.y > screen.y) &&
                               _quests.Opened && marker.quest != null && marker.IsShown && marker.isActiveAndEnabled;
                 pointer.Art.Step(dt, wanted);
                 if (!wanted && pointer.Art.Shown < 0.01f)
@@ -1422,7 +1423,7 @@ namespace UI.Pixel
                 // With a 480×270 screen, the middle is (240,135). For a marker straight right at x
                 // 720, direction is (480,0) and along is 224/480 = 0.467, so the rim lands at x
                 // 464, 16 in from the edge, before Reach scales it.
-                Vector2 rim = middle + direction * Mathf.Min(1f, along) * pointer.Art.Reach;
+                Vector2 rim = middle + direction * (behind ? along : Mathf.Min(1f, along)) * pointer.Art.Reach;
                 float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
                 const int Half = 8;
                 int colour = ColourOf(marker.quest);
