@@ -158,10 +158,8 @@ namespace Modding
 					{
 						Cursors.Want(CursorArt.Kind.Hand);
 						if (stay || press) { _s.Row = -1; _s.Button = b; }
-						if (press) Press();
-						// Returns whenever a button is under the pointer, so the Choose check
-						// below doesn't run this frame.
-						return;
+						// Returns so the same click doesn't also reach the Choose check below.
+						if (press) { Press(); return; }
 					}
 			}
 
