@@ -985,7 +985,7 @@ namespace Player
             var top = run.volume.TopAt(run.volume.transform.InverseTransformPoint(run.ground));
             // Past the roof's edge it falls off as a drop.
             if (!run.volume.Contains(run.ground)
-                && !run.volume.UnderRoof(run.volume.transform.InverseTransformPoint(run.ground)))
+                && (!run.volume.HasOverhang || !run.volume.UnderRoof(run.volume.transform.InverseTransformPoint(run.ground))))
             {
                 Throw(run.ground, run.height, new Vector3(downhill.x, downhill.y, 0) * run.speed, null);
                 return false;
