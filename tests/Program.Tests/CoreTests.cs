@@ -141,6 +141,46 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ARecordJobWhoseFfmpegQuitsEarlyStillEndsWithItsReport()
+        {
+            string dir = Directory.CreateTempSubdirectory("record-").FullName;
+            string job = Path.Combine(dir, "job.json");
+            // The job's ffmpeg quits at once, as one does that refuses its input, and more frames follow
+            // than the frame queue holds.
+            File.WriteAllText(job, "{\"name\":\"quit\",\"outDir\":\"" + dir.Replace("\\", "/")
+                + "\",\"ffmpeg\":\"true\",\"frames\":200,\"width\":16,\"height\":16,\"settle\":0.2,\"loadWait\":40}");
+
+            (int code, string log) = RunStart(90, "-record", job, "-host", "-port", "28017");
+
+            Assert.True(code == 2, log);
+            string report = File.ReadAllText(Path.Combine(dir, "quit.json"));
+            Assert.Contains("\"ok\": false", report);
+            Assert.Contains("\"why\": \"frames: ", report);
+        }
+
+        [Fact]
+        public void ARecordJobWithNoOutputFolderWritesItsReportWhereItRuns()
+        {
+            string dir = Directory.CreateTempSubdirectory("record-").FullName;
+            string job = Path.Combine(dir, "job.json");
+            // The job leaves outDir out, so its files go to the folder the run starts in, this one's.
+            string name = "nodir" + Guid.NewGuid().ToString("N");
+            File.WriteAllText(job, "{\"name\":\"" + name + "\",\"bench\":true,\"frames\":1,\"width\":16,\"height\":16,\"settle\":0.2,\"loadWait\":40}");
+            try
+            {
+                (int code, string log) = RunStart(90, "-record", job, "-host", "-port", "28018");
+
+                Assert.True(code == 0, log);
+                Assert.Contains("\"ok\": true", File.ReadAllText(name + ".json"));
+            }
+            finally
+            {
+                File.Delete(name + ".json");
+                File.Delete(name + "_frames.csv");
+            }
+        }
+
+        [Fact]
         public void AFaultInTheFrameAndABugReportReachTheStudioServer()
         {
             string data = Directory.CreateTempSubdirectory("studio-").FullName;
@@ -596,6 +636,15 @@ namespace Program.Tests
                 ZenrilinWire.WriteOrder(order, ZenrilinOrder.Hold, ids, first.transform.position, 0, Vector2.right);
                 Assert.Equal(Deny.None, Ask(198, seat, order, out why));
 
+                // Moved while holding, they hold at the new spot, and a group saved of them keeps it.
+                var again = new BitWriter();
+                ZenrilinWire.WriteMove(again, ids, new Vector2(4f, 0f));
+                Assert.Equal(Deny.None, Ask(197, seat, again, out why));
+                var saved = new System.Collections.Generic.List<ZenrilinSpawn>();
+                ZenrilinWorld.Compose(ids, saved);
+                Assert.Equal(ZenrilinOrder.Hold, saved[0].Order);
+                Assert.Equal((Vector2)first.transform.position, saved[0].OrderAt);
+
                 // Taken over, then let go.
                 var possess = new BitWriter();
                 possess.U32(ids[1]);
@@ -610,6 +659,7 @@ namespace Program.Tests
                 System.Environment.SetEnvironmentVariable("STEAM_USER_ID", before);
             }
         }
+
         [Fact]
         public void TheGameMastersDeskOnAClientOfADedicatedRpServerSpawnsDeletesSetsTheSkyPilotsAndAsksTheServerByItsClicks()
         {

@@ -272,6 +272,24 @@ namespace Program.Tests
             Assert.True(stew[0].Tag.IsFood);
         }
 
+        [Fact]
+        public void ACarrotAloneCookedInThePotIsTooLittleToLadleAndStaysInThePotOnTheFire()
+        {
+            RP.Camp.CampfireState fire = LitFire(out PlayerMovement cook, out CharacterInventory bag, "ClayCookingPot", "Waterskin", "Carrot");
+            var camp = new RP.Camp.CampBag(bag);
+            Chore(cook, fire, Work.ChoreKind.Pot, "Carrot");
+            EngineHost.FixedFrameTime = 1f;
+            for (int i = 0; i < 200 && RP.Camp.Cookery.Stage(fire.Pot.Done) != RP.Camp.Doneness.Done; i++) EngineHost.Frame();
+
+            Assert.Null(RP.Camp.CampJobs.Begin(cook, fire.Id, Work.ChoreKind.Ladle, "ClayCookingPot", out uint ticket, out float seconds));
+            System.Threading.Thread.Sleep(System.TimeSpan.FromSeconds(seconds * 0.85f - 0.2f));
+            Assert.Equal(RP.Camp.CampWords.Little, RP.Camp.CampJobs.Finish(cook, ticket, out _));
+
+            Assert.NotNull(fire.Pot);
+            Assert.Equal("Carrot", Assert.Single(fire.Pot.In).Id);
+            Assert.Equal(0, camp.Count("ClayCookingPot"));
+        }
+
         /// <summary>A new campaign's scene with a cook at a fire he laid from his firewood and lit with
         /// flint, steel and tinder; his bag holds the other items named.</summary>
         private static RP.Camp.CampfireState LitFire(out PlayerMovement cook, out CharacterInventory bag, params string[] items)
@@ -396,15 +414,7 @@ namespace Program.Tests
             bag.AddItem(RpItemRegistry.Item("IronBloom"), 1);
             bag.AddItem(RpItemRegistry.Item("Groschen"), 5);
             var pack = new RpBagStore(bag);
-            // The host's own slot, as the mode's flow gives it.
-            Net.Roster.Add(new Net.PlayerSlot { Peer = ulong.MaxValue, Account = "local", Name = "Host", IsLocal = true, Body = buyer });
-            var box = new GameObject("Smith's counter");
-            box.SetActive(false);
-            var counter = box.AddComponent<CraftStation>();
-            counter.stationType = "counter";
-            counter.planId = "smith-counter";
-            counter.trader = "smith";
-            box.SetActive(true);
+            CraftStation counter = SmithsCounter(buyer);
             Frames(2);
             // The day's budget, as the market's clock pays it in.
             StationHost.Active.World.Market.SetPurse("smith", 200);
@@ -439,6 +449,35 @@ namespace Program.Tests
 
             Assert.Equal(0, pack.Count("IronBloom"));
             Assert.True(RpCoin(bag) > before, "coin after the haggle: " + RpCoin(bag));
+        }
+
+        [Fact]
+        public void AtTheSmithsCounterAClickOnTheBuyTabsLabelTurnsToTheGoodsForSale()
+        {
+            Boot();
+            (PlayerMovement buyer, _) = Smith();
+            SmithsCounter(buyer);
+            for (int i = 0; i < 100 && StationHost.Active?.Local == null; i++) EngineHost.Frame();
+
+            var counter = new RP.Stations.CounterBoard(StationHost.Active.Local, null);
+            Assert.True(counter.Selling);
+            // The Buy tab is drawn from x 90 of the tab strip, y 26 to 37; its label sits at x 98.
+            counter.Step(0.1f, new GameInput { Mouse = new Vector2Int(100, 31), Click = true });
+            Assert.False(counter.Selling);
+        }
+
+        /// <summary>The host's own slot for <paramref name="buyer"/>, as the mode's flow gives it, and the smith's counter standing in the scene.</summary>
+        private static CraftStation SmithsCounter(PlayerMovement buyer)
+        {
+            Net.Roster.Add(new Net.PlayerSlot { Peer = ulong.MaxValue, Account = "local", Name = "Host", IsLocal = true, Body = buyer });
+            var box = new GameObject("Smith's counter");
+            box.SetActive(false);
+            var counter = box.AddComponent<CraftStation>();
+            counter.stationType = "counter";
+            counter.planId = "smith-counter";
+            counter.trader = "smith";
+            box.SetActive(true);
+            return counter;
         }
 
         /// <summary>Hosts the RP village in this process (on a port of its own, with a fresh data folder) and runs <paramref name="play"/> once the local body stands in it, as a <paramref name="newcomer"/> who made his character or as the host's bare body; a camera stands in the scene, as the scene holds one.</summary>
@@ -1359,28 +1398,34 @@ namespace Program.Tests
             return village;
         }
 
+        /// <summary>An inn of the village with its door at <paramref name="door"/>, beside the player at <paramref name="home"/>, the clock set to 19:00, and the tavern the evenings keep for it once they have it.</summary>
+        private static RP.Events.TavernEvenings.Tavern EveningAtTheInn(Vector2 home, Vector2 door)
+        {
+            // The ground round the inn, as the player's walk there has the grid lay it.
+            var ground = new Rect(door - Vector2.one * 40f, Vector2.one * 80f);
+            Core.NavGrid.Want(ground);
+            for (int i = 0; i < 300 && !Core.NavGrid.Known(ground); i++) EngineHost.Frame();
+            Inn("Šášov Podhradie", home, door);
+            var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
+            clock.Jump(clock.MinutesUntil(19, 0));
+            RP.Events.TavernEvenings.Tavern inn = null;
+            for (int i = 0; i < 300 && inn == null; i++)
+            {
+                EngineHost.Frame();
+                inn = RP.Events.TavernEvenings.Nearest(door, 6f);
+            }
+            Assert.NotNull(inn);
+            return inn;
+        }
+
         [Fact]
         public void OnAnEveningInTheVillageTavernMenAreWalkedInAndPlayTheirRoundsOfDice()
         {
             Village(36011, body =>
             {
                 Vector2 door = (Vector2)body.transform.position + new Vector2(3f, 0f);
-                // The ground round the inn, as the player's walk there has the grid lay it.
-                var ground = new Rect(door - Vector2.one * 40f, Vector2.one * 80f);
-                Core.NavGrid.Want(ground);
-                for (int i = 0; i < 300 && !Core.NavGrid.Known(ground); i++) EngineHost.Frame();
-                Inn("Šášov Podhradie", body.transform.position, door);
-                var clock = new GameObject("World Clock").AddComponent<World.WorldClock>();
-                clock.Jump(clock.MinutesUntil(19, 0));
-
                 // The evening's drinkers are walked in from the lanes round about.
-                RP.Events.TavernEvenings.Tavern inn = null;
-                for (int i = 0; i < 300 && inn == null; i++)
-                {
-                    EngineHost.Frame();
-                    inn = RP.Events.TavernEvenings.Nearest(door, 6f);
-                }
-                Assert.NotNull(inn);
+                RP.Events.TavernEvenings.Tavern inn = EveningAtTheInn(body.transform.position, door);
                 Assert.Equal(door, inn.Front);
                 Assert.True(RP.Events.TavernEvenings.Names(inn, 4).Length >= 2);
 
@@ -1388,6 +1433,51 @@ namespace Program.Tests
                 float first = inn.NextRound;
                 for (int i = 0; i < 600 && inn.NextRound == first; i++) EngineHost.Frame();
                 Assert.True(inn.NextRound > first, "no round was played");
+            });
+        }
+
+        [Fact]
+        public void TheTavernsMenAreLetGoWhenThePlayerWalksOffAndWalkedInAgainWhenHeComesBackThatEvening()
+        {
+            Village(36051, body =>
+            {
+                Vector2 home = body.transform.position;
+                Vector2 door = home + new Vector2(3f, 0f);
+                RP.Events.TavernEvenings.Tavern inn = EveningAtTheInn(home, door);
+
+                // He walks off, out of the tavern's sight, and the men go home.
+                body.transform.position = home + new Vector2(100f, 0f);
+                for (int i = 0; i < 300 && RP.Events.TavernEvenings.Names(inn, 4).Length > 0; i++) EngineHost.Frame();
+                Assert.Empty(RP.Events.TavernEvenings.Names(inn, 4));
+
+                // Back before closing time, he finds the evening's men walked in again.
+                body.transform.position = home;
+                for (int i = 0; i < 300 && RP.Events.TavernEvenings.Names(inn, 4).Length < 2; i++) EngineHost.Frame();
+                Assert.True(RP.Events.TavernEvenings.Names(inn, 4).Length >= 2, "the tavern stayed empty");
+            });
+        }
+
+        [Fact]
+        public void WhenAnotherVillageLoadsTheTavernsMenAreLetGoBeforeTheEveningIsPeopledAgain()
+        {
+            Village(36052, body =>
+            {
+                Vector2 home = body.transform.position;
+                Vector2 door = home + new Vector2(3f, 0f);
+                RP.Events.TavernEvenings.Tavern inn = EveningAtTheInn(home, door);
+                List<NpcBrain> men = Character.All.OfType<NpcBrain>().Where(m => m.GetComponent<HomePost>()?.At == door).ToList();
+                Assert.True(men.Count >= 2, men.Count + " men");
+
+                // A hamlet down the road comes into the world, and the tavern's list is made again.
+                Hamlet("Lhota", home + new Vector2(300f, 0f), 20f);
+                RP.Events.TavernEvenings.Tavern again = null;
+                for (int i = 0; i < 300 && (again == null || again == inn); i++)
+                {
+                    EngineHost.Frame();
+                    again = RP.Events.TavernEvenings.Nearest(door, 6f);
+                }
+                Assert.NotSame(inn, again);
+                Assert.All(men, m => Assert.True(m == null, m + " is still in the world"));
             });
         }
 

@@ -357,6 +357,31 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void APairOfGlovesDraggedOffTheJournalsGearPageComesOffBothHands()
+        {
+            Player.PlayerMovement body = InGame();
+            Player.Outfit outfit = body.GetComponent<Player.Outfit>();
+            for (int hand = 0; hand < 2; hand++)
+            {
+                var glove = UnityEngine.Object.Instantiate(Player.Outfitter.Thing("Gloves"), Vector3.zero, Quaternion.identity).GetComponent<Player.ArmorPiece>();
+                Assert.True(outfit.Wear(glove, out _));
+            }
+            Journal.OpenAt("Equipment");
+            Until(() => Journal.IsOpen);
+            Assert.True(Journal.IsOpen);
+
+            // The pair is one entry on the page; the journal hands a drop off the book to the
+            // page as Off.
+            var gear = (EquipmentChapter)Array.Find(Field<Chapter[]>(UnityEngine.Object.FindAnyObjectByType<Journal>(), "_chapters"), c => c is EquipmentChapter);
+            gear.Gather();
+            int gloves = gear.Worn.FindIndex(piece => piece.Place == EquipmentChapter.Place.Hands);
+            Assert.True(gloves >= 0);
+            gear.Dropped(EquipmentChapter.Piece + gloves, Chapter.Off);
+
+            Assert.DoesNotContain(outfit.Worn, piece => piece.layer == Player.ArmorLayer.Gloves);
+        }
+
+        [Fact]
         public void TheMapKeyOpensTheMapAndEscapeShutsItAndTheHudAndAnAreaPopupShow()
         {
             InGame();
@@ -396,6 +421,30 @@ namespace Program.Tests
             Tap(KeyCode.Escape);
             Frames(4);
             Assert.False(ConnectScreen.IsOpen);
+        }
+
+        [Fact]
+        public void OverTheTitleMenuTheServerBrowserTakesEnterWithThePointerRestingOnAButton()
+        {
+            Boot();
+            Until(() => MainMenu.IsUp);
+            ServerBrowserScreen.Open(Modes.GameModes.Find("rp"), new Modes.ConnectOptions());
+            ServerBrowserScreen browser = UnityEngine.Object.FindAnyObjectByType<ServerBrowserScreen>();
+            ServerBrowserScreen.View view = Field<ServerBrowserScreen.View>(browser, "_view");
+            RectInt[] buttons = Field<ServerBrowserScreen.Drawn>(browser, "_drawn").Buttons;
+            Until(() => buttons[(int)ServerBrowserScreen.Button.Back].width > 0);
+            Assert.True(ServerBrowserScreen.IsOpen);
+
+            // The pointer moves onto Back, which lights it, and rests there; Enter chooses it.
+            RectInt back = buttons[(int)ServerBrowserScreen.Button.Back];
+            float scale = Field<PixelSurface>(browser, "_surface").Scale;
+            UnityEngine.InputSystem.Mouse.current.MoveTo(new Vector2(back.center.x * scale, Screen.height - back.center.y * scale));
+            Until(() => view.Lit == ServerBrowserScreen.Button.Back);
+            Assert.Equal(ServerBrowserScreen.Button.Back, view.Lit);
+            Tap(KeyCode.Return);
+            Until(() => !ServerBrowserScreen.IsOpen);
+
+            Assert.False(ServerBrowserScreen.IsOpen);
         }
 
         [Fact]
@@ -704,6 +753,19 @@ namespace Program.Tests
             Assert.Equal(new[] { Audio.MusicMood.Calm, Audio.MusicMood.Tense }, moods);
         }
 
+        /// <summary>A guard standing by the player, and a bark of <paramref name="lines"/> played with him as its Guard.</summary>
+        private static (Player.NpcBrain, Dialogue.Conversation) GuardBarks(string lines)
+        {
+            var guard = (Player.NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
+            Frames(2);
+            Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
+            script.name = "Watch";
+            script.source = "=== start ===\n" + lines + "-> END\n";
+            script.Compile();
+            return (guard, Dialogue.DialogueManager.Play(script, null, true,
+                new System.Collections.Generic.Dictionary<string, UnityEngine.Object> { ["Guard"] = guard }));
+        }
+
         [Fact]
         public void ABarkIsSaidAloudInTheSpeakersVoiceFromAClipAModGives()
         {
@@ -721,15 +783,7 @@ namespace Program.Tests
             try
             {
                 InGame();
-                var guard = (Player.NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new Player.NpcSpec { Mode = Net.BodyMode.Local, At = new Vector2(3f, 0f), Facing = Vector2.left });
-                Frames(2);
-                Dialogue.DialogueScript script = ScriptableObject.CreateInstance<Dialogue.DialogueScript>();
-                script.name = "Watch";
-                script.source = "=== start ===\nGuard: \"Good evening!\"\n-> END\n";
-                script.Compile();
-
-                Dialogue.Conversation bark = Dialogue.DialogueManager.Play(script, null, true,
-                    new System.Collections.Generic.Dictionary<string, UnityEngine.Object> { ["Guard"] = guard });
+                (Player.NpcBrain guard, Dialogue.Conversation bark) = GuardBarks("Guard: \"Good evening!\"\n");
                 Assert.True(bark.IsBark);
                 Frames(2);
 
@@ -745,6 +799,19 @@ namespace Program.Tests
             {
                 System.Environment.SetEnvironmentVariable("GAME_DATA", was);
             }
+        }
+
+        [Fact]
+        public void ABarkConversationGoesOnWhenItsSpeakerSaysSomethingElseMidLine()
+        {
+            InGame();
+            (Player.NpcBrain guard, Dialogue.Conversation bark) = GuardBarks("Guard: \"Halt!\"\nGuard: \"Who goes there?\"\n");
+            Frames(2);
+
+            // A remark of his own takes the place of his first line.
+            DialogueView.Say(guard, "Hm?");
+            Until(() => bark.IsOver, 600);
+            Assert.True(bark.IsOver);
         }
 
         [Fact]
@@ -809,6 +876,58 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AFlagThatFreesAQuestStageMovesItOnAndTheEventOnThatStageSetsItsOwnFlag()
+        {
+            InGame();
+            var quest = ScriptableObject.CreateInstance<Story.Quest>();
+            quest.name = "Well";
+            var draw = new Story.Quest.Stage { id = "draw", title = "Draw water" };
+            draw.objectives.Add(new Story.Quest.Objective { id = "bucket", text = "Find a bucket" });
+            // Asked for only while the rope is cut.
+            draw.objectives.Add(new Story.Quest.Objective { id = "rope", text = "Mend the rope", condition = "@rope_cut == 1" });
+            quest.stages.Add(draw);
+            quest.stages.Add(new Story.Quest.Stage { id = "carry", title = "Carry it home" });
+
+            // The event as the scene holds it: reaching the second stage sets a flag.
+            var go = new GameObject("Well Event");
+            go.SetActive(false);
+            var story = go.AddComponent<Story.StoryEvent>();
+            story.triggers.Add(new Story.QuestTrigger { quest = quest, when = Story.QuestTrigger.When.ReachedStage, stage = "carry" });
+            story.actions.Add(new Story.SetFlagAction { flag = "water_drawn" });
+            go.SetActive(true);
+            Frames(2);
+
+            Story.StoryFlags.Set("rope_cut", 1);
+            Story.QuestLog.Start(quest);
+            Story.QuestLog.AddProgress(quest, "bucket");
+            Assert.Equal(0, Story.QuestLog.StageOf(quest));
+
+            Story.StoryFlags.Set("rope_cut", 0);
+            Until(() => story.Runs > 0);
+            Assert.Equal(1, Story.QuestLog.StageOf(quest));
+            Assert.Equal(1, Story.StoryFlags.Get("water_drawn"));
+        }
+
+        [Fact]
+        public void AnAreaEventRunsForThePlayerAlreadyStandingInItsArea()
+        {
+            Player.PlayerMovement body = InGame();
+            // The event as the scene holds it, its trigger area laid where the player stands.
+            var go = new GameObject("Well Event");
+            go.SetActive(false);
+            go.transform.position = body.transform.position;
+            go.AddComponent<BoxCollider2D>().isTrigger = true;
+            var story = go.AddComponent<Story.StoryEvent>();
+            story.triggers.Add(new Story.AreaTrigger());
+            story.actions.Add(new Story.SetFlagAction { flag = "at_well" });
+            go.SetActive(true);
+
+            Until(() => story.Runs > 0);
+            Assert.Equal(1, story.Runs);
+            Assert.Equal(1, Story.StoryFlags.Get("at_well"));
+        }
+
+        [Fact]
         public void TheInteractKeyAtAGrindstoneSharpensTheHeldBladeOnAutopilot()
         {
             Player.PlayerMovement body = InGame();
@@ -865,6 +984,28 @@ namespace Program.Tests
             _out.WriteLine($"pickpocket: took {pick.Taken.Count} caught {pick.Caught} timed out {pick.TimedOut}");
             Assert.True(pick.Done);
             Assert.True(pick.Taken.Count > 0 || pick.Caught);
+        }
+
+        [Fact]
+        public void AClickOnARowOfTheScrolledTradeBagPutsThatRowsGoodOnTheTable()
+        {
+            Boot();
+            Frames(2);
+            string[] goods = { "Log", "Firewood", "Stone", "IronOre", "CopperOre", "Charcoal", "Pears", "CrabApples", "Walnuts", "BreadSlice", "Barbel", "Grayling" };
+            var bag = new Storage.ListBag(Interaction.StorageCatalog.Game);
+            foreach (string id in goods) bag.Add(id, 2);
+            var table = new Modes.Rp.TradeView { OtherName = "Kaja" };
+            RP.Economy.TradeOffer sent = null;
+            var board = new PlayerTradeBoard { Bag = () => bag, View = () => table, Offer = o => sent = o };
+
+            // Down to the last good: the bag shows nine rows, so the list scrolls and its first
+            // row shown is the fourth good.
+            for (int i = 0; i < goods.Length - 1; i++) board.Step(0.1f, new Games.GameInput { Down = true });
+            board.Paint();
+            board.Step(0.1f, new Games.GameInput { Click = true, Mouse = new Vector2Int(60, 30 + 9) });
+
+            Assert.NotNull(sent);
+            Assert.Equal(goods[3], Assert.Single(sent.Goods).Id);
         }
     }
 }

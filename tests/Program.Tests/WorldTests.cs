@@ -103,6 +103,20 @@ namespace Program.Tests
             for (int i = 0; i < 8; i++) EngineHost.Frame();
             Assert.Equal(1f, front.color.a, 3);
         }
+
+        /// <summary>A gable roof with no eaves is solid over the walls and stops at them: just in front of a wall, at the height its slope would reach there, there is nothing.</summary>
+        [Fact]
+        public void ARoofWithNoOverhangEndsAtItsWalls()
+        {
+            Boot();
+            HeightVolume volume = new GameObject("House").AddComponent<HeightVolume>();
+            volume.size = new Vector2(6f, 4f);
+            volume.height = 2.5f;
+            volume.roof = HeightVolume.RoofShape.RidgeX;
+
+            Assert.True(volume.SolidAt(new Vector2(0f, 1.9f), 2.55f), "the roof over the back wall");
+            Assert.False(volume.SolidAt(new Vector2(0f, -2.1f), 2.4f), "in front of the front wall");
+        }
     
 
         [Fact]
