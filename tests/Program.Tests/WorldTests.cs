@@ -236,12 +236,8 @@ namespace Program.Tests
         public void APalisadeGateIsBarredByItsLeverItsLogLaidBesideItWhenOpenedAndTakenUpAgain()
         {
             Boot();
-            var wall = new GameObject("Palisade");
-            wall.SetActive(false);
-            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(60f, 0f, 0f), new Unity.Mathematics.float3(68f, 0f, 0f) };
-            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
-            Fence fence = wall.AddComponent<Fence>();
-            fence.style = Fence.Style.Palisade;
+            Fence fence = FenceAlong("Palisade", 60f, 68f, Fence.Style.Palisade);
+            GameObject wall = fence.gameObject;
             fence.palisadeSheet = new Texture2D(1024, 1400);
             var door = new GameObject("Gate");
             door.transform.SetParent(wall.transform, false);
@@ -285,12 +281,8 @@ namespace Program.Tests
         public void AWattleFenceBlocksTheWayAcrossEveryBayWhereItsPanelStands()
         {
             Boot();
-            var wall = new GameObject("Wattle");
-            wall.SetActive(false);
-            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(80f, 0f, 0f), new Unity.Mathematics.float3(84f, 0f, 0f) };
-            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
-            Fence fence = wall.AddComponent<Fence>();
-            fence.style = Fence.Style.Wattle;
+            Fence fence = FenceAlong("Wattle", 80f, 84f, Fence.Style.Wattle);
+            GameObject wall = fence.gameObject;
             fence.broken = 0f;
             wall.SetActive(true);
             Core.NavBlock[] bays = new Core.NavBlock[0];
@@ -633,6 +625,18 @@ namespace Program.Tests
             VillageBook book = VillageBook.Of(area);
             Assert.NotNull(book);
             Assert.Equal(new Vector2(4f, 2f), Assert.Single(book.Households).Front);
+        }
+
+        /// <summary>A fence of the style along y 0 from x <paramref name="from"/> to <paramref name="to"/>, its object still switched off.</summary>
+        private static Fence FenceAlong(string name, float from, float to, Fence.Style style)
+        {
+            var wall = new GameObject(name);
+            wall.SetActive(false);
+            var line = new System.Collections.Generic.List<Unity.Mathematics.float3> { new Unity.Mathematics.float3(from, 0f, 0f), new Unity.Mathematics.float3(to, 0f, 0f) };
+            wall.AddComponent<UnityEngine.Splines.SplineContainer>().Splines = new System.Collections.Generic.List<UnityEngine.Splines.Spline> { new UnityEngine.Splines.Spline(line, UnityEngine.Splines.TangentMode.Linear, false) };
+            Fence fence = wall.AddComponent<Fence>();
+            fence.style = style;
+            return fence;
         }
 
         /// <summary>A house of one room and a door on its volume, switched on.</summary>

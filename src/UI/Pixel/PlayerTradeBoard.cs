@@ -27,6 +27,8 @@ namespace UI.Pixel
 
         public int Focus;
         float _closing = -1f;
+        // The first row the last Paint showed, so a click lands on the row under it.
+        int _first;
 
         /// <summary>
         /// The defaults read the local character's inventory. With no local body or inventory, Bag
@@ -162,9 +164,6 @@ namespace UI.Pixel
             // Back cancels the trade itself and closes at once, without the closing countdown.
             if (input.Back) { Cancel?.Invoke(); Done = true; return; }
 
-            // The first row shown, worked out as Paint does, so a click lands on the row under it.
-            int fit = (new RectInt(4, 4, 182, 214).yMax - 22 - ListTop) / Row;
-            int first = Mathf.Clamp(Focus - fit + 1, 0, Mathf.Max(0, count - fit));
             if (input.Up) Focus = (Focus + count - 1) % count;
             if (input.Down) Focus = (Focus + 1) % count;
             // Keeps Focus in range if the bag shrank since the last frame.
@@ -181,7 +180,7 @@ namespace UI.Pixel
                 // Rows are 18 px high from y 30, so a click at y 66 picks the third row shown. A
                 // click always adds one of that row.
                 int r = (input.Mouse.y - ListTop) / Row;
-                int i = first + r;
+                int i = _first + r;
                 if (r >= 0 && i < count) { Focus = i; Change(1); }
             }
 
@@ -205,6 +204,7 @@ namespace UI.Pixel
             // Scrolls so that Focus is the last visible row. For example, Focus 12 with 9 rows
             // starts at row 4, never past the end of the list with the coin row included.
             int first = Mathf.Clamp(Focus - fit + 1, 0, Mathf.Max(0, goods.Count + 1 - fit));
+            _first = first;
             for (int i = first; i < goods.Count + 1 && y + Row <= bag.yMax - 22; i++, y += Row)
             {
                 bool coin = i == goods.Count;
