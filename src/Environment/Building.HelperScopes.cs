@@ -5,7 +5,7 @@ namespace Environment
 {
     public partial class Building : MonoBehaviour
     {
-        // What the lifted helpers of Building.12 (IsWallOrHole, StepTo, PutWall, SheetFor) share with
+        // What the lifted helpers of Building.Declarations (IsWallOrHole, StepTo, PutWall, SheetFor) share with
         // the method they were lifted out of, one struct each, passed by reference.
 
         /// <summary>IsWallOrHole's: the picture being read.</summary>
