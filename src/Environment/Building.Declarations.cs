@@ -13,13 +13,13 @@ namespace Environment
         /// The value is a fade from 0 to 1, so the tunnel counts as shown once it is past halfway.
         /// </summary>
         bool TunnelShown() => _tunnelShown > .5f;
-        static bool IsWallOrHole(int i, ref bga scope) => scope.picture.what[i] is Is.Wall or Is.Hole;
+        static bool IsWallOrHole(int i, ref PictureScope scope) => scope.picture.what[i] is Is.Wall or Is.Hole;
         /// <summary>
         /// One step of a breadth-first walk. A cell is taken only while its room is still -2 and it
         /// has no step count yet. Setting its count before queueing it means no cell is queued
         /// twice.
         /// </summary>
-        static void StepTo(int j, ref bge search, ref bgf current)
+        static void StepTo(int j, ref StepSearch search, ref StepCell current)
         {
             if (search.roomOf[j] != -2 || search.steps[j] != int.MaxValue) return;
             search.steps[j] = search.steps[current.i] + 1;
@@ -28,7 +28,7 @@ namespace Environment
         /// <summary>
         /// A pixel already drawn is left as it is, so the first wall to reach a pixel keeps it.
         /// </summary>
-        void PutWall(int x, int y, Color32 colour, int gy, Vector2 foot, ref bgg scope)
+        void PutWall(int x, int y, Color32 colour, int gy, Vector2 foot, ref WallScope scope)
         {
             // Index into the picture, row by row. For example, with x0 5, y0 10 and w 64, the
             // point (7, 12) gives 2 * 64 + 2 = 130.
@@ -53,7 +53,7 @@ namespace Environment
         /// room-sized sheet shared across calls, so the arrays it returns are overwritten by the
         /// next call. The part's image and normals must be packed rows of the crop's width.
         /// </summary>
-        static void SheetFor(int j, RectInt room, out Color32[] image, out Color32[] normals, ref bgm scope)
+        static void SheetFor(int j, RectInt room, out Color32[] image, out Color32[] normals, ref SheetScope scope)
         {
             image = scope.parts[j].image;
             normals = scope.bumps[j];

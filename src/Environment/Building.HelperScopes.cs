@@ -9,13 +9,13 @@ namespace Environment
         // the method they were lifted out of, one struct each, passed by reference.
 
         /// <summary>IsWallOrHole's: the picture being read.</summary>
-        private struct bga
+        private struct PictureScope
         {
             public Picture picture;
         }
 
         /// <summary>StepTo's search: the room of each cell (-2 unset), the steps to each, and the cells still to look from.</summary>
-        private struct bge
+        private struct StepSearch
         {
             public int[] roomOf;
             public int[] steps;
@@ -23,13 +23,13 @@ namespace Environment
         }
 
         /// <summary>StepTo's current cell.</summary>
-        private struct bgf
+        private struct StepCell
         {
             public int i;
         }
 
         /// <summary>PutWall's: the picture drawn into, which of its pixels are wall, and the room it is for.</summary>
-        private struct bgg
+        private struct WallScope
         {
             public Picture picture;
             public bool[] wallAt;
@@ -38,7 +38,7 @@ namespace Environment
 
         /// <summary>SheetFor's: the parts and their bumps, the rooms drawn with their crops, and the sheet they
         /// are laid into (w wide), with the rectangle last laid on it.</summary>
-        private struct bgm
+        private struct SheetScope
         {
             public (Color32[] image, int x0, int y0)[] parts;
             public Color32[][] bumps;
