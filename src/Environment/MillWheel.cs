@@ -309,7 +309,7 @@ namespace Environment
                 // x * from > r holds beyond the wheel on the water's side. There and under the
                 // wheel the edges are boards; elsewhere they are mud and bank.
                 bool inRace = x * from > r;              // the water runs on from the wheel
-                bool undeWheel = Mathf.Abs(x) <= r;      // where the wheel is standing
+                bool underWheel = Mathf.Abs(x) <= r;      // where the wheel is standing
                 // Upstream of the wheel the race falls away and wanders a little; the lip of
                 // its boards is marked.
                 float drop = (x * -from > r)
@@ -322,7 +322,7 @@ namespace Environment
                 {
                     Color32 cell;
                     if (y < top || y > bottom)
-                        cell = (inRace || undeWheel)
+                        cell = (inRace || underWheel)
                             ? (y == top - 1 || y == bottom + 1 ? WoodLit : WoodDark)
                             : (Roll(x, y, 19) < 0.5f ? Mud : Bank);
                     else
@@ -330,7 +330,7 @@ namespace Environment
                         float n = Roll(x / 3, y, 23);
                         // Noise goes by threes of columns, and about 4% of cells are clear. Under
                         // the wheel and along the edges the water is darkest.
-                        cell = Water[n < 0.04f ? 3 : undeWheel ? 0 : (y == top || y == bottom) ? 0 : 1];
+                        cell = Water[n < 0.04f ? 3 : underWheel ? 0 : (y == top || y == bottom) ? 0 : 1];
                     }
                     canvas.Put(x, y, cell);
                 }
