@@ -581,11 +581,11 @@ namespace Environment
 
 		private void Upstairs(int tall, Plan[] worked, Dictionary<Stair, Vector2> offTo)
 		{
-			var offs = worked != null && offTo != null && worked.Length == _plans.Count;
+			var reuse = worked != null && offTo != null && worked.Length == _plans.Count;
 			// Precomputed plans are reused only if every upper plan matches in level and height.
 			// Otherwise partitions, holes and rooms are worked out again.
-			for (var i = 1; offs && i < _plans.Count; i++) offs = worked[i] != null && worked[i].level == _plans[i].level && worked[i].up == _plans[i].up;
-			if (offs)
+			for (var i = 1; reuse && i < _plans.Count; i++) reuse = worked[i] != null && worked[i].level == _plans[i].level && worked[i].up == _plans[i].up;
+			if (reuse)
 			{
 				for (var i = 1; i < _plans.Count; i++) _plans[i] = worked[i];
 				foreach (var pair in offTo) _offTo[pair.Key] = pair.Value;
@@ -595,7 +595,7 @@ namespace Environment
 			for (var i = 1; i < _plans.Count; i++)
 			{
 				_plan = _plans[i];
-				if (!offs)
+				if (!reuse)
 				{
 					Partitioned();
 					Holes();

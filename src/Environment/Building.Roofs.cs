@@ -69,18 +69,18 @@ namespace Environment
                     // The squared curve keeps dark wood near the bark colour. At w 0.5 it is 0.3
                     // of the way and at 1 all the way.
                     Color32 c = Color32.Lerp(new Color32(40, (byte)Hoarded, 28, 255), new Color32(132, 120, 100, 255), w * w * 0.8f + w * 0.2f);
-                    float lich = Roll(x, y, 173);
+                    float roll = Roll(x, y, 173);
                     if ((x * 7 + y / 3) % 5 == 0 && w > 0.25f)
                     {
                         c = Shade(c, 0.8f);
                     }
                     // One roll drives both, so a lichen patch and a pale fleck never fall on the
                     // same pixel.
-                    if (lich < 0.05f && w > 0.4f)
+                    if (roll < 0.05f && w > 0.4f)
                     {
                         c = new Color32(138, 146, 112, 255);
                     }
-                    else if (lich > 0.96f && w > 0.3f)
+                    else if (roll > 0.96f && w > 0.3f)
                     {
                         c = Shade(c, 1.18f);
                     }
@@ -430,12 +430,12 @@ namespace Environment
             if (_round && gabled)
             {
                 // Saddle round roof, cylindrical over y, laps around it.
-                float ang = Mathf.Sqrt(u * u + v * v);
+                float fromCentre = Mathf.Sqrt(u * u + v * v);
                 float saddle = sy + _half.y * Mathf.Sqrt(Mathf.Max(0f, 1f - u * u));
                 // The cap strip near the centre takes no moss.
-                Color32 clay = ang < 0.1f ? Tile(cap, x, 3f, false) : Tile(roof, x, saddle, false);
+                Color32 clay = fromCentre < 0.1f ? Tile(cap, x, 3f, false) : Tile(roof, x, saddle, false);
                 clay = Shade(clay, 1f - Mathf.Max(0f, u) * 0.35f + Mathf.Max(0f, -u) * 0.05f);
-                return ang < 0.1f ? clay : Mossed(clay, roof, x, saddle, ang, v / Mathf.Max(0.1f, ang));
+                return fromCentre < 0.1f ? clay : Mossed(clay, roof, x, saddle, fromCentre, v / Mathf.Max(0.1f, fromCentre));
             }
             // Hip cap pieces lie where |u| and |v| meet, within 2.5 px.
             if (shape == RoofShape.Peak && Mathf.Abs(Mathf.Abs(u) - Mathf.Abs(v)) < 2.5f / Mathf.Min(_half.x, _half.y))

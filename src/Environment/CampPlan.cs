@@ -124,14 +124,14 @@ namespace Environment
         /// </summary>
         static List<Vector2> Arc(Vector2 c, float r, float from, float to, int n, GenRoll roll)
         {
-            var outp = new List<Vector2>();
+            var points = new List<Vector2>();
             for (var i = 0; i < n; i++)
             {
                 var a = Mathf.Lerp(from, to, n == 1 ? 0.5f : (float)i / (n - 1)) + roll.Range(-6f, 6f);
                 var d = Geo.Dir(a);
-                outp.Add(c + new Vector2(d.x * r, d.y * r * 0.62f));
+                points.Add(c + new Vector2(d.x * r, d.y * r * 0.62f));
             }
-            return outp;
+            return points;
         }
 
         /// <summary>A tether line: the game's picket line where one stands, the uprights it is

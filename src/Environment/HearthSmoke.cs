@@ -187,11 +187,11 @@ namespace Environment
             var c = WorldClock.Instance;
             // With no clock, the hour is taken as 8.
             float h = c != null ? c.Hours : 8f;
-            float brk = Bump(h, 5.2f, 6.2f, 8.6f, 10f);
+            float breakfast = Bump(h, 5.2f, 6.2f, 8.6f, 10f);
             float evening = Bump(h, 16.2f, 17.4f, 20.2f, 22f);
             // The result never drops below 0.22. At 12h it is 0.4; at 9.3h breakfast is fading to
             // 0.5, which wins.
-            return Mathf.Max(0.22f, Mathf.Max(brk, evening),
+            return Mathf.Max(0.22f, Mathf.Max(breakfast, evening),
                 h > 9f && h < 16.5f ? 0.4f : 0f);
         }
 

@@ -60,14 +60,14 @@ namespace Environment
 
         public bool OpenAt(float hour)
         {
-            var nopen = openHours.x;
-            var nclose = openHours.y;
+            var opens = openHours.x;
+            var closes = openHours.y;
             // Equal hours mean never open to strangers, not open all day.
-            if (Mathf.Approximately(nopen, nclose)) return false;
+            if (Mathf.Approximately(opens, closes)) return false;
             // When the opening hour is later than the closing hour the hours wrap past midnight.
             // For example, 22 to 6 is open at 23 and at 3 but closed at 12. Opening is inclusive
             // and closing exclusive.
-            return nopen < nclose ? hour >= nopen && hour < nclose : hour >= nopen || hour < nclose;
+            return opens < closes ? hour >= opens && hour < closes : hour >= opens || hour < closes;
         }
 
         /// <summary>
@@ -85,13 +85,13 @@ namespace Environment
             // With no usable outline the caller's own point comes back unchanged.
             if (_outline.Count < 3) return from;
             var near = _outline[0];
-            var nsame = float.MaxValue;
+            var nearestSqr = float.MaxValue;
             for (var i = 0; i < _outline.Count; i++)
             {
                 var sqrMagnitude = (_outline[i] - from).sqrMagnitude;
-                if (sqrMagnitude < nsame)
+                if (sqrMagnitude < nearestSqr)
                 {
-                    nsame = sqrMagnitude;
+                    nearestSqr = sqrMagnitude;
                     near = _outline[i];
                 }
             }

@@ -139,8 +139,8 @@ namespace Environment
         var patch = Mathf.Clamp01((wet * off - 0.62f + (tuft - 0.5f) * 0.6f) / 0.2f);
         if (patch > 0f)
         {
-          var colvalue = Light(colour);
-          var ramp = colvalue > 130f ? Lit : colvalue > 95f ? Mid : colvalue > 65f ? Dark : Deep;
+          var lightness = Light(colour);
+          var ramp = lightness > 130f ? Lit : lightness > 95f ? Mid : lightness > 65f ? Dark : Deep;
           colour = Mix(colour, ramp, patch * 0.75f);
         }
         return colour;
@@ -149,8 +149,8 @@ namespace Environment
       var pool = Mathf.Clamp01((wet * off - 0.68f + (Smooth(u / 4f, v / 3f, 59, seed) - 0.5f) * 0.5f) / 0.2f);
       if (pool > 0f)
       {
-        var colvalue = Light(colour);
-        var ramp = colvalue > 120f ? Lit : colvalue > 85f ? Mid : colvalue > 55f ? Dark : Deep;
+        var lightness = Light(colour);
+        var ramp = lightness > 120f ? Lit : lightness > 85f ? Mid : lightness > 55f ? Dark : Deep;
         return Mix(colour, ramp, pool * 0.75f);
       }
       // ...and spots of lichen, fewer the wetter it is not

@@ -129,10 +129,10 @@ namespace World
             // The fraction of a 29.53-day cycle. A negative total gives a negative fraction, which
             // cos treats the same. At 0 the cos is 1, full moon; halfway it is -1, giving newMoon.
             float phase = (float)(days / 29.53 % 1.0);
-            float mphase = Mathf.Lerp(newMoon, 1f, 0.5f + 0.5f * Mathf.Cos(phase * 2f * Mathf.PI));
+            float fullness = Mathf.Lerp(newMoon, 1f, 0.5f + 0.5f * Mathf.Cos(phase * 2f * Mathf.PI));
 
             // Divided by the strength, which multiplies the colour back up afterwards.
-            var moon = moonlight * (mphase * sky * darkness / Mathf.Max(strength, 0.01f));
+            var moon = moonlight * (fullness * sky * darkness / Mathf.Max(strength, 0.01f));
             // Per channel the greater value wins, so the moon only ever lifts the tint.
             return new Color(Mathf.Max(tint.r, moon.r), Mathf.Max(tint.g, moon.g),
                 Mathf.Max(tint.b, moon.b), tint.a);
