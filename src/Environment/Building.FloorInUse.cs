@@ -430,8 +430,8 @@ namespace Environment
         private ulong DrawnKey(int x0, int y0, int x1, int y1, int up)
         {
             GenCache.Key key = GenCache.Key.Of("Building drawn");
-            key.Add(GenCache.Code("Building.cs", "Building.2.cs", "Building.4.cs", "Building.5.cs", "Building.6.cs",
-                "Building.7.cs", "Building.8.cs", "Building.9.cs", "Building.10.cs", "Building.11.cs", "BuildingFacade.cs",
+            key.Add(GenCache.Code("Building.cs", "Building.Exterior.cs", "Building.FadingAndDoors.cs", "Building.CollidersAndSound.cs", "Building.OpeningsAndNeighbours.cs",
+                "Building.WallDetail.cs", "Building.Roofs.cs", "Building.OutsidePicture.cs", "Building.FacesAndRooms.cs", "Building.RoomPictures.cs", "BuildingFacade.cs",
                 "BuildingArt.cs", "RoofMoss.cs"));
             key.Add(kit);
             key.AddFields(this);
