@@ -1107,7 +1107,7 @@ namespace Environment
 							}
 							else if (pick < 0.75f) // a hop, toward the body it came for
 							{
-								var again = c.corpse != null ? Lying(c.corpse) - c.ground : (Vector2)UnityEngine.Random.insideUnitCircle;
+								var again = c.corpse != null ? Lying(c.corpse) - c.ground : UnityEngine.Random.insideUnitCircle;
 								// A crow hops toward its body until it is within 0.35, then hops
 								// away. This keeps it pacing around that distance rather than
 								// standing on the body.

@@ -65,7 +65,7 @@ namespace Environment
         public static readonly List<GroundArea> All = new List<GroundArea>();
 
         public Vector2 Middle => at;
-        public Rect Area => new Rect((Vector2)at - size * 0.5f, size);
+        public Rect Area => new Rect(at - size * 0.5f, size);
 
         //  What this ground is underfoot, by its kind; where the kind has no material of its own the answer is nothing.
         public GroundMaterial? Underfoot => kind switch

@@ -28,7 +28,7 @@ namespace Environment
                 };
                 part.transform.SetParent(ladder.transform, false);
                 var rise = end == 0 ? ladder.Low : ladder.High;
-                part.transform.position = (Vector2)(end == 0 ? ladder.bottom : ladder.top) + new Vector2(0f, rise);
+                part.transform.position = (end == 0 ? ladder.bottom : ladder.top) + new Vector2(0f, rise);
 
                 var trigger = part.AddComponent<CircleCollider2D>();
                 trigger.isTrigger = true;

@@ -346,7 +346,7 @@ namespace Environment
                         // Got on to when asked for at the bottom, not whenever they come within reach.
                         if (who is PlayerMovement || !Boarded(standing, way))
                             continue;
-                        Vector2 off = there - (Vector2) way.bottom;
+                        Vector2 off = there - way.bottom;
                         if (off.sqrMagnitude > BoardsNear)
                             continue;
                         if (Busy(way, false, who))
@@ -449,10 +449,10 @@ namespace Environment
                         // 0.45 of the bottom (0.2 squared), and with the head free.
                         if (who is PlayerMovement || !Boarded(standing, way))
                             continue;
-                        Vector2 off = placed - (Vector2) way.top;
+                        Vector2 off = placed - way.top;
                         if (off.sqrMagnitude > BoardsNear)
                         {
-                            off = placed - (Vector2) way.bottom;
+                            off = placed - way.bottom;
                             if (off.sqrMagnitude > BoardsFor)
                                 continue;
                         }
@@ -468,7 +468,7 @@ namespace Environment
                     standing.along = way.ladder ? way.Length - 0.001f : levelAt;
                     height = way.HeightAt(standing.along);
                     // Past the head they are set back on it, on the centre line.
-                    if (!way.ladder && Vector2.Dot(placed - (Vector2) way.bottom, way.Way) > way.Length)
+                    if (!way.ladder && Vector2.Dot(placed - way.bottom, way.Way) > way.Length)
                         who.rb.position = way.At(levelAt, 0f);
                     break;
                 }
@@ -484,7 +484,7 @@ namespace Environment
                     {
                         if (who is PlayerMovement || !Boarded(standing, way))
                             continue;
-                        Vector2 off = placed - (Vector2) way.bottom;
+                        Vector2 off = placed - way.bottom;
                         if (off.sqrMagnitude > BoardsNear)
                             continue;
                         if (Busy(way, false, who))
@@ -870,7 +870,7 @@ namespace Environment
 
         private static bool AtHead(Character who, Steps way, Vector2 here, out float along)
         {
-            Vector2 from = here - (Vector2) way.bottom;
+            Vector2 from = here - way.bottom;
             Vector2 upward = way.Way;
             along = Vector2.Dot(from, upward);
             // Sideways offset from the centre line, from the 2D cross product.
@@ -893,7 +893,7 @@ namespace Environment
 
         private static bool AtHead(Steps way, Vector2 here, float past, out float along)
         {
-            Vector2 from = here - (Vector2) way.bottom;
+            Vector2 from = here - way.bottom;
             Vector2 upward = way.Way;
             along = Vector2.Dot(from, upward);
             float off = Mathf.Abs(upward.x * from.y - upward.y * from.x);

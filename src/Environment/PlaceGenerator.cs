@@ -275,7 +275,7 @@ namespace Environment
                 int n = Count("ground");
                 var go = new GameObject(g.name);
                 go.transform.SetParent(group, false);
-                go.transform.position = o + (Vector2)Middle(g.points);
+                go.transform.position = o + Middle(g.points);
                 var sc = go.AddComponent<SplineContainer>();
                 var spline = sc.Splines.Count > 0 ? sc.Spline : SplineUtility.AddSpline(sc);
                 spline.Clear();

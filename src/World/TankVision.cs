@@ -178,7 +178,7 @@ namespace World
                 var breakable = Found[i] != null ? Found[i].GetComponentInParent<Environment.Breakable>() : null;
                 // Hit keeps an animal with several colliders from being hurt more than once.
                 if (breakable == null || breakable.Broken || !Hit.Add(breakable) || !IsBeast(breakable)) continue;
-                var near = Nearness(((Vector2)breakable.ground - at).magnitude);
+                var near = Nearness((breakable.ground - at).magnitude);
                 if (near > 0f) breakable.Hit(BeastHarm * near, breakable.ground, at, breakable.ground.y, 100f, seed, WoundKind.Burn);
             }
             // Cleared so the static buffers hold no references between strikes.

@@ -432,7 +432,7 @@ namespace WorldLight
             float flash = Flash(out Vector3 strike);
             if (flash > 0f)
             {
-                Vector2 back = (Vector2)strike - (Vector2)viewCenter;
+                Vector2 back = (Vector2)strike - viewCenter;
                 // The distance is floored at 1 to avoid dividing by zero. The reach shrinks once
                 // the strike lies farther off than the view's half-diagonal.
                 float backDistance = Mathf.Max(back.magnitude, 1f);
