@@ -716,8 +716,7 @@ namespace Environment
         {
             float raw = Vector3.Dot(facing.normalized, Light);
             // A dot of -1 gives 0.6, and 1 gives 3.6.
-            float lit = 0.6f + 3f * (raw * 0.5f + 0.5f);
-            return lit;
+            return 0.6f + 3f * (raw * 0.5f + 0.5f);
         } // positive is lighter
 
         Vector3 TopFacing(int i, int wx, int wy)
