@@ -88,10 +88,10 @@ namespace Environment
             var nearestSqr = float.MaxValue;
             for (var i = 0; i < _outline.Count; i++)
             {
-                var sqrMagnitude = (_outline[i] - from).sqrMagnitude;
-                if (sqrMagnitude < nearestSqr)
+                var distanceSqr = (_outline[i] - from).sqrMagnitude;
+                if (distanceSqr < nearestSqr)
                 {
-                    nearestSqr = sqrMagnitude;
+                    nearestSqr = distanceSqr;
                     near = _outline[i];
                 }
             }
@@ -99,18 +99,18 @@ namespace Environment
             // The step direction runs from the box's middle out through the nearest outline point.
             // If that point sits at the middle, the direction is taken from the caller's point
             // instead, and if that is zero too, it points down.
-            var vector2 = near - _bounds.center;
-            if (vector2.sqrMagnitude < 0.0001f) vector2 = near - from;
-            vector2 = vector2.sqrMagnitude > 0.0001f ? vector2.normalized : Vector2.down;
+            var outward = near - _bounds.center;
+            if (outward.sqrMagnitude < 0.0001f) outward = near - from;
+            outward = outward.sqrMagnitude > 0.0001f ? outward.normalized : Vector2.down;
             // Tries 1, 2, 3 and 4 units out. If all of them land inside, the 4-unit point is
             // returned anyway.
-            for (float num = 1; num <= 4f; num++)
+            for (float distance = 1; distance <= 4f; distance++)
             {
-                var vector = near + vector2 * num;
-                if (!Inside(vector)) return vector;
+                var spot = near + outward * distance;
+                if (!Inside(spot)) return spot;
             }
 
-            return near + vector2 * 4f;
+            return near + outward * 4f;
         }
 
         /// <summary>Accounts by body, cleared between play sessions.</summary>
