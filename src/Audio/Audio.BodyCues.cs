@@ -49,12 +49,12 @@ namespace Audio
 
 		void Update()
 		{
-			var charc = PlayerMovement.Find();
-			var alive = charc != null && charc.Health != null && charc.Health.Health > 0f;
+			var player = PlayerMovement.Find();
+			var alive = player != null && player.Health != null && player.Health.Health > 0f;
 
 			// With infinite stamina the breath fades out as though rested.
-			Breathe(alive && charc.Stamina != null && !charc.Stamina.infinite ? charc.Stamina : null);
-			Beat(alive && charc.Wounds != null ? charc.Wounds.BloodLost : 0f);
+			Breathe(alive && player.Stamina != null && !player.Stamina.infinite ? player.Stamina : null);
+			Beat(alive && player.Wounds != null ? player.Wounds.BloodLost : 0f);
 		}
 
 		void Breathe(Stamina stamina)

@@ -378,10 +378,10 @@ namespace UI.Pixel
             pen += 5;
             pen += PixelText.Draw(p, Money.Short(b.Denars), PixelArt.Caps, left, pen, PopupArt.GiltDark, wrap, PixelText.Align.Middle) + 4;
             pen += PixelText.Draw(p, Loc.F("Posted by {0}", T(b.By)), PixelArt.Body, left, pen, MapInk.InkLight, wrap, PixelText.Align.Middle) + 4;
-            int left_ = Interaction.Bounties.DaysLeft(b, now);
+            int daysLeft = Interaction.Bounties.DaysLeft(b, now);
             // Two to four days pass the number inside the text to T; five or more go through a
             // format.
-            string days = left_ <= 1 ? T("Last day") : left_ <= 4 ? T(left_ + " days left") : Loc.F("{0} days left", left_);
+            string days = daysLeft <= 1 ? T("Last day") : daysLeft <= 4 ? T(daysLeft + " days left") : Loc.F("{0} days left", daysLeft);
             bool above = _leads.Contains(b.Faction);
             // The days line is left out if it would run into the take-down button, or into the
             // note's edge when there is no button.
@@ -454,31 +454,31 @@ namespace UI.Pixel
                 _rows.Add(at);
                 int k = _scroll + i;
                 if (k >= _people.Count) continue;
-                var who_ = _people[k];
+                var person = _people[k];
                 bool chosen = k == _picked, over = at.Contains(_mouse);
                 if (chosen) p.Fill(at.x, at.y, at.width, at.height, PixelUI.PaperLight);
                 else if (over) p.Fill(at.x, at.y, at.width, at.height, PixelUI.Paper);
-                if (who_.Online) p.Fill(at.x + 4, at.y + 5, 3, 3, PixelUI.Moss);
-                string nm = TypedText.Fit(who_.Name, PixelArt.Body, at.width - 16);
+                if (person.Online) p.Fill(at.x + 4, at.y + 5, 3, 3, PixelUI.Moss);
+                string nm = TypedText.Fit(person.Name, PixelArt.Body, at.width - 16);
                 TypedText.DrawLine(p, nm, PixelArt.Body, at.x + 11, at.y + 1, chosen ? PopupArt.Rubric : MapInk.Ink);
             }
 
-            int right = x + 180, right_ = 106;
+            int right = x + 180, rightW = 106;
             PixelText.Draw(p, "Reward", PixelArt.Body, right, top, MapInk.InkLight, 0);
             string sum = Money.Short(_denars);
-            PixelText.Draw(p, sum, PixelArt.Caps, right, top + 32, MapInk.Ink, right_, PixelText.Align.Middle);
+            PixelText.Draw(p, sum, PixelArt.Caps, right, top + 32, MapInk.Ink, rightW, PixelText.Align.Middle);
             _less = new RectInt(right, top + 14, 18, 15);
-            _more = new RectInt(right + right_ - 18, top + 14, 18, 15);
+            _more = new RectInt(right + rightW - 18, top + 14, 18, 15);
             Nudge(p, _less, "-", _denars > Interaction.Bounties.Least);
             Nudge(p, _more, "+", _denars < Mathf.Min(_coin, Interaction.Bounties.Most));
-            PixelText.Draw(p, "In the treasury", PixelArt.Body, right, top + 58, MapInk.InkLight, right_, PixelText.Align.Middle);
+            PixelText.Draw(p, "In the treasury", PixelArt.Body, right, top + 58, MapInk.InkLight, rightW, PixelText.Align.Middle);
             // Drawn in red when the treasury holds less than the sum.
-            PixelText.Draw(p, Money.Short(_coin), PixelArt.Body, right, top + 70, _coin >= _denars ? MapInk.Ink : PopupArt.Rubric, right_, PixelText.Align.Middle);
-            if (_problem != null) PixelText.Draw(p, _problem, PixelArt.Body, right, top + 92, PopupArt.Rubric, right_, PixelText.Align.Middle);
+            PixelText.Draw(p, Money.Short(_coin), PixelArt.Body, right, top + 70, _coin >= _denars ? MapInk.Ink : PopupArt.Rubric, rightW, PixelText.Align.Middle);
+            if (_problem != null) PixelText.Draw(p, _problem, PixelArt.Body, right, top + 92, PopupArt.Rubric, rightW, PixelText.Align.Middle);
 
             int by = y + h - 34;
-            _pin = Button(p, right, by, right_, "Pin it", CanPin);
-            _back = Button(p, right, by - 24, right_, "Back to the board", true);
+            _pin = Button(p, right, by, rightW, "Pin it", CanPin);
+            _back = Button(p, right, by - 24, rightW, "Back to the board", true);
         }
 
         private void Nudge(PixelPaint p, RectInt r, string mark, bool on)

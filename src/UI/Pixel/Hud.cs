@@ -339,8 +339,8 @@ namespace UI.Pixel
         /// <summary>The edge as the build wrote it, x and y by turns.</summary>
         [Serializable] private class EdgeFile { public float[] edge; }
         /// <summary>The least time between two checks of what was taken away or put up.</summary>
-        private const float RestoodEvery = 1f;
-        private float _nextRestood;
+        private const float RecheckEvery = 1f;
+        private float _nextRecheck;
 
         private void OnApplicationQuit() => _land.Store(now: true);
 
@@ -364,10 +364,10 @@ namespace UI.Pixel
 
         /// <summary>Takes what was taken away off the map's lines and adds what was put up, when either
         /// changes them, and redraws where lines came off.</summary>
-        private void Restood()
+        private void Recheck()
         {
             // Checked at most once a second, so quick removals are handled together.
-            _nextRestood = Time.unscaledTime + RestoodEvery;
+            _nextRecheck = Time.unscaledTime + RecheckEvery;
             bool touched = false;
             foreach (EntityId id in _gone)
                 if (_mapFeatures.From.ContainsKey(id)) { touched = true; break; }
@@ -937,7 +937,7 @@ namespace UI.Pixel
                 _rockLaid.Clear();
                 _rockIds.Clear();
             }
-            if ((_gone.Count > 0 || _settled.Count > 0) && _mapGathered && Time.unscaledTime >= _nextRestood) Restood();
+            if ((_gone.Count > 0 || _settled.Count > 0) && _mapGathered && Time.unscaledTime >= _nextRecheck) Recheck();
             if (_built.Count > 0 && _mapGathered)
             {
                 foreach (Rect bounds in _built) _mapInk.Redraw(bounds);

@@ -263,14 +263,14 @@ namespace UI.Pixel
 			// on the ground.
 			HudArt.Cast(p, sx + 1, Baseline - s + 2, s, s);
 
-			bool curs = _out[i];
+			bool selected = _out[i];
 			// _lit falls at 4 per second from 1, so the gilt ring lasts 0.125 s.
 			Color32 ring = _lit[i] > 0.5f ? PopupArt.GiltLight : PixelUI.Black;
 			p.Slab(sx, cy, s, s, PixelUI.Paper, 1);
 			p.Frame(sx, cy, s, s, ring, 1);
 			p.HLine(sx + 1, cy + 1, s - 2, PixelUI.PaperLight);
 			p.HLine(sx + 1, cy + s - 2, s - 2, PixelUI.PaperShade);
-			if (curs)
+			if (selected)
 			{
 				p.Frame(sx + 1, cy + 1, s - 2, s - 2, PopupArt.Gilt, 1);
 				p.HLine(sx + 2, cy + s - 2, s - 4, PopupArt.GiltDark);
@@ -279,7 +279,7 @@ namespace UI.Pixel
 			PixelPaint art = new PixelPaint(s - 6, s - 6);
 			PixelDraw.Icon(art, icon, 0, 0, art.W, art.H, false, -45f + _swing[i].Value, 0);
 			HudArt.Outlined(p, art, sx + 3, cy + 3, PixelUI.InkDark);
-			HudArt.Number(p, _keys[i], sx + s - 5, cy + 2, curs ? PopupArt.Rubric : PixelUI.Ink);
+			HudArt.Number(p, _keys[i], sx + s - 5, cy + 2, selected ? PopupArt.Rubric : PixelUI.Ink);
 		}
 
 		/// <summary>The round disc at the row's right end, black-ringed and banded light to
@@ -334,12 +334,12 @@ namespace UI.Pixel
 			// The tag shows only for counts above 1, and the bump spring nudges it vertically.
 			if (_item != null && _itemCount > 1)
 			{
-				int com = HudArt.NumberWidth(_itemCount);
-				int tx = cx + (int)radius - com + 1;
+				int countW = HudArt.NumberWidth(_itemCount);
+				int tx = cx + (int)radius - countW + 1;
 				int ty = cy + (int)radius - 5 + Mathf.RoundToInt(_bump.Value);
-				p.Slab(tx - 2, ty - 2, com + 4, 9, PixelUI.Black, 1);
-				p.Slab(tx - 1, ty - 1, com + 2, 7, PopupArt.Rubric, 1);
-				p.HLine(tx, ty - 1, com, PopupArt.RubricLight);
+				p.Slab(tx - 2, ty - 2, countW + 4, 9, PixelUI.Black, 1);
+				p.Slab(tx - 1, ty - 1, countW + 2, 7, PopupArt.Rubric, 1);
+				p.HLine(tx, ty - 1, countW, PopupArt.RubricLight);
 				HudArt.Number(p, _itemCount, tx, ty, PixelUI.PaperLight);
 			}
 

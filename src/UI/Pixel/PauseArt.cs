@@ -321,16 +321,16 @@ namespace UI.Pixel
             int x = sheet.x + 14;
             for (int i = 0; i < r.Tabs.Length; i++)
             {
-                string t_ = r.Tabs[i];
+                string tab = r.Tabs[i];
                 bool on = i == r.Tab;
-                int tw = PixelText.Width(t_, PixelArt.Caps) + 18;
+                int tw = PixelText.Width(tab, PixelArt.Caps) + 18;
                 int th = on ? 19 : 16;
                 // The tab's foot sits 3 px down into the sheet and the paper is drawn afterwards,
                 // so the sheet's edge covers the join. The selected tab stands 3 px taller.
                 int y = sheet.y - th + 3;
                 ink.Slab(x, y, tw, th + 2, Edge, 2);
                 ink.Slab(x + 1, y + 1, tw - 2, th + 1, on ? Paper : Shade, 2);
-                PixelText.Draw(ink, t_, PixelArt.Caps, x + 9, y + 3, on ? PopupArt.Rubric : InkLight);
+                PixelText.Draw(ink, tab, PixelArt.Caps, x + 9, y + 3, on ? PopupArt.Rubric : InkLight);
                 // The hit rect is the tab's visible height, without the 2 px hidden under the
                 // sheet.
                 hits.Tabs.Add(new RectInt(x, y, tw, th));
@@ -542,8 +542,8 @@ namespace UI.Pixel
                     {
                         string word = row.Options is { Length: > 0 } ? row.Options[Mathf.Clamp(row.Chosen, 0, row.Options.Length - 1)] : "";
                         word = Fit(word, PixelArt.Body, ValueW - 30);
-                        int wwidth = PixelText.Width(word, PixelArt.Body);
-                        PixelText.Draw(p, word, PixelArt.Body, value + (ValueW - wwidth) / 2, y + 3, picked ? Edge : Ink);
+                        int wordW = PixelText.Width(word, PixelArt.Body);
+                        PixelText.Draw(p, word, PixelArt.Body, value + (ValueW - wordW) / 2, y + 3, picked ? Edge : Ink);
                         Turn(p, value + 4, y + 7, -1, picked);
                         Turn(p, value + ValueW - 5, y + RowH - 8, 1, picked);
                         // The halves step the choice back or forward, as the two turn marks show.

@@ -272,11 +272,11 @@ namespace UI.Pixel
         public Texture2D Make()
         {
             var t = new Texture2D(W, H, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
-            var oso = new Color32[Px.Length];
+            var flipped = new Color32[Px.Length];
             // Same top-down to bottom-up flip as Upload. Apply(false, true) drops the CPU copy, so
             // the texture cannot be read back.
-            for (int y = 0; y < H; y++) Array.Copy(Px, y * W, oso, (H - 1 - y) * W, W);
-            t.SetPixels32(oso);
+            for (int y = 0; y < H; y++) Array.Copy(Px, y * W, flipped, (H - 1 - y) * W, W);
+            t.SetPixels32(flipped);
             t.Apply(false, true);
             return t;
         }

@@ -306,9 +306,9 @@ namespace UI.Pixel
                 var cur = new PixelPaint(iw + 2, SlipH);
                 PixelText.Draw(cur, line, PixelArt.Body, 0, 0, PixelUI.InkDark, 0, PixelText.Align.Left);
                 // Half a second writes the whole line. While _write is negative, nothing is drawn.
-                float drow = Mathf.Clamp01(_write / 0.5f) * cur.W;               //how far the pen's got
+                float drawn = Mathf.Clamp01(_write / 0.5f) * cur.W;               //how far the pen's got
                 for (int yy = 0; yy < cur.H; yy++)
-                    for (int xx = 0; xx < Mathf.Min(cur.W, drow); xx++)
+                    for (int xx = 0; xx < Mathf.Min(cur.W, drawn); xx++)
                         if (cur.Px[yy * cur.W + xx].a > 0)
                             p.Set(tx + xx, 4 + yy, cur.Px[yy * cur.W + xx]);
             }

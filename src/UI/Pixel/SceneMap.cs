@@ -54,16 +54,16 @@ public sealed class SceneMap : IMapWorld, IMapBuilt, IMapStretch {
 			float lo = v.baseHeight, hi = Mathf.Max(v.TopHeight, v.baseHeight);
 			// A volume counts as 1.2 if it spans height 1.1, otherwise as 0.5 if it spans 0.4;
 			// below that it is left out.
-			float is_ = lo <= 1.1f && hi >= 1.1f ? 1.2f
+			float weight = lo <= 1.1f && hi >= 1.1f ? 1.2f
 				: lo <= 0.4f && hi >= 0.4f ? 0.5f : 0f;
-			if (is_ <= 0f) continue;
+			if (weight <= 0f) continue;
 
 			v.FootprintRuns(topRight, cell, w, h, Runs);
 			foreach (var run in Runs)
 				for (int y = run.y; y <= run.z; y++) {
 					int i = (h - 1 - y)*w + run.x;  // the bitmap keeps the first line at the top
 					// Where volumes overlap, the highest value is kept.
-					if (is_ > into[i]) into[i] = is_;
+					if (weight > into[i]) into[i] = weight;
 				}
 		}
 	}
