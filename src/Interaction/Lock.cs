@@ -113,7 +113,7 @@ namespace Interaction
         [Tooltip("How far a slipped pick is heard, in units.")]
         public float noise = 4f;
 
-        [Tooltip("The key id its key is cut for (Docs/RP/Storage.md 3): locks with the same id are keyed alike - a house's doors and its chest. Whoever carries that key unlocks it (and locks it again) without picking. Empty: no key opens it.")]
+        [Tooltip("The key id its key is cut for: locks with the same id are keyed alike - a house's doors and its chest. Whoever carries that key unlocks it (and locks it again) without picking. Empty: no key opens it.")]
         public string keyId = "";
 
         [Tooltip("What it locks, for the key's name: \"the miller's chest\" makes \"Key to the miller's chest\". Empty: as the plan or kit names it.")]
