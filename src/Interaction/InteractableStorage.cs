@@ -65,7 +65,7 @@ namespace Interaction {
                     _putBy[i] = mine > 0 ? PlayerMovement.Local : null;
                     // The claim is clamped to the slot's size, so it can never exceed the
                     // contents. For example, a saved mine of 5 with n of 3 gives a claim of 3.
-                    _putAmount[i] = (uint) (_putBy[i] ? Math.Min(mine, _slots[i].amount) : 0);
+                    _putAmount[i] = _putBy[i] ? Math.Min(mine, _slots[i].amount) : 0;
                 }
             }
         }

@@ -77,7 +77,7 @@ namespace Interaction
         /// <summary>
         /// A plain character bound through BindBody takes precedence over the mover.
         /// </summary>
-        public Player.Character Body { get { return _playerChar != null ? (Player.Character)_playerChar : (Player.Character)_playerMover; } }
+        public Player.Character Body { get { return _playerChar != null ? _playerChar : (Player.Character)_playerMover; } }
         private static bool OnlineFlow { get { return Net.Authority.Online || Player.PlayerMovement.RetireScenePlayers; } }
 
         [Header("Detection")]

@@ -213,10 +213,10 @@ namespace UI.Pixel
         static void Heading(PixelPaint p, int x, int y, string label)
         {
             string says = Loc.T(label);
-            int n = TypedText.DrawLine(p, says, PixelArt.Body, x + 4, (int)y + 2, PopupArt.Rubric);
+            int n = TypedText.DrawLine(p, says, PixelArt.Body, x + 4, y + 2, PopupArt.Rubric);
             // The rule starts after the label and ends 4 pixels short of the column. A label wider
             // than the column gives length 0.
-            p.HLine(x + Gap + n, (int)y + 7, Mathf.Max(0, LeftW - (Gap + n) - 4), MapInk.InkFaint);
+            p.HLine(x + Gap + n, y + 7, Mathf.Max(0, LeftW - (Gap + n) - 4), MapInk.InkFaint);
         }
 
         static void Box(PixelPaint p, RectInt r, bool lit, ref View v, Drawn drawn)
@@ -245,7 +245,7 @@ namespace UI.Pixel
                     p.Slab(zone.x + 1, zone.y + 1, zone.width - 2, zone.height - 2, PixelUI.PaperLight);
                 }
                 else if (!pad && zone.Contains(mouse)) p.Slab(zone.x, zone.y, zone.width, zone.height, MapInk.ParchmentShade);
-                TypedText.DrawLine(p, says, PixelArt.Body, (int)zone.x + 5, NetArt.RowTextY(r), n == chosen ? NetArt.Edge : MapInk.InkLight);
+                TypedText.DrawLine(p, says, PixelArt.Body, zone.x + 5, NetArt.RowTextY(r), n == chosen ? NetArt.Edge : MapInk.InkLight);
                 into.Add(zone);
                 x += bw + 4;
             }
@@ -322,7 +322,7 @@ namespace UI.Pixel
             foreach (string line in TypedText.Wrap(named, PixelArt.Body, plate.width - 4, 0))
             {
                 int wide = TypedText.Width(line, PixelArt.Body);
-                TypedText.DrawLine(p, line, PixelArt.Body, (int)plate.x + (plate.width - (int)wide) / 2, (int)y, NetArt.Edge);
+                TypedText.DrawLine(p, line, PixelArt.Body, plate.x + (plate.width - wide) / 2, y, NetArt.Edge);
                 y += PixelArt.Body.Line;
             }
         }

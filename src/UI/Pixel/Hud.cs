@@ -1237,7 +1237,7 @@ namespace UI.Pixel
                 float nearest = float.MaxValue;
                 foreach (Player.Hurtbox hurtbox in Player.Hurtbox.All)
                 {
-                    Player.Character who = hurtbox != null ? hurtbox.Owner as Player.Character : null;
+                    Player.Character who = hurtbox != null ? hurtbox.Owner : null;
                     if (who == null || who == _body || !who.IsAlive || hurtbox.Box == null) continue;
                     Bounds bounds = hurtbox.Box.bounds;
                     // Grows the box by 0.15 in width and height, so the aim need not be on it

@@ -430,7 +430,7 @@ namespace UI.Pixel
             }
 
             // The end mark turns rubric when done.
-            Color32 seal = progress0 >= 1f ? (Color32)PopupArt.Rubric : Faint;
+            Color32 seal = progress0 >= 1f ? PopupArt.Rubric : Faint;
             // Two dots right of the rule and two dots raised above them.
             p.Set(barX + barW + 7, y, seal);
             p.Set(barX + barW + 10, y, seal);
@@ -450,9 +450,9 @@ namespace UI.Pixel
                     {
                         // 'o' and 'h' are both Pale. 'n' and any unlisted code fall through to
                         // GiltDark.
-                        p.Set(nibX + dx, nibY + dy, code == '#' ? Faint : code == 'o' ? (Color32)Pale
-                            : code == 'h' ? Pale : code == 's' ? (Color32)PopupArt.Gilt
-                            : code == 'd' ? (Color32)Dim : PopupArt.GiltDark);
+                        p.Set(nibX + dx, nibY + dy, code == '#' ? Faint : code == 'o' ? Pale
+                            : code == 'h' ? Pale : code == 's' ? PopupArt.Gilt
+                            : code == 'd' ? Dim : PopupArt.GiltDark);
                     }
                 }
             }
