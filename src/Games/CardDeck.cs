@@ -28,9 +28,9 @@ namespace Games
 		/// <summary>
 		/// Looks the same as Tavern. Only the Marked flag sets it apart.
 		/// </summary>
-		public static readonly CardDeck Marked1 = new CardDeck { Name = "Marked pack", About = "A woad-backed tavern pack like any other - but for the pin-pricks in its borders.", Back = Pattern.Lattice, Stock = Paper.Aged, Look = UI.Pixel.CardArt.Look.Split, Marked = true };
+		public static readonly CardDeck MarkedPack = new CardDeck { Name = "Marked pack", About = "A woad-backed tavern pack like any other - but for the pin-pricks in its borders.", Back = Pattern.Lattice, Stock = Paper.Aged, Look = UI.Pixel.CardArt.Look.Split, Marked = true };
 
-		public static readonly CardDeck[] All = { Tavern, Soldiers, Pilgrim, Noble, Starry, Marked1 };
+		public static readonly CardDeck[] All = { Tavern, Soldiers, Pilgrim, Noble, Starry, MarkedPack };
 	}
 
 	/// <summary>

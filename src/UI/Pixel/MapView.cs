@@ -124,11 +124,11 @@ namespace UI.Pixel
             _stretch = new float[_levels.Length];
             for (var i = 0; i < _levels.Length; i++)
             {
-                var nat = i - farther.Length;
+                var ownIndex = i - farther.Length;
                 // Levels added in front always get detail 0. The level's own levels split into
                 // three tiers by position: with six levels, indices 0-1 give 0, 2-3 give 1 and 4-5
                 // give 2.
-                _detailAt[i] = nat < 0 ? 0 : Mathf.Clamp(Mathf.FloorToInt(nat * 3f / levels.Length), 0, 2);
+                _detailAt[i] = ownIndex < 0 ? 0 : Mathf.Clamp(Mathf.FloorToInt(ownIndex * 3f / levels.Length), 0, 2);
                 // How much a level's chunks must reach past the screen. It is at least 1/Opening
                 // (about 1.22) for the zoomed-out opening, or the step up from the previous level
                 // if larger, such as 0.7 / 0.45 = 1.56.

@@ -604,7 +604,7 @@ namespace UI.Pixel
 
             int ocx = Mathf.RoundToInt(Cx), ocy = Mathf.RoundToInt(Cy);
             int n = Mathf.CeilToInt(r) + 2;
-            float augVein = rank * 7.3f;
+            float veinPhase = rank * 7.3f;
             for (int dy = -n; dy <= n; dy++)
             for (int dx = -n; dx <= n; dx++)
             {
@@ -626,7 +626,7 @@ namespace UI.Pixel
                     if (cloth)
                     {
                         // wavy weave across the cloth
-                        float crest = Mathf.Sin((dy + 1.8f * Mathf.Sin(dx * 0.21f + augVein))
+                        float crest = Mathf.Sin((dy + 1.8f * Mathf.Sin(dx * 0.21f + veinPhase))
                                                 * 0.85f + PixelPaint.Hash(dx / 5, 0, 5) * 0.8f);
                         c = crest > 0.74f ? fabric[2] : (crest < -0.86f ? fabric[0] : fabric[1]);
                     }
