@@ -1748,7 +1748,7 @@ namespace Modding.Bench.MapEdit
                 if (piece.lines.Count == 0 && (new Vector2(piece.x, piece.y) - world).magnitude < small * 1.4f) return piece.id;
 
             // Inside a closed area: the smallest, so one inside another can still be picked.
-            string agot = null;
+            string smallest = null;
             float area = float.MaxValue;
             foreach (var piece in _s.Doc.Map.pieces)
             {
@@ -1758,9 +1758,9 @@ namespace Modding.Bench.MapEdit
                 // The area is scaled by the square of the piece's scale, so pieces of different
                 // scale compare by the size they are drawn at.
                 float size = Mathf.Abs(MapCurve.Area(piece.lines[0])) * piece.scale * piece.scale;
-                if (size < area) { area = size; agot = piece.id; }
+                if (size < area) { area = size; smallest = piece.id; }
             }
-            return agot;
+            return smallest;
         }
 
         /// <summary>Whether a knot is an open spline's own end: carried further by a click (<see cref="MapDoc.Extend"/>).</summary>
