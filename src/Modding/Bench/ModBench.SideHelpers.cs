@@ -9,13 +9,13 @@ namespace Modding.Bench
 {
     public sealed partial class ModBench : MonoBehaviour
     {
-        private sealed partial class ave
+        private sealed partial class ThumbPick
         {
             internal void Choose(int i)
             {
-                jdu.thing = i;
-                pick.Q<Label>().text = ModBench.idc(jdu.things[i]);
-                jdu.jdk();
+                panel.thing = i;
+                pick.Q<Label>().text = ModBench.ThingLabel(panel.things[i]);
+                panel.Compose();
             }
         }
 
