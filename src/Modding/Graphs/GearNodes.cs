@@ -57,39 +57,39 @@ namespace Modding.Graphs
             var give = GraphNodes.Act("call/Game.GiveWeapon", "Give weapon into the hand", GearCat, Auth, true,
                 "Puts a weapon of the catalog in somebody's hand, in a free slot of theirs (the one in hand put away). "
                 + "If it won't go with what the other hand holds, the other hand is emptied.",
-                gds("who"), Thing("weapon", "thing/Falchion", "A weapon: \"thing/Falchion\""),
+                CharacterIn("who"), Thing("weapon", "thing/Falchion", "A weapon: \"thing/Falchion\""),
                 GraphNodes.Out("given", PinKind.Bool));
             var take = GraphNodes.Act("call/Game.TakeWeapon", "Take weapon away", GearCat, Auth, true,
                 "Takes a weapon off somebody for good: it is gone, not dropped (online too)",
-                gds("who"), GraphNodes.Choice("which", Which, "in hand"), GraphNodes.Out("taken", PinKind.Bool));
+                CharacterIn("who"), GraphNodes.Choice("which", Which, "in hand"), GraphNodes.Out("taken", PinKind.Bool));
             give.Variant = "give into the hand"; take.Variant = "take away";
             kit.Add(give, GiveWeapon); kit.Add(take, TakeWeapon);
 
             var wear = GraphNodes.Act("call/Game.Wear", "Put on", GearCat, Auth, true,
                 "Puts a piece of the catalog on somebody, as when they put it on themselves: what it pushes off "
                 + "the same layer falls at their feet, its effects go on",
-                gds("who"), Thing("piece", "thing/Gambeson", "A piece to wear: \"thing/Gambeson\""),
+                CharacterIn("who"), Thing("piece", "thing/Gambeson", "A piece to wear: \"thing/Gambeson\""),
                 GraphNodes.Out("worn", PinKind.Bool));
             var off = GraphNodes.Act("call/Game.TakeOff", "Take off", GearCat, Auth, true,
                 "Takes a worn piece off somebody: it falls at their feet. Nothing happens if they don't wear it.",
-                gds("who"), Thing("piece", "thing/Gambeson", "The piece, as the catalog names it"),
+                CharacterIn("who"), Thing("piece", "thing/Gambeson", "The piece, as the catalog names it"),
                 GraphNodes.Out("off", PinKind.Bool));
             wear.Variant = "put on"; off.Variant = "take off";
             kit.Add(wear, Wear); kit.Add(off, TakeOff);
 
             kit.Add(GraphNodes.Pure("get/Game.MoneyOf", "Money of", MoneyCat, true,
-                "How much coin somebody carries, in denars", gds("who"), GraphNodes.Out("denars", PinKind.Int)),
+                "How much coin somebody carries, in denars", CharacterIn("who"), GraphNodes.Out("denars", PinKind.Int)),
                 s => { var inv = BagOf(s, 0); s.Out(0, Value.Of(inv != null ? Games.Money.Total(inv) : 0)); return -1; });
 
             var give2 = GraphNodes.Act("call/Game.GiveMoney", "Give money", MoneyCat, Auth, true,
                 "Coin worth so much into somebody's purse, in the fewest coins",
-                gds("who"), gdv("denars"));
+                CharacterIn("who"), DenarsIn("denars"));
             var take2 = GraphNodes.Act("call/Game.TakeMoney", "Take money", MoneyCat, Auth, true,
                 "Takes so much out of somebody's purse, with change given back in coin. Nothing is taken if they "
-                + "have too little.", gds("who"), gdv("denars"), GraphNodes.Out("paid", PinKind.Bool));
+                + "have too little.", CharacterIn("who"), DenarsIn("denars"), GraphNodes.Out("paid", PinKind.Bool));
             var pay = GraphNodes.Act("call/Game.Pay", "Pay", MoneyCat, Auth, true,
                 "One pays another so much, coins and change changing hands. Nothing changes hands if the payer has too little.",
-                gds("from"), gds("to"), gdv("denars"), GraphNodes.Out("paid", PinKind.Bool));
+                CharacterIn("from"), CharacterIn("to"), DenarsIn("denars"), GraphNodes.Out("paid", PinKind.Bool));
             give2.Variant = "give"; take2.Variant = "take"; pay.Variant = "pay";
             kit.Add(give2, s =>
             {
@@ -118,25 +118,25 @@ namespace Modding.Graphs
 
             var goTo = Order(kit, "call/Game.OrderGoTo", "Send to", "go to",
                 "Sends somebody to a place: they walk there and stay about it", Zenrilin.ZenrilinOrder.Move,
-                gdt("who"), GraphNodes.In("to", PinKind.Vector));
+                NpcIn("who"), GraphNodes.In("to", PinKind.Vector));
             var attack = Order(kit, "call/Game.OrderAttack", "Set on", "attack",
                 "Turns somebody on another, whatever their side would think of them: they go for them "
                 + "(fighting or running is still down to their nerve)", Zenrilin.ZenrilinOrder.Attack,
-                gdt("who"), gds("target"));
+                NpcIn("who"), CharacterIn("target"));
             var follow = Order(kit, "call/Game.OrderFollow", "Follow", "follow",
                 "Somebody keeps near another and goes where they go", Zenrilin.ZenrilinOrder.Follow,
-                gdt("who"), gds("leader"));
+                NpcIn("who"), CharacterIn("leader"));
             var guard = Order(kit, "call/Game.OrderGuard", "Guard a place", "guard",
                 "Somebody goes to a place and keeps it, going after whoever comes near", Zenrilin.ZenrilinOrder.Guard,
-                gdt("who"), GraphNodes.In("at", PinKind.Vector));
+                NpcIn("who"), GraphNodes.In("at", PinKind.Vector));
             var hold = Order(kit, "call/Game.OrderHold", "Hold", "hold",
-                "Somebody stays where they stand, fighting from there", Zenrilin.ZenrilinOrder.Hold, gdt("who"));
+                "Somebody stays where they stand, fighting from there", Zenrilin.ZenrilinOrder.Hold, NpcIn("who"));
             var flee = Order(kit, "call/Game.OrderFlee", "Flee from", "flee",
                 "Somebody runs from a person or a place, a good way off", Zenrilin.ZenrilinOrder.Move,
-                gdt("who"), GraphNodes.In("from", PinKind.Any, tip: "Whom or where they run from: a person, a thing or a position"));
+                NpcIn("who"), GraphNodes.In("from", PinKind.Any, tip: "Whom or where they run from: a person, a thing or a position"));
             var back = Order(kit, "call/Game.OrderRoutine", "Back to their day", "back to their day",
                 "Somebody given orders goes back to their own day: their home, their rounds, their schedule",
-                Zenrilin.ZenrilinOrder.Routine, gdt("who"));
+                Zenrilin.ZenrilinOrder.Routine, NpcIn("who"));
 
             kit.Add(GraphNodes.Act("call/Game.SpawnPerson", "Make a person", OrdersCat, Auth, true,
                 "Makes a person of the world at a place: dressed and armed as a kit says (Resources/Kits: brigand, "
@@ -150,7 +150,7 @@ namespace Modding.Graphs
 
             kit.Add(GraphNodes.Act("call/Game.Calm", "Stop fighting", OrdersCat, Auth, false,
                 "Somebody lets their fight go and calms down. Set on somebody by an order, they hold where "
-                + "they stand instead.", gdt("who")), s =>
+                + "they stand instead.", NpcIn("who")), s =>
                 {
                     var brain = s.Obj<NpcBrain>(0);
                     if (brain == null) return 0;
@@ -520,9 +520,9 @@ namespace Modding.Graphs
             return id != null && Content.Prefab(id) == prefab ? id : null;
         }
 
-        internal static PinDef gds(string name = "who") => GraphNodes.In(name, PinKind.Object, type: "Player.Character");
-        internal static PinDef gdt(string name = "who") => GraphNodes.In(name, PinKind.Object, tip: "A person of the world, not a player", type: "Player.NpcBrain");
-        internal static PinDef gdv(string name = "denars") => GraphNodes.In(name, PinKind.Int, 10, tip: "In denars: a groschen is 12, a florin 240");
+        internal static PinDef CharacterIn(string name = "who") => GraphNodes.In(name, PinKind.Object, type: "Player.Character");
+        internal static PinDef NpcIn(string name = "who") => GraphNodes.In(name, PinKind.Object, tip: "A person of the world, not a player", type: "Player.NpcBrain");
+        internal static PinDef DenarsIn(string name = "denars") => GraphNodes.In(name, PinKind.Int, 10, tip: "In denars: a groschen is 12, a florin 240");
 
         /// <summary>
         /// The names follow the declared order of Faction, and "Bandit" is the Choice default.
