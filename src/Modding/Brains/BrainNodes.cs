@@ -767,8 +767,7 @@ namespace Modding.Brains
                 // Only parts built with a running pin have it at index 1. For other parts, pin 1
                 // may be the second input, so it is read as a flag only when TakesRunning is set.
                 var running = p.TakesRunning && s.Bool(1);
-                var hath = p.Of;
-                switch (hath)
+                switch (p.Of)
                 {
                     // The cases match on the part's Of name. A name with no case here runs
                     // nothing, and the node simply goes on.
