@@ -457,8 +457,8 @@ namespace Modding
 			var launch = Environment.GetCommandLineArgs();
 			var mods = Array.IndexOf(launch, "-mods");
 			if (mods >= 0 && mods + 1 < launch.Length)
-				foreach (var moded in launch[mods + 1].Split(','))
-					if (moded.Trim().Length > 0) set.Add(moded.Trim());
+				foreach (var modName in launch[mods + 1].Split(','))
+					if (modName.Trim().Length > 0) set.Add(modName.Trim());
 			return set;
 		}
 		static void WriteOn(HashSet<string> set)

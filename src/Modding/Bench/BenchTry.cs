@@ -92,18 +92,18 @@ namespace Modding.Bench
         {
             if (weapon < 0 && piece < 0) return null;
             // With no saved loadout, a fresh one stands in.
-            var herd = Loadouts.Saved.Count > 0 ? Loadouts.Saved[0] : Loadouts.Fresh(0);
-            var pieces = new List<int>(herd.Pieces);
+            var loadout = Loadouts.Saved.Count > 0 ? Loadouts.Saved[0] : Loadouts.Fresh(0);
+            var pieces = new List<int>(loadout.Pieces);
             if (piece >= 0)
             {
                 pieces.Add(piece);
                 BrawlKit.Settle(pieces, piece);
             }
             // With no weapon given, the loadout's own is kept if valid, else the fallback.
-            if (weapon < 0) weapon = BrawlKit.Valid(herd.Weapon) ? herd.Weapon : BrawlKit.Fallback;
+            if (weapon < 0) weapon = BrawlKit.Valid(loadout.Weapon) ? loadout.Weapon : BrawlKit.Fallback;
             // The shield is carried over only with a one-handed weapon.
-            int shield = BrawlKit.OneHanded(weapon) ? herd.Shield : -1;
-            return BrawlKit.Record(weapon, pieces, shield, herd.Carried);
+            int shield = BrawlKit.OneHanded(weapon) ? loadout.Shield : -1;
+            return BrawlKit.Record(weapon, pieces, shield, loadout.Carried);
         }
 
         void Update()

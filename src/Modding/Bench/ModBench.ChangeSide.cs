@@ -569,8 +569,8 @@ namespace Modding.Bench
                     }
                     // The length plus one strips the folder name and its slash, so Merged sees
                     // "ui/a.png".
-                    var path4 = path.Substring(dir.Length + 1);
-                    if (ModTexts.Merged(path4))
+                    var pathInDir = path.Substring(dir.Length + 1);
+                    if (ModTexts.Merged(pathInDir))
                     {
                         continue;        // a strings file merged into another, not a file of its own
                     }

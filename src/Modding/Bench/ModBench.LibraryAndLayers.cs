@@ -124,10 +124,10 @@ namespace Modding.Bench
             // once paused the work is done.
             fill = m.Veil.schedule.Execute(() =>
             {
-                int sped = 0;
+                int made = 0;
                 // Only pictures made count toward the six; tiles whose picture is already kept are
                 // passed without counting, so one tick can walk over many of them.
-                while (sped < 6 && next < tiles.Count)
+                while (made < 6 && next < tiles.Count)
                 {
                     var (item, tile, pic) = tiles[next];
                     if (!Thumbs.TryGetValue(item.Name, out var have) || have == null)
@@ -136,7 +136,7 @@ namespace Modding.Bench
                         pixels.filterMode = FilterMode.Point; // a thing that is little upscales unsmooth
                         Thumbs[item.Name] = pixels;
                         pic.style.backgroundImage = new StyleBackground(Background.FromTexture2D(pixels));
-                        sped++;
+                        made++;
                     }
                     next++;
                 }

@@ -402,11 +402,11 @@ namespace Modding.Bench
             top.Add(grp);
             top.Add(DocsButton());
             top.Add(SettingsButton());
-            var grp3 = BenchLook.Box("b-grp");
+            var closeGrp = BenchLook.Box("b-grp");
             var close = BenchLook.Btn(null, Close, "x", "ghost");
             close.tooltip = "Close (Esc)";
-            grp3.Add(close);
-            top.Add(grp3);
+            closeGrp.Add(close);
+            top.Add(closeGrp);
             _root.Add(top);
 
             // The rail, the list of what is there, the canvas and its palette, and the preview.

@@ -251,8 +251,8 @@ public static class Router
             return corridor;
 
         // This column is not checked against boxes or other wires.
-        var mkx = Snap((f.x + t.x) * 0.5f);
-        return new List<Vector2> { f, new Vector2(mkx, f.y), new Vector2(mkx, t.y), t };
+        var midX = Snap((f.x + t.x) * 0.5f);
+        return new List<Vector2> { f, new Vector2(midX, f.y), new Vector2(midX, t.y), t };
     }
 
     private static List<Vector2> Around(Ask a, IReadOnlyDictionary<string, Rect> nodes) =>

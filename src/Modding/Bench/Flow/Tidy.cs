@@ -106,9 +106,9 @@ namespace Modding.Bench.Flow
         // Back edges are turned around so the graph is acyclic. If a -> b and b -> a both exist,
         // one is reversed onto the other, and the Contains check keeps that from becoming a
         // duplicate link.
-        var it_reversed = back.Contains((long)a * n + b);
-        var from = items[it_reversed ? b : a];
-        var to = items[it_reversed ? a : b];
+        var reversed = back.Contains((long)a * n + b);
+        var from = items[reversed ? b : a];
+        var to = items[reversed ? a : b];
 
         if (!from.Outs.Contains(to))
         {

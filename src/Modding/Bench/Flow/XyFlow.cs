@@ -85,7 +85,7 @@ namespace Modding.Bench.Flow {
       int axis = facing.x == 0 ? 1 : 0;          // 1 = vertically, 0 = horizontally
       float dirStep = facing[axis];
 
-      Vector2 a; Vector2 b = default; bool tee = false;
+      Vector2 a; Vector2 b = default; bool twoCorners = false;
       float cornerX, cornerY;
       Vector2 sourceShift = Vector2.zero;
       Vector2 targetShift = Vector2.zero;
@@ -104,7 +104,7 @@ namespace Modding.Bench.Flow {
         } else {
           a = new Vector2(s.x, cornerY); b = new Vector2(t.x, cornerY);
         }
-        tee = true;
+        twoCorners = true;
 
       } else {
         // The two possible single corners of an L-shaped route.
@@ -160,7 +160,7 @@ namespace Modding.Bench.Flow {
       Vector2 aFan = s + sourceShift;
       Vector2 bFan = t + targetShift;
       // join is the corner that the target's offset point follows.
-      Vector2 join = tee ? b : a;
+      Vector2 join = twoCorners ? b : a;
 
       // into is reused, so it is cleared first. It ends with 3 to 6 points.
       into.Clear();
@@ -169,7 +169,7 @@ namespace Modding.Bench.Flow {
       // zero-length run.
       if (aFan.x != a.x || aFan.y != a.y) into.Add(aFan);   // source offset point, unless it is the corner
       into.Add(a);
-      if (tee) into.Add(b);                  // second corner when the pins face each other
+      if (twoCorners) into.Add(b);           // second corner when the pins face each other
       if (bFan.x != join.x || bFan.y != join.y) into.Add(bFan); // target offset point, unless it is the last corner
       into.Add(target);
 
