@@ -106,8 +106,8 @@ namespace Modding.Bench
                 // The main sheet lives at the top level under "picture". Other slots live inside
                 // the "pictures" object, and a missing one shows "left off".
                 var picture = name == "picture"
-                    ? (string)_entry.Value<string>("picture")
-                    : (string)(_entry["pictures"] as JObject)?.Value<string>(name);
+                    ? _entry.Value<string>("picture")
+                    : (_entry["pictures"] as JObject)?.Value<string>(name);
                 var row = BenchLook.Box("b-pointrow");
                 row.Add(BenchLook.Text(name == "picture" ? "Main" : name));
                 row.Add(BenchLook.Text(picture ?? "left off", picture != null ? "b-val" : "faint", "mono"));
@@ -281,7 +281,7 @@ namespace Modding.Bench
                         Alter(group, field, new JValue(integral ? (object)(int)Math.Round(value) : Round(value)));
                 }, false, true);
                 f.AddToClassList("num");
-                ((TextField)f).textEdition.placeholder = Shown(basic);
+                f.textEdition.placeholder = Shown(basic);
                 // The faint base value is shown only when there is both an override and a base to
                 // compare it with.
                 if (set != null && basic != null)
@@ -329,7 +329,7 @@ namespace Modding.Bench
                     double value = from_ + by * step;
                     if (least.HasValue) value = System.Math.Max(least.Value, value);
                     if (most.HasValue) value = System.Math.Min(most.Value, value);
-                    ((TextField)f).SetValueWithoutNotify(BenchSlider.Shown(value, step));
+                    f.SetValueWithoutNotify(BenchSlider.Shown(value, step));
                     Alter(group, field, new JValue(integral ? (object)(int)Math.Round(value) : Round((float)value)));
                 });
                 l.RegisterCallback<PointerUpEvent>(e =>
@@ -339,7 +339,7 @@ namespace Modding.Bench
                     l.ReleasePointer(e.pointerId);
                     // A press that never became a drag counts as a click and puts the caret in the
                     // box instead.
-                    if (scrubbed < 1) ((TextField)f).Focus();
+                    if (scrubbed < 1) f.Focus();
                 });
             }
             else

@@ -415,7 +415,7 @@ namespace Modding.Graphs
                     spot = mark.transform.position;
                 }
                 // When there is no target, the target token is 0.
-                var plan = Zenrilin.ZenrilinOrders.Plan(order, spot, mark != null ? (uint)NpcNet.IdOfAny(mark) : 0, 0, 1, from, Vector2.zero);
+                var plan = Zenrilin.ZenrilinOrders.Plan(order, spot, mark != null ? NpcNet.IdOfAny(mark) : 0, 0, 1, from, Vector2.zero);
                 // A flee overrides the planned speed with 1.
                 if (flee) plan.Speed = 1f;
                 Zenrilin.ZenrilinUnit.On(p).Apply(order, plan, mark, spot);
