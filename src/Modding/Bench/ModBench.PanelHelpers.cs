@@ -24,19 +24,19 @@ namespace Modding.Bench {
                 // is shown faint.
                 row.Add(text.Length > 0 && char.IsDigit(text[0]) ?
                     BenchLook.Text(text, "b-val", "mono") : BenchLook.Text(text, "b-val", "faint"));
-                Button pick = BenchLook.Btn(null, () => iuf.SetTool(tool), tool == PixelCanvas.Tool.Edge ? "edge" : tool == PixelCanvas.Tool.Grip ? "grip" : "offgrip", "sm ghost");
+                Button pick = BenchLook.Btn(null, () => bench.SetTool(tool), tool == PixelCanvas.Tool.Edge ? "edge" : tool == PixelCanvas.Tool.Grip ? "grip" : "offgrip", "sm ghost");
                 pick.tooltip = "Set it on the picture";
                 row.Add(pick);
                 // The back button appears only when the entry holds its own value for this key. A
                 // null key never gets one.
-                if (key != null && iuf._entry[key] != null) {
+                if (key != null && bench._entry[key] != null) {
                     Button back = BenchLook.Btn(null, () => {
-                        iuf._entry.Remove(key);
-                        iuf._project.Changed();
-                        iuf.Marks();
-                        iuf.Later();
-                        iuf.Inspector();
-                        iuf.State();
+                        bench._entry.Remove(key);
+                        bench._project.Changed();
+                        bench.Marks();
+                        bench.Later();
+                        bench.Inspector();
+                        bench.State();
                     }, "x", "sm ghost");
                     back.tooltip = "Back to the base's";
                     row.Add(back);
@@ -45,15 +45,15 @@ namespace Modding.Bench {
             }
 
             internal void WidthTyped(string text) {
-                if (string.IsNullOrWhiteSpace(text)) { iuf._entry.Remove("edgeWidth"); }
+                if (string.IsNullOrWhiteSpace(text)) { bench._entry.Remove("edgeWidth"); }
                 else if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float px) && px > 0) {
-                    iuf._entry["edgeWidth"] = px;
+                    bench._entry["edgeWidth"] = px;
                 }
                 else { return; }
-                iuf._project.Changed();
-                iuf.Marks();
-                iuf.Later();
-                iuf.State();
+                bench._project.Changed();
+                bench.Marks();
+                bench.Later();
+                bench.State();
             }
 
             /// <summary>
@@ -62,17 +62,17 @@ namespace Modding.Bench {
             /// </summary>
             internal void WidthMoving(double px) {
                 width.SetValueWithoutNotify(((int)px).ToString(CultureInfo.InvariantCulture));
-                iuf._canvas.EdgeWidth = (float)px;
-                iuf._canvas.Marks();
+                bench._canvas.EdgeWidth = (float)px;
+                bench._canvas.Marks();
             }
 
             internal void WidthSet(double px) {
                 // Stored whole, with to-even rounding: 3.5 becomes 4 and 2.5 becomes 2.
-                iuf._entry["edgeWidth"] = (int)Math.Round(px);
-                iuf._project.Changed();
-                iuf.Marks();
-                iuf.Later();
-                iuf.State();
+                bench._entry["edgeWidth"] = (int)Math.Round(px);
+                bench._project.Changed();
+                bench.Marks();
+                bench.Later();
+                bench.State();
             }
         }
 
