@@ -66,8 +66,7 @@ namespace Modding.Docs
                 using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using var gz = new GZipStream(stream, CompressionMode.Decompress);
                 using var reader = new StreamReader(gz, new UTF8Encoding(false));
-                var d = FromPack(reader.ReadToEnd(), file);
-                return d;
+                return FromPack(reader.ReadToEnd(), file);
             }
             catch (Exception e) { return None($"the studio's English pack at {file} can't be read: {e.Message}; no drafts hidden"); }
         }
