@@ -187,13 +187,13 @@ namespace Net.Combat
             // is under way.
             Out.Reset();
             w.Write(Out);
-            Requests.Send(100, Out);
+            Requests.Send(RequestKind.Combat_Contact, Out);
 
             // The rider copy is prefixed with the request number 100 and stored under the verdict
             // key. A verdict for the same key withdraws it, and otherwise it lapses 0.25 s from
             // now.
             Rider.Reset();
-            Rider.U8(100);
+            Rider.U8(RequestKind.Combat_Contact);
             w.Write(Rider);
             OwnerUplink.Ride(RiderKey(v, hand, seq), Rider, Time.unscaledTimeAsDouble + 0.25);
             double client = Time.unscaledTimeAsDouble;
@@ -239,7 +239,7 @@ namespace Net.Combat
                 Seq = mine.BlowSeq, Point = point,
                 ContactTick = now, ViewTick = ReplicationRuntime.Registry != null ? ReplicationRuntime.Registry.RenderTick : now
             }.Write(Out);
-            Requests.Send(107, Out);
+            Requests.Send(RequestKind.Combat_Bind, Out);
         }
 
         /// <summary>Our own bind coming back is not news.</summary>
