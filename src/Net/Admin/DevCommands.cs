@@ -347,8 +347,8 @@ namespace Net.Admin
                 float radians = (facing + turn) * Mathf.Deg2Rad;
                 // The 0.4 squash is put back so the spot lies 5.1 units along the on-screen
                 // facing.
-                Vector2 faceing = new Vector2(Mathf.Cos(radians), Mathf.Sin(radians) * 0.4f);
-                Vector2 at = position + faceing * 5.1f;
+                Vector2 direction = new Vector2(Mathf.Cos(radians), Mathf.Sin(radians) * 0.4f);
+                Vector2 at = position + direction * 5.1f;
                 if (!Core.NavGrid.Walkable(at)) continue;
                 World.Tank.Make(at, radians * Mathf.Rad2Deg, false);
                 return "A Mark IV in front of you.";

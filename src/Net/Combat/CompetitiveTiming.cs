@@ -25,8 +25,8 @@ namespace Net.Combat {
             // Lag beyond the one-way time counts in full, while the one-way part counts only up to
             // TruePhaseCapSeconds. For example, at hz 30 with lag 6 and one-way 0.1, this gives 3
             // plus 2.4; with slack 2 that makes 7.4, just under the 7.5 cap.
-            double fremen = Math.Max(0, lagTicks - one * hz), truePhase = Math.Min(one, TruePhaseCapSeconds) * hz;
-            return Math.Min(RewindCapSeconds * hz, fremen + truePhase + slackTicks);
+            double excessLag = Math.Max(0, lagTicks - one * hz), truePhase = Math.Min(one, TruePhaseCapSeconds) * hz;
+            return Math.Min(RewindCapSeconds * hz, excessLag + truePhase + slackTicks);
         }
         /// <summary>
         /// Holds only the attacker latency above AttackerFavourSeconds, capped at HoldCapSeconds.
@@ -40,8 +40,8 @@ namespace Net.Combat {
         public static float DefenderLeadSeconds(float rttMs) => float.IsNaN(rttMs) ? 0 : Math.Max(0, Math.Min(MaxDefenderLeadSeconds, rttMs / 2000f));
         public static float TieWaitSeconds(float defenderOneWay, float attackerOneWay) {
             // The wait is positive only when the defender's one-way time exceeds the attacker's.
-            float de = (float.IsNaN(defenderOneWay) ? 0 : defenderOneWay) - (float.IsNaN(attackerOneWay) ? 0 : attackerOneWay);
-            return Math.Max(0, Math.Min(TieWaitCapSeconds, de));
+            float gap = (float.IsNaN(defenderOneWay) ? 0 : defenderOneWay) - (float.IsNaN(attackerOneWay) ? 0 : attackerOneWay);
+            return Math.Max(0, Math.Min(TieWaitCapSeconds, gap));
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Net.Combat
         private static MeleeWeapon _from;
         private static ContactKind _fromKind;
 
-        /// <summary>The shield is up pushing: the bash that will carry is forseen
+        /// <summary>The shield is up pushing: the bash that will carry is foreseen
         /// under a press of its own, not the weapon's.</summary>
         private static bool _bashing;
         private static byte _bashSeq;
@@ -119,11 +119,11 @@ namespace Net.Combat
             bool parry;
             // Read must run before Feel. Its parry flag picks the camera shake, and its result
             // decides whether the weapon counts the blow as landed.
-            Felt forseen = Read(attacker, victim, weapon, kind, onShield, lane, out parry);
-            Feel(forseen, parry, victim, weapon, part, point, onShield, direction, wound, Mathf.Clamp01(force));
+            Felt foreseen = Read(attacker, victim, weapon, kind, onShield, lane, out parry);
+            Feel(foreseen, parry, victim, weapon, part, point, onShield, direction, wound, Mathf.Clamp01(force));
 
             // A swing that found a person counts as landed for the weapon.
-            if (forseen != Felt.Clash && !onShield && weapon != null) weapon.Landed(weapon.AttackId);
+            if (foreseen != Felt.Clash && !onShield && weapon != null) weapon.Landed(weapon.AttackId);
 
             // Bounds the in-flight list by dropping the oldest entry. A late verdict for a dropped
             // entry then finds nothing and is reported as not foreseen.
@@ -132,7 +132,7 @@ namespace Net.Combat
             {
                 Victim = v, Hand = hand, Seq = seq,
                 Weapon = weapon, AttackId = weapon != null ? weapon.AttackId : -1,
-                Kind = kind, Felt = forseen, At = Time.unscaledTime
+                Kind = kind, Felt = foreseen, At = Time.unscaledTime
             });
         }
 
@@ -248,9 +248,9 @@ namespace Net.Combat
             if (Time.unscaledTime - _boundAt > BoundKeptFor || Roster.Local == null) return false;
             uint mine = Roster.Local.BodyId.Value;
             // Either order matches. A match is consumed, so a second echo counts as news.
-            bool forseen = (a == mine && b == _boundWith) || (b == mine && a == _boundWith);
-            if (forseen) _boundAt = float.NegativeInfinity;
-            return forseen;
+            bool foreseen = (a == mine && b == _boundWith) || (b == mine && a == _boundWith);
+            if (foreseen) _boundAt = float.NegativeInfinity;
+            return foreseen;
         }
 
         // ---- what a contact is shown, by owner or not, predicted or not ------------

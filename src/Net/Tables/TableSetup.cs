@@ -88,12 +88,12 @@ namespace Net.Tables
             if (n < least || n > most) return $"{Game} is played by {(least == most ? least.ToString() : $"{least}-{most}")}, not {n}";
             if (Kinds == null || Kinds.Length != n || Coins == null || Coins.Length != n)
                 return "every seat needs a kind and its coins";
-            int least_coins = LeastCoins(Game);
+            int leastCoins = LeastCoins(Game);
             for (int i = 0; i < n; i++)
             {
                 if (Kinds[i] == SeatKind.Empty) return $"seat {i} is empty";
-                if (Coins[i] < least_coins || Coins[i] > MaxCoins)
-                    return $"seat {i} sits down with {Coins[i]} (the stake is {least_coins}, the most {MaxCoins})";
+                if (Coins[i] < leastCoins || Coins[i] > MaxCoins)
+                    return $"seat {i} sits down with {Coins[i]} (the stake is {leastCoins}, the most {MaxCoins})";
             }
             // Null pouches are allowed. Otherwise there must be one entry per seat, null or not.
             if (Pouches is { } && Pouches.Length != n)

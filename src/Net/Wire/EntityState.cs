@@ -57,11 +57,11 @@ namespace Net.Wire
             {
                 // Everything outside the windup bits is sent on any change; the windup only
                 // past its tolerance.
-                bool wup = (((Weapon & WindupMask) >> WindupShift) != ((baseline.Weapon & WindupMask) >> WindupShift))
+                bool windupMoved = (((Weapon & WindupMask) >> WindupShift) != ((baseline.Weapon & WindupMask) >> WindupShift))
                            && Math.Abs((int)((Weapon & WindupMask) >> WindupShift) - (int)((baseline.Weapon & WindupMask) >> WindupShift)) >= WindupTolerance;
                 // Any change outside the windup bits is sent. The windup alone needs a step of at
                 // least 2: 10 to 11 is held back, 10 to 12 is sent.
-                if ((Weapon & ~WindupMask) != (baseline.Weapon & ~WindupMask) || wup) f |= StateField.Weapon;
+                if ((Weapon & ~WindupMask) != (baseline.Weapon & ~WindupMask) || windupMoved) f |= StateField.Weapon;
             }
             // Any health change is sent. Stamina needs a move of 4 or more: 100 to 97 is held
             // back. The bytes subtract as ints, so no wrap.

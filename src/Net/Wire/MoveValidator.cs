@@ -191,26 +191,26 @@ namespace Net.Wire
 
             // The new last-good is the place taken, never the place asked for.
             _ahead = afterAhead;
-            var la = judged;
+            var good = judged;
             if (reason == CorrectionReason.None) {
                 _drift = speed;
                 // A clean move closes the correction, unless it was carried and shifted here.
                 _correcting = carried;
-                la.Pos = pos;
-                LastGood = la;
+                good.Pos = pos;
+                LastGood = good;
                 return new MoveVerdict { Outcome = MoveOutcome.Accepted, Position = pos };
             }
 
             if (clamped) {
                 _drift = speed;
-                la.Pos = pos;
-                LastGood = la;
+                good.Pos = pos;
+                LastGood = good;
                 return Corrective(MoveOutcome.Clamped, pos, judged.Pos, reason, next.Seq, next.ServerSeconds, countIt: true);
             }
 
             // Other failures hold the body where it was and leave drift as it was.
-            la.Pos = prev.Pos;
-            LastGood = la;
+            good.Pos = prev.Pos;
+            LastGood = good;
             return Corrective(MoveOutcome.Corrected, prev.Pos, judged.Pos, reason, next.Seq, next.ServerSeconds, countIt: true);
         }
 

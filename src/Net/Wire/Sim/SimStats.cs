@@ -456,7 +456,7 @@ namespace Net.Wire.Sim
             // A view is keyed by Id and Bot together, so the same entity seen by two bots can hold
             // two slots.
             int small = -1;
-            float small_value = float.MaxValue;
+            float smallError = float.MaxValue;
             for (int i = 0; i < Worsts.Length; i++)
             {
                 if (Worsts[i].Id == w.Id && Worsts[i].Bot == w.Bot)
@@ -466,11 +466,11 @@ namespace Net.Wire.Sim
                     if (w.Error > Worsts[i].Error) Worsts[i] = w;
                     return;
                 }
-                if (Worsts[i].Error < small_value) { small_value = Worsts[i].Error; small = i; }
+                if (Worsts[i].Error < smallError) { smallError = Worsts[i].Error; small = i; }
             }
             // A candidate must be strictly larger than the smallest slot, so a tie keeps the
             // earlier view. Empty slots hold 0, so they fill first.
-            if (w.Error > small_value) Worsts[small] = w;
+            if (w.Error > smallError) Worsts[small] = w;
             // The floor stays 0 while any slot is empty, so every positive candidate gets through
             // until all six are filled.
             WorstFloor = float.MaxValue;

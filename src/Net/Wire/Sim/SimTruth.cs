@@ -106,10 +106,10 @@ namespace Net.Wire.Sim
             vel = default;
             int count = _count[slot];
             if (count == 0 || _id[slot] != id) return false;
-            int basev = slot * Ring;
-            double oldest = _tick[basev + Index(slot, 0)];
+            int ringStart = slot * Ring;
+            double oldest = _tick[ringStart + Index(slot, 0)];
             if (tick < oldest) return false;
-            int last = basev + Index(slot, count - 1);
+            int last = ringStart + Index(slot, count - 1);
             if (tick >= _tick[last])
             {
                 // Extrapolation stops 2 ticks past the newest sample.
@@ -126,11 +126,11 @@ namespace Net.Wire.Sim
                 // Rounding mid up lets lo = mid always progress. The search ends on the last
                 // sample at or before tick.
                 int mid = (lo + hi + 1) >> 1;
-                if (_tick[basev + Index(slot, mid)] <= tick) lo = mid; else hi = mid - 1;
+                if (_tick[ringStart + Index(slot, mid)] <= tick) lo = mid; else hi = mid - 1;
             }
-            int a = basev + Index(slot, lo);
+            int a = ringStart + Index(slot, lo);
             // tick is below the newest sample here, so lo+1 always exists.
-            int b = basev + Index(slot, lo + 1);
+            int b = ringStart + Index(slot, lo + 1);
             if (_jump[b]) { pos = _pos[a]; vel = _vel[a]; return true; }
             // The divisor is never zero, because ticks are strictly increasing. Samples at 10 and
             // 12 with tick 11 give f = 0.5.

@@ -515,17 +515,17 @@ namespace Net.Wire.Sim
                 if (e.Role == SimRole.Prop)
                 {
                     // Pure friction: the only thing that moves a prop is a kick, and it slows to rest.
-                    var spect = e.Vel.magnitude;
-                    if (spect > 0f)
+                    var speed = e.Vel.magnitude;
+                    if (speed > 0f)
                     {
                         // Speed falls by Accel * dt per frame. With Accel 5 at 60 frames that is
                         // about 0.083, so a kick of 3 to 5 stops within 0.6 to 1 second.
-                        var drop = Math.Max(0f, spect - e.Accel * dt);
-                        e.Vel = spect > 0.0001f ? e.Vel * (drop / spect) : Vector2.zero;
+                        var drop = Math.Max(0f, speed - e.Accel * dt);
+                        e.Vel = speed > 0.0001f ? e.Vel * (drop / speed) : Vector2.zero;
                         e.Pos += e.Vel * dt;
                         // Aux is a rolling distance counter, 40 counts per unit travelled, wrapped
                         // to 0 to 255.
-                        e.Aux = (e.Aux + (uint)(spect * dt * 40f)) & 0xFF;
+                        e.Aux = (e.Aux + (uint)(speed * dt * 40f)) & 0xFF;
                     }
                     KeepInside(ref e);
                     Truth.Add(slot, tick, e.Pos, e.Vel, false);
@@ -1520,7 +1520,7 @@ namespace Net.Wire.Sim
 
         private Deny Take(SimPlayer p, ref BitReader r)
         {
-            var chestOk = ReadChest(ref r, out var chest, out var indx);
+            var chestOk = ReadChest(ref r, out var chest, out var chestIndex);
             var index = (int)r.VarU();
             var amount = r.VarU();
             if (!chestOk)
