@@ -86,9 +86,9 @@ namespace Net.Persist
             var dest = Path.Combine(backups, Stamp(now));            // taken later today: that copy goes
             AtomicFile.SwapFolder(dest, fresh => {
                 File.Copy(world, StorePaths.WorldFile(fresh));
-                var ret = StorePaths.GoneFile(worldDir);             // returned plots (Saving.Gone), when any:
-                if (File.Exists(ret))                                // without them a day's copy brings
-                    File.Copy(ret, StorePaths.GoneFile(fresh));      // the removed rubble back
+                var goneFile = StorePaths.GoneFile(worldDir);        // returned plots (Saving.Gone), when any:
+                if (File.Exists(goneFile))                           // without them a day's copy brings
+                    File.Copy(goneFile, StorePaths.GoneFile(fresh)); // the removed rubble back
                 var chars = StorePaths.CharactersDir(worldDir);
                 if (Directory.Exists(chars)) {                       // its characters too, best-effort:
                     var dst = StorePaths.CharactersDir(fresh);       // a character file gone meanwhile
