@@ -99,12 +99,11 @@ namespace Net.Fixtures
 
         public static void PickDone(Lock target)
         {
-            var shim = target;
-            Send(55, shim, (Deny result, ref BitReader _) =>
+            Send(55, target, (Deny result, ref BitReader _) =>
             {
                 // On a refusal, a lock still open on this side is closed again. A destroyed lock
                 // is skipped.
-                if (result != Deny.None && shim != null && !shim.locked) shim.Relock();
+                if (result != Deny.None && target != null && !target.locked) target.Relock();
             });
         }
 

@@ -43,10 +43,9 @@ namespace Net.Wire
         /// </summary>
         public static uint BuildHash(string version)
         {
-            string rc = version ?? string.Empty;
             // A null version hashes the same as an empty one. The invariant culture keeps the
             // number text independent of locale.
-            return Fnv.Hash32(rc + "/" + ProtocolId.ToString(CultureInfo.InvariantCulture));
+            return Fnv.Hash32((version ?? string.Empty) + "/" + ProtocolId.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
