@@ -307,7 +307,7 @@ namespace Net.Admin
                     // Element slots first, 8 for a reference: an array of 10 strings is 24 + 80 =
                     // 104 before the strings. Elements are followed only below WalkMax, and not
                     // when they can hold no reference.
-                    long n = 24 + array.Length * (long)SizeOf(of);
+                    long n = 24 + array.Length * SizeOf(of);
                     if (of != null && depth < WalkMax && (!of.IsValueType || HasRefs(of)))
                     {
                         foreach (var item in array)

@@ -136,7 +136,7 @@ namespace Net.Bodies
             var blade = thing.GetComponentInParent<Lightsaber>();
             // 255 stands for "no blade"; Crystal ignores anything above 7, so such a value never
             // changes a blade.
-            byte crystal = blade != null ? (byte)blade.crystal : (byte)Held255;
+            byte crystal = blade != null ? (byte)blade.crystal : Held255;
             return id.IsNone ? HeldThing.None : new HeldThing { Content = id, Sharpness = 255, Hp = crystal };
         }
 

@@ -17,7 +17,7 @@ namespace Net.Bodies
       // closed only when a live visor is found and closed.
       return new PlayerPose
       {
-        Position = rb ? (Vector2)rb.position : (Vector2)b.transform.position,
+        Position = rb ? rb.position : (Vector2)b.transform.position,
         Velocity = rb ? rb.linearVelocity : Vector2.zero,
         Move = b.MoveInput,
         AimPoint = b.AimPoint,

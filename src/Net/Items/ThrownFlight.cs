@@ -128,7 +128,7 @@ namespace Net.Items
 
         private bool Nearby()
         {
-            var p = (Vector2)_body.position;
+            var p = _body.position;
             foreach (var c in Character.All)
                 if (c != null && c != _thrower && ((Vector2)c.transform.position - p).sqrMagnitude <= Near * Near)
                     return true;

@@ -299,7 +299,7 @@ namespace Net.Npcs
                     {
                         // Motion slower than 0.1 units a second (a square under 0.01) counts as
                         // standing still, and the body then falls backwards from its facing.
-                        Vector2 way = p.Velocity.sqrMagnitude > 0.01f ? p.Velocity : -(Vector2)body.FacingVector;
+                        Vector2 way = p.Velocity.sqrMagnitude > 0.01f ? p.Velocity : -body.FacingVector;
                         CombatNet.Replay(() => _fall.Fall(way));
                     }
                 }
@@ -358,7 +358,7 @@ namespace Net.Npcs
             // A body already dead here still leaves its seat and has its flames put out, but is
             // not killed again.
             if (health == null || health.IsDead) { return; }
-            Vector2 way = p.Velocity.sqrMagnitude > 0.01f ? p.Velocity.normalized : -(Vector2)body.FacingVector;
+            Vector2 way = p.Velocity.sqrMagnitude > 0.01f ? p.Velocity.normalized : -body.FacingVector;
             CombatNet.Replay(() => health.KillFrom(way));
         }
 

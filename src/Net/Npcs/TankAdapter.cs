@@ -66,7 +66,7 @@ namespace Net.Npcs {
 			if (go == null) return;
 			// The top bit is masked off the reason. A destroyed scene tank that SceneEntities
 			// takes back is kept rather than destroyed.
-			if ((reason & 0x7F) == (byte) DespawnReason.Destroyed && SceneEntities.HoldAgain(SceneEntities.KeyOf(go), go)) return;
+			if ((reason & 0x7F) == DespawnReason.Destroyed && SceneEntities.HoldAgain(SceneEntities.KeyOf(go), go)) return;
 			Object.Destroy(go);
 		}
 	}

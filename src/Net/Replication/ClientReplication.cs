@@ -119,14 +119,14 @@ namespace Net.Replication
             _onOwns = OnOwns;
             _onChunk = OnChunk;
             _session.Route(Net.Wire.Msg.Snapshot, _onSnapshot);
-            _session.OnRecord((byte)Net.Wire.Rec.Spawn, _onSpawn);
-            _session.OnRecord((byte)Net.Wire.Rec.Despawn, _onDespawn);
-            _session.OnRecord((byte)Net.Wire.Rec.Appearance, _onAppearance);
-            _session.OnRecord((byte)Net.Wire.Rec.Event, _onEvent);
-            _session.OnRecord((byte)Net.Wire.Rec.Reply, _onReply);
-            _session.OnRecord((byte)Net.Wire.Rec.YourBody, _onYourBody);
-            _session.OnRecord((byte)Net.Wire.Rec.Owns, _onOwns);
-            _session.OnRecord((byte)Net.Wire.Rec.JoinChunk, _onChunk);
+            _session.OnRecord(Net.Wire.Rec.Spawn, _onSpawn);
+            _session.OnRecord(Net.Wire.Rec.Despawn, _onDespawn);
+            _session.OnRecord(Net.Wire.Rec.Appearance, _onAppearance);
+            _session.OnRecord(Net.Wire.Rec.Event, _onEvent);
+            _session.OnRecord(Net.Wire.Rec.Reply, _onReply);
+            _session.OnRecord(Net.Wire.Rec.YourBody, _onYourBody);
+            _session.OnRecord(Net.Wire.Rec.Owns, _onOwns);
+            _session.OnRecord(Net.Wire.Rec.JoinChunk, _onChunk);
 
             _ledger.Reverted += OnReverted;
         }
@@ -196,14 +196,14 @@ namespace Net.Replication
 
             // Null handlers unhook this instance from the session.
             _session.Route(Net.Wire.Msg.Snapshot, null);
-            _session.OnRecord((byte)Net.Wire.Rec.Spawn, null);
-            _session.OnRecord((byte)Net.Wire.Rec.Despawn, null);
-            _session.OnRecord((byte)Net.Wire.Rec.Appearance, null);
-            _session.OnRecord((byte)Net.Wire.Rec.Event, null);
-            _session.OnRecord((byte)Net.Wire.Rec.Reply, null);
-            _session.OnRecord((byte)Net.Wire.Rec.YourBody, null);
-            _session.OnRecord((byte)Net.Wire.Rec.Owns, null);
-            _session.OnRecord((byte)Net.Wire.Rec.JoinChunk, null);
+            _session.OnRecord(Net.Wire.Rec.Spawn, null);
+            _session.OnRecord(Net.Wire.Rec.Despawn, null);
+            _session.OnRecord(Net.Wire.Rec.Appearance, null);
+            _session.OnRecord(Net.Wire.Rec.Event, null);
+            _session.OnRecord(Net.Wire.Rec.Reply, null);
+            _session.OnRecord(Net.Wire.Rec.YourBody, null);
+            _session.OnRecord(Net.Wire.Rec.Owns, null);
+            _session.OnRecord(Net.Wire.Rec.JoinChunk, null);
 
             _ledger.Abandon();
             _ledger.Reverted -= OnReverted;
@@ -771,7 +771,7 @@ namespace Net.Replication
             _peeks[target] = now;
             _args.Reset();
             target.Write(_args);
-            Send((byte)Net.Wire.ReqCore.Peek, _args, null, null);
+            Send(Net.Wire.ReqCore.Peek, _args, null, null);
         }
 
         void PrunePeeks(double now)
@@ -803,7 +803,7 @@ namespace Net.Replication
             }
 
             // peek requests are internal; their reverts are not reported
-            if (req != (byte)Net.Wire.ReqCore.Peek)
+            if (req != Net.Wire.ReqCore.Peek)
                 Reverted?.Invoke(req, seq, why);
         }
 
@@ -905,7 +905,7 @@ namespace Net.Replication
             if (_shownAt.ContainsKey(id))
             {
                 DeliverHeld(id, 0, every: true);
-                Unshow(id, (byte)Net.Wire.DespawnReason.ServerCulled);
+                Unshow(id, Net.Wire.DespawnReason.ServerCulled);
                 Core.Despawned(rec.Id);
             }
 
@@ -953,7 +953,7 @@ namespace Net.Replication
             }
 
             // a culled entity whose spawn is still queued was never built: drop its ops
-            if (reason == (byte)Net.Wire.DespawnReason.ServerCulled && _queuedSpawn.Contains(id))
+            if (reason == Net.Wire.DespawnReason.ServerCulled && _queuedSpawn.Contains(id))
             {
                 Cancel(id);
                 Core.Despawned(nid);
@@ -1046,7 +1046,7 @@ namespace Net.Replication
             {
                 // anything queued or shown under the body's id is dropped
                 Cancel(id);
-                Unshow(id, (byte)Net.Wire.DespawnReason.ServerCulled);
+                Unshow(id, Net.Wire.DespawnReason.ServerCulled);
             }
             // Checked only if the core exists, so this record never creates it.
             if (_repl != null && _repl.IsSpawned(rec.Id))
@@ -1057,7 +1057,7 @@ namespace Net.Replication
             {
                 Net.Wire.NetId was = _ownBody;
                 _ownBody = Net.Wire.NetId.None;
-                Safe(() => _sink.Despawn(was, (byte)Net.Wire.DespawnReason.Replaced));
+                Safe(() => _sink.Despawn(was, Net.Wire.DespawnReason.Replaced));
             }
             _ownBody = rec.Id;
 

@@ -114,7 +114,7 @@ namespace Net.Wire
             // Credit comes back only to the slot's own depositor. Example: 10 items, 4 credited to
             // "a"; "a" takes 6, so back is 4 and notTheirs is 2. Anyone else taking 6 gets
             // notTheirs 6.
-            var back = by != null && s.Depositor == by ? (uint)Math.Min(n, s.Deposited) : 0;
+            var back = by != null && s.Depositor == by ? Math.Min(n, s.Deposited) : 0;
             notTheirs = n - back;
             bag.Add(s.Key, n);
             Withdraw(slot, n, back);

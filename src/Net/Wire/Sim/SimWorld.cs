@@ -730,7 +730,7 @@ namespace Net.Wire.Sim
             e.Brain = (ushort)((e.Brain & ~0x1F) | e.Mode);
             // Weapon steps by one in its low bits, wrapping unchecked; the spawn value sits in
             // bits 18 and up.
-            if (_rng.NextDouble() < 0.2) e.Weapon = unchecked((uint)(e.Weapon + 1));
+            if (_rng.NextDouble() < 0.2) e.Weapon = unchecked(e.Weapon + 1);
             if (_rng.NextDouble() < 0.3) e.Stance = (byte)_rng.Next(7);
         }
 
