@@ -40,12 +40,12 @@ namespace Net.Fixtures
 
         // Dictionary, not SortedDictionary: WorldKeys are well mixed and full sorted order is never
         // read or printed -- only joins (one not-found per new fixture against up to 65,535 keys) and
-        // the save descriptor iterate, and neither wants an order (wire.md §15.1 parallel note).
+        // the save descriptor iterate, and neither wants an order.
         private readonly bool _world; // a match's world — else a session scene's
         private readonly Dictionary<WorldKey, Entry> _known = new();
 
-        // The fixtures alive on this peer, for Apply. Identity-sensitive at teardown (fixture.wire.md
-        // §4.2): a re-opened match may have rebuilt a fixture under the same key before the old scene's
+        // The fixtures alive on this peer, for Apply. Identity-sensitive at teardown:
+        // a re-opened match may have rebuilt a fixture under the same key before the old scene's
         // objects are destroyed.
         private readonly Dictionary<WorldKey, INetFixture> _live = new();
 
@@ -92,7 +92,7 @@ namespace Net.Fixtures
             if (_table is { _world: true })
             {
                 // Restored fixtures adopt once the world's fixtures register; addressed by key, not by
-                // (scene, siblingIndex) — which is unstable across builds (fixture.wire.md §5.6).
+                // (scene, siblingIndex) — which is unstable across builds.
                 foreach (var kv in Restored)
                 {
                     // A restored row overwrites any entry already known under the same key.
@@ -110,7 +110,7 @@ namespace Net.Fixtures
         // ---- IFixtures -------------------------------------------------------------
 
         /// <summary>New fixture — or scene reloaded / zone re-streamed (the object is rebuilt, the key
-        /// is not, fixture.wire.md §4.2): adopt the known record if there is one.</summary>
+        /// is not): adopt the known record if there is one.</summary>
         public void Register(INetFixture f)
         {
             var key = f.Key;
@@ -123,7 +123,7 @@ namespace Net.Fixtures
         public void Unregister(INetFixture f)
         {
             var key = f.Key;
-            // Identity guard (fixture.wire.md §4.2): a rebuilt fixture with the same key has already
+            // Identity guard: a rebuilt fixture with the same key has already
             // registered; the dead one's teardown must not evict it.
             if (_live.TryGetValue(key, out var e) && ReferenceEquals(e, f)) _live.Remove(key);
         }
@@ -207,7 +207,7 @@ namespace Net.Fixtures
         // ---- join snapshot ---------------------------------------------------------
 
         // Nothing known -> the writer returns false. Past Most entries the rest are left out; the joiner
-        // converges from the host's next Changed per fixture (fixture.wire.md OQ-2, v0).
+        // converges from the host's next Changed per fixture.
         private static bool WriteJoin(PlayerSlot who, BitWriter data)
         {
             if (_table == null || _table._known.Count == 0) return false;
@@ -240,7 +240,7 @@ namespace Net.Fixtures
 
         // ---- save section ----------------------------------------------------------
 
-        // Only locks are saved: their state isn't re-creatable on its own (fixture.wire.md §5.6).
+        // Only locks are saved: their state isn't re-creatable on its own.
         private static bool Kept(FixtureKind kind) => kind == FixtureKind.Lock;
 
         private struct Entry { public FixtureKind kind; public ushort flags; public byte extra; }
@@ -255,8 +255,7 @@ namespace Net.Fixtures
             /// </summary>
             public JToken Capture()
             {
-                // World wins; else the last world table, else what was restored and not yet adopted
-                // (fixture.wire.md §5.6).
+                // World wins; else the last world table, else what was restored and not yet adopted.
                 var src = (_table is { _world: true } ? _table : _lastWorld)?._known
                           ?? (IEnumerable<KeyValuePair<WorldKey, Entry>>)Restored;
                 var arr = new JArray();

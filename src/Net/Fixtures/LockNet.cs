@@ -16,9 +16,9 @@ namespace Net.Fixtures
     /// </summary>
     public static class LockNet
     {
-        private const float KeyReach = 2.5f;   // the interaction's own reach, verified per turn (§3.1.3)
+        private const float KeyReach = 2.5f;   // the interaction's own reach, verified per turn
         private const float PickReach = 3.5f;  // its reach plus headroom for movement in a phase
-        private const float TurnHeard = 12f;   // the click's hearing radius (wire §11)
+        private const float TurnHeard = 12f;   // the click's hearing radius
 
         /// <summary>
         /// One lockpick attempt. picks is the count available in the chosen set, and slips are
@@ -56,9 +56,9 @@ namespace Net.Fixtures
         /// </summary>
         private static void Gone(PlayerSlot slot) => Picking.Remove(slot);
 
-        // ------------------------------------------------------------------ common knowledge (§3.1.6)
+        // ------------------------------------------------------------------ common knowledge
 
-        /// <summary>Whether a lockpick of this lock by this character is watched (§3.1.6). A lock
+        /// <summary>Whether a lockpick of this lock by this character is watched. A lock
         /// with an owner passes whether it belongs to the picker on to the judgement.</summary>
         public static bool Watched(Lock target, Character picker)
         {
@@ -67,7 +67,7 @@ namespace Net.Fixtures
                 return Justice.Picking(picker, target.transform.position, home);
             return Justice.Picking(picker, target.transform.position);
         }
-        /// <summary>The soonest a pick may finish (§3.1.2): 0.3 s per pin, at least one, plus a
+        /// <summary>The soonest a pick may finish: 0.3 s per pin, at least one, plus a
         /// 0.4 s ready phase.</summary>
         public static float Soonest(Lock target) =>
             0.3f * Mathf.Max(1, target.pins) + 0.4f;
@@ -81,7 +81,7 @@ namespace Net.Fixtures
         public static void PickStarted(Lock target) => Send(53, target, null);
 
         /// <summary>One ready-phase look. The watcher is judged server-side at call time (a player
-        /// walking near mid-prove counts — §3.1.2). <paramref name="seen"/> receives the answer
+        /// walking near mid-prove counts). <paramref name="seen"/> receives the answer
         /// (true = watched).</summary>
         public static void PickLook(Lock target, bool slipped, System.Action<bool> seen)
         {
@@ -119,7 +119,7 @@ namespace Net.Fixtures
 
         // ------------------------------------------------------------------ the noise (authoritative, broadcast)
 
-        /// <summary>Server: the turn committed (a click or a snap, wire §11).</summary>
+        /// <summary>Server: the turn committed (a click or a snap).</summary>
         public static void Heard(Lock target, bool opened)
         {
             if (!Authority.Online || !Authority.Decides || target == null || target.NetKey.IsNone) return;

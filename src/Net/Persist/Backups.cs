@@ -10,7 +10,7 @@ namespace Net.Persist
 {
     /// <summary>
     /// The backup: a stamped copy of whatever world's folder the game is using, taken every N seconds
-    /// while it runs - PLAN.md §23: the server machine could be anyone's box, so what the game
+    /// while it runs - the server machine could be anyone's box, so what the game
     /// already does to keep its authority's data (Player.PlayerMovement.CommitSave) is extended to the
     /// world the machine is hosting, in &lt;world&gt;/backups/YYYYMMDD-HHMM.
     /// One engine: the copy is a temp sibling of the final folder (bit-identical), carried through
@@ -131,7 +131,7 @@ namespace Net.Persist
         /// <summary>
         /// The newest stamped backup whose world file passes [whole], as its folder - null when there is
         /// none. A folder with no stamped ones comes to null too: there is no older generation to mean
-        /// (Store.Load's hand step, PLAN.md §12). [whole] gets a read-only stream over the found file.
+        /// (Store.Load's hand step). [whole] gets a read-only stream over the found file.
         /// </summary>
         public static string NewestWhole(string worldDir, Func<Stream, bool> whole)
         {

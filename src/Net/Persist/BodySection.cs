@@ -9,7 +9,7 @@ using UnityEngine;
 namespace Net.Persist
 {
     /// <summary>
-    /// The anchored-body set, generic (ANCHOR-BODY-PLAN.md A1): a character's own file also carries
+    /// The anchored-body set, generic: a character's own file also carries
     /// the Saving components its prefab marks as body components - the companion and vehicle state
     /// that belongs with the body rather than with the world or the player. New anchorings add only
     /// prefab markup; no code here names a MonoBehaviour.

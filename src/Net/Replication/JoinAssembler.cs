@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace Net.Replication
 {
-    /// <summary>Reassembles join sections on the receiving machine
-    /// (#426). Chunks only ever move forwards over one reliable and
+    /// <summary>Reassembles join sections on the receiving machine.
+    /// Chunks only ever move forwards over one reliable and
     /// ordered connection, so a section is always in progress here as
     /// a run of parts that arrive one after another - an out-of-order
     /// part is a bug at the sending end, and ending the section there

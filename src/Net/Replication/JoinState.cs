@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Net.Replication
 {
-    /// <summary>The joiner's state, outside the world (#427/#428/#429/#430/#431/#432/#433).
+    /// <summary>The joiner's state, outside the world.
     ///
     /// A join section is the way one system says what a client needs
     /// before it can ask for anything. Peek providers are registered
@@ -20,7 +20,7 @@ namespace Net.Replication
         static readonly List<(string key, JoinAssembler.SectionReader read)> Readers = new();
         static readonly List<PeekHandler> Peeks = new();
 
-        /// <summary>A section the server writes for every join (#427).
+        /// <summary>A section the server writes for every join.
         /// Re-registering a key replaces the provider.</summary>
         public static void Write(string key, JoinSectionWriter writer)
         {
@@ -33,7 +33,7 @@ namespace Net.Replication
             ReplicationRuntime.Server?.AddJoinSection(key, writer);
         }
 
-        /// <summary>A section the client reads (#427). Re-registering a
+        /// <summary>A section the client reads. Re-registering a
         /// key replaces the reader; a section that arrives with no reader
         /// is counted in JoinAssembler.Unread rather than failing.</summary>
         public static void Read(string key, JoinAssembler.SectionReader reader)
@@ -45,7 +45,7 @@ namespace Net.Replication
             ReplicationRuntime.Client?.ReadJoin(key, reader);
         }
 
-        /// <summary>An application's peek provider (#433). Ignored if the
+        /// <summary>An application's peek provider. Ignored if the
         /// same one is already here.</summary>
         public static void Peek(PeekHandler provider)
         {

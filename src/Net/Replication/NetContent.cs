@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Net.Replication
 {
-    /// <summary>The shared content table for the session (#428): one
+    /// <summary>The shared content table for the session: one
     /// number names one asset, so a join section or an Appearance can
     /// refer to content.
     ///

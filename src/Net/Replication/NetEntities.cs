@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace Net.Replication
 {
-    /// <summary>How gameplay code makes or removes a replicated entity
-    /// (#429). The methods forward to whatever the current process
+    /// <summary>How gameplay code makes or removes a replicated entity.
+    /// The methods forward to whatever the current process
     /// installed; forwarding nothing is correct in edit mode and in the
     /// menu with no session.
     /// </summary>

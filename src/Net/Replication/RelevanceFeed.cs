@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Net.Replication
 {
     /// <summary>Hands the player bodies' positions to replication and to
-    /// Core.Relevance each frame as foci (#432 "Relevance"). Missing
+    /// Core.Relevance each frame as foci. Missing
     /// bodies are not fed.
     ///
     /// Component rather than a call in gameplay code so the server owns

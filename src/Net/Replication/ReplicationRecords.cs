@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Net.Replication
 {
-    /// <summary>The replication records' bytes (#429-#432), so both
+    /// <summary>The replication records' bytes, so both
     /// processes write and read them the same way. Records are written
     /// at the position the caller names; each ends in a byte-aligned
     /// tail that runs to the end of the message, so read a message to
@@ -11,14 +11,14 @@ namespace Net.Replication
     /// </summary>
     public static class ReplicationRecords
     {
-        /// <summary>Flag bit packed above the despawn reason code (#429).</summary>
+        /// <summary>Flag bit packed above the despawn reason code.</summary>
         public const byte DespawnNow = 0x80;
-        // --- The per-kind spawn structure (#429-#432) -----------------
+        // --- The per-kind spawn structure -----------------
         //
         // An id, its kind, the tick, the binding and a full StateCodec
         // frame, with the blob behind it.
 
-        /// <summary>The spawn record (#429): id, kind, tick, binding,
+        /// <summary>The spawn record: id, kind, tick, binding,
         /// initial state, then the blob. Caller must read the message to
         /// its end, not rely on byte alignment.</summary>
         public static void WriteSpawn(BitWriter w, in SpawnRecord s, BitWriter blob)
@@ -70,7 +70,7 @@ namespace Net.Replication
             ReadDespawn(ref r, batchTick, out reason, out tick, out _);
 
         /// <summary>
-        /// Also reads the flag above the reason codes (#429).
+        /// Also reads the flag above the reason codes.
         /// </summary>
         public static NetId ReadDespawn(ref BitReader r, uint batchTick,
             out byte reason, out uint tick, out bool now)
@@ -127,7 +127,7 @@ namespace Net.Replication
             return e;
         }
 
-        // --- Replies (#432 "Prediction and reconciliation").
+        // --- Replies.
         // The verdict is one byte; the payload is whatever the request's
         // writer produced.
 
@@ -167,7 +167,7 @@ namespace Net.Replication
             return new NetId(rawId);
         }
 
-        /// <summary>One chunk (#431): the section key, the part's place,
+        /// <summary>One chunk: the section key, the part's place,
         /// and the bytes, aligned to byte so the receiver can point at
         /// them without shifting.</summary>
         public static void WriteChunk(BitWriter w, in ChunkHead h, byte[] data, int offset, int count)
@@ -195,7 +195,7 @@ namespace Net.Replication
             return h;
         }
 
-        // --- Requests (#432 "Prediction and reconciliation"): the fixed
+        // --- Requests: the fixed
         // part of a client request, seq then the catalogue byte, with the
         // request's own writer filling the rest.
 

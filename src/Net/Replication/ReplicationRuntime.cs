@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Net.Replication
 {
     /// <summary>Where the module labels meet NetSession and the
-    /// transport (#429, #430, #431, #432).
+    /// transport.
     ///
     /// Built when a session goes live and stopped when it ends, with its
     /// components on the NetSession object, so it exists exactly while a
@@ -36,7 +36,7 @@ namespace Net.Replication
         /// </summary>
         public static bool Running => Server != null || Client != null;
 
-        /// <summary>The agreed rate while a session is live (#430); 25
+        /// <summary>The agreed rate while a session is live; 25
         /// when nothing is running.</summary>
         public static int TickHz => Server?.Settings.Wire.TickHz
                                     ?? Client?.Settings.Wire.TickHz
@@ -174,7 +174,7 @@ namespace Net.Replication
                       $"({session.TickHz} Hz net tick)");
         }
 
-        /// <summary>A connected machine's side of the session (#429):
+        /// <summary>A connected machine's side of the session:
         /// replicated entities come from the server, and the machine's
         /// own body is announced through OwnBodyArrived.
         /// </summary>
@@ -243,7 +243,7 @@ namespace Net.Replication
             if (was) SafeRaise(Stopped);
         }
 
-        // --- Players (#430) -------------------------------------------
+        // --- Players -------------------------------------------
 
         /// <summary>ModeFlow has the body; the slot is what binds the
         /// body to a peer and the peer to its snapshots.</summary>
@@ -303,8 +303,7 @@ namespace Net.Replication
             return text;
         }
 
-        /// <summary>One module's failure is its bug, never the net's
-        /// (#430).</summary>
+        /// <summary>One module's failure is its bug, never the net's.</summary>
         static void SafeRaise(Action a)
         {
             if (a == null) return;
@@ -317,7 +316,7 @@ namespace Net.Replication
         }
     }
 
-    /// <summary>Everything the replication runtime configures (#430):
+    /// <summary>Everything the replication runtime configures:
     /// the wire configuration and the per-session limits and timings.
     /// </summary>
     public sealed class ReplicationSettings
@@ -327,25 +326,25 @@ namespace Net.Replication
         /// Live entities per session, not per payload.
         public int MaxEntities = 16384;
         public int SpawnBytesPerFrame = 4096; // whole spawn records, oldest first
-        public int JoinBytesPerFrame = 16384; // join chunk bytes per frame (#431)
-        /// <summary>Spawn records sent per frame at most (#430).</summary>
+        public int JoinBytesPerFrame = 16384; // join chunk bytes per frame
+        /// <summary>Spawn records sent per frame at most.</summary>
         public int MaxSpawnsPerFrame = 8;
         /// <summary>How long an observed event of one kind holds its
         /// slot against the next of the same kind.</summary>
         public double EventHoldSeconds = 1.0;
         /// <summary>How long a client keeps a queued spawn before
-        /// despawning it locally (#431).</summary>
+        /// despawning it locally.</summary>
         public double QueuedSpawnHoldSeconds = 5.0;
-        public double PeekEverySeconds = 5.0;       // not more per entity than this (#431)
+        public double PeekEverySeconds = 5.0;       // not more per entity than this
         public double PeekSlackSeconds = 1.0;       // outside the known horizon only within this
         public double PeeksPerSecond = 10.0;       // the per-connection envelope: server upload and client CPU
         public double PeekBurst = 20.0;              // a joiner's first peeks may exceed the steady rate
-        public double UplinkQuietSeconds = 0.1;      // input unsent by then is empty (#428)
+        public double UplinkQuietSeconds = 0.1;      // input unsent by then is empty
         public int JoinSnapshots = 2;
         public double StatsEverySeconds = 1.0;
 
         /// <summary>A config for a port, with the numbers that differ by
-        /// rate (#430). A rate of zero or less means 25 Hz. Rates at
+        /// rate. A rate of zero or less means 25 Hz. Rates at
         /// 50 Hz and above use the tight delay, a floor of one tick,
         /// fixed slew and grow rates, and a bucket that scales with the
         /// rate.
@@ -373,7 +372,7 @@ namespace Net.Replication
             return s;
         }
 
-        /// <summary>Change the rate before a port is up (#430): only
+        /// <summary>Change the rate before a port is up: only
         /// values still at the old rate's default move, so a value the
         /// caller chose survives.</summary>
         public void SynchronizeTickRate(int tickHz)

@@ -7,7 +7,6 @@ namespace Net.Replication
     /// <summary>
     /// Hands the frame's world changes to the server's replication in LateUpdate, after the game's
     /// systems have run. With the 'netstats' extra it logs the server's report every ten seconds.
-    /// WORLD-LIFECYCLE-PLAN.md #11.
     /// </summary>
     [DisallowMultipleComponent]
     [DefaultExecutionOrder(31500)]

@@ -6,7 +6,7 @@ using Saving;
 
 namespace Net.Replication
 {
-    /// <summary>The key on each kind of record and the object it means, per scene (PLAN.md §3).</summary>
+    /// <summary>The key on each kind of record and the object it means, per scene.</summary>
     public sealed class WorldKeyTable<T> where T : class
     {
         /// <summary>The eight around one, as x, y offset pairs.</summary>
@@ -18,7 +18,7 @@ namespace Net.Replication
         struct Entry { public T Value; public string Path; }
         readonly System.Collections.Generic.Dictionary<ulong, Entry> _byKey = new();
 
-        /// <summary>Two different objects claiming one key is a bug (§17).</summary>
+        /// <summary>Two different objects claiming one key is a bug.</summary>
         public int Duplicates { get; private set; }
 
         /// <summary>How often a place lookup found nothing, neither at the spot nor around it.</summary>
@@ -95,7 +95,6 @@ namespace Net.Replication
 
     /// <summary>
     /// The keys' table: everything replicable in the current scene, by the key both sides compute.
-    /// WORLD-LIFECYCLE-PLAN.md #9, §24+ - PLAN.md §3 has the rule's reasons.
     /// </summary>
     public static class WorldKeys
     {
@@ -105,7 +104,7 @@ namespace Net.Replication
         public static int Duplicates => Table.Duplicates;
         public static int Misses => Table.Misses;
 
-        // ---------------- key constructors (§3 ladder) ----------------
+        // ---------------- key constructors ----------------
 
         /// <summary>'rp:<planId>' - natural trees, and the natural rocks below them.</summary>
         public static WorldKey Rp(string planId) => WorldKey.Of("rp:" + planId);

@@ -95,7 +95,7 @@ namespace Net.Wire
     }
 
     /// <summary>
-    /// The kind space's per-module boundaries (docs/wire/page-001.md). CORE is fixed and spent;
+    /// The kind space's per-module boundaries. CORE is fixed and spent;
     /// the decade allocations, the Market band, and the unowned ranges are not - booking them
     /// here means moving a number, which is the breaking-change path the contract prices.
     /// </summary>
@@ -116,9 +116,9 @@ namespace Net.Wire
             ("Npcs", 128, 159),   // souls, creatures, stage, cast
             ("Crafting", 160, 191), // sessions, grip, claims, shop
             ("Zenrilin", 192, 207),   // intents, broadcast, votes, adjust
-            ("Camp", 208, 215),   // scenes (docs/camp_scenes/DESIGN.md)
-            ("Mods", 216, 223),   // docs/wire/page-001.md
-            ("Market", 224, 239), // docs/market/DESIGN.md
+            ("Camp", 208, 215),   // scenes
+            ("Mods", 216, 223),
+            ("Market", 224, 239),
             ("Test", 240, 255),   // self-test only
         };
 

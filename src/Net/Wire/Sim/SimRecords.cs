@@ -4,18 +4,18 @@ using Net.Wire;
 namespace Net.Wire.Sim
 {
     /// <summary>
-    /// The payloads of the six reliable record kinds (sections 7.1-7.6) and the two entity events
-    /// (section 7.7). Everything here speaks BitWriter/BitReader and nothing else, so the game's
+    /// The payloads of the six reliable record kinds and the two entity events.
+    /// Everything here speaks BitWriter/BitReader and nothing else, so the game's
     /// LogicServer writes exactly these bytes and this rig's client decodes exactly what the
-    /// server wrote (condition 4 of wire.md); a record kind, field order, or width changed on one
+    /// server wrote; a record kind, field order, or width changed on one
     /// side only breaks both because both call these functions.
     /// </summary>
     public static class SimRecords
     {
-        /// <summary>The most cosmetic opaque bytes a spawn or YourBody may carry (section 7.2/7.3).</summary>
+        /// <summary>The most cosmetic opaque bytes a spawn or YourBody may carry.</summary>
         public const int MaxBlob = 255;
 
-        // ---------------------------------------------------------------- Entity spawn (7.2).
+        // ---------------------------------------------------------------- Entity spawn.
 
         /// <summary>
         /// Writes one Entity spawn's payload: id, kind, spawn tick, binding, the entity's whole
@@ -70,7 +70,7 @@ namespace Net.Wire.Sim
             return s;
         }
 
-        // ---------------------------------------------------------------- Entity despawn (7.3).
+        // ---------------------------------------------------------------- Entity despawn.
 
         /// <summary>Writes one Entity despawn's payload: the id and why it left.</summary>
         public static void WriteDespawn(BitWriter w, NetId id, DespawnReason why)
@@ -91,15 +91,15 @@ namespace Net.Wire.Sim
             return id;
         }
 
-        // ---------------------------------------------------------------- Your body (7.3a).
+        // ---------------------------------------------------------------- Your body.
 
         /// <summary>
-        /// Writes one Your body payload (sections 7.3/7.3a): the body's id, its position at the
+        /// Writes one Your body payload: the body's id, its position at the
         /// instant the message describes (fixed-point hundredths, exactly as entity state carries
         /// it, so the client can keep those exact bytes for its links and as its received
         /// position), and the body's own cosmetic blob, which the client adopts as its view's
         /// re-applicable appearance bytes so the predicted body looks like the server's body
-        /// without waiting for a spawn. Entity state deliberately carries no appearance (7.3), so
+        /// without waiting for a spawn. Entity state deliberately carries no appearance, so
         /// this is the only channel a body's paint travels on; the blob's length is an argument
         /// rather than an array's so a caller can hand over a pooled buffer, as WriteSpawn does.
         /// </summary>
@@ -135,7 +135,7 @@ namespace Net.Wire.Sim
             return id;
         }
 
-        // ---------------------------------------------------------------- Reply (7.4).
+        // ---------------------------------------------------------------- Reply.
 
         /// <summary>Writes one Reply's payload: the request seq and the fate.</summary>
         public static void WriteReply(BitWriter w, ushort seq, Deny result)
@@ -155,7 +155,7 @@ namespace Net.Wire.Sim
             return seq;
         }
 
-        // ---------------------------------------------------------------- Entity events (7.7).
+        // ---------------------------------------------------------------- Entity events.
 
         /// <summary>
         /// Writes one Entity event's head inside a batch body: the kind byte and the tick as a
@@ -179,13 +179,13 @@ namespace Net.Wire.Sim
             return kind;
         }
 
-        // ---------------------------------------------------------------- Requests (section 5, 4.2).
+        // ---------------------------------------------------------------- Requests.
 
         /// <summary>
-        /// Starts one client request message as the client's first sends do (5): resets the
-        /// writer and writes the Message kind byte (Request, section 4.2), the seq, and the
+        /// Starts one client request message as the client's first sends do: resets the
+        /// writer and writes the Message kind byte (Request), the seq, and the
         /// request's own kind byte. Every client request is this frame with a different kind; the
-        /// rig's bots use it to honor their channel's ack window (section 13.3), which reads the
+        /// rig's bots use it to honor their channel's ack window, which reads the
         /// seq back out of the head bytes of a reliable request message.
         /// </summary>
         public static void BeginRequest(BitWriter w, ushort seq, byte kind)

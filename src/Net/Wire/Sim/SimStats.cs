@@ -206,7 +206,7 @@ namespace Net.Wire.Sim
         /// <summary>The number of interest tiers the report carries histograms for.</summary>
         public const int Tiers = 3;
 
-        /// <summary>Per-tier error over moving sampled views, with the tier's rendered rate alongside for the cost/quality axis (sections 4.7, 5 of the spec).</summary>
+        /// <summary>Per-tier error over moving sampled views, with the tier's rendered rate alongside for the cost/quality axis.</summary>
         public readonly SimHistogram[] Error = new SimHistogram[] { new SimHistogram(0.002f, 1500), new SimHistogram(0.002f, 1500), new SimHistogram(0.002f, 1500) };
         /// <summary>Moving sampled views per tier (the error histograms' counts).</summary>
         public readonly long[] Samples = new long[3];
@@ -380,7 +380,7 @@ namespace Net.Wire.Sim
         public double JerkSquares;
         /// <summary>Same measures of the truth positions from the same samples (the comparison numbers for the same formulas).</summary>
         public double TruthJerkSquares;
-        /// <summary>Move speed error across the whole run (the rubber-banding axis, section 7.5 of the spec) and the smoothness axes' tallies.</summary>
+        /// <summary>Move speed error across the whole run (the rubber-banding axis) and the smoothness axes' tallies.</summary>
         public readonly SimHistogram SpeedError = new SimHistogram(0.01f, 2000);
         /// <summary>
         /// Acceleration buckets are 0.5 wide up to 1000 u/s², and jerk buckets are 10 wide up to
