@@ -427,7 +427,7 @@ namespace Net.Wire.Sim
 			Stats.Events++;
 			switch (t)
 			{
-				case 240:
+				case EvTestSim.Fixture:
 				{
 					// One fixture changed, with its order number.
 					int index = r.U16();
@@ -442,7 +442,7 @@ namespace Net.Wire.Sim
 					if (index < Fixtures.Length) Fixtures[index] = on;
 					break;
 				}
-				case 241:
+				case EvTestSim.FixtureTable:
 				{
 					FixtureOrder = r.U32();
 					uint n = r.VarU();
@@ -456,14 +456,14 @@ namespace Net.Wire.Sim
 					HasFixtureTable = true;
 					break;
 				}
-				case 242:
+				case EvTestSim.Bag:
 					Bag.Apply(BagModel.ReadDelta(ref r));
 					break;
-				case 243:
+				case EvTestSim.BagFull:
 					Bag.ReadFull(ref r);
 					HasBag = true;
 					break;
-				case 244:
+				case EvTestSim.Container:
 				{
 					int ch = r.U8();
 					uint n = r.VarU();
@@ -477,7 +477,7 @@ namespace Net.Wire.Sim
 					}
 					break;
 				}
-				case 245:
+				case EvTestSim.ContainerFull:
 				{
 					int ch = r.U8();
 					// Throws, so the guard counts this as a handler error and the exception
@@ -490,7 +490,7 @@ namespace Net.Wire.Sim
 					_openAsked[ch] = false;
 					break;
 				}
-				case 246:
+				case EvTestSim.ContainerClosed:
 				{
 					int ch = r.U8();
 					if (ch < _chests.Length) { _chestOpen[ch] = false; _openAsked[ch] = false; }
@@ -717,7 +717,7 @@ namespace Net.Wire.Sim
 			/// A pick (240) counts as observed once the item has despawned. Every other kind counts
 			/// as observed at once.
 			/// </summary>
-			public override bool Observed() => Kind != 240 || !Bot.IsSpawned(Item);
+			public override bool Observed() => Kind != ReqTestSim.PickUp || !Bot.IsSpawned(Item);
 		}
 
 		Guess Book(byte kind)
@@ -741,7 +741,7 @@ namespace Net.Wire.Sim
 		public ushort PickUp(uint item)
 		{
 			if (!_spawned.TryGetValue(item, out SimSpawnInfo info) || info.Kind != EntityKind.Item || Session.Phase != SessionPhase.Ready) return 0;
-			Guess g = Book(240);
+			Guess g = Book(ReqTestSim.PickUp);
 			g.Item = item;
 			g.Key = ItemKey.Plain(info.Content);
 			g.N = (int)info.Amount;
@@ -755,7 +755,7 @@ namespace Net.Wire.Sim
 		public ushort Drop(ItemKey key, uint n)
 		{
 			if (n == 0 || Session.Phase != SessionPhase.Ready) return 0;
-			Guess g = Book(241);
+			Guess g = Book(ReqTestSim.Drop);
 			g.Key = key;
 			g.N = (int)n;
 			key.Write(_out);
@@ -768,7 +768,7 @@ namespace Net.Wire.Sim
 		public ushort OpenChest(int chest)
 		{
 			if (chest < 0 || chest >= _chests.Length || Session.Phase != SessionPhase.Ready) return 0;
-			Guess g = Book(244);
+			Guess g = Book(ReqTestSim.Open);
 			g.Chest = chest;
 			_out.U8((byte)chest);
 			Session.Send(Channel.Reliable, _out);
@@ -783,7 +783,7 @@ namespace Net.Wire.Sim
 			_chestOpen[chest] = false;
 			_openAsked[chest] = false;
 			if (!owned || Session.Phase != SessionPhase.Ready) return 0;
-			Guess g = Book(245);
+			Guess g = Book(ReqTestSim.Close);
 			g.Chest = chest;
 			_out.U8((byte)chest);
 			Session.Send(Channel.Reliable, _out);
@@ -793,7 +793,7 @@ namespace Net.Wire.Sim
 		public ushort Put(int chest, ItemKey key, uint n, int slot)
 		{
 			if (chest < 0 || chest >= _chests.Length || !_chestOpen[chest] || n == 0 || Session.Phase != SessionPhase.Ready) return 0;
-			Guess g = Book(242);
+			Guess g = Book(ReqTestSim.Put);
 			g.Chest = chest;
 			g.Slot = slot;
 			g.Key = key;
@@ -814,7 +814,7 @@ namespace Net.Wire.Sim
 			if (chest < 0 || chest >= _chests.Length || !_chestOpen[chest] || n == 0 || Session.Phase != SessionPhase.Ready) return 0;
 			// The key comes from the predicted view, so it includes requests still outstanding.
 			ContainerSlot s = _chestViews[chest].Slot(slot, out _, out _);
-			Guess g = Book(243);
+			Guess g = Book(ReqTestSim.Take);
 			g.Chest = chest;
 			g.Slot = slot;
 			g.Key = s.Key;
@@ -885,7 +885,7 @@ namespace Net.Wire.Sim
 		{
 			if (why == Deny.Timeout) Stats.TimedOut++;
 			// A reverted open clears the ask, so the bot may ask for that chest again.
-			if (req == 244)
+			if (req == ReqTestSim.Open)
 				for (int i = 0; i < _inFlight.Count; i++)
 					if (_inFlight[i].Seq == seq && _inFlight[i].Chest >= 0) _openAsked[_inFlight[i].Chest] = false;
 		}
