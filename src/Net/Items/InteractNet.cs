@@ -116,7 +116,7 @@ namespace Net.Items
             new InteractArgs { Target = r, Option = option }.Write(w);
             // A heap's load is taken up by his own body once the world process agrees, as a bar
             // log is (BarLogs.PickUp): the world process's copy only follows what his body carries.
-            Requests.Send(1, w, predicted, target is Environment.HeavyPile pile
+            Requests.Send(Act.Interact, w, predicted, target is Environment.HeavyPile pile
                 ? (Deny result, ref BitReader payload) => { if (result == Deny.None && me != null && me.Carrying != null) me.Carrying.Take(pile.heavy); }
                 : null);
             w.Return();

@@ -736,7 +736,7 @@ namespace Net.Items {
             var b = BitWriter.Rent();
             // Notices never carry states.
             Mine.Write(b);
-            Requests.Send(5, b, null, OnNoticeAnswered);
+            Requests.Send(Act.Notice, b, null, OnNoticeAnswered);
             b.Return();
         }
 

@@ -57,7 +57,7 @@ namespace Net.Items
             args.Write(w);
             // BagLeaves takes the amount off the shown bag and shows the drop. A refusal or a
             // lapse undoes both.
-            Requests.Send(16, w, new BagLeaves(inv, key, wire, amount, () => inv.ShowDrop(key, amount, toward)), null);
+            Requests.Send(Act.Drop, w, new BagLeaves(inv, key, wire, amount, () => inv.ShowDrop(key, amount, toward)), null);
             w.Return();
             return true;
         }
@@ -83,7 +83,7 @@ namespace Net.Items
             args.Write(w);
             // Only a use that costs the item takes one off the shown bag. Any other use predicts
             // no change.
-            Requests.Send(17, w, new BagLeaves(inv, key, wire, inv.UseCosts(key) ? 1u : 0u, () => inv.ShowUse(key, patient)), null);
+            Requests.Send(Act.Use, w, new BagLeaves(inv, key, wire, inv.UseCosts(key) ? 1u : 0u, () => inv.ShowUse(key, patient)), null);
             w.Return();
             return true;
         }
@@ -111,7 +111,7 @@ namespace Net.Items
             args.From = from;
             args.Velocity = velocity;
             args.Write(w);
-            Requests.Send(18, w, null, (Deny result, ref BitReader payload) =>
+            Requests.Send(Act.Throw, w, null, (Deny result, ref BitReader payload) =>
             {
                 // Any refusal destroys the thrown copy. A grant leaves it in place.
                 if (result != default(Deny) && shown != null) UnityEngine.Object.Destroy(shown);
@@ -130,7 +130,7 @@ namespace Net.Items
             args.Toward = toward;
             args.Write(w);
             // The let-go is shown at once and kept whatever the host answers.
-            Requests.Send(19, w, new Shown(() =>
+            Requests.Send(Act.LetGo, w, new Shown(() =>
             {
                 var dropped = inv.LetGoNow(spot, toward);
                 if (dropped != null)
@@ -149,7 +149,7 @@ namespace Net.Items
             var args = default(PlantArgs);
             args.Toward = toward;
             args.Write(w);
-            Requests.Send(21, w, new Shown(() =>
+            Requests.Send(Act.Plant, w, new Shown(() =>
             {
                 var planted = inv.PlantNow(toward);
                 if (planted != null)
@@ -173,7 +173,7 @@ namespace Net.Items
             args.Knock = knock;
             args.Write(w);
             // There is no prediction and no answer handler, so nothing is shown or undone locally.
-            Requests.Send(22, w, null, null);
+            Requests.Send(Act.Board, w, null, null);
             w.Return();
         }
 
@@ -187,7 +187,7 @@ namespace Net.Items
             var args = default(TakeOffArgs);
             args.Piece = content;
             args.Write(w);
-            Requests.Send(20, w, new Shown(() => inv.ShedForShow(piece)), null);
+            Requests.Send(Act.LayDownArmour, w, new Shown(() => inv.ShedForShow(piece)), null);
             w.Return();
             return true;
         }
@@ -227,7 +227,7 @@ namespace Net.Items
 
             var w = BitWriter.Rent();
             w.VarU(inst.Value);
-            Requests.Send(4, w, null, (Deny result, ref BitReader payload) =>
+            Requests.Send(Act.FetchInstance, w, null, (Deny result, ref BitReader payload) =>
             {
                 WrittenText got = null;
                 if (result == default(Deny))
