@@ -44,7 +44,7 @@ namespace Net.Bodies
         /// Listens for event 6, the message the Runner sends with the boss body ids.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-        private static void Boot() => NetEvents.On(6, OnBoss, true);
+        private static void Boot() => NetEvents.On(EvCore.Boss, OnBoss, true);
 
         /// <summary>Is this body the boss right now, by the current set of body ids.</summary>
         public static bool Is(Character? body) => body != null && Bodies.Contains(NpcNet.IdOfAny(body));
@@ -130,7 +130,7 @@ namespace Net.Bodies
                                 w.U8((byte)Mathf.Min(Bodies.Count, 255));
                                 foreach (uint n in Bodies) w.U32(n);
                                 // Sent to each remote slot on its own.
-                                NetEvents.ToOwner(who, 6, w);
+                                NetEvents.ToOwner(who, EvCore.Boss, w);
                                 w.Return();
                             }
                 }
