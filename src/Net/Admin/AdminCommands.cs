@@ -636,7 +636,7 @@ namespace Net.Admin
                 else if (Real(args[0], out float asked))
                 {
                     // 86400 seconds is one day, the longest countdown.
-                    if (asked < 0f || asked > 86400f) return string.Format("\"{0}\": seconds from 0 to {1}.", args[0], 86400);
+                    if (asked < 0f || asked > StopCountdown.MostSeconds) return string.Format("\"{0}\": seconds from 0 to {1}.", args[0], StopCountdown.MostSeconds);
                     seconds = asked;
                     next = 1;
                 }
