@@ -1383,8 +1383,8 @@ namespace Net.Combat
                 foreach (ResultWord.Cut c in w.Cuts)
                 {
                     RagdollPart limb = PartNamed(body, c.Part);
-                    bool        bang = c.Crushed;
-                    if (limb != null) CombatNet.Present(() => health.ChopOff(limb, bang, way, attacker));
+                    bool        crushed = c.Crushed;
+                    if (limb != null) CombatNet.Present(() => health.ChopOff(limb, crushed, way, attacker));
                 }
 
             if (w.Pieces != null) Wear(body, w.Pieces);
