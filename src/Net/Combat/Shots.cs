@@ -332,8 +332,7 @@ namespace Net.Combat
         {
             if (prefab == null) return null;
             // The arrow is placed at the ground point raised by the height, with z held at 0.
-            var arrow = UnityEngine.Object.Instantiate(prefab, new Vector3(f.Ground.x, f.Ground.y + f.Height, 0f), Quaternion.identity);
-            return arrow;
+            return UnityEngine.Object.Instantiate(prefab, new Vector3(f.Ground.x, f.Ground.y + f.Height, 0f), Quaternion.identity);
         }
 
         // Who flies.
