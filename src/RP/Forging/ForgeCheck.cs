@@ -3,7 +3,7 @@ using UnityEngine;
 namespace RP.Forging
 {
     /// <summary>
-    /// Decides whether a finished session's reported quality may stand (forging.md 3.6):
+    /// Decides whether a finished session's reported quality may stand:
     /// the record must be the session issued, stay under the cap, take a plausible time,
     /// and hold no charge faster than a hand. Replay runs the received seed against the
     /// received commands and returns the recomputed result.
@@ -20,7 +20,7 @@ namespace RP.Forging
         /// <summary>
         /// The transport-independent part: everything about the record that does not
         /// need the owner's input record (that part is <see cref="Held"/>, which the
-        /// transports run against what the client reported - forging.md 3.6).
+        /// transports run against what the client reported).
         /// </summary>
         public static bool Plausible(ForgeRecord r, ForgeSession issued, ForgeConfig config,
             double serverElapsedSeconds, double rttSeconds, out string why)
@@ -84,8 +84,8 @@ namespace RP.Forging
         public static int ChargeTicks(int ms, ForgeConfig config) => ms * config.TickRate / 1000;
 
         /// <summary>
-        /// Run the session to its end: inputs in their order, ticks in between
-        /// (forging.md 3.6), bounded by MaxReplaySeconds. Returns the simulation's own
+        /// Run the session to its end: inputs in their order, ticks in between,
+        /// bounded by MaxReplaySeconds. Returns the simulation's own
         /// result: the quality the check compares to what the client reported.
         /// </summary>
         public static ForgeResult Replay(ForgeRecord r, ForgeSession issued, ForgeConfig config)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace RP.Forging
 {
     /// <summary>
-    /// The whole forging session - forging.md section 3. Four stages, Config.TickRate ticks
+    /// The whole forging session. Four stages, Config.TickRate ticks
     /// a second, the same way on both ends. Fed only commands; everything else is emitted.
     ///
     /// Render-agnostic, like the anvil: the board draws what the events and the state
@@ -103,7 +103,7 @@ namespace RP.Forging
                 }
             }
             if (Template.Kind != PieceKind.Dish)
-                MapColumns();         // section 3.3: each column gets its place along the outline
+                MapColumns();         // each column gets its place along the outline
 
             // Taken from the starting bar, before any scale. A dish starts at thickness 0, so its
             // area is 0 and ScaleLost reports 0.
@@ -115,7 +115,7 @@ namespace RP.Forging
         }
         private double _startArea;       // scale is gone forever, so the loss is measured here
         private double _scaleArea;        // and what has been lost since the fire began
-        private double[] _target;         // each column's steel target for the runout (section 3.3)
+        private double[] _target;         // each column's steel target for the runout
         private double[] _final;          // where the column sits along the outline when done, 0..1
 
         public bool IsDish => Template.Kind == PieceKind.Dish;
@@ -152,8 +152,8 @@ namespace RP.Forging
         public double FinalPos(int column) => IsDish ? (column + 0.5) / H.Length : _final[column];
         
         /// <summary>
-        /// Places each column along the outline so a runout blade's widths agree with it
-        /// (section 3.3), by prefix sums over the outline's samples.
+        /// Places each column along the outline so a runout blade's widths agree with it,
+        /// by prefix sums over the outline's samples.
         /// </summary>
         private void MapColumns()
         {
@@ -240,7 +240,7 @@ namespace RP.Forging
                 case ForgeCommandKind.Finish:
                     if (Stage != ForgeStage.Forge) { Deny(c.Kind); return; }
                     if (Template.Hardened) Stage = ForgeStage.Quench;
-                    else End(); // not hardened: the piece is done at the anvil (section 3.1)
+                    else End(); // not hardened: the piece is done at the anvil
                     break;
                 case ForgeCommandKind.Quench:
                     // A = 0 is water and anything else is oil; oil is refused without an oil
@@ -277,7 +277,7 @@ namespace RP.Forging
             var band = Config.BandAt(Heat);
             int bi = Config.BandIndex(Heat);
             double temper = band.Move;      // the band's blow weighting
-            bool cold = bi <= 1;          // dull red: the system's TooCold case (section 2.5)
+            bool cold = bi <= 1;          // dull red: the system's TooCold case
             // A dish below red still moves at least Config.DishColdMove.
             if (IsDish && cold) temper = System.Math.Max(temper, Config.DishColdMove);
             double charge = Config.ChargePower(chargeMs);
@@ -286,7 +286,7 @@ namespace RP.Forging
             if (wild)
             {
                 // The wild zone is a distance from the aim: between the declared offsets,
-                // mirrored by a coin flip, landing where it lands (section 3.4 step 1).
+                // mirrored by a coin flip, landing where it lands.
                 double near = System.Math.Max(0, Config.WildOffset[0]), far = System.Math.Max(near, Config.WildOffset[1]);
                 // These rolls run only on a wild blow, in this order: distance, side, tilt.
                 // Changing their order or count changes every later roll of the session.
@@ -338,7 +338,7 @@ namespace RP.Forging
 
         /// <summary>
         /// The blow thins each column under the face by its own depth, and the column
-        /// widens to keep its area - the steel goes where it was struck (forging.md 3.4).
+        /// widens to keep its area - the steel goes where it was struck.
         /// A column cannot go thinner than 1.
         /// </summary>
         private void Thin(int c, double force, int tilt = 0)
@@ -353,7 +353,7 @@ namespace RP.Forging
                 // changes, and the floor keeps the division off zero.
                 if (nh < H[i]) { W[i] = W[i] * H[i] / nh; H[i] = nh; }
             }
-            // Flagging (forging.md: the anvil flags only outliers, and only thin ones).
+            // Flagging: the anvil flags only outliers, and only thin ones.
             for (int i = System.Math.Max(0, c - half); i <= System.Math.Min(H.Length - 1, c + half); i++)
             {
                 // Each column is flagged once, when it falls more than 1 below its target; the
@@ -367,7 +367,7 @@ namespace RP.Forging
 
         /// <summary>
         /// The whole dish moves together: the blow raises the dish over a falloff around
-        /// the struck column. Work-hardening (forging.md 2.3) tails the run: past the
+        /// the struck column. Work-hardening tails the run: past the
         /// threshold each hit moves half.
         /// </summary>
         private void Dish(int c, double force, int tilt = 0)
@@ -436,7 +436,7 @@ namespace RP.Forging
             // Counts fire time for the charcoal bill in Compute.
             if (InFire) _fireTicks++;
 
-            // The colour rung (forging.md: a flash and a tone when the steel changes band).
+            // The colour rung: a flash and a tone when the steel changes band.
             int band = Config.BandIndex(Heat);
             if (band != _band) { _band = band; Emit(ForgeEventKind.Colour, column: -1, a: band); }
 
@@ -482,7 +482,7 @@ namespace RP.Forging
                     _whiteTicks = 0;
                     _burnFlawed = false;
                 }
-                // Full anneal for dish (forging.md 3.7): heat at the anneal mark raises
+                // Full anneal for dish: heat at the anneal mark raises
                 // AnnealArmed, and the anneal time out of the fire after that wipes the
                 // work-hardening.
                 if (IsDish)
@@ -524,7 +524,7 @@ namespace RP.Forging
         // ------------------------------------------------------------------ the numbers
 
         /// <summary>
-        /// The blows change the shape; nothing quenches it (forging.md 3.3). The deficit
+        /// The blows change the shape; nothing quenches it. The deficit
         /// is metal missing from the outline, bounded and symmetric - a too-long run
         /// cannot help, and the sums are taken over the absolute difference at the samples.
         /// </summary>
@@ -651,7 +651,7 @@ namespace RP.Forging
     }
     /// <summary>
     /// The finished session, as the byte string the client sends and the check replays
-    /// (forging.md 3.6: this is what the replay runs, and what becomes a carried issue).
+    /// (this is what the replay runs, and what becomes a carried issue).
     /// </summary>
     public sealed class ForgeRecord
     {
@@ -720,7 +720,7 @@ namespace RP.Forging
 
     /// <summary>
     /// What the client must echo to start the piece the server issued: the session's
-    /// inputs (forging.md 3.6 - these are what the replay runs). Kept by the server
+    /// inputs (these are what the replay runs). Kept by the server
     /// between issue and finish, per client; the record must match it exactly.
     /// </summary>
     public sealed class ForgeSession

@@ -8,8 +8,8 @@ using RP.Boards;
 namespace RP.Forging
 {
     /// <summary>
-    /// A smithing hearth in the world: step up to it, pick the hammer up (forging.md
-    /// section 3.6), and forge the named piece by the same rules the server recomputes.
+    /// A smithing hearth in the world: step up to it, pick the hammer up,
+    /// and forge the named piece by the same rules the server recomputes.
     ///
     /// The client's number is what becomes the item's history today; the seed is picked
     /// here (Environment.TickCount) - in the multiplayer join the server issues it with the
@@ -94,8 +94,8 @@ namespace RP.Forging
             // Done may come before the sim ends; then the state so far is scored.
             var r = board.Sim.Result ?? board.Sim.Compute();
             var rec = board.Sim.Record();
-            // The same check the server runs, here as the dry run (forging.md 3.6:
-            // the plausibility gate against what was issued).
+            // The same check the server runs, here as the dry run:
+            // the plausibility gate against what was issued.
             bool ok = ForgeCheck.Plausible(rec, _issued, board.Sim.Config,
                 Time.realtimeSinceStartup - _issuedAt, rttSeconds: 0, out var why);
             Debug.Log($"[RP forge] {template}: q {r.Q} (worked {r.QRaw}, cap {r.QCap}) " +

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace RP.Husbandry
 {
-    /// The board the care sheet is written on (design §3.8): benchwood, a
+    /// The board the care sheet is written on: benchwood, a
     /// paper leaf, and PopupArt.Rubric for every heading.
     public static class CareArt
     {

@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.Linq; using RP.Item
 
 namespace RP.Husbandry
 {
-    /// One action and whether the bag meets it (design §3.4).
+    /// One action and whether the bag meets it.
     public struct CareOption
     {
         public CareAction Action;
@@ -21,13 +21,13 @@ namespace RP.Husbandry
         /// the first and last parts of the name the sim returned.
         public string Needs;
         public bool Ok => Reason == null;
-        /// True for the row that takes an animal's life (design §7.3).
+        /// True for the row that takes an animal's life.
         public bool Final => Action == CareAction.Slaughter;
     }
 
     /// What the care sheet is drawn from: the target and its pen as they
     /// stand, and the options the bag allows. Built by a query; building it
-    /// changes nothing (design §3.2).
+    /// changes nothing.
     public sealed class CareView
     {
         const double MinutesPerDay = 1440;
@@ -38,13 +38,13 @@ namespace RP.Husbandry
         public string Kind;
         /// The species of the animal. Null for a pen.
         public string Species;
-        /// Colour and markings - what tells two of a breed apart (design §3.8).
+        /// Colour and markings - what tells two of a breed apart.
         public string Look;
         public bool Female;
         /// A creature that has not yet reached its full size.
         public bool Young;
         public bool Mine;
-        /// Someone holds this creature or its pen (design §3.6).
+        /// Someone holds this creature or its pen.
         public bool Owned;
         /// The owner's name, where one is known.
         public string OwnerName;
@@ -62,12 +62,12 @@ namespace RP.Husbandry
         public int GrownInMinutes;
         /// GrownInMinutes for a young creature that will not grow.
         public const int NeverGrown = -1;
-        /// Extra meat the animal carries (design §4.3).
+        /// Extra meat the animal carries.
         public int ExtraMeat;
         /// Someone is leading it on a rope.
         public bool Led;
         public bool LedByMe;
-        /// Days until shearing season (design §3.6).
+        /// Days until shearing season.
         public int ShearInDays;
         public uint PenHere;
         public uint Pen;
@@ -80,7 +80,7 @@ namespace RP.Husbandry
         public byte Eggs;
         public byte Beasts, BeastsMost;
         public readonly List<(string, int)> NestIn = new();
-        /// What the keeper has put by in this pen (design §3.6).
+        /// What the keeper has put by in this pen.
         public readonly List<(string, int)> Stored = new();
         public readonly List<CareOption> Options = new();
         public bool Leftovers;
@@ -97,7 +97,7 @@ namespace RP.Husbandry
 
         /// The target as it stands: its state, its pen's state, and every
         /// option it offers with whether the sim permits it. `grows` is whether
-        /// this stock grows (#407): it changes only GrownInMinutes, never an
+        /// this stock grows: it changes only GrownInMinutes, never an
         /// option.
         public static CareView Build(HusbandrySim sim, ulong actor, CareTarget target, IItemStore bag, IEnumerable<string> carried,
             bool atFrame = false, Func<ulong, string> nameOf = null, bool grows = true)
@@ -311,7 +311,7 @@ namespace RP.Husbandry
                 : itemName != null ? itemName(key) : key;
         }
 
-        /// The words for what a refused row needs (design §7.1). Shared with
+        /// The words for what a refused row needs. Shared with
         /// PenPanel.
         public static string NeedsWords(string needs, Func<string, string> itemName) =>
             WorkDeny.Needs(needs, itemName);

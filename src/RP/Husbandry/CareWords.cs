@@ -3,7 +3,7 @@ using System; using Work;
 namespace RP.Husbandry
 {
     /// The care sheet's words - what an action says when done, and why a
-    /// refused row is refused (design §3.4, §7.1).
+    /// refused row is refused.
     public static class CareWords
     {
         /// "ryegrass-seed" as the keeper's head says it: "Ryegrass seed".
@@ -31,7 +31,7 @@ namespace RP.Husbandry
             _ => "Done.",
         };
 
-        /// Why this row is refused, said for the board (design §7.1). A row
+        /// Why this row is refused, said for the board. A row
         /// not ready yet says when; one missing a tool or item says which;
         /// everything else is the Deny word.
         public static string Refusal(CareOption o, Func<string, string> itemName)

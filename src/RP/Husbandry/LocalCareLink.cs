@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using RP.Items;
 
 namespace RP.Husbandry
 {
-    /// The care sheet over the local simulation (design §3.2): a press names an
+    /// The care sheet over the local simulation: a press names an
     /// action, Refresh rebuilds the view, and Cancel stops the actor's work.
     public sealed class LocalCareLink : ICareLink
     {
