@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace RP.Glue
 {
-    // Open the stations' boards without walking to them, and set the hour and weather they show (RP-53-1):
+    // Open the stations' boards without walking to them, and set the hour and weather they show:
     // a hidden holder carries a bloomery that takes no charge and a forge with no output, so looking at the
     // boards in play costs and makes nothing.
     public static class BoardDev
@@ -56,7 +56,7 @@ namespace RP.Glue
             Debug.Log($"[RP boards] the clock is at {clock.Hour:00}:{clock.Minute:00}: {LiveOutside.Now()}");
         }
 
-        /// <summary>Set the weather word, holding it (RP-53-1): SetWeather is a transition toward the word, and
+        /// <summary>Set the weather word, holding it: SetWeather is a transition toward the word, and
         /// a capture a few seconds in would otherwise show clear sky between clouds. The ambient still
         /// transitions; the word is where it is going, and stays there until ReleaseWeather or a scene change.</summary>
         public static void SetWeather(string name)

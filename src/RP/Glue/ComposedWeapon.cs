@@ -10,7 +10,7 @@ using UnityEngine;
 namespace RP.Glue
 {
     /// <summary>
-    /// Makes a weapon be its build (RP-35-6): swap the build and the weapon becomes that - the prefab it
+    /// Makes a weapon be its build: swap the build and the weapon becomes that - the prefab it
     /// maps to, its durability and its stats written back into the components the game already has.
     /// </summary>
     public class ComposedWeapon : MonoBehaviour, ISaved
@@ -57,7 +57,7 @@ namespace RP.Glue
         private void Start()
         {
             // The scene placed the weapon with its build in the Inspector: apply it now, the game being
-            // ready - Awake of a Start-of-scene weapon runs before its components are (RP-35-6).
+            // ready - Awake of a Start-of-scene weapon runs before its components are.
             if (Build == null && !string.IsNullOrEmpty(build)) Apply(build);
         }
 
@@ -72,7 +72,7 @@ namespace RP.Glue
         /// <summary>
         /// Become this build: the prefab it maps to with its parts on it, durability and stats. A nonsense
         /// build leaves the weapon as it was (and says so); a build that makes nothing is made as its mended
-        /// one where it can be (RP-35-17). The text is kept either way.
+        /// one where it can be. The text is kept either way.
         /// </summary>
         public bool Apply(string text)
         {
@@ -81,7 +81,7 @@ namespace RP.Glue
             bool made;
             if (!WeaponBuild.TryParse(text, out var b, out var why))
             {
-                // The text is still what the weapon IS (RP-35-20): the next save writes the parts the
+                // The text is still what the weapon IS: the next save writes the parts the
                 // reader could not read, untouched — only what can be made is applied.
                 Debug.LogWarning($"[RP weapons] {name}: a build that does not read ('{text}': {why}) - left as it is, kept for the next save", this);
                 made = false;
@@ -89,7 +89,7 @@ namespace RP.Glue
             else if (Make(b, out why)) made = true;
             else
             {
-                // Still a weapon, but not of this patch (RP-35-17: an old parts list, a prefab given away): made
+                // Still a weapon, but not of this patch (an old parts list, a prefab given away): made
                 // of what it can be made of, and the text — the saved text is still what it IS — keeps the parts
                 // the reader could not read, to reach the next patch that can make them.
                 var mended = WeaponRules.Mend(WeaponLooks.Book, b);
@@ -155,7 +155,7 @@ namespace RP.Glue
             _weapon.handGuard = (float)stats.HandGuard;
             _weapon.armorPierce = (float)stats.ArmorPierce;
 
-            // The edge (RP-35-3): its quality, its brittleness, its dulling — and the sharpness held
+            // The edge: its quality, its brittleness, its dulling — and the sharpness held
             // under what the quality allows.
             _weapon.edgeQuality = stats.Quality;
             _weapon.edgeBrittle = stats.Brittle;
@@ -192,7 +192,7 @@ namespace RP.Glue
             return true;
         }
 
-        /// <summary>Find the weapon's parts and record what it was made of — once, from the prefab as it came (RP-35-15: from an instance they are edited).</summary>
+        /// <summary>Find the weapon's parts and record what it was made of — once, from the prefab as it came (from an instance they are edited).</summary>
         private bool Find()
         {
             // Read once per component, so hitboxes added later are not seen.
@@ -251,7 +251,7 @@ namespace RP.Glue
     public static class ComposedWeapons
     {
         /// <summary>
-        /// Spawn a weapon of <paramref name="b"/> where it would be made (RP-35-6). The prefab it maps to,
+        /// Spawn a weapon of <paramref name="b"/> where it would be made. The prefab it maps to,
         /// carrying the build, so a pickup gives the same weapon back into a hand; a rotation other than
         /// none is applied. Null when the build is no weapon.
         /// </summary>
@@ -271,9 +271,9 @@ namespace RP.Glue
                 return null;
             }
 
-            // The build rides the thing, as it rides a preserved one (Saving.Things — RP-35-15): appearing
+            // The build rides the thing, as it rides a preserved one (Saving.Things): appearing
             // through the host's own path it reaches every viewer as a create, and the weapon reads its
-            // build at bind (RP-35-9: one spawner to maintain).
+            // build at bind (one spawner to maintain).
             var blob = Saving.Things.Pack(WeaponState.Write(null, b.ToText(), null));
             var thing = Net.Items.WorldItems.SpawnThing(source, at, Vector2.zero, blob);
             if (thing == null) return null;
@@ -305,7 +305,7 @@ namespace RP.Glue
         }
 
         /// <summary>
-        /// Hand a crafted weapon to a character (RP-35-7): carried into the hand if there is room, else
+        /// Hand a crafted weapon to a character: carried into the hand if there is room, else
         /// dropped at <paramref name="at"/>.
         /// </summary>
         public static GameObject Give(Crafting.CraftEvent e, CharacterInventory to, Vector3 at)

@@ -15,7 +15,7 @@ using Random = System.Random;
 namespace RP.Hunt
 {
     /// <summary>
-    /// The spot the player sets a trap at (RP-35-15): while the local player carries the gear, it follows
+    /// The spot the player sets a trap at: while the local player carries the gear, it follows
     /// them to where a trap of its kind could be set, and interacting there asks to set it. Made when the
     /// scene loads; the host decides what each request means.
     /// </summary>
@@ -88,7 +88,7 @@ namespace RP.Hunt
             }
         }
 
-        /// <summary>Where the trap would be set (RP-35-15): a snare just ahead, on dry ground off the road and
+        /// <summary>Where the trap would be set: a snare just ahead, on dry ground off the road and
         /// outside any village; a fish trap in water of wading depth within a short reach.</summary>
         private bool Find(Character me, out Vector2 at)
         {
@@ -172,7 +172,7 @@ namespace RP.Hunt
         public int Seed;
     }
 
-    /// <summary>The trap rules (RP-35-15) — kept apart from the book so a test checks a trap without one.</summary>
+    /// <summary>The trap rules — kept apart from the book so a test checks a trap without one.</summary>
     public static class TrapRules
     {
         /// <summary>Most a man has out at once.</summary>
@@ -238,7 +238,7 @@ namespace RP.Hunt
         }
 
         /// <summary>
-        /// What a trap holds when the roll goes its way (RP-35-15): a snare yields a hare or a smaller bird
+        /// What a trap holds when the roll goes its way: a snare yields a hare or a smaller bird
         /// (149) — or is found robbed if it was left over a day and a half — and may be lost; a fish trap
         /// yields fish or crayfish, the catch depending on how much of the wait was night.
         /// </summary>
@@ -293,7 +293,7 @@ namespace RP.Hunt
     public sealed class TrapBook
     {
         /// <summary>Why the set did not come off — the host's word, and the bundled reader's (never an English
-        /// sentence of its own, RP-LOC-15).</summary>
+        /// sentence of its own).</summary>
         public const string TooMany = "too_many";
         /// <summary>
         /// Codes, not text.
