@@ -145,9 +145,9 @@ namespace Storage
         {
             notTheirs = 0;
             if (!Valid(index) || n <= 0 || _slots[index].Count < n) return false;
-            int hers = by != null && _by[index] == by ? Math.Min(n, _deposited[index]) : 0;
-            notTheirs = n - hers;
-            Withdraw(index, n, hers);
+            int theirs = by != null && _by[index] == by ? Math.Min(n, _deposited[index]) : 0;
+            notTheirs = n - theirs;
+            Withdraw(index, n, theirs);
             return true;
         }
 
@@ -182,10 +182,10 @@ namespace Storage
 
             // Credited units leave first. The moved credit is added only if the target has no
             // depositor or the same one, so otherwise it is dropped.
-            int hers = Math.Min(n, _deposited[from]);
+            int theirs = Math.Min(n, _deposited[from]);
             string by = _by[from];
-            Withdraw(from, n, hers);
-            Store(to, s.Id, s.Tag, n, hers > 0 ? by : null, hers);
+            Withdraw(from, n, theirs);
+            Store(to, s.Id, s.Tag, n, theirs > 0 ? by : null, theirs);
             return true;
         }
 

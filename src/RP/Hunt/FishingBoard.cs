@@ -800,8 +800,8 @@ namespace RP.Hunt
                 var p = new Vector2(dx, dy);
                 float u = (reach - Vector2.Dot(p, dir)) / len; // 0 at the snout, 1 at the tail
                 if (u < -0.03f || u > 1.05f) continue;
-                float swag = Mathf.Sin(_t * wag - u * 4f) * u * u * beam * 0.8f; // the body swings
-                float off = Vector2.Dot(p, crossDir) - swag;
+                float sway = Mathf.Sin(_t * wag - u * 4f) * u * u * beam * 0.8f; // the body swings
+                float off = Vector2.Dot(p, crossDir) - sway;
                 float side = Mathf.Abs(off);
                 // Across the body: a spindle, thick in the middle and tapering both ways, the head
                 // kept round rather than pinched.

@@ -189,9 +189,9 @@ namespace RP.Items
       for (int i = 0; i < n; i++)
       {
         string id = ids.Read(r);
-        int nat = checked((int)r.VarU());
+        int count = checked((int)r.VarU());
         var tag = ItemTag.Read(r);
-        _stacks.Add(new ItemStack(id, nat, tag));
+        _stacks.Add(new ItemStack(id, count, tag));
       }
     }
   }

@@ -1039,9 +1039,9 @@ namespace RP.Mining
                 me.Load.Grams * 10 >= _sim.LoadLimit(me) * 9 ? Warn : Ink) + 8;
 
             // What is in hand, and how many are left.
-            string sling = _hand == HandItem.Ladder
+            string inHand = _hand == HandItem.Ladder
                 ? Loc.F("Ladders {0}", me.Ladders) : Loc.F("Props {0}", me.Props);
-            tx += Text(p, sling, tx, Ink) + 8;
+            tx += Text(p, inHand, tx, Ink) + 8;
 
             // The ore: what you took, each in its own colour.
             for (int i = 0; i < me.Load.Items.Count && tx < 250; i++)

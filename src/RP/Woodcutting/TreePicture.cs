@@ -51,29 +51,29 @@ namespace RP.Woodcutting
         {
             // The rect is scaled by sx and sy before reading. A 64-wide rect at sx 0.5 reads 32
             // columns, and each of them fills two output columns.
-            var midrib = Mathf.Max(1, Mathf.RoundToInt(rect.width * sx));
+            var width = Mathf.Max(1, Mathf.RoundToInt(rect.width * sx));
             var height = Mathf.Max(1, Mathf.RoundToInt(rect.height * sy));
             var left = Mathf.RoundToInt(rect.x * sx);
             var bottom = Mathf.RoundToInt(rect.y * sy);
             Color32[] whole;
             if (!fromCard)
-                whole = Read(sheet, left, bottom, midrib, height);
+                whole = Read(sheet, left, bottom, width, height);
             else
             {
                 // Read the pixels off the active render target instead of the sheet
-                var rw = new Texture2D(midrib, height, TextureFormat.RGBA32, false);
-                rw.ReadPixels(new Rect(left, bottom, midrib, height), 0, 0); rw.Apply(false);
+                var rw = new Texture2D(width, height, TextureFormat.RGBA32, false);
+                rw.ReadPixels(new Rect(left, bottom, width, height), 0, 0); rw.Apply(false);
                 whole = rw.GetPixels32();
                 Object.Destroy(rw);
             }
             // When the read already matches the rect size, the pixels are returned as read and the
             // resample is skipped.
-            if (midrib == rect.width && height == rect.height) return whole;
+            if (width == rect.width && height == rect.height) return whole;
             var pixels = new Color32[rect.width * rect.height];
             for (var y = 0; y < rect.height; y++)
                 for (var x = 0; x < rect.width; x++)
-                    pixels[y * rect.width + x] = whole[Mathf.Min(height - 1, (int)(y * sy)) * midrib
-                                                       + Mathf.Min(midrib - 1, (int)(x * sx))];
+                    pixels[y * rect.width + x] = whole[Mathf.Min(height - 1, (int)(y * sy)) * width
+                                                       + Mathf.Min(width - 1, (int)(x * sx))];
             return pixels;
         }
 
