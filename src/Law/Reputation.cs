@@ -524,11 +524,11 @@ namespace Law
                 if (pool < 0) continue;
                 // The news reaches the pool after the telling time plus the walk from
                 // where the deed happened, in town minutes.
-                float toHer = WalkFrom(crime.at, pool);
+                float toPool = WalkFrom(crime.at, pool);
                 // Map units over a walking pace of 1.4 units per second, turned into town minutes.
                 // At 140 units and 1 minute per second the walk is 100 minutes, so the news lands
                 // 110 minutes after the deed.
-                double walk = toHer / 1.4f * MinutesPerSecond;
+                double walk = toPool / 1.4f * MinutesPerSecond;
 
                 // 10 town minutes of telling before the walk starts. Several witnesses of one pool
                 // merge into one seed.

@@ -193,18 +193,18 @@ namespace Storage
                     }
 
                     var st = stacks[i];
-                    // While the picker is open, its cell is marked through chosing and the
+                    // While the picker is open, its cell is marked through choosing and the
                     // cursor's own mark stands down.
                     var chosen = s.Side == side && s.Index == i && !s.Picker.Open;
                     // Pointer hover counts only while the pad is not in use.
                     var over = !pad && b.Hover.Side == side && b.Hover.Index == i;
                     var lifted = s.Hand.Active && s.Hand.From == side && s.Hand.Index == i;
-                    var chosing = s.Picker.Open && s.Picker.From == side && s.Picker.Index == i;
+                    var choosing = s.Picker.Open && s.Picker.From == side && s.Picker.Index == i;
                     // What stays in the slot once the hand's share is taken out; zero when the
                     // whole stack is lifted.
                     var rest = st.Count - (lifted ? s.Hand.Amount : 0);
 
-                    CellBox(p, cell, chosen || chosing, over);
+                    CellBox(p, cell, chosen || choosing, over);
 
                     if (st.Count > 0)
                     {
@@ -792,13 +792,13 @@ namespace Storage
             }
 
             // the keyhole.
-            var khY = headY + headH / 2 - 6;
+            var keyholeY = headY + headH / 2 - 6;
             var cut2 = C(12, 9, 8);
-            p.Slab(cx - 3, khY, 6, 6, cut2, 1);
-            p.Fill(cx - 1, khY + 5, 3, 8, cut2);
-            p.Fill(cx - 2, khY + 11, 5, 2, cut2);
-            p.Set(cx - 3, khY + 1, ramp[4]);
-            p.Set(cx + 3, khY + 4, ramp[0]);
+            p.Slab(cx - 3, keyholeY, 6, 6, cut2, 1);
+            p.Fill(cx - 1, keyholeY + 5, 3, 8, cut2);
+            p.Fill(cx - 2, keyholeY + 11, 5, 2, cut2);
+            p.Set(cx - 3, keyholeY + 1, ramp[4]);
+            p.Set(cx + 3, keyholeY + 4, ramp[0]);
 
             // the sheen, slanting top-left to bottom-right, caught only on the plate's middle tone.
             var off = (int)(clock * 26f) % (headW + 120) - 20;

@@ -62,7 +62,7 @@ namespace RP.Build
 				if (s == null) return false;
 				// Only items in Cost are checked, so a spec with no Cost is supplied from the
 				// start.
-				foreach ((string wint, _) in s.Cost) if (Wants(wint) > 0) return false;
+				foreach ((string id, _) in s.Cost) if (Wants(id) > 0) return false;
 				return true;
 			}
 		}

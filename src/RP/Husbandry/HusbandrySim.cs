@@ -180,7 +180,7 @@ namespace RP.Husbandry
                         seconds = cfg.TakeEggSeconds;
                         // There is no keeping check here: anyone may take an egg. Apply raises
                         // Theft when the taker does not keep an owned pen.
-                        return !string.IsNullOrEmpty(item) && p.Nest.TryGetValue(item, out int eg) && eg > 0 ? null : "nothing";
+                        return !string.IsNullOrEmpty(item) && p.Nest.TryGetValue(item, out int eggs) && eggs > 0 ? null : "nothing";
                     case CareAction.MuckOut:
                         seconds = cfg.MuckSeconds;
                         if (!p.Keeps(actor)) return "not_yours";
