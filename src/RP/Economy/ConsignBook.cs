@@ -116,7 +116,7 @@ namespace RP.Economy
             if (!Take(hands.Bag, id, tag, n, owner))
             {
                 // What came out before the refusal goes back into the bag.
-                int pulled = (int)(had - TradeTable.Held(hands.Bag, id, tag));
+                int pulled = had - TradeTable.Held(hands.Bag, id, tag);
                 if (pulled > 0) hands.Bag.Put(id, tag, pulled, -1, owner);
                 return ConsignWhy.Missing;
             }

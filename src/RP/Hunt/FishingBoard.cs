@@ -1018,7 +1018,7 @@ namespace RP.Hunt
             for (int i = 0; i <= steps; i++)
             {
                 float t = steps > 0 ? (float)i / steps : 0f;
-                var p = (Vector2)Vector2.Lerp(tip, at, t) + across * Mathf.Sin(t * Mathf.PI) * sag;
+                var p = Vector2.Lerp(tip, at, t) + across * Mathf.Sin(t * Mathf.PI) * sag;
                 // The last fifth fades from full alpha to about 30%, except during a leap.
                 int x = Mathf.RoundToInt(p.x), y = Mathf.RoundToInt(p.y);
                 // Fading into the water close to the fish, rather than stopping at a point.

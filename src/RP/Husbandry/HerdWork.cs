@@ -161,7 +161,7 @@ namespace RP.Husbandry
                     Theft = theft,
                     Final = o.Action == CareAction.Slaughter,
                     Label = Label(o, theft, itemName, across),
-                    Into = (uint)(across ? penHere : 0),
+                    Into = across ? penHere : 0,
                 });
             }
         }

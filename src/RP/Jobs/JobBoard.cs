@@ -238,7 +238,7 @@ namespace RP.Jobs {
 
         // Never zero: the high bit is always set. What the item is closed with is how one errand's
         // item is told from another's.
-        static uint Seal(uint id, int seed) { return (uint)((id * 2654435761u) ^ (uint)seed) | 0x80000000u; }
+        static uint Seal(uint id, int seed) { return ((id * 2654435761u) ^ (uint)seed) | 0x80000000u; }
 
         Job Make(string account, JobPerson giver, int seed, int day)
         {
