@@ -858,17 +858,17 @@ namespace Law
             var enforcing = victim as NpcBrain;
             // A victim who was enforcing the law on the killer is protected even if they started
             // the fight.
-            bool beenAtTheAttacker = enforcing != null && enforcing.Enforcing(killer);
+            bool enforcingOnKiller = enforcing != null && enforcing.Enforcing(killer);
             // Without that, a victim who started it, or was fighting the killer, died in a fight
             // of their own making.
-            if (!beenAtTheAttacker && (StartedBy(victim, killer)
+            if (!enforcingOnKiller && (StartedBy(victim, killer)
                                        || enforcing != null && ReferenceEquals(enforcing.Target, killer) && enforcing.IsFighting))
             {
                 return;
             }
 
             // A victim busy fighting someone else, whom the killer was not aiming at, died in a brawl
-            if (!beenAtTheAttacker
+            if (!enforcingOnKiller
                 && enforcing != null && enforcing.IsFighting && enforcing.Target != null
                 && !ReferenceEquals(enforcing.Target, killer)
                 && !ReferenceEquals(killer.AimTarget, victim) && !ReferenceEquals(killer.FaceLock, victim))
