@@ -146,9 +146,8 @@ namespace RP.Items
     public JArray Snapshot()
     {
       var arr = new JArray();
-      foreach (ItemStack st in _stacks)
+      foreach (ItemStack s in _stacks)
       {
-        ItemStack s = st;
         arr.Add(s.Tag.IsNone ? new JArray(s.Id, s.Count) : new JArray(s.Id, s.Count, s.Tag.ToString()));
       }
       return arr;
@@ -172,9 +171,8 @@ namespace RP.Items
     public void Write(ByteWriter w, IdTable ids)
     {
       w.VarU((ulong)_stacks.Count);
-      foreach (ItemStack st in _stacks)
+      foreach (ItemStack s in _stacks)
       {
-        ItemStack s = st;
         ids.Write(w, s.Id);
         w.VarU((ulong)s.Count);
         s.Tag.Write(w);
