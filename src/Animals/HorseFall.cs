@@ -543,9 +543,9 @@ namespace Animals
             {
                 bool far = i < 2;
                 // The same sideways offset is written in Send and Feet; all three must agree.
-                float durch = (i % 2 == 0 ? -1f : 1f) * (far ? 0.09f : 0.085f) * HorseModel.Width(_look) / 1.2f;
-                var reach = durch * _side > 0f ? drop - _side * 0.03f : drop - _side * ForeStagger;
-                _splayGoal[i] = Mathf.Clamp(reach - durch, -0.3f, 0.3f) * cling;
+                float inside = (i % 2 == 0 ? -1f : 1f) * (far ? 0.09f : 0.085f) * HorseModel.Width(_look) / 1.2f;
+                var reach = inside * _side > 0f ? drop - _side * 0.03f : drop - _side * ForeStagger;
+                _splayGoal[i] = Mathf.Clamp(reach - inside, -0.3f, 0.3f) * cling;
             }
         }
 
@@ -777,11 +777,11 @@ namespace Animals
                     float ahead = Keyed(t01, PushAt, Push);
                     Follow(ref _carry, ref _carryV, Mathf.LerpUnclamped(_forwardFrom, _forwardFrom + FrontAhead, Keyed(t01, PushAt, PushCarry)), 2.4f, 0.85f, h);
                     Forward(_carry);
-                    bool onit = _t > ready;
-                    float breath = onit ? 0.6f * Mathf.Sin(2.6389377f * _t) + 0.4f * Mathf.Sin(4.4610615f * _t + 1.3f) : 0f;
+                    bool pushedUp = _t > ready;
+                    float breath = pushedUp ? 0.6f * Mathf.Sin(2.6389377f * _t) + 0.4f * Mathf.Sin(4.4610615f * _t + 1.3f) : 0f;
                     // Above _weak 0.3 it gives way every 0.6 to 1.2 s, the elbow dropping 8 cm for
                     // 0.12 s.
-                    if (onit && _weak > 0.3f && _t >= ready + _giveAt)
+                    if (pushedUp && _weak > 0.3f && _t >= ready + _giveAt)
                     {
                         _giveEnd = _t + 0.12f;
                         _giveAt += 0.6f + Random01() * 0.6f;
@@ -795,10 +795,10 @@ namespace Animals
                     _lower = ElbowUp - elbow;
                     _sit = Mathf.Min(Tilted(elbow, _hip), Seated(-0.01f));
                     _archGoal = Mathf.Lerp(0.7f, 1.5f, Mathf.Clamp01(ahead));
-                    Breathing(onit ? Mathf.Lerp(1.3f, 0.9f, Mathf.Clamp01((_t - ready) / 2f)) : 1.1f, h);
+                    Breathing(pushedUp ? Mathf.Lerp(1.3f, 0.9f, Mathf.Clamp01((_t - ready) / 2f)) : 1.1f, h);
                     float heave = Mathf.Sin(_breathPhase - 0.6f);
                     Glance();
-                    if (onit)
+                    if (pushedUp)
                     {
                         // The rock fades in over 1.2 s and out over the last 0.25 s.
                         float rock = _weak > 0.3f ? Mathf.Clamp01((_t - ready) / 1.2f) * Mathf.Clamp01((_length - _t) / HindAhead) : 0f;

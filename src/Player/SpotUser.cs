@@ -673,9 +673,9 @@ namespace Player
             // onto the mattress, square with the head.
 
             var settle = Mathf.SmoothStep(0, 1, Mathf.Clamp01((lie - .2f) / .8f));
-            var footgo = mattress - head * (.3f * lenAcross);
-            pose.FootL = Vector2.Lerp(pose.FootL, footgo - shoulder * .05f, settle) + Vector2.up * (Mathf.Sin(settle * Mathf.PI) * .08f);
-            pose.FootR = Vector2.Lerp(pose.FootR, footgo + shoulder * .05f, settle) + Vector2.up * (Mathf.Sin(settle * Mathf.PI) * .06f);
+            var feetAt = mattress - head * (.3f * lenAcross);
+            pose.FootL = Vector2.Lerp(pose.FootL, feetAt - shoulder * .05f, settle) + Vector2.up * (Mathf.Sin(settle * Mathf.PI) * .08f);
+            pose.FootR = Vector2.Lerp(pose.FootR, feetAt + shoulder * .05f, settle) + Vector2.up * (Mathf.Sin(settle * Mathf.PI) * .06f);
 
             // Turned to the camera once more than half lain; ShowFace acts only on a change.
             FaceWay = lie > .5f ? Vector2.down : edge;
@@ -1030,7 +1030,7 @@ namespace Player
             var tool = 0f;
             var shake = 0f;
 
-            var handSoff = pose.HandL;
+            var handL = pose.HandL;
             var handR = pose.HandR;
             var handTurn = 0f;
 
@@ -1042,7 +1042,7 @@ namespace Player
                     var bowlAt = Vector2.Distance(spot.Work, bodyAt) < .4f ? spot.Work : bodyAt - Vector2.up * .08f + front * .1f;
 
                     // Other hand just holds the bowl's other side.
-                    handSoff = bowlAt - across * .04f;
+                    handL = bowlAt - across * .04f;
 
                     // Piecewise in the cycle: at the bowl until .2, up over .2 to .4, held to .7,
                     // down by .9. For example, c .3 gives .5.
@@ -1073,11 +1073,11 @@ namespace Player
                     var tip = c > .76f && c < .9f ? Mathf.Sin((c - .76f) / .14f * Mathf.PI) : 0f;
 
                     handR = Vector2.Lerp(cupAt + across * .04f, lapSpot + front * .02f, throat);
-                    handSoff = cupAt - across * .05f;
+                    handL = cupAt - across * .05f;
 
                     handTurn = side * 14f * tip;
                     if (c > .97f && _habit == 1)
-                        handSoff = lapSpot - across * .02f;      // left hand up to hold it with the right
+                        handL = lapSpot - across * .02f;      // left hand up to hold it with the right
 
                     var upright = Vector2.up;
                     var tipped = (Vector2)(Quaternion.Euler(0, 0, side * 70f * tip) * upright);
@@ -1099,7 +1099,7 @@ namespace Player
                     var turn = c > .65f && c < .85f ? Mathf.Sin((c - .65f) / .2f * Mathf.PI) : 0f;
                     var rub = Mathf.Sin(Time.time * 15) * .02f * turn;
 
-                    handSoff = over - across * (.035f * (1 - turn) + .005f) + across * rub;
+                    handL = over - across * (.035f * (1 - turn) + .005f) + across * rub;
                     handR = over + across * (.035f * (1 - turn) + .005f) - across * rub;
                     tool = 5;
                     handTurn = -side * 4;
@@ -1114,7 +1114,7 @@ namespace Player
                     // Hands folded, head down a little, bowing now and then.
 
                     var clasped = bodyAt + Vector2.up * .06f + front * .05f;
-                    handSoff = clasped - across * .008f;
+                    handL = clasped - across * .008f;
                     handR = clasped + across * .008f;
 
                     var bow = c > .6f && c < .9f ? Mathf.Sin((c - .6f) / .3f * Mathf.PI) : 0f;
@@ -1129,7 +1129,7 @@ namespace Player
                 case Spot.Task.Hammer:
                 {
                     // The off hand holds the work still.
-                    handSoff = spot.Work - across * .07f + Vector2.up * .01f;
+                    handL = spot.Work - across * .07f + Vector2.up * .01f;
 
                     var rest = spot.Work + Vector2.up * .2f - front * .06f + across * .03f;
                     var strike = spot.Work + across * .02f + Vector2.up * .03f;    // the tip comes down on it
@@ -1184,7 +1184,7 @@ namespace Player
                         : .25f;
 
                     var head = Vector2.Lerp(_hasEnd ? bowl + front * .18f - Vector2.up * .12f : target - toward * reach, hand, riseK);
-                    handSoff = head;
+                    handL = head;
                     handR = head + pointing * .07f;
                     // The body leans 14 degrees into the work at rest and 5 back with the axe
                     // raised.
@@ -1207,7 +1207,7 @@ namespace Player
                     var hand = bodyAt - Vector2.up * .04f + front * .07f + across * (strokeK * .03f);
                     var pointing = (reachSet - hand).normalized;
 
-                    handSoff = hand;
+                    handL = hand;
                     handR = hand - pointing * .12f;
                     tool = 10 + strokeK * 2;
                     handTurn = -side * 8;
@@ -1247,7 +1247,7 @@ namespace Player
                     var pointing = (blade - hand).normalized;
 
                     // Both hands on the handle, one further up it than the other.
-                    handSoff = hand;
+                    handL = hand;
                     handR = hand - pointing * .15f;
                     tool = 6 + 12 * depth;
                     shake = .02f * depth;
@@ -1270,7 +1270,7 @@ namespace Player
 
                 case Spot.Task.Stir:
                 {
-                    handSoff = spot.Work - across * .08f;
+                    handL = spot.Work - across * .08f;
 
                     var round = c * Mathf.PI * 2;
                     // An ellipse half as tall as it is wide, the pot's rim seen from above.
@@ -1286,7 +1286,7 @@ namespace Player
                 case Spot.Task.Scrub:
                 {
                     var back = Mathf.Sin(c * Mathf.PI * 2);
-                    handSoff = spot.Work - across * (.04f + back * .05f);
+                    handL = spot.Work - across * (.04f + back * .05f);
                     handR = spot.Work + across * (.04f - back * .05f) + Vector2.up * .01f;
                     tool = 12 + back * 1.5f;
                     shake = .01f + Mathf.Abs(back) * .005f;
@@ -1296,7 +1296,7 @@ namespace Player
                 }
 
                 case Spot.Task.Cheer:
-                    Cheering(ref pose, ref handSoff, ref handR, ref handTurn, ref shake, ref tool, front, across, side, bodyAt, lap, holding);
+                    Cheering(ref pose, ref handL, ref handR, ref handTurn, ref shake, ref tool, front, across, side, bodyAt, lap, holding);
                     ToolAlong(Vector2.zero, Vector2.up, false);
                     break;
 
@@ -1310,7 +1310,7 @@ namespace Player
                     var offHand = udder - across * .035f - Vector2.up * (.015f + Mathf.Max(0, squeeze) * .03f);
                     handR = udder + across * .035f - Vector2.up * (.015f + Mathf.Max(0, -squeeze) * .03f);
 
-                    handSoff = offHand;
+                    handL = offHand;
                     tool = 9;
                     handTurn = -side * 11f;
                     ToolAlong(Vector2.zero, Vector2.up, false);
@@ -1327,7 +1327,7 @@ namespace Player
                     var tip = paused ? 0 : c < .25f ? Mathf.SmoothStep(0, 1, c / .25f) : c < .75f ? 1f : Mathf.SmoothStep(1, 0, (c - .75f) / .25f);
                     var spill = c > .3f && c < .7f && !paused ? Mathf.Sin((c - .3f) / .4f * Mathf.PI) : 0f;   // coming out in bursts
                     var hold = Vector2.Lerp(carry, target, tip);
-                    handSoff = hold - across * .05f;
+                    handL = hold - across * .05f;
                     handR = hold + across * .05f + Vector2.up * .02f * spill;
 
                     tool = 5 + 9 * tip;
@@ -1348,7 +1348,7 @@ namespace Player
                         var working = paused ? .2f : c < .45f ? Mathf.SmoothStep(0, 1, c / .45f) : Mathf.SmoothStep(1, 0, (c - .45f) / .55f);
                         var sweep = across * (.03f + .03f * Mathf.Sin(c * 7f));
                         handR = Vector2.Lerp(reachedA + across * .04f, them + sweep, working);
-                        handSoff = reachedA - across * .04f;
+                        handL = reachedA - across * .04f;
                         tool = 10 + 14 * working;
                         shake = .02f * working;
                         handTurn = -side * 12f;
@@ -1359,7 +1359,7 @@ namespace Player
 
             // k brings the task in with the posture: 0 leaves the hands as they were, 1 hands them
             // fully to the task.
-            pose.HandL = Vector2.Lerp(pose.HandL, handSoff, k);
+            pose.HandL = Vector2.Lerp(pose.HandL, handL, k);
             pose.HandR = Vector2.Lerp(pose.HandR, handR, k);
             pose.HandWeightL = Mathf.Max(pose.HandWeightL, k);
             pose.HandWeightR = Mathf.Max(pose.HandWeightR, k);

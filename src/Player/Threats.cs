@@ -2517,14 +2517,14 @@ namespace Player
                 Vector2 beyond = Placed(_castle.GateAt + _castle.Outward * 9f, 3f);
                 if (Vector2.Distance(beyond, v.Middle) < 260f)
                 {
-                    float nearway = float.MaxValue;
+                    float nearest = float.MaxValue;
                     Vector2 near = v.Outline[0];
                     for (int k = 0; k < ways.Count; k++)
                     {
                         float d = Vector2.Distance(ways[k].at, beyond);
-                        if (d < nearway)
+                        if (d < nearest)
                         {
-                            nearway = d;
+                            nearest = d;
                             gate = k;
                         }
                     }
@@ -2533,9 +2533,9 @@ namespace Player
                     else
                     {
                         foreach (Vector2 p in v.Outline)
-                            if (Vector2.Distance(p, beyond) < nearway)
+                            if (Vector2.Distance(p, beyond) < nearest)
                             {
-                                nearway = Vector2.Distance(p, beyond);
+                                nearest = Vector2.Distance(p, beyond);
                                 near = p;
                             }
 
