@@ -136,8 +136,8 @@ namespace Player
             if (_crawl != null && _crawl.IsCrawling) return false;
             if (!_body.IsChildOf(Root)) return false;
 
-            // Driven by the wire, the same answer everywhere
-            // (Net/Sync/Mirroring_and_owners.md): it lays down because the host hit it. Laying
+            // Driven by the wire, the same answer everywhere:
+            // it lays down because the host hit it. Laying
             // down again here could also reach for _ownerSide - unpushed on a brute - and writes
             // AttackerFrames, which the host's record would be overwritten by.
             if (CombatNet.Remote(_character) && !CombatNet.Replaying) return false;

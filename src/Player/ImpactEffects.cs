@@ -11,7 +11,7 @@ namespace Player
     /// What an impact throws off, on every surface that can be impacted — weapon strikes,
     /// walkers stepping, bodies walking or falling, clocks knocked over, walls cut or punched.
     /// The sprites stay where they are; what leaves is small, on-palette and falls off, so
-    /// the world keeps its pixel style (style-guide §11). Beyond the style rules, one law:
+    /// the world keeps its pixel style. Beyond the style rules, one law:
     /// nothing here is combat information (no red that isn't blood, no white that isn't a
     /// hit flash, no bright gold that isn't the parry type), so effect never misleads.
     ///
@@ -70,7 +70,7 @@ namespace Player
         private static Texture2D _square, _blob;
         private static readonly Collider2D[] Under = new Collider2D[8];
 
-        // An axe, a hammer, a daimyo laid open (material: style-guide.md §3.1): the thrower
+        // An axe, a hammer, a daimyo laid open: the thrower
         // lands at the chest and the big systems take the blow, a few chunks kicked back
         // along the line it arrived on. A metal hit sprays sparks instead, with a flash.
         public static void Hit(HitMaterial material, Vector2 point, Vector2 away,
@@ -316,7 +316,7 @@ namespace Player
         }
 
         // Pixel chips thrown off a foot: a tight outward puff plus an upward kick, falling
-        // under the shared (softened) gravity — pixel litter, not rain (style-guide §11).
+        // under the shared (softened) gravity — pixel litter, not rain.
         private static void Kick(Kind kind, Vector2 foot, int count, float spread, float lift,
                                  Color darkest, Color lightest)
         {
@@ -341,8 +341,7 @@ namespace Player
             }
         }
 
-        // Pixel powder thrown up off a foot: rises a little, drifts and fades as it goes
-        // (style-guide §11).
+        // Pixel powder thrown up off a foot: rises a little, drifts and fades as it goes.
         private static void Puff(Vector2 foot, int count, float size, Color colour)
         {
             if (count <= 0) return;

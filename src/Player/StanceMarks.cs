@@ -38,7 +38,7 @@ namespace Player
             // The spawn runs once, so this object must survive scene loads or the marks would stop
             // after the first scene.
             DontDestroyOnLoad(gameObject);
-            // Unlit sprite renderer, per CONVENTIONS.md: plain sprite materials read broken under the URP
+            // Unlit sprite renderer: plain sprite materials read broken under the URP
             // world lighting.
             var shader = Shader.Find("Universal Render Pipeline/2D/Sprite-Unlit-Default");
             // Shader.Find returns null when the URP shader is absent from the build, so the
