@@ -58,15 +58,15 @@ namespace Player
             into.Clear();
             // If the warden's state can't be read, the list stays empty and the guard can't be
             // spoken to.
-            if (me == null || !GateWarden.StateOf(_warden, out bool intact, out GateWarden.Order order, out string saith)) return;
+            if (me == null || !GateWarden.StateOf(_warden, out bool intact, out GateWarden.Order order, out string faction)) return;
             if (intact)
             {
                 into.Add(GateWarden.Ask.Open);
-                if (!GateWarden.Friend(me, saith)) into.Add(GateWarden.Ask.Conduct);
+                if (!GateWarden.Friend(me, faction)) into.Add(GateWarden.Ask.Conduct);
             }
             // Orders depend only on captaincy, so they are offered even when the gate no longer
             // stands.
-            if (!FactionQuery.AtLeast(me, saith, FactionRank.Captain)) return;
+            if (!FactionQuery.AtLeast(me, faction, FactionRank.Captain)) return;
             if (order != GateWarden.Order.Open) into.Add(GateWarden.Ask.KeepOpen);
             if (order != GateWarden.Order.Barred) into.Add(GateWarden.Ask.Bar);
             if (order != GateWarden.Order.Hours) into.Add(GateWarden.Ask.KeepHours);

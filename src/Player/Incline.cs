@@ -70,12 +70,12 @@ namespace Player {
             }
             // A mounted body's own rigidbody is asleep and still.
             var on = _body.Mounted ? Vector2.zero : _body.rb.linearVelocity;
-            float onr = on.magnitude;
+            float speed = on.magnitude;
             // Below 0.2 units a second the last heading is kept, so a body slowing to a stop does
             // not spin its way.
-            if (onr > 0.2f) Way = Vector2.Lerp(Way, on / onr, Core.Smooth.Factor(8f, dt)).normalized;
+            if (speed > 0.2f) Way = Vector2.Lerp(Way, on / speed, Core.Smooth.Factor(8f, dt)).normalized;
             // A body standing still reads level.
-            float drive = Mathf.Clamp01(onr / 0.5f);
+            float drive = Mathf.Clamp01(speed / 0.5f);
             Grade = Core.Smooth.Damp(Grade, Vector2.Dot(_rise, Way) * drive, 4f, dt);
             Squash = Core.Smooth.Damp(Squash, 1f - 0.06f * (Up - 0.5f * Down) * Way.y, 1.5f, dt);
             // The camera gets the same grade the body does, along the way it is going: a climb

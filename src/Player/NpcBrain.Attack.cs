@@ -445,11 +445,11 @@ private void TickAttack()
             // Far off slot (over 35 degrees), the ring widens past the target's weapon reach.
             // Example: reach 1.5 and Radius 0.4 give longReach 2.3. At spacing 4 the distance is
             // max(radius, 2.3, 3.3) = 3.3.
-            float teeDistance = Mathf.Abs(step) > 35f
+            float ringDistance = Mathf.Abs(step) > 35f
                 ? Mathf.Max(radius, longReach, Mathf.Min(spacing, longReach + 1))
                 : radius;
             float angle = (wanted + flank) * Mathf.Deg2Rad;
-            Vector2 spot = keep + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * teeDistance;
+            Vector2 spot = keep + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * ringDistance;
             return Core.NavPath.TryPlaceOnMesh(spot, out Vector2 placed, 0.6f) ? placed : spot;
         }
 

@@ -549,7 +549,7 @@ namespace Player
             ReadCombatIntent();
             bool attack = Controls.Down(Control.Attack) && !_uiBusy;
             bool guard = Controls.Down(Control.Guard) && !_uiBusy;
-            bool pigheaded = Core.Pad.Down(Controls.PadKey(Control.Attack)) || Core.Pad.Down(Controls.PadKey(Control.Guard));
+            bool padPressed = Core.Pad.Down(Controls.PadKey(Control.Attack)) || Core.Pad.Down(Controls.PadKey(Control.Guard));
             bool held_attack = Controls.Held(Control.Attack) && !_uiBusy;
             bool held_guard = Controls.Held(Control.Guard) && !_uiBusy;
             bool shield = Shield.On(this) != null;
@@ -613,7 +613,7 @@ namespace Player
                 if (attack) _saddleLane = ahead.x * to.y - ahead.y * to.x > 0f ? -1 : 1;
             }
             else if (attack || guard)
-                _saddleLane = attack != pigheaded ? -1 : 1;
+                _saddleLane = attack != padPressed ? -1 : 1;
 
             Stance = _saddleLane;
             AttackPressed = attack || guard;

@@ -683,14 +683,14 @@ namespace Player
 
             // Hands at the chest, or at the side - they're asleep, not at a table.
             var chest = pose.Body + head * .02f;
-            var habited = _habit == 0 ? chest - shoulder * .03f : pose.Body - shoulder * .12f - head * .06f;
+            var handedL = _habit == 0 ? chest - shoulder * .03f : pose.Body - shoulder * .12f - head * .06f;
             var handedR = chest + shoulder * .03f;
 
             // Asleep by default. A man on a bed who has something to do is not a sleeper, and
             // doesn't get his arms folded for him.
             if (spot.task == Spot.Task.Rest)
             {
-                pose.HandL = Vector2.Lerp(pose.HandL, habited, lie);
+                pose.HandL = Vector2.Lerp(pose.HandL, handedL, lie);
                 pose.HandR = Vector2.Lerp(pose.HandR, handedR, lie);
                 pose.HandWeightL = pose.HandWeightR = Mathf.Max(pose.HandWeightL, lie);
 
