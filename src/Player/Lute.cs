@@ -133,13 +133,13 @@ namespace Player
 		/// </summary>
 		public void Chord(int band, bool full)
 		{
-			int num = Mathf.Clamp(band, 0, 7);
+			int clamped = Mathf.Clamp(band, 0, 7);
 			for (int i = this._ringing.Count - 1; i >= 0; i--)
 			{
 				this.Damp(i, 0.05f);
 			}
-			this.Ring((full ? 160 : 128) + num, 1f, false);
-			this._fretTo = (float)num;
+			this.Ring((full ? 160 : 128) + clamped, 1f, false);
+			this._fretTo = (float)clamped;
 			this._rock += (full ? 1.4f : 1f) * this.rockChord;
 			this._sweepFrom = Time.time;
 			this._sweepFor = this.sweepTime * (full ? 1.5f : 1f);
@@ -180,27 +180,27 @@ namespace Player
 					}
 					return;
 				}
-				Vector2 vector = playerMovement.transform.position;
+				Vector2 at = playerMovement.transform.position;
 				Vector2 direction;
-				float num = this.Reach(playerMovement, out direction);
-				int num2 = this.BandAt(num);
+				float reach = this.Reach(playerMovement, out direction);
+				int band = this.BandAt(reach);
 				// A continuous fret position, centred on the bands. At the midpoint, 0.5*12-0.5 =
 				// 5.5, while BandAt gives 6.
-				this._fretTo = Mathf.Clamp(Mathf.InverseLerp(this.nearest, this.farthest, num) * (float)Lute.Low.Length - 0.5f, 0f, (float)(Lute.Low.Length - 1));
+				this._fretTo = Mathf.Clamp(Mathf.InverseLerp(this.nearest, this.farthest, reach) * (float)Lute.Low.Length - 0.5f, 0f, (float)(Lute.Low.Length - 1));
 				if (playerMovement.AttackPressed && (playerMovement.GuardKeyHeld || playerMovement.AltHeld))
 				{
-					this.PlayChord(num2, playerMovement.GuardKeyHeld);
+					this.PlayChord(band, playerMovement.GuardKeyHeld);
 					this._heldBand = -1;
 				}
 				else if (playerMovement.AttackPressed)
 				{
-					this.Play(Lute.Low[num2]);
-					this._heldBand = num2;
+					this.Play(Lute.Low[band]);
+					this._heldBand = band;
 				}
-				else if (playerMovement.AttackHeld && this._heldBand >= 0 && num2 != this._heldBand && Time.time - this._plucked >= this.strumGap)
+				else if (playerMovement.AttackHeld && this._heldBand >= 0 && band != this._heldBand && Time.time - this._plucked >= this.strumGap)
 				{
-					int num3 = (num2 > this._heldBand) ? 1 : -1;
-					this._heldBand += num3;
+					int step = (band > this._heldBand) ? 1 : -1;
+					this._heldBand += step;
 					this.Play(Lute.Low[this._heldBand]);
 				}
 				else if (!playerMovement.AttackHeld)
@@ -211,20 +211,20 @@ namespace Player
 				// pluck or chord.
 				if (playerMovement.GuardKeyPressed)
 				{
-					int[] array = playerMovement.AltHeld ? Lute.Second : Lute.Top;
-					int note = Mathf.Clamp(Mathf.FloorToInt(Mathf.InverseLerp(this.nearest, this.farthest, num) * (float)array.Length), 0, array.Length - 1);
+					int[] course = playerMovement.AltHeld ? Lute.Second : Lute.Top;
+					int note = Mathf.Clamp(Mathf.FloorToInt(Mathf.InverseLerp(this.nearest, this.farthest, reach) * (float)course.Length), 0, course.Length - 1);
 					this.Play((playerMovement.AltHeld ? 208 : 192) + note);
 				}
-				LuteMarks luteMarks;
-				if ((luteMarks = this._marks) == null)
+				LuteMarks marks;
+				if ((marks = this._marks) == null)
 				{
-					luteMarks = (this._marks = new LuteMarks(Lute.Low.Length));
+					marks = (this._marks = new LuteMarks(Lute.Low.Length));
 				}
-				LuteMarks luteMarks2 = luteMarks;
+				LuteMarks luteMarks2 = marks;
 				luteMarks2.Show(true);
 				// Mark i sits at the middle of band i. With the defaults, mark 0 is at 0.6 +
 				// 3.6*0.5/12 = 0.75 units.
-				luteMarks2.Place(vector, direction, (int i) => Mathf.Lerp(this.nearest, this.farthest, ((float)i + 0.5f) / (float)Lute.Low.Length), num2, Time.time - this._plucked);
+				luteMarks2.Place(at, direction, (int i) => Mathf.Lerp(this.nearest, this.farthest, ((float)i + 0.5f) / (float)Lute.Low.Length), band, Time.time - this._plucked);
 				return;
 			}
 		}
@@ -235,16 +235,16 @@ namespace Player
 		/// </summary>
 		private float Reach(PlayerMovement me, out Vector2 way)
 		{
-			Vector2 vector = me.transform.position;
+			Vector2 at = me.transform.position;
 			if (me.StickAim)
 			{
 				Vector2 look = Core.Pad.Look;
 				way = ((look.sqrMagnitude > 0.01f) ? look.normalized : this._weapon.AimDirection);
 				return Mathf.Lerp(this.nearest, this.farthest, Mathf.Clamp01(look.magnitude));
 			}
-			Vector2 vector2 = me.Cursor - vector;
-			way = ((vector2.sqrMagnitude > 0.0001f) ? vector2.normalized : this._weapon.AimDirection);
-			return vector2.magnitude;
+			Vector2 toCursor = me.Cursor - at;
+			way = ((toCursor.sqrMagnitude > 0.0001f) ? toCursor.normalized : this._weapon.AimDirection);
+			return toCursor.magnitude;
 		}
 
 		private int BandAt(float distance)
@@ -270,18 +270,18 @@ namespace Player
 		public void Pluck(int note)
 		{
 			this.Ring(note, 1f, true);
-			int num;
-			int num2 = Lute.NoteOf(note, out num);
-			int num3 = (num == 0) ? Array.IndexOf<int>(Lute.Low, num2) : -1;
-			if (num3 >= 0)
+			int course;
+			int pitch = Lute.NoteOf(note, out course);
+			int fret = (course == 0) ? Array.IndexOf<int>(Lute.Low, pitch) : -1;
+			if (fret >= 0)
 			{
-				this._fretTo = (float)num3;
+				this._fretTo = (float)fret;
 			}
-			else if (num > 0)
+			else if (course > 0)
 			{
 				// Maps a course note onto the neck: (81-69)/12*11 = 11 is the top of the neck, and
 				// 74 gives about 4.58.
-				this._fretTo = (float)(num2 - ((num == 1) ? 69 : 64)) / 12f * (float)(Lute.Low.Length - 1);
+				this._fretTo = (float)(pitch - ((course == 1) ? 69 : 64)) / 12f * (float)(Lute.Low.Length - 1);
 			}
 			this._flick = this.flick;
 			// The rock direction alternates with each pluck.
@@ -314,58 +314,58 @@ namespace Player
 				// Fret 0..11 maps onto fretLow..fretHigh.
 				this._mainGrip.localPosition = new Vector3(this._mainGrip.localPosition.x, Mathf.Lerp(this.fretLow, this.fretHigh, this._fret / (float)(Lute.Low.Length - 1)), this._mainRest.z);
 			}
-			float num = this._flick;
+			float swing = this._flick;
 			if (this._sweepFrom >= 0f)
 			{
 				// Max guards against a zero sweepTime.
-				float num2 = (Time.time - this._sweepFrom) / Mathf.Max(0.01f, this._sweepFor);
-				if (num2 >= 1f)
+				float progress = (Time.time - this._sweepFrom) / Mathf.Max(0.01f, this._sweepFor);
+				if (progress >= 1f)
 				{
 					// At the end of the sweep, the hand is left at +half width and decays from
 					// there like a flick.
 					this._sweepFrom = -1f;
 					this._flick = this.sweepWidth * 0.5f;
-					num = this._flick;
+					swing = this._flick;
 				}
 				else
 				{
-					num = Mathf.Lerp(-0.5f, 0.5f, Mathf.SmoothStep(0f, 1f, num2)) * this.sweepWidth;
+					swing = Mathf.Lerp(-0.5f, 0.5f, Mathf.SmoothStep(0f, 1f, progress)) * this.sweepWidth;
 				}
 			}
 			// Side mirrors the flick for either hand.
-			this._offGrip.localPosition = new Vector3(this._offRest.x + (float)this._weapon.Side * num, this._offRest.y, this._offRest.z);
+			this._offGrip.localPosition = new Vector3(this._offRest.x + (float)this._weapon.Side * swing, this._offRest.y, this._offRest.z);
 		}
 
 		private void Ring(int note, float loud, bool single)
 		{
-			int num;
-			int num2 = Lute.NoteOf(note, out num);
+			int course;
+			int pitch = Lute.NoteOf(note, out course);
 			// Plain notes must be in Every, and course codes must resolve. Chord codes pass and
 			// resolve to -1.
-			if ((note < 128 && Array.IndexOf<int>(Lute.Every, note) < 0) || (note >= 192 && num2 < 0) || this._weapon == null || this._weapon.player == null)
+			if ((note < 128 && Array.IndexOf<int>(Lute.Every, note) < 0) || (note >= 192 && pitch < 0) || this._weapon == null || this._weapon.player == null)
 			{
 				return;
 			}
 			this._weapon.KeepDrawn();
-			Vector2 vector = this._weapon.player.transform.position;
+			Vector2 at = this._weapon.player.transform.position;
 			// The music is made noticeable at 0.6 of the range it is heard at.
-			Noise.Make(vector, this.carries * 0.6f, NoiseKind.Music, this._weapon.player);
+			Noise.Make(at, this.carries * 0.6f, NoiseKind.Music, this._weapon.player);
 			this._ringing.RemoveAll((ValueTuple<int, AudioSource, float> r) => r.Item2 == null || !r.Item2.isPlaying);
 			for (int i = this._ringing.Count - 1; i >= 0; i--)
 			{
-				int num3;
-				Lute.NoteOf(this._ringing[i].Item1, out num3);
+				int otherPitch;
+				Lute.NoteOf(this._ringing[i].Item1, out otherPitch);
 				// The same code is cut. So is the same pitch from another code, such as raw 69 and
 				// Top 69. Chord entries resolve to -1 and never match by pitch.
-				if (this._ringing[i].Item1 == note || (num2 > 0 && num3 == num2))
+				if (this._ringing[i].Item1 == note || (pitch > 0 && otherPitch == pitch))
 				{
 					this.Damp(i, 0.04f);
 				}
 			}
 			// Single low notes behave like one string: a different low note damps the last one
 			// slowly. The open strings 69 and 64 are left out.
-			bool flag = single && note < 128 && note != 69 && note != 64;
-			if (flag && this._lastLow >= 0 && this._lastLow != note)
+			bool lowString = single && note < 128 && note != 69 && note != 64;
+			if (lowString && this._lastLow >= 0 && this._lastLow != note)
 			{
 				for (int j = this._ringing.Count - 1; j >= 0; j--)
 				{
@@ -375,7 +375,7 @@ namespace Player
 					}
 				}
 			}
-			if (flag)
+			if (lowString)
 			{
 				this._lastLow = note;
 			}
@@ -391,15 +391,15 @@ namespace Player
 			{
 				return;
 			}
-			float num4 = this.volume * loud * AudioMix.Get(MixVolume.Instruments);
-			if (num4 <= 0.0001f)
+			float level = this.volume * loud * AudioMix.Get(MixVolume.Instruments);
+			if (level <= 0.0001f)
 			{
 				return;
 			}
-			AudioSource audioSource = AudioManager.SpawnSound(audioClip, vector, true, this.carries, num4, false, 0.9f, 1.1f, 1f, false, true, this._weapon.player.transform, 1f, AudioBus.World, false, false);
+			AudioSource audioSource = AudioManager.SpawnSound(audioClip, at, true, this.carries, level, false, 0.9f, 1.1f, 1f, false, true, this._weapon.player.transform, 1f, AudioBus.World, false, false);
 			if (audioSource != null)
 			{
-				this._ringing.Add(new ValueTuple<int, AudioSource, float>(note, audioSource, num4));
+				this._ringing.Add(new ValueTuple<int, AudioSource, float>(note, audioSource, level));
 			}
 		}
 
@@ -409,13 +409,13 @@ namespace Player
 		/// </summary>
 		private void Damp(int ringing, float fall)
 		{
-			ValueTuple<int, AudioSource, float> valueTuple = this._ringing[ringing];
-			AudioSource item = valueTuple.Item2;
-			float item2 = valueTuple.Item3;
+			ValueTuple<int, AudioSource, float> entry = this._ringing[ringing];
+			AudioSource source = entry.Item2;
+			float loudness = entry.Item3;
 			this._ringing.RemoveAt(ringing);
-			if (item != null && item.isPlaying)
+			if (source != null && source.isPlaying)
 			{
-				this._letGo.Add(new ValueTuple<AudioSource, float, float, float>(item, item2, 0f, fall));
+				this._letGo.Add(new ValueTuple<AudioSource, float, float, float>(source, loudness, 0f, fall));
 			}
 		}
 
@@ -425,30 +425,30 @@ namespace Player
 			// Failed loads cache null too, so a missing clip is not searched for again.
 			if (!Lute.Clips.TryGetValue(note, out audioClip))
 			{
-				int num;
-				string str;
+				int course;
+				string name;
 				if (note < 192)
 				{
 					if (note >= 160)
 					{
-						str = "LuteFull" + (note - 160).ToString();
+						name = "LuteFull" + (note - 160).ToString();
 					}
 					else if (note >= 128)
 					{
-						str = "LuteChord" + (note - 128).ToString();
+						name = "LuteChord" + (note - 128).ToString();
 					}
 					else
 					{
-						str = "Lute" + note.ToString();
+						name = "Lute" + note.ToString();
 					}
 				}
 				else
 				{
 					// Course codes load the clip of the note they resolve to, so 192 and 69 share
 					// a file.
-					str = "Lute" + Lute.NoteOf(note, out num).ToString();
+					name = "Lute" + Lute.NoteOf(note, out course).ToString();
 				}
-				string str2 = str;
+				string str2 = name;
 				audioClip = Resources.Load<AudioClip>("World/Lute/" + str2);
 				Lute.Clips[note] = audioClip;
 			}
@@ -459,30 +459,30 @@ namespace Player
 		{
 			for (int i = this._letGo.Count - 1; i >= 0; i--)
 			{
-				ValueTuple<AudioSource, float, float, float> valueTuple = this._letGo[i];
-				AudioSource item = valueTuple.Item1;
-				float item2 = valueTuple.Item2;
-				float item3 = valueTuple.Item3;
-				float item4 = valueTuple.Item4;
-				if (item == null || !item.isPlaying)
+				ValueTuple<AudioSource, float, float, float> entry = this._letGo[i];
+				AudioSource source = entry.Item1;
+				float loudness = entry.Item2;
+				float elapsed = entry.Item3;
+				float fall = entry.Item4;
+				if (source == null || !source.isPlaying)
 				{
 					this._letGo.RemoveAt(i);
 				}
 				else
 				{
-					item3 += dt;
+					elapsed += dt;
 					// Loudness is exp(-t/fall), stopped below 0.004, which is after about 5.52
 					// fall. For example 0.05 ends in about 0.28 s and 0.35 in about 1.93 s.
-					float num = Mathf.Exp(-item3 / item4);
-					SoundPlace.Loudness(item, item2 * num);
-					if (num < 0.004f)
+					float fade = Mathf.Exp(-elapsed / fall);
+					SoundPlace.Loudness(source, loudness * fade);
+					if (fade < 0.004f)
 					{
-						item.Stop();
+						source.Stop();
 						this._letGo.RemoveAt(i);
 					}
 					else
 					{
-						this._letGo[i] = new ValueTuple<AudioSource, float, float, float>(item, item2, item3, item4);
+						this._letGo[i] = new ValueTuple<AudioSource, float, float, float>(source, loudness, elapsed, fall);
 					}
 				}
 			}
@@ -546,9 +546,9 @@ namespace Player
 				return;
 			}
 			// Region 0 or an overhead blow gives a seed of 128..255. Any other blow gives 1..127.
-			byte b = (byte)((part != null && (int)part.region == 0) || lute._weapon.IsOverhead ? UnityEngine.Random.Range(128, 256) : UnityEngine.Random.Range(1, 128));
-			lute.Jangle(b);
-			Net.Bodies.LuteNet.Jangled(lute._weapon.player, b);
+			byte seed = (byte)((part != null && (int)part.region == 0) || lute._weapon.IsOverhead ? UnityEngine.Random.Range(128, 256) : UnityEngine.Random.Range(1, 128));
+			lute.Jangle(seed);
+			Net.Bodies.LuteNet.Jangled(lute._weapon.player, seed);
 		}
 
 		/// <summary>
@@ -562,8 +562,8 @@ namespace Player
 			}
 			System.Random random = new System.Random((int)seed);
 			// Min and Max allow jangle to be entered either way round. Low seeds ring 2..4 notes.
-			int num = (seed >= 128) ? random.Next(Mathf.Min(this.jangle.x, this.jangle.y), Mathf.Max(this.jangle.x, this.jangle.y) + 1) : random.Next(2, 5);
-			for (int i = 0; i < num; i++)
+			int count = (seed >= 128) ? random.Next(Mathf.Min(this.jangle.x, this.jangle.y), Mathf.Max(this.jangle.x, this.jangle.y) + 1) : random.Next(2, 5);
+			for (int i = 0; i < count; i++)
 			{
 				int note = Lute.Every[random.Next(Lute.Every.Length)];
 				// Loudness ranges 0.6..1.1. Single is false, so _lastLow is untouched.

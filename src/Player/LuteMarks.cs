@@ -50,32 +50,32 @@ namespace Player
 			// Fades in over 0.25 s. Marks stay full until 1.5 s after a note, then dim to 45% by
 			// 3.5 s.
 			this._shown = Mathf.MoveTowards(this._shown, 1f, Time.deltaTime * 4f);
-			float num = Mathf.Lerp(1f, 0.45f, Mathf.InverseLerp(1.5f, 3.5f, sinceNote));
+			float dim = Mathf.Lerp(1f, 0.45f, Mathf.InverseLerp(1.5f, 3.5f, sinceNote));
 			for (int i = 0; i < this._marks.Length; i++)
 			{
 				SpriteRenderer spriteRenderer = this._marks[i];
 				spriteRenderer.transform.position = from + way * at(i);
-				bool flag = i == current;
-				Color color = flag ? LuteMarks.Lit : LuteMarks.Faint;
-				color.a *= this._shown * num;
+				bool isCurrent = i == current;
+				Color color = isCurrent ? LuteMarks.Lit : LuteMarks.Faint;
+				color.a *= this._shown * dim;
 				spriteRenderer.color = color;
-				spriteRenderer.transform.localScale = Vector3.one * (flag ? 1.4f : 1f);
+				spriteRenderer.transform.localScale = Vector3.one * (isCurrent ? 1.4f : 1f);
 			}
 		}
 
 		public void PlaceRound(Vector2 from, float radius, Func<int, Vector2> way, int current, float sinceNote)
 		{
 			this._shown = Mathf.MoveTowards(this._shown, 1f, Time.deltaTime * 4f);
-			float num = Mathf.Lerp(1f, 0.45f, Mathf.InverseLerp(1.5f, 3.5f, sinceNote));
+			float dim = Mathf.Lerp(1f, 0.45f, Mathf.InverseLerp(1.5f, 3.5f, sinceNote));
 			for (int i = 0; i < this._marks.Length; i++)
 			{
 				SpriteRenderer spriteRenderer = this._marks[i];
 				spriteRenderer.transform.position = from + way(i) * radius;
-				bool flag = i == current;
-				Color color = flag ? LuteMarks.Lit : LuteMarks.Faint;
-				color.a *= this._shown * num;
+				bool isCurrent = i == current;
+				Color color = isCurrent ? LuteMarks.Lit : LuteMarks.Faint;
+				color.a *= this._shown * dim;
 				spriteRenderer.color = color;
-				spriteRenderer.transform.localScale = Vector3.one * (flag ? 1.4f : 1f);
+				spriteRenderer.transform.localScale = Vector3.one * (isCurrent ? 1.4f : 1f);
 			}
 		}
 
@@ -96,22 +96,22 @@ namespace Player
 			{
 				return LuteMarks._dot;
 			}
-			int num = LuteMarks.Shape[0].Length;
-			int num2 = LuteMarks.Shape.Length;
-			Texture2D texture2D = new Texture2D(num, num2, TextureFormat.RGBA32, false)
+			int width = LuteMarks.Shape[0].Length;
+			int height = LuteMarks.Shape.Length;
+			Texture2D texture2D = new Texture2D(width, height, TextureFormat.RGBA32, false)
 			{
 				filterMode = FilterMode.Point,
 				wrapMode = TextureWrapMode.Clamp,
 				hideFlags = HideFlags.HideAndDontSave
 			};
-			for (int i = 0; i < num2; i++)
+			for (int i = 0; i < height; i++)
 			{
 				// Rows are read bottom-up, because texture y 0 is the bottom row and Shape[0] is
 				// the top.
-				string text = LuteMarks.Shape[num2 - 1 - i];
-				for (int j = 0; j < num; j++)
+				string row = LuteMarks.Shape[height - 1 - i];
+				for (int j = 0; j < width; j++)
 				{
-					char c = text[j];
+					char c = row[j];
 					Color color;
 					// '#' is the dark outline, 'o' is white and anything else is clear.
 					if (c == '#')
@@ -131,7 +131,7 @@ namespace Player
 			}
 			texture2D.Apply();
 			// At 32 pixels a unit, the 5-pixel dot is about 0.16 units across.
-			LuteMarks._dot = Sprite.Create(texture2D, new Rect(0f, 0f, (float)num, (float)num2), new Vector2(0.5f, 0.5f), 32f);
+			LuteMarks._dot = Sprite.Create(texture2D, new Rect(0f, 0f, (float)width, (float)height), new Vector2(0.5f, 0.5f), 32f);
 			LuteMarks._dot.hideFlags = HideFlags.HideAndDontSave;
 			return LuteMarks._dot;
 		}

@@ -9,8 +9,8 @@ namespace Player
 		private void Start()
 		{
 			// Degrees to radians.
-			float num = this.angle * 0.017453292f;
-			this._drawn = Lance.Lay(base.transform.position, new Vector2(Mathf.Cos(num), Mathf.Sin(num)), this.paint, this.second, 3.6f);
+			float radians = this.angle * 0.017453292f;
+			this._drawn = Lance.Lay(base.transform.position, new Vector2(Mathf.Cos(radians), Mathf.Sin(radians)), this.paint, this.second, 3.6f);
 			// Keeps the world position it was drawn at.
 			this._drawn.transform.SetParent(base.transform, true);
 			Collider2D collider2D;
