@@ -220,11 +220,10 @@ namespace Player
 				{
 					marks = (this._marks = new LuteMarks(Lute.Low.Length));
 				}
-				LuteMarks luteMarks2 = marks;
-				luteMarks2.Show(true);
+				marks.Show(true);
 				// Mark i sits at the middle of band i. With the defaults, mark 0 is at 0.6 +
 				// 3.6*0.5/12 = 0.75 units.
-				luteMarks2.Place(at, direction, (int i) => Mathf.Lerp(this.nearest, this.farthest, ((float)i + 0.5f) / (float)Lute.Low.Length), band, Time.time - this._plucked);
+				marks.Place(at, direction, (int i) => Mathf.Lerp(this.nearest, this.farthest, ((float)i + 0.5f) / (float)Lute.Low.Length), band, Time.time - this._plucked);
 				return;
 			}
 		}
@@ -448,8 +447,7 @@ namespace Player
 					// a file.
 					name = "Lute" + Lute.NoteOf(note, out course).ToString();
 				}
-				string str2 = name;
-				audioClip = Resources.Load<AudioClip>("World/Lute/" + str2);
+				audioClip = Resources.Load<AudioClip>("World/Lute/" + name);
 				Lute.Clips[note] = audioClip;
 			}
 			return audioClip;
