@@ -9,7 +9,7 @@ namespace Player
 		private void Start()
 		{
 			// Degrees to radians.
-			float radians = this.angle * 0.017453292f;
+			float radians = this.angle * Mathf.Deg2Rad;
 			this._drawn = Lance.Lay(base.transform.position, new Vector2(Mathf.Cos(radians), Mathf.Sin(radians)), this.paint, this.second, 3.6f);
 			// Keeps the world position it was drawn at.
 			this._drawn.transform.SetParent(base.transform, true);
