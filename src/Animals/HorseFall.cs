@@ -1228,7 +1228,7 @@ namespace Animals
             float hang = Mathf.Cos(_fall);
             float drive = _tone * 400f;
             float damp = 8f + 30f * _tone;
-            float[] isolate = _loose ? Loose : Firm;
+            float[] stiffness = _loose ? Loose : Firm;
             for (int i = 0; i < 4; i++)
             {
                 bool far = i < 2;
@@ -1239,7 +1239,7 @@ namespace Animals
                 for (int j = 0; j < 4 && !placed; j++)
                 {
                     int k = i * 4 + j;
-                    float w = drive * isolate[j];
+                    float w = drive * stiffness[j];
                     // Loose damping scales with the root of stiffness: at w 260 it is about 21.7.
                     float damped = _loose ? 1.1f * Mathf.Sqrt(Mathf.Max(w, 1f)) + 4f : damp;
                     float accel = w * (_qGoal[k] - _q[k]) - damped * _qv[k];

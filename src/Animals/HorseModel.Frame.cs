@@ -32,18 +32,18 @@ namespace Animals
 		public Vector3 IronFoot(int side)
 		{
 			// A negative side is the right iron, which pairs with the near eye point in Eye.
-			bool RH = side < 0;
-			if (!(RH ? ironTakenR : ironTakenL))
+			bool right = side < 0;
+			if (!(right ? ironTakenR : ironTakenL))
 			{
-				if (!(RH ? ironKnownR : ironKnownL)) return InIron(side);
+				if (!(right ? ironKnownR : ironKnownL)) return InIron(side);
 				// A known but untaken iron hangs at its current spot, dropped by the same 0.55 of
 				// the seat height that InIron uses.
-				return (RH ? ironNowR : ironNowL) + Vector3.down * (0.55f * seat.tall);
+				return (right ? ironNowR : ironNowL) + Vector3.down * (0.55f * seat.tall);
 			}
 			// t runs from 0 to 1 over 0.12 of ironSince. Smoothstep (3t² - 2t³) leaves the whole
 			// offset at t = 0, half at t = 0.5, and none at t = 1.
-			float t = Mathf.Clamp01((RH ? ironSinceR : ironSinceL) / 0.12f);
-			return InIron(side) + (RH ? ironOffR : ironOffL) * (1f - t * t * (3f - 2f * t));
+			float t = Mathf.Clamp01((right ? ironSinceR : ironSinceL) / 0.12f);
+			return InIron(side) + (right ? ironOffR : ironOffL) * (1f - t * t * (3f - 2f * t));
 		}
 		// A point in the drawn space bent along the spine.
 		public Vector3 Tack(Vector3 straight) => HorseModel.Spine(pose, straight);

@@ -1019,8 +1019,8 @@ namespace Firearms
                         }
                         Wound(part, landing, 0.8f);
                         Told(ImpactKind.Body, part != null && part.Damagable != null ? part.Damagable.material : Core.Enums.HitMaterial.Flesh);
-                        Object strikenMany = owner != null ? owner : part != null ? (Object)part.Damagable : null;
-                        if (!GoesOn(strikenMany))
+                        Object hitBody = owner != null ? owner : part != null ? (Object)part.Damagable : null;
+                        if (!GoesOn(hitBody))
                         {
                             Stop();
                             return true;

@@ -224,13 +224,13 @@ namespace Player
         /// </summary>
         /// <param name="wash">Chance a dirty texel washes off.</param>
         /// <param name="dry">Drying share per pass.</param>
-        /// <param name="wetten">Wetting share per pass.</param>
-        public void Weather(float wash, float dry, float wetten, byte leftAfterWash)
+        /// <param name="wetting">Wetting share per pass.</param>
+        public void Weather(float wash, float dry, float wetting, byte leftAfterWash)
         {
             var n = Height * Width;
-            // Net step per pass: wetten 0.02 with dry 0.01 adds 3 to the lower layer of each dirty
+            // Net step per pass: wetting 0.02 with dry 0.01 adds 3 to the lower layer of each dirty
             // texel, clamped to 0..255.
-            var change = Mathf.RoundToInt((wetten - dry) * 255f);
+            var change = Mathf.RoundToInt((wetting - dry) * 255f);
             var changed = false;
             if (wash <= 0f && change == 0) return;
             var stamped = _dirtLow <= _dirtHigh;

@@ -440,11 +440,11 @@ namespace Player
             {
                 // a blow near a rim that still holds is taken by the rim
                 int s = _sector[edgeP.y * w + edgeP.x]; Mark(edgeP, kind, way);
-                bool tor = _edge == ShieldEdge.Lining;
+                bool lined = _edge == ShieldEdge.Lining;
                 // Rim cost by kind, lined figure first: cut 1.8 or 1.3, blunt 1 or 0.8, any other
                 // kind 0.6 or 0.4. With share 0.5, a cut takes 0.9 from a fresh lined sector, so
                 // the second such cut severs it.
-                _rimHold[s] -= share * (kind == WoundKind.Cut ? (tor ? 1.8f : 1.3f) : kind == WoundKind.Blunt ? (tor ? 1 : 0.8f) : (tor ? 0.6f : 0.4f));
+                _rimHold[s] -= share * (kind == WoundKind.Cut ? (lined ? 1.8f : 1.3f) : kind == WoundKind.Blunt ? (lined ? 1 : 0.8f) : (lined ? 0.6f : 0.4f));
                 _hold[plank] -= share * 0.35f;
                 if (_rimHold[s] <= 0) Sever(edgeP, inward);
                 Settle(plank, p.y);
