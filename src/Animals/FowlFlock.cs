@@ -100,7 +100,7 @@ namespace Animals
             {
                 FowlKind kind = i < males ? male : female;
                 // Birds start within half the roam of home, males first in the loop.
-                Vector2 spot = Home + (Vector2)Random(roll) * (roam * 0.5f);
+                Vector2 spot = Home + Random(roll) * (roam * 0.5f);
                 var bird = Fowl.Make(this, kind, Look(kind, roll), Fowl.Screen(spot), roll.Next());
                 bird.rank = roll.Next(100);
                 members.Add(bird);
@@ -403,7 +403,7 @@ namespace Animals
         // way from the roost towards it.
         public Vector2 Nest(Fowl bird) => (bird.breed.swims && _hasWater
             ? Vector2.Lerp(Roost, _water, 0.25f)
-            : Roost) + (Vector2)UnityEngine.Random.insideUnitCircle * 0.45f;
+            : Roost) + UnityEngine.Random.insideUnitCircle * 0.45f;
 
         // Whether another egg may be laid - not when enough of theirs, or enough eggs near the home or
         // the roost, already lie about.
@@ -483,9 +483,9 @@ namespace Animals
             // already in it. A leader in water heads back within 0.4 of the roam.
             bool waterwards = _hasWater && !wet && UnityEngine.Random.value < (birds == Birds.Ducks ? 0.7f : 0.4f);
             var to = waterwards
-                ? _water + (Vector2)UnityEngine.Random.insideUnitCircle * 0.6f
-                : (wet ? Home + (Vector2)UnityEngine.Random.insideUnitCircle * roam * 0.4f
-                       : Home + (Vector2)UnityEngine.Random.insideUnitCircle * roam * 0.8f);
+                ? _water + UnityEngine.Random.insideUnitCircle * 0.6f
+                : (wet ? Home + UnityEngine.Random.insideUnitCircle * roam * 0.4f
+                       : Home + UnityEngine.Random.insideUnitCircle * roam * 0.8f);
 
             leader = lead;
             tripTo = to;

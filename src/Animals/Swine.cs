@@ -681,7 +681,7 @@ namespace Animals
                 case Doing.Flee:
                     Vector2 away = At - _from;
                     // With the threat exactly on top of it, a random direction is used.
-                    Vector2 dir = away.sqrMagnitude > 0.000001f ? away.normalized : (Vector2)Random.insideUnitCircle.normalized;
+                    Vector2 dir = away.sqrMagnitude > 0.000001f ? away.normalized : Random.insideUnitCircle.normalized;
                     dir = (Vector2)(Quaternion.Euler(0f, 0f, _fleeTurn) * dir);
                     // A wild herd scatters as one — each one leans towards the way the herd
                     // is already running, so no two are chasing different sounds.

@@ -68,7 +68,7 @@ namespace Player
 		public static Vector2 CenterMass(Character character)
 		{
 			var torso = Find(character, Region.Torso);
-			return torso != null ? torso.Center : (Vector2)character.Drawn + Vector2.up * 0.4f;
+			return torso != null ? torso.Center : character.Drawn + Vector2.up * 0.4f;
 		}
 
 		/// <summary>One character's body part — at most one of each per frame.</summary>

@@ -136,7 +136,7 @@ namespace Player
                 // Dead, mounted, unsimulated or fallen bodies neither push nor get pushed.
                 if (b == null || !b.isActiveAndEnabled || !b.IsAlive || b.Mounted || b.rb == null || !b.rb.simulated) continue;
                 if (b.TryGetComponent<FallOver>(out var fall) && fall.IsDown) continue;
-                var at = (Vector2)b.rb.position;
+                var at = b.rb.position;
                 var entry = new Entry { body = b, at = at, from = Shapes.Count, player = b is PlayerMovement, runHere = b.NetMode != Net.BodyMode.Puppet && b.rb.bodyType == RigidbodyType2D.Dynamic };
                 Shapes.Add(new Shape { a = at, b = at, r = b.Radius });
                 entry.reach = b.Radius;

@@ -253,7 +253,7 @@ namespace Player
             // screen.
             var go = player != null && player.MoveInput.sqrMagnitude > 0.0001f
                 ? player.MoveInput
-                : player != null ? (Vector2)player.FacingVector : Vector2.down;
+                : player != null ? player.FacingVector : Vector2.down;
             // Covers a facing of zero.
             if (go.sqrMagnitude < 0.0001f) go = Vector2.down;
             _heading = Mathf.Atan2(go.y, go.x) * Mathf.Rad2Deg;

@@ -167,7 +167,7 @@ namespace Player
         {
             var face = _head != null ? _head.Renderer : null;
             // Without a face renderer, it uses a point just above where the body is drawn.
-            if (face == null) return (Vector2)_self.Drawn + Vector2.up * 0.35f;
+            if (face == null) return _self.Drawn + Vector2.up * 0.35f;
 
             var bounds = face.bounds;
             // It sits 0.4 of the half-width toward the facing, and 30% of the way up the face.

@@ -157,7 +157,7 @@ namespace Player
                 // along dir.
                 var rot = Quaternion.Euler(0, 0, drawn - _weapon.spriteBladeAngle);
                 var point = hinge + dir * (length * .6f); // the centre of the head, a little along
-                var off = (Vector3)Vector3.Scale(_hitbox.offset, box.lossyScale);
+                var off = Vector3.Scale(_hitbox.offset, box.lossyScale);
                 // The offset is taken back off so the collider's centre, not its transform, lands
                 // on the point.
                 box.SetPositionAndRotation(new Vector3(point.x - (rot * off).x, point.y - (rot * off).y,

@@ -352,8 +352,8 @@ namespace Player
 					// one found stays.
 					if (gate == null || gate == outer.gate || gate.width <= best) continue;
 
-					var at = (float3) ring.EvaluatePosition(0, Mathf.Clamp01(gate.at));
-					var tangent = (float3) ring.EvaluateTangent(0, Mathf.Clamp01(gate.at));
+					var at = ring.EvaluatePosition(0, Mathf.Clamp01(gate.at));
+					var tangent = ring.EvaluateTangent(0, Mathf.Clamp01(gate.at));
 					var middle = new Vector2(at.x, at.y);
 					var along = new Vector2(tangent.x, tangent.y);
 					if (along.sqrMagnitude < 1e-6f) continue;
@@ -1062,8 +1062,8 @@ namespace Player
 					// The widest gate wins; on equal widths the first one found is kept.
 					if (picked != null && gate.width <= picked.width) continue;
 
-					var at = (float3) ring.EvaluatePosition(0, Mathf.Clamp01(gate.at));
-					var tangent = (float3) ring.EvaluateTangent(0, Mathf.Clamp01(gate.at));
+					var at = ring.EvaluatePosition(0, Mathf.Clamp01(gate.at));
+					var tangent = ring.EvaluateTangent(0, Mathf.Clamp01(gate.at));
 					var middle = new Vector2(at.x, at.y);
 					var along = new Vector2(tangent.x, tangent.y);
 					if (along.sqrMagnitude < 1e-6f) continue;

@@ -256,7 +256,7 @@ namespace Player
                 // A firm mark at the point, then a fainter and wider one up to a pixel away.
                 int radius = strength > 0.6f ? 2 : 1;
                 BodyMarks.Put(flesh, at, radius, Player.Mark.Bruise, Bruised, BodyMarks.From.Skin);
-                BodyMarks.Put(flesh, at + (Vector2)Random.insideUnitCircle * BodyMarks.PixelSize(flesh), radius + 1, Player.Mark.Bruise, Bruising, BodyMarks.From.Skin);
+                BodyMarks.Put(flesh, at + Random.insideUnitCircle * BodyMarks.PixelSize(flesh), radius + 1, Player.Mark.Bruise, Bruising, BodyMarks.From.Skin);
             }
             if (caught == null) return;
             foreach (var armor in caught)
@@ -289,7 +289,7 @@ namespace Player
                     int links = Mathf.RoundToInt(Mathf.Lerp(1, 4, strength));
                     // Each link is holed up to two pixels from the point. Full strength holes 4
                     // and sheds 8 to 10 rings.
-                    for (int i = 0; i < links; i++) BodyMarks.Put(worn, at + (Vector2)Random.insideUnitCircle * (w * 2), 0, Player.Mark.Hole, 255, BodyMarks.From.Skin);
+                    for (int i = 0; i < links; i++) BodyMarks.Put(worn, at + Random.insideUnitCircle * (w * 2), 0, Player.Mark.Hole, 255, BodyMarks.From.Skin);
                     Shed(part, at, direction, Rings, links * 2 + Random.Range(0, 3), 1.6f);
                 }
                 else if (blunt)
@@ -321,7 +321,7 @@ namespace Player
             var away = direction.sqrMagnitude > 0.0001f ? direction.normalized : Random.insideUnitCircle.normalized;
             for (int i = 0; i < count; i++)
             {
-                var velocity = (away * Random.Range(0.4f, 1f) + (Vector2)Random.insideUnitCircle * 0.7f) * speed;
+                var velocity = (away * Random.Range(0.4f, 1f) + Random.insideUnitCircle * 0.7f) * speed;
                 // A few lighter flecks across the cloud.
                 var fleck = Color32.Lerp(colour, new Color32(255, 255, 255, 255), Random.value * 0.25f);
                 // Debris starts at least 0.05 above the ground.

@@ -285,7 +285,7 @@ namespace Player
                 if (rider == null) continue;
                 rider.Carry(shield.transform);
                 // Carried along the horse's facing rather than the body's.
-                var astride = riding.Horse != null ? riding.Horse.WayToWorld(Vector2.right) : (Vector2)_who.FacingVector;
+                var astride = riding.Horse != null ? riding.Horse.WayToWorld(Vector2.right) : _who.FacingVector;
                 shield.Ride(astride, rider.LeftNear == shield.leftArm);
             }
         }

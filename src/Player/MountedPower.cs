@@ -37,7 +37,7 @@ namespace Player
             if (!closing) return line.magnitude;
             var to = struck != null
                 ? (Vector2)(struck.transform.position - striker.transform.position)
-                : (Vector2)riding.Horse.WayToWorld(Vector2.right);
+                : riding.Horse.WayToWorld(Vector2.right);
             // When the two bodies coincide there is no line to project on, so the full relative
             // speed is used.
             return to.sqrMagnitude > 1e-6f ? Mathf.Max(0f, Vector2.Dot(line, to.normalized)) : line.magnitude;

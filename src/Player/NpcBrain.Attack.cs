@@ -632,7 +632,7 @@ private void TickAttack()
 
         bool Dreading => Time.time < _dreadUntil;
 
-        Vector2 ThreatPoint => Target != null ? (Vector2)SeenPosition : _dreadFrom;
+        Vector2 ThreatPoint => Target != null ? SeenPosition : _dreadFrom;
 
         void TickStartled()
         {

@@ -54,14 +54,14 @@ namespace Player
                 // be asked about again early.
                 if (FireSpoken.Count > 64) FireSpoken.Clear();
                 FireSpoken[key] = Time.time + 300f;
-                LookToward(((Vector2)at - me).normalized);
+                LookToward((at - me).normalized);
                 BarkCaller.Remark(this, "watch_fire");
                 return;
             }
 
             // Others only remark now and then, and only on a fire close by.
-            if (((Vector2)at - me).sqrMagnitude > PaviseFetch || Random.value > 0.3f) return;
-            LookToward(((Vector2)at - me).normalized);
+            if ((at - me).sqrMagnitude > PaviseFetch || Random.value > 0.3f) return;
+            LookToward((at - me).normalized);
             BarkCaller.Remark(this, night ? "fire_night" : "fire_day");
         }
 

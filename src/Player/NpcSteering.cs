@@ -52,7 +52,7 @@ namespace Player
             // Counted once, before the loop.
             int     n = Character.All.Count;
             float best    = float.NegativeInfinity;
-            var     dir     = (Vector2)outer;
+            var     dir     = outer;
             bool best_seen = false;
             foreach (var a in WideFleeAngles)
             {

@@ -148,7 +148,7 @@ namespace Player
                 // DirectionOf, which places the marks.
                 return Mathf.Clamp(Mathf.FloorToInt(Mathf.Repeat(180f - Mathf.Atan2(way.y, way.x) * Mathf.Rad2Deg + 22.5f, 360f) / 45f), 0, Keys.Length - 1);
             }
-            var d = (Vector2)me.Cursor - (Vector2)me.transform.position;
+            var d = me.Cursor - (Vector2)me.transform.position;
             if (d.magnitude < deadZone) { way = _weapon.AimDirection; return -1; }
             way = d.normalized;
             return Mathf.Clamp(Mathf.FloorToInt(Mathf.Repeat(180f - Mathf.Atan2(way.y, way.x) * Mathf.Rad2Deg + 22.5f, 360f) / 45f), 0, Keys.Length - 1);

@@ -173,7 +173,7 @@ namespace Player
                 Vector2 pin = transform.TransformPoint((sho + new Vector2(rb.from.x * turn, rb.from.y)) * px);
 
                 // Coming into view, or after the pin jumps more than a unit, the chain starts again hanging straight down.
-                if (!s.shown || ((Vector2)s.at[0] - pin).sqrMagnitude > 1f)
+                if (!s.shown || (s.at[0] - pin).sqrMagnitude > 1f)
                     for (int k = 0; k < s.at.Length; k++)
                         s.at[k] = s.was[k] = pin + Vector2.down * (k * px);
 

@@ -487,7 +487,7 @@ namespace Player
 
         void Mark(Vector2Int p, WoundKind kind, Vector2 way)
         {
-            _mark[p.y * w + p.x] = (byte)(kind == WoundKind.Cut ? Nicked : Dented);
+            _mark[p.y * w + p.x] = kind == WoundKind.Cut ? Nicked : Dented;
             if (kind == WoundKind.Cut && way.sqrMagnitude > 0.0001f)
             {
                 // A cut also nicks the next pixel along its path if that pixel is iron.

@@ -414,7 +414,7 @@ namespace Player
             var along = Nearest(tip, blade0, center);
             // The collider is posed where the weapon is now, so its contact point is used only
             // when no strike pose is known.
-            var onEdge = meeting != null && meeting.enabled && !laid.Known ? (Vector2)meeting.ClosestPoint(center) : along;
+            var onEdge = meeting != null && meeting.enabled && !laid.Known ? meeting.ClosestPoint(center) : along;
             // A contact point that is not finite, or more than 0.3 off the blade line, is replaced
             // by the blade's nearest point.
             if (!Finite(onEdge) || Vector2.Distance(onEdge, along) > 0.3f)
@@ -1023,7 +1023,7 @@ namespace Player
 
             var wearer = _weapon != null ? _weapon.player : null;
             var at = Hole;
-            var outward = wearer != null ? (Vector2)((Vector2)wearer.transform.position - at) : Vector2.zero;
+            var outward = wearer != null ? ((Vector2)wearer.transform.position - at) : Vector2.zero;
             outward = outward.sqrMagnitude > 1e-4f ? outward.normalized : Random.insideUnitCircle.normalized;
 
             Torn(outward);

@@ -248,11 +248,11 @@ namespace Player
 
             // Centre of the nave, facing the altar, ranked out behind it.
             Vector2 centre = Vector2.zero, east = Vector2.zero;
-            foreach (VillageBook.Place pew in book.Pews) { centre += (Vector2)pew.Ground; east += (Vector2)pew.Faces; }
+            foreach (VillageBook.Place pew in book.Pews) { centre += pew.Ground; east += pew.Faces; }
             centre /= book.Pews.Count;
             // Faces the altar when there is one, else the summed pew facings. A zero vector
             // normalizes to zero in Unity, which the next line catches.
-            east = (book.Altar != null ? ((Vector2)book.Altar.Ground - centre).normalized : east.normalized);
+            east = (book.Altar != null ? (book.Altar.Ground - centre).normalized : east.normalized);
             if (east.sqrMagnitude < 0.01f) east = Vector2.right;
             Vector2 across = new Vector2(-east.y, east.x);
             // back counts those beyond the last pew, four to a row. Rows sit 1.1 behind the centre

@@ -165,7 +165,7 @@ namespace Player
             // 120°.
             float reach = Mathf.Min(MostSight, senses != null ? senses.sightRange : 8f);
             float fov = senses != null ? senses.fieldOfView : 120f;
-            var facing = brain.LookDirection.sqrMagnitude > 1e-4f ? (Vector2)brain.LookDirection.normalized : Vector2.down;
+            var facing = brain.LookDirection.sqrMagnitude > 1e-4f ? brain.LookDirection.normalized : Vector2.down;
             // Never fewer than 3 rays, so rays - 1 is never zero below. With fov 120 that is 15
             // rays, 120/14 ≈ 8.6° apart.
             int rays = Mathf.Max(3, Mathf.CeilToInt(fov / RayEvery));
