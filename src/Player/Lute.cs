@@ -37,7 +37,7 @@ namespace Player
 		{
 			get
 			{
-				return this._weapon != null && (this._pickup == null || this._pickup.IsEquipped) && this._weapon.player != null && this._weapon.player is PlayerMovement && this._weapon.Grip == 0 && !this._weapon.IsSheathed && !this._weapon.Mounted && !this._weapon.player.IsDown;
+				return this._weapon != null && (this._pickup == null || this._pickup.IsEquipped) && this._weapon.player != null && this._weapon.player is PlayerMovement && this._weapon.Grip == Lute.PlayGrip && !this._weapon.IsSheathed && !this._weapon.Mounted && !this._weapon.player.IsDown;
 			}
 		}
 
@@ -69,7 +69,7 @@ namespace Player
 
 		public static bool Plays(int note)
 		{
-			return note == 69 || note == 64 || Array.IndexOf<int>(Lute.Low, note) >= 0;
+			return note == Lute.TopString || note == Lute.SecondString || Array.IndexOf<int>(Lute.Low, note) >= 0;
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace Player
 		/// </summary>
 		public static bool Accepts(int code)
 		{
-			return Lute.Plays(code) || (code >= 128 && code < 128 + Lute.Low.Length) || (code >= 160 && code < 160 + Lute.Low.Length) || (code >= 192 && code < 192 + Lute.Top.Length) || (code >= 208 && code < 208 + Lute.Second.Length);
+			return Lute.Plays(code) || (code >= Lute.ChordCode && code < Lute.ChordCode + Lute.Low.Length) || (code >= Lute.FullCode && code < Lute.FullCode + Lute.Low.Length) || (code >= Lute.TopCode && code < Lute.TopCode + Lute.Top.Length) || (code >= Lute.SecondCode && code < Lute.SecondCode + Lute.Second.Length);
 		}
 
 		/// <summary>
@@ -88,17 +88,17 @@ namespace Player
 		private static int NoteOf(int code, out int course)
 		{
 			course = 0;
-			if (code >= 208)
+			if (code >= Lute.SecondCode)
 			{
 				course = 2;
-				return (code - 208 < Lute.Second.Length) ? Lute.Second[code - 208] : -1;
+				return (code - Lute.SecondCode < Lute.Second.Length) ? Lute.Second[code - Lute.SecondCode] : -1;
 			}
-			if (code >= 192)
+			if (code >= Lute.TopCode)
 			{
 				course = 1;
-				return (code - 192 < Lute.Top.Length) ? Lute.Top[code - 192] : -1;
+				return (code - Lute.TopCode < Lute.Top.Length) ? Lute.Top[code - Lute.TopCode] : -1;
 			}
-			return (code >= 128) ? -1 : code;
+			return (code >= Lute.ChordCode) ? -1 : code;
 		}
 
 		public bool Takes(int code)
@@ -109,19 +109,19 @@ namespace Player
 		public void Sound(int code)
 		{
 			// Ranges are tested from the highest down, because each test is only ">=".
-			if (code >= 192)
+			if (code >= Lute.TopCode)
 			{
 				this.Pluck(code);
 				return;
 			}
-			if (code >= 160)
+			if (code >= Lute.FullCode)
 			{
-				this.Chord(code - 160, true);
+				this.Chord(code - Lute.FullCode, true);
 				return;
 			}
-			if (code >= 128)
+			if (code >= Lute.ChordCode)
 			{
-				this.Chord(code - 128, false);
+				this.Chord(code - Lute.ChordCode, false);
 				return;
 			}
 			this.Pluck(code);
@@ -138,7 +138,7 @@ namespace Player
 			{
 				this.Damp(i, 0.05f);
 			}
-			this.Ring((full ? 160 : 128) + clamped, 1f, false);
+			this.Ring((full ? Lute.FullCode : Lute.ChordCode) + clamped, 1f, false);
 			this._fretTo = (float)clamped;
 			this._rock += (full ? 1.4f : 1f) * this.rockChord;
 			this._sweepFrom = Time.time;
@@ -213,7 +213,7 @@ namespace Player
 				{
 					int[] course = playerMovement.AltHeld ? Lute.Second : Lute.Top;
 					int note = Mathf.Clamp(Mathf.FloorToInt(Mathf.InverseLerp(this.nearest, this.farthest, reach) * (float)course.Length), 0, course.Length - 1);
-					this.Play((playerMovement.AltHeld ? 208 : 192) + note);
+					this.Play((playerMovement.AltHeld ? Lute.SecondCode : Lute.TopCode) + note);
 				}
 				LuteMarks marks;
 				if ((marks = this._marks) == null)
@@ -263,7 +263,7 @@ namespace Player
 		{
 			this._plucked = Time.time;
 			this.Chord(band, full);
-			Net.Bodies.LuteNet.Send((full ? 160 : 128) + band);
+			Net.Bodies.LuteNet.Send((full ? Lute.FullCode : Lute.ChordCode) + band);
 		}
 
 		public void Pluck(int note)
@@ -280,7 +280,7 @@ namespace Player
 			{
 				// Maps a course note onto the neck: (81-69)/12*11 = 11 is the top of the neck, and
 				// 74 gives about 4.58.
-				this._fretTo = (float)(pitch - ((course == 1) ? 69 : 64)) / 12f * (float)(Lute.Low.Length - 1);
+				this._fretTo = (float)(pitch - ((course == 1) ? Lute.TopString : Lute.SecondString)) / 12f * (float)(Lute.Low.Length - 1);
 			}
 			this._flick = this.flick;
 			// The rock direction alternates with each pluck.
@@ -341,7 +341,7 @@ namespace Player
 			int pitch = Lute.NoteOf(note, out course);
 			// Plain notes must be in Every, and course codes must resolve. Chord codes pass and
 			// resolve to -1.
-			if ((note < 128 && Array.IndexOf<int>(Lute.Every, note) < 0) || (note >= 192 && pitch < 0) || this._weapon == null || this._weapon.player == null)
+			if ((note < Lute.ChordCode && Array.IndexOf<int>(Lute.Every, note) < 0) || (note >= Lute.TopCode && pitch < 0) || this._weapon == null || this._weapon.player == null)
 			{
 				return;
 			}
@@ -363,7 +363,7 @@ namespace Player
 			}
 			// Single low notes behave like one string: a different low note damps the last one
 			// slowly. The open strings 69 and 64 are left out.
-			bool lowString = single && note < 128 && note != 69 && note != 64;
+			bool lowString = single && note < Lute.ChordCode && note != Lute.TopString && note != Lute.SecondString;
 			if (lowString && this._lastLow >= 0 && this._lastLow != note)
 			{
 				for (int j = this._ringing.Count - 1; j >= 0; j--)
@@ -380,7 +380,7 @@ namespace Player
 			}
 			// Keeps at most Courses-1 ringing before this one, so there are never more than 6. The
 			// oldest goes first.
-			while (this._ringing.Count >= 6)
+			while (this._ringing.Count >= Lute.Courses)
 			{
 				this.Damp(0, 0.08f);
 			}
@@ -426,15 +426,15 @@ namespace Player
 			{
 				int course;
 				string name;
-				if (note < 192)
+				if (note < Lute.TopCode)
 				{
-					if (note >= 160)
+					if (note >= Lute.FullCode)
 					{
-						name = "LuteFull" + (note - 160).ToString();
+						name = "LuteFull" + (note - Lute.FullCode).ToString();
 					}
-					else if (note >= 128)
+					else if (note >= Lute.ChordCode)
 					{
-						name = "LuteChord" + (note - 128).ToString();
+						name = "LuteChord" + (note - Lute.ChordCode).ToString();
 					}
 					else
 					{
