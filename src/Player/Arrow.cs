@@ -326,12 +326,12 @@ namespace Player
             if (!showing) return;
 
             // longer when low, shorter as it climbs; foreshortened along y
-            var betweenness = Mathf.Clamp01(_height / shadowFadeHeight);
+            var lift = Mathf.Clamp01(_height / shadowFadeHeight);
             var toward = _groundVelocity.sqrMagnitude > 0.0001f ? _groundVelocity.normalized : Vector2.right;
             var squashed = new Vector2(toward.x, toward.y * 0.6f).magnitude;  // faked tilt, foreshortened
             // It is 5 pixels long on the ground and 3 at shadowFadeHeight, times the
             // foreshortening, which is never under 0.35.
-            var length = Mathf.Lerp(5f, 3f, betweenness)
+            var length = Mathf.Lerp(5f, 3f, lift)
                        * Mathf.Max(0.35f, squashed);
             var ground_t = _shadow.transform;
             ground_t.position = new Vector3(_ground.x, _ground.y, 0f);
@@ -339,7 +339,7 @@ namespace Player
             ground_t.localScale = new Vector3(Mathf.Round(length), 1f, 1f);
             // At shadowFadeHeight, alpha is 15% of shadowStrength. At half that height, with
             // defaults, it is 0.35 · 0.575 = 0.20.
-            _shadow.color = new Color(0f, 0f, 0f, shadowStrength * (1f - betweenness * 0.85f));
+            _shadow.color = new Color(0f, 0f, 0f, shadowStrength * (1f - lift * 0.85f));
         }
 
         void OnDestroy()
