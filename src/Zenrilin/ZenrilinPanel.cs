@@ -628,8 +628,8 @@ public sealed class ZenrilinPanel
 		// Every command needs online. Player commands also need a player, and faction commands
 		// also need a faction. Announce, Save and Restart need only online.
 		bool online = v.CanCommand && !v.WatchOnly;
-		bool pickedPupper = online && !string.IsNullOrEmpty(v.Player);
-		bool pickedFaction = pickedPupper && !string.IsNullOrEmpty(v.CommandFaction);
+		bool pickedPlayer = online && !string.IsNullOrEmpty(v.Player);
+		bool pickedFaction = pickedPlayer && !string.IsNullOrEmpty(v.CommandFaction);
 
 		Heading(p, Z("Players"), online ? null : "Online only", x, y, fw, PopupArt.Rubric);
 		y += HeadH;
@@ -644,19 +644,19 @@ public sealed class ZenrilinPanel
 		y += RowH;
 
 
-		Pair_(p, v, Cmd.Kick, "Kick", Cmd.Ban, "Ban", x, y, fw, pickedPupper);
+		Pair_(p, v, Cmd.Kick, "Kick", Cmd.Ban, "Ban", x, y, fw, pickedPlayer);
 		y += 16;
 
 		Choice(p, Z("Ban for"), v.BanFor, Act.BanFor, x, y, fw);
 		y += RowH;
 
-		Pair_(p, v, Cmd.Jail, "Jail", Cmd.Free, "Free", x, y, fw, pickedPupper);
+		Pair_(p, v, Cmd.Jail, "Jail", Cmd.Free, "Free", x, y, fw, pickedPlayer);
 		y += 16;
 
-		Pair_(p, v, Cmd.ToCamera, "To the camera", Cmd.GoTo, "Go to them", x, y, fw, pickedPupper);
+		Pair_(p, v, Cmd.ToCamera, "To the camera", Cmd.GoTo, "Go to them", x, y, fw, pickedPlayer);
 		y += 16;
 
-		Pair_(p, v, Cmd.Heal, "Heal", Cmd.Whois, "Who is it", x, y, fw, pickedPupper);
+		Pair_(p, v, Cmd.Heal, "Heal", Cmd.Whois, "Who is it", x, y, fw, pickedPlayer);
 		y += 16;
 
 		Choice(p, Z("Item"), string.IsNullOrEmpty(v.Item) ? "None" : v.Item, Act.Item, x, y, fw);
@@ -666,7 +666,7 @@ public sealed class ZenrilinPanel
 		y += RowH;
 
 		Button(p, Z("Give"), Act.Command, (int)Cmd.Give, new RectInt(x, y, fw, RowH),
-			pickedPupper && !string.IsNullOrEmpty(v.Item), false);
+			pickedPlayer && !string.IsNullOrEmpty(v.Item), false);
 		y += 20;
 
 

@@ -198,7 +198,7 @@ namespace Modes.Brawl
             if (Fitted(weapon)) return Fittings.Look(weapon, hilt);
             string text = BuildText(weapon, hilt);
             // A build that does not parse, or an icon that throws, shows nothing.
-            if (text == null || !WeaponBuild.TryParse(text, out var looks, out string referr)) return null;
+            if (text == null || !WeaponBuild.TryParse(text, out var looks, out string why)) return null;
             try { return WeaponLooks.Icon(looks); }
             catch (Exception) { return null; }
         }

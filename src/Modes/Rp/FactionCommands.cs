@@ -50,10 +50,10 @@ namespace Modes.Rp
 			if (!RpCommands.Rules(in ctx, faction.Id))
 				return "Only the faction's leader or a GM may do that.";
 			if (!RankFrom(args[1], out var rank)) return "A rank is none, member, captain, commander or leader.";
-			if (!Who(args[0], faction, out var account, out var név)) return $"Nobody called {args[0]}.";
+			if (!Who(args[0], faction, out var account, out var name)) return $"Nobody called {args[0]}.";
 			//  The leadership is handed over by Book.Crown; every other rank is set by Book.Place.
 			var said = rank == FactionRank.Leader
-				? Book.Crown(faction.Id, account, név)
+				? Book.Crown(faction.Id, account, name)
 				: Book.Place(faction.Id, account, rank);
 			// A non-null answer from the book is its refusal, passed on as it is; nothing below
 			// runs then.
@@ -63,8 +63,8 @@ namespace Modes.Rp
 			FactionWorld.Ranked(faction, account, rank);
 			FactionWorld.MaybeGone(faction.Id);
 			return rank == FactionRank.None
-				? $"{név} is put out of {faction.Name}."
-				: $"{név} is {FactionWorld.RankName(rank).ToLowerInvariant()} of {faction.Name} now.";
+				? $"{name} is put out of {faction.Name}."
+				: $"{name} is {FactionWorld.RankName(rank).ToLowerInvariant()} of {faction.Name} now.";
 		}
 
 		//  faction list | info [faction] | add <player> [faction] | remove <player> [faction]
@@ -89,8 +89,8 @@ namespace Modes.Rp
 				return "faction list | info [faction] | add <player> [faction] | remove <player> [faction]";
 			if (args.Count < 2) return $"faction {sub} <player> [faction]";
 			// For add and remove, args[1] is the player, so the faction is args[2].
-			var f = FactionFor(in ctx, args.Count > 2 ? args[2] : null, out var warum);
-			if (f == null) return warum;
+			var f = FactionFor(in ctx, args.Count > 2 ? args[2] : null, out var reason);
+			if (f == null) return reason;
 			if (!RpCommands.Rules(in ctx, f.Id)) return "Only the faction's leader or a GM may do that.";
 			if (!Who(args[1], f, out var who, out var name)) return $"Nobody called {args[1]}.";
 			if (sub == "add")
