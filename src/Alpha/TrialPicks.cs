@@ -51,13 +51,13 @@ namespace Alpha
                 if (kind < 0 || kind >= countOf.Count) continue;
 
                 // The requests before it count against the cap.
-                var milled = System.Math.Min(countOf[kind], most - total);
+                var brought = System.Math.Min(countOf[kind], most - total);
                 // A kind with zero or a negative count adds no pick.
-                if (milled <= 0) continue;
+                if (brought <= 0) continue;
 
                 // Kind records the slot in chosen, not the kind's number.
-                into.Add(new Pick { Kind = slot, Count = milled });
-                total += milled;
+                into.Add(new Pick { Kind = slot, Count = brought });
+                total += brought;
             }
 
             return total;

@@ -434,12 +434,12 @@ namespace Modes.Brawl
                 var dark = (int)(h * 0.72f + Mathf.Sin(x * 0.03f + 2.4f) * h * 0.12f + Mathf.Sin(x * 0.21f + 1f) * 1.5f);
                 for (var y = far; y < h; y++) Put(p, r, r.x + x, r.y + y, C(0x4A3646));
                 for (var y = dark; y < h; y++) Put(p, r, r.x + x, r.y + y, C(0x2A1F2C));
-                var near_ = (int)(h * 0.86f + Mathf.Sin(x * 0.06f) * 2f);
+                var near = (int)(h * 0.86f + Mathf.Sin(x * 0.06f) * 2f);
                 // The water line is only drawn when both of its rows fit above the bottom.
-                if (near_ < h - 1)
+                if (near < h - 1)
                 {
-                    Put(p, r, r.x + x, r.y + near_, C(0xC77A4E));
-                    Put(p, r, r.x + x, r.y + near_ + 1, (x & 3) == 0 ? C(0xEAB36A) : C(0x8A4F45));
+                    Put(p, r, r.x + x, r.y + near, C(0xC77A4E));
+                    Put(p, r, r.x + x, r.y + near + 1, (x & 3) == 0 ? C(0xEAB36A) : C(0x8A4F45));
                 }
             }
 

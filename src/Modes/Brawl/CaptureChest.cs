@@ -946,7 +946,7 @@ namespace Modes.Brawl
                     {
                         // Only a man of the asker's own side can be named; anything else is
                         // ignored without a reply.
-                        if (!(NpcNet.CharacterOf(args.U32()) is NpcBrain man) || !Men.TryGetValue(man, out byte msd) || msd != side || who.Body == null) return null;
+                        if (!(NpcNet.CharacterOf(args.U32()) is NpcBrain man) || !Men.TryGetValue(man, out byte manSide) || manSide != side || who.Body == null) return null;
                         // Naming a man who already follows you releases all of your followers.
                         if (Follows.TryGetValue(man, out PlayerSlot lord) && ReferenceEquals(lord, who))
                         {

@@ -458,18 +458,18 @@ namespace Modes.Brawl
             // With nothing to compare, the blow is set against itself, so every bar shows no
             // difference.
             var faced = against >= 0 ? AttackOf(against, _showGrip, _showBlow) : figs;
-            var against_ = against >= 0 && faced.Known && !faced.None;
+            var compared = against >= 0 && faced.Known && !faced.None;
 
-            y = Bar(p, x, y, w, "Damage", figs.Damage, against_ ? faced.Damage : figs.Damage,
+            y = Bar(p, x, y, w, "Damage", figs.Damage, compared ? faced.Damage : figs.Damage,
                 figs.Damage.ToString("0"), 60, "0", PixelUI.Blood);
-            y = Bar(p, x, y, w, "Stagger", figs.Stagger, against_ ? faced.Stagger : figs.Stagger,
+            y = Bar(p, x, y, w, "Stagger", figs.Stagger, compared ? faced.Stagger : figs.Stagger,
                 figs.Stagger.ToString("0"), 80, "0", PixelUI.Blood);
             // How much of the blow gets through armour.
-            y = Bar(p, x, y, w, "Through armour", figs.Pierce * 100, against_ ? faced.Pierce * 100 : figs.Pierce * 100,
+            y = Bar(p, x, y, w, "Through armour", figs.Pierce * 100, compared ? faced.Pierce * 100 : figs.Pierce * 100,
                 Mathf.RoundToInt(figs.Pierce * 100) + "%", 100, "0", PixelUI.Blood);
-            y = Bar(p, x, y, w, "Windup", figs.Windup, against_ ? faced.Windup : figs.Windup,
+            y = Bar(p, x, y, w, "Windup", figs.Windup, compared ? faced.Windup : figs.Windup,
                 figs.Windup.ToString("0.00") + " s", 1.2f, "0.00", PixelUI.Navy, farIsGood: true);
-            y = Bar(p, x, y, w, "Stamina", figs.Stamina, against_ ? faced.Stamina : figs.Stamina,
+            y = Bar(p, x, y, w, "Stamina", figs.Stamina, compared ? faced.Stamina : figs.Stamina,
                 figs.Stamina.ToString("0"), 30, "0", PixelUI.Moss, farIsGood: true);
             // How the blow wounds, and its mix of cut, thrust and blunt.
             var how = figs.Wound switch
