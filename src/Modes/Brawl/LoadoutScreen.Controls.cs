@@ -423,8 +423,8 @@ namespace Modes.Brawl
         {
             if (action == 0 || action == 1)
             {
-                // New and copy both refuse once the list holds SetRow kits.
-                if (_edit.Count >= SetRow) { Say(Loc.F("{0} loadouts is the most kept.", SetRow)); return; }
+                // New and copy both refuse once the list holds Loadouts.Most kits.
+                if (_edit.Count >= Loadouts.Most) { Say(Loc.F("{0} loadouts is the most kept.", Loadouts.Most)); return; }
                 var made = action == 0 ? Loadouts.Fresh(_edit.Count) : Shown.Copy();
                 if (action == 1) made.Name = CopyName(Shown.Name);
                 // The new kit goes right after the current one and becomes the one edited.

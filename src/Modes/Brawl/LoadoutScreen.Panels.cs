@@ -109,7 +109,7 @@ namespace Modes.Brawl
         void SavedColumn(PixelPaint p, int x, int top, int w, int height)
         {
             PixelText.Draw(p, "Saved", PixelArt.Caps, x, top - SwatchStep, PopupArt.Rubric);
-            string sets = _edit.Count + " / " + SetRow;
+            string sets = _edit.Count + " / " + Loadouts.Most;
             PixelText.Draw(p, sets, PixelArt.Body, x + w - PixelText.Width(sets, PixelArt.Body), top - Swatch, MapInk.InkFaint);
             // The list area stops 42 px short of the bottom, which leaves room for the two 15 px
             // button rows.
@@ -182,9 +182,9 @@ namespace Modes.Brawl
                 // Count + i.
                 bool lit = _litSaved == _edit.Count + i,
                     hover = _hoverAction == i;
-                // The first two actions are off once the list holds SetRow sets. The fourth is off
+                // The first two actions are off once the list holds Loadouts.Most sets. The fourth is off
                 // when only one set is left, so the list cannot be emptied.
-                bool off = i < 2 ? _edit.Count >= SetRow : i == 3 && _edit.Count <= 1;
+                bool off = i < 2 ? _edit.Count >= Loadouts.Most : i == 3 && _edit.Count <= 1;
                 bool armed = i == 3 && _deleteArmed > 0;
                 string word = armed ? "Sure?" : ActionNames[i];
                 int xAt = r.x + (r.width - PixelText.Width(word, PixelArt.Body)) / 2;
