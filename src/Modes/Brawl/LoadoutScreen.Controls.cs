@@ -656,8 +656,8 @@ namespace Modes.Brawl
         }
 
         /// <summary>Swatch i, six to a line inside the picker.</summary>
-        private RectInt SwatchAt(int i) => new RectInt(_pickRect.x + 7 + i % 6 * SwatchStep,
-            _pickRect.y + 7 + i / 6 * SwatchStep, Swatch, Swatch);
+        private RectInt SwatchAt(int i) => new RectInt(_pickRect.x + 7 + i % SwatchColumns * SwatchStep,
+            _pickRect.y + 7 + i / SwatchColumns * SwatchStep, Swatch, Swatch);
 
         /// <summary>The picker over the settings column: a shadowed plate of
         /// swatches, the current one ringed, locked ones hatched, and the lit
@@ -666,7 +666,7 @@ namespace Modes.Brawl
         {
             Setting row = _picking.Value;
             // Rounds up, six to a line: 13 swatches give 3 lines.
-            int rows = (_pickIds.Count + 6 - 1) / 6;
+            int rows = (_pickIds.Count + SwatchColumns - 1) / SwatchColumns;
             int w = 113;
             int h = Swatch + rows * SwatchStep - 3 + 16;
             // Centred on the settings column but kept at least 8 pixels inside the screen.

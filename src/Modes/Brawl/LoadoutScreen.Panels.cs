@@ -369,7 +369,7 @@ namespace Modes.Brawl
                 // An area's heading space is counted only when its category differs from the area
                 // before. Its height is capped at 4 lines. For example, 10 choices at 4 per line
                 // need 3 lines, giving 3 * TileStep + 1.
-                areas.Add((category2, at2, category2 != aimed ? 11 : 0, Mathf.Min(4, (count + perLine - 1) / perLine) * TileStep + 1));
+                areas.Add((category2, at2, category2 != aimed ? 11 : 0, Mathf.Min(RowLines, (count + perLine - 1) / perLine) * TileStep + 1));
                 aimed = category2;
             }
             // Switching tab starts the area list at the top again.
@@ -423,7 +423,7 @@ namespace Modes.Brawl
                 var values = Choices(place);
                 bool litRow = at == _litSlot;
                 int lines = (values.Count + perLine - 1) / perLine;
-                int shown = Mathf.Min(lines, 4);
+                int shown = Mathf.Min(lines, RowLines);
                 int first = RowTop(at, lines, litRow, perLine);
                 var box = new RectInt(page.x, y - 1, page.width, shown * TileStep + 1);
                 _rowRects.Add((at, box));
@@ -476,11 +476,11 @@ namespace Modes.Brawl
                 int shownAt = _litChoice / perLine;
                 if (shownAt < top)
                     top = shownAt;
-                else if (shownAt >= top + 4)
-                    top = shownAt - 4 + 1;
+                else if (shownAt >= top + RowLines)
+                    top = shownAt - RowLines + 1;
             }
             // Rows of 4 or fewer lines always stay at top 0.
-            top = Mathf.Clamp(top, 0, Mathf.Max(0, lines - 4));
+            top = Mathf.Clamp(top, 0, Mathf.Max(0, lines - RowLines));
             _rowTop[at] = top;
             return top;
         }
@@ -488,12 +488,12 @@ namespace Modes.Brawl
         bool ScrollRow(Vector2Int m, int wheel)
         {
             foreach (var (at, box) in _rowRects)
-                if (box.Contains(m) && _rowLines.TryGetValue(at, out int lines) && lines > 4)
+                if (box.Contains(m) && _rowLines.TryGetValue(at, out int lines) && lines > RowLines)
                 {
                     int top = _rowTop.TryGetValue(at, out int known) ? known : 0;
                     // A positive wheel moves the row's window up. Only rows with more than 4 lines
                     // take the wheel, and returning true marks it as used.
-                    _rowTop[at] = Mathf.Clamp(top - wheel, 0, lines - 4);
+                    _rowTop[at] = Mathf.Clamp(top - wheel, 0, lines - RowLines);
                     return true;
                 }
             return false;
