@@ -41,10 +41,10 @@ namespace Modes.Brawl
             // Every new page starts on the slot cards rather than in the tiles.
             _wzone = 0;
             // Onto the first row of the new page.
-            var tab2 = TabRows(tab);
+            var rows = TabRows(tab);
             // The arms page always starts on slot 0; other pages start on their first row's slot,
             // or slot 0 when the page has no rows.
-            LightSlot(tab == 0 ? 0 : tab2.Count > 0 ? tab2[0].Item2 : 0);
+            LightSlot(tab == 0 ? 0 : rows.Count > 0 ? rows[0].Item2 : 0);
             // Hovers point at rectangles of the old page, so they are cleared until the next mouse
             // pass.
             _hoverTile = (-1, -1);

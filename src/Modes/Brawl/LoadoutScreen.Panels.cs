@@ -83,7 +83,7 @@ namespace Modes.Brawl
             int left = box.x + (box.width - w) / 2;
             // The feet rest at most 4 px above the box bottom.
             int floorAt = Mathf.Min(floor + 8, box.yMax - 4);
-            int top2 = floorAt - h;
+            int top = floorAt - h;
             // The shadow is a single row two thirds of the figure's width, centred on the box.
             for (int dx = -w / 3; dx <= w / 3; dx++)
                 p.Blend(box.x + box.width / 2 + dx, Mathf.Min(floor + 7, box.yMax - 5), new Color32(0, 0, 0, 60));
@@ -95,7 +95,7 @@ namespace Modes.Brawl
                     continue;
                 for (int sy = 0; sy < scale; sy++)
                 for (int sx = 0; sx < scale; sx++)
-                    p.Blend(left + x * scale + sx, top2 + y * scale + sy, c);
+                    p.Blend(left + x * scale + sx, top + y * scale + sy, c);
             }
             foreach (var r in new[] { _turnLeft, _turnRight })
             {
@@ -172,12 +172,12 @@ namespace Modes.Brawl
                 Arrow(p, x + w - 6, _savedBox.yMax + 1, false);
 
             int col = (w - 4) / 2;
-            int at2 = top + height - 36;
+            int actionsTop = top + height - 36;
             for (int i = 0; i < _actions.Length; i++)
             {
                 // The buttons form a two-column grid. i % 2 picks the column and i / 2 the row,
                 // with rows every 18 px.
-                var r = _actions[i] = new RectInt(x + i % 2 * (col + 4), at2 + i / 2 * 18, col, 15);
+                var r = _actions[i] = new RectInt(x + i % 2 * (col + 4), actionsTop + i / 2 * 18, col, 15);
                 // Action buttons share the _litSaved index space and sit right after the sets, at
                 // Count + i.
                 bool lit = _litSaved == _edit.Count + i,
