@@ -363,14 +363,12 @@ namespace Modes.Brawl
             string aimed = null;
             foreach (var (category, at) in TabRows(_tab))
             {
-                string category2 = category;
-                int at2 = at;
-                int count = Choices(Places()[at2]).Count;
+                int count = Choices(Places()[at]).Count;
                 // An area's heading space is counted only when its category differs from the area
                 // before. Its height is capped at 4 lines. For example, 10 choices at 4 per line
                 // need 3 lines, giving 3 * TileStep + 1.
-                areas.Add((category2, at2, category2 != aimed ? 11 : 0, Mathf.Min(RowLines, (count + perLine - 1) / perLine) * TileStep + 1));
-                aimed = category2;
+                areas.Add((category, at, category != aimed ? 11 : 0, Mathf.Min(RowLines, (count + perLine - 1) / perLine) * TileStep + 1));
+                aimed = category;
             }
             // Switching tab starts the area list at the top again.
             if (_armTab != _tab)
