@@ -143,9 +143,9 @@ namespace Testing
             int h = Mathf.CeilToInt(b.size.y * ppu) + 2;
             int spn = w / 2;
             var clear = (Color32)new Color(0f, 0f, 0f, 0f);
-            var dark = (Color32)new Color32(59, 41, 29, 255);
-            var wood = (Color32)new Color32(116, 85, 55, 255);
-            var lit = (Color32)new Color32(158, 120, 79, 255);
+            var dark = new Color32(59, 41, 29, 255);
+            var wood = new Color32(116, 85, 55, 255);
+            var lit = new Color32(158, 120, 79, 255);
             var px = new Color32[w * h];
             // Rows count up from the bottom of the body's bounds.
             int Y(float worldY) => Mathf.RoundToInt((worldY - b.min.y) * ppu);
