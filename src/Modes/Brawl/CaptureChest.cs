@@ -1575,8 +1575,7 @@ namespace Modes.Brawl
                               + (bounded ? "  " + Loc.F("{0} lives", Lives[side, i]) : "");
                 // Mirrors the host's checks to grey out choices; the host still decides.
                 bool full = c != MyClass && ((limited && ClassCount[i] >= ClassMost[i]) || (bounded && c != Class.Commander && Lives[side, i] <= 0));
-                Class pick = c;
-                s.Choice(c == MyClass ? Loc.T(ClassNames[i]) + " *" : Loc.T(ClassNames[i]), () => AskClass(pick), note, full);
+                s.Choice(c == MyClass ? Loc.T(ClassNames[i]) + " *" : Loc.T(ClassNames[i]), () => AskClass(c), note, full);
             }
 
             s.Header("At the chest");

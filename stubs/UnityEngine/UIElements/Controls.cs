@@ -292,8 +292,7 @@ namespace UnityEngine.UIElements
         internal override Vector2 MeasureOwn(float width)
         {
             string shown = _text.Length > 0 ? _text : placeholder ?? "";
-            Vector2 size = LayoutEngine.MeasureText(this, shown.Length > 0 ? shown : " ", multiline ? width : float.NaN);
-            return size;
+            return LayoutEngine.MeasureText(this, shown.Length > 0 ? shown : " ", multiline ? width : float.NaN);
         }
 
         private void Edit(KeyDownEvent e)
