@@ -393,7 +393,7 @@ public sealed class ArenaArms : MonoBehaviour
                     w.U8(has && r < across[i].Item3.Length ? across[i].Item3[r] : (byte)0);
                 }
             }
-            (int make, Arms field) = BannersOf.TryGetValue(id, out (int, Arms) g2) ? g2 : (0, (Arms)null);
+            (int make, Arms field) = BannersOf.TryGetValue(id, out (int, Arms) banner) ? banner : (0, (Arms)null);
             w.U8((byte)make);
             (field ?? new Arms()).Write(w);
         }
