@@ -190,9 +190,8 @@ namespace Modes.Rp
         {
             // The foreach needs a non-null array. An empty one yields "", one place yields the
             // bare name, and three yield "A, B and C" with no comma before the "and".
-            string[] placs = j.RoundPlaces;
             System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
-            foreach (string p in placs) names.Add(Name(p));
+            foreach (string p in j.RoundPlaces) names.Add(Name(p));
             if (names.Count <= 1) return names.Count == 1 ? names[0] : "";
             return string.Join(", ", names.GetRange(0, names.Count - 1)) + Core.Loc.T(" and ") + names[names.Count - 1];
         }
