@@ -803,14 +803,14 @@ namespace Zenrilin
         /// </summary>
         public static void AskUse(Interaction.IInteractable target, int option)
         {
-            TargetRef target2 = Net.Items.InteractNet.TargetOf(target);
+            TargetRef targetRef = Net.Items.InteractNet.TargetOf(target);
             // Nothing that can be targeted: said here, not sent to fail on the server.
-            if (target2.Tag == RefTag.None)
+            if (targetRef.Tag == RefTag.None)
             {
                 Tell("Only your own body can do that.");
                 return;
             }
-            Send(205, w => { new Net.Items.InteractArgs { Target = target2, Option = option }.Write(w); });
+            Send(205, w => { new Net.Items.InteractArgs { Target = targetRef, Option = option }.Write(w); });
         }
 
         public static void AskWeather(string name) => Send(203, w => w.Str8(name, 40));

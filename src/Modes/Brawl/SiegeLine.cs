@@ -94,8 +94,8 @@ namespace Modes.Brawl
         {
             box = default;
             // Only the first spline counts; fewer than 3 knots gives a round spot.
-            if (!TryGetComponent<SplineContainer>(out var box2) || box2.Splines.Count == 0) return null;
-            var spline = box2.Splines[0];
+            if (!TryGetComponent<SplineContainer>(out var container) || container.Splines.Count == 0) return null;
+            var spline = container.Splines[0];
             if (spline == null || spline.Count < 3) return null;
             // t runs from 0 to 63/64; the end at t = 1 is left out because the closing edge joins
             // the last sample back to the first.
@@ -106,7 +106,7 @@ namespace Modes.Brawl
             var hi = -lo;
             for (int i = 0; i < samples; i++)
             {
-                var pos = box2.EvaluatePosition(0, i / (float) samples);
+                var pos = container.EvaluatePosition(0, i / (float) samples);
                 outline[i] = new Vector2(pos.x, pos.y);
                 lo = Vector2.Min(lo, outline[i]);
                 hi = Vector2.Max(hi, outline[i]);

@@ -687,7 +687,7 @@ namespace Modes.Rp
         // -------------------------------------------------------------- the homes a player may walk into
 
         /// <summary>Per character, kept for a second: the homes of the people on their open jobs.</summary>
-        static readonly Dictionary<Character, (float at, List<Vector2> at_)> Homes = new Dictionary<Character, (float, List<Vector2>)>();
+        static readonly Dictionary<Character, (float at, List<Vector2> homes)> Homes = new Dictionary<Character, (float, List<Vector2>)>();
 
         /// <summary>Every home this one has business in, resolved fresh each time the cache goes stale.</summary>
         static List<Vector2> HomesOf(Character who)
@@ -695,9 +695,9 @@ namespace Modes.Rp
             float now = Time.unscaledTime;
             // The homes are cached for one unscaled second per character. The returned list is
             // reused and refilled later, so callers must not keep it.
-            if (Homes.TryGetValue(who, out var seen) && now - seen.at < 1f) return seen.at_;
+            if (Homes.TryGetValue(who, out var seen) && now - seen.at < 1f) return seen.homes;
 
-            var spots = seen.at_ ?? new List<Vector2>();
+            var spots = seen.homes ?? new List<Vector2>();
             spots.Clear();
             // The entry is stored before filling, so early returns below still leave a fresh,
             // empty cache.
@@ -707,8 +707,8 @@ namespace Modes.Rp
             IReadOnlyList<Job> jobs = null;
             if (Authority.Decides)
             {
-                var who2 = Roster.ByBody(who);
-                if (who2 != null && !string.IsNullOrEmpty(who2.Account)) jobs = Board.Of(who2.Account);
+                var slot = Roster.ByBody(who);
+                if (slot != null && !string.IsNullOrEmpty(slot.Account)) jobs = Board.Of(slot.Account);
             }
             // A client knows only the local player's jobs, so other characters get no homes there.
             if (jobs == null && who == PlayerMovement.Local) jobs = Mine;
