@@ -151,27 +151,27 @@ namespace Zenrilin
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Boot()
         {
-            Requests.Handle(204, OnVouch);
-            Requests.Handle(192, OnEnter);
-            Requests.Handle(193, OnLeave);
-            Requests.Handle(194, OnLook);
-            Requests.Handle(195, OnSpawn);
-            Requests.Handle(196, OnDelete);
-            Requests.Handle(197, OnMove);
-            Requests.Handle(198, OnOrder);
-            Requests.Handle(199, OnPossess);
-            Requests.Handle(200, OnRelease);
-            Requests.Handle(201, OnPilot);
-            Requests.Handle(205, OnUse);
-            Requests.Handle(202, OnHour);
-            Requests.Handle(203, OnWeather);
-            Requests.Handle(206, OnCompose);
-            Requests.Handle(207, OnTrigger);
+            Requests.Handle(ReqZenrilin.Vouch, OnVouch);
+            Requests.Handle(ReqZenrilin.Enter, OnEnter);
+            Requests.Handle(ReqZenrilin.Leave, OnLeave);
+            Requests.Handle(ReqZenrilin.Look, OnLook);
+            Requests.Handle(ReqZenrilin.Spawn, OnSpawn);
+            Requests.Handle(ReqZenrilin.Delete, OnDelete);
+            Requests.Handle(ReqZenrilin.Move, OnMove);
+            Requests.Handle(ReqZenrilin.Order, OnOrder);
+            Requests.Handle(ReqZenrilin.Possess, OnPossess);
+            Requests.Handle(ReqZenrilin.Release, OnRelease);
+            Requests.Handle(ReqZenrilin.Pilot, OnPilot);
+            Requests.Handle(ReqZenrilin.Use, OnUse);
+            Requests.Handle(ReqZenrilin.Hour, OnHour);
+            Requests.Handle(ReqZenrilin.Weather, OnWeather);
+            Requests.Handle(ReqZenrilin.Compose, OnCompose);
+            Requests.Handle(ReqZenrilin.Trigger, OnTrigger);
 
-            NetEvents.On(192, OnRoll, false);
-            NetEvents.On(195, OnTriggers, false);
-            NetEvents.On(193, OnState, false);
-            NetEvents.On(196, OnBolt, false);
+            NetEvents.On(EvZenrilin.Roll, OnRoll, false);
+            NetEvents.On(EvZenrilin.Triggers, OnTriggers, false);
+            NetEvents.On(EvZenrilin.State, OnState, false);
+            NetEvents.On(EvZenrilin.Bolt, OnBolt, false);
 
             // Removed before added, so running Boot again does not subscribe twice.
             Roster.Left -= OnLeft;
@@ -511,7 +511,7 @@ namespace Zenrilin
             // The seed travels with the strike so every client plays the same one. The cast
             // round-trips: -1 is sent as 4294967295 and read back as -1.
             w.U32((uint)seed);
-            NetEvents.ToAll(196, w);
+            NetEvents.ToAll(EvZenrilin.Bolt, w);
             w.Return();
         }
 
@@ -534,7 +534,7 @@ namespace Zenrilin
             BitWriter w = BitWriter.Rent();
             ZenrilinWire.WriteState(w, on, piloting, why);
             // Only the seat's owner is told.
-            NetEvents.ToOwner(who, 193, w);
+            NetEvents.ToOwner(who, EvZenrilin.State, w);
             w.Return();
         }
 
@@ -625,7 +625,7 @@ namespace Zenrilin
                 ZenrilinWorld.Roll(m.Slot, RollScratch);
                 BitWriter w = BitWriter.Rent();
                 ZenrilinWire.WriteRoll(w, RollScratch);
-                NetEvents.ToOwner(m.Slot, 192, w);
+                NetEvents.ToOwner(m.Slot, EvZenrilin.Roll, w);
                 w.Return();
 
                 // Areas are sent only when the version has moved since this master was last told.
@@ -634,7 +634,7 @@ namespace Zenrilin
                     m.TriggersTold = ZenrilinTriggerWorld.Version;
                     BitWriter t = BitWriter.Rent();
                     ZenrilinWire.WriteAreas(t, ZenrilinTriggerWorld.All);
-                    NetEvents.ToOwner(m.Slot, 195, t);
+                    NetEvents.ToOwner(m.Slot, EvZenrilin.Triggers, t);
                     t.Return();
                 }
             }
@@ -703,15 +703,15 @@ namespace Zenrilin
             // A held session token is vouched for first.
             if (Modes.Brawl.PlayAccount.Token != null)
             {
-                Send(204, w => w.Str8(Modes.Brawl.PlayAccount.Token, 100), Quiet);
+                Send(ReqZenrilin.Vouch, w => w.Str8(Modes.Brawl.PlayAccount.Token, 100), Quiet);
             }
             // The vouch is sent ahead of the enter request, and its own reply is ignored.
-            Send(192);
+            Send(ReqZenrilin.Enter);
         }
 
         /// <summary>Compose the spaces under the cursor into one reusable model.</summary>
         public static void AskCompose(IReadOnlyList<uint> ids)
-            => Send(206, w => ZenrilinWire.WriteIds(w, ids), ComposeHeard);
+            => Send(ReqZenrilin.Compose, w => ZenrilinWire.WriteIds(w, ids), ComposeHeard);
 
         private static void ComposeHeard(Deny result, ref BitReader payload)
         {
@@ -727,7 +727,7 @@ namespace Zenrilin
 
         /// <summary>Set one click-area.</summary>
         public static void AskTrigger(ZenrilinTrigger t)
-            => Send(207, w =>
+            => Send(ReqZenrilin.Trigger, w =>
             {
                 w.U8(0);
                 w.Str16(ZenrilinTriggers.Write(t).ToString(Newtonsoft.Json.Formatting.None),
@@ -735,7 +735,7 @@ namespace Zenrilin
             });
 
         public static void AskForgetTrigger(uint id)
-            => Send(207, w => { w.U8(1); w.U32(id); });
+            => Send(ReqZenrilin.Trigger, w => { w.U8(1); w.U32(id); });
 
         private static void OnTriggers(uint tick, ref BitReader r)
         {
@@ -748,17 +748,17 @@ namespace Zenrilin
             // and the reply is ignored. Ended is not fired from here.
             Granted = false;
             Piloting = 0U;
-            Send(193, null, Quiet);
+            Send(ReqZenrilin.Leave, null, Quiet);
         }
 
         /// <summary>
         /// Looks are sent often, and their refusals, too-fast included, are not shown.
         /// </summary>
-        public static void AskLook(Vector2 at) => Send(194, w => { w.F32(at.x); w.F32(at.y); }, Quiet);
+        public static void AskLook(Vector2 at) => Send(ReqZenrilin.Look, w => { w.F32(at.x); w.F32(at.y); }, Quiet);
 
         /// <summary>Where, and what - the server may refuse.</summary>
         public static void AskSpawn(ZenrilinSpawnAsk ask)
-            => Send(195, w => ZenrilinWire.WriteSpawn(w, ask), SpawnHeard);
+            => Send(ReqZenrilin.Spawn, w => ZenrilinWire.WriteSpawn(w, ask), SpawnHeard);
 
         private static void SpawnHeard(Deny result, ref BitReader payload)
         {
@@ -773,30 +773,30 @@ namespace Zenrilin
             }
         }
 
-        public static void AskDelete(IReadOnlyList<uint> ids) => Send(196, w => ZenrilinWire.WriteIds(w, ids));
+        public static void AskDelete(IReadOnlyList<uint> ids) => Send(ReqZenrilin.Delete, w => ZenrilinWire.WriteIds(w, ids));
 
         public static void AskMove(IReadOnlyList<uint> ids, Vector2 by)
-            => Send(197, w => ZenrilinWire.WriteMove(w, ids, by));
+            => Send(ReqZenrilin.Move, w => ZenrilinWire.WriteMove(w, ids, by));
 
         public static void AskOrder(ZenrilinOrder order, IReadOnlyList<uint> ids, Vector2 at, uint target, Vector2 facing)
-            => Send(198, w => ZenrilinWire.WriteOrder(w, order, ids, at, target, facing));
+            => Send(ReqZenrilin.Order, w => ZenrilinWire.WriteOrder(w, order, ids, at, target, facing));
 
-        public static void AskPossess(uint id) => Send(199, w => w.U32(id));
+        public static void AskPossess(uint id) => Send(ReqZenrilin.Possess, w => w.U32(id));
 
-        public static void AskRelease() => Send(200);
+        public static void AskRelease() => Send(ReqZenrilin.Release);
 
         public static void AskPilot(in ZenrilinWire.Pilot p)
         {
             // The one writer is reused for every pilot frame, so it is reset first.
             PilotWriter.Reset();
             ZenrilinWire.WritePilot(PilotWriter, p);
-            Requests.Send(201, PilotWriter, null, Quiet);
+            Requests.Send(ReqZenrilin.Pilot, PilotWriter, null, Quiet);
         }
 
         /// <summary>
         /// The cast wraps: an hour of 300 goes out as 44.
         /// </summary>
-        public static void AskHour(int hour) => Send(202, w => w.U8((byte)hour));
+        public static void AskHour(int hour) => Send(ReqZenrilin.Hour, w => w.U8((byte)hour));
 
         /// <summary>
         /// One CLICK on the game's own object - Items' interaction, NEVER a tampering.
@@ -810,13 +810,13 @@ namespace Zenrilin
                 Tell("Only your own body can do that.");
                 return;
             }
-            Send(205, w => { new Net.Items.InteractArgs { Target = targetRef, Option = option }.Write(w); });
+            Send(ReqZenrilin.Use, w => { new Net.Items.InteractArgs { Target = targetRef, Option = option }.Write(w); });
         }
 
-        public static void AskWeather(string name) => Send(203, w => w.Str8(name, 40));
+        public static void AskWeather(string name) => Send(ReqZenrilin.Weather, w => w.Str8(name, 40));
 
         /// <summary>Strike somewhere plainly - by the master's own ruling, never a chance roll.</summary>
         public static void AskBolt(Vector2 at)
-            => Send(203, w => { w.Str8("bolt", 40); w.F32(at.x); w.F32(at.y); });
+            => Send(ReqZenrilin.Weather, w => { w.Str8("bolt", 40); w.F32(at.x); w.F32(at.y); });
     }
 }
