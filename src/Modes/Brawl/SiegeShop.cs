@@ -130,7 +130,7 @@ namespace Modes.Brawl
             {
                 var w = Net.Wire.BitWriter.Rent();
                 w.U8((byte)kit);
-                Net.Requests.Send(117, w);
+                Net.Requests.Send(Net.Request.SiegeKit, w);
                 w.Return();
             }
         }
