@@ -72,7 +72,7 @@ public class UISlot : MonoBehaviour
         t.localScale = localScale == Vector3.one ? Vector3.one : localScale;
     }
 
-    public void SetData(SlotData data, GameObject _new = null)
+    public void SetData(SlotData data, GameObject incoming = null)
     {
         ResetStats();
         // Null data or an empty name leaves the slot cleared with no current data.
@@ -83,8 +83,8 @@ public class UISlot : MonoBehaviour
         SetEffectRight(data.effectRight);
         SetEffectLeft(data.effectLeft);
         _current = data;
-        if (_new != null)
-            _incoming = _new;
+        if (incoming != null)
+            _incoming = incoming;
     }
 
     public SlotData GetCurrent()
