@@ -480,12 +480,12 @@ namespace Modes.Rp
             var look = Modes.Brawl.Arms.Read(ref args);
             if (!Fit(who)) return Deny.NotAllowed;
             Seed();
-            if (mode == 2)
+            if (mode == FactionNet.CharterArms)
             {
                 var eLook = Book.SetLook(who.Account, look);
                 return Done(reply, eLook);
             }
-            if (mode != 1) return Deny.Invalid;
+            if (mode != FactionNet.CharterFound) return Deny.Invalid;
             if (who.Body == null || !who.Body.IsAlive) return Done(reply, "You cannot do that now.");
             // Order matters here: the book's checks come first, then the coin check, and payment
             // comes only after Found succeeds. A charter the book refuses therefore costs nothing.
@@ -599,19 +599,19 @@ namespace Modes.Rp
             {
                 // Alliances are declared or ended only by the leader, never toward the writer's
                 // own faction, and only when the current state allows it.
-                case 1 or 2: // declare or revoke an alliance
+                case FactionNet.LetterAlliance or FactionNet.LetterEnding: // declare or revoke an alliance
                 {
                     var them = Book.Get(faction);
                     if (lordship != FactionRank.Leader) return Done(reply, "Only the leader can do that.");
                     if (them == null || ReferenceEquals(them, own)) return Done(reply, "There is no such faction.");
                     bool now = own.Allies.Contains(them.Id);
-                    if (kind == 1 && now) return Done(reply, "They are allies already.");
-                    if (kind == 2 && !now) return Done(reply, "They are not allies.");
-                    letter = kind == 1 ? FactionLetters.OfAlliance(own, them, who, line)
+                    if (kind == FactionNet.LetterAlliance && now) return Done(reply, "They are allies already.");
+                    if (kind == FactionNet.LetterEnding && !now) return Done(reply, "They are not allies.");
+                    letter = kind == FactionNet.LetterAlliance ? FactionLetters.OfAlliance(own, them, who, line)
                         : FactionLetters.OfEnding(own, them, who, line);
                     break;
                 }
-                case 3: // a safe conduct
+                case FactionNet.LetterConduct: // a safe conduct
                 {
                     var man = Net.Roster.ByPeer(target);
                     if (lordship < FactionRank.Captain) return Done(reply, "Your rank is too low for that.");
@@ -647,8 +647,8 @@ namespace Modes.Rp
             if (letter == null) return Done(reply, "You do not carry it.");
             // Act 2 tears up one copy of the letter. Act 1 seals it, and only an alliance letter
             // addressed to the sealer's own faction can be sealed.
-            if (act == 2) { inv.RemoveItem(owned, 1); return Done(reply, null); }
-            if (act != 1) return Deny.Invalid;
+            if (act == FactionNet.ActTear) { inv.RemoveItem(owned, 1); return Done(reply, null); }
+            if (act != FactionNet.ActSeal) return Deny.Invalid;
             var them = Book.Of(who.Account);
             var from = Book.Get(letter.From);
             if (letter.Kind != "alliance" || them == null || them.Id != letter.To) return Done(reply, "It is not for you to seal.");
