@@ -482,8 +482,7 @@ namespace Modes.Rp
             Seed();
             if (mode == FactionNet.CharterArms)
             {
-                var eLook = Book.SetLook(who.Account, look);
-                return Done(reply, eLook);
+                return Done(reply, Book.SetLook(who.Account, look));
             }
             if (mode != FactionNet.CharterFound) return Deny.Invalid;
             if (who.Body == null || !who.Body.IsAlive) return Done(reply, "You cannot do that now.");
