@@ -356,7 +356,7 @@ namespace Modes.Battle
                 // put in, beside the number that were asked for.
                 var left = live && field.Sent(side, u) > 0 ? $"{field.Standing(side, u)}/{field.Sent(side, u)}" : null;
                 // Counts stay within 0 to 60 whatever the step.
-                rows.Add(new Row { Kind = Kind.Count, Label = units[u] != null ? units[u].name : "?", Value = host.counts[u].ToString(), V = host.counts[u], Colour = left != null ? InkLight : default, Turn = way => { host.counts[u] = Mathf.Clamp(host.counts[u] + way, 0, 60); BattleField.Save(); }, Label2 = left });
+                rows.Add(new Row { Kind = Kind.Count, Label = units[u] != null ? units[u].name : "?", Value = host.counts[u].ToString(), V = host.counts[u], Colour = left != null ? InkLight : default, Turn = way => { host.counts[u] = Mathf.Clamp(host.counts[u] + way, 0, BattleField.MostOfAKind); BattleField.Save(); }, Label2 = left });
             }
 
             rows.Add(new Row { Kind = Kind.Heading, Label = "Skills", Colour = Ink });

@@ -181,7 +181,7 @@ namespace Modes.Brawl {
                 LoadingScreen.Show(card);
 
                 // Each try waits 4 s after the menu comes back.
-                var pause = Time.unscaledTime + 4f;
+                var pause = Time.unscaledTime + TryEvery;
                 while (Time.unscaledTime < pause) {
                     yield return null;
                 }

@@ -288,7 +288,7 @@ namespace Modes.Brawl
         public float Seconds;
 
         /// <summary>Kills, damage and time alive earn xp. A death is never a loss.</summary>
-        public int Xp { get { return Kills * 60 + Mathf.FloorToInt(Damage / 4f) + Mathf.FloorToInt(Seconds / 60f * 6f); } }
+        public int Xp { get { return Kills * Progression.XpPerKill + Mathf.FloorToInt(Damage / Progression.DamagePerXp) + Mathf.FloorToInt(Seconds / 60f * Progression.XpPerMinute); } }
     }
 
     /// <summary>

@@ -902,7 +902,7 @@ namespace Modes.Brawl
             arms.Tinctures[0] = arms.Tinctures[1] = arms.Tinctures[2] = side_dye;
             // An emblem in the side's colour, or undyed, would vanish on it.
             if (arms.Emblem != 0 && (arms.EmblemDye == side_dye || arms.EmblemDye == 0))
-                arms.EmblemDye = 10;
+                arms.EmblemDye = Skirmish.ChargeDye;
             l.Arms = arms;
             return l;
         }
