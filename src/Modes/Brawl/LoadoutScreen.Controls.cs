@@ -225,7 +225,7 @@ namespace Modes.Brawl
             {
                 // The excess shown is counted against 100.
                 Say(Loc.F("{0} points over - take something off.",
-                    Points.Of(Shown) - 100));
+                    Points.Of(Shown) - Points.Budget));
                 return;
             }
             string locked = FirstLocked(Shown, out int unlocks);

@@ -159,7 +159,7 @@ namespace Modes.Brawl
                     p.Fill(row.xMax - 6, row.y + 4, 3, 3, chose ? PixelUI.PaperLight : PopupArt.Rubric);
                 int spent = Points.Of(set);
                 // In Dev the 100 point budget is never flagged.
-                bool over = spent > 100 && !Dev;
+                bool over = spent > Points.Budget && !Dev;
                 string worth = spent + " pts";
                 int worthWide = PixelText.Width(worth, PixelArt.Body);
                 PixelText.Draw(p, worth, PixelArt.Body, row.xMax - 3 - worthWide, row.y + 11,
@@ -278,8 +278,8 @@ namespace Modes.Brawl
             // Looks get whatever the weapon and shield shares leave over. The share is floored at
             // 0 so a negative remainder draws nothing.
             int fromLooks = Mathf.Max(0, got - fromWeapon - fromShield);
-            bool over = got > 100 && !Dev;
-            string figure = got + " / " + 100;
+            bool over = got > Points.Budget && !Dev;
+            string figure = got + " / " + Points.Budget;
             int right = sheet.xMax - 10;
             int figureWide = PixelText.Width(figure, PixelArt.Body);
             PixelText.Draw(p, figure, PixelArt.Body, right - figureWide, nameY + 2, over ? PopupArt.Rubric : MapInk.Ink);
@@ -289,7 +289,7 @@ namespace Modes.Brawl
             p.Fill(bar, barY + 1, 84, 5, MapInk.InkFaint);
             // Dividing by at least 100 keeps the bar within its 84 px while the budget marker
             // stays in view. At 140 points the scale is 0.6, so the 100 mark sits at 60 px.
-            float scale = 84f / Mathf.Max(100, got);
+            float scale = 84f / Mathf.Max(Points.Budget, got);
             int weaponPart = Mathf.RoundToInt(fromWeapon * scale),
                 shieldPart = Mathf.RoundToInt(fromShield * scale),
                 looksPart = Mathf.RoundToInt(fromLooks * scale);
@@ -303,8 +303,8 @@ namespace Modes.Brawl
                 over ? PopupArt.Rubric : PixelUI.Woad
             );
             // Past the budget, a tick marks where 100 points falls on the shrunken scale.
-            if (got > 100)
-                p.Fill(bar + Mathf.RoundToInt(100f * scale), barY - 2, 1, 11, MapInk.Ink);
+            if (got > Points.Budget)
+                p.Fill(bar + Mathf.RoundToInt(Points.Budget * scale), barY - 2, 1, 11, MapInk.Ink);
             PixelText.Draw(p, "Points", PixelArt.Body, bar - 4 - PixelText.Width("Points", PixelArt.Body), nameY + 2, MapInk.InkLight);
             var standing = StandingText();
             PixelText.Draw(p, standing, PixelArt.Body, right - PixelText.Width(standing, PixelArt.Body), nameY + 13, MapInk.InkFaint);
