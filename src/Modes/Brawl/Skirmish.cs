@@ -41,11 +41,11 @@ namespace Modes.Brawl
         public const byte ChargeDye = 10;
 
         /// <summary>Wins the match takes. Ranked is fewer rounds.</summary>
-        public static int WinsNeeded => CaptureChest.Active ? byte.MaxValue : ArenaRules.IsRanked ? RankedWinsFor : Gunfight.Active ? 8 : WinsFor;
+        public static int WinsNeeded => CaptureChest.Active ? byte.MaxValue : ArenaRules.IsRanked ? RankedWinsFor : Gunfight.Active ? Gunfight.WinsFor : WinsFor;
         /// <summary>
         /// Round lengths are in seconds, and the chest fight's is the longest.
         /// </summary>
-        private static float RoundLasts => CaptureChest.Active ? 6000f : ArenaRules.IsRanked ? RankedRoundFor : Gunfight.Active ? 115f : RoundFor;
+        private static float RoundLasts => CaptureChest.Active ? 6000f : ArenaRules.IsRanked ? RankedRoundFor : Gunfight.Active ? Gunfight.RoundFor : RoundFor;
 
         /// <summary>A side as it reads on the bars: its dye's name, or a player's, in a ranked duel.</summary>
         public static string SideName(int side) => ArenaRules.IsRanked && side > 0 && side < 3 && !string.IsNullOrEmpty(Players[side]) ? Players[side] : Loc.T(SideNames[side]);
