@@ -74,7 +74,7 @@ namespace Alpha {
         public string Begin(int[] counts, float skill) {
             if (arena == null || entry == null || player == null) { return "The arena is not ready."; }
             if (!player.IsAlive) { return "You are down."; }
-            int total = TrialPicks.Plan(counts, WaveMenu.CountOf, _picks, 16);
+            int total = TrialPicks.Plan(counts, WaveMenu.CountOf, _picks, TrialPicks.MostFoes);
             if (total == 0) { return "Nobody is set to go in."; }
             // Refused unless the machine can begin, so a second pick never runs Enter twice.
             if (!_machine.Begin(total)) { return "A fight is already on."; }

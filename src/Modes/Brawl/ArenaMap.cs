@@ -12,7 +12,7 @@ namespace Modes.Brawl {
         /// <summary>
         /// Where the ring's own round is let to begin.
         /// </summary>
-        public static readonly ArenaMap Ring = new("ring", "The ring", "BrawlArena", 22, 16, BrawlMode.Centre);
+        public static readonly ArenaMap Ring = new("ring", "The ring", "BrawlArena", BrawlMode.HalfW, BrawlMode.HalfH, BrawlMode.Centre);
 
         /// <summary>
         /// The siege over the village: the siege's own geometry, played on siege rules.

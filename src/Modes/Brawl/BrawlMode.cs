@@ -559,7 +559,7 @@ namespace Modes.Brawl
                     // A locked weapon falls back to its plain face. The hilt is reset if it no
                     // longer fits, and a shield goes if the face is two-handed.
                     kit.Weapon = Skins.Face(kit.Weapon);
-                    if (!Hilts.Fits(kit.Weapon, kit.Hilt)) kit.Hilt = new string[4];
+                    if (!Hilts.Fits(kit.Weapon, kit.Hilt)) kit.Hilt = new string[Hilts.Size];
                     if (kit.Shield >= 0 && !BrawlKit.OneHanded(kit.Weapon)) kit.Shield = -1;
                 }
                 for (int i = 0; i < kit.Hilt.Length; i++)
@@ -816,9 +816,9 @@ namespace Modes.Brawl
             else
             {
                 loadout.Weapon = BrawlKit.Fallback;
-                loadout.Hilt = new string[4];
+                loadout.Hilt = new string[Hilts.Size];
             }
-            if (!Hilts.Fits(loadout.Weapon, loadout.Hilt)) loadout.Hilt = new string[4];
+            if (!Hilts.Fits(loadout.Weapon, loadout.Hilt)) loadout.Hilt = new string[Hilts.Size];
             // A shield stays only with a one-handed weapon.
             if (loadout.Shield >= 0 && !BrawlKit.OneHanded(loadout.Weapon)) loadout.Shield = -1;
             return loadout;

@@ -472,7 +472,7 @@ namespace Modes.Brawl
             Kind.Weapon => BrawlKit.ThingName(value),
             Kind.Carried => value < 0 ? "Nothing" : BrawlKit.ThingName(value),
             Kind.Shield => value < 0 ? BrawlKit.ShieldName(-1) : BrawlKit.ThingName(value),
-            Kind.Build => Loadouts.GirthNames[Mathf.Clamp(value, 0, 4)],
+            Kind.Build => Loadouts.GirthNames[Mathf.Clamp(value, 0, Loadouts.GirthSteps)],
             Kind.Eyes => Player.BodyLook.EyeName(ShownSkin, value),
             Kind.Skin => Player.BodyLook.SkinName(value),
             Kind.Hair => Player.HairLook.Hairs[Mathf.Clamp(value, 0, Player.HairLook.Hairs.Length - 1)].Item1,

@@ -495,7 +495,7 @@ namespace Modes.Brawl
 			}
 			// Finishes are numbered 100 plus their kind, which keeps them apart from plate
 			// indices. IsFinish tells the two apart in Fits.
-			foreach (var k in Finish.KindsOf(piece)) line.Add(new DyePart { Piece = piece, Part = 100 + k.Item1, PieceName = BrawlKit.PieceName(piece), PartName = Finish.Names[k.Item1], Metal = Finish.Metal(100 + k.Item1), Own = k.Item2 });
+			foreach (var k in Finish.KindsOf(piece)) line.Add(new DyePart { Piece = piece, Part = Finish.First + k.Item1, PieceName = BrawlKit.PieceName(piece), PartName = Finish.Names[k.Item1], Metal = Finish.Metal(Finish.First + k.Item1), Own = k.Item2 });
 			PartsCache[piece] = line;
 			return line;
 		}
