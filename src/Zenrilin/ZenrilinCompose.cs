@@ -260,14 +260,14 @@ namespace Zenrilin
                 var off = new Vector2(F(p["x"]), F(p["y"]));
                 // An offset that is not finite or lies beyond 40 from the centre drops the whole
                 // piece.
-                if (!Finite(off) || off.magnitude > 40f) continue;
+                if (!Finite(off) || off.magnitude > MostReach) continue;
 
                 // The order name is matched ignoring case.
                 System.Enum.TryParse<ZenrilinOrder>((string)p["order"] ?? "", true, out var order);
                 var at2 = new Vector2(F(p["ox"]), F(p["oy"]));
                 // An order target may reach 80. A bad target drops only the order; the piece
                 // stays.
-                if (!Finite(at2) || at2.magnitude > 40f * 2f) { order = ZenrilinOrder.None; at2 = Vector2.zero; }
+                if (!Finite(at2) || at2.magnitude > MostReach * 2f) { order = ZenrilinOrder.None; at2 = Vector2.zero; }
 
                 c.Pieces.Add(new ZenrilinPiece
                 {
