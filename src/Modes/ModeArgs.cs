@@ -72,17 +72,17 @@ namespace Modes
                         break;
                     case "world":
                     {
-                        string w1 = Value(argv, ref i, flag, ref problem);
-                        if (w1 == null) break;
+                        string world = Value(argv, ref i, flag, ref problem);
+                        if (world == null) break;
                         // Separators, a drive colon and a leading dot (which covers . and ..) are
                         // refused, so the value stays one plain folder name. An empty word can
                         // arrive as a value, hence the length test.
-                        if (w1.Length == 0 || w1.IndexOfAny(new[] { '/', '\\', ':' }) >= 0 || w1.StartsWith("."))
+                        if (world.Length == 0 || world.IndexOfAny(new[] { '/', '\\', ':' }) >= 0 || world.StartsWith("."))
                         {
-                            problem = "-world: \"" + w1 + "\" is not a plain folder name";
+                            problem = "-world: \"" + world + "\" is not a plain folder name";
                             break;
                         }
-                        a.World = w1;
+                        a.World = world;
                         break;
                     }
                     case "data": a.Data = Value(argv, ref i, flag, ref problem); break;

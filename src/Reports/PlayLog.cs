@@ -188,11 +188,11 @@ namespace Reports
         /// </summary>
         private static void Presses(float now)
         {
-            ulong now2 = 0;
+            ulong held = 0;
             for (int i = 0; i < AllControls.Length && i < 64; i++)
-                if (Core.Controls.Held(AllControls[i])) now2 |= 1UL << i;
-            ulong edge = now2 ^ _held;
-            _held = now2;
+                if (Core.Controls.Held(AllControls[i])) held |= 1UL << i;
+            ulong edge = held ^ _held;
+            _held = held;
             if (edge == 0) return;
 
             var sb = _piece.Presses;
@@ -202,7 +202,7 @@ namespace Reports
                 // The first entry has no leading comma.
                 sb.Append(_piece.PressCount == 0 ? "[" : ",[");
                 sb.Append(Math.Round(now - _piece.Start, 3).ToString(CultureInfo.InvariantCulture));
-                sb.Append(',').Append(i).Append(',').Append((now2 & (1UL << i)) != 0 ? 1 : 0).Append(']');
+                sb.Append(',').Append(i).Append(',').Append((held & (1UL << i)) != 0 ? 1 : 0).Append(']');
                 _piece.PressCount++;
             }
         }

@@ -433,11 +433,11 @@ namespace Modes.Brawl
             PixelText.Draw(p, head, PixelArt.Caps, r.x + 6, r.y + 4, won ? PopupArt.GiltDark : PopupArt.Rubric);
 
             string opp = last.Value<string>("opponent");
-            string why2 = last.Value<string>("reason") == "noshow" ? Loc.T(" (they did not come)")
+            string reason = last.Value<string>("reason") == "noshow" ? Loc.T(" (they did not come)")
                         : last.Value<string>("reason") == "left" ? Loc.T(" (they left)") : "";
             if (!string.IsNullOrEmpty(opp))
             {
-                PixelText.Draw(p, TypedText.Fit(Loc.F("against {0}", opp) + why2, PixelArt.Body, r.width - 12),
+                PixelText.Draw(p, TypedText.Fit(Loc.F("against {0}", opp) + reason, PixelArt.Body, r.width - 12),
                                PixelArt.Body, r.x + 6, r.y + 17, MapInk.InkLight);
             }
 
