@@ -144,15 +144,15 @@ namespace Modes.Brawl
             {
                 var left = 10;
                 var span = width - 2 * left;
-                var top2 = 29;
+                var barY = 29;
                 // The groove goes down first and the fill over it.
-                paint.Fill(left, top2, span, 3, Groove); // the part not yet earned
+                paint.Fill(left, barY, span, 3, Groove); // the part not yet earned
                 // Take .5 across a span of 100 fills 50 pixels.
-                paint.Fill(left, top2, Mathf.RoundToInt(span * Brawl.Siege.Taken), 3, Bar);
+                paint.Fill(left, barY, Mathf.RoundToInt(span * Brawl.Siege.Taken), 3, Bar);
                 if (undefended)
                 {
-                    paint.Fill(left, top2 + 5, span, 3, Groove);
-                    paint.Fill(left, top2 + 5, Mathf.RoundToInt(span * Brawl.Siege.Regain), 3, Won);
+                    paint.Fill(left, barY + 5, span, 3, Groove);
+                    paint.Fill(left, barY + 5, Mathf.RoundToInt(span * Brawl.Siege.Regain), 3, Won);
                 }
             }
             // One texture the size of what is being shown, reused while the size stays the same.
