@@ -797,6 +797,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void RenamingAFunctionRenamesItsCallsInTheOtherOpenGraphsOfTheMod()
+        {
+            var top = new Graph();
+            var f = Modding.Bench.Flow.FunctionEdits.New(top, "Old");
+            var other = new Graph();
+            var call = new GraphNode { Id = "c", Node = NodeCatalog.FunctionId("m", "Old") };
+            other.Nodes.Add(call);
+            var docs = new[] { new Modding.Bench.Flow.GraphDoc("graphs/a.graph.json", top), new Modding.Bench.Flow.GraphDoc("graphs/b.graph.json", other) };
+
+            Assert.True(Modding.Bench.Flow.FunctionEdits.RenameFunction(top, "m", f, "New", docs));
+
+            Assert.Equal(NodeCatalog.FunctionId("m", "New"), call.Node);
+        }
+
+        [Fact]
         public void AModsWeaponMadeFromOneOfOursIsHandedOutByItsCommandWithItsNameAndNumbers()
         {
             string data = Directory.CreateTempSubdirectory("game-").FullName;

@@ -318,16 +318,22 @@ namespace Modding.Bench.Flow
         }
 
         // Renames the function everywhere it is called from.
-        public static bool RenameFunction(Graph top, string mod, GraphFunction f, string wanted)
+        public static bool RenameFunction(Graph top, string mod, GraphFunction f, string wanted, System.Collections.Generic.IEnumerable<GraphDoc> others = null)
         {
             var name = GraphDoc.NameOf(wanted);
             if (name == f.Name) return true;
             if (top.FunctionNamed(name) != null) return false;
             var oldId = NodeCatalog.FunctionId(mod ?? "", f.Name);
             var newId = NodeCatalog.FunctionId(mod ?? "", name);
-            // The old id must be built before f.Name changes. Only calls in top and its function
-            // bodies are updated, not other docs.
+            // The old id must be built before f.Name changes. Other open docs follow as in Follow.
             foreach (var (_, node) in Calls(top, oldId)) node.Node = newId;
+            if (others != null) foreach (var doc in others)
+            {
+                if (doc == null || ReferenceEquals(doc.Top, top) || doc.ReadOnly || !Calls(doc.Top, oldId).Any()) continue;
+                doc.Mark();
+                foreach (var (_, node) in Calls(doc.Top, oldId)) node.Node = newId;
+                doc.Touch();
+            }
             f.Name = name;
             f.Body.Name = name;
             return true;
