@@ -32,7 +32,7 @@ namespace Core {
 
         /// <summary>
         /// A null character counts as Neutral and returns false before SideIndex is read. A Sworn
-        /// pair is allied whatever the sides say, and only an Unknown stance falls back to
+        /// pair is allied whatever the sides say, and only a Faction stance falls back to
         /// factions.
         /// </summary>
         public static bool AreAllies(Character a, Character b) {
