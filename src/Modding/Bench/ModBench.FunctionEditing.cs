@@ -188,7 +188,7 @@ namespace Modding.Bench
                 doc.Mark();
                 // False when another function of this graph already has that id; the mark is then
                 // dropped.
-                if (!FunctionEdits.RenameFunction(doc.Top, ModId, f, t))
+                if (!FunctionEdits.RenameFunction(doc.Top, ModId, f, t, _graphs.Values))
                 {
                     doc.Unmark();
                     Toast("Another function of this graph is called " + GraphDoc.NameOf(t));
