@@ -1271,6 +1271,16 @@ namespace Program.Tests
             .Where(p => p.ItemData == RpItemRegistry.Item(id)).Sum(p => (int)p.Amount);
 
         [Fact]
+        public void ALayingOnlyDropFallsFromALayingHenAndNotFromOneThatIsNot()
+        {
+            var book = new RP.Husbandry.DropBook();
+            book.Add(RP.Husbandry.DropBook.ParseAsset(
+                "  m_Name: Hen\n  creatures:\n  - Hen\n  drops:\n  - item: {fileID: 0}\n    id: Egg\n    when: 0\n    laying: 1\n"));
+            Assert.Equal(new[] { ("Egg", 1) }, book.Roll("Hen", true, false, false, true, RP.Husbandry.DropStage.Killed, new RP.Util.RpRandom(1)));
+            Assert.Empty(book.Roll("Hen", true, false, false, false, RP.Husbandry.DropStage.Killed, new RP.Util.RpRandom(1)));
+        }
+
+        [Fact]
         public void TheLordsGamekeeperSellsLeaveToFishForFourDenarsAndTheLetterCoversTheBearer()
         {
             Village(35003, body =>

@@ -138,7 +138,7 @@ namespace RP.Husbandry
         /// The rows this creature leaves at a stage, each rolled: the row's
         /// chance first, then a count between its bounds.
         public List<(string, int)> Roll(string kind, bool female, bool male,
-            bool young, DropStage stage, RpRandom r)
+            bool young, bool laying, DropStage stage, RpRandom r)
         {
             var dropped = new List<(string, int)>();
             Table t = Of(kind);
@@ -146,7 +146,7 @@ namespace RP.Husbandry
             foreach (Row row in t.Rows)
             {
                 // A row that fails its chance skips the count roll entirely.
-                if (row.When != stage || !Fits(row, female, male, young, false) || !r.Chance(row.Chance)) continue;
+                if (row.When != stage || !Fits(row, female, male, young, laying) || !r.Chance(row.Chance)) continue;
                 int n = r.Range(row.Min, row.Max + 1);
                 // A count of 0, from a Min of 0, adds nothing.
                 if (n > 0) dropped.Add((row.Id, n));
