@@ -317,6 +317,27 @@ namespace Program.Tests
                 Assert.True(FramesUntil(() => ModeFlow.Stage == FlowStage.Playing && Player.PlayerMovement.Local != null, 30f), "the host reached " + ModeFlow.Stage);
                 Assert.Equal("ring", ArenaMap.Current.Id);
 
+                // The herdsman's armour (five up from the kettle hat and mail the picker opens on) is picked and saved; the picker
+                // opened again and saved as it stands keeps it for the respawn.
+                if (LoadoutScreen.IsOpen) LoadoutScreen.Close();
+                Assert.True(FramesUntil(() => !UI.Pixel.PixelGameHost.IsOpen, 5f));
+                BrawlPicker.Open();
+                EngineHost.Frame();
+                foreach (KeyCode key in Enumerable.Repeat(KeyCode.RightArrow, 8).Concat(Enumerable.Repeat(KeyCode.UpArrow, 5)).Append(KeyCode.Return).Append(KeyCode.Tab))
+                {
+                    InputState.Tap(key);
+                    EngineHost.Frame();
+                    EngineHost.Frame();
+                }
+                Assert.True(FramesUntil(() => !UI.Pixel.PixelGameHost.IsOpen, 5f));
+                Assert.Contains(Player.PlayerMovement.Local.GetComponent<Player.Outfit>().Worn, w => w.name.StartsWith("VestSheepskin"));
+                BrawlPicker.Open();
+                EngineHost.Frame();
+                EngineHost.Frame();
+                InputState.Tap(KeyCode.Tab);
+                EngineHost.Frame();
+                Assert.True(FramesUntil(() => !UI.Pixel.PixelGameHost.IsOpen, 5f));
+
                 // A death: the spectator's view, then a body again.
                 Player.PlayerMovement body = Player.PlayerMovement.Local;
                 body.Health.Damage(10000f, Vector2.left, Core.Enums.DamageType.Physical, 0f, null, body.GetComponentInChildren<Player.Hurtbox>(), Player.WoundKind.Cut);
@@ -329,6 +350,7 @@ namespace Program.Tests
                 Assert.True(ArenaSpectator.Asked);
                 Assert.True(FramesUntil(() => Player.PlayerMovement.Local != null && Player.PlayerMovement.Local != body && Player.PlayerMovement.Local.IsAlive, 15f));
                 Assert.False(ArenaSpectator.Watching);
+                Assert.Contains(Player.PlayerMovement.Local.GetComponent<Player.Outfit>().Worn, w => w.name.StartsWith("VestSheepskin"));
 
                 // The bout's clock runs out (held while one player is on, so it is ended here as the clock would), and the vote goes to another map.
                 Assert.True(ArenaMatch.Finish());

@@ -43,6 +43,8 @@ namespace Modes.Brawl
         private RectInt _fight;
 
         private static BrawlPicker _shown;
+        // The armour last saved, which the picker opens on again.
+        private static int _saved = 7;
 
         public static void Open()
         {
@@ -58,17 +60,17 @@ namespace Modes.Brawl
         }
 
         /// <summary>
-        /// Clears _shown at subsystem registration so a closed picker does not carry over into the
-        /// next play session when statics are not reloaded.
+        /// Clears _shown and the saved armour at subsystem registration so a closed picker does
+        /// not carry over into the next play session when statics are not reloaded.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        private static void ResetStatics() => _shown = null;
+        private static void ResetStatics() { _shown = null; _saved = 7; }
 
         private BrawlPicker()
         {
-            // The cursor opens on the weapon last picked, or the first.
+            // The cursor opens on the weapon last picked, or the first, and the armour last saved.
             _weapon = _litWeapon = BrawlMode.Weapon >= 0 ? BrawlMode.Weapon : 0;
-            _harness = _litHarness = 7;
+            _harness = _litHarness = _saved;
         }
 
         /// <summary>
@@ -148,7 +150,7 @@ namespace Modes.Brawl
 
         private void Fight()
         {
-            BrawlMode.Pick(_weapon, _harness);
+            BrawlMode.Pick(_weapon, _saved = _harness);
             Audio.GameSounds.UI("UI/Paper/Slide", 0.8f, 1f);
             Done = true;
         }
