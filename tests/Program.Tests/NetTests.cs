@@ -573,6 +573,36 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>Two writers of the world's list of taken ids at once, the one a step behind the other: the file holds every id of the version it is recorded as holding.</summary>
+        [Fact]
+        public void TwoWritersOfTheTakenIdsAtOnceLeaveTheFullerListOnDisk()
+        {
+            string world = Directory.CreateTempSubdirectory("world-").FullName;
+            var ledger = new Saving.TakenLedger();
+            var journal = new Net.Persist.GoneJournal(world, ledger);
+            for (int i = 0; i < 40; i++)
+            {
+                ledger.Add("early" + i);
+                long behind = ledger.Version;
+                Exception failed = null;
+                using var together = new Barrier(2);
+                var other = new Thread(() =>
+                {
+                    together.SignalAndWait();
+                    try { journal.EnsureWritten(behind); } catch (Exception e) { failed = e; }
+                });
+                other.Start();
+                together.SignalAndWait();
+                ledger.Add("late" + i);
+                journal.EnsureWritten(ledger.Version);
+                other.Join();
+                Assert.Null(failed);
+                Assert.Equal(ledger.Version, journal.WrittenVersion);
+                string[] onDisk = new Net.Persist.GoneJournal(world, new Saving.TakenLedger()).Read();
+                Assert.Equal(ledger.Snapshot(out _), onDisk);
+            }
+        }
+
         /// <summary>On an RP host a new character made in the plain look wears every piece of it: the ones under, a Krpce on each foot, and his dye's russet tunic.</summary>
         [Fact]
         public void ANewCharacterWearsEveryPieceOfHisLook()

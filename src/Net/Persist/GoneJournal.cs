@@ -66,13 +66,15 @@ namespace Net.Persist
             // written, not the version asked for.
             var now = _ledger.Snapshot(out var seen);
             JArray list;
+            // Written under the same lock the list is taken under, so writes land in the order
+            // their lists were taken and the last one on disk is the fullest.
             lock (_all)
             {
                 _all.UnionWith(now);
                 list = new JArray(_all);
+                var doc = new JObject { ["format"] = Format, ["v"] = Version, ["ids"] = list };
+                AtomicFile.Write(Path, s => StoreJson.WriteDocument(s, doc), IsWhole);
             }
-            var doc = new JObject { ["format"] = Format, ["v"] = Version, ["ids"] = list };
-            AtomicFile.Write(Path, s => StoreJson.WriteDocument(s, doc), IsWhole);
             // The list only ever grows, and the file records what it held at the time, so a
             // version that beat us here is still covered by what we just wrote (or a later write).
             long was;
