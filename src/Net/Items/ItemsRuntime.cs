@@ -512,8 +512,16 @@ namespace Net.Items
             // A claimed spot too far from the shield is replaced by the shield's own position.
             Vector2 at = Vector2.Distance(blow.At, towerAt) <= BoardSpread ? blow.At : towerAt;
             Vector2 from = towerAt - bodyAt;
-            board.Take(blow.Damage, at, from.sqrMagnitude > 1e-4f ? from.normalized : Vector2.right,
-                (Player.WoundKind)blow.Kind, body, default(Player.ShieldScar?), -1);
+            // The harm and its kind are the server's own, read off the weapon the body wields,
+            // never the numbers the client sent.
+            Player.ProceduralWeapon weapon = Player.ProceduralWeapon.Wielded(body);
+            Player.WeaponDamage blade = weapon != null ? weapon.GetComponentInChildren<Player.WeaponDamage>(true) : null;
+            if (blade == null)
+            {
+                return Deny.NotAllowed;
+            }
+            board.Take(blade.Harm, at, from.sqrMagnitude > 1e-4f ? from.normalized : Vector2.right,
+                blade.Wound, body, default(Player.ShieldScar?), -1);
             if (blow.Knock && board.Planted)
             {
                 board.Drop();
