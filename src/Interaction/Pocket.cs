@@ -81,11 +81,18 @@ namespace Interaction
             if (_things == null || _things.Count == Fill().Count) return null;
             var data = new JArray();
             foreach (var thing in _things) data.Add(KeyOf(thing));
-            return data;
+            // The seed goes with the keys, so a bandit's random roll comes back as it was.
+            return new JObject { ["seed"] = Seed, ["things"] = data };
         }
 
         void ISaved.Load(JToken data)
         {
+            // A save from before the seed was kept is the bare list of keys.
+            if (data is JObject saved)
+            {
+                _seed = (int?)saved["seed"];
+                data = saved["things"];
+            }
             if (data is not JArray arr) return;
             var keys = new List<string>();
             foreach (var token in arr) keys.Add((string)token);
@@ -188,8 +195,8 @@ namespace Interaction
         int Seed
         {
             // Multiplication binds before ^, so this is (kind * 83492791) ^ OwnSeed(). The result
-            // is cached, so a bandit's random seed stays the same for this purse and save and load
-            // see the same roll.
+            // is cached and saved with the purse, so a bandit's random seed stays the same for this
+            // purse and save and load see the same roll.
             get => _seed ?? (_seed = (int)kind * 83492791 ^ OwnSeed()).Value;
         }
 

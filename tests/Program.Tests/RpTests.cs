@@ -1712,6 +1712,35 @@ namespace Program.Tests
             Assert.Equal("You're under arrest. Come quietly.", said);
         }
 
+        /// <summary>A bandit's purse, rolled from his own random seed, is picked of one thing and saved; put back on a bandit
+        /// of a new session, whose own seed is another, it holds the rest as it was left.</summary>
+        [Fact]
+        public void ABanditsPartlyPickedPurseComesBackFromItsSaveAsItWasLeft()
+        {
+            Boot();
+            Interaction.Pocket Purse()
+            {
+                var bandit = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = Net.BodyMode.Local, At = Vector2.zero, Facing = Vector2.left });
+                bandit.faction = Core.Enums.Faction.Bandit;
+                var purse = bandit.GetComponent<Interaction.Pocket>();
+                Assert.NotNull(purse);
+                purse.denars = 105;
+                return purse;
+            }
+            string Keys(IEnumerable<Games.PurseThing> things) => string.Join("; ", things.Select(t => $"{t.Look}|{t.Name}|{t.Worth}|{t.Seed}|{t.Amount}"));
+
+            Interaction.Pocket picked = Purse();
+            List<Games.PurseThing> left = picked.Contents.ToList();
+            picked.Resolve(null, Games.Wearer.Standing, false, false, new List<Games.PurseThing> { left[0] });
+            left.RemoveAt(0);
+            JToken saved = ((ISaved)picked).Save();
+            Assert.NotNull(saved);
+
+            Interaction.Pocket loaded = Purse();
+            ((ISaved)loaded).Load(saved);
+            Assert.Equal(Keys(left), Keys(loaded.Contents));
+        }
+
         /// <summary>In a fight a brigand who first sees the player says his spot_enemy line, and his fellow, with nothing in
         /// his hands and no nerve, breaks and runs with his flee line.</summary>
         [Fact]
