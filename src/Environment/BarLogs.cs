@@ -196,8 +196,10 @@ namespace Environment
                 var w = BitWriter.Rent();
                 w.U64(key.Value);
                 // The client takes the log only once the host grants it. `who` is checked again
-                // because it may be gone by the time the reply comes.
-                Requests.Send(ReqTake, w, null, (Deny result, ref BitReader payload) => { if (result == Deny.None && who != null && who.Carrying != null) who.Carrying.Take(heavy); });
+                // because it may be gone by the time the reply comes. A granted log its carry
+                // cannot take is laid down again where it stands, as the host has already taken it
+                // out of the world.
+                Requests.Send(ReqTake, w, null, (Deny result, ref BitReader payload) => { if (result == Deny.None && who != null && who.Carrying != null && !who.Carrying.Take(heavy)) OnLaidDown(who, heavy, who.transform.position); });
                 w.Return();
                 return;
             }

@@ -1304,6 +1304,40 @@ namespace Program.Tests
             Assert.False(player.Carrying.Active);
         }
 
+        /// <summary>A client of a hosted RP game asks to take up a sack lying at his feet and rolls at once, so his carry cannot take
+        /// it when the host grants it: the host has taken it out of the world, and it is laid down again where he is rather than lost.</summary>
+        [Fact]
+        public void ASackGrantedToAClientWhoseCarryCannotTakeItIsLaidDownAgain()
+        {
+            int port = Port(10);
+            string before = NetTests.BootPlayer();
+            using NetTests.GameProcess host = NetTests.StartHost(port, "Bob", "gm");
+            try
+            {
+                NetTests.BesideHal(port, host, 25f);
+                PlayerMovement me = PlayerMovement.Local;
+                new GameObject("Interaction").AddComponent<Interaction.InteractionManager>();
+                Heavy sack = Resources.Load<Heavy>("Heavies/Sack");
+                Assert.True(me.Carrying.Take(sack));
+                InputState.Tap(Core.Controls.Key(Core.Control.DropWeapon));
+                Environment.GateLog laid = null;
+                Assert.True(NetTests.Frames(() => (laid = Object.FindAnyObjectByType<Environment.GateLog>()) != null, 10), "no sack lies on the client\n" + host.Output);
+
+                laid.Interact(me, -1);
+                me.Roll(Vector2.right);
+                Assert.True(me.IsRolling);
+                Environment.GateLog again = null;
+                Assert.True(NetTests.Frames(() => laid == null && (again = Object.FindAnyObjectByType<Environment.GateLog>()) != null, 10),
+                    $"the sack is {(laid != null ? "still where it lay" : "gone")}, carried: {me.Carrying.Load}\n" + host.Output);
+                Assert.Same(sack, again.Heavy);
+                Assert.False(me.Carrying.Active);
+            }
+            finally
+            {
+                NetTests.LeavePlayer(before);
+            }
+        }
+
         /// <summary>In the RP world a castle's battlemented walls get heaps of stones; a stone taken from one on the wall walk is thrown, and flies.</summary>
         [Fact]
         public void ACastlesWallsGetStoneHeapsAndAStoneTakenFromOneIsThrown()
