@@ -51,11 +51,11 @@ namespace Player
             piece._hinge = hinge;
             piece._middle = middle;
             piece._rim = rim;
-            piece._lastAt = go.transform.position;
             piece._until = until;
             piece.Id = id;
 
             piece.Pose(0);
+            piece._lastAt = go.transform.position;
 
             return piece;
         }

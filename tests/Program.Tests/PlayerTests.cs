@@ -756,6 +756,40 @@ namespace Program.Tests
             Assert.Equal(before, player.Health.Health);
         }
 
+        /// <summary>A piece torn loose off a shield held still, and left hanging off a hinge away from the shield's pivot, hangs still on its first frame: where it was put is no jolt.</summary>
+        [Fact]
+        public void APieceLeftHangingOffAStillShieldHangsStillOnItsFirstFrame()
+        {
+            Boot();
+            PlayerMovement player = SpawnLocal(Vector2.zero);
+            CharacterInventory bag = player.GetComponentInChildren<CharacterInventory>();
+            EngineHost.Frame();
+            var shield = Object.Instantiate(Resources.Load<GameObject>("body/Shield"), player.transform.position, Quaternion.identity).GetComponent<Shield>();
+            bag.TakeShield(shield);
+            for (int i = 0; i < 300 && bag.HandsBusy; i++) EngineHost.Frame();
+            Assert.Same(shield, Shield.On(player));
+            Transform face = shield.Look.transform;
+            // Until the arm has brought the shield to rest.
+            bool moved = true;
+            for (int i = 0; i < 300 && moved; i++)
+            {
+                Vector3 was = face.position;
+                float turned = face.eulerAngles.z;
+                EngineHost.Frame();
+                moved = (face.position - was).sqrMagnitude > 1e-8f || Mathf.Abs(Mathf.DeltaAngle(turned, face.eulerAngles.z)) > 0.01f;
+            }
+            Assert.False(moved);
+            Sprite Shard() => Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 1f), 16f);
+            // Hinged 0.3 right of and 0.2 above the pivot, with the piece out level beside its hinge: in its first
+            // frame gravity alone turns it about 1 degree.
+            HangingPiece piece = HangingPiece.Make(shield, face, Shard(), Shard(), new Vector2(0.3f, 0.2f), new Vector2(0.1f, 0f), false, Time.time + 10f, 1);
+            EngineHost.Frame();
+
+            Assert.True(piece.Hanging);
+            float angle = Mathf.DeltaAngle(0f, piece.transform.localEulerAngles.z);
+            Assert.True(Mathf.Abs(angle) < 2f, $"swung {angle} degrees on its first frame");
+        }
+
         /// <summary>The player's body, with the hands its prefab gives it, walks up before a bridled horse's head, takes the reins with the interact key and walks off with the horse behind.</summary>
         [Fact]
         public void ThePlayerTakesAHorsesReinsByTheInteractKeyAndLeadsIt()
