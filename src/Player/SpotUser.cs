@@ -220,9 +220,9 @@ namespace Player
         public bool Use(Spot spot, bool instant = false)
         {
             // A body on its way out can't be taken again until Restore has run and the stage is
-            // None.
+            // None. Someone else's spot is refused before the current one is let go of.
             if (spot == null || _body == null || !_character.IsAlive || !_body.IsChildOf(Root) ||
-                _stage == Stage.Rising)
+                _stage == Stage.Rising || !spot.IsFreeFor(_character))
                 return false;
 
             // Already using one and this is a different one: let go of the first.

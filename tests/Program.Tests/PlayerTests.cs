@@ -523,6 +523,29 @@ namespace Program.Tests
             Assert.True(Vector2.Distance(brain.transform.position, new Vector2(-4f, 1f)) < 1f, $"at {brain.transform.position} at evening");
         }
 
+        /// <summary>A body seated on its own spot that is sent to one another body holds is refused, and keeps its seat.</summary>
+        [Fact]
+        public void AnNpcSentToATakenSpotKeepsTheOneItHolds()
+        {
+            Boot();
+            var sitter = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = Vector2.zero });
+            var other = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(3f, 0f) });
+            Spot mine = new GameObject("Bench").AddComponent<Spot>();
+            Spot theirs = new GameObject("Stool").AddComponent<Spot>();
+            mine.transform.position = Vector2.zero;
+            theirs.transform.position = new Vector2(3f, 0f);
+            EngineHost.Frame();
+            Assert.True(sitter.SpotUser.Use(mine, true));
+            Assert.True(other.SpotUser.Use(theirs, true));
+            EngineHost.Frame();
+
+            Assert.False(sitter.SpotUser.Use(theirs));
+            Assert.Same(mine, sitter.SpotUser.Spot);
+            Assert.Same(sitter, mine.Occupant);
+            Assert.True(sitter.OnSpot);
+            Assert.Same(other, theirs.Occupant);
+        }
+
         /// <summary>A sack shouldered puts the sword away and slows the walk; the drop key sets it down where the body stands.</summary>
         [Fact]
         public void AHeavySackIsCarriedSlowerAndSetDownByTheDropKey()
