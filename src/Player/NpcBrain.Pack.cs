@@ -598,9 +598,9 @@ namespace Player
             // An opening that has closed, or a lost roll, is let pass.
             if (!_hookGoing || Time.time < _hookGoAt || Time.time >= openUntil || !WillFight || !CanAffordSwing()) return;
 
-            _hookGoing = false;
             // Searched at reach plus 1, but joins only once inside reach.
             if (Vector2.Distance(transform.position, opening.transform.position) > reach) return;
+            _hookGoing = false;
 
             Target = opening;
             _committed = true;

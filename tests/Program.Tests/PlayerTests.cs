@@ -195,6 +195,39 @@ namespace Program.Tests
                 $"{apart} apart after {string.Join(",", seen)}, alive {brain.IsAlive}, down {brain.IsDown}, after {brain.Target}");
         }
 
+        /// <summary>A body running at its foe past a man its squad mate has hooked, and still out of reach of him when it sees the opening, turns on him once he is in reach.</summary>
+        [Fact]
+        public void AnNpcJoinsAHookedOpeningOnceItComesInReach()
+        {
+            Boot();
+            PlayerMovement hooked = SpawnLocal(Vector2.zero);
+            var joiner = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(-8f, 0f), Facing = Vector2.right });
+            var mate = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(-8f, 8f) });
+            var foe = (NpcBrain)Net.Bodies.BodySpawner.SpawnNpc(new NpcSpec { Mode = BodyMode.Local, At = new Vector2(14f, -0.5f), Facing = Vector2.left });
+            joiner.faction = mate.faction = Faction.Blue;
+            Arm(joiner, "body/Sword");
+            Assert.True(joiner.SetSetting("nerve", 1f) && joiner.SetSetting("aggression", 1f));
+            for (int i = 0; i < 10; i++) EngineHost.Frame();
+
+            // The player stands on the joiner's way to its foe. The joiner sees the opening at its reach plus 1, still out
+            // of reach, and rolls once for it: a lost roll lets it pass, so the run is made again from the start with a fresh hook.
+            bool joined = false;
+            for (int run = 0; run < 10 && !joined; run++)
+            {
+                joiner.Calm();
+                joiner.rb.position = new Vector2(-8f, 0f);
+                joiner.transform.position = new Vector3(-8f, 0f, 0f);
+                NpcSquad.Hooked(hooked, mate, 30f);
+                joiner.Attack(foe);
+                for (int i = 0; i < 1000 && !joined && joiner.transform.position.x < 2f; i++)
+                {
+                    EngineHost.Frame();
+                    joined = joiner.Target == hooked;
+                }
+            }
+            Assert.True(joined, $"the joiner is {joiner.Current} at {joiner.transform.position}, after {joiner.Target}");
+        }
+
         /// <summary>A body set alight burns its health away; rolls cost stamina and smother the fire long before it burns out.</summary>
         [Fact]
         public void ABurningBodyLosesHealthAndRollsItOut()
