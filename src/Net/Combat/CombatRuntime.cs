@@ -1065,7 +1065,7 @@ namespace Net.Combat
             Plain(in w.Blow, victim, attacker, defence);
         }
 
-        static WeaponDamage BladeOf(Character attacker)
+        internal static WeaponDamage BladeOf(Character attacker)
         {
             ProceduralWeapon weapon = ProceduralWeapon.Wielded(attacker);
             return weapon != null ? weapon.GetComponentInChildren<WeaponDamage>(true) : null;

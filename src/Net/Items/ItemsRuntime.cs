@@ -514,8 +514,7 @@ namespace Net.Items
             Vector2 from = towerAt - bodyAt;
             // The harm and its kind are the server's own, read off the weapon the body wields,
             // never the numbers the client sent.
-            Player.ProceduralWeapon weapon = Player.ProceduralWeapon.Wielded(body);
-            Player.WeaponDamage blade = weapon != null ? weapon.GetComponentInChildren<Player.WeaponDamage>(true) : null;
+            Player.WeaponDamage blade = Net.Combat.CombatRuntime.BladeOf(body);
             if (blade == null)
             {
                 return Deny.NotAllowed;
